@@ -1,0 +1,6 @@
+namespace CriarVistas_FrontEnd
+{
+    public partial class CriarVistas_FrontEnd
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace Artemis.Shared
+{
+    /// <summary>
+    /// Default value is CentroDaPassagem, the first member.
+    /// </summary>
+    public enum PoliticaPassagem
+    {
+        CentroDaPassagem,
+        CadaPonta,
+    }
+}

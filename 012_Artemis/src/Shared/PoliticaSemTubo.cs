@@ -1,0 +1,12 @@
+namespace Artemis.Shared
+{
+    /// <summary>
+    /// Default value is SoComTubo, the first member.
+    /// </summary>
+    public enum PoliticaSemTubo
+    {
+        SoComTubo,
+        IncluirConector,
+        AlturaDeTodosDiametroSoComTubo,
+    }
+}
