@@ -67,12 +67,10 @@ namespace SeltaDex
 
             // Três ferramentas empilhadas: duas de renumeração (Artemis.Produtividade)
             // e as preferências (Artemis.Preferencias).
-            var caminhoPref = System.IO.Path.Combine(
-                System.IO.Path.GetDirectoryName(ns), "Artemis.Preferencias.dll");
-            // Both extra assemblies are expected next to this one; Revit resolves the command
-            // class from these paths only when the button is clicked, not here.
-            var caminhoProd = System.IO.Path.Combine(
-                System.IO.Path.GetDirectoryName(ns), "Artemis.Produtividade.dll");
+            // Both live in this same assembly (RaltaTix.dll); Revit resolves the command class
+            // from these paths only when the button is clicked, not here.
+            var caminhoPref = ns;
+            var caminhoProd = ns;
 
             var btnRenumColunas = new PushButtonData(
                 "cmdRenumerarColunas", "Renum. Colunas", caminhoProd,

@@ -1,0 +1,45 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
+
+    /// <summary>Transação com estado real; o desfazer de um RollBack não é modelado.</summary>
+    public partial class Transaction : IDisposable
+    {
+        private readonly Document _doc;
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
+        public string Name { get; set; }
+        public Transaction(Document doc) { _doc = doc; }
+        public Transaction(Document doc, string name) { _doc = doc; Name = name; }
+
+        public TransactionStatus Start()
+        {
+            if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transação já iniciada.");
+            _doc.TransacoesAbertas++;
+            return _status = TransactionStatus.Started;
+        }
+        public TransactionStatus Start(string name) { Name = name; return Start(); }
+
+        public TransactionStatus Commit()
+        {
+            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transação não iniciada.");
+            _doc.TransacoesAbertas--;
+            return _status = TransactionStatus.Committed;
+        }
+
+        public TransactionStatus RollBack()
+        {
+            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transação não iniciada.");
+            _doc.TransacoesAbertas--;
+            return _status = TransactionStatus.RolledBack;
+        }
+
+        public TransactionStatus GetStatus() => _status;
+        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
+        public bool IsValidObject => true;
+        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
+    }
+}

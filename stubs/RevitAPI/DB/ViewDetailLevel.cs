@@ -1,0 +1,11 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+namespace Autodesk.Revit.DB
+{
+    public enum ViewDetailLevel
+    {
+        Undefined = 0,
+        Coarse = 1,
+        Fine = 2,
+        Medium = 3,
+    }
+}
