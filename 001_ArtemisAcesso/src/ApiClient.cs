@@ -28,9 +28,27 @@ namespace Artemis.Acesso
         {
             // Every request advertises JSON through this default Accept header; requests never set
             // their own.
-            var http = new HttpClient { Timeout = timeout, DefaultRequestHeaders = { Accept = { new MediaTypeWithQualityHeaderValue("application/json") } } };
+            var http = new HttpClient(new _Endereco()) { Timeout = timeout, DefaultRequestHeaders = { Accept = { new MediaTypeWithQualityHeaderValue("application/json") } } };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("Artemis-Plugin/1.0");
             return http;
+        }
+
+        /// <summary>
+        /// A configuração ARTEMIS_API_URL (ex.: http://127.0.0.1:5080/api), quando existe, aponta
+        /// todas as chamadas do backend para ela; sem ela vale o endereço escrito em cada chamada.
+        /// </summary>
+        private sealed class _Endereco : DelegatingHandler
+        {
+            public _Endereco() : base(new HttpClientHandler()) { }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, System.Threading.CancellationToken ct)
+            {
+                string alvo = Environment.GetEnvironmentVariable("ARTEMIS_API_URL");
+                string url = req.RequestUri?.ToString() ?? "";
+                if (!string.IsNullOrEmpty(alvo) && url.StartsWith(BASE_URL))
+                    req.RequestUri = new Uri(alvo.TrimEnd('/') + url.Substring(BASE_URL.Length));
+                return base.SendAsync(req, ct);
+            }
         }
 
         /// <summary>POST /api/authenticate { email, password, serial_id }</summary>

@@ -32,6 +32,14 @@ namespace Artemis
             RelogioUso.Iniciar();
 
             application.CreateRibbonTab(ABA);
+            _MontarFita(application);
+            AcessoManager.Atualizar();
+            return Result.Succeeded;
+        }
+
+        /// <summary>Os painéis dos módulos e os botões que nenhum módulo registra.</summary>
+        private static void _MontarFita(UIControlledApplication application)
+        {
             string dll = typeof(App).Assembly.Location;
             bool escuro = FrontEnd.Shared.ArtemisTheme.IsEscuro;
             Func<bool, string, ImageSource> img = (isDark, nome) => _IconeVazio(nome.EndsWith("32") ? 32 : 16);
@@ -60,9 +68,6 @@ namespace Artemis
             RibbonPanel suporte = _Painel(application, "Suporte");
             suporte.AddItem(_Botao("cmdSuporte", "Suporte", dll, "Suporte.Comando", "Tutoriais e contato com o suporte.", "SuporteIcon", img, escuro));
             suporte.AddItem(_Botao("cmdLogin", "Login", dll, "Login.Usuario", "Entre com a sua conta RaltaTix.", "LoginIcon", img, escuro));
-
-            AcessoManager.Atualizar();
-            return Result.Succeeded;
         }
 
         public Result OnShutdown(UIControlledApplication application)
