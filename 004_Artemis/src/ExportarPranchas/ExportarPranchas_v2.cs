@@ -8,7 +8,6 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Artemis.Acesso;
 using Artemis.Produtividade;
-using ListaMaterias.Erp;
 using WinForms = System.Windows.Forms;
 using RevitView = Autodesk.Revit.DB.View;
 using WpfBrush = System.Windows.Media.Brush;

@@ -359,7 +359,7 @@ namespace ExportarPranchas
                 // full plan.
                 if (ft.GetAllCapsStatus(new TextRange(0, textoPlano.Length)) == FormatStatus.None) return 0;
 
-                PlanoMaiusculas p = MaiusculasCore.Planejar(new _TextoRevit(ft));
+                PlanoDaNota p = MaiusculasCore.Planejar(new _TextoRevit(ft));
                 return p.Trocas.Count;
             }
         }

@@ -267,8 +267,8 @@ namespace Artemis.FrontEnd.ExportarPranchasFE
                 if (doDwg)
                     dwgUnicoEntrega = new EntregaDwgPranchas<ViewSheet>(
                         selecionadas, pastaDwg, _settings, dwgUnicoAlvo,
-                        (sh, st) => Artemis.FrontEnd.ExportarPranchasFE.ExportarPranchasPre.PrepararDwgSheet(_doc, sh, st),
-                        (sh, st, pasta) => Artemis.FrontEnd.ExportarPranchasFE.ExportarPranchasPre.NomeDwgSheet(_doc, sh, st, pasta),
+                        (sh, st) => Artemis.FrontEnd.ExportarPranchasFE.ExportarPranchasPre.PrepararDwgSheet(_doc, sh, st, pastaDwg, nomeArquivo, naoTocadosMaiusculas),
+                        (sh, st, pasta) => Artemis.FrontEnd.ExportarPranchasFE.ExportarPranchasPre.NomeDwgSheet(_doc, sh, st, pasta, nomeArquivo, naoTocadosMaiusculas),
                         sh => sh.SheetNumber,
                         sh => sh.SheetNumber + " - " + sh.Name,
                         nomeArquivo,

@@ -1,0 +1,15 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+namespace Autodesk.Revit.DB
+{
+    public partial class TextNote : Element
+    {
+        private FormattedText _ft = new FormattedText();
+        public string Text { get => _ft.GetPlainText(); set => _ft = new FormattedText(value); }
+        public FormattedText GetFormattedText() => _ft.Copiar();
+        public void SetFormattedText(FormattedText ft)
+        {
+            if (Document != null && !Document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            _ft = ft.Copiar();
+        }
+    }
+}
