@@ -17,9 +17,11 @@ namespace Artemis.DwgUnico {
         XrefPrecisaBind = 10,       // ha XREF no grupo e a politica nao era manter-xrefs
         Memoria = 11,               // memoria insuficiente para processar o arquivo
         Checagem = 12,              // a juncao nao bate com as fontes no modo de checagem
+        Conferencia = Checagem,     // a conferencia antes de gravar achou problema: o mesmo codigo
         Gravacao = 13,              // a gravacao do DWG falhou no disco ou no formato escolhido
         SemAutoCad = 14,            // AutoCAD nao esta instalado neste computador
         AutoCad = 15,               // o AutoCAD falhou, estourou o tempo ou reportou erro
+        Falha = AutoCad,            // a juncao pelo AutoCAD falhou: o mesmo codigo
         /// <summary>
         /// Versao means the source DWG is newer than the target and cannot be written down to it.
         /// </summary>

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using ACadSharp;
+using ACadSharp.Blocks;
 using ACadSharp.Entities;
 using ACadSharp.IO;
 using ACadSharp.Objects;
