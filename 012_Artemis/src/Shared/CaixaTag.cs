@@ -117,3 +117,16 @@ namespace Artemis.Shared
         public CampoPorRegra Regra;
     }
 }
+
+namespace Artemis.Shared
+{
+    /// <summary>Regras da caixa da tag.</summary>
+    public static class CaixaTag
+    {
+        /// <summary>Parametro gravado pelo proprio plugin ("RaltaTix - ..."): nao e medida da peca.</summary>
+        public static bool DoPlugin(string nome)
+        {
+            return !string.IsNullOrWhiteSpace(nome) && nome.Trim().StartsWith("RaltaTix", System.StringComparison.OrdinalIgnoreCase);
+        }
+    }
+}

@@ -6,7 +6,9 @@ namespace Artemis.Shared
     public enum EstadoOrganizacaoNavegador
     {
         SemProjeto,
+        SemDocumento = SemProjeto,
         Desconhecido,
+        Indisponivel = Desconhecido,
         ParametrosAusentes,
         SemVistasMarcadas,
         OutraOrganizacao,

@@ -6,6 +6,7 @@ namespace Artemis.Shared
     public enum PoliticaPassagem
     {
         CentroDaPassagem,
+        PontaAPonta = CentroDaPassagem,
         CadaPonta,
     }
 }

@@ -6,6 +6,7 @@ namespace Artemis.Shared
     public enum PoliticaSemTubo
     {
         SoComTubo,
+        Ignorar = SoComTubo,
         IncluirConector,
         AlturaDeTodosDiametroSoComTubo,
     }

@@ -1,0 +1,12 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Family
+    {
+        public Guid VersionGuid { get; set; } = Guid.NewGuid();
+        /// <summary>O documento da família, que EditFamily abre.</summary>
+        public Document DocumentoDaFamilia { get; set; }
+    }
+}
