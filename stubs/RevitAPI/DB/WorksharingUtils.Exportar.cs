@@ -32,7 +32,6 @@ namespace Autodesk.Revit.DB
     public partial class Document
     {
         private readonly WorksetTable _worksets = new WorksetTable();
-        public bool IsWorkshared { get; set; }
         public WorksetTable GetWorksetTable() => _worksets;
     }
 

@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
 
     public static partial class WorksharingUtils
     {
+        public static CheckoutStatus GetCheckoutStatus(Document doc, ElementId id) =>
+            doc.GetElement(id)?.Emprestimo ?? CheckoutStatus.NotOwned;
     }
 }
