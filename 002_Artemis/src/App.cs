@@ -44,6 +44,8 @@ namespace Artemis
             RibbonPanel detalhamento = _Painel(application, "Detalhamento");
             AcessoManager.Registrar(detalhamento.AddItem(_Botao("cmdColorizar", "Colorizar", dll,
                 "DetalhamentoArtemis.ColorizarCommand", "Colorize as vistas por sistema!", "ColorizarIcon", img, escuro)));
+            AcessoManager.Registrar(detalhamento.AddItem(_Botao("cmdDimensionamento", "Dimensionamento", dll,
+                "Artemis.FrontEnd.DimensionamentoFE.DimensionamentoCommand", "Dimensione a rede de agua fria (NBR 5626)!", "DimensionamentoIcon", img, escuro)), "botao_dimensionamento");
 
             RibbonPanel exportar = _Painel(application, "Exportar");
             AcessoManager.Registrar(exportar.AddItem(_Botao("cmdComprasDoMeuJeito", "Compras do\nMeu Jeito", dll,

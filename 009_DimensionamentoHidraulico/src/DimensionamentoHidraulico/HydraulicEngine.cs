@@ -69,6 +69,8 @@ namespace DimensionamentoHidraulico
         public double TemperaturaC { get; set; } = 20.0;
         public bool UsarMetodoDosPesos { get; set; } = true;
         public double CoeficientePesos { get; set; } = 0.3;
+        /// <summary>Overrides de rugosidade e C por material (null = tabelas Ferreto).</summary>
+        public ConfigDH Config { get; set; }
 
         private double WaterKinematicViscosity => TabelasFerreto.ViscosidadeCinematica(TemperaturaC);
 
@@ -132,9 +134,8 @@ namespace DimensionamentoHidraulico
                 // Only a positive override is used. The default of -1 and zero both fall through
                 // to the table roughness.
                 double rough = roughnessOverride > 0 ? roughnessOverride : 0;
-                // Rugosidade absoluta da tabela Ferreto — fonte prioritária
-                if (rough <= 0) rough = TabelasFerreto.RugosidadeMm(mat);
-                if (rough <= 0) rough = mat.GetRoughness(); // fallback interno
+                // Rugosidade absoluta: override da config, depois tabela Ferreto, depois tabela interna
+                if (rough <= 0) rough = ConfigDHManager.RugosidadeMm(Config, mat);
 
                 double nominalDnMm = node.DiameterMm;
                 double lengthM = node.LengthM;
@@ -400,9 +401,8 @@ namespace DimensionamentoHidraulico
 
         private double _HazenWilliams(double Q, double D, PipeMaterial material)
         {
-            // C de Hazen-Williams para o material (Ferreto). Fallback: tabela interna por enum.
-            double C = TabelasFerreto.CoefHazenWilliams(material);
-            if (C <= 0) C = material.GetHazenWilliamsC();
+            // C de Hazen-Williams: override da config, depois Ferreto, depois tabela interna por enum.
+            double C = ConfigDHManager.CoefC(Config, material);
             if (C <= 0) C = 130;
             // Q and D are passed in L/s and mm.
             return MotorHidraulicoPuro.JHazenWilliams(Q * 1000.0, D * 1000.0, C);

@@ -7,7 +7,7 @@ using Autodesk.Revit.DB.Plumbing;
 namespace DimensionamentoHidraulico
 {
     
-    public class NetworkAnalyzer
+    public partial class NetworkAnalyzer
     {
         private const double CM_TO_FEET      = 0.0328084;
         private const double FEET_TO_MM      = 304.8;

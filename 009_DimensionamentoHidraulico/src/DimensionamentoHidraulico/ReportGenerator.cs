@@ -832,7 +832,7 @@ namespace DimensionamentoHidraulico
         {
             // Without a configuration the description assumes relative weights with coefficient
             // 0.3.
-            var metodo = config != null ? config.MetodoVazao : MetodoVazao.PesosRelativos;
+            var metodo = config != null ? config.MetodoVazao : MetodoVazao.Pesos;
             double c = config != null ? config.CoeficientePesos : 0.3;
             // The sum-of-flows method ignores the coefficient entirely.
             if (metodo == MetodoVazao.SomaVazoes)

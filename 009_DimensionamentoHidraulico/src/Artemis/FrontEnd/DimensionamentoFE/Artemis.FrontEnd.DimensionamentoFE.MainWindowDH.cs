@@ -1,4 +1,3 @@
-using Artemis.DimensionamentoHidraulico;
 using Artemis.FrontEnd.DimensionamentoFE;
 
 using System.Globalization;

@@ -206,7 +206,7 @@ namespace Artemis.FrontEnd.DimensionamentoFE
                     // Repaints only when a 3D analysis is already showing and a result exists. It
                     // passes false, so changing the quantity never opens the view by itself.
                     if (_analise3DAtiva && _lastResult is not null)
-                        _AplicarAnalise3D(abrirVistaSePreciso: false);
+                        _AplicarAnalise3D(ativarVista: false);
                 };
                 _radiosGrandeza3D.Add(rb);
                 wrapGrandezas.Children.Add(rb);
@@ -221,7 +221,7 @@ namespace Artemis.FrontEnd.DimensionamentoFE
             var btnRowAnalise = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
             var btnAplicar3D = _BotaoAzul("Abrir analise 3D", 150);
             btnAplicar3D.Margin = new Thickness(0, 0, 8, 0);
-            btnAplicar3D.Click += (s, e) => _AplicarAnalise3D(abrirVistaSePreciso: true);
+            btnAplicar3D.Click += (s, e) => _AplicarAnalise3D(ativarVista: true);
             btnRowAnalise.Children.Add(btnAplicar3D);
             var btnLimpar3D = _BotaoCinza("Limpar analise", 130);
             btnLimpar3D.Click += (s, e) => _LimparAnalise3D();
@@ -366,6 +366,7 @@ namespace Artemis.FrontEnd.DimensionamentoFE
                 _hydraulicEngine.TemperaturaC = cfg.TemperaturaC;
                 _hydraulicEngine.UsarMetodoDosPesos = cfg.MetodoVazao == MetodoVazao.Pesos;
                 _hydraulicEngine.CoeficientePesos = cfg.CoeficientePesos;
+                _hydraulicEngine.Config = cfg;
 
                 HydraulicMethod selectedMethod = HydraulicMethod.HazenWilliams;
                 // Matching is done on the displayed text. Renaming a combo item without changing

@@ -184,7 +184,7 @@ namespace Artemis.FrontEnd.DimensionamentoFE
 
             var titulo = new TextBlock
             {
-                Text = "Legenda — " + ColorizadorDeAnalise.NomeParametro(g).Replace("RaltaTix_DH_", "") + " (" + ColorizadorDeAnalise.UnidadeRotulo(g) + ")",
+                Text = "Legenda — " + ColorizadorDeAnalise.NomeParametro(g).Replace("RaltaTix_", "") + " (" + ColorizadorDeAnalise.UnidadeRotulo(g) + ")",
                 FontSize = 11,
                 FontWeight = FontWeights.Bold,
                 Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1E3A6A")),

@@ -16,6 +16,7 @@ using Artemis.FrontEnd.Dimensionamento.Splash;
 using DimensionamentoHidraulico;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Color = System.Windows.Media.Color;
 
 namespace Artemis.FrontEnd.DimensionamentoFE
 {

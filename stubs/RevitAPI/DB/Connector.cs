@@ -1,0 +1,46 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum Domain { DomainUndefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
+    public enum ConnectorProfileType { Invalid, Round, Rectangular, Oval }
+
+    /// <summary>Conector de um elemento MEP: posição, direção (BasisZ, para fora do elemento) e ligações.</summary>
+    public partial class Connector
+    {
+        public Element Owner { get; }
+        public int Id { get; }
+        public XYZ Origin { get; set; }
+        public Transform CoordinateSystem { get; } = Transform.Identity;
+        public Domain Domain { get; set; } = Domain.DomainPiping;
+        public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Round;
+        public double Radius { get; set; }
+        /// <summary>Vazão em pé³/s (unidade interna).</summary>
+        public double Flow { get; set; }
+        public MEPSystem MEPSystem { get; set; }
+        public ConnectorSet AllRefs { get; } = new ConnectorSet();
+
+        public Connector(Element dono, int id, XYZ origem, XYZ direcao)
+        {
+            Owner = dono; Id = id; Origin = origem;
+            CoordinateSystem.Origin = origem;
+            CoordinateSystem.BasisZ = direcao.Normalize();
+        }
+
+        public bool IsConnected => AllRefs.Any(c => c.Owner != Owner);
+        public bool IsConnectedTo(Connector outro) => AllRefs.Contains(outro);
+
+        public void ConnectTo(Connector outro)
+        {
+            if (!AllRefs.Contains(outro)) AllRefs.Add(outro);
+            if (!outro.AllRefs.Contains(this)) outro.AllRefs.Add(this);
+        }
+
+        public void DisconnectFrom(Connector outro)
+        {
+            AllRefs.Remove(outro);
+            outro.AllRefs.Remove(this);
+        }
+    }
+}

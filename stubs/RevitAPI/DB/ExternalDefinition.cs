@@ -1,0 +1,11 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class ExternalDefinition : Definition
+    {
+        public Guid GUID { get; set; }
+        public bool Visible { get; set; } = true;
+    }
+}
