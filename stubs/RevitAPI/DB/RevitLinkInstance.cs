@@ -9,4 +9,5 @@ namespace Autodesk.Revit.DB
         public Document GetLinkDocument() => DocumentoVinculado;
         public Transform GetTotalTransform() => Transformacao;
     }
+    public partial class RevitLinkInstance : Element { }
 }
