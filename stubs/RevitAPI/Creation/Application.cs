@@ -8,6 +8,5 @@ namespace Autodesk.Revit.Creation
         public CategorySet NewCategorySet() => new CategorySet();
         public InstanceBinding NewInstanceBinding(CategorySet cats) => new InstanceBinding(cats);
         public TypeBinding NewTypeBinding(CategorySet cats) => new TypeBinding(cats);
-        public InstanceBinding NewInstanceBinding(CategorySet categorias) => new InstanceBinding(categorias);
     }
 }

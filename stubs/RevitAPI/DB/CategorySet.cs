@@ -15,15 +15,5 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _itens.Count == 0;
         public IEnumerator<Category> GetEnumerator() => _itens.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-using System.Collections.Generic;
-
-namespace Autodesk.Revit.DB
-{
-    public partial class CategorySet : List<Category>
-    {
-        public bool Insert(Category c) { if (Contains(c)) return false; Add(c); return true; }
-        public new bool Contains(Category c) => c != null && Exists(x => x.Id == c.Id);
-        public bool IsEmpty => Count == 0;
-        public int Size => Count;
     }
 }

@@ -3,8 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
-        private BindingMap _ligacoes;
-        public BindingMap ParameterBindings => _ligacoes ??= new BindingMap(this);
         public bool IsLinked { get; set; }
         /// <summary>Exportador de imagem: aqui não renderiza nada (não gera arquivo).</summary>
         public void ExportImage(ImageExportOptions opcoes) { }

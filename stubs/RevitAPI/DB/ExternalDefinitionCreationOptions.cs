@@ -11,8 +11,6 @@ namespace Autodesk.Revit.DB
         public bool Visible { get; set; } = true;
         public bool UserModifiable { get; set; } = true;
         public string Description { get; set; } = "";
-        public Guid GUID { get; set; } = Guid.NewGuid();
-        public bool Visible { get; set; } = true;
         public ExternalDefinitionCreationOptions(string nome, ForgeTypeId tipo) { Name = nome; Type = tipo; }
     }
 }

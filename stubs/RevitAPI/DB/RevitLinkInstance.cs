@@ -9,5 +9,4 @@ namespace Autodesk.Revit.DB
         public Document GetLinkDocument() => DocumentoVinculado;
         public Transform GetTotalTransform() => Transformacao;
     }
-    public partial class RevitLinkInstance : Element { }
 }

@@ -17,13 +17,5 @@ namespace Autodesk.Revit.DB
         public InternalDefinition GetDefinition() { _def.IdElemento = Id; return _def; }
         public static SharedParameterElement Lookup(Document doc, Guid guid) =>
             doc.Elementos.OfType<SharedParameterElement>().FirstOrDefault(s => s.GuidValue == guid);
-    public partial class SharedParameterElement : Element
-    {
-        private readonly Definition _definicao;
-        public Guid GuidValue { get; }
-        public SharedParameterElement(Guid guid, Definition definicao) { GuidValue = guid; _definicao = definicao; Name = definicao.Name; }
-        public Definition GetDefinition() => _definicao;
-        public static SharedParameterElement Lookup(Document doc, Guid guid) =>
-            doc.Elementos.OfType<SharedParameterElement>().FirstOrDefault(x => x.GuidValue == guid);
     }
 }
