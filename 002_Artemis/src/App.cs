@@ -45,6 +45,9 @@ namespace Artemis
             AcessoManager.Registrar(detalhamento.AddItem(_Botao("cmdColorizar", "Colorizar", dll,
                 "DetalhamentoArtemis.ColorizarCommand", "Colorize as vistas por sistema!", "ColorizarIcon", img, escuro)));
 
+            AcessoManager.Registrar(detalhamento.AddItem(_Botao("cmdFuro", "Furos", dll,
+                "FuracaoPlugin.FuracaoCommand", "Lance e audite os furos em vigas e lajes!", "FuroIcon", img, escuro)), "botao_furo");
+
             RibbonPanel exportar = _Painel(application, "Exportar");
             AcessoManager.Registrar(exportar.AddItem(_Botao("cmdComprasDoMeuJeito", "Compras do\nMeu Jeito", dll,
                 "ComprasDoMeuJeito.OrcarPorPavimento", "Monte a lista de compras do projeto!", "ComprasIcon", img, escuro)), "botao_compras");

@@ -10,6 +10,7 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.Exceptions;
+using DimensionamentoHidraulico;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;

@@ -1,0 +1,13 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+namespace Autodesk.Revit.DB
+{
+    public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1, Oval = 2 }
+}
+
+namespace Autodesk.Revit.DB.Mechanical
+{
+    public partial class DuctType : ElementType
+    {
+        public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Rectangular;
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+namespace Autodesk.Revit.DB
+{
+    public partial class Outline
+    {
+        public XYZ MinimumPoint { get; set; }
+        public XYZ MaximumPoint { get; set; }
+        public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
+    }
+}

@@ -1,0 +1,17 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+namespace Autodesk.Revit.DB
+{
+    public partial class View3D
+    {
+        private BoundingBoxXYZ _caixaCorte;
+        public bool IsSectionBoxActive => _caixaCorte != null;
+
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+        {
+            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            return document.Adicionar(new View3D { Name = "{3D}", ViewType = ViewType.ThreeD, TipoId = viewFamilyTypeId });
+        }
+        public void SetSectionBox(BoundingBoxXYZ boundingBox) { _caixaCorte = boundingBox; }
+        public BoundingBoxXYZ GetSectionBox() => _caixaCorte;
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for the Revit API (RevitAPIUI.dll): a plain model of the UI side the add-in calls, not Autodesk code.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public partial class UIView
+    {
+        public ElementId ViewId { get; }
+        public UIView(ElementId viewId) { ViewId = viewId; }
+        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { }
+    }
+}
