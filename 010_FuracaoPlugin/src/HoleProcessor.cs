@@ -112,7 +112,7 @@ namespace FuracaoPlugin
                             var tipo = _Tipo<PipeType>(nome, x => true, null);
                             if (sis == null || tipo == null) { TaskDialog.Show("RaltaTix", "O projeto não tem tipo de tubo nem sistema de tubulação."); break; }
                             var furo = Pipe.Create(_doc, sis.Id, tipo.Id, nivelId, c.A, c.B);
-                            furo.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(Math.Max(c.Largura, c.Altura));
+                            furo.Diameter = Math.Max(c.Largura, c.Altura);
                         }
                     }
                     t.Commit();

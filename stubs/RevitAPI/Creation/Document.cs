@@ -1,23 +1,10 @@
 // Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
 namespace Autodesk.Revit.Creation
 {
-    using Autodesk.Revit.DB;
-
-    /// <summary>Criação de anotações no documento em memória.</summary>
+    /// <summary>Criação de elementos no documento em memória.</summary>
     public partial class Document
     {
         private readonly Autodesk.Revit.DB.Document _doc;
         public Document(Autodesk.Revit.DB.Document doc) { _doc = doc; }
-
-        public Dimension NewDimension(View view, Line line, ReferenceArray references)
-        {
-            if (!_doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
-            if (references == null || references.Size < 2) throw new Autodesk.Revit.Exceptions.ArgumentException("A cota precisa de duas referências.");
-            return _doc.Adicionar(new Dimension
-            {
-                OwnerViewId = view.Id, View = view, Curve = line, References = references,
-                Category = Category.GetCategory(_doc, BuiltInCategory.OST_Dimensions)
-            });
-        }
     }
 }

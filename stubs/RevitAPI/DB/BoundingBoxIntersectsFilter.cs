@@ -1,17 +1,24 @@
 // Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
 namespace Autodesk.Revit.DB
 {
-    /// <summary>Passa o elemento cuja caixa toca a caixa dada (tocar conta).</summary>
+    /// <summary>Passa os elementos cuja caixa (ou, sem caixa, a localização) toca o Outline.</summary>
     public partial class BoundingBoxIntersectsFilter : ElementFilter
     {
-        private readonly Outline _caixa;
-        public BoundingBoxIntersectsFilter(Outline outline) { _caixa = outline; }
-        public override bool PassesFilter(Element element)
+        private readonly Outline _outline;
+        public BoundingBoxIntersectsFilter(Outline outline) { _outline = outline; }
+
+        public override bool PassesFilter(Element e)
         {
-            var bb = element?.get_BoundingBox(null);
-            if (bb == null) return false;
-            XYZ a = _caixa.MinimumPoint, b = _caixa.MaximumPoint;
-            return bb.Min.X <= b.X && bb.Max.X >= a.X && bb.Min.Y <= b.Y && bb.Max.Y >= a.Y && bb.Min.Z <= b.Z && bb.Max.Z >= a.Z;
+            BoundingBoxXYZ bb = e.get_BoundingBox(null);
+            Outline caixa = bb != null ? new Outline(bb.Min, bb.Max) : null;
+            if (caixa == null && e.Location is LocationPoint lp) caixa = new Outline(lp.Point, lp.Point);
+            if (caixa == null && e.Location is LocationCurve lc)
+            {
+                XYZ a = lc.Curve.GetEndPoint(0), b = lc.Curve.GetEndPoint(1);
+                caixa = new Outline(new XYZ(System.Math.Min(a.X, b.X), System.Math.Min(a.Y, b.Y), System.Math.Min(a.Z, b.Z)),
+                                    new XYZ(System.Math.Max(a.X, b.X), System.Math.Max(a.Y, b.Y), System.Math.Max(a.Z, b.Z)));
+            }
+            return caixa != null && caixa.Intersects(_outline, 0);
         }
     }
 }

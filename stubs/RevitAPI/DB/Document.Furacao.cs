@@ -3,6 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
-        public Autodesk.Revit.Creation.Document Create => new Autodesk.Revit.Creation.Document(this);
+        private Autodesk.Revit.Creation.Document _create;
+        public Autodesk.Revit.Creation.Document Create => _create ??= new Autodesk.Revit.Creation.Document(this);
     }
 }

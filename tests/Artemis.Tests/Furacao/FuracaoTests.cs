@@ -43,7 +43,7 @@ namespace Artemis.Tests.Furacao
                 foreach (var (a, b) in new[] { (new XYZ(10, -3, 9), new XYZ(10, 3, 9)), (new XYZ(12, 5, 8), new XYZ(12, 5, 12)), (new XYZ(40, 40, 9), new XYZ(41, 40, 9)) })
                 {
                     var tubo = Pipe.Create(_doc, ElementId.InvalidElementId, ElementId.InvalidElementId, _terreo.Id, a, b);
-                    tubo.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(0.25);
+                    tubo.Diameter = 0.25;
                     _config.Pipes.Add(new LinkedElementData { Element = tubo, Transform = Transform.Identity, Category = BuiltInCategory.OST_PipeCurves });
                 }
                 t.Commit();

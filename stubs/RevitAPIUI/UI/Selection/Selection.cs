@@ -4,12 +4,10 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    /// <summary>Seleção do usuário. Sem usuário no stand-in, toda escolha interativa é cancelada (Esc).</summary>
     public partial class Selection
     {
         private List<ElementId> _ids = new List<ElementId>();
+        public void SetElementIds(ICollection<ElementId> ids) { _ids = new List<ElementId>(ids); }
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(_ids);
-        public void SetElementIds(ICollection<ElementId> elementIds) { _ids = new List<ElementId>(elementIds); }
-        public PickedBox PickBox(PickBoxStyle style, string statusPrompt) => throw new Autodesk.Revit.Exceptions.OperationCanceledException(statusPrompt);
     }
 }

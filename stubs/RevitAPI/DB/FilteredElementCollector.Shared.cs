@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class FilteredElementCollector
     {
-        public FilteredElementCollector WherePasses(ElementFilter filter) => Onde(filter.PassesFilter);
+        public FilteredElementCollector WherePasses(ElementFilter f) => Onde(f.PassesFilter);
     }
 }

@@ -1,9 +1,0 @@
-// Stand-in for the Revit API (RevitAPIUI.dll): a plain model of the UI side the add-in calls, not Autodesk code.
-namespace Autodesk.Revit.UI
-{
-    public interface IExternalEventHandler
-    {
-        void Execute(UIApplication app);
-        string GetName();
-    }
-}
