@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         private ConnectorManager _cm;
         public ConnectorManager ConnectorManager => _cm ??= new ConnectorManager(this);
         public MEPSystem MEPSystem { get; set; }
+        public double Diameter { get; set; }
     }
 }
