@@ -172,7 +172,7 @@ namespace ProdutividadeArtemis.BuscarSubstituir
             {
                 bool prox = AvaliarCondicao(doc, e, condicoes[i]);
                 // The last condition's Conector is never read.
-                if (condicoes[i - 1].Conector == ConectorCondicao.E)
+                if (condicoes[i - 1].Conector == ConectorLogico.E)
                     resultado = resultado && prox;
                 else
                     resultado = resultado || prox;

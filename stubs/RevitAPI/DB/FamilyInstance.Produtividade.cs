@@ -1,0 +1,10 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+namespace Autodesk.Revit.DB
+{
+    public partial class FamilyInstance
+    {
+        public MEPModel MEPModel { get; set; }
+        public bool FacingFlipped { get; private set; }
+        public bool flipFacing() { FacingOrientation = -FacingOrientation; FacingFlipped = !FacingFlipped; return true; }
+    }
+}

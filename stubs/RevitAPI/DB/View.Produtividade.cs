@@ -1,0 +1,12 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class View
+    {
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _sobreposicoes = new Dictionary<ElementId, OverrideGraphicSettings>();
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) { _sobreposicoes[elementId] = overrideGraphicSettings; }
+        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) => _sobreposicoes.TryGetValue(elementId, out var o) ? o : new OverrideGraphicSettings();
+    }
+}
