@@ -5,5 +5,13 @@ namespace Autodesk.Revit.DB
     {
         private Autodesk.Revit.Creation.Document _create;
         public Autodesk.Revit.Creation.Document Create => _create ??= new Autodesk.Revit.Creation.Document(this);
+
+        /// <summary>Grava em PathName uma listagem simples dos elementos (formato do stand-in, não .rvt).</summary>
+        public void Save()
+        {
+            if (string.IsNullOrEmpty(PathName)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento nunca foi salvo.");
+            System.IO.File.WriteAllLines(PathName, System.Linq.Enumerable.Select(Elementos, e => e.Id + "\t" + e.GetType().Name + "\t" + e.Name));
+            IsModified = false;
+        }
     }
 }
