@@ -56,7 +56,7 @@ namespace ProdutividadeArtemis.Biblioteca
                 bool mudou = false;
                 foreach (var it in itens ?? System.Linq.Enumerable.Empty<ItemBiblioteca>())
                 {
-                    if (it == null || !it.EhRemoto || it.Tipo != TipoItemBiblioteca.Familia
+                    if (it == null || !it.EhRemoto || it.Tipo != TipoItem.Familia
                         || string.IsNullOrEmpty(it.IdRemoto)) continue;
                     string familia = BibliotecaAction.NomeCanonicoVersao(
                         System.IO.Path.GetFileNameWithoutExtension(it.CaminhoArquivo));
