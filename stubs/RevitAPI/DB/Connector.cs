@@ -11,8 +11,25 @@ namespace Autodesk.Revit.DB
     {
         public Element Owner { get; }
         public int Id { get; }
-        public XYZ Origin { get; set; }
-        public Transform CoordinateSystem { get; } = Transform.Identity;
+        private XYZ _origem, _direcao;
+        private readonly Transform _sistema = Transform.Identity;
+        /// <summary>Num tubo sem origem própria, a origem é a ponta Id da curva (acompanha a curva).</summary>
+        public XYZ Origin
+        {
+            get => _origem ?? (Owner?.Location is LocationCurve lc ? lc.Curve.GetEndPoint(Id) : null);
+            set => _origem = value;
+        }
+        /// <summary>BasisZ aponta para fora do elemento; numa ponta de tubo, ao longo da curva.</summary>
+        public Transform CoordinateSystem
+        {
+            get
+            {
+                _sistema.Origin = Origin ?? XYZ.Zero;
+                if (_direcao != null) _sistema.BasisZ = _direcao;
+                else if (Owner?.Location is LocationCurve lc) _sistema.BasisZ = (lc.Curve.GetEndPoint(Id) - lc.Curve.GetEndPoint(1 - Id)).Normalize();
+                return _sistema;
+            }
+        }
         public Domain Domain { get; set; } = Domain.DomainPiping;
         public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Round;
         public double Radius { get; set; }
@@ -23,10 +40,12 @@ namespace Autodesk.Revit.DB
 
         public Connector(Element dono, int id, XYZ origem, XYZ direcao)
         {
-            Owner = dono; Id = id; Origin = origem;
-            CoordinateSystem.Origin = origem;
-            CoordinateSystem.BasisZ = direcao.Normalize();
+            Owner = dono; Id = id; _origem = origem; _direcao = direcao?.Normalize();
         }
+
+        public Connector(Element dono, int id, XYZ origem = null) { Owner = dono; Id = id; _origem = origem; }
+
+        internal void _Direcao(XYZ direcao) { _direcao = direcao.Normalize(); }
 
         public bool IsConnected => AllRefs.Any(c => c.Owner != Owner);
         public bool IsConnectedTo(Connector outro) => AllRefs.Contains(outro);

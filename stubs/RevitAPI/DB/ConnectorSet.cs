@@ -5,8 +5,5 @@ namespace Autodesk.Revit.DB
 {
     public partial class ConnectorSet : List<Connector>
     {
-        public bool Insert(Connector c) { Add(c); return true; }
-        public bool IsEmpty => Count == 0;
-        public int Size => Count;
     }
 }

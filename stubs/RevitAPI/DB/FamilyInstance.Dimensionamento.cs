@@ -4,6 +4,6 @@ namespace Autodesk.Revit.DB
     public partial class FamilyInstance
     {
         private MEPModel _mep;
-        public MEPModel MEPModel => _mep ??= new MEPModel(this);
+        public MEPModel MEPModel { get => _mep ??= new MEPModel(this); set => _mep = value; }
     }
 }

@@ -4,7 +4,8 @@ namespace Autodesk.Revit.DB
     /// <summary>A parte MEP de uma instância de família: seus conectores.</summary>
     public partial class MEPModel
     {
-        public ConnectorManager ConnectorManager { get; }
+        public ConnectorManager ConnectorManager { get; set; }
+        public MEPModel() { }
         public MEPModel(Element dono) { ConnectorManager = new ConnectorManager(dono); }
     }
 }
