@@ -27,7 +27,7 @@ namespace Artemis.FrontEnd.Suporte.Tutoriais
                 var r = OfertaTutorialWindow.Perguntar(dono, tut,
                     TutoriaisProgresso.Oculto(tutId)) ?? new RespostaOferta();
                 TutoriaisProgresso.Ocultar(tutId, r.NaoExibir);
-                if (r.Escolha == EscolhaOferta.Agora)
+                if (r.Escolha == EscolhaOferta.Tour)
                 {
                     // Se o tutorial terminar pedindo a volta ao Suporte, abre a Central no
                     // ponto que ele pediu.
