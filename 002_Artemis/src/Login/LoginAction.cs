@@ -44,6 +44,7 @@ namespace Login
             if (string.IsNullOrEmpty(erro)) return "Não foi possível entrar.";
             if (erro == "OFFLINE") return "Sem conexão com o servidor. Verifique a internet e tente de novo.";
             if (erro == "TIMEOUT") return "O servidor demorou a responder. Tente de novo em instantes.";
+            if (erro == "CREDENCIAIS_INVALIDAS") return "E-mail ou senha incorretos.";
             if (erro == "NAO_DISPONIVEL") return "Este serviço não está disponível no momento.";
             if (erro.StartsWith("HTTP_")) return "O servidor recusou o pedido (" + erro.Substring(5) + ").";
             if (erro.StartsWith("ERRO: ")) return "Erro ao falar com o servidor: " + erro.Substring(6);
