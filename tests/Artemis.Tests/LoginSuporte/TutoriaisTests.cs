@@ -39,8 +39,12 @@ namespace Artemis.Tests.LoginSuporte
             ResultadoBusca intencao = BuscaTutoriais.Pesquisar(d, "quero fazer login");
             Assert.Contains(intencao.Achados, i => i.Tipo == "receita" && i.CapId == "sup-login");
 
-            ResultadoBusca nada = BuscaTutoriais.Pesquisar(d, "   ");
-            Assert.True(nada.Vazia);
+            // o termo que nada casa é apontado, e o resto ainda acha.
+            ResultadoBusca parcial = BuscaTutoriais.Pesquisar(d, "tubos xilofone");
+            Assert.Equal(new[] { "xilofone" }, parcial.Ausentes);
+            Assert.True(parcial.Parcial);
+            Assert.False(parcial.Vazia);
+            Assert.True(BuscaTutoriais.Pesquisar(d, "   ").Vazia);
         }
 
         [Fact]
