@@ -26,5 +26,14 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Do stand-in: o elemento é de uma das categorias e passa a regra.</summary>
         public bool Abrange(Element e) => e.Category != null && _categorias.Contains(e.Category.Id) && (_filtro == null || _filtro.PassesFilter(e));
+
+namespace Autodesk.Revit.DB
+{
+    public partial class ParameterFilterElement : Element
+    {
+        public ICollection<ElementId> Categorias { get; set; } = new List<ElementId>();
+        public ElementFilter Filtro { get; set; }
+        public ICollection<ElementId> GetCategories() => Categorias;
+        public ElementFilter GetElementFilter() => Filtro;
     }
 }
