@@ -1,9 +1,0 @@
-// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
-namespace Autodesk.Revit.DB
-{
-    public partial class OverrideGraphicSettings
-    {
-        public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
-        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
-    }
-}
