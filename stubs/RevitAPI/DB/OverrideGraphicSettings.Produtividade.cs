@@ -3,7 +3,5 @@ namespace Autodesk.Revit.DB
 {
     public partial class OverrideGraphicSettings
     {
-        public ElementId ProjectionLinePatternId { get; private set; } = ElementId.InvalidElementId;
-        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId linePatternId) { ProjectionLinePatternId = linePatternId; return this; }
     }
 }
