@@ -7,7 +7,6 @@ using System.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
-using Artemis.Preferencias;
 
 namespace Artemis.BackEnd.Detalhamento
 {

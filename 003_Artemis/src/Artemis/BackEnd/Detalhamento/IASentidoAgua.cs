@@ -4,9 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Artemis.BackEnd.Aprender;
-using Artemis.Objetos;
-using Artemis.Preferencias;
 
 namespace Artemis.BackEnd.Detalhamento
 {

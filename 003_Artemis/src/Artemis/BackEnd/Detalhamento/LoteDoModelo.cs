@@ -5,7 +5,6 @@ using System.Globalization;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
-using Artemis.BackEnd.Acesso;
 using Artemis.Shared;
 
 namespace Artemis.BackEnd.Detalhamento

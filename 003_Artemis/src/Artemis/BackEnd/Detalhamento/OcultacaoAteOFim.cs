@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Artemis.BackEnd.Preferencias;
 
 namespace Artemis.BackEnd.Detalhamento
 {

@@ -1,7 +1,6 @@
 namespace Artemis.BackEnd.Detalhamento;
 
 using System;
-using Artemis.Core;
 
 /// <summary>
 /// Janela (ms) do critério de parada por estagnação do loop automático de documentação:

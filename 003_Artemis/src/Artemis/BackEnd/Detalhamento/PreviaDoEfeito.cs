@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Artemis.Core;
-using Artemis.Preferencias;
 using Artemis.Acesso;
 using Artemis.FrontEnd.Shared;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using Artemis.BackEnd.Detalhamento.Colocacao;
 using Autodesk.Revit.DB;
 
 /*

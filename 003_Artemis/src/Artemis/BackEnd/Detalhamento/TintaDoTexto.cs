@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Artemis.Preferencias;
 using GlyphTypeface = System.Windows.Media.GlyphTypeface;
 
 namespace Artemis.BackEnd.Detalhamento

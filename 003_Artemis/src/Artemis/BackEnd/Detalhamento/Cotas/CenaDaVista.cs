@@ -7,7 +7,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 
 using Artemis.BackEnd.Detalhamento.Cotas.Paredes;
-using Artemis.Core.Visibilidade;
 
 namespace Artemis.BackEnd.Detalhamento.Cotas
 {

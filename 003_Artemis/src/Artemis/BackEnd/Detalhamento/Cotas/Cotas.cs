@@ -1,8 +1,4 @@
 using Artemis.BackEnd;
-using Artemis.BackEnd.Acesso;
-using Artemis.BackEnd.Detalhamento.ExemploDeHeader;
-using Artemis.BackEnd.Preferencias;
-using Artemis.BackEnd.Preferencias.RepresentacaoGrafica.Schemas;
 using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.Collections.Concurrent;
@@ -15,9 +11,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
-using static Artemis.BackEnd.Detalhamento.Cotas.Constantes;
-using static Artemis.BackEnd.Detalhamento.Cotas.Greedy;
-using static Artemis.BackEnd.Detalhamento.Cotas.System8;
 
 namespace Artemis.BackEnd.Detalhamento.Cotas
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
-using Artemis.BackEnd.Revisao.Metal;
-using Artemis.Preferencias;
 
 namespace Artemis.BackEnd.Detalhamento.Cotas
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Artemis.Core.Detalhamento.Paredes;
 
 namespace Artemis.BackEnd.Detalhamento.Cotas.Paredes;
 

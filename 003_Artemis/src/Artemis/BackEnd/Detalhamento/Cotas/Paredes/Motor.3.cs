@@ -1,8 +1,6 @@
-using Artemis.BackEnd.Acesso.Plataforma;
-using Artemis.BackEnd.Detalhamento.Cotas.CentroEixo;
-using Artemis.BackEnd.Detalhamento.Cotas.Servicos;
-using Artemis.BackEnd.Detalhamento.Cotas.Utils;
-using Artemis.BackEnd.Preferencias.Cotas;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Artemis.BackEnd.Detalhamento.Cotas.Paredes;
 

@@ -1,4 +1,6 @@
-using Artemis.Core;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Artemis.BackEnd.Detalhamento.Cotas.Paredes;
 

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 
 namespace Artemis.BackEnd.Detalhamento.Cotas.Paredes;

@@ -1,0 +1,9 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+using System;
+
+namespace Autodesk.Revit.DB.Mechanical
+{
+    public partial class Duct : MEPCurve
+    {
+    }
+}
