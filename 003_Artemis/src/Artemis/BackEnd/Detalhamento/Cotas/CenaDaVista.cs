@@ -396,11 +396,11 @@ namespace Artemis.BackEnd.Detalhamento.Cotas
 
             Autodesk.Revit.DB.Level lvl = (v is ViewPlan vp) ? vp.GenLevel : null;
             bool emVoo = false;
-            try { emVoo = Artemis.Core.Paralelo.EtapasEmVoo.Ligado; } catch { }
+            try { emVoo = EtapasEmVoo.Ligado; } catch { }
             // Outside the in-flight mode the cache is emptied on every read. When the batch Id
             // changes, entries from the previous batch are dropped.
             if (!emVoo) { _vinculos.Clear(); _loteVinculos = int.MinValue; }
-            else if (_loteVinculos != Artemis.Core.Paralelo.EtapasEmVoo.LoteId) { _vinculos.Clear(); _loteVinculos = Artemis.Core.Paralelo.EtapasEmVoo.LoteId; }
+            else if (_loteVinculos != EtapasEmVoo.LoteId) { _vinculos.Clear(); _loteVinculos = EtapasEmVoo.LoteId; }
             // MontarDireto sets _direto. In that mode links are always read again and never
             // stored.
             bool permiteReaproveitamento = emVoo && !_direto;
