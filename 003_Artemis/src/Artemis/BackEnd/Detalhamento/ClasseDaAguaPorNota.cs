@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using RedeFluxoVista;
+using static Artemis.BackEnd.Detalhamento.RedeFluxoVista;
 
 namespace Artemis.BackEnd.Detalhamento
 {
