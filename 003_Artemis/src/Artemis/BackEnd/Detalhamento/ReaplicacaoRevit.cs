@@ -80,7 +80,7 @@ namespace Artemis.BackEnd.Detalhamento
                     {
                         cb.Min.X, cb.Min.Y, cb.Min.Z, cb.Max.X, cb.Max.Y, cb.Max.Z,
                         cb.Transform.Origin.X, cb.Transform.Origin.Y, cb.Transform.Origin.Z
-                    }.Select(ReaplicacaoDeTags.Num));
+                    }.Select(ReaplicacaoDeTags.A));
                 }
             }
             catch
@@ -93,9 +93,9 @@ namespace Artemis.BackEnd.Detalhamento
             return doc.PathName + "|" + Id(v.Id).ToString(CultureInfo.InvariantCulture)
                 + "|1:" + v.Scale.ToString(CultureInfo.InvariantCulture)
                 + "|" + crop
-                + "|" + ReaplicacaoDeTags.Num(d.X)
-                + "," + ReaplicacaoDeTags.Num(d.Y)
-                + "," + ReaplicacaoDeTags.Num(d.Z)
+                + "|" + ReaplicacaoDeTags.A(d.X)
+                + "," + ReaplicacaoDeTags.A(d.Y)
+                + "," + ReaplicacaoDeTags.A(d.Z)
                 + "|cfg" + CfgHash();
         }
     }

@@ -113,10 +113,10 @@ namespace Artemis.FrontEnd.Cotas
             finally { Mouse_Espera(false); }
             switch (rc)
             {
-                case Minutagem.ResultadoCota.Consumida:
+                case Minutagem.ResultadoCota.Autorizada:
                     return true;
                 // Allowed, but the optional callback is told about the balance notice.
-                case Minutagem.ResultadoCota.AvisoSaldo:
+                case Minutagem.ResultadoCota.ComSaldo:
                     if (aoComSaldo != null) aoComSaldo(true);
                     return true;
                 case Minutagem.ResultadoCota.Insuficiente:
@@ -124,7 +124,7 @@ namespace Artemis.FrontEnd.Cotas
                     // used in the pre-check.
                     _AvisoPlanoPago(owner, _TextoInsuficiente(verbo, quantidade, limite, restante));
                     return false;
-                case Minutagem.ResultadoCota.SemConta:
+                case Minutagem.ResultadoCota.SemConexao:
                     _Mensagem(owner, _TextoSemConexao(rotulo), MessageBoxImage.Warning);
                     return false;
                 default:
