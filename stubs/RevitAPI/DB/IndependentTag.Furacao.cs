@@ -5,9 +5,6 @@ namespace Autodesk.Revit.DB
     public partial class IndependentTag
     {
         public Reference Referencia { get; private set; }
-        public XYZ TagHeadPosition { get; set; }
-        public bool HasLeader { get; set; }
-        public TagOrientation TagOrientation { get; set; }
         public ElementId TaggedLocalElementId => Referencia?.ElementId ?? ElementId.InvalidElementId;
 
         public static IndependentTag Create(Document document, ElementId ownerDBViewId, Reference referenceToTag, bool addLeader, TagMode tagMode, TagOrientation tagOrientation, XYZ pnt)

@@ -63,7 +63,5 @@ namespace Autodesk.Revit.DB
 
     public partial class TransactionGroup
     {
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
     }
 }

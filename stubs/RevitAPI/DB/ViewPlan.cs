@@ -3,7 +3,5 @@ namespace Autodesk.Revit.DB
 {
     public partial class ViewPlan
     {
-        private readonly PlanViewRange _faixa = new PlanViewRange();
-        public PlanViewRange GetViewRange() => _faixa;
     }
 }
