@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Artemis.Core;
-using Artemis.Preferencias.Core;
 using ListaMateriaisCore.CondicoesAvancadas;
 
 namespace Artemis.FrontEnd.Shared

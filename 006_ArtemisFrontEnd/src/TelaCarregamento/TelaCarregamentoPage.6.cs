@@ -30,7 +30,7 @@ namespace Artemis.FrontEnd.TelaCarregamento
             Detalhamento   // exportador de peças de detalhamento
         }
 
-        public enum PctFonte { SemBase, Tempo, Real }
+        public enum PctFonte { SemBase, Tempo, Real, ComBase = Tempo }
 
         public enum VistaEstado { Pendente, Processando, Concluida, Falhou }
 
@@ -113,6 +113,7 @@ namespace Artemis.FrontEnd.TelaCarregamento
 
         private sealed class ParteAnterior
         {
+            public static readonly ParteAnterior Nenhuma = null;
             public string[] Nomes;
             public double[] Tempos;
             public bool[] Falhou;
@@ -589,23 +590,5 @@ namespace Artemis.FrontEnd.TelaCarregamento
             // applies again here.
             return r < 5 ? 5 : r;
         }
-    }
-}
-
-namespace Artemis.FrontEnd.Dialogs
-{
-    [System.Runtime.Serialization.DataContract]
-    public sealed class LayoutImportado
-    {
-        [System.Runtime.Serialization.DataMember(Name = "nome", Order = 1)] public string Nome;
-        [System.Runtime.Serialization.DataMember(Name = "arquivo", Order = 2)] public string Arquivo;
-        [System.Runtime.Serialization.DataMember(Name = "importado_em", Order = 3)] public string ImportadoEm;
-        [System.Runtime.Serialization.DataMember(Name = "origem", Order = 4, EmitDefaultValue = false)] public string Origem;
-        [System.Runtime.Serialization.DataMember(Name = "ultimo_uso", Order = 5, EmitDefaultValue = false)] public string UltimoUso;
-        [System.Runtime.Serialization.DataMember(Name = "selecao", Order = 6, EmitDefaultValue = false)] public List<string> Selecao;
-        // Caminho do arquivo do layout na biblioteca.
-        public string CaminhoArquivo { get { return System.IO.Path.Combine(BibliotecaLayouts.Pasta, Arquivo ?? ""); } }
-        internal string CaminhoMetadados { get { return CaminhoArquivo + ".json"; } }
-        public DateTime? DataImportacao { get { return BibliotecaLayouts._Data(ImportadoEm); } }
     }
 }

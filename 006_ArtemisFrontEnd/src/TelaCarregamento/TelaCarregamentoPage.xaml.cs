@@ -1,4 +1,3 @@
-using Artemis.Core.Services;
 using Artemis.FrontEnd;
 using Artemis.FrontEnd.TelaCarregamento;
 using System;
