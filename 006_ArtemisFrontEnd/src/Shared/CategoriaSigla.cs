@@ -11,6 +11,7 @@ namespace Artemis.FrontEnd.Shared
         /// </summary>
         Peca,
         Acessorio,
-        Coluna
+        Coluna,
+        Acessorios = Acessorio
     }
 }

@@ -20,6 +20,9 @@ namespace Artemis.Shared
         Carregando,
         Pronta,
         Erro,
+        Preparando = Carregando,
+        Preparado = Pronta,
+        Falhou = Erro,
     }
 
     /// <summary>
@@ -43,11 +46,13 @@ namespace Artemis.Shared
         Igual,
         Sobrescrever,
         Preservar,
+        PreservarMixto = Preservar,
     }
 
     public enum AcaoSetaNoTipoDeTag
     {
         JaCerto,
+        JaConforme = JaCerto,
         Ajustar,
         SemParametro,
         SomenteLeitura,
@@ -57,7 +62,9 @@ namespace Artemis.Shared
     public enum PortaoSetaDaFamilia
     {
         PadraoAtual,
+        PeloNome = PadraoAtual,
         PadraoAntiga,
+        NomeLegado = PadraoAntiga,
         SoGuid,
         Terceiros,
     }

@@ -14,6 +14,18 @@ namespace Artemis.Shared
     {
         Conexao,
         Peca,
-        Acessorio
+        Acessorio,
+        // Os mesmos alvos com os nomes que as ferramentas e as páginas usam.
+        Tubulacao = Conexao,
+        TC = Peca,
+        PecaHidrossanitaria = Peca,
+        TagPecaHidrossanitaria = Peca,
+        TA = Acessorio,
+        Acessorios = Acessorio,
+        AcessorioTubulacao = Acessorio,
+        PecaAcessorio = Acessorio,
+        // Categorias elétricas (selos do lote), sem tag de fábrica.
+        Eletroduto = 3,
+        Leito = 4
     }
 }

@@ -15,6 +15,8 @@ namespace Artemis.Shared
         Nenhuma = 0,
         Estilo = 1 << 0,
         Preenchimento = 1 << 1,
-        Tamanho = 1 << 2
+        Tamanho = 1 << 2,
+        Nenhum = Nenhuma,
+        Todos = Estilo | Preenchimento | Tamanho
     }
 }

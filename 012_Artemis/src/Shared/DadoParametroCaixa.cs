@@ -11,6 +11,7 @@ namespace Artemis.Shared
         Volume,
         Numero,
         Texto,
-        SimNao
+        SimNao,
+        Sim = SimNao
     }
 }

@@ -9,6 +9,15 @@ namespace Artemis.Shared
         NossaSemPreferencia,
         PrimeiraSemPreferencia,
         ConfiguradaAusente,
-        NenhumaNoDocumento
+        NenhumaNoDocumento,
+        // Os mesmos resultados com os nomes que as ferramentas usam.
+        Padrao = Configurada,
+        FamiliaArtemis = NossaSemPreferencia,
+        SemConfigLidaComoPadrao = NossaSemPreferencia,
+        Customizada = PrimeiraSemPreferencia,
+        SemConfigSemAmbas = PrimeiraSemPreferencia,
+        PedidaSumiu = ConfiguradaAusente,
+        SelecionadaNaoResolvida = ConfiguradaAusente,
+        FamiliaFaltandoSomenteEmpacotamento = NenhumaNoDocumento
     }
 }

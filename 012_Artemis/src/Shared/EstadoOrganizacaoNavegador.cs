@@ -13,6 +13,7 @@ namespace Artemis.Shared
         SemVistasMarcadas,
         OutraOrganizacao,
         ParcialRaltaTix,
-        OrganizadoPeloRaltaTix
+        OrganizadoPeloRaltaTix,
+        BasePadrao = OrganizadoPeloRaltaTix
     }
 }

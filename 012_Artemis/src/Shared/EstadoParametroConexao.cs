@@ -10,6 +10,7 @@ namespace Artemis.Shared
 
         ConflitoTipo,
         ConflitoHomonimo,
-        Falhou
+        Falhou,
+        InexistenteOuFoiRemovido
     }
 }
