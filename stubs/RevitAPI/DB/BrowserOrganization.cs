@@ -13,11 +13,4 @@ namespace Autodesk.Revit.DB
         public IList<FolderItemInfo> GetFolderItems(ElementId id) =>
             Enumerable.Range(1, ParametrosDeAgrupamento.Count).Select(n => new FolderItemInfo(ParametrosDeAgrupamento.Take(n).ToList())).ToList();
     }
-
-    public partial class FolderItemInfo
-    {
-        private readonly IList<ElementId> _caminho;
-        public FolderItemInfo(IList<ElementId> caminho) { _caminho = caminho; }
-        public IList<ElementId> GetGroupingParameterIdPath() => _caminho;
-    }
 }

@@ -7,35 +7,6 @@ namespace Autodesk.Revit.DB
         private Settings _settings;
         public BindingMap ParameterBindings => _bindings ?? (_bindings = new BindingMap(this));
         public Settings Settings => _settings ?? (_settings = new Settings(this));
-    }
-
-    public partial class Settings
-    {
-        private readonly Document _doc;
-        public Settings(Document doc) { _doc = doc; Categories = new Categories(doc); }
-        public Categories Categories { get; }
-    }
-
-    public partial class Categories : System.Collections.Generic.IEnumerable<Category>
-    {
-        private readonly Document _doc;
-        public Categories(Document doc) { _doc = doc; }
-        public Category get_Item(BuiltInCategory bic) => Category.GetCategory(_doc, bic);
-        [System.Runtime.CompilerServices.IndexerName("Categoria")]
-        public Category this[BuiltInCategory bic] => Category.GetCategory(_doc, bic);
-        public System.Collections.Generic.IEnumerator<Category> GetEnumerator()
-        {
-            foreach (BuiltInCategory b in System.Enum.GetValues(typeof(BuiltInCategory)))
-                if (b != BuiltInCategory.INVALID) yield return Category.GetCategory(_doc, b);
-        }
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-}
-
-namespace Autodesk.Revit.DB
-{
-    public partial class Document
-    {
         private FamilyManager _familyManager;
         public bool IsWorkshared { get; set; }
         public BrowserOrganization OrganizacaoVistas { get; set; }

@@ -13,20 +13,4 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId Tipo { get; set; } = SpecTypeId.String.Text;
         public ForgeTypeId GetDataType() => Tipo;
     }
-
-    /// <summary>Definição de um parâmetro dentro do documento.</summary>
-    public partial class InternalDefinition : Definition
-    {
-        public Guid? GuidCompartilhado { get; set; }
-        internal ElementId IdElemento;
-        public ElementId Id => IdElemento ?? new ElementId((long)BuiltInParameter);
-        public BuiltInParameter BuiltInParameter { get; set; } = BuiltInParameter.INVALID;
-        public bool VariesAcrossGroups { get; private set; }
-        public void SetAllowVaryBetweenGroups(Document doc, bool permitir)
-        {
-            if (!doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
-            VariesAcrossGroups = permitir;
-        }
-        public ForgeTypeId GetDataType() => SpecTypeId.String.Text;
-    }
 }

@@ -10,14 +10,4 @@ namespace Autodesk.Revit.DB
         public List<FamilyParameter> Lista { get; } = new List<FamilyParameter>();
         public IEnumerable<FamilyParameter> Parameters => Lista;
     }
-
-    public partial class FamilyParameter
-    {
-        public Definition Definition { get; set; }
-        public Guid GUID { get; set; }
-        public bool IsShared => GUID != Guid.Empty;
-        public StorageType StorageType { get; set; } = StorageType.String;
-        public bool IsReadOnly { get; set; }
-        public bool IsInstance { get; set; }
-    }
 }

@@ -10,6 +10,4 @@ namespace Autodesk.Revit.DB
         public GroupType GroupType { get; set; }
         public IList<ElementId> GetMemberIds() => Document?.Elementos.Where(e => e.GroupId == Id).Select(e => e.Id).ToList() ?? new List<ElementId>();
     }
-
-    public partial class GroupType : ElementType { }
 }

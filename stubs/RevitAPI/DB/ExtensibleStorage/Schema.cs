@@ -23,11 +23,4 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Field GetField(string nome) => Campos.TryGetValue(nome, out var f) ? f : null;
         public IList<Field> ListFields() => new List<Field>(Campos.Values);
     }
-
-    public partial class Field
-    {
-        public string FieldName { get; }
-        public Type ValueType { get; }
-        public Field(string nome, Type tipo) { FieldName = nome; ValueType = tipo; }
-    }
 }

@@ -15,9 +15,4 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public FieldBuilder AddSimpleField(string nome, Type tipo) { _s.Campos[nome] = new Field(nome, tipo); return new FieldBuilder(); }
         public Schema Finish() { Schema._Registrar(_s); return _s; }
     }
-
-    public partial class FieldBuilder
-    {
-        public FieldBuilder SetDocumentation(string doc) => this;
-    }
 }

@@ -1,0 +1,10 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+using System;
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
+    public partial class FieldBuilder
+    {
+        public FieldBuilder SetDocumentation(string doc) => this;
+    }
+}

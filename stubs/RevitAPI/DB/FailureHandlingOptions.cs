@@ -1,0 +1,12 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+using System;
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class FailureHandlingOptions
+    {
+        public bool ClearAfterRollback { get; private set; }
+        public FailureHandlingOptions SetClearAfterRollback(bool v) { ClearAfterRollback = v; return this; }
+    }
+}
