@@ -1,10 +1,11 @@
+extern alias instalador;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using RaltaTix.Instalador;
+using instalador::RaltaTix.Instalador;
 using Xunit;
 
 namespace Artemis.Tests.Instalador
