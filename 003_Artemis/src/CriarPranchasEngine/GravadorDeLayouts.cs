@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using Artemis.Core;
-using Artemis.Preferencias;
 
 namespace CriarPranchasEngine;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
-using Artemis.Preferencias;
 
 namespace CriarPranchasEngine
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Artemis.Acesso;
 using Artemis.Core;
-using Artemis.Preferencias;
 
 namespace CriarPranchasEngine
 {

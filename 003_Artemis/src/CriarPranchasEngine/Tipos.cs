@@ -14,6 +14,7 @@ namespace CriarPranchasEngine
         CopiarDoPacote,
         ReservarLugar,
         SoAImagem,
+        JaExiste,
     }
 
     /// <summary>
@@ -37,6 +38,9 @@ namespace CriarPranchasEngine
         Bloqueada,
         Desmarcada,
         JaExiste,
+        Agendada,
+        Erro = Bloqueada,
+        Ok = Pronta,
     }
 
     public enum GravidadeDoAviso
@@ -81,6 +85,9 @@ namespace CriarPranchasEngine
         Desenho,
         Imagem,
         PlantaEngenharia,
+        Material = ListaMateriais,
+        Planta = PlantaBaixa,
+        FloorPlan = PlantaBaixa,
     }
 
     public enum RegraZona

@@ -5,7 +5,7 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>O parâmetro compartilhado guardado no documento (nasce ao ligar a definição externa).</summary>
-    public partial class SharedParameterElement : Element
+    public partial class SharedParameterElement : ParameterElement
     {
         private readonly InternalDefinition _def;
         public Guid GuidValue { get; }
