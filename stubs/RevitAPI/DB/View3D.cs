@@ -4,14 +4,15 @@ namespace Autodesk.Revit.DB
     public partial class View3D
     {
         private BoundingBoxXYZ _caixaCorte;
-        public bool IsSectionBoxActive => _caixaCorte != null;
+        private bool _caixaAtiva;
+        public bool IsSectionBoxActive { get => _caixaAtiva && _caixaCorte != null; set => _caixaAtiva = value; }
 
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {
             if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
             return document.Adicionar(new View3D { Name = "{3D}", ViewType = ViewType.ThreeD, TipoId = viewFamilyTypeId });
         }
-        public void SetSectionBox(BoundingBoxXYZ boundingBox) { _caixaCorte = boundingBox; }
+        public void SetSectionBox(BoundingBoxXYZ boundingBox) { _caixaCorte = boundingBox; _caixaAtiva = true; }
         public BoundingBoxXYZ GetSectionBox() => _caixaCorte;
     }
 }
