@@ -6,7 +6,7 @@ namespace Artemis.Shared
     /// RaltaTix - regras puras da numeracao por peca: quais parametros compartilhados das familias de tag
     /// entram no vinculo do projeto e em que categorias.
     /// </summary>
-    public static class NumeracaoPorPeca
+    public static partial class NumeracaoPorPeca
     {
         /// <summary>Um shared da tag entra no vinculo quando a familia e do comando (ou o parametro e texto)
         /// e ele nao e parametro da propria familia de tag (esse vive na tag, nao na peca).</summary>

@@ -11,6 +11,8 @@ namespace Autodesk.Revit.DB
         public Family Family { get; set; }
         public bool IsActive { get; private set; }
         public void Activate() { IsActive = true; }
+        /// <summary>Numa família de tag, o parâmetro do elemento marcado que o rótulo mostra.</summary>
+        public string Rotulo { get; set; }
     }
 
     public partial class Family : Element

@@ -19,7 +19,19 @@ namespace Autodesk.Revit.DB
         public LeaderEndCondition LeaderEndCondition { get; set; } = LeaderEndCondition.Attached;
         public TagOrientation TagOrientation { get; set; } = TagOrientation.Horizontal;
         public double RotationAngle { get; set; }
-        public string TagText { get; set; } = "";
+        private string _texto = "";
+        /// <summary>O que a tag mostra: com rótulo na família, o valor desse parâmetro do elemento marcado.</summary>
+        public string TagText
+        {
+            get
+            {
+                string rotulo = (Document?.GetElement(TipoId) as FamilySymbol)?.Rotulo;
+                Element marcado = _refs.Count > 0 ? Document?.GetElement(_refs[0].ElementId) : null;
+                if (string.IsNullOrEmpty(rotulo) || marcado == null) return _texto;
+                return marcado.LookupParameter(rotulo)?.AsValueString() ?? "";
+            }
+            set => _texto = value;
+        }
 
         /// <summary>Cria a tag na vista (OwnerViewId), marcando o elemento da referência.</summary>
         public static IndependentTag Create(Document doc, ElementId symbolId, ElementId viewId, Reference reference,
