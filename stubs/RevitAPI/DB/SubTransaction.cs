@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB
         private readonly Document _doc;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         public SubTransaction(Document doc) { _doc = doc; }
+
         public TransactionStatus Start()
         {
             if (!_doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Subtransação fora de transação.");
@@ -17,6 +18,16 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit() => _status = TransactionStatus.Committed;
         public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
         public TransactionStatus GetStatus() => _status;
+        public TransactionStatus Commit() => _status = _Terminar(TransactionStatus.Committed);
+        public TransactionStatus RollBack() => _status = _Terminar(TransactionStatus.RolledBack);
+        private TransactionStatus _Terminar(TransactionStatus fim)
+        {
+            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Subtransação não iniciada.");
+            return fim;
+        }
+        public TransactionStatus GetStatus() => _status;
+        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 }
