@@ -15,9 +15,6 @@ namespace Autodesk.Revit.DB
             if (!_doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Subtransação fora de transação.");
             return _status = TransactionStatus.Started;
         }
-        public TransactionStatus Commit() => _status = TransactionStatus.Committed;
-        public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
-        public TransactionStatus GetStatus() => _status;
         public TransactionStatus Commit() => _status = _Terminar(TransactionStatus.Committed);
         public TransactionStatus RollBack() => _status = _Terminar(TransactionStatus.RolledBack);
         private TransactionStatus _Terminar(TransactionStatus fim)
