@@ -32,6 +32,14 @@ namespace Artemis
             RelogioUso.Iniciar();
 
             application.CreateRibbonTab(ABA);
+            _MontarFita(application);
+            AcessoManager.Atualizar();
+            return Result.Succeeded;
+        }
+
+        /// <summary>Os painéis dos módulos e os botões que nenhum módulo registra.</summary>
+        private static void _MontarFita(UIControlledApplication application)
+        {
             string dll = typeof(App).Assembly.Location;
             bool escuro = FrontEnd.Shared.ArtemisTheme.IsEscuro;
             Func<bool, string, ImageSource> img = (isDark, nome) => _IconeVazio(nome.EndsWith("32") ? 32 : 16);
@@ -44,6 +52,11 @@ namespace Artemis
             RibbonPanel detalhamento = _Painel(application, "Detalhamento");
             AcessoManager.Registrar(detalhamento.AddItem(_Botao("cmdColorizar", "Colorizar", dll,
                 "DetalhamentoArtemis.ColorizarCommand", "Colorize as vistas por sistema!", "ColorizarIcon", img, escuro)));
+            AcessoManager.Registrar(detalhamento.AddItem(_Botao("cmdDimensionamento", "Dimensionamento", dll,
+                "Artemis.FrontEnd.DimensionamentoFE.DimensionamentoCommand", "Dimensione a rede de agua fria (NBR 5626)!", "DimensionamentoIcon", img, escuro)), "botao_dimensionamento");
+
+            AcessoManager.Registrar(detalhamento.AddItem(_Botao("cmdFuro", "Furos", dll,
+                "FuracaoPlugin.FuracaoCommand", "Lance e audite os furos em vigas e lajes!", "FuroIcon", img, escuro)), "botao_furo");
 
             RibbonPanel exportar = _Painel(application, "Exportar");
             AcessoManager.Registrar(exportar.AddItem(_Botao("cmdComprasDoMeuJeito", "Compras do\nMeu Jeito", dll,
@@ -60,9 +73,6 @@ namespace Artemis
             RibbonPanel suporte = _Painel(application, "Suporte");
             suporte.AddItem(_Botao("cmdSuporte", "Suporte", dll, "Suporte.Comando", "Tutoriais e contato com o suporte.", "SuporteIcon", img, escuro));
             suporte.AddItem(_Botao("cmdLogin", "Login", dll, "Login.Usuario", "Entre com a sua conta RaltaTix.", "LoginIcon", img, escuro));
-
-            AcessoManager.Atualizar();
-            return Result.Succeeded;
         }
 
         public Result OnShutdown(UIControlledApplication application)

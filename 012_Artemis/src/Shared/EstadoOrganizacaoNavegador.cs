@@ -6,11 +6,14 @@ namespace Artemis.Shared
     public enum EstadoOrganizacaoNavegador
     {
         SemProjeto,
+        SemDocumento = SemProjeto,
         Desconhecido,
+        Indisponivel = Desconhecido,
         ParametrosAusentes,
         SemVistasMarcadas,
         OutraOrganizacao,
         ParcialRaltaTix,
-        OrganizadoPeloRaltaTix
+        OrganizadoPeloRaltaTix,
+        BasePadrao = OrganizadoPeloRaltaTix
     }
 }

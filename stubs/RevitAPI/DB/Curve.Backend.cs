@@ -4,9 +4,9 @@ namespace Autodesk.Revit.DB
     public abstract partial class Curve
     {
         /// <summary>Ponto no parametro: normalizado de 0 (ponta 0) a 1 (ponta 1), ou em comprimento; reta entre as pontas.</summary>
-        public virtual XYZ Evaluate(double parametro, bool normalizado)
+        public virtual XYZ Evaluate(double parameter, bool normalized)
         {
-            double t = normalizado ? parametro : (Length > 0 ? parametro / Length : 0);
+            double t = normalized ? parameter : (Length > 0 ? parameter / Length : 0);
             return GetEndPoint(0) + (GetEndPoint(1) - GetEndPoint(0)) * t;
         }
     }
