@@ -1,29 +1,19 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using Artemis.FrontEnd.Shared;
 
 namespace Artemis.BackEnd.Detalhamento
 {
     /// <summary>
-    /// Leitura tipada das chaves "chave=valor" do %AppData%\Artemis\preferencias.cfg (o arquivo do
-    /// ArtemisConfig), com o padrao quando a chave falta ou nao converte. Rele quando o arquivo muda.
+    /// Leitura tipada das chaves do preferencias.cfg pelo ArtemisConfig, com o padrao quando a
+    /// chave falta, esta vazia ou nao converte.
     /// </summary>
     public static class CfgLeitura
     {
-        /// <summary>O arquivo lido; pode ser trocado (testes).</summary>
-        public static string Caminho = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Artemis", "preferencias.cfg");
-
-        private static readonly object _lk = new object();
-        private static Dictionary<string, string> _vals = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private static string _lido;
-        private static DateTime _mtime = DateTime.MinValue;
-
         public static string LerStrCfg(string chave, string padrao)
         {
-            string v;
-            return _Valores().TryGetValue(chave ?? "", out v) && !string.IsNullOrWhiteSpace(v) ? v.Trim() : padrao;
+            string v = ArtemisConfig.GetRaw(chave ?? "", null);
+            return !string.IsNullOrWhiteSpace(v) ? v.Trim() : padrao;
         }
 
         public static bool LerBoolCfg(string chave, bool padrao)
@@ -49,31 +39,6 @@ namespace Artemis.BackEnd.Detalhamento
             string v = LerStrCfg(chave, null);
             double r;
             return v != null && double.TryParse(v.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out r) ? r : padrao;
-        }
-
-        private static Dictionary<string, string> _Valores()
-        {
-            lock (_lk)
-            {
-                DateTime mt = DateTime.MinValue;
-                try { if (File.Exists(Caminho)) mt = File.GetLastWriteTimeUtc(Caminho); } catch { }
-                if (_lido == Caminho && mt == _mtime) return _vals;
-                var vals = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                try
-                {
-                    if (mt != DateTime.MinValue)
-                        foreach (string linha in CfgTexto.LerLinhas(Caminho))
-                        {
-                            string c = (linha ?? "").Trim();
-                            int eq = c.IndexOf('=');
-                            if (c.Length == 0 || c.StartsWith("#") || eq < 1) continue;
-                            vals[c.Substring(0, eq).Trim()] = c.Substring(eq + 1).Trim();
-                        }
-                }
-                catch { }
-                _vals = vals; _lido = Caminho; _mtime = mt;
-                return _vals;
-            }
         }
     }
 }
