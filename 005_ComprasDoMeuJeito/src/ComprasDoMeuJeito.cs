@@ -309,7 +309,7 @@ namespace ComprasDoMeuJeito
     }
 
     // ============================ botão “Compras do Meu Jeito” ============================
-    // Carrega Artemis.Exportar.dll só aqui e chama ListaMateriaisCore.ComprasUmClique.Executar.
+    // Chama ListaMateriaisCore.ComprasUmClique.Executar, que vem no próprio add-in.
     [TransactionAttribute(TransactionMode.Manual)]
     [RegenerationAttribute(RegenerationOption.Manual)]
     public class OrcarPorPavimento : IExternalCommand
@@ -320,17 +320,8 @@ namespace ComprasDoMeuJeito
             {
                 try
                 {
-                    string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                    string caminhoExp = Path.Combine(dir, "Artemis.Exportar.dll");
-                    if (!File.Exists(caminhoExp))
-                    {
-                        TaskDialog.Show("RaltaTix", "Instalacao incompleta: Artemis.Exportar.dll nao encontrada.\n\nReinstale o RaltaTix pelo instalador.");
-                        return Result.Failed;
-                    }
-
-                    // The export module is loaded only when the button is pressed, so a missing
-                    // file affects just this command.
-                    Assembly devAsm = Assembly.LoadFrom(caminhoExp);
+                    // ComprasUmClique vem no próprio add-in (RaltaTix.dll), não numa Artemis.Exportar.dll à parte.
+                    Assembly devAsm = Assembly.GetExecutingAssembly();
                     Type tipo = devAsm.GetType("ListaMateriaisCore.ComprasUmClique");
                     // The method must be static and take exactly one UIApplication; otherwise this
                     // is treated as a version mismatch.
