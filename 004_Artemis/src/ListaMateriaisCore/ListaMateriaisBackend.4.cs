@@ -8,7 +8,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Artemis.Acesso;
-using Artemis.Preferencias;
 
 namespace ListaMateriaisCore
 {

@@ -245,7 +245,7 @@ static List<ResumoLM> _FundirGemeas(List<ResumoLM> lista)
             System.IO.Stream fundo;
             // The letterhead stream is wrapped so the user sees a readable message while the
             // original exception stays as inner cause.
-            try { fundo = NuvemJeito.Acesso.FundoPdfManager.AbrirFundoStream(); }
+            try { fundo = FundoPdfManager.AbrirFundoStream(); }
             catch (Exception ex) { throw new InvalidOperationException("Nao foi possivel abrir o Fundo PDF (papel timbrado).\n\nDetalhe: " + ex.Message, ex); }
             using (fundo)
             using (var logoDoc = PdfReader.Open(fundo, PdfDocumentOpenMode.Import))

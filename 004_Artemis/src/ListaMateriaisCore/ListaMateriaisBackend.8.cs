@@ -638,7 +638,7 @@ namespace ListaMateriaisCore
             }
             public double Volume()
             {
-                return _Ler("vol", _VolumeDaPeca);
+                return _Ler("vol", _VolumeConcretoM3);
             }
             public bool PedeAngulo()
             {

@@ -41,7 +41,7 @@ public class AgruparWindow : Window
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });              // footer
 
         var hdr = DlgUI.MontarHeader(this, 59650, "Agrupar Pavimentos",
-            "Marque os pavimentos manualmente — ou use a sugestao automatica ao lado", compact: false);
+            "Marque os pavimentos manualmente — ou use a sugestao automatica ao lado", comMaximizar: false);
         Grid.SetRow(hdr, 0);
         grid.Children.Add(hdr);
 

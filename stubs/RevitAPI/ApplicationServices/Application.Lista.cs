@@ -1,0 +1,15 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+using System;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public partial class Application
+    {
+        public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
+
+        /// <summary>Avisa os handlers de que o documento mudou (o host chama ao fechar uma transação).</summary>
+        public void AvisarMudanca(Document doc) => DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(doc));
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Element
+    {
+        /// <summary>No stand-in a geometria de um elemento é a sua caixa, como um sólido.</summary>
+        public GeometryElement get_Geometry(Options options)
+        {
+            var bb = get_BoundingBox(null);
+            return bb == null ? null : new GeometryElement(new List<GeometryObject> { new Solid(bb.Min, bb.Max) });
+        }
+    }
+}

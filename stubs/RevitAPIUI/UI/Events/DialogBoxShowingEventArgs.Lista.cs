@@ -1,0 +1,8 @@
+// Stand-in for the Revit API (RevitAPIUI.dll): a plain model of the UI side the add-in calls, not Autodesk code.
+namespace Autodesk.Revit.UI.Events
+{
+    public partial class DialogBoxShowingEventArgs
+    {
+        public string DialogId { get; set; } = "";
+    }
+}
