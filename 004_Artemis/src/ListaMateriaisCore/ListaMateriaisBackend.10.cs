@@ -29,7 +29,7 @@ namespace ListaMateriaisCore
             if (System.Threading.Interlocked.CompareExchange(ref _ConferenciaPendente, 0, 0) == 1)
             {
                 fecharCarregamento?.Invoke();
-                System.Windows.MessageBox.Show(MSG_CONF_PENDENTE, "RaltaTix - Lista de Materiais");
+                _Aviso(MSG_CONF_PENDENTE);
                 return;
             }
             Document doc = app.ActiveUIDocument.Document;
@@ -123,8 +123,8 @@ namespace ListaMateriaisCore
             if (n == 0)
             {
                 fecharCarregamento?.Invoke();
-                _SetStatus(owner, lbl, "");
-                if (interativo) System.Windows.MessageBox.Show("Nenhum elemento válido encontrado nas faixas marcadas.", "RaltaTix - Lista de Materiais");
+                if (owner != null) _SetStatus(owner, lbl, "");
+                if (interativo) _Aviso("Nenhum elemento válido encontrado nas faixas marcadas.");
                 return;
             }
 
@@ -133,32 +133,43 @@ namespace ListaMateriaisCore
             {
                 var conf = new _Conferencia();
                 var volumesAntes = _VolumesTotais.ToList();
-                owner.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    try
-                    {
-                        var w = new Artemis.FrontEnd.CriarCarrinhoFE.MapeamentoWindow(st.NovosMapeamentos.Values.OrderBy(x => x.ChaveOriginal).ToList()) { Owner = owner };
-                        conf.Janela = w;
-                        _RoteiroDeTeste(w);
-                        w.Closed += (s, e) =>
-                        {
-                            conf.Resposta = new _RespostaConferencia { Cancelou = !w.Confirmou, SemSalvar = w.SemSalvar, Resultados = w.Resultados };
-                            conf.Respondeu.Set();
-                        };
-                        if (conf.FecharJa) w.Close(); else w.Show();
-                    }
-                    catch (Exception ex)
-                    {
-                        conf.Resposta = new _RespostaConferencia { Cancelou = true, Erro = ex };
-                        conf.Respondeu.Set();
-                    }
-                }));
+                _AbrirConferencia(owner, conf, st.NovosMapeamentos.Values.OrderBy(x => x.ChaveOriginal).ToList());
                 fecharCarregamento?.Invoke();
                 _EntregarConferencia(conf, st, validos, leitores, resultados, volumesAntes, dic, st.ChavesDeRegra,
                     st.KitPorPai, kitVolPorPai, st.Ctx, doc, abrirCarregamento);
                 return;
             }
             _Finalizar(st);
+        }
+
+        /// <summary>Abre "Confira os nomes" na thread da janela dona, sem esperar; a resposta chega em conf.</summary>
+        private static void _AbrirConferencia(System.Windows.Window owner, _Conferencia conf, List<SugestaoNome> novos)
+        {
+            owner.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                try
+                {
+                    var w = new Artemis.FrontEnd.CriarCarrinhoFE.MapeamentoWindow(novos) { Owner = owner };
+                    conf.Janela = w;
+                    _RoteiroDeTeste(w);
+                    w.Closed += (s, e) =>
+                    {
+                        conf.Resposta = new _RespostaConferencia { Cancelou = !w.Confirmou, SemSalvar = w.SemSalvar, Resultados = w.Resultados };
+                        conf.Respondeu.Set();
+                    };
+                    if (conf.FecharJa) w.Close(); else w.Show();
+                }
+                catch (Exception ex)
+                {
+                    conf.Resposta = new _RespostaConferencia { Cancelou = true, Erro = ex };
+                    conf.Respondeu.Set();
+                }
+            }));
+        }
+
+        private static void _Aviso(string msg)
+        {
+            System.Windows.MessageBox.Show(msg, "RaltaTix - Lista de Materiais");
         }
 
         /// <summary>
@@ -194,7 +205,7 @@ namespace ListaMateriaisCore
             if (st.GerarPdf && _TentarEscrever(baseArq + ".pdf", p => GerarPdf(p, st.Titulo, dados, cfg))) gerados.Add(baseArq + ".pdf");
             if (st.GerarExcel && _TentarEscrever(baseArq + ".xls", p => GerarXmlExcel(p, st.Titulo, dados, cfg))) gerados.Add(baseArq + ".xls");
             try { st.FecharCarregamento?.Invoke(); } catch { }
-            _SetStatus(st.Owner, st.Lbl, gerados.Count > 0 ? "Lista de Materiais gerada." : "");
+            if (st.Owner != null) _SetStatus(st.Owner, st.Lbl, gerados.Count > 0 ? "Lista de Materiais gerada." : "");
             if (cfg.AbrirAposGerar)
                 foreach (string g in gerados)
                     try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(g) { UseShellExecute = true }); } catch { }

@@ -256,8 +256,8 @@ namespace ListaMateriaisCore
             catch { }
 
             double compCurva = 0;
-            // -2008044 is OST_PipeFitting; these fittings are measured by their curve length.
-            bool isCurva = L.CatId() == -2008044; // OST_PipeFitting
+            // -2008044 is OST_PipeCurves; pipes are measured by their curve length.
+            bool isCurva = L.CatId() == -2008044; // OST_PipeCurves
             if (isCurva) compCurva = L.CompCurva();
             else if (_ehCalha || (descricao.TrimStart().StartsWith("tubo", StringComparison.OrdinalIgnoreCase) || descricao.TrimStart().StartsWith("pipe", StringComparison.OrdinalIgnoreCase))
                 && L.CatId() != -2008055 && L.CatId() != -2001160 && !Regex.IsMatch(descricao, @"(?i)^\s*tubo\s+de\s+(descida|liga[cç][aã]o)\b")) {

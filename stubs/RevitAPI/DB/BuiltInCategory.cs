@@ -57,7 +57,7 @@ namespace Autodesk.Revit.DB
         OST_PipeAccessory = -1999949,
         OST_PipeAccessoryTags = -1999948,
         OST_PipeCurveInsulation = -1999947,
-        OST_PipeCurves = -1999946,
+        OST_PipeCurves = -2008044,
         OST_PipeFitting = -1999945,
         OST_PipeFittingTags = -1999944,
         OST_PipeTags = -1999943,
