@@ -48,7 +48,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        public bool IsHidden(View view) => view.ElementosOcultos.Contains(Id.Value);
         public bool CanBeHidden(View view) => true;
     }
 

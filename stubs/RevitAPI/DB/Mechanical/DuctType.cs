@@ -1,0 +1,12 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+namespace Autodesk.Revit.DB
+{
+}
+
+namespace Autodesk.Revit.DB.Mechanical
+{
+    public partial class DuctType : ElementType
+    {
+        public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Rectangular;
+    }
+}
