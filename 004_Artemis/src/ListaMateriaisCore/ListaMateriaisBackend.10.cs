@@ -23,7 +23,7 @@ namespace ListaMateriaisCore
             bool gerarPdf, bool gerarExcel, bool totalGeral, string pastaBase, string nomeBase,
             System.Windows.Window owner, System.Windows.Controls.TextBlock lbl,
             Action<string, string> abrirCarregamento, Action fecharCarregamento,
-            Action<string> etapa, Action<double> pct, bool interativo = false,
+            Action<string> etapa, Action<int> pct, bool interativo = false,
             bool listarSemEmitir = false, Action<Dictionary<string, List<ResumoLM>>> aoApurar = null)
         {
             if (System.Threading.Interlocked.CompareExchange(ref _ConferenciaPendente, 0, 0) == 1)
@@ -61,7 +61,7 @@ namespace ListaMateriaisCore
             for (int i = 0; i < coletados.Count; i++)
             {
                 Element el = coletados[i].Elemento;
-                if (i % 50 == 0) pct?.Invoke(40.0 * i / Math.Max(1, coletados.Count));
+                if (i % 50 == 0) pct?.Invoke(40 * i / Math.Max(1, coletados.Count));
                 BoundingBoxXYZ bb = ColetorComVinculos.CaixaNoHost(coletados[i]);
                 if (bb == null) continue;
                 double midZ = (bb.Min.Z + bb.Max.Z) / 2.0;
@@ -118,7 +118,7 @@ namespace ListaMateriaisCore
                 if (r.TemVolConcreto) _VolumesTotais["concreto"] = (_VolumesTotais.TryGetValue("concreto", out double v) ? v : 0) + r.VolConcreto;
                 st.Itens.Add(r.Item);
                 st.Pendentes.Add(r.Pend);
-                if (i % 50 == 0) pct?.Invoke(40 + 50.0 * i / Math.Max(1, n));
+                if (i % 50 == 0) pct?.Invoke(40 + 50 * i / Math.Max(1, n));
             }
             if (n == 0)
             {

@@ -6,6 +6,5 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public partial class Application
     {
-        public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
     }
 }

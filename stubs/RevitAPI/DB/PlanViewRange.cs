@@ -10,7 +10,5 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<PlanViewPlane, ElementId> _niveis = new Dictionary<PlanViewPlane, ElementId>();
         private readonly Dictionary<PlanViewPlane, double> _offsets = new Dictionary<PlanViewPlane, double> { { PlanViewPlane.TopClipPlane, 7.5 }, { PlanViewPlane.CutPlane, 4.0 } };
-        public ElementId GetLevelId(PlanViewPlane planViewPlane) => _niveis.TryGetValue(planViewPlane, out var id) ? id : ElementId.InvalidElementId;
-        public double GetOffset(PlanViewPlane planViewPlane) => _offsets.TryGetValue(planViewPlane, out var o) ? o : 0.0;
     }
 }

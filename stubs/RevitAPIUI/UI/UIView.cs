@@ -5,8 +5,5 @@ namespace Autodesk.Revit.UI
 {
     public partial class UIView
     {
-        public ElementId ViewId { get; }
-        public UIView(ElementId viewId) { ViewId = viewId; }
-        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { }
     }
 }

@@ -7,6 +7,5 @@ namespace Autodesk.Revit.DB.Events
     {
         private readonly Document _doc;
         public DocumentChangedEventArgs(Document doc) { _doc = doc; }
-        public Document GetDocument() => _doc;
     }
 }
