@@ -6,9 +6,5 @@ namespace Autodesk.Revit.DB
 {
     public partial class FamilyInstance
     {
-        /// <summary>A instância que aninha esta, ou null.</summary>
-        public Element SuperComponent { get; set; }
-        public ICollection<ElementId> GetSubComponentIds() =>
-            Document?.Elementos.OfType<FamilyInstance>().Where(f => f.SuperComponent == this).Select(f => f.Id).ToList() ?? new List<ElementId>();
     }
 }
