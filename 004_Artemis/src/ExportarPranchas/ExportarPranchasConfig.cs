@@ -81,6 +81,12 @@ namespace ExportarPranchas
             if (esquecerUltimaEscolha) _Gravar(CHAVE_DWG_UNICO, null);
         }
 
+        // estado dos checkboxes da janela: Salvar grava a escolha do DWG único (PdfSeparado não tem chave no arquivo)
+        public Boolean PdfSeparado { get; set; } = true;
+        Boolean? _dwgUnicoEscolhido;
+        public Boolean DwgArquivoUnico { get => _dwgUnicoEscolhido ?? DwgArquivoUnicoInicial(); set => _dwgUnicoEscolhido = value; }
+        public void Salvar() { if (_dwgUnicoEscolhido.HasValue) GravarUltimaEscolhaDwgUnico(_dwgUnicoEscolhido.Value); }
+
         // volta à forma de fábrica: remove ambas as chaves em vez de gravar false.
         public void RestaurarFabricaDwgUnico()
         {

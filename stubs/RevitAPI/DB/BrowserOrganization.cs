@@ -11,6 +11,6 @@ namespace Autodesk.Revit.DB
         public static BrowserOrganization GetCurrentBrowserOrganizationForViews(Document doc) => doc.OrganizacaoVistas;
         public bool AreFiltersSatisfied(ElementId id) => Document?.GetElement(id) is View;
         public IList<FolderItemInfo> GetFolderItems(ElementId id) =>
-            Enumerable.Range(1, ParametrosDeAgrupamento.Count).Select(n => new FolderItemInfo(ParametrosDeAgrupamento.Take(n).ToList())).ToList();
+            Enumerable.Range(1, ParametrosDeAgrupamento.Count).Select(n => new FolderItemInfo(ParametrosDeAgrupamento.Take(n).ToList()) { Name = _NomePasta(id, ParametrosDeAgrupamento[n - 1]) }).ToList();
     }
 }

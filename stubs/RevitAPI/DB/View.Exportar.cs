@@ -21,6 +21,7 @@ namespace Autodesk.Revit.DB
         private IEnumerable<Viewport> _Viewports() => Document?.Elementos.OfType<Viewport>().Where(v => v.SheetId == Id) ?? Enumerable.Empty<Viewport>();
         public ISet<ElementId> GetAllViewports() => new HashSet<ElementId>(_Viewports().Select(v => v.Id));
         public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(_Viewports().Select(v => v.ViewId));
+        public bool IsPlaceholder { get; set; }
     }
 
     /// <summary>Uma vista posta numa prancha.</summary>

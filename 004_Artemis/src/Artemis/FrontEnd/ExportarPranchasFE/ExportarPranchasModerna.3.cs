@@ -16,7 +16,7 @@ namespace Artemis.FrontEnd.ExportarPranchasFE {
     {
         // ─── IMPLEMENTAÇÃO ─────────────────────────────────────────────────────────────
 
-        FrameworkElement _GrupoConfig(string titulo, IEnumerable<FrameworkElement> itens)
+        FrameworkElement _GrupoConfig(string titulo, params FrameworkElement[] itens)
         {
             var border = new Border
             {

@@ -10,7 +10,6 @@ using System.IO;
 using Artemis.FrontEnd.Shared;
 using ExportarPranchas;
 using Artemis.Acesso;
-using Artemis.Preferencias;
 
 namespace Artemis.FrontEnd.ExportarPranchasFE
 {
@@ -318,7 +317,7 @@ namespace Artemis.FrontEnd.ExportarPranchasFE
             Grid.SetColumn(pastaField, 1);
             pastaGrid.Children.Add(pastaField);
             wrapPasta.Child = pastaGrid;
-            wrapPasta.MouseLeftButtonUp += (s, e) => _SelecionarPasta();
+            wrapPasta.MouseLeftButtonUp += (s, e) => _EscolherPasta();
             topStk.Children.Add(wrapPasta);
 
             _bdLinhaDwg = _BuildLinhaPastaDwg();
@@ -343,7 +342,7 @@ namespace Artemis.FrontEnd.ExportarPranchasFE
             };
             // The button is collapsed and is never added to a panel, so this handler only runs if
             // Click is raised on it from code.
-            btnPastaDwg.Click += (s, e) => _SelecionarPastaDwg();
+            btnPastaDwg.Click += (s, e) => _EscolherPastaDwg();
 
           // Checkbox "Gerar PDFs Separados" + icone de ajuda: StackPanel horizontal
             // com CheckBox + BuildInfoIcon. Margin Top 14 pra respirar dentro do

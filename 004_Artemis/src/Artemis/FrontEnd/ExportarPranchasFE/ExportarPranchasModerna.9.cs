@@ -7,7 +7,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Artemis.Core;
-using ProdConfig = Artemis.Produtividade.ProdConfig;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ExportarPranchas;
@@ -55,6 +54,22 @@ namespace Artemis.FrontEnd.ExportarPranchasFE
             }
             _ultimo = p;
             return p;
+        }
+
+        private int _atual = -1;
+        // registra o passo da junção; verdadeiro quando o % da folha mudou (ou no primeiro passo)
+        internal bool TryRegistrar(int atual, int total, string folha)
+        {
+            double antes = _ultimo;
+            bool primeiro = _atual < 0;
+            _atual = atual;
+            return Mapear(atual, total, folha) != antes || primeiro;
+        }
+
+        // o % real do último passo registrado, pelo índice da folha
+        internal IEnumerable<KeyValuePair<int, double>> PctPorIndice()
+        {
+            yield return new KeyValuePair<int, double>(_atual, _ultimo);
         }
     }
 

@@ -14,7 +14,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Xml;
 using Autodesk.Revit.DB;
-using Artemis.Preferencias;
 using Artemis.FrontEnd.ExportarPranchas.Splash;
 using Artemis.FrontEnd.Shared;
 using Artemis.FrontEnd.TelaCarregamento;
