@@ -308,7 +308,7 @@ namespace Artemis.Exportar.IFCColorido
             r.MecanismoDisponivel = VinculosIFC.MecanismoDisponivel;
 
             // ---- modo "nao exportar": nenhuma chave de vinculo no AddOption ----
-            if (c.ArquivosVinculados == IFCLinkedFileMode.Nao)
+            if (c.ArquivosVinculados == IFCLinkedFileExport.NaoExportar)
             {
                 if (onLog != null)
                     onLog("[IFC] Vinculos: modo 'nao exportar' — nenhuma opcao de vinculo escrita.");

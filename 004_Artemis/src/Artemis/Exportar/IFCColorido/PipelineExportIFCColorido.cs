@@ -231,7 +231,7 @@ namespace Artemis.Exportar.IFCColorido
         public string ResumoCurto()
         {
             // Returns null when no links were requested, so callers append nothing.
-            if (ModoPedido == IFCLinkedFileExport.Nenhum) return null; // usuario nao pediu nada — silencio
+            if (ModoPedido == IFCLinkedFileExport.NaoExportar) return null; // usuario nao pediu nada — silencio
             // When the link mechanism is unavailable the counts are not shown, since nothing could
             // be included.
             if (!MecanismoDisponivel) return "vínculos: NÃO suportados nesta versão do Revit (0 incluídos)";

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media.Media3D;
+using Material = Autodesk.Revit.DB.Material;
 using Artemis.Exportar.IFCColorido;
 
 namespace Artemis.Exportar.Sketchfab

@@ -19,7 +19,6 @@ using Artemis.Exportar;
 using Artemis.Exportar.Core.ImportarGpkg;
 using Artemis.Exportar.Preview3D;
 using Artemis.Exportar.Sketchfab;
-using Artemis.Preferencias;
 using BCFimportBCF;
 using BCFimportBCF.Dados;
 using BCFimportBCF.Load;

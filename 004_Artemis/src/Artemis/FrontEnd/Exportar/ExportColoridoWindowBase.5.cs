@@ -16,7 +16,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Microsoft.Win32;
 using Artemis.FrontEnd.Shared;
-using Artemis.Preferencias;
 using Color = Autodesk.Revit.DB.Color;
 
 
