@@ -3,6 +3,5 @@ namespace Autodesk.Revit.DB
 {
     public partial class BrowserOrganization
     {
-        public static BrowserOrganization GetCurrentBrowserOrganizationForSheets(Document doc) => doc.OrganizacaoFolhas;
     }
 }

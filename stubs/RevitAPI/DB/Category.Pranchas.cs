@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
     /// <summary>O estilo de linha da categoria (cor, peso e padrão por tipo de estilo) e as subcategorias.</summary>
     public partial class Category

@@ -5,7 +5,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class ViewSheet
     {
-        public bool IsPlaceholder { get; set; }
 
         /// <summary>Folha nova com o carimbo do tipo dado (InvalidElementId = sem carimbo) e o próximo número livre.</summary>
         public static ViewSheet Create(Document doc, ElementId titleBlockTypeId)
