@@ -11,7 +11,7 @@ namespace Autodesk.Revit.DB
             return id.Value;
         }
 
-        public static ElementId DeId(long valor)
+        public static ElementId DeId(this long valor)
         {
             // Any long is accepted here, with no range check.
             return new ElementId(valor);

@@ -1,0 +1,32 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Subtransacao dentro de uma transacao aberta; como a Transaction, o desfazer nao e modelado.</summary>
+    public partial class SubTransaction : IDisposable
+    {
+        private readonly Document _doc;
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
+        public SubTransaction(Document doc) { _doc = doc; }
+
+        public TransactionStatus Start()
+        {
+            if (!_doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Subtransação fora de transação.");
+            if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Subtransação já iniciada.");
+            return _status = TransactionStatus.Started;
+        }
+        public TransactionStatus Commit() => _Fim(TransactionStatus.Committed);
+        public TransactionStatus RollBack() => _Fim(TransactionStatus.RolledBack);
+        public TransactionStatus GetStatus() => _status;
+        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
+        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
+
+        private TransactionStatus _Fim(TransactionStatus s)
+        {
+            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Subtransação não iniciada.");
+            return _status = s;
+        }
+    }
+}
