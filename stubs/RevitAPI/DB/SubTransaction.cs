@@ -4,6 +4,7 @@ using System;
 namespace Autodesk.Revit.DB
 {
     /// <summary>Subtransacao dentro de uma transacao aberta; como a Transaction, o desfazer nao e modelado.</summary>
+    /// <summary>Subtransação dentro de uma transação aberta; o desfazer de um RollBack não é modelado.</summary>
     public partial class SubTransaction : IDisposable
     {
         private readonly Document _doc;
@@ -18,6 +19,15 @@ namespace Autodesk.Revit.DB
         }
         public TransactionStatus Commit() => _Fim(TransactionStatus.Committed);
         public TransactionStatus RollBack() => _Fim(TransactionStatus.RolledBack);
+            return _status = TransactionStatus.Started;
+        }
+        public TransactionStatus Commit() => _status = _Terminar(TransactionStatus.Committed);
+        public TransactionStatus RollBack() => _status = _Terminar(TransactionStatus.RolledBack);
+        private TransactionStatus _Terminar(TransactionStatus fim)
+        {
+            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Subtransação não iniciada.");
+            return fim;
+        }
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status != TransactionStatus.Uninitialized;
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
