@@ -3,7 +3,6 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>Subtransacao dentro de uma transacao aberta; como a Transaction, o desfazer nao e modelado.</summary>
     /// <summary>Subtransação dentro de uma transação aberta; o desfazer de um RollBack não é modelado.</summary>
     public partial class SubTransaction : IDisposable
     {
@@ -14,11 +13,6 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Start()
         {
             if (!_doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Subtransação fora de transação.");
-            if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Subtransação já iniciada.");
-            return _status = TransactionStatus.Started;
-        }
-        public TransactionStatus Commit() => _Fim(TransactionStatus.Committed);
-        public TransactionStatus RollBack() => _Fim(TransactionStatus.RolledBack);
             return _status = TransactionStatus.Started;
         }
         public TransactionStatus Commit() => _status = _Terminar(TransactionStatus.Committed);
@@ -32,11 +26,5 @@ namespace Autodesk.Revit.DB
         public bool HasStarted() => _status != TransactionStatus.Uninitialized;
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
-
-        private TransactionStatus _Fim(TransactionStatus s)
-        {
-            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Subtransação não iniciada.");
-            return _status = s;
-        }
     }
 }
