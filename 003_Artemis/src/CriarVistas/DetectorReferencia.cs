@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Windows = System.Windows;
 
 namespace CriarVistas
 {
@@ -368,7 +367,7 @@ namespace CriarVistas
         /// são tocados. Devolve quantos pixels foram apagados.
         /// </summary>
         public static int ApagarReferencia(byte[] bgra, int largura, int altura, int stride,
-            IList<Windows.Point[]> tracosPx, double raioPx, byte b, byte g, byte r)
+            IList<System.Windows.Point[]> tracosPx, double raioPx, byte b, byte g, byte r)
         {
             if (bgra == null || tracosPx == null || raioPx <= 0) return 0;
             int apagados = 0;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Markup;
-using Artemis.FrontEnd.Services;
 using Artemis.FrontEnd.Shared;
 
 namespace CriarVistas

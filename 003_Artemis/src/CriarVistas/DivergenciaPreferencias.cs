@@ -3,10 +3,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Artemis;
 using Artemis.Core;
-using Artemis.Preferencias;
 
 using AC = Artemis.Core;
-using PD = Artemis.Preferencias;
 
 namespace CriarVistas
 {

@@ -73,8 +73,6 @@ namespace CriarVistas
         public bool EscalaImposta;
     }
 
-    public enum ComoCasouCV { SemAlvo, PeloMarcador, PeloNomeLegado, NaoExiste }
-
     public sealed class AlvoVistaCV
     {
         public string Nome = "";

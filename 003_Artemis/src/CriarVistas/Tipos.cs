@@ -14,6 +14,7 @@ namespace CriarVistas
         Legado,
         NomeOcupado,
         NomeInvalido,
+        Sem = Igual,
     }
 
     public enum AcaoTituloPadraoCV
@@ -34,12 +35,15 @@ namespace CriarVistas
         PeloMarcador,
         PeloNomeLegado,
         NomeOcupado,
+        Nenhum = NaoExiste,
     }
 
     public enum Exibicao
     {
         Absoluto,
         DeltaParaFora,
+        Altura = Absoluto,
+        Planta = DeltaParaFora,
     }
 
     /// <summary>
@@ -83,6 +87,7 @@ namespace CriarVistas
         Esquerda,
         Direita,
         Face3D,
+        Profundidade = Nenhum,
     }
 
     public enum ModoEditor
@@ -121,6 +126,7 @@ namespace CriarVistas
         Corte,
         Planta,
         Vista3D,
+        Outro = Outra,
     }
 
     /// <summary>

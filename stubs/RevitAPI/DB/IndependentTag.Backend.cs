@@ -33,7 +33,7 @@ namespace Autodesk.Revit.DB
         }
 
         public IList<Reference> GetTaggedReferences() => _refs.ToList();
-        public ICollection<ElementId> GetTaggedLocalElementIds() => _refs.Select(r => r.ElementId).ToList();
+        public ISet<ElementId> GetTaggedLocalElementIds() => new HashSet<ElementId>(_refs.Select(r => r.ElementId));
 
         public XYZ GetLeaderEnd(Reference r) => _pontas.TryGetValue(r.ElementId.Value, out var p) ? p : _PontaPadrao(r);
         public void SetLeaderEnd(Reference r, XYZ p) => _pontas[r.ElementId.Value] = p;

@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using Artemis.Shared;
+using Autodesk.Revit.DB;
+using CriarVistas;
+using Xunit;
+
+namespace Artemis.Tests.CriarVistas
+{
+    // O motor do Criar Vistas sobre o documento em memória: planta, dependente, corte e 3D de uma área.
+    public class ViewCreatorTests
+    {
+        private static Document _Doc(out Level nivel)
+        {
+            var doc = new Document();
+            nivel = doc.Adicionar(new Level { Name = "Térreo", Elevation = 0 });
+            foreach (var f in new[] { ViewFamily.FloorPlan, ViewFamily.Section, ViewFamily.ThreeDimensional })
+                doc.Adicionar(new ViewFamilyType { Name = f.ToString(), ViewFamily = f });
+            doc.Adicionar(new ViewPlan { Name = "RALTATIX - HID - Prancha", IsTemplate = true });
+            // Um tubo encostado na borda norte da área.
+            doc.Adicionar(new Element { Name = "Tubo", Category = new Category(BuiltInCategory.OST_PipeCurves, "Tubos"),
+                Caixa = new BoundingBoxXYZ { Min = new XYZ(1, 9, 1), Max = new XYZ(9, 9.5, 1.2) } });
+            return doc;
+        }
+
+        [Fact]
+        public void Cria_planta_dependente_corte_e_3D_da_area_com_os_nomes_do_padrao()
+        {
+            var doc = _Doc(out Level nivel);
+            var bb = new BoundingBoxXYZ { Min = new XYZ(0, 0, -1), Max = new XYZ(10, 10, 12) };
+            var sub = new BoundingBoxXYZ { Min = new XYZ(2, 2, -1), Max = new XYZ(5, 5, 12) };
+            var erros = new List<string>();
+            string nomePlanta = NomeVistaPadrao.Aplicar("{area} - {subarea} - Hidráulico", "Bloco A", "", "");
+            string nomeCorte = NomeVistaPadrao.Aplicar("{area} - {subarea} - {detalhe}", "Bloco A", "BWC", "Corte 01");
+            ElementId tid = ViewCreator.BuscarTemplate(doc, "raltatix - hid - prancha");
+
+            Assert.Throws<Autodesk.Revit.Exceptions.InvalidOperationException>(() =>
+                ViewCreator.CriarPlanta(doc, nomePlanta, bb, 100, tid, nivel.Id, erros, null, "HID", null, null, false, "planta"));
+            using (var t = new Transaction(doc, "criar"))
+            {
+                t.Start();
+                ViewPlan planta = ViewCreator.CriarPlanta(doc, nomePlanta, bb, 100, tid, nivel.Id, erros, null, "HID", null, null, false, "planta");
+                ViewPlan dep = ViewCreator.CriarDependente(doc, planta, "Bloco A - BWC - Hidráulico", sub, 50, erros, null, "HID", null);
+                var cont = ViewCreator.ContarPorLado(doc, null, bb);
+                ViewSection corte = ViewCreator.CriarCorte(doc, nomeCorte, bb, 25, ElementId.InvalidElementId, "S", erros, "HID");
+                var (v3, ocultar) = ViewCreator.Criar3D(doc, "Bloco A - 3D", bb, 50, ElementId.InvalidElementId, cont, erros, null, "HID", null, true);
+                t.Commit();
+
+                Assert.Equal("Bloco A - Hidráulico", planta.Name);
+                Assert.Same(nivel, planta.GenLevel);
+                Assert.Equal(100, planta.Scale);
+                Assert.Equal(tid, planta.ViewTemplateId);
+                Assert.True(planta.CropBoxActive);
+                Assert.Equal(planta.Id, dep.GetPrimaryViewId());
+                Assert.Contains(dep.Id, planta.GetDependentViewIds());
+                Assert.Contains(erros, e => e.Contains("1:50"));   // a dependente fica na escala da mãe
+                Assert.Equal(1, cont["N"]);
+                Assert.Same(corte, ViewCreator.VistaComNome(doc, "Bloco A - BWC - Corte 01"));
+                // Olhando para o sul: quem olha fica ao norte e a direita é o oeste.
+                Assert.True(corte.ViewDirection.IsAlmostEqualTo(XYZ.BasisY));
+                Assert.True(corte.RightDirection.IsAlmostEqualTo(-XYZ.BasisX));
+                Assert.Equal(10, corte.CropBox.Max.X - corte.CropBox.Min.X, 6);
+                Assert.True(v3.IsSectionBoxActive);
+                Assert.True(v3.GetOrientation().ForwardDirection.Y > 0);   // sem direção, olha para o lado com mais elementos
+                Assert.Empty(ocultar);
+            }
+        }
+
+        [Fact]
+        public void Faixa_de_vista_mede_o_topo_do_nivel_de_topo_e_a_base_do_nivel_abaixo()
+        {
+            var doc = _Doc(out Level nivel);
+            var topo = doc.Adicionar(new Level { Name = "Cobertura", Elevation = 30 });
+            var plan = doc.Adicionar(new ViewPlan { Name = "P", GenLevel = nivel });
+            var erros = new List<string>();
+            ViewCreator.AplicarFaixaVista(plan, -0.3048, 0.3048, 1.524, erros, topo.Id, "acima", "abaixo");
+            PlanViewRange r = plan.GetViewRange();
+            Assert.Equal(topo.Id, r.GetLevelId(PlanViewPlane.TopClipPlane));
+            Assert.Equal(-1, r.GetOffset(PlanViewPlane.TopClipPlane), 9);
+            Assert.Equal(5, r.GetOffset(PlanViewPlane.CutPlane), 9);
+            Assert.Equal(PlanViewRange.LevelBelow, r.GetLevelId(PlanViewPlane.ViewDepthPlane));
+            ViewCreator.AplicarFaixaVista(plan, 2, -0.3048, 1.2, erros, null, "vista", "vista");
+            Assert.Equal(PlanViewRange.Current, plan.GetViewRange().GetLevelId(PlanViewPlane.TopClipPlane));
+            Assert.Equal(-1, plan.GetViewRange().GetOffset(PlanViewPlane.BottomClipPlane), 9);
+            Assert.Empty(erros);
+        }
+    }
+}
