@@ -13,10 +13,7 @@ namespace Autodesk.Revit.DB
         public List<ElementId> ParametrosDoModelo { get; } = new List<ElementId>();
         public List<ElementId> ParametrosLivresDoModelo { get; } = new List<ElementId>();
 
-        public ElementId GetPrimaryViewId() => PrimaryViewId;
         public ElementId GetCalloutParentId() => CalloutParentId;
-        public ICollection<ElementId> GetTemplateParameterIds() => ParametrosDoModelo;
-        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => ParametrosLivresDoModelo;
 
         /// <summary>O contorno no papel (pés): o recorte dividido pela escala, centrado na origem.</summary>
         public virtual BoundingBoxUV Outline
