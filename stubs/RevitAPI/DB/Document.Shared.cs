@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
         public Document EditFamily(Family fam)
         {
             if (IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("EditFamily com transação aberta.");
-            return fam.DocumentoDaFamilia ?? (fam.DocumentoDaFamilia = new Document { IsFamilyDocument = true, Title = fam.Name });
+            return fam.DocumentoDaFamilia ?? (fam.DocumentoDaFamilia = new Document { IsFamilyDocument = true, Title = fam.Name, FamiliaEditada = fam });
         }
 
         public bool Close(bool salvar) { Fechado = true; return true; }
