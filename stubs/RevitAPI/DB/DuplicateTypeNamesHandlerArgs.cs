@@ -2,4 +2,7 @@
 namespace Autodesk.Revit.DB
 {
     public partial class DuplicateTypeNamesHandlerArgs { }
+    public partial class DuplicateTypeNamesHandlerArgs
+    {
+    }
 }
