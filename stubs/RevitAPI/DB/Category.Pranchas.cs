@@ -14,10 +14,6 @@ namespace Autodesk.Revit.DB
         internal Document DocumentoDaSub;
         public Category Parent { get; private set; }
         public Color LineColor { get; set; } = new Color(0, 0, 0);
-        public CategoryType CategoryType => BuiltInCategory == BuiltInCategory.OST_Lines || BuiltInCategory == BuiltInCategory.OST_TextNotes
-            || BuiltInCategory == BuiltInCategory.OST_TitleBlocks || BuiltInCategory == BuiltInCategory.OST_GenericAnnotation
-            || BuiltInCategory == BuiltInCategory.OST_Viewports || BuiltInCategory == BuiltInCategory.OST_DetailComponents
-            || Parent?.CategoryType == CategoryType.Annotation ? CategoryType.Annotation : CategoryType.Model;
 
         internal Category(Category pai, string nome, Document doc)
         {

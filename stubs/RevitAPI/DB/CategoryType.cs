@@ -1,7 +1,6 @@
 // Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
 namespace Autodesk.Revit.DB
 {
-    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
     public partial class Category
     {

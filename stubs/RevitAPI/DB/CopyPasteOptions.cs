@@ -6,10 +6,5 @@ namespace Autodesk.Revit.DB
         private IDuplicateTypeNamesHandler _handler;
         public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) { _handler = handler; }
         public IDuplicateTypeNamesHandler GetDuplicateTypeNamesHandler() => _handler;
-    /// <summary>Opções da cópia de elementos: o tratador de nomes de tipo repetidos.</summary>
-    public partial class CopyPasteOptions
-    {
-        public IDuplicateTypeNamesHandler TratadorDeNomesRepetidos { get; private set; }
-        public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) { TratadorDeNomesRepetidos = handler; }
     }
 }

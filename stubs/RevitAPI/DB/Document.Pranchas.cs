@@ -16,14 +16,6 @@ namespace Autodesk.Revit.DB
             return Elementos.FirstOrDefault(e => t.IsInstanceOfType(e))?.Id ?? ElementId.InvalidElementId;
         }
 
-        /// <summary>Grava o documento: o stand-in só marca o caminho e escreve um arquivo vazio.</summary>
-        public void SaveAs(string filepath, SaveAsOptions options)
-        {
-            if (System.IO.File.Exists(filepath) && (options == null || !options.OverwriteExistingFile))
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("O arquivo já existe.");
-            System.IO.File.WriteAllBytes(filepath, new byte[0]);
-            PathName = filepath; IsModified = false;
-        }
     }
 
     public partial class SaveAsOptions

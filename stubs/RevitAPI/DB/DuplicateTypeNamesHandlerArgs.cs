@@ -2,7 +2,4 @@
 namespace Autodesk.Revit.DB
 {
     public partial class DuplicateTypeNamesHandlerArgs { }
-    public partial class DuplicateTypeNamesHandlerArgs
-    {
-    }
 }

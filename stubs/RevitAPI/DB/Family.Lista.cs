@@ -3,6 +3,5 @@ namespace Autodesk.Revit.DB
 {
     public partial class Family
     {
-        public bool IsEditable { get; set; } = true;
     }
 }
