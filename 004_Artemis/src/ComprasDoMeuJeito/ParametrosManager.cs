@@ -12,10 +12,15 @@ namespace ComprasDoMeuJeito
     /// </summary>
     public static class ParametrosManager
     {
+        private static string _Caminho()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Artemis", "Artemis_Parametros.cfg");
+        }
+
         public static Dictionary<string, string> Carregar()
         {
             var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            string p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Artemis", "Artemis_Parametros.cfg");
+            string p = _Caminho();
             try
             {
                 if (!File.Exists(p)) return d;
@@ -27,6 +32,14 @@ namespace ComprasDoMeuJeito
             }
             catch { }
             return d;
+        }
+
+        public static void Salvar(Dictionary<string, string> d)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_Caminho()));
+            var sb = new StringBuilder();
+            foreach (var kv in d) sb.AppendLine(kv.Key + "=" + kv.Value);
+            File.WriteAllText(_Caminho(), sb.ToString(), Encoding.UTF8);
         }
     }
 }

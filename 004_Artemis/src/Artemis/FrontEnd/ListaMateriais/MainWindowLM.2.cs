@@ -7,7 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using System.Windows.Effects;
+using System.Windows.Media.Effects;
 using System.Windows.Input;
 using Artemis.FrontEnd.Shared;
 

@@ -148,7 +148,7 @@ namespace Artemis.FrontEnd.ListaMateriais
                     // (false) and null as "no file chosen".
                     if (dlg.ShowDialog() == true)
                     {
-                        var destino = ListaMateriaisCore.FundoPdfManager.DefinirFundoCustom(dlg.FileName);
+                        ListaMateriaisCore.FundoPdfManager.SalvarCaminhoCustomizado(dlg.FileName); var destino = dlg.FileName;
                         // The label is re-read after the change so it shows the background now in
                         // effect.
                         lblFundoAtual.Text = ListaMateriaisCore.FundoPdfManager.DescricaoFundoAtual();
@@ -165,7 +165,7 @@ namespace Artemis.FrontEnd.ListaMateriais
             };
             if (btnRestaurarPdf.Child is System.Windows.Controls.Button brp) brp.Click += (_, _) =>
             {
-                ListaMateriaisCore.FundoPdfManager.RestaurarFundoPadrao();
+                ListaMateriaisCore.FundoPdfManager.ResetarParaPadrao();
                 // After restoring, the label is refreshed from the manager in the same way as
                 // after choosing a file.
                 lblFundoAtual.Text = ListaMateriaisCore.FundoPdfManager.DescricaoFundoAtual();
@@ -205,7 +205,7 @@ namespace Artemis.FrontEnd.ListaMateriais
             Card(_CardConfig('\uE790', "Estilo do PDF (cores e fonte)", estiloPanel), 2, 1, 1);
 
             // ================= Config: toda a configuracao em CATEGORIAS =================
-            var cfgLM = ListaMateriaisCore.ListaMateriaisConfigManager.Carregar();
+            var cfgLM = _cfgLM = ListaMateriaisCore.ListaMateriaisConfigManager.Carregar();
 
             // ---- Modo das secoes
             var modoPanel = new System.Windows.Controls.StackPanel();
@@ -296,7 +296,7 @@ namespace Artemis.FrontEnd.ListaMateriais
                 Margin = new System.Windows.Thickness(0, 0, 0, 6)
             };
             painelQuais.Children.Add(lblQuais);
-            var checksVinc = new System.Collections.Generic.List<System.Windows.Controls.CheckBox>();
+            var checksVinc = _checksVinc = new System.Collections.Generic.List<System.Windows.Controls.CheckBox>();
             // A failure while listing links is logged and replaced by a short message. The rest of
             // the settings page still builds.
             try
