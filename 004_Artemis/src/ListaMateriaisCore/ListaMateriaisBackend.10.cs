@@ -21,7 +21,7 @@ namespace ListaMateriaisCore
         /// </summary>
         public static void GerarLista(UIApplication app, List<NivelNode> nodesAtivos, BuiltInCategory[] cats,
             bool gerarPdf, bool gerarExcel, bool totalGeral, string pastaBase, string nomeBase,
-            System.Windows.Window owner, System.Windows.Controls.TextBlock lbl,
+            object owner, object lbl,
             Action<string, string> abrirCarregamento, Action fecharCarregamento,
             Action<string> etapa, Action<int> pct, bool interativo = false,
             bool listarSemEmitir = false, Action<Dictionary<string, List<ResumoLM>>> aoApurar = null)
@@ -39,7 +39,7 @@ namespace ListaMateriaisCore
             ListaMateriaisConfig cfg = ListaMateriaisConfigManager.Carregar();
             var st = new _EstadoFinal
             {
-                NodesAtivos = nodesAtivos, TotalGeral = totalGeral, AoApurar = aoApurar, Owner = owner, Lbl = lbl,
+                NodesAtivos = nodesAtivos, TotalGeral = totalGeral, AoApurar = aoApurar,
                 Titulo = string.IsNullOrWhiteSpace(nomeBase) ? doc.Title : nomeBase, NomeBase = nomeBase, PastaBase = pastaBase,
                 GerarPdf = gerarPdf && !listarSemEmitir, GerarExcel = gerarExcel && !listarSemEmitir, Interativo = interativo,
                 FecharCarregamento = fecharCarregamento, EtapaCarregamento = etapa, CfgLM = cfg,
@@ -47,6 +47,7 @@ namespace ListaMateriaisCore
                 KitPorPai = new Dictionary<long, Dictionary<string, int>>(),
                 NovosMapeamentos = new Dictionary<string, SugestaoNome>(StringComparer.OrdinalIgnoreCase)
             };
+            if (owner != null) _Dono(st, owner, lbl);
             var kitVolPorPai = new Dictionary<long, Dictionary<string, double>>();
 
             // 1) Dicionário do usuário (com a semente de fábrica oferecida uma vez) e o contexto do projeto.
@@ -123,24 +124,37 @@ namespace ListaMateriaisCore
             if (n == 0)
             {
                 fecharCarregamento?.Invoke();
-                if (owner != null) _SetStatus(owner, lbl, "");
+                if (st.TemDono) _Status(st, "");
                 if (interativo) _Aviso("Nenhum elemento válido encontrado nas faixas marcadas.");
                 return;
             }
 
             // 4) Chaves novas com janela dona: a conferência dos nomes termina a lista (sem travar o Revit).
-            if (conferir)
-            {
-                var conf = new _Conferencia();
-                var volumesAntes = _VolumesTotais.ToList();
-                _AbrirConferencia(owner, conf, st.NovosMapeamentos.Values.OrderBy(x => x.ChaveOriginal).ToList());
-                fecharCarregamento?.Invoke();
-                _EntregarConferencia(conf, st, validos, leitores, resultados, volumesAntes, dic, st.ChavesDeRegra,
-                    st.KitPorPai, kitVolPorPai, st.Ctx, doc, abrirCarregamento);
-                return;
-            }
+            if (conferir) { _Conferir(st, validos, leitores, resultados, dic, kitVolPorPai, doc, abrirCarregamento); return; }
             _Finalizar(st);
         }
+
+        private static void _Conferir(_EstadoFinal st, List<Tuple<Element, NivelNode, string, string>> validos, _LeitorItem[] leitores,
+            _ResultadoItem[] resultados, Dictionary<string, EntradaNomenclatura> dic, Dictionary<long, Dictionary<string, double>> kitVolPorPai,
+            Document doc, Action<string, string> abrirCarregamento)
+        {
+            var conf = new _Conferencia();
+            var volumesAntes = _VolumesTotais.ToList();
+            _AbrirConferencia(st.Owner, conf, st.NovosMapeamentos.Values.OrderBy(x => x.ChaveOriginal).ToList());
+            st.FecharCarregamento?.Invoke();
+            _EntregarConferencia(conf, st, validos, leitores, resultados, volumesAntes, dic, st.ChavesDeRegra,
+                st.KitPorPai, kitVolPorPai, st.Ctx, doc, abrirCarregamento);
+        }
+
+        // A janela dona e o rótulo de status chegam como object: sem janela (um clique, testes) nenhum tipo do WPF é tocado.
+        private static void _Dono(_EstadoFinal st, object owner, object lbl)
+        {
+            st.Owner = (System.Windows.Window)owner;
+            st.Lbl = (System.Windows.Controls.TextBlock)lbl;
+            st.TemDono = true;
+        }
+
+        private static void _Status(_EstadoFinal st, string txt) { _SetStatus(st.Owner, st.Lbl, txt); }
 
         /// <summary>Abre "Confira os nomes" na thread da janela dona, sem esperar; a resposta chega em conf.</summary>
         private static void _AbrirConferencia(System.Windows.Window owner, _Conferencia conf, List<SugestaoNome> novos)
@@ -205,7 +219,7 @@ namespace ListaMateriaisCore
             if (st.GerarPdf && _TentarEscrever(baseArq + ".pdf", p => GerarPdf(p, st.Titulo, dados, cfg))) gerados.Add(baseArq + ".pdf");
             if (st.GerarExcel && _TentarEscrever(baseArq + ".xls", p => GerarXmlExcel(p, st.Titulo, dados, cfg))) gerados.Add(baseArq + ".xls");
             try { st.FecharCarregamento?.Invoke(); } catch { }
-            if (st.Owner != null) _SetStatus(st.Owner, st.Lbl, gerados.Count > 0 ? "Lista de Materiais gerada." : "");
+            if (st.TemDono) _Status(st, gerados.Count > 0 ? "Lista de Materiais gerada." : "");
             if (cfg.AbrirAposGerar)
                 foreach (string g in gerados)
                     try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(g) { UseShellExecute = true }); } catch { }

@@ -357,6 +357,7 @@ namespace ListaMateriaisCore
             public Action<Dictionary<string, List<ResumoLM>>> AoApurar;
             public System.Windows.Window Owner;
             public System.Windows.Controls.TextBlock Lbl;
+            public bool TemDono;
             public string Titulo;
             public string NomeBase;
             public string PastaBase;
