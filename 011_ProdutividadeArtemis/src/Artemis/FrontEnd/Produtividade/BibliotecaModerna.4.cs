@@ -94,7 +94,7 @@ namespace Artemis.FrontEnd.Produtividade
             if (it.EhRemoto) { _EditarCopiaPessoal(it); return; }
             // Opening for editing accepts entries from an older version, which the host upgrades
             // when it opens them.
-            if (_BloqueadoPorVersao(it, aceitarBaixa: true)) return;
+            if (_BloqueadoPorVersao(it)) return;
             if (!_PodePedir()) return;
             _handler.Op = BibliotecaApiHandler.TipoOp.AbrirParaEditar;
             _handler.ItemAlvo = it;

@@ -72,7 +72,7 @@ namespace Artemis.FrontEnd.Produtividade
                 if (_btnAtualizar != null)
                 {
                     // "Atualizar Revit": família local salva numa versão anterior à do Revit ativo.
-                    bool mostrar = !it.EhRemoto && it.Tipo == ProdutividadeArtemis.Biblioteca.TipoItemBiblioteca.Familia
+                    bool mostrar = !it.EhRemoto && it.Tipo == ProdutividadeArtemis.Biblioteca.TipoItem.Familia
                         && it.VersaoRevit.HasValue && it.VersaoRevit.Value < VERSAO_HOST;
                     // Shown only for a local family saved in an older Revit version than
                     // VERSAO_HOST, the same rule as the "(desatualizada)" label.

@@ -37,7 +37,7 @@ namespace Artemis.FrontEnd.Produtividade
             // Only local families with a known version below the host version count. Remote items,
             // other item types and items without a version are never offered the upgrade.
             int precisamAtualizar = _itensCrus == null ? 0
-                : _itensCrus.Count(i => !i.EhRemoto && i.Tipo == BibliotecaAction.Tipo.Familia
+                : _itensCrus.Count(i => !i.EhRemoto && i.Tipo == TipoItem.Familia
                                         && i.VersaoRevit.HasValue && i.VersaoRevit.Value < VERSAO_HOST);
             if (precisamAtualizar > 0)
             {

@@ -306,7 +306,7 @@ namespace Artemis.FrontEnd.Produtividade
                 btnRenomear.Click += (s, e) => { if (_atual != null) _dona._RenomearItemUi(_atual); };
                 Grid.SetColumn(btnRenomear, 1);
                 grid.Children.Add(btnRenomear);
-                var btnFechar = BibUI.TitleBarBtn(BibUI.GeoClose(), danger: true, height: 40);
+                var btnFechar = BibUI.TitleBarBtn(BibUI.GeoClose(), fechar: true, altura: 40);
                 btnFechar.Click += (s, e) => Close();
                 Grid.SetColumn(btnFechar, 3);
                 grid.Children.Add(btnFechar);
@@ -426,7 +426,7 @@ namespace Artemis.FrontEnd.Produtividade
                     Margin = new Thickness(0, 10, 0, 0)
                 };
                 var bRow = new WrapPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-                var btnSubst = BibUI.Pill("Substituir", BibUI.GeoSwap(), outline: false, accentHex: "#1464BE", fontSize: 10.5);
+                var btnSubst = BibUI.Pill("Substituir", BibUI.GeoSwap(), primario: true, hexPrimario: "#1464BE", fontSize: 10.5);
                 btnSubst.Padding = new Thickness(10, 7, 10, 7);
                 btnSubst.MinWidth = 0;
                 btnSubst.Margin = new Thickness(0, 3, 0, 0);
@@ -445,7 +445,7 @@ namespace Artemis.FrontEnd.Produtividade
                 };
                 bRow.Children.Add(btnSubst);
                 _btnSubst = btnSubst;
-                _btnAtualizar = BibUI.Pill("Atualizar", null, outline: false, accentHex: "#D97706", fontSize: 10.5);
+                _btnAtualizar = BibUI.Pill("Atualizar", null, primario: true, hexPrimario: "#D97706", fontSize: 10.5);
                 _btnAtualizar.Padding = new Thickness(10, 7, 10, 7);
                 _btnAtualizar.MinWidth = 0;
                 _btnAtualizar.Margin = new Thickness(6, 0, 0, 0);
@@ -453,14 +453,14 @@ namespace Artemis.FrontEnd.Produtividade
                 _btnAtualizar.Visibility = Visibility.Collapsed;
                 _btnAtualizar.Click += (s, e) => { if (_atual != null) _dona._PedirAtualizarUma(_atual); };
                 bRow.Children.Add(_btnAtualizar);
-                var btnSalvar = BibUI.Pill("Salvar", null, outline: false, accentHex: "#1464BE", fontSize: 10.5);
+                var btnSalvar = BibUI.Pill("Salvar", null, primario: true, hexPrimario: "#1464BE", fontSize: 10.5);
                 btnSalvar.Padding = new Thickness(10, 7, 10, 7);
                 btnSalvar.MinWidth = 0;
                 btnSalvar.Margin = new Thickness(6, 0, 0, 0);
                 btnSalvar.Click += (s, e) => _Salvar();
                 bRow.Children.Add(btnSalvar);
                 _btnSalvar = btnSalvar;
-                var btnCarregar = BibUI.Pill("Carregar", BibUI.GeoDownload(), outline: true, accentHex: "#1464BE", fontSize: 10.5);
+                var btnCarregar = BibUI.Pill("Carregar", BibUI.GeoDownload(), primario: false, hexPrimario: "#1464BE", fontSize: 10.5);
                 btnCarregar.Padding = new Thickness(10, 7, 12, 7);
                 btnCarregar.MinWidth = 0;
                 btnCarregar.Margin = new Thickness(6, 0, 0, 0);

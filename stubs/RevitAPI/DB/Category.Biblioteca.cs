@@ -1,0 +1,10 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+namespace Autodesk.Revit.DB
+{
+    public partial class Category
+    {
+        public CategoryType CategoryType { get; set; } = CategoryType.Model;
+    }
+
+    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+}
