@@ -31,5 +31,12 @@ namespace Autodesk.Revit.DB
         public void SetLocation(XYZ ponto, BoxPlacement p) { _centro = ponto - _Canto(p); _Caixa(); }
         internal override void Mover(XYZ d) { _centro = _centro + d; _Caixa(); }
         private void _Caixa() { Caixa = new BoundingBoxXYZ { Min = _centro - new XYZ(_w / 2, _h / 2, 0), Max = _centro + new XYZ(_w / 2, _h / 2, 0) }; }
+    public partial class ImageInstance : Element
+    {
+        public static ImageInstance Create(Document document, View view, ElementId typeId, ImagePlacementOptions options)
+        {
+            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            return document.Adicionar(new ImageInstance { TipoId = typeId, OwnerViewId = view.Id, Location = new LocationPoint { Point = options.Location } });
+        }
     }
 }

@@ -22,4 +22,19 @@ namespace Autodesk.Revit.DB
         public ImageTypeSource SourceType { get; set; }
         public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource source) { Path = path; UseRelativePath = useRelativePath; SourceType = source; }
     }
+using System.IO;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class ImageType : ElementType
+    {
+        public string Path { get; private set; }
+        public static ImageType Create(Document document, ImageTypeOptions options)
+        {
+            if (!File.Exists(options.Path)) throw new Autodesk.Revit.Exceptions.ArgumentException("Imagem não existe: " + options.Path);
+            return document.Adicionar(new ImageType { Path = options.Path, Name = System.IO.Path.GetFileName(options.Path) });
+        }
+    }
+
+    public enum ImageTypeSource { Import, Link }
 }
