@@ -7,5 +7,4 @@ namespace Autodesk.Revit.DB
         public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) { _handler = handler; }
         public IDuplicateTypeNamesHandler GetDuplicateTypeNamesHandler() => _handler;
     }
-    public partial class CopyPasteOptions { }
 }

@@ -16,17 +16,6 @@ namespace Autodesk.Revit.DB
         /// <summary>A família que EditFamily abriu neste documento.</summary>
         public Family FamiliaEditada { get; set; }
 
-        public void SaveAs(string caminho, SaveAsOptions opcoes)
-        {
-            if (File.Exists(caminho) && (opcoes == null || !opcoes.OverwriteExistingFile))
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("Arquivo já existe: " + caminho);
-            var sb = new StringBuilder("Format: " + Application.VersionNumber + "\n");
-            if (FamiliaEditada != null)
-                foreach (var id in FamiliaEditada.GetFamilySymbolIds())
-                    sb.Append("Tipo: " + FamiliaEditada.Document.GetElement(id).Name + "\n");
-            File.WriteAllText(caminho, sb.ToString(), Encoding.Unicode);
-            PathName = caminho;
-        }
 
         /// <summary>Carrega o .rfa: a família toma o nome do arquivo; já carregada, só com a sobrescrita das opções.</summary>
         public bool LoadFamily(string caminho, IFamilyLoadOptions opcoes, out Family familia)

@@ -5,7 +5,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class Family
     {
-        public bool IsEditable { get; set; } = true;
     }
 
     public partial class FamilySymbol

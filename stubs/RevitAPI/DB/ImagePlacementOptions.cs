@@ -3,10 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class ImagePlacementOptions
     {
-        public XYZ Location { get; set; }
-        public BoxPlacement PlacementPoint { get; set; }
-        public ImagePlacementOptions(XYZ location, BoxPlacement placementPoint) { Location = location; PlacementPoint = placementPoint; }
     }
 
-    public enum BoxPlacement { TopLeft, TopRight, BottomLeft, BottomRight, Center }
 }

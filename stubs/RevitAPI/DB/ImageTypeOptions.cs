@@ -3,10 +3,5 @@ namespace Autodesk.Revit.DB
 {
     public partial class ImageTypeOptions
     {
-        public string Path { get; set; }
-        public bool UseRelativePath { get; set; }
-        public ImageTypeSource SourceType { get; set; }
-        public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource sourceType)
-        { Path = path; UseRelativePath = useRelativePath; SourceType = sourceType; }
     }
 }
