@@ -5,7 +5,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using static Artemis.BackEnd.Detalhamento.ParamsDetalhamento;
 
 namespace DetalharColunas
 {

@@ -3,8 +3,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
-using Artemis.BackEnd.Acesso;
-using Artemis.BackEnd.Preferencias;
 using Artemis.BackEnd.Detalhamento;
 using System;
 using System.Collections.Concurrent;

@@ -1,16 +1,12 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Structure.StructuralSections;
 using Autodesk.Revit.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using tvAcesso.Objetos;
-using tvPreferencias.Controles;
-using tvPreferencias.Objetos;
 namespace DetalharColunas
 {
     // ============================ COMANDO PRINCIPAL ============================

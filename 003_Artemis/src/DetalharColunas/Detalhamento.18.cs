@@ -1,15 +1,10 @@
 using Artemis.BackEnd;
-using Artemis.BackEnd.UI;
-using Artemis.Core.Automacao;
-using Artemis.Core.Localizacao;
-using Artemis.Ferramentas.Detalhamento;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Artemis.BackEnd.Log;
 
 
 namespace DetalharColunas

@@ -1,5 +1,4 @@
 using Artemis.BackEnd.Detalhamento;
-using Artemis.BackEnd.Geometria;
 using Artemis.FrontEnd.Shared;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;

@@ -4,7 +4,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Artemis.Core;
-using Artemis.Preferencias;
 using Artemis.BackEnd.Detalhamento;
 namespace DetalharColunas
 {

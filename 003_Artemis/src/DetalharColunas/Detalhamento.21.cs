@@ -1,7 +1,6 @@
 using Artemis.Acesso;
 using Artemis.BackEnd;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.Preferencias;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System;

@@ -8,8 +8,6 @@ namespace DetalharColunas
 {
     public partial class Detalhamento
     {
-        private const int PESO_FORA_VISTA = 50000;
-
         /// <summary>
         /// Rebuilds a layout's score as labelled items (weight, kind, element id, label indices)
         /// for logging. The items are meant to add up to the stored option score, so a weight or

@@ -6,10 +6,7 @@ using System.Windows;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Artemis.BackEnd.Acesso;
-using Artemis.BackEnd.Configuracao;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.FrontEnd.UI;
 namespace DetalharColunas
 {
     public partial class Detalhamento : IExternalCommand

@@ -12,9 +12,7 @@ using Autodesk.Revit.UI;
 using WF = System.Windows.Forms;
 using WMD = System.Windows.Media;
 using System.Windows.Threading;
-using Artemis.BackEnd.Artemis;
 using Artemis.BackEnd.Detalhamento;
-using static Artemis.BackEnd.Detalhamento.DetalharHelpers;
 using WindowsPoint = System.Windows.Point;
 
 namespace DetalharColunas;

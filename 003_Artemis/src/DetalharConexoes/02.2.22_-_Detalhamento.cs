@@ -1,20 +1,8 @@
 using System;
 using Artemis.Acesso;
-using Artemis.BackEnd.Detalhamento.Bateria;
-using Artemis.BackEnd.Detalhamento.Model;
-using Artemis.Core.Logging;
-using Artemis.Feature.Detalhamento.DetalharConexoes.Model;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
-using static Artemis.Core.Common.Basic.DefferedStack;
-using static Artemis.Core.Common.Basic.Linq;
-using static Artemis.Core.Common.Basic.File;
-using static Artemis.Core.Common.Revit.RevitShared;
-using static Artemis.Core.Common.Revit.Tag;
-using static Artemis.Core.Common.WPF.MessageBox;
-using DetalhamentoCsv = Artemis.Core.Common.Revit.Detalhamento;
-using Group = Artemis.Core.Common.Revit.Group;
 
 namespace DetalharConexoes
 {

@@ -4,16 +4,10 @@ using System.Linq;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using Artemis.Acesso;
-using Artemis.Acesso.AlterarParametro;
 using Artemis.BackEnd;
-using Artemis.Core.DataBase;
-using Artemis.Preferencias;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Artemis.Core.Extensions;
-using Artemis.Core.Models;
-using Artemis.Core.Structs;
 using Document = Autodesk.Revit.DB.Document;
 
 namespace DetalharConexoes

@@ -4,15 +4,9 @@ using System.Linq;
 using System.Xml.Serialization;
 using System.Windows;
 using Artemis.FrontEnd.Shared;
-using Artemis.BackEnd.Acesso;
-using Artemis.BackEnd.Core;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PrefConex = Artemis.FrontEnd.Preferencias.PrefConexao;
-using CorTema = Artemis.FrontEnd.Preferencias.CorTema;
-using Artemis.BackEnd.Preferencias;
-using DetalharConexoes.UI;
 
 namespace DetalharConexoes
 {

@@ -1,8 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Artemis.Shared;
-using ArtemisWorksharing;
-using Core_menus_e_atalhos_de_teclado;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Linq;
-using Artemis.Preferencias;
 using Artemis.Acesso;
 using Artemis.BackEnd.Detalhamento;
 using Autodesk.Revit.DB;

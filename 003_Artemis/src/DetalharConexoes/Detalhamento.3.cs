@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Artemis.Acesso;
-using Artemis.Preferencias;
 using Artemis.FrontEnd.Shared;
 using Artemis.BackEnd.Detalhamento;
 using Autodesk.Revit.DB;

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using Artemis.Acesso;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.BackEnd.Preferencias;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
-using ObstaculoRect = DetalharConexoes.Detalhamento.ObstaculoRect;
 
 namespace DetalharConexoes
 {

@@ -8,8 +8,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Artemis.BackEnd.Detalhamento;
 using Artemis.FrontEnd;
-using Artemis.FrontEnd.Familias;
-using Artemis.FrontEnd.Familias.TagPeca;
 using DetalharPecasHidrossanitarias;
 using RevitView = Autodesk.Revit.DB.View;
 
