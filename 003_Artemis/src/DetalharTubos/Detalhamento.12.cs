@@ -9,10 +9,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using Artemis.BackEnd.Acesso;
-using Artemis.BackEnd.Compartilhar;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.BackEnd.Preferencias;
 using Artemis.Core;
 using System.Security.Cryptography;
 

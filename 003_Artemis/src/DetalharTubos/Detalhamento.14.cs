@@ -7,12 +7,9 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.BackEnd.Tags.Nativo;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using Artemis.FrontEnd.Conexoes;
 using Artemis.FrontEnd.Shared;
-using ConectorPerfis;
 using ListaMateriaisCore.CondicoesAvancadas;
 
 namespace DetalharTubos

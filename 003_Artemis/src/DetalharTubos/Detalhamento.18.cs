@@ -10,15 +10,8 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
-using Artemis.Auth.Acesso;
-using Artemis.Auth.Chave;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.BackEnd.Preferencias;
-using Artemis.Preferencias;
 using Artemis.FrontEnd.Shared;
-using Artemis.FrontEnd.Revit;
-using Artemis.FrontEnd.Revit.Detalhamento;
-using BitOffsetNS = Artemis.MotorSolda.BitOffset;
 namespace DetalharTubos
 {
     public partial class Detalhamento : IExternalCommand

@@ -1,6 +1,5 @@
 using Artemis.Acesso;
 using Artemis.FrontEnd.Shared;
-using Artemis.Preferencias;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System;

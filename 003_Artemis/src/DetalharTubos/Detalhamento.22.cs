@@ -10,7 +10,6 @@ using Autodesk.Revit.UI;
 using Artemis.Acesso;
 using Artemis.BackEnd.Detalhamento;
 using Artemis.Core;
-using Artemis.Preferencias;
 using Artemis.FrontEnd.Shared;
 
 namespace DetalharTubos

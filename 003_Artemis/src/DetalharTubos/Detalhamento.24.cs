@@ -1,8 +1,6 @@
 using System;
 using Artemis.Acesso;
-using Artemis.Preferencias;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.Core.RevitPluginFramework;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;

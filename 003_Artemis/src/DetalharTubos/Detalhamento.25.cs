@@ -7,7 +7,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Artemis.Acesso;
 using Artemis.Core;
-using Artemis.Preferencias;
 using Artemis.FrontEnd.Shared;
 
 namespace DetalharTubos

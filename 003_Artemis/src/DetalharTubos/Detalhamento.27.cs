@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
@@ -13,7 +12,6 @@ using System.Runtime.Serialization.Json;
 using System.Diagnostics;
 using Artemis.BackEnd.Detalhamento;
 using Artemis.FrontEnd.Shared;
-using static Artemis.FrontEnd.Shared.UI;
 using Microsoft.Win32;
 using Microsoft.CSharp.RuntimeBinder;
 

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Collections.Concurrent;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using System.Linq;

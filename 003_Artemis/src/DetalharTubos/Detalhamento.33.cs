@@ -7,7 +7,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
 using System.Runtime.InteropServices;
-using Artemis.BackEnd.Detalhamento.Adaptador;
 using Artemis.BackEnd.Detalhamento;
 using System.Diagnostics;
 using Artemis.Acesso;

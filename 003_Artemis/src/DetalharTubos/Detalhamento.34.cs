@@ -6,13 +6,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
-using Conversoes_e_Extensoes;
-using ElroTro.Artemis.Administracao.ControlePlugins.AT;
-using ElroTro.Artemis.Administracao.Preferencias;
-using ElroTro.Artemis.Administracao.PreferenciasCompartilhadas;
 
 namespace DetalharTubos
 {

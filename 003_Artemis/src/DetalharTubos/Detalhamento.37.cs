@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Artemis.BackEnd.Detalhamento;
@@ -17,8 +16,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Artemis.BackEnd;
 using Artemis.Acesso;
-using Artemis.Core.Suporte;
-using Artemis.Preferencias;
 namespace DetalharTubos
 {
     /// <summary>

@@ -1,8 +1,4 @@
 using Artemis.BackEnd.Detalhamento;
-using Artemis.BackEnd.Entidade;
-using Artemis.BackEnd.Entidade.Hidraulico;
-using Artemis.BackEnd.Instalacao;
-using Artemis.BackEnd.Tools;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.MEP;
-using Artemis.Core.Extensoes;
-using Artemis.Core.Extensoes.Geometria;
 
 namespace DetalharTubos
 {

@@ -14,11 +14,9 @@ using System.Windows.Documents;
 using Artemis.Acesso;
 using Artemis.BackEnd.Detalhamento;
 using Artemis.Core;
-using Artemis.Preferencias;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using static Artemis.BackEnd.Detalhamento.Legado;
 namespace DetalharTubos
 {
     public partial class Detalhamento : IExternalCommand
