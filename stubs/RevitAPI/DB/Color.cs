@@ -6,8 +6,9 @@ namespace Autodesk.Revit.DB
         public byte Red { get; set; }
         public byte Green { get; set; }
         public byte Blue { get; set; }
-        public bool IsValid => true;
+        private bool _invalida;
+        public bool IsValid => !_invalida;
         public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
-        public static Color InvalidColorValue => new Color(0, 0, 0);
+        public static Color InvalidColorValue => new Color(0, 0, 0) { _invalida = true };
     }
 }
