@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
     /// <summary>Organização das pranchas: pastas pelos parâmetros de agrupamento, ordem pelos de ordenação.</summary>
     public partial class BrowserOrganization
     {
-        public static BrowserOrganization GetCurrentBrowserOrganizationForSheets(Document doc) => doc.OrganizacaoPranchas;
         public SortingOrder SortingOrder { get; set; }
         public List<ElementId> ParametrosDeOrdenacao { get; } = new List<ElementId>();
         public IList<ElementId> GetSortingParameterIdPath() => ParametrosDeOrdenacao;
@@ -20,15 +19,5 @@ namespace Autodesk.Revit.DB
             Parameter p = Document?.GetElement(id)?.GetOrderedParameters().FirstOrDefault(x => x.Id == parametro);
             return p == null ? "" : p.StorageType == StorageType.String ? p.AsString() ?? "" : p.AsValueString() ?? "";
         }
-    }
-
-    public partial class FolderItemInfo
-    {
-        public string Name { get; internal set; }
-    }
-
-    public partial class Document
-    {
-        public BrowserOrganization OrganizacaoPranchas { get; set; }
     }
 }
