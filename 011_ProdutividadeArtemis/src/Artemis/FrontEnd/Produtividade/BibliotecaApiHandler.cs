@@ -6,6 +6,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ProdutividadeArtemis.Biblioteca;
+using VeuCargaBiblioteca = Artemis.FrontEnd.Produtividade.BibliotecaModerna.VeuCargaBiblioteca;
 
 namespace Artemis.FrontEnd.Produtividade
 {

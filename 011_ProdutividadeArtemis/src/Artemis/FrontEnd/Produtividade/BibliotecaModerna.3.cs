@@ -12,6 +12,7 @@ using Autodesk.Revit.DB;
 using ProdutividadeArtemis.Biblioteca;
 using Color = System.Windows.Media.Color;
 using Grid = System.Windows.Controls.Grid;
+using FormattedText = System.Windows.Media.FormattedText;
 
 namespace Artemis.FrontEnd.Produtividade
 {

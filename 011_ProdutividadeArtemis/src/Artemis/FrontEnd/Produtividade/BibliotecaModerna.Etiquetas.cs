@@ -376,7 +376,7 @@ namespace Artemis.FrontEnd.Produtividade
                     _AbrirPopupNavy(new List<KeyValuePair<string, Action>>
                     {
                         new KeyValuePair<string, Action>("Renomear \"" + catValor + "\"", () => _RenomearCategoriaUi(catValor)),
-                        new KeyValuePair<string, Action>("Remover categoria \"" + catValor + "\"", () => _RemoverCategoriaUi(catValor)),
+                        new KeyValuePair<string, Action>("Remover categoria \"" + catValor + "\"", () => _ExcluirCategoriaUi(catValor)),
                         new KeyValuePair<string, Action>(
                             FavoritosPorDispositivo
                                 ? "Favoritar categoria ★"
