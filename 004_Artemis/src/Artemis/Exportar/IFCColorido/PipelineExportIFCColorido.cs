@@ -163,6 +163,8 @@ namespace Artemis.Exportar.IFCColorido
         public Color CorSugerida { get; set; }
         public Color CorEscolhida { get; set; }
         public List<long> IdsAmostraTubos { get; set; } = new List<long>();
+        // Sistema de tubulação do modelo (tipo de sistema válido), não um agrupamento sem sistema.
+        public bool IsSistemaUsuario => SystemTypeId != null && SystemTypeId != ElementId.InvalidElementId;
     }
 
     // Subagrupamento por tipo de tubo dentro de um sistema.

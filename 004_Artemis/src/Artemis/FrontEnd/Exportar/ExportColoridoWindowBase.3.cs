@@ -16,12 +16,7 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Artemis.Exportar;
-using Artemis.Exportar.Core.ImportarGpkg;
-using Artemis.Exportar.Preview3D;
 using Artemis.Exportar.Sketchfab;
-using BCFimportBCF;
-using BCFimportBCF.Dados;
-using BCFimportBCF.Load;
 using TextBox = System.Windows.Controls.TextBox;
 using TabControl = System.Windows.Controls.TabControl;
 using TabItem = System.Windows.Controls.TabItem;
@@ -33,9 +28,6 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using ListBox = System.Windows.Controls.ListBox;
 using CheckBox = System.Windows.Controls.CheckBox;
 using MessageBox = Artemis.FrontEnd.Shared.DialogoAviso;
-using MessageBoxButton = Artemis.FrontEnd.Shared.BotoesAviso;
-using MessageBoxImage = Artemis.FrontEnd.Shared.IconeAviso;
-using MessageBoxResult = Artemis.FrontEnd.Shared.ResultadoAviso;
 
 namespace Artemis.FrontEnd.Exportar;
 

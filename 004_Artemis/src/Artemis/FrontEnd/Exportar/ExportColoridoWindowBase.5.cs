@@ -550,7 +550,7 @@ namespace Artemis.FrontEnd.Exportar
 
         // Botao de title bar (46x32, sem fundo, hover vermelho no caso do fechar)
         // com icone vetorial 10x10 de traco 1.2.
-        private System.Windows.Controls.Button _CriarBotaoTitleBarVetor(System.Windows.Media.Geometry icone, bool hoverVermelho)
+        private System.Windows.Controls.Button _CriarBotaoTitleBarVetor(System.Windows.Media.Geometry icone, bool hoverVermelho = false)
         {
             System.Windows.Shapes.Path icon = new System.Windows.Shapes.Path();
             icon.Data = icone;

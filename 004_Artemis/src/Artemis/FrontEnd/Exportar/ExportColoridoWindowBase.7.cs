@@ -22,55 +22,6 @@ namespace Artemis.FrontEnd.Exportar
 {
     public abstract partial class ExportColoridoWindowBase : Window
     {
-        protected readonly Document _doc;
-        protected readonly View3D _view3D;
-
-        private int _abaAtiva = 0;
-
-        private Button _tabSistema = null!;
-        private Button _tabFamilia = null!;
-        private Button _tabSegmento = null!;
-        private StackPanel _listaHost = null!;
-        private TextBox _txtCaminho = null!;
-        private CheckBox _chkAbrirPasta = null!;
-        private TextBlock _lblStatus = null!;
-        private TextBlock _txtEmDesenvolvimento = null!;
-
-        private ComboBox _cboFonteCores = null!;
-        private Button _btnImportarPerfil = null!;
-        private Button _btnSalvarPreset = null!;
-        private Button _btnExportarPreset = null!;
-        private StackPanel _linhaGerirPreset = null!;
-
-        private bool _exportando = false;
-
-        private Button _btnExportar = null!;
-        private Button _btnBrowse = null!;
-
-        protected abstract string ExtensaoArquivo { get; }
-        protected abstract string FiltroSaveDialog { get; }
-        protected abstract bool ExecutarPorSistema(
-            Document doc,
-            View3D view,
-            List<SistemaInfo> sistemas,
-            string caminho,
-            Action<string> onLog);
-        protected abstract bool ExecutarPorFamilia(
-            Document doc,
-            View3D view,
-            List<TipoTuboInfo> tipos,
-            string caminho,
-            Action<string> onLog);
-        protected abstract bool ExecutarPorSegmento(
-            Document doc,
-            View3D view,
-            List<SegmentoTuboInfo> segmentos,
-            string caminho,
-            Action<string> onLog);
-
-        protected List<SistemaInfo> _sistemas = null!;
-        protected List<TipoTuboInfo> _tipos = null!;
-        protected List<SegmentoTuboInfo> _segmentos = null!;
 
         /// <summary>
         /// Builds the subtitle from material, table and usage counts; "(sem nome)" placeholders are
@@ -324,7 +275,7 @@ namespace Artemis.FrontEnd.Exportar
         /// Same as _AbrirColorDialog but also returns whether the user asked to apply the colour to
         /// all; cancel returns (null, false).
         /// </summary>
-        private (Color, bool) _AbrirColorDialogComCascade(Color corAtual)
+        private (Color cor, bool cascade) _AbrirColorDialogComCascade(Color corAtual)
         {
             byte r = corAtual?.Red ?? 128;
             byte gg = corAtual?.Green ?? 128;

@@ -190,6 +190,8 @@ namespace Artemis.FrontEnd.Exportar
             /// Computed on every read, so it always reflects the current Tipos list.
             /// </summary>
             public int QtdeTotalTubos { get { return Tipos.Sum(t => t.QtdeTubos); } }
+            // Cor do grupo: a do primeiro tipo que tem cor (escolhida, senão a sugerida).
+            public Autodesk.Revit.DB.Color CorEfetiva { get { return Tipos.Select(t => t.CorEscolhida ?? t.CorSugerida).FirstOrDefault(c => c != null); } }
             public Dictionary<string, int> SistemasUsando()
             {
                 // Merges per-type system usage into one count per system; keys are

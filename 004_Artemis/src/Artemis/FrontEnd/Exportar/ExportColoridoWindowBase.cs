@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Artemis.Exportar.IFCColorido;
-using Artemis.FrontEnd.Exportar.Tema;
 using Microsoft.Win32;
 using WRCheckBox = System.Windows.Controls.CheckBox;
 using WRPanel = System.Windows.Controls.Panel;
@@ -297,7 +296,7 @@ public abstract partial class ExportColoridoWindowBase : Window
             : WindowState.Maximized;
         controls.Children.Add(btnMax);
 
-        Button btnClose = _CriarBotaoTitleBarVetor(_GeomFechar(), isClose: true);
+        Button btnClose = _CriarBotaoTitleBarVetor(_GeomFechar(), hoverVermelho: true);
         btnClose.Height = 56;
         // Clearing the exporting flag before Close lets the close go through even mid-export.
         btnClose.Click += (_, _) => { _exportando = false; Close(); };

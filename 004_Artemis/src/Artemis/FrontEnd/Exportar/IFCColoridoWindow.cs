@@ -157,8 +157,8 @@ namespace Artemis.FrontEnd.Exportar
             // IncluirVinculos decides per run: separate-per-model when on, skip when off, and this
             // overrides whatever the chosen configuration held.
             cfg.ArquivosVinculados = IncluirVinculos
-                ? IFCLinkedFileExport.SepararPorModelo
-                : IFCLinkedFileExport.SkipByDefault;
+                ? IFCLinkedFileExport.ComoSeparados
+                : IFCLinkedFileExport.NaoExportar;
 
             return cfg;
         }
@@ -223,7 +223,7 @@ namespace Artemis.FrontEnd.Exportar
             var v = _vincUltimoExport;
             // Returns no notice when nothing ran or the run asked to ignore links, so a run with
             // links turned off shows nothing about them.
-            if (v == null || v.ModoPedido == SeparacaoVinculosIFC.Ignorar)
+            if (v == null || v.ModoPedido == IFCLinkedFileExport.NaoExportar)
                 return null;
 
             // Todos os vínculos saíram no arquivo: uma nota de que saem com o

@@ -1,0 +1,38 @@
+using System;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Artemis.Acesso;
+using Artemis.FrontEnd.Exportar;
+using Artemis.FrontEnd.Shared;
+
+namespace ExportarSketchfab
+{
+    /// <summary>Botão do ribbon: abre a SketchfabWindow sobre o documento ativo.</summary>
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    public class Exportar : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            using (Telemetria.Uso("sketchfab"))
+            {
+                var doc = commandData.Application.ActiveUIDocument.Document;
+                SketchfabSession.UiApp = commandData.Application;
+                TutoriaisGancho.OfertarAoAbrir("skf", null);
+
+                var janela = new SketchfabWindow(doc);
+                DonoRevit.Garantir(janela);
+                janela.ShowDialog();
+
+                // "Incluir vínculo" de .ifc/.dwg/.dxf/.skp fecha a janela e pede o comando de vínculo do Revit.
+                if (SketchfabSession.AbrirComandoAposClose is PostableCommand cmd)
+                {
+                    SketchfabSession.AbrirComandoAposClose = null;
+                    commandData.Application.PostCommand(RevitCommandId.LookupPostableCommandId(cmd));
+                }
+                return Result.Succeeded;
+            }
+        }
+    }
+}
