@@ -22,6 +22,9 @@ namespace Artemis.BackEnd.Detalhamento.Cotas
         public double X0, Y0, X1, Y1;
 
         public Seg(double x0, double y0, double x1, double y1) { X0 = x0; Y0 = y0; X1 = x1; Y1 = y1; }
+
+        public Pt A => new Pt(X0, Y0);
+        public Pt B => new Pt(X1, Y1);
     }
 
     /// <summary>Ponto do plano.</summary>

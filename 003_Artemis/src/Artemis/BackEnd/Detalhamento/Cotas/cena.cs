@@ -20,7 +20,7 @@ public class Cena
     public double F;
     public TipoCota TipoCota = null!;
     public bool IncluirRepetidas;
-    public Caixa Crop = null!;
+    public Caixa Crop;
     public OrdDict<string, CategoriaCfg> Cats = null!;
     public List<(string id, string motivo)> RelatorioPre = null!;
     public List<Caixa> Paredes = null!;
