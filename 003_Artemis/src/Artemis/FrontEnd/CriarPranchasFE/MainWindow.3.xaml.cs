@@ -248,7 +248,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                     });
                 else
                 {
-                    var hex = CriarVistas.OverlayCarregando.CriarHexagono(10, _ImagemDoTipoAindaPodeChegar(t));
+                    var hex = global::CriarVistas.OverlayCarregando.CriarHexagono(10, _ImagemDoTipoAindaPodeChegar(t));
                     hex.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                     hex.Tag = "hexagono";
                     corpo.Children.Add(hex);

@@ -398,7 +398,7 @@ var countText = new TextBlock
             }
             catch (Exception ex)
             {
-                try { CriarVistas.DiagVistas.Erro("Criar Pranchas: carregar logo", ex); } catch { }
+                try { global::CriarVistas.DiagVistas.Erro("Criar Pranchas: carregar logo", ex); } catch { }
                 DialogoAviso.Erro(_DonoAviso(), "Confira se a imagem não está aberta em outro programa e escolha o arquivo de novo.", "Não foi possível carregar o logo", new OpcoesAviso { Detalhes = ex.Message });
             }
         }

@@ -10,15 +10,6 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 {
 	public partial class MainWindowCP
 	{
-		/// <summary>Modo de interação no canvas.</summary>
-		private enum CanvasInteractionMode
-		{
-			None,
-			CreatingRegion,
-			DraggingRegion,
-			ResizingRegion
-		}
-
 		private struct LASTINPUTINFO
 		{
 			public uint cbSize;

@@ -243,7 +243,7 @@ public partial class MainWindowCP
 			}
 			catch (Exception ex)
 			{
-				try { CriarVistas.DiagVistas.Log("Encaixes da folha " + p.EncaixesDaFolhaId + ": " + ex.Message); }
+				try { global::CriarVistas.DiagVistas.Log("Encaixes da folha " + p.EncaixesDaFolhaId + ": " + ex.Message); }
 				catch { }
 			}
 			// Without the bridge the result is stored right in the reading step; with the bridge
@@ -258,7 +258,7 @@ public partial class MainWindowCP
 			try
 			{
 				if (lido != null)
-					CriarVistas.DiagVistas.Log("Encaixes da folha " + p.EncaixesDaFolhaId + ": " + lido.Linhas.Count + " linhas em " + lido.Ms + " ms");
+					global::CriarVistas.DiagVistas.Log("Encaixes da folha " + p.EncaixesDaFolhaId + ": " + lido.Linhas.Count + " linhas em " + lido.Ms + " ms");
 			}
 			catch { }
 		};
@@ -311,7 +311,7 @@ public partial class MainWindowCP
 		}
 		catch (Exception ex)
 		{
-			try { CriarVistas.DiagVistas.Log("Encaixes pela imagem: " + ex.Message); }
+			try { global::CriarVistas.DiagVistas.Log("Encaixes pela imagem: " + ex.Message); }
 			catch { }
 			return null;
 		}
@@ -344,7 +344,7 @@ public partial class MainWindowCP
 		_encaixesFolha[fid] = det;
 		try
 		{
-			CriarVistas.DiagVistas.Log("Encaixes pela imagem da folha " + fid + ": "
+			global::CriarVistas.DiagVistas.Log("Encaixes pela imagem da folha " + fid + ": "
 				+ det.Linhas.Count + " pontos e linhas em " + det.Ms + " ms");
 		}
 		catch { }

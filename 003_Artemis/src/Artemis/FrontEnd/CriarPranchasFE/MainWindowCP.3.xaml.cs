@@ -7,7 +7,7 @@ using Artemis.FrontEnd.Shared;
 
 namespace Artemis.FrontEnd.CriarPranchasFE;
 
-public partial class MainWindowCP : Window
+public partial class MainWindowCP
 {
     internal sealed partial class TelaSalvarLayout
     {

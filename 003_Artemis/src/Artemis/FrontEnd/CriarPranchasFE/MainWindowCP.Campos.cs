@@ -1,5 +1,7 @@
 using Artemis.FrontEnd.Shared;
 using CriarPranchasEngine;
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
