@@ -152,6 +152,7 @@ namespace CriarPranchasEngine
         GrupoDeDetalhe,
         FamiliaNaFolha,
         Carimbo,
+        Area,
     }
 
     public enum TipoDeParametro
