@@ -77,5 +77,7 @@ namespace Autodesk.Revit.DB
         VIEW_SCALE = -999928,
         VIEW_SCALE_PULLDOWN_IMPERIAL = -999927,
         VIEW_SCALE_PULLDOWN_METRIC = -999926,
+        VIS_GRAPHICS_RVT_LINKS = -999925,
+        VIS_GRAPHICS_IMPORT = -999924,
     }
 }

@@ -19,6 +19,6 @@ namespace Autodesk.Revit.DB
             return fam.DocumentoDaFamilia ?? (fam.DocumentoDaFamilia = new Document { IsFamilyDocument = true, Title = fam.Name, FamiliaEditada = fam });
         }
 
-        public bool Close(bool salvar) { Fechado = true; return true; }
+        public bool Close(bool saveModified) { Fechado = true; return true; }
     }
 }
