@@ -6,7 +6,6 @@ using System.Windows.Media;
 using Artemis.Acesso;
 using Artemis.BackEnd.Detalhamento;
 using Artemis.FrontEnd.Shared;
-using Artemis.Preferencias;
 using Artemis.Shared;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;

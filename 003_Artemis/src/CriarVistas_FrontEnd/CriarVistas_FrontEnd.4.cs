@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.Preferencias;
 using Artemis.FrontEnd.Shared;
 using Artemis.Shared;
 using View = Autodesk.Revit.DB.View;
@@ -239,7 +238,7 @@ namespace CriarVistas_FrontEnd
                     // A reason set earlier, for a forbidden character or an empty name, is kept
                     // rather than replaced by the collision reason.
                     if (!motivo.HasValue)
-                        motivo = _nomesDoLote.Contains(nome) ? CriarVistas.MotivoNomeCV.RepetidoNoLote : CriarVistas.MotivoNomeCV.NomeOcupado;
+                        motivo = _nomesDoLote.Contains(nome) ? CriarVistas.MotivoNomeCV.MesmoNome : CriarVistas.MotivoNomeCV.NomeJaUsado;
                     string original = nome;
                     int sufixo = 2;
                     string papel = (alvo.Papel ?? "").ToLowerInvariant();

@@ -1,5 +1,4 @@
 using Artemis.Core;
-using Artemis.Preferencias;
 using System;
 using System.Collections.Generic;
 using System.Windows;

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using Artemis.Preferencias;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Artemis.FrontEnd.Shared;

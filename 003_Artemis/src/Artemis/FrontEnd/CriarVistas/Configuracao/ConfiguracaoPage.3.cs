@@ -14,8 +14,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using Artemis.Preferencias;
-using Artemis.Core.Revit;
 using Artemis.FrontEnd.Shared;
 using CV = global::CriarVistas;
 
