@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using CriarVistas;
+using Xunit;
+
+namespace Artemis.Tests.CriarVistas
+{
+    // As regras em que o Criar Vistas se apoia: identidade das vistas (não recriar) e o Cancelar.
+    public class RegrasSessaoCVTests
+    {
+        private static AlvoVistaCV _Alvo(string nome) => new AlvoVistaCV
+        { Nome = nome, Papel = "depend", NivelUniqueId = "n1", Area = "Bloco A", Sub = "BWC", Disciplina = "HID" };
+
+        private static VistaExistenteCV _Marcada(long id, string nome, string sub) => new VistaExistenteCV
+        { Id = id, Nome = nome, Papel = "depend", NivelUniqueId = "n1", Area = "Bloco A", Sub = sub, Disciplina = "HID", TemMarca = true };
+
+        [Fact]
+        public void Casa_pelo_marcador_antes_do_nome_e_acusa_nome_de_outra_vista()
+        {
+            var indice = new IndiceVistasCV(new[]
+            {
+                _Marcada(10, "BWC renomeado", "BWC"),
+                _Marcada(11, "Bloco A - Cozinha - Hidráulico", "Cozinha"),
+                new VistaExistenteCV { Id = 12, Nome = "Planta antiga" },
+            });
+
+            CasamentoVistaCV porMarca = indice.Casar(_Alvo("Bloco A - BWC - Hidráulico"));
+            Assert.Equal(ComoCasouCV.PeloMarcador, porMarca.Como);
+            Assert.Equal(10, porMarca.Id);
+            Assert.True(porMarca.NomeDifere);
+
+            // Sem marcador que case: o nome é de outra vista marcada (ocupado) ou de uma sem marcador (legado).
+            var alvoSala = _Alvo("Bloco A - Cozinha - Hidráulico"); alvoSala.Sub = "Sala";
+            Assert.Equal(ComoCasouCV.NomeOcupado, indice.Casar(alvoSala).Como);
+            var alvoAntigo = _Alvo("planta antiga"); alvoAntigo.Sub = "Sala";
+            Assert.Equal(ComoCasouCV.PeloNomeLegado, indice.Casar(alvoAntigo).Como);
+            var alvoNovo = _Alvo("Nova"); alvoNovo.Sub = "Sala";
+            Assert.False(indice.Casar(alvoNovo).Existe);
+            Assert.True(indice.NomeEmUsoPorOutra("BWC renomeado", 11));
+            Assert.False(indice.NomeEmUsoPorOutra("BWC renomeado", 10));
+        }
+
+        [Fact]
+        public void Cancelar_poupa_a_mae_com_dependente_de_fora_e_so_desfaz_o_nome_que_o_lote_escreveu()
+        {
+            var poupadas = new List<long>();
+            var dependentes = new Dictionary<long, List<long>> { [1] = new List<long> { 2 }, [3] = new List<long> { 99 } };
+            Assert.Equal(new List<long> { 1, 2 }, SessaoCV.IdsParaCancelar(new long[] { 1, 2, 3, 2 }, dependentes, poupadas));
+            Assert.Equal(new List<long> { 3 }, poupadas);
+
+            Assert.Equal("Antigo", DesfazerPadraoNomeCV.DesfazerCampo("Antigo", "Novo", "Novo"));
+            Assert.Null(DesfazerPadraoNomeCV.DesfazerCampo("Antigo", "Novo", "Mudado à mão"));
+            Assert.Null(DesfazerPadraoNomeCV.DesfazerCampo("Antigo", "Novo", "Antigo"));
+        }
+    }
+}
