@@ -36,6 +36,10 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetNonControlledTemplateParameterIds() => ParametrosNaoControlados.Select(i => new ElementId(i)).ToList();
         public ICollection<ElementId> GetTemplateParameterIds() =>
             ParametrosLista.Select(p => p.Id).Where(i => !ParametrosNaoControlados.Contains(i.Value)).ToList();
+        public IList<ElementId> GetReferenceCallouts() =>
+            Document?.Elementos.OfType<ChamadaReferencia>().Where(c => c.OwnerViewId == Id).Select(c => c.Id).ToList() ?? new List<ElementId>();
+        public static ViewCropRegionShapeManager GetCropRegionShapeManagerForReferenceCallout(Document document, ElementId callout) =>
+            (document.GetElement(callout) as ChamadaReferencia)?.Forma;
     }
 
     public partial class ViewPlan
@@ -59,6 +63,20 @@ namespace Autodesk.Revit.DB
             {
                 Name = "Corte", ViewType = ViewType.Section, TipoId = viewFamilyTypeId, CropBox = sectionBox, CropBoxActive = true,
                 Origin = t.Origin, RightDirection = t.BasisX, UpDirection = t.BasisY, ViewDirection = t.BasisZ
+            });
+        }
+
+        /// <summary>Chamada retangular (entre os dois cantos) na vista-mãe, apontando a vista dada.</summary>
+        public static void CreateReferenceCallout(Document document, ElementId parentViewId, ElementId viewIdToReference, XYZ point1, XYZ point2)
+        {
+            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            var alvo = document.GetElement(viewIdToReference) as View ?? throw new Autodesk.Revit.Exceptions.ArgumentException("Vista referenciada inexistente.");
+            document.Adicionar(new ChamadaReferencia
+            {
+                Name = alvo.Name, OwnerViewId = parentViewId, VistaReferenciadaId = viewIdToReference,
+                Category = new Category(BuiltInCategory.OST_Viewers, "Vistas"),
+                Caixa = new BoundingBoxXYZ { Min = new XYZ(System.Math.Min(point1.X, point2.X), System.Math.Min(point1.Y, point2.Y), 0),
+                                             Max = new XYZ(System.Math.Max(point1.X, point2.X), System.Math.Max(point1.Y, point2.Y), 0) }
             });
         }
     }
