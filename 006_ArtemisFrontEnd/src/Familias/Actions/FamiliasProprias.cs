@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Artemis.Shared;
 using Artemis.FrontEnd.Shared;
-using Artemis.Preferencias.Grupos;
 
 namespace Artemis.FrontEnd.Familias.Actions
 {
