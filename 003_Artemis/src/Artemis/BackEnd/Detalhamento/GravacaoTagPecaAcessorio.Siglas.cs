@@ -5,10 +5,7 @@ namespace Artemis.BackEnd.Detalhamento
 {
     public static partial class GravacaoTagPecaAcessorio
     {
-        /// <summary>A tabela de siglas da categoria da tag: os acessórios têm a sua; as demais, a das peças.</summary>
-        public static CategoriaSigla CategoriaDaSigla(CategoriaTagRaltaTix cat)
-        {
-            return cat == CategoriaTagRaltaTix.Acessorio ? CategoriaSigla.Acessorio : CategoriaSigla.Peca;
-        }
+        /// <summary>A tabela de siglas da categoria da tag (a regra está em RegrasSigla.CategoriaDe).</summary>
+        public static CategoriaSigla CategoriaDaSigla(CategoriaTagRaltaTix cat) { return RegrasSigla.CategoriaDe(cat); }
     }
 }
