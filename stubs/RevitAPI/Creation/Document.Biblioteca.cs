@@ -10,7 +10,7 @@ namespace Autodesk.Revit.Creation
         /// <summary>Agrupa os elementos: a origem do grupo é o centro da base da caixa dos membros.</summary>
         public Group NewGroup(ICollection<ElementId> elementIds)
         {
-            if (!_doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            _doc._ExigirTransacao();
             var membros = elementIds.Select(_doc.GetElement).Where(e => e != null).ToList();
             if (membros.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("Grupo sem elementos.");
             var pts = membros.SelectMany(_Pontos).ToList();
@@ -27,7 +27,7 @@ namespace Autodesk.Revit.Creation
         /// <summary>Uma cópia nova da definição do tipo, com a origem no ponto.</summary>
         public Group PlaceGroup(XYZ location, GroupType groupType)
         {
-            if (!_doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            _doc._ExigirTransacao();
             var g = _doc.Adicionar(new Group { GroupType = groupType, TipoId = groupType.Id, Name = groupType.Name, Location = new LocationPoint { Point = location } });
             var t = Transform.CreateTranslation(location);
             foreach (var m in groupType.Membros) _doc.Adicionar(ElementTransformUtils.Copiar(m, t)).GroupId = g.Id;

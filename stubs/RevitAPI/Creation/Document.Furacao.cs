@@ -7,7 +7,7 @@ namespace Autodesk.Revit.Creation
     {
         public Dimension NewDimension(View view, Line line, ReferenceArray references)
         {
-            if (!_doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            _doc._ExigirTransacao();
             if (references == null || references.Size < 2) throw new Autodesk.Revit.Exceptions.ArgumentException("A cota precisa de duas referências.");
             return _doc.Adicionar(new Dimension
             {

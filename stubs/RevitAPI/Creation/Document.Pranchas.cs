@@ -7,7 +7,7 @@ namespace Autodesk.Revit.Creation
     {
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
         {
-            if (!_doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            _doc._ExigirTransacao();
             var dc = new DetailCurve { OwnerViewId = view.Id, Category = Category.GetCategory(_doc, BuiltInCategory.OST_Lines) };
             dc.SetGeometryCurve(geometryCurve, false);
             return _doc.Adicionar(dc);

@@ -5,7 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public Category NewSubcategory(Category parentCategory, string name)
         {
-            if (!_doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            _doc._ExigirTransacao();
             foreach (var s in parentCategory.SubCategories)
                 if (s.Name == name) throw new Autodesk.Revit.Exceptions.ArgumentException("Já existe a subcategoria " + name + ".");
             var nova = new Category(parentCategory, name, _doc);

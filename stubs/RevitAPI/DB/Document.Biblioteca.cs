@@ -11,7 +11,7 @@ namespace Autodesk.Revit.DB
         /// listagem do stand-in (senão um tipo com o nome da família). false quando já está carregada.</summary>
         public bool LoadFamily(string filename, out Family family)
         {
-            if (!IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            _ExigirTransacao();
             if (!File.Exists(filename)) throw new Autodesk.Revit.Exceptions.ArgumentException("Arquivo não existe: " + filename);
             string nome = Path.GetFileNameWithoutExtension(filename);
             family = null;

@@ -21,7 +21,7 @@ namespace Autodesk.Revit.DB
         public bool LoadFamily(string caminho, IFamilyLoadOptions opcoes, out Family familia)
         {
             familia = null;
-            if (!IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            _ExigirTransacao();
             if (!File.Exists(caminho)) return false;
             string[] linhas = File.ReadAllText(caminho, Encoding.Unicode).Split('\n');
             if (!linhas[0].StartsWith("Format: ")) return false;

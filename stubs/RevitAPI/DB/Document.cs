@@ -40,7 +40,7 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> Delete(ElementId id)
         {
-            if (!IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            _ExigirTransacao();
             var apagados = new List<ElementId>();
             if (_elementos.Remove(id.Value)) apagados.Add(id);
             IsModified = true;
@@ -52,6 +52,12 @@ namespace Autodesk.Revit.DB
             var apagados = new List<ElementId>();
             foreach (var id in ids.ToList()) apagados.AddRange(Delete(id));
             return apagados;
+        }
+
+        /// <summary>Mudar o documento exige uma transação aberta.</summary>
+        internal void _ExigirTransacao()
+        {
+            if (!IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
         }
 
         public void Regenerate() { }

@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB
 
         public void SetEntity(Entity e)
         {
-            if (Document != null && !Document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            Document?._ExigirTransacao();
             _entidades[e.SchemaGUID] = e;
         }
         public Entity GetEntity(Schema s) => s != null && _entidades.TryGetValue(s.GUID, out var e) ? e : new Entity();

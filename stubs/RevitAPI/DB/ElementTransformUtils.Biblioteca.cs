@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
         public static ICollection<ElementId> CopyElements(Document sourceDocument, ICollection<ElementId> elementsToCopy,
             Document destinationDocument, Transform transform, CopyPasteOptions options)
         {
-            if (!destinationDocument.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            destinationDocument._ExigirTransacao();
             var novos = new List<ElementId>();
             foreach (var id in elementsToCopy)
             {

@@ -15,7 +15,7 @@ namespace Autodesk.Revit.DB
         // Cada elemento vira uma cópia rasa com id novo no destino; os da vista passam para a vista de destino.
         private static ICollection<ElementId> _Copiar(Document origem, ICollection<ElementId> ids, Document destino, ElementId vista, Transform t)
         {
-            if (!destino.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            destino._ExigirTransacao();
             var novos = new List<ElementId>();
             foreach (var id in ids)
             {

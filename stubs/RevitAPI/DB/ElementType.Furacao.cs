@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Cópia do tipo, com outro nome e parâmetros próprios, no mesmo documento.</summary>
         public virtual ElementType Duplicate(string name)
         {
-            if (!Document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            Document._ExigirTransacao();
             var copia = (ElementType)MemberwiseClone();
             typeof(Element).GetField("_parametros", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(copia, new List<Parameter>());
             foreach (var p in ParametrosLista)

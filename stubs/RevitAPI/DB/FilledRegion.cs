@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB
 
         public static FilledRegion Create(Document doc, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
         {
-            if (!doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            doc._ExigirTransacao();
             if (!(doc.GetElement(typeId) is FilledRegionType)) throw new Autodesk.Revit.Exceptions.ArgumentException("Tipo de região inválido.");
             return doc.Adicionar(new FilledRegion { TipoId = typeId, OwnerViewId = viewId, _contornos = boundaries.ToList(), Category = Category.GetCategory(doc, BuiltInCategory.OST_DetailComponents) });
         }

@@ -5,7 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public static ImageInstance Create(Document document, View view, ElementId typeId, ImagePlacementOptions options)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            document._ExigirTransacao();
             return document.Adicionar(new ImageInstance { TipoId = typeId, OwnerViewId = view.Id, Location = new LocationPoint { Point = options.Location } });
         }
     }

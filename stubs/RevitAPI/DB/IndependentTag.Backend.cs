@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
         public static IndependentTag Create(Document doc, ElementId symbolId, ElementId viewId, Reference reference,
             bool addLeader, TagOrientation orientation, XYZ head)
         {
-            if (!doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            doc._ExigirTransacao();
             var t = new IndependentTag { TipoId = symbolId, OwnerViewId = viewId, HasLeader = addLeader, TagOrientation = orientation, TagHeadPosition = head };
             if (reference != null) t._refs.Add(reference);
             doc.Adicionar(t);

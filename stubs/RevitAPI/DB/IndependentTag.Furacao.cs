@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
 
         public static IndependentTag Create(Document document, ElementId ownerDBViewId, Reference referenceToTag, bool addLeader, TagMode tagMode, TagOrientation tagOrientation, XYZ pnt)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            document._ExigirTransacao();
             var alvo = document.GetElement(referenceToTag.ElementId) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("Referência sem elemento.");
             return document.Adicionar(new IndependentTag
             {

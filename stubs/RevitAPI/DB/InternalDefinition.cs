@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
         public bool VariesAcrossGroups { get; private set; }
         public void SetAllowVaryBetweenGroups(Document doc, bool permitir)
         {
-            if (!doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            doc._ExigirTransacao();
             VariesAcrossGroups = permitir;
         }
         public ForgeTypeId GetDataType() => SpecTypeId.String.Text;

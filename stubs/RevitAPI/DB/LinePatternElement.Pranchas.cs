@@ -11,7 +11,7 @@ namespace Autodesk.Revit.DB
 
         public static LinePatternElement Create(Document doc, LinePattern padrao)
         {
-            if (!doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            doc._ExigirTransacao();
             return doc.Adicionar(new LinePatternElement { Name = padrao.Name, _padrao = padrao });
         }
     }

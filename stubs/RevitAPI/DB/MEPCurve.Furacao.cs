@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Cria o trecho no documento (dentro de transação), com tipo, sistema, nível e eixo.</summary>
         protected static T Criar<T>(Document doc, ElementId sistemaId, ElementId tipoId, ElementId nivelId, XYZ p0, XYZ p1, BuiltInCategory bic, BuiltInParameter sistemaParam) where T : MEPCurve, new()
         {
-            if (!doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            doc._ExigirTransacao();
             var c = new T { TipoId = tipoId, LevelId = nivelId, Category = Category.GetCategory(doc, bic), Location = new LocationCurve { Curve = Line.CreateBound(p0, p1) } };
             c.DefinirParametro("Sistema", StorageType.ElementId, sistemaParam).Set(sistemaId);
             return doc.Adicionar(c);

@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
         public int Transparency { get; set; }
         public static ElementId Create(Document document, string name)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            document._ExigirTransacao();
             return document.Adicionar(new Material { Name = name }).Id;
         }
     }

@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
 
         public static ParameterFilterElement Create(Document aDocument, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
         {
-            if (!aDocument.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            aDocument._ExigirTransacao();
             if (!IsNameUnique(aDocument, name)) throw new Autodesk.Revit.Exceptions.ArgumentException("Já existe um filtro com este nome.");
             return aDocument.Adicionar(new ParameterFilterElement { Name = name, Categorias = categories.ToList(), Filtro = elementFilter });
         }

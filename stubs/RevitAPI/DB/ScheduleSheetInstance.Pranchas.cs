@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
 
         public static ScheduleSheetInstance Create(Document doc, ElementId sheetId, ElementId scheduleId, XYZ origin)
         {
-            if (!doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            doc._ExigirTransacao();
             if (!(doc.GetElement(scheduleId) is ViewSchedule)) throw new Autodesk.Revit.Exceptions.ArgumentException("Não é uma tabela.");
             return doc.Adicionar(new ScheduleSheetInstance { ScheduleId = scheduleId, OwnerViewId = sheetId, Point = origin, Name = doc.GetElement(scheduleId).Name });
         }

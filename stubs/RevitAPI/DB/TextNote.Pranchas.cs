@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
 
         public static TextNote Create(Document doc, ElementId viewId, XYZ position, string text, TextNoteOptions options)
         {
-            if (!doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            doc._ExigirTransacao();
             var t = new TextNote { OwnerViewId = viewId, Coord = position, TipoId = options.TypeId, HorizontalAlignment = options.HorizontalAlignment, Category = Category.GetCategory(doc, BuiltInCategory.OST_TextNotes) };
             t.Text = text;
             return doc.Adicionar(t);

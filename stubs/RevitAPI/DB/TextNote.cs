@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
         public FormattedText GetFormattedText() => _ft.Copiar();
         public void SetFormattedText(FormattedText ft)
         {
-            if (Document != null && !Document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            Document?._ExigirTransacao();
             _ft = ft.Copiar();
         }
     }

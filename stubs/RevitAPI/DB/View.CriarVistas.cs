@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
 
         public ElementId Duplicate(ViewDuplicateOption duplicateOption)
         {
-            if (!Document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            Document._ExigirTransacao();
             var copia = (View)System.Activator.CreateInstance(GetType(), true);
             copia.ViewType = ViewType; copia.Scale = Scale; copia.GenLevel = GenLevel; copia.TipoId = TipoId; copia.DetailLevel = DetailLevel;
             copia.ViewTemplateId = ViewTemplateId; copia.CropBoxActive = CropBoxActive; copia.CropBoxVisible = CropBoxVisible;
@@ -46,7 +46,7 @@ namespace Autodesk.Revit.DB
     {
         public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            document._ExigirTransacao();
             var nivel = document.GetElement(levelId) as Level ?? throw new Autodesk.Revit.Exceptions.ArgumentException("Nível inexistente.");
             return document.Adicionar(new ViewPlan { Name = nivel.Name, ViewType = ViewType.FloorPlan, GenLevel = nivel, TipoId = viewFamilyTypeId });
         }
@@ -57,7 +57,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A caixa define o corte: BasisX à direita, BasisY para cima, BasisZ para quem olha.</summary>
         public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            document._ExigirTransacao();
             var t = sectionBox.Transform;
             return document.Adicionar(new ViewSection
             {
@@ -69,7 +69,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Chamada retangular (entre os dois cantos) na vista-mãe, apontando a vista dada.</summary>
         public static void CreateReferenceCallout(Document document, ElementId parentViewId, ElementId viewIdToReference, XYZ point1, XYZ point2)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            document._ExigirTransacao();
             var alvo = document.GetElement(viewIdToReference) as View ?? throw new Autodesk.Revit.Exceptions.ArgumentException("Vista referenciada inexistente.");
             document.Adicionar(new ChamadaReferencia
             {

@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
 
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            document._ExigirTransacao();
             return document.Adicionar(new View3D { Name = "{3D}", ViewType = ViewType.ThreeD, TipoId = viewFamilyTypeId });
         }
         public void SetSectionBox(BoundingBoxXYZ boundingBox) { _caixaCorte = boundingBox; _caixaAtiva = true; }

@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Folha nova com o carimbo do tipo dado (InvalidElementId = sem carimbo) e o próximo número livre.</summary>
         public static ViewSheet Create(Document doc, ElementId titleBlockTypeId)
         {
-            if (!doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            doc._ExigirTransacao();
             var usados = doc.Elementos.OfType<ViewSheet>().Select(s => s.SheetNumber).ToList();
             int n = 1; while (usados.Contains("A" + n)) n++;
             var folha = doc.Adicionar(new ViewSheet { Name = "Sem nome", SheetNumber = "A" + n, Scale = 1 });

@@ -21,7 +21,7 @@ namespace Autodesk.Revit.DB
 
         public static Viewport Create(Document doc, ElementId sheetId, ElementId viewId, XYZ point)
         {
-            if (!doc.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
+            doc._ExigirTransacao();
             if (!CanAddViewToSheet(doc, sheetId, viewId)) throw new Autodesk.Revit.Exceptions.ArgumentException("A vista não pode ir para esta folha.");
             var tipo = doc.Elementos.OfType<ElementType>().FirstOrDefault(t => t.Category?.BuiltInCategory == BuiltInCategory.OST_Viewports);
             return doc.Adicionar(new Viewport
