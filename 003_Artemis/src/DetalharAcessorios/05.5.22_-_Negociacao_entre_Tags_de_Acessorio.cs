@@ -3,11 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.Core.Biblioteca;
-using Artemis.Preferencias;
 using WinForms = System.Windows.Forms;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using Artemis.Acesso;
 namespace DetalharAcessorios

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Artemis.Preferencias;
 using Artemis.Acesso;
 using System.Drawing;
 using System.Globalization;

@@ -15,7 +15,6 @@ using System.Runtime.CompilerServices;
 using System.Collections.Concurrent;
 using System.Windows.Interop;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.Preferencias;
 using Artemis.Core;
 using Artemis.Acesso;
 

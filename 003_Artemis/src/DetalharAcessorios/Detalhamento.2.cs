@@ -2,7 +2,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Artemis.Core;
-using Artemis.Preferencias;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -11,9 +11,7 @@ using Artemis.Core;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Artemis.Preferencias;
 using Autodesk.Revit.ApplicationServices;
-using Autodesk.Revit.DB.Architecture;
 
 namespace DetalharAcessorios {
     public partial class Detalhamento : IExternalCommand

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.Preferencias;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 

@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using Artemis.Acesso;
 using Artemis.Core;
-using Artemis.Preferencias;
 using Autodesk.Revit;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.Attributes;

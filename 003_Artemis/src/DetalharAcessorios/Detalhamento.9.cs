@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Artemis.Shared;
-using Artemis.Preferencias;
 using Artemis.BackEnd.Detalhamento;
 
 namespace DetalharAcessorios {

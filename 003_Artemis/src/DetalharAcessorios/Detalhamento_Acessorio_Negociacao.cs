@@ -1,6 +1,5 @@
 using Artemis.BackEnd.Detalhamento;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 
 using System;
 using System.Collections.Generic;

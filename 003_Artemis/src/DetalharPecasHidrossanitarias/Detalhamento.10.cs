@@ -1,10 +1,8 @@
 using Artemis.Acesso;
 using Artemis.BackEnd.Detalhamento;
 using Artemis.Core;
-using Artemis.Preferencias;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.DirectContext3D;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using System;

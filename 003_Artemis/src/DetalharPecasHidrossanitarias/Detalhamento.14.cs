@@ -1,6 +1,4 @@
-using Artemis.Acesso.Usuario;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.Preferencias.Regras.Revit;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;

@@ -1,4 +1,3 @@
-using Artemis.Preferencias;
 using CLeitura = Artemis.BackEnd.Detalhamento.CfgLeitura;
 using ElementIdCompat = Autodesk.Revit.DB.ElementIdCompat;
 using LigacoesDaPeca = Artemis.BackEnd.Detalhamento.LigacoesDaPeca;

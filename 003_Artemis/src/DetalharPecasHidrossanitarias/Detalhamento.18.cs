@@ -1,6 +1,5 @@
 using Artemis.BackEnd.Detalhamento;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.UI;
 using System;

@@ -7,7 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.UI;
-using Artemis.BackEnd.Detalhamento.ProfundidadeDaVista;
+using static Artemis.BackEnd.Detalhamento.ProfundidadeDaVista;
 
 namespace DetalharPecasHidrossanitarias
 {

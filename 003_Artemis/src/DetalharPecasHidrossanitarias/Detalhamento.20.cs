@@ -1,7 +1,6 @@
 #pragma warning disable CS0169, CS8981
 
 using Artemis.BackEnd.Detalhamento;
-using Artemis.Preferencias;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;

@@ -1,6 +1,5 @@
 using Artemis.BackEnd.Detalhamento; // Motor (texto + BatchLog) e resolução de paths por família
 using Artemis.Core;
-using Artemis.Preferencias;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -10,7 +9,6 @@ using Autodesk.Revit.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Msg = Artemis.Preferencias.DisplayStringParser;
 using System.Windows.Forms;
 
 namespace DetalharPecasHidrossanitarias

@@ -1,5 +1,4 @@
 using Artemis.Acesso;
-using Artemis.Preferencias;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Plumbing;

@@ -10,13 +10,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
-using Artemis.Exceptions;
-using Artemis.BackEnd.Exceptions;
-using Artemis.BackEnd.GeradorDeAnotacoes;
 using Artemis.BackEnd.Detalhamento;
-using Artemis.BackEnd.Reportes;
 using Artemis.Acesso;
-using Artemis.Preferencias;
 using Application = Autodesk.Revit.ApplicationServices.Application;
 
 namespace DetalharPecasHidrossanitarias

@@ -8,8 +8,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Artemis.BackEnd.Detalhamento;
 using Artemis.FrontEnd.Shared;
-using gerarNumeracaoVistasPlantas;
-using RevitMepEssentials;
 using MessageBox = System.Windows.MessageBox;
 
 namespace DetalharPecasHidrossanitarias

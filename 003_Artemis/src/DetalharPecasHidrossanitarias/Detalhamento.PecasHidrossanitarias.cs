@@ -6,14 +6,6 @@ using System.Windows.Interop;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Artemis.BackEnd.Utilidades;
-using Artemis.Frontend.Formularios.Detalhamento.Familias;
-using Artemis.Frontend.Preferencias.Componentes;
-using Artemis.Frontend.Preferencias.Componentes.Textos;
-using Artemis.Frontend.Preferencias.Componentes.Titulos;
-using Artemis.Frontend.Preferencias.Componentes.Variaveis;
-using Artemis.Frontend.Preferencias.Configuracoes.Selecionaveis;
-using Artemis.Frontend.Utilitarios;
 using Artemis.BackEnd.Detalhamento;
 
 namespace DetalharPecasHidrossanitarias;

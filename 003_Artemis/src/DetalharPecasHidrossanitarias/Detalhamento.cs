@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Artemis.FrontEnd.Familias.TagPeca;
-using Artemis.FrontEnd.Relatorios.Teclado;
 using Artemis.Acesso;
-using Artemis.Preferencias;
 
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Analysis;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 
@@ -15,8 +12,6 @@ using Artemis.Core;
 
 namespace DetalharPecasHidrossanitarias
 {
-    [Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
-    [Autodesk.Revit.Attributes.Regeneration(Autodesk.Revit.Attributes.RegenerationOption.Automatic)]
     public partial class Detalhamento : IExternalCommand
     {
         /// <summary>

@@ -10,84 +10,8 @@ using System.Collections.Generic;
 
 namespace DetalharPecasHidrossanitarias
 {
-    [Transaction(TransactionMode.Manual)]
-    [Regeneration(RegenerationOption.Manual)]
     public partial class Detalhamento : IExternalCommand
     {
-        private Document _doc = null!;
-        private View _view = null!;
-        private int _escala;
-        private (double uMin, double uMax, double vMin, double vMax)? _viewUvModelo;
-
-        private const double TAG_LARGURA_MM_FALLBACK = 40;
-        private const double TAG_ALTURA_MM_FALLBACK = 18;
-        private double _margem;
-
-        private const int PESO_CONFLITO_TAG = 1000;
-        private const int PESO_CONFLITO_FISICO = 10;
-
-        private const int SILH_MAX_BINS_PECA = 4096;
-
-        private bool[]? _vetaAnnotPeca;
-        private bool _filtroTAlvoTevePeca;
-
-        private int _nivelTetoPosPeca;
-        private double _nivelPercentilPeca;
-        private int _nivelResgatesFinoPeca;
-        private int _nivelResgatesFalhosPeca;
-
-        private long _tetoNotaBarradasPeca;
-        private int _tetoNotaAlarmesPeca;
-        private int _tetoNotaElementosPeca;
-
-        private long _corteTukeyNotaPeca;
-        private long _corteQuartilNotaPeca;
-
-        private bool GRADUADO_PECA;
-
-        private readonly Dictionary<(long rep, long cota), (double larguraMm, double alturaMm)>
-            _tagSizes = new Dictionary<(long, long), (double, double)>();
-
-        private List<ObstaculoRect>? _obstAnnot;
-
-        private double VARREDURA_PASSO_MM_PECA;
-        private double CORTE_PERCENTIL_PECA;
-        private int POS_RAMIFICAM_MAX_PECA;
-
-        private bool OBST_TAG_VETO_PECA;
-        private readonly List<int> _classeAnnotPeca = new List<int>();
-        private readonly TelemetriaVetoAnot _telObstTagPeca
-            = new TelemetriaVetoAnot("[OBST-TAG]");
-        private readonly TelemetriaRamificaDentro _telRamificaPeca
-            = new TelemetriaRamificaDentro("[RAMIFICA-DENTRO]");
-        private readonly MedicaoTagNaVista.TelemetriaMedicao _telMedirPeca
-            = new MedicaoTagNaVista.TelemetriaMedicao("peca");
-
-        private bool PONTA_CONN_FILTRO_PECA;
-        private bool PONTA_CONN_PRIORITARIA_PECA;
-        private readonly List<PossibilidadeTagPeca> _semTPeca
-            = new List<PossibilidadeTagPeca>();
-        private readonly TelemetriaFiltroT _telFiltroTPeca
-            = new TelemetriaFiltroT();
-        private string _tetoFaixasPeca = "";
-
-        private bool REGUA_DIST_PECA;
-        private int REGUA_MIN_TAGS_PECA;
-        private int REGUA_PASSO_PECA;
-        private double REGUA_X_LIM_ABS_PECA;
-        private double REGUA_X_DEGRAU_ABS_PECA;
-        private readonly ReguaDistancia.TelemetriaRegua _telReguaPeca
-            = new ReguaDistancia.TelemetriaRegua("PECA");
-
-        private bool NIVEL_NO_MOTOR_PECA;
-
-        private int TETO_NOTA_DURO_PECA;
-        private int TETO_NOTA_RESGATE_MAX_PECA;
-        private int _nivelAplicadoPeca;
-        private double _nivelGradeMmPeca;
-
-        private readonly List<long> _idsAlarmeNotaPeca = new List<long>();
-
         private int StrideAcrescentarPeca(List<PosicaoCandidataPeca> src, int cota,
                                           List<PosicaoCandidataPeca> saida, string rotulo)
         {
