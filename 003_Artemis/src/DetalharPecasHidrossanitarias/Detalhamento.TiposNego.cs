@@ -176,7 +176,7 @@ namespace DetalharPecasHidrossanitarias
                         PossibilidadeTagPeca p = U[j][k];
                         minNota = Math.Min(minNota, d.NotaComReguaPeca(p));
                         minPenal = Math.Min(minPenal, d.PenalNegoPeca(p));
-                        minFx = Math.Min(minFx, d.FaixaLeaderPeca(p.leaderMm));
+                        minFx = Math.Min(minFx, FaixaLeaderPeca(p.leaderMm));
                         minDist = Math.Min(minDist, p.distMm);
                     }
                     // Sem possibilidade viva na janela: soma zero e não sobe o máximo.
@@ -194,7 +194,7 @@ namespace DetalharPecasHidrossanitarias
                 PossibilidadeTagPeca p = _u[j][novo];
                 long nota = _d.NotaComReguaPeca(p) + _sNota - _minNota[j];
                 long penal = _d.PenalNegoPeca(p) + _sPenal - _minPenal[j];
-                int faixa = _d.FaixaLeaderPeca(p.leaderMm);
+                int faixa = FaixaLeaderPeca(p.leaderMm);
                 long maxFx = Math.Max(faixa, _argMax1 == j ? _max2 : _max1);
                 long somaFx = faixa + _sFx - _minFx[j];
                 double dist = p.distMm + _sDist - _minDist[j];
