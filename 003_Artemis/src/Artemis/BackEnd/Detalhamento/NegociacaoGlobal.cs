@@ -16,14 +16,18 @@ namespace Artemis.BackEnd.Detalhamento
         /// <summary>Vista nova: os nos da vista anterior saem.</summary>
         public static void IniciarVista(UIDocument uidoc)
         {
-            lock (_nos) _nos.Clear();
+            lock (_nos) { _nos.Clear(); _sondas.Clear(); _semPosicao.Clear(); _exportadores = 0; }
             _uidocVista = uidoc;
+            _vistaDaEtapa = null;
+            Autodesk.Revit.DB.View v = uidoc == null ? null : uidoc.ActiveView;
+            _tagsAntes = v == null ? null : TagsDaRodadaJ0(uidoc.Document, v);
         }
 
         public static void FimDaVista()
         {
-            lock (_nos) _nos.Clear();
+            lock (_nos) { _nos.Clear(); _sondas.Clear(); _semPosicao.Clear(); }
             _uidocVista = null;
+            _tagsAntes = null;
         }
 
         public static void Registrar(NoGlobal no)

@@ -16,6 +16,8 @@ namespace Artemis.BackEnd.Detalhamento
         public int IdxFinal;
         public double MargemFt;
         public bool Movel;
+        /// <summary>Leader em L com cotovelo livre (o cotovelo anda com a cabeca); Tubo: tag de tubo.</summary>
+        public bool LeaderLivre, Tubo;
         public double CabecaPlanU, CabecaPlanV;
         public string MotivoImovel;
     }

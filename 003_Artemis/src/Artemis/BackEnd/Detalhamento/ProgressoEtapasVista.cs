@@ -23,6 +23,9 @@ namespace Artemis.BackEnd.Detalhamento
         public static int EtapasConcluidas { get { lock (_lk) return _concluidas.Count; } }
         public static string TextoAtual { get; private set; } = "";
 
+        /// <summary>O cancelamento assinado ja foi pedido.</summary>
+        public static bool Cancelada { get { Func<bool> c = _cancelada; try { return c != null && c(); } catch { return false; } } }
+
         /// <summary>Concluidas mais a parte feita da aberta, sobre as planejadas (0 sem plano).</summary>
         public static double FracaoAtual
         {
@@ -79,7 +82,7 @@ namespace Artemis.BackEnd.Detalhamento
         /// <summary>Avanco dentro da etapa aberta, informado pelo motor.</summary>
         public static void Interna(double fracao, string texto, bool semPrevisao)
         {
-            if (_cancelada != null && _cancelada()) throw new CancelamentoDoLote();
+            CancelamentoRapido.AbortarSeCancelado();
             lock (_lk) _interna = Math.Max(0, Math.Min(1, fracao));
             if (!string.IsNullOrEmpty(texto)) TextoAtual = texto;
             _Enviar(semPrevisao);
