@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class ConnectorSet : List<Connector>
     {
+        public int Size => Count;
     }
 }

@@ -28,13 +28,14 @@ namespace Artemis.BackEnd.Detalhamento
 
         public static void Log(string s) { BatchLog.Log("  [VOO] " + s); }
 
-        /// <summary>Espera a tarefa ate ms (negativo = sem teto), acordando a cada 15 ms; true se ela terminou.</summary>
+        /// <summary>Espera a tarefa ate ms (negativo = sem teto), acordando a cada 15 ms para atender as leituras do voo; true se ela terminou.</summary>
         public static bool EsperarAtendendo(Task t, int ms)
         {
             if (t == null) return true;
             DateTime fim = ms < 0 ? DateTime.MaxValue : DateTime.UtcNow.AddMilliseconds(ms);
             while (!t.IsCompleted)
             {
+                _AtenderLeituras();
                 if (DateTime.UtcNow >= fim) return false;
                 t.Wait(15);
             }
