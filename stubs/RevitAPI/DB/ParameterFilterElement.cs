@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class ParameterFilterElement : Element
+    public partial class ParameterFilterElement : FilterElement
     {
         public ICollection<ElementId> Categorias { get; set; } = new List<ElementId>();
         public ElementFilter Filtro { get; set; }

@@ -1,0 +1,9 @@
+// Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
+namespace Autodesk.Revit.DB
+{
+    public partial class FailureHandlingOptions
+    {
+        public bool ForcedModalHandling { get; private set; } = true;
+        public FailureHandlingOptions SetForcedModalHandling(bool value) { ForcedModalHandling = value; return this; }
+    }
+}
