@@ -112,6 +112,25 @@ namespace DetalharColunas
 
             var opcoes = new List<OpcaoLayout>();
 
+            // Layouts do grupo (Detalhamento.Layouts.cs).
+            List<(double, double)> LayoutSplitPosicional() => _LayoutSplitPosicional(grupo, uEsqBase, uDirBase);
+            List<(double, double)> LayoutCascata(string lado) => _LayoutCascata(grupo, lado, vTopo, uEsqBase, uDirBase);
+            List<(double, double)> LayoutColuna(string lado) => _LayoutColuna(grupo, lado, vTopo, uEsqBase, uDirBase);
+            List<(double, double)> LayoutLinha() => _LayoutLinha(grupo, vTopo + _offset + _meiaV);
+            List<(double, double)> LayoutLinhaAbaixo() => _LayoutLinha(grupo, vBase - _offset - _meiaV);
+            List<(double, double)> LayoutEscalonado(string lado) => _LayoutEscalonado(grupo, lado, vTopo, uEsqBase, uDirBase);
+            List<(double, double)> LayoutSplitPB() => _LayoutSplitPB(grupo);
+            List<(double, double)> LayoutSplitVerticalPB() => _LayoutSplitVerticalPB(grupo);
+            List<(double, double)> LayoutCascataPB(string lado) => _LayoutCascata(grupo, lado, vTopo, uEsqBase, uDirBase);
+            List<(double, double)> LayoutColunaPB(string lado) => _LayoutColunaPB(grupo, lado, vTopo, vBase, uEsqBase, uDirBase);
+            List<(double, double)> LayoutEscalonadoPB(string lado) => _LayoutEscalonado(grupo, lado, vTopo, uEsqBase, uDirBase);
+            (double, double) dentroOffset(double u, double v) => ClampUv(u, v);
+            void AdicionarOpcaoSeLivre(string nome, int prioridade, List<(double, double)> posicoes, bool leaderVertical)
+            {
+                if (_LayoutLivre(grupo, posicoes))
+                    opcoes.Add(new OpcaoLayout { nome = nome, prioridade = prioridade, posicoes = posicoes, leaderVertical = leaderVertical });
+            }
+
             if (!_ehPlanta)
             {
                 #region Familia 06: layouts posicionais
