@@ -14,6 +14,10 @@ internal static partial class Motor
         // Sweep in degrees, taken modulo 360 with a zero result read as a full circle, so an arc
         // whose end equals its start counts as 360 and not as 0.
         double qAng(int i) { var d = Np.PyMod(A.A1[i] - A.A0[i], 360); return d == 0 ? 360 : d; }
+        // Centre of arc i, and the whole degrees its sweep covers (0..359).
+        double qfx(int i) => A.X[i];
+        double qfy(int i) => A.Y[i];
+        HashSet<int> qfz(int i) { var z = new HashSet<int>(); int a = (int)Math.Ceiling(A.A0[i]); for (int g = a; g <= A.A0[i] + qAng(i); g++) z.Add((int)Np.PyMod(g, 360)); return z; }
         var paird = new List<int>();
         for (int i = 0; i < A.N; i++)
             if (A.R[i] >= GAP_MIN && Np.Rad(qAng(i)) * A.R[i] >= 0.3) paird.Add(i);

@@ -211,6 +211,7 @@ public static void JuntaArcos(Geo G, double tol = 0.1, double cm = 0.01)
     int nA = m.NA; if (nA < 2) return;
     var used = new bool[nA]; var T = new KdScipy(m.AX, m.AY);
     var ox = new List<double>(); var oy = new List<double>(); var orr = new List<double>(); var o0 = new List<double>(); var o1 = new List<double>(); var ol = new List<double>();
+    void Emite(int i, double a0, double a1) { ox.Add(m.AX[i]); oy.Add(m.AY[i]); orr.Add(m.AR[i]); o0.Add(a0); o1.Add(a1); ol.Add(m.ALay[i]); }
     for (int i = 0; i < nA; i++)
     { if (used[i]) continue; double r_ = m.AR[i];
       var cand = T.Bola(m.AX[i], m.AY[i], cm * r_).Where(j => Math.Abs(m.AR[j] - r_) <= cm * r_).ToList();

@@ -18,10 +18,10 @@ namespace Artemis.BackEnd.Detalhamento.Cotas.Paredes;
             var ilhas = new List<Ilha>();
             if (lin.N < 20) return ilhas;
 
-            Pares pr = FindPairs(lin, Ang: 0.035);
+            Pares pr = FindPairs(lin, 0.03, DMAX, OVMIN, angBinDeg: Np.Deg(0.035));
             if (pr.N == 0) return ilhas;
 
-            Features f = PairFeatures(lin, pr, usa_eixo: true);
+            Feat f = PairFeatures(lin, pr, true);
             bool[] seed = SeedMask(f);
 
             bool[] m1 = new bool[pr.N];
@@ -37,7 +37,7 @@ namespace Artemis.BackEnd.Detalhamento.Cotas.Paredes;
                 if (m1[k]) { dSel.Add(f.D[k]); ovSel.Add(f.Ov[k]); }
             // The histogram is weighted by overlap length, so long parallel runs count more than
             // many short ones.
-            int[] h = Np.Histogram(dSel.ToArray(), ovSel.ToArray(), edges); int nb = h.Length;
+            double[] h = Np.Histogram(dSel.ToArray(), ovSel.ToArray(), edges); int nb = h.Length;
             // Hp takes 1-based indices and returns 0 outside the range, so the local-maximum test
             // at the first and last bins needs no extra guards.
             double Hp(int i) => i >= 1 && i <= nb ? h[i - 1] : 0;
