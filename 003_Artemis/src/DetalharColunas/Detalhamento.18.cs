@@ -140,6 +140,21 @@ namespace DetalharColunas
                 return BuscaCotasPlanta(posDraft, vTopo, vBase, uEsqBase, uDirBase, scoreRapido, passoH);
             }
 
+            // Aceita o padrao que vence o melhor (EhMelhor); o melhor anterior, se for outra formacao,
+            // passa a segunda opcao.
+            bool EAceitavel(int score, double dist, List<(double u, double v)> pos)
+            {
+                string hash = string.Join(";", pos.Select(p => p.u.ToString("F4") + "," + p.v.ToString("F4")));
+                if (melhorPos == null || EhMelhor(score, dist, melhorScore, melhorDist))
+                {
+                    if (melhorPos != null && hash != melhorHash) { segScore = melhorScore; segDist = melhorDist; segPos = melhorPos; }
+                    melhorScore = score; melhorDist = dist; melhorPos = pos; melhorHash = hash;
+                    return true;
+                }
+                if (hash != melhorHash && (segPos == null || EhMelhor(score, dist, segScore, segDist))) { segScore = score; segDist = dist; segPos = pos; }
+                return false;
+            }
+
             // Small groups are searched exhaustively: 2^n patterns, so n = 5 gives 32 evaluations.
             if (n <= MOTOR_CORTE_PEQUENO)
             {

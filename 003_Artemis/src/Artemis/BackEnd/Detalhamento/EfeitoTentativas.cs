@@ -272,8 +272,11 @@ namespace Artemis.BackEnd.Detalhamento
                     {
                         ColocacaoTentativa c = it.Colocar(r);
                         if (c == null || c.Hospedeiro == null || c.Simbolo == null || c.Cabeca == null) continue;
-                        criadas.Add(IndependentTag.Create(doc, c.Simbolo, vista.Id, new Reference(c.Hospedeiro),
-                            c.ComLeader && !c.LeaderNoCreate, c.Orientacao, c.Cabeca).Id);
+                        var refH = new Reference(c.Hospedeiro);
+                        var tag = IndependentTag.Create(doc, c.Simbolo, vista.Id, refH, c.ComLeader && !c.LeaderNoCreate, c.Orientacao, c.Cabeca);
+                        criadas.Add(tag.Id);
+                        if (tag.HasLeader && c.FimLeader != null) { tag.LeaderEndCondition = LeaderEndCondition.Free; tag.SetLeaderEnd(refH, c.FimLeader); }
+                        if (tag.HasLeader && c.Cotovelo != null) tag.SetLeaderElbow(refH, c.Cotovelo);
                     }
                     catch { }
                 }

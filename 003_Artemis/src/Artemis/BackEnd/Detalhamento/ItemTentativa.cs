@@ -27,5 +27,9 @@ namespace Artemis.BackEnd.Detalhamento
         public TagOrientation Orientacao = TagOrientation.Horizontal;
         /// <summary>O leader existe mas nao e criado pela previa (so a cabeca e mostrada).</summary>
         public bool LeaderNoCreate;
+        /// <summary>Cotovelo do leader (null: o Revit escolhe).</summary>
+        public XYZ Cotovelo;
+        /// <summary>Fim livre do leader (null: preso ao hospedeiro).</summary>
+        public XYZ FimLeader;
     }
 }
