@@ -239,7 +239,7 @@ namespace DetalharColunas
                         // The tag's own group is ignored because its members are also moving to
                         // new targets. Their old positions must not block the new layout.
                         var ignA = new HashSet<long>(grupoIds) { item.ElId };
-                        if (ContarConflitos(au, av, ignA, transferivel: true) > 0) { alvoOk = false; break; }
+                        if (ContarConflitos(au, av, ignA, ignorarFisico: true) > 0) { alvoOk = false; break; }
                         if (ForaDaVista(au, av)) { alvoOk = false; break; }
                         if (ConflitaComAlgumaTag(au, av, tagsPos, grupoIds)) { alvoOk = false; break; }
 

@@ -336,7 +336,7 @@ namespace DetalharColunas
                     notasB.Sort();
                     double q1NotaB = PrimeiroQuartil(notasB);
                     double tetoNotaB = System.Math.Ceiling(q1NotaB);
-                    var pasNotaB = possiveis.FindAll(p => !(System.Math.Ceiling(p.nota) > tetoNotaB));
+                    var pasNotaB = possiveis.FindAll(p => !(System.Math.Ceiling((double)p.nota) > tetoNotaB));
                     // This records the score cut for the funnel log.
                     var corteB = new CorteQuartil { rotulo = "NOTA", distintos = notasB, q1 = q1NotaB, antes = possiveis.Count, depois = pasNotaB.Count, fmt = "F0", unid = "" };
 

@@ -262,7 +262,7 @@ namespace DetalharColunas
             public double distGrupoMm;
             public double compTotalMm;
             public int prioridade;
-            public List<(double, double)> posicoes;
+            public List<(double u, double v)> posicoes;
             public bool leaderVertical;
             public List<bool> lvPorTag;
         }
@@ -407,13 +407,13 @@ namespace DetalharColunas
             }
         }
 
-        private sealed class PosicaoCandidata
+        private sealed partial class PosicaoCandidata
         {
             public double u;
             public double v;
             public string rot;
             public bool extremo;
-            public int nota;
+            public double nota;
             public double distMm;
         }
 

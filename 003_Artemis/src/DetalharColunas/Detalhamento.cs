@@ -191,11 +191,11 @@ namespace DetalharColunas
         private const bool ET05_OBS_ANOTACOES = true;
         private bool AUDITAR_OBSTACULOS;
 
-        private (double, double, double, double)? _viewUv;
+        private (double minU, double minV, double maxU, double maxV)? _viewUv;
         private Dictionary<long, View> _mapaViewerParaView;
         private (double, double)? _cacheDimsCalloutHead;
         private bool _cacheDimsCalloutHeadComputado;
-        private (double, double, double, double)? _cropModeloUv;
+        private (double minU, double minV, double maxU, double maxV)? _cropModeloUv;
         private bool _cropModeloUvCalc;
 
         private const double ZONA_PASSO_MM = 10d;

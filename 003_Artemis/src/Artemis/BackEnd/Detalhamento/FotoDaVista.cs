@@ -35,9 +35,9 @@ namespace Artemis.BackEnd.Detalhamento
         }
 
         /// <summary>Os elementos da categoria visiveis na vista.</summary>
-        public static IList<Element> DaCategoria(Document doc, View view, BuiltInCategory bic)
+        public static List<Element> DaCategoria(Document doc, View view, BuiltInCategory bic)
         {
-            return Memo(doc, view, "cat|" + (int)bic, () => new FilteredElementCollector(doc, view.Id).OfCategory(bic).WhereElementIsNotElementType().ToElements());
+            return Memo(doc, view, "cat|" + (int)bic, () => new FilteredElementCollector(doc, view.Id).OfCategory(bic).WhereElementIsNotElementType().ToElements().ToList());
         }
 
         /// <summary>Os elementos da classe visiveis na vista.</summary>
