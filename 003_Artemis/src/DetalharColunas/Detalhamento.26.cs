@@ -274,7 +274,7 @@ namespace DetalharColunas
         private static string ParametroDoNo(ListaMateriaisCore.CondicoesAvancadas.No no)
         {
             if (no == null) return null;
-            if (no.Campo == ListaMateriaisCore.CondicoesAvancadas.CampoRegra.Parametro
+            if (no.Campo == ListaMateriaisCore.CondicoesAvancadas.CampoRegra.ParametroCustom
                 && !string.IsNullOrWhiteSpace(no.NomeParametroCustom)
                 && !Artemis.FrontEnd.Shared.RegrasEnumeracao.EhPseudoFamiliaNoLocal(no.NomeParametroCustom))
                 return no.NomeParametroCustom.Trim();
