@@ -67,5 +67,49 @@ namespace Artemis.FrontEnd.Familias.Actions
             catch (Exception ex) { mensagens?.Add("derivado nao publicado: " + ex.Message); }
             finally { try { File.Delete(derivado.Temporario); } catch { } }
         }
+
+        /// <summary>O que a última Semear fez (ou por que não fez).</summary>
+        public static string UltimoRelatorioSemear { get; private set; }
+
+        /// <summary>
+        /// Semeia %APPDATA%\Artemis\Modelos com os cofres do usuário (modelos_de_vista_&lt;ano&gt;.rvt):
+        /// cada um vira "Modelos de Vista - ARTEMIS &lt;ano&gt;.rvt" quando ali falta ou é mais velho.
+        /// </summary>
+        public static void Semear(Document doc)
+        {
+            var feitos = new List<string>();
+            try
+            {
+                string cofre = Path.GetDirectoryName(PersistirSidecarTemplates.CaminhoLegado);
+                string modelos = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Artemis", "Modelos");
+                if (!Directory.Exists(cofre)) { UltimoRelatorioSemear = "sem cofre"; return; }
+                foreach (string p in Directory.GetFiles(cofre, "modelos_de_vista_*.rvt"))
+                {
+                    string ano = Path.GetFileNameWithoutExtension(p).Substring("modelos_de_vista_".Length);
+                    if (!Regex.IsMatch(ano, @"^20\d\d$") || !FonteValida(p)) continue;
+                    string destino = Path.Combine(modelos, "Modelos de Vista - ARTEMIS " + ano + ".rvt");
+                    if (File.Exists(destino) && File.GetLastWriteTimeUtc(destino) >= File.GetLastWriteTimeUtc(p)) continue;
+                    Directory.CreateDirectory(modelos);
+                    File.Copy(p, destino, true);
+                    feitos.Add(ano);
+                }
+                UltimoRelatorioSemear = feitos.Count == 0 ? null : "semeado(s) " + string.Join(", ", feitos);
+            }
+            catch (Exception ex) { UltimoRelatorioSemear = "semear FALHOU: " + ex.Message; }
+        }
+
+        /// <summary>Um .rvt que existe e não está vazio.</summary>
+        public static bool FonteValida(string arquivo)
+        {
+            try { return !string.IsNullOrEmpty(arquivo) && File.Exists(arquivo) && new FileInfo(arquivo).Length > 0; }
+            catch { return false; }
+        }
+
+        /// <summary>Abre neste Revit: sem ano gravado, ou ano não maior que o do host (0 = sem teto).</summary>
+        public static bool FonteValidaParaHost(string arquivo, int anoHost)
+        {
+            int? ano = VersaoArquivoRevit.LerVersaoArquivo(arquivo);
+            return anoHost <= 0 || !ano.HasValue || ano.Value <= anoHost;
+        }
     }
 }

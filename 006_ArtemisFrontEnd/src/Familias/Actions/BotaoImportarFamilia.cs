@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using Binding = System.Windows.Data.Binding;
 using System.Windows.Input;
 using Autodesk.Revit.DB;
 using Artemis.FrontEnd.Familias.TagTubo;

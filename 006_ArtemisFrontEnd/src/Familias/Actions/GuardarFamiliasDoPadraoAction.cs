@@ -96,7 +96,7 @@ namespace Artemis.FrontEnd.Familias.Actions
                 // year already exists; it does not stop the others from being saved.
                 foreach (string fora in r.Plano.ForaDoProjeto)
                 {
-                    if (PreparoFamiliasRegra.AcharRfaDoUsuario(r.Pasta, PreparoFamiliasRegra.NomeDeArquivo(fora) + ".rfa", r.Ano, ref numeroAchado, ref detalheAchado) != null)
+                    if (PreparoFamiliasRegra.AcharRfaDoUsuario(r.Pasta, PreparoFamiliasRegra.NomeDeArquivo(fora) + ".rfa", r.Ano, out numeroAchado, out detalheAchado) != null)
                     {
                         r.MantidasForaDoProjeto.Add(fora);
                     }

@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 using Microsoft.Win32;
 using Artemis.FrontEnd.Familias.TagPeca;
 using Artemis.FrontEnd.Preferencias;
-using Artemis.FrontEnd.Preferencias.Controls;
+using System.Collections.Generic;
 using Artemis.FrontEnd.Shared;
 using Color = System.Windows.Media.Color;
 using Grid = System.Windows.Controls.Grid;

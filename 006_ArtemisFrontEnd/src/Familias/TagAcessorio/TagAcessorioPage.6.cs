@@ -7,7 +7,6 @@ using Control = System.Windows.Controls.Control;
 using TextBox = System.Windows.Controls.TextBox;
 using ComboBox = System.Windows.Controls.ComboBox;
 using UserControl = System.Windows.Controls.UserControl;
-using Arsoft.Acesso;
 using Artemis.FrontEnd.Shared;
 using Artemis.FrontEnd.Familias.Siglas;
 using Artemis.FrontEnd.Familias.TagPeca;

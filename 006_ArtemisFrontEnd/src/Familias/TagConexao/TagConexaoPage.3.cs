@@ -9,10 +9,8 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Xml;
 using Autodesk.Revit.DB;
-using Artemis.FrontEnd.Familias.ParteFamilia;
 using Artemis.FrontEnd.Familias.Actions;
 using Artemis.FrontEnd.Shared;
-using DiagAba = Artemis.Infra.Versao.DiagnosticoAba;
 
 namespace Artemis.FrontEnd.Familias.TagConexao
 {

@@ -16,7 +16,6 @@ using Artemis.FrontEnd.Shared;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using MessageBox = Artemis.FrontEnd.Shared.ArtemisMessageBox;
 using Clipboard = System.Windows.Clipboard;
 using Orientation = System.Windows.Controls.Orientation;
 using Grid = System.Windows.Controls.Grid;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Windows;
 using Autodesk.Revit.DB;
-using Artemis.FrontEnd.Familias.Models;
 using Artemis.FrontEnd.Preferencias;
 using Artemis.FrontEnd.Shared;
 using ListaMateriaisCore.CondicoesAvancadas;

@@ -1,4 +1,3 @@
-using Artemis.FrontEnd.Familias.Shared;
 
 namespace Artemis.FrontEnd.Familias.TagEquipEle;
 

@@ -1,7 +1,6 @@
 using Artemis.Acesso;
 using Artemis.FrontEnd.Familias.Actions;
 using Artemis.FrontEnd.Familias.TagPeca;
-using Artemis.FrontEnd.Macros;
 using Artemis.FrontEnd.Shared;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;

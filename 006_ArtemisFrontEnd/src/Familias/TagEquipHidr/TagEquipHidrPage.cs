@@ -1,9 +1,6 @@
 using Artemis.FrontEnd.Familias.Actions;
-using Artemis.FrontEnd.Familias.TagEquip;
 using Artemis.FrontEnd.Familias.TagPeca;
-using Artemis.FrontEnd.Familias.TagPeca.UI;
 using Artemis.FrontEnd.Familias.Siglas;
-using Artemis.FrontEnd.Familias.Utilidades;
 using Artemis.FrontEnd.Shared;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Selection;

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using Artemis.FrontEnd.Familias.Actions;
 using Artemis.FrontEnd.Familias.TagPeca;
 using Artemis.FrontEnd.Shared;
-using Artemis.Motor.Navios.Batimento;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Color = System.Windows.Media.Color;

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using StorageType = Autodesk.Revit.DB.StorageType;
-using Artemis.FrontEnd.Familias.FamilyState;
 using Artemis.FrontEnd.Familias.TagPeca;
 using Artemis.FrontEnd.Shared;
 

@@ -7,10 +7,8 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml;
 using Autodesk.Revit.DB;
-using ARTEMIS;
 using Artemis.FrontEnd.Familias.Actions;
 using Artemis.FrontEnd.Familias.TagPeca;
-using Artemis.FrontEnd.UI;
 using Artemis.FrontEnd.Shared;
 
 namespace Artemis.FrontEnd.Familias.TagEquipMec

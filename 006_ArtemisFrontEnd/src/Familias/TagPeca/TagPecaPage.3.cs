@@ -17,7 +17,7 @@ namespace Artemis.FrontEnd.Familias.TagPeca
 {
     // Condição: conjunto de REGRAS (param + operador + valor + E/OU).
 
-    public partial class TagPecaPage : Artemis.FrontEnd.Preferencias.ITagPage,
+    public partial class TagPecaPage : Artemis.FrontEnd.Familias.ITagPage,
                                IPaginaReaproveitavel,
                                Artemis.FrontEnd.Preferencias.IParteRestauravel
     {
