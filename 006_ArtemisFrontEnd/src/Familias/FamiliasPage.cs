@@ -27,6 +27,10 @@ namespace Artemis.FrontEnd.Familias
         // Abas na ordem da barra.
         private static readonly List<Aba> ABAS = new List<Aba>
         {
+            new Aba { Id = "TagTubo", Rotulo = "Tubos", Criar = (d, w) => new TagTubo.TagTuboPage(d, w) },
+            new Aba { Id = "TagConexao", Rotulo = "Conexões", Criar = (d, w) => new TagConexao.TagConexaoPage(d, w) },
+            new Aba { Id = "TagColuna", Rotulo = "Colunas", Criar = (d, w) => new TagColuna.TagColunaPage(d, w) },
+            new Aba { Id = "FamiliasGerais", Rotulo = "Famílias gerais", Criar = (d, w) => new FamiliasGerais.FamiliasGeraisPage(d, w) },
         };
 
         // Páginas já criadas, por aba, e o documento delas: outro documento não as reaproveita.
@@ -146,9 +150,11 @@ namespace Artemis.FrontEnd.Familias
             EsquecerPaginas(null);
         }
 
+        /// <summary>As sessões da Tag de Tubos como estão na tela; null se a aba não foi aberta.</summary>
         public List<SessaoTagTubo> SessoesTagTuboNaTela()
         {
-            return null;
+            ITagPage p;
+            return _paginas.TryGetValue("TagTubo", out p) && p is TagTubo.TagTuboPage t ? t.SessoesNaTela() : null;
         }
 
         /// <summary>Depois do "Restaurar tudo": as páginas releem o cfg e a aba atual é refeita.</summary>

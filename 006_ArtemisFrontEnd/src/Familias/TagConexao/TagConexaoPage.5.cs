@@ -189,7 +189,7 @@ namespace Artemis.FrontEnd.Familias.TagConexao
 
             // Reset + popula o tipo das disciplinas a partir da família escolhida (via helper)
             foreach (var kv in _cmbDisc)
-                _RepopularTipo(kv.Key, resetarOverride: true);
+                _RepopularTipo(kv.Key, autoFill: true);
 
             _RenderRegras();
         }

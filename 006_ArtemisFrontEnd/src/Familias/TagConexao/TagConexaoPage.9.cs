@@ -37,7 +37,7 @@ public partial class TagConexaoPage : ITagPage, IPaginaReaproveitavel, IParteRes
     /// Scanned in order, so the first match should win: "quente" and "aq" come before the broad
     /// "agua" and "af" of Agua Fria, and Generica sits just above it.
     /// </summary>
-    private static readonly (string, string[])[] _classificadorItem =
+    private static readonly (string Disc, string[] Keys)[] _classificadorItem =
     {
         ("Agua Quente", new[] { "quente", "recirc", "aq" }),
         ("Gordura", new[] { "gordura" }),
@@ -75,7 +75,7 @@ public partial class TagConexaoPage : ITagPage, IPaginaReaproveitavel, IParteRes
     /// The " af " key is padded with spaces, so it only matches "af" as a separate word, not inside
     /// a longer word.
     /// </summary>
-    private static readonly (string, string[])[] _sugestaoNomenclatura =
+    private static readonly (string Prefixo, string[] Keys)[] _sugestaoNomenclatura =
     {
         ("AQ", new[] { "quente", "recirc" }),
         ("AF", new[] { "fria", "agua fria", " af " }),

@@ -5,6 +5,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Artemis.FrontEnd.Familias.Actions;
 using Artemis.FrontEnd.Shared;
+using Path = System.Windows.Shapes.Path;
 
 namespace Artemis.FrontEnd.Familias.TagTubo
 {

@@ -67,7 +67,7 @@ namespace Artemis.FrontEnd.Familias.TagTubo
             IDisposable veu = null;
             try
             {
-                veu = CriarVistas.OverlayCarregando.AbrirComOpcoes(ed, new CriarVistas.OpcoesVeu
+                veu = global::CriarVistas.OverlayCarregando.AbrirComOpcoes(ed, new global::CriarVistas.OpcoesVeu
                 {
                     ToleraAvisoConversao = true,
                     NaoAtivar            = true,
