@@ -29,7 +29,10 @@ namespace Artemis.FrontEnd.Familias
         {
             new Aba { Id = "TagTubo", Rotulo = "Tubos", Criar = (d, w) => new TagTubo.TagTuboPage(d, w) },
             new Aba { Id = "TagConexao", Rotulo = "Conexões", Criar = (d, w) => new TagConexao.TagConexaoPage(d, w) },
+            new Aba { Id = "TagPeca", Rotulo = "Peças", Criar = (d, w) => new TagPeca.TagPecaPage(d, w) },
+            new Aba { Id = "TagAcessorio", Rotulo = "Acessórios", Criar = (d, w) => new TagAcessorio.TagAcessorioPage(d, w) },
             new Aba { Id = "TagColuna", Rotulo = "Colunas", Criar = (d, w) => new TagColuna.TagColunaPage(d, w) },
+            new Aba { Id = "TagEquipHidr", Rotulo = "Equip. hidráulicos", Criar = (d, w) => new TagEquipHidr.TagEquipHidrPage(d, w) },
             new Aba { Id = "FamiliasGerais", Rotulo = "Famílias gerais", Criar = (d, w) => new FamiliasGerais.FamiliasGeraisPage(d, w) },
         };
 

@@ -18,6 +18,14 @@ public partial class TagPecaPage
     /// all work is done on a copy.
     /// </summary>
     private CondicaoPeca? _AbrirDialogCondicao(CondicaoPeca? existente)
+        => AbrirDialogCondicao(_doc, _window, _familias, (BuiltInCategory)(-2005010), _ObterValoresParametro, _ImportarFamiliaDaCondicao, existente);
+
+    /// <summary>
+    /// O mesmo diálogo para as outras páginas de tag: as famílias de tag oferecidas são as da
+    /// categoria dada, e os valores de parâmetro e a importação de família vêm da página.
+    /// </summary>
+    internal static CondicaoPeca? AbrirDialogCondicao(Document doc, Window dono, List<Artemis.FrontEnd.Shared.FamiliaInfo> familias, BuiltInCategory categoriaTag,
+        Func<string, List<string>> valoresParametro, Func<Window, string> importarFamilia, CondicaoPeca? existente)
     {
         // Deep copy of the condition and of every rule, so edits made and then cancelled leave the
         // existing condition and its rule list untouched. A null existing value starts an empty
@@ -40,7 +48,7 @@ public partial class TagPecaPage
 
         // Only families whose first symbol qualifies for the category passed here are offered as
         // tags. Families without a first symbol are dropped before any element lookup.
-        var tagNames = _familias
+        var tagNames = familias
             .Where(f => f.PrimeiroSimboloId != null)
             .Where(f =>
             {
@@ -49,8 +57,8 @@ public partial class TagPecaPage
                 try
                 {
                     return TagMulticategoriaRevit.ServeNaAba(
-                        _doc.GetElement(f.PrimeiroSimboloId) as FamilySymbol,
-                        (BuiltInCategory)(-2005010));
+                        doc.GetElement(f.PrimeiroSimboloId) as FamilySymbol,
+                        categoriaTag);
                 }
                 catch { return false; }
             })
@@ -632,7 +640,7 @@ public partial class TagPecaPage
         // The picker is wrapped with an import control that receives the document and a callback
         // for importing a family from this dialog.
         right.Children.Add(
-            BotaoImportarFamilia.ComboComImportar(cmbTag, _doc, () => _ImportarFamiliaDaCondicao(win)));
+            BotaoImportarFamilia.ComboComImportar(cmbTag, doc, () => importarFamilia(win)));
 
         // Label for the tag type picker.
         right.Children.Add(new TextBlock
@@ -669,7 +677,7 @@ public partial class TagPecaPage
                 try
                 {
                     // Matches the family by exact name; the first match wins if names repeat.
-                    var fam = new FilteredElementCollector(_doc)
+                    var fam = new FilteredElementCollector(doc)
                         .OfClass(typeof(Family))
                         .Cast<Family>()
                         .FirstOrDefault(f => f.Name == famNome);
@@ -680,7 +688,7 @@ public partial class TagPecaPage
                         foreach (var symId in fam.GetFamilySymbolIds())
                         {
                             // Ids that do not resolve to a FamilySymbol are skipped.
-                            if (_doc.GetElement(symId) is FamilySymbol sym)
+                            if (doc.GetElement(symId) is FamilySymbol sym)
                                 cmbTagTipo.Items.Add(sym.Name);
                         }
                     }
@@ -978,7 +986,7 @@ public partial class TagPecaPage
         try
         {
             // Only instances are sampled, not types, and only the first 30.
-            var candidatos = new FilteredElementCollector(_doc)
+            var candidatos = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_PlumbingFixtures)
                 .WhereElementIsNotElementType()
                 .Take(30).ToList();
@@ -1393,7 +1401,7 @@ public partial class TagPecaPage
                     // The dropdown is reloaded from the parameter's values each time.
                     cmbV.Items.Clear();
                     // Fill with the parameter's values.
-                    foreach (var valor in _ObterValoresParametro(pn)) cmbV.Items.Add(valor);
+                    foreach (var valor in valoresParametro(pn)) cmbV.Items.Add(valor);
                     // Restaura o valor anterior no dropdown
                     if (!string.IsNullOrEmpty(antigo))
                         for (int i = 0; i < cmbV.Items.Count; i++)
@@ -1595,7 +1603,7 @@ public partial class TagPecaPage
 
         // Sets the managed owner first, so the native owner below applies only when no managed
         // owner exists.
-        Artemis.FrontEnd.Shared.DonoRevit.Garantir(win, _window);
+        Artemis.FrontEnd.Shared.DonoRevit.Garantir(win, dono);
         // Dono nativo: só vale no 1º show — depois do handle, Owner só pode ser mudado via
         // interop, senão o setter managed lança InvalidOperationException.
         try
