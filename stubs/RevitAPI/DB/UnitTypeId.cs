@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Kilopascals { get; } = new ForgeTypeId("unit:kilopascals");
         public static ForgeTypeId Meters { get; } = new ForgeTypeId("unit:meters");
         public static ForgeTypeId MetersPerSecond { get; } = new ForgeTypeId("unit:metersPerSecond");
+        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("unit:millimeters");
     }
 }

@@ -17,6 +17,7 @@ namespace Autodesk.Revit.DB
             [UnitTypeId.MetersPerSecond] = 1 / PE,
             [UnitTypeId.LitersPerSecond] = 0.001 / (PE * PE * PE),
             [UnitTypeId.Kilopascals] = 1000 * PE,
+            [UnitTypeId.Millimeters] = 0.001 / PE,
         };
 
         private static double _Fator(ForgeTypeId unidade) =>
