@@ -94,12 +94,12 @@ namespace CriarVistas_FrontEnd
                 if (areaPedida)
                 {
                     string nome = css(d.NomePlanta, ea._areaNome, "", "");
-                    AlvoVistaCV alvo = c.dpw(nome, "planta", ea._areaNome, null, null, sg, area.Escala);
+                    AlvoVistaCV alvo = c.dpw(nome, "area", ea._areaNome, null, null, sg, area.Escala);
                     ViewPlan planta = null;
                     c.CriarComNome(nome, alvo, n =>
                     {
                         planta = ViewCreator.CriarPlanta(c.doc, n, area.BB, area.Escala, c.tid[sg + "|prancha"], c.nivel.Id, c.erros, c.viewAtiva, sg, null, c._copiaPlantas, c._cfgCopia.PlantaRegen, "planta");
-                        if (planta != null && c.RegistrarCriada(planta, "planta", ea._areaNome, null, null, sg))
+                        if (planta != null && c.RegistrarCriada(planta, "area", ea._areaNome, null, null, sg))
                         {
                             c.vistasPorDisc[sg].Add(planta); c.vistasArea.Add(planta);
                             c.AplicarTitulo(planta, "titulo", sg, ea._areaNome);
@@ -125,11 +125,11 @@ namespace CriarVistas_FrontEnd
                 if (mae != null)
                 {
                     string nome = css(d.NomeDepend, ea._areaNome, sub.Nome, "");
-                    AlvoVistaCV alvo = c.dpw(nome, "depend", ea._areaNome, sub.Nome, null, sg, sub.Escala);
+                    AlvoVistaCV alvo = c.dpw(nome, "sub", ea._areaNome, sub.Nome, null, sg, sub.Escala);
                     c.CriarComNome(nome, alvo, n =>
                     {
                         ViewPlan dep = ViewCreator.CriarDependente(c.doc, mae, n, sub.BB, sub.Escala, c.erros, c.viewAtiva, sg, ea.area.BB);
-                        if (dep != null && c.RegistrarCriada(dep, "depend", ea._areaNome, sub.Nome, null, sg))
+                        if (dep != null && c.RegistrarCriada(dep, "sub", ea._areaNome, sub.Nome, null, sg))
                         {
                             ea.depsPorDisc[sg].Add(dep);
                             if (!ea.depsPorEscPorDisc[sg].ContainsKey(sub.Escala)) ea.depsPorEscPorDisc[sg][sub.Escala] = new List<ViewPlan>();
