@@ -136,7 +136,7 @@ public static class AjusteAoVivoCV
         // the new view.
         lock (_trava) _fila.Clear();
         _acaoFinal = null;
-        painel.Definir(doc, vista, null, Concluir, somenteAmpliada: true, cancelar: Cancelar, aplicarAjuste: Enfileirar);
+        painel.Definir(doc, vista, null, Concluir, aoVivo: true, aoCancelar: Cancelar, despachar: Enfileirar);
         PainelAjusteAmpliado.SoltarDoPai(painel.Raiz);
         _paleta = new PaletaAjusteAoVivo(painel.Raiz, Concluir);
         _paleta.Show();

@@ -276,7 +276,7 @@ public sealed class AjusteVistaOverlay
             pes = 0;
             _arrastando = true;
             raiz.CaptureMouse();
-            _txtArraste.Text = a.Rotulo + "  " + AjusteVista.Metros(0, informativo: true);
+            _txtArraste.Text = a.Rotulo + "  " + AjusteVista.Metros(0, comSinal: true);
             _rotuloArraste.Visibility = Visibility.Visible;
             _PosicionarRotulo(left0 + T / 2, top0);
         };
@@ -297,7 +297,7 @@ public sealed class AjusteVistaOverlay
             double t = dx * a.DirX + dy * a.DirY;      // desloca ao longo do eixo da alça
             Canvas.SetLeft(raiz, left0 + t * a.DirX);
             Canvas.SetTop(raiz, top0 + t * a.DirY);
-            _txtArraste.Text = a.Rotulo + "  " + AjusteVista.Metros(pes, informativo: true)
+            _txtArraste.Text = a.Rotulo + "  " + AjusteVista.Metros(pes, comSinal: true)
                                + (a.Rotulo == "Linha" ? (pes >= 0 ? "  (para dentro)" : "  (para fora)") : "");
             _PosicionarRotulo(Canvas.GetLeft(raiz) + T / 2, Canvas.GetTop(raiz));
         };
@@ -349,7 +349,7 @@ public sealed class AjusteVistaOverlay
         // Reading the name can throw on a view that is no longer valid; the log then shows "?"
         // rather than aborting the adjustment.
         try { vistaNome = _vista.Name; } catch { }
-        DiagVistas.Log($"[ajuste] {a.Rotulo} {AjusteVista.Metros(pes, informativo: true)} em \"{vistaNome}\"");
+        DiagVistas.Log($"[ajuste] {a.Rotulo} {AjusteVista.Metros(pes, comSinal: true)} em \"{vistaNome}\"");
 
         // A assinatura da vista é registrada ANTES e DEPOIS do ajuste.
         bool aplicado = false;

@@ -264,6 +264,11 @@ namespace CriarVistas
                 case "S": return -XYZ.BasisY;
                 case "L": return XYZ.BasisX;
                 case "O": return -XYZ.BasisX;
+                // Canto (da janela de cantos): o olho fica no canto e olha para o oposto.
+                case "SW": return new XYZ(1, 1, 0).Normalize();
+                case "SE": return new XYZ(-1, 1, 0).Normalize();
+                case "NW": return new XYZ(1, -1, 0).Normalize();
+                case "NE": return new XYZ(-1, -1, 0).Normalize();
                 default: return XYZ.BasisY;
             }
         }

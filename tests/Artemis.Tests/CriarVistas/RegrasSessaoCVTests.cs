@@ -51,5 +51,37 @@ namespace Artemis.Tests.CriarVistas
             Assert.Null(DesfazerPadraoNomeCV.DesfazerCampo("Antigo", "Novo", "Mudado à mão"));
             Assert.Null(DesfazerPadraoNomeCV.DesfazerCampo("Antigo", "Novo", "Antigo"));
         }
+            [Fact]
+        public void Escala_da_vista_contra_o_item_marcado_da_Criacao_e_o_Nao_manter()
+        {
+            var det = new DetalheItem { Nome = "Corte 01", Escala = 25 };
+            var sub = new SubArea { Nome = "BWC", Escala = 50, Detalhes = new List<DetalheItem> { det } };
+            var area = new AreaPrincipal { Nome = "Bloco A", Escala = 100, LevelId = 7, Subs = new List<SubArea> { sub } };
+            var areas = new List<AreaPrincipal> { area };
+            var foto = RegraCheckVista.FotoEscalas(areas);
+            var checksDet = new Dictionary<string, Dictionary<string, bool>>();
+            HierarquiaVista h = HierarquiaVista.DoMarcador("corte", "Térreo", "Bloco A", "BWC", "Corte 01", "HID");
+
+            DivergenciaEscala d = RegraCheckVista.CompararEscala(h, areas, 7, null, null, checksDet, 20);
+            Assert.Same(det, d.Alvo);
+            Assert.True(d.Diverge);
+            Assert.Equal(25, d.Pretendida);
+            // Aviso antigo (o item não mudou desde a entrada) fica de fora; mudou, aparece.
+            Assert.Empty(RegraCheckVista.SoMudadas(new List<DivergenciaEscala> { d }, foto));
+            det.Escala = 30;
+            Assert.Single(RegraCheckVista.SoMudadas(new List<DivergenciaEscala> { RegraCheckVista.CompararEscala(h, areas, 7, null, null, checksDet, 20) }, foto));
+            // "Não, manter": o item volta à escala da vista.
+            Assert.Equal(1, RegraCheckVista.ManterEscalas(new List<DivergenciaEscala> { d }));
+            Assert.Equal(20, det.Escala);
+
+            // Desmarcado na Criação: sem divergência e riscada na Revisão; marcar de novo escreve o check.
+            checksDet["HID"] = new Dictionary<string, bool> { [RegraCheckVista.ChaveDet(area, sub, det)] = false };
+            Assert.Null(RegraCheckVista.CompararEscala(h, areas, 7, null, null, checksDet, 20));
+            var hier = new Dictionary<long, HierarquiaVista> { [5] = h };
+            Assert.Equal(new List<long> { 5 }, RegraCheckVista.IdsDesmarcados(new long[] { 5 }, hier, "Térreo", 7, areas, null, null, checksDet));
+            Assert.False(RegraCheckVista.MarcarVistaNoNivel(5, true, hier, "Cobertura", 8, areas, null, null, checksDet, true));
+            Assert.True(RegraCheckVista.MarcarVistaNoNivel(5, true, hier, "Térreo", 7, areas, null, null, checksDet, true));
+            Assert.Empty(RegraCheckVista.IdsDesmarcados(new long[] { 5 }, hier, "Térreo", 7, areas, null, null, checksDet));
+        }
     }
 }

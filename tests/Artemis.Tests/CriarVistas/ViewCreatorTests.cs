@@ -43,6 +43,7 @@ namespace Artemis.Tests.CriarVistas
                 var cont = ViewCreator.ContarPorLado(doc, null, bb);
                 ViewSection corte = ViewCreator.CriarCorte(doc, nomeCorte, bb, 25, ElementId.InvalidElementId, "S", erros, "HID");
                 var (v3, ocultar) = ViewCreator.Criar3D(doc, "Bloco A - 3D", bb, 50, ElementId.InvalidElementId, cont, erros, null, "HID", null, true);
+                XYZ frente = ViewCreator.Criar3D(doc, "Bloco A - 3D SW", bb, 50, ElementId.InvalidElementId, cont, erros, "SW", "HID", null, true).Vista.GetOrientation().ForwardDirection;
                 t.Commit();
 
                 Assert.Equal("Bloco A - Hidráulico", planta.Name);
@@ -62,6 +63,8 @@ namespace Artemis.Tests.CriarVistas
                 Assert.True(v3.IsSectionBoxActive);
                 Assert.True(v3.GetOrientation().ForwardDirection.Y > 0);   // sem direção, olha para o lado com mais elementos
                 Assert.Empty(ocultar);
+                // Do canto sudoeste, o olho olha para nordeste.
+                Assert.True(frente.X > 0 && frente.Y > 0);
             }
         }
 

@@ -15,7 +15,7 @@ namespace Artemis.FrontEnd.Produtividade
         {
             // Loading overlays are closed first so the modal is not hidden behind them; failures
             // here and in the dialog are swallowed, so Show never throws.
-            try { CriarVistas.OverlayCarregando.FecharTodos(); } catch { }
+            try { global::CriarVistas.OverlayCarregando.FecharTodos(); } catch { }
             try
             {
                 string detalhe;

@@ -7,6 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Autodesk.Revit.UI;
 using Artemis.FrontEnd.Shared;
+using CriarVistas;
 
 namespace Artemis.FrontEnd.CriarVistas.Configuracao
 {

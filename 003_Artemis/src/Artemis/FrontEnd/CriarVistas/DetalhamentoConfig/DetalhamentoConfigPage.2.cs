@@ -109,7 +109,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                                 var esc = global::CriarVistas.DivergenciaPreferencias.EscalaDoTexto(d.NasPreferencias);
                                 if (plano.PorVista.TryGetValue(d.Id, out var pm))
                                 {
-                                    if (pm.Modo == global::CriarVistas.ModoEscalaMaeCV.Corrigir)
+                                    if (pm.Modo == global::CriarVistas.ModoEscalaMaeCV.NaMae)
                                     {
                                         // uma vez por mae: a segunda vista cai no que ja foi feito
                                         if (!cacheEscalaMae.TryGetValue(pm.IdMae, out erroItem))
@@ -391,7 +391,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                         var planoMae = viewsPlano != null && escala > 0 ? global::CriarVistas.IdentidadeVistaCV.PlanejarMaeDaEscala(viewsPlano, idMae, escala) : null;
                         pm = global::CriarVistas.CorrecaoEscalaCV.PlanejarNaMae(idMae, dependentes, marcadas, ehMae, emPrancha.Contains(idMae), planoMae);
 
-                        if (pm.Modo == global::CriarVistas.ModoEscalaMaeCV.Corrigir)
+                        if (pm.Modo == global::CriarVistas.ModoEscalaMaeCV.NaMae)
                         {
                             // An empty key is used when the parent has no marker, leaving the
                             // reservation to the name alone.
@@ -433,7 +433,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                 {
                     global::CriarVistas.DiagVistas.Log(rotulo + ": mae " + idMae + " \"" + nomeMae + "\" (" + nMarcadas + " de " + totalDependentes + " dependente(s) no lote"
                         + (nIrmas > 0 ? " + " + nIrmas + " irma(s) do cartao junto" : "") + ") -> " + pm.Modo
-                        + (pm.Modo == global::CriarVistas.ModoEscalaMaeCV.Corrigir
+                        + (pm.Modo == global::CriarVistas.ModoEscalaMaeCV.NaMae
                             ? " 1:" + pm.Escala + (pm.NovoNome != null ? " como \"" + pm.NovoNome + "\"" : "") + " (nada recriado)"
                             : " - " + pm.Motivo));
                 }
