@@ -2643,6 +2643,15 @@ namespace DetalharEqHidr
         private int _d216Gravadas = -1;
         private string _d216Commit = "InserirTags nao rodou";
 
+        // Caixa orientada do tubo na vista (ObbDeTubo), como obstaculo fisico.
+        private ObstaculoRect? ExtrairObbTubo(Element el)
+        {
+            var obb = Artemis.BackEnd.Detalhamento.ObbDeTubo.Extrair(el, _view);
+            if (obb == null) return null;
+            var (cU, cV, hLen, hWid, ang) = obb.Value;
+            return ObstaculoRect.FromOBB(cU, cV, hLen, hWid, ang, ElementIdCompat.ValorId(el.Id));
+        }
+
         /// <summary>Retângulo (alinhado ou orientado) no plano U/V da vista.</summary>
         private struct ObstaculoRect
         {

@@ -1403,6 +1403,15 @@ namespace DetalharEqMec
         //  MAPEAR OBSTÁCULOS (A.13 Sub 6)
         // ══════════════════════════════════════════════════════════
 
+        // Caixa orientada do tubo na vista (ObbDeTubo), como obstaculo fisico.
+        private ObstaculoRect? ExtrairObbTubo(Element el)
+        {
+            var obb = Artemis.BackEnd.Detalhamento.ObbDeTubo.Extrair(el, _view);
+            if (obb == null) return null;
+            var (cU, cV, hLen, hWid, ang) = obb.Value;
+            return ObstaculoRect.FromOBB(cU, cV, hLen, hWid, ang, ElementIdCompat.ValorId(el.Id));
+        }
+
         struct ObstaculoRect
         {
             public double cU, cV, hU, hV;   // center + half-extents
