@@ -27,8 +27,7 @@ namespace DetalharPecasHidrossanitarias
             if (EtapasEmVoo.Ligado)
             {
                 var vistaPend = VistaDoLote.Resolver(uidoc);
-                var pend = vistaPend == null ? null : EtapasEmVoo.Retirar(ElementIdCompat.ValorId(vistaPend.Id), "peca");
-                if (pend != null) return pend();
+                if (vistaPend != null && EtapasEmVoo.Retirar(ElementIdCompat.ValorId(vistaPend.Id), "peca") is Func<Result> pend) return pend();
             }
 
             try { Artemis.FrontEnd.Shared.ArtemisConfig.Recarregar(); } catch { }

@@ -78,6 +78,17 @@ namespace DetalharPecasHidrossanitarias
             try { Artemis.BackEnd.Detalhamento.BatchLog.Log(msg); } catch { }
         }
 
+        // Caixa orientada do tubo na vista, como obstáculo; null quando o tubo não tem eixo reto.
+        private ObstaculoRect? ExtrairObbTubo(Element el)
+        {
+            var obb = Artemis.BackEnd.Detalhamento.ObbDeTubo.Extrair(el, _view);
+            return obb.HasValue ? ObstaculoRect.FromOBB(obb.Value.cU, obb.Value.cV, obb.Value.hLen, obb.Value.hWid, obb.Value.ang, ElementIdCompat.ValorId(el.Id)) : (ObstaculoRect?)null;
+        }
+
+        // Chave de um par (tag, possibilidade) x (tag, possibilidade) da negociação, 16 bits por campo.
+        private static long PackPar(int ti, int vi, int tj, int vj)
+            => ((long)(ti & 0xFFFF) << 48) | ((long)(vi & 0xFFFF) << 32) | ((long)(tj & 0xFFFF) << 16) | (long)(vj & 0xFFFF);
+
         private List<(double uC, double vC)> TentarCascata(
             List<AlvoEntry> grupo, string lado,
             double uEsq, double uDir, double vTopo)
