@@ -1128,9 +1128,9 @@ namespace Artemis.FrontEnd
             // The list is cleared at the start so a failed close-save reports only the pages
             // written in this attempt, never pages from an earlier save.
             _paginasGravadas.Clear();
-            CriarVistas.OverlayCarregando overlay = null;
+            global::CriarVistas.OverlayCarregando overlay = null;
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            try { overlay = CriarVistas.OverlayCarregando.Abrir(_window); }
+            try { overlay = global::CriarVistas.OverlayCarregando.Abrir(_window); }
             catch { overlay = null; }
             long msAbrir = sw.ElapsedMilliseconds;
             bool ok = false;
