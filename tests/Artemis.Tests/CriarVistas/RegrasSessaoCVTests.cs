@@ -83,5 +83,26 @@ namespace Artemis.Tests.CriarVistas
             Assert.True(RegraCheckVista.MarcarVistaNoNivel(5, true, hier, "Térreo", 7, areas, null, null, checksDet, true));
             Assert.Empty(RegraCheckVista.IdsDesmarcados(new long[] { 5 }, hier, "Térreo", 7, areas, null, null, checksDet));
         }
+            [Fact]
+        public void Mae_da_escala_reusa_a_marcada_da_mesma_identidade_ou_cria_com_o_sufixo_da_escala()
+        {
+            VistaExistenteCV Mae(long id, string nome, int escala) => new VistaExistenteCV
+            { Id = id, Nome = nome, Papel = IdentidadeVistaCV.PAPEL_MAE, NivelUniqueId = "n1", Area = "Bloco A", Disciplina = "HID",
+              TemMarca = true, Escala = escala, Extra = IdentidadeVistaCV.ExtraComEscala("", escala) };
+            var existentes = new List<VistaExistenteCV> { Mae(1, "Bloco A", 50), Mae(2, "Bloco A (outra)", 100) };
+
+            // A escala gravada no Extra vale antes da do nome e da vista; imposta pelo modelo, não vale.
+            Assert.Equal(100, IdentidadeVistaCV.EscalaDaIdentidade(existentes[1].Extra, "Bloco A" + IdentidadeVistaCV.SUFIXO_ESCALA + "20", 50));
+            Assert.Equal(20, IdentidadeVistaCV.EscalaDaIdentidade("", "Bloco A" + IdentidadeVistaCV.SUFIXO_ESCALA + "20", 50));
+            Assert.Equal(0, IdentidadeVistaCV.EscalaDaIdentidade("", "Bloco A", 50, true));
+
+            PlanoMaeEscalaCV p = IdentidadeVistaCV.PlanejarMaeDaEscala(existentes, 1, 100);
+            Assert.Equal(ComoCasouCV.PeloMarcador, p.Como);
+            Assert.Equal(2, p.UsarId);
+            p = IdentidadeVistaCV.PlanejarMaeDaEscala(existentes, 1, 25);
+            Assert.Equal(ComoCasouCV.NaoExiste, p.Como);
+            Assert.Equal("Bloco A" + IdentidadeVistaCV.SUFIXO_ESCALA + "25", p.CriarComNome);
+            Assert.Equal(1, IdentidadeVistaCV.PlanejarMaeDaEscala(existentes, 1, 50).UsarId);
+        }
     }
 }

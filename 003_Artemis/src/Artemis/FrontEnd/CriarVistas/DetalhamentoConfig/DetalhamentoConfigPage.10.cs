@@ -532,13 +532,13 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                     "Eliminar vistas",
                     $"Tem certeza que deseja eliminar {ids.Count} vista(s)?\n\nEsta ação não pode ser desfeita.",
                     "Eliminar", "Cancelar", destrutivo: true,
-                    owner: System.Windows.Window.GetWindow(_lstVistas)))
+                    dono: System.Windows.Window.GetWindow(_lstVistas)))
                 return;
 
             try
             {
-                // The confirmation above is the destructive prompt, so destrutivo is false here.
-                _ApagarVistasNoModelo(views, "RaltaTix — Eliminar Vistas", destrutivo: false);
+                // The confirmation above is the destructive prompt; eliminating leaves the parent plans.
+                _ApagarVistasNoModelo(views, "RaltaTix — Eliminar Vistas", limparMaes: false);
                 // Runs only after a successful delete; on failure only the error dialog appears.
                 _RevalidarDivergencia();
             }

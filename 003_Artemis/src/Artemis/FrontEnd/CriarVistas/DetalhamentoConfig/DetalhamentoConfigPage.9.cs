@@ -206,10 +206,9 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
 
             // Regua na area ampliada, em modo ao vivo.
             _painelAjuste.Definir(_doc, _vistaPreview, () => _RedesenharAoVivo(),
-                onConcluir: () => _SairAjusteAoVivo(false),   // concluir = confirma as mudancas
+                aoConcluir: () => _SairAjusteAoVivo(false),   // concluir = confirma as mudancas
                 aoVivo: true,
-                onFechar: () => _SairAjusteAoVivo(true),      // ✕ = cancela e reverte o ajuste inteiro
-                regiaoZoom: null);
+                aoCancelar: () => _SairAjusteAoVivo(true));   // ✕ = cancela e reverte o ajuste inteiro
             // Tenta a tela cheia do orquestrador; sem ela, a regua entra na grade da area ampliada.
             bool telaCheia = false;
             // The callback returns true only when the orchestrator took over the panel. An
