@@ -1,6 +1,5 @@
 using CriarPranchasEngine;
 using Artemis.Core;
-using Artemis.FrontEnd.PreferenciaFE;
 using Artemis.FrontEnd.Shared;
 using CriarVistas;
 using Autodesk.Revit.DB;

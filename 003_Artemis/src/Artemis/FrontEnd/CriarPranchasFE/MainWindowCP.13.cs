@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Artemis.FrontEnd.Shared;
-using Artemis.FrontEnd.Shared.Ponte;
 using CriarPranchasEngine;
 
 namespace Artemis.FrontEnd.CriarPranchasFE

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Artemis.FrontEnd.CriarPranchasFE;
-using Artemis.Core.Lingua;
 using CriarPranchasEngine;
 using Artemis.FrontEnd.Shared;
 

@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Artemis.Acesso;
 using Artemis.FrontEnd.Shared;
-using Artemis.Preferencias;
 using Artemis.Core;
 using DrawingColor = System.Drawing.Color;
 using MedidaWpf = System.Windows.Size;

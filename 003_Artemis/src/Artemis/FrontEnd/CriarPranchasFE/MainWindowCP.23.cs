@@ -20,11 +20,7 @@ using System.Windows.Threading;
 using Artemis.FrontEnd.Shared;
 using CriarPranchasEngine;
 using CriarVistas;
-using CriarVistasFE;
-using CVCore;
 using Microsoft.Win32;
-using ModalChrome = Artemis.FrontEnd.Shared.ArtemisModalChrome;
-using MessageBox = Artemis.FrontEnd.Shared.ArtemisMessageDialog;
 using CheckBox = System.Windows.Controls.CheckBox;
 using ComboBox = System.Windows.Controls.ComboBox;
 

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Artemis.Core;
-using Artemis.Preferencias;
 using Artemis.FrontEnd.Shared;
 using CriarPranchasEngine;
 

@@ -6,7 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Artemis.Preferencias;
 using Artemis.FrontEnd.Shared;
 using CriarPranchasEngine;
 

@@ -1,11 +1,6 @@
 using Artemis.Acesso;
-using Artemis.Aplicacao;
-using Artemis.AplicacaoCP;
 using Artemis.Core;
-using Artemis.Core.Formas;
-using Artemis.FrontEnd.CriarPranchasFE.Shell;
 using Artemis.FrontEnd.Shared;
-using Artemis.Preferencias;
 using System;
 using System.Collections.Generic;
 using System.Linq;

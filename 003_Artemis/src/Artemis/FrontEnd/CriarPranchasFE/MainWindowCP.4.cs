@@ -11,9 +11,7 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 
 using CriarPranchasEngine;
-using Artemis.Preferencias;
 using Artemis.FrontEnd.Shared;
-using Artemis.FrontEnd.AlternadorTemaFE;
 
 namespace Artemis.FrontEnd.CriarPranchasFE
 {

@@ -15,13 +15,8 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 
 using CriarPranchasEngine;
-using CriarPranchasEngine.Preview;
-using CriarPranchasEngine.Templates;
-using CriarPranchasEngine.Tokens;
 
-using Artemis.Core.Helpers;
 using Artemis.FrontEnd.Shared;
-using Artemis.Preferencias;
 
 namespace Artemis.FrontEnd.CriarPranchasFE;
 public partial class MainWindowCP {

@@ -7,14 +7,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Text.Json;
-using Artemis.FrontEnd.Shared.ViewModels;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Interop;
 using Artemis.FrontEnd.Shared;
 using Autodesk.Revit.DB;
-using Artemis.Acesso.Revit;
-using Artemis.Preferencias;
 using CriarPranchasEngine;
 using Grid = System.Windows.Controls.Grid;
 

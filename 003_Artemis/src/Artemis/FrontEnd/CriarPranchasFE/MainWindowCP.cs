@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Artemis.Acesso;
 using Artemis.Core;
-using Artemis.Preferencias.Cor;
 using Autodesk.Revit.DB;
 using CriarPranchasEngine;
 using Artemis.FrontEnd.Shared;
