@@ -5,6 +5,6 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public partial class Application
     {
-
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentClosedEventArgs> DocumentClosed;
     }
 }

@@ -16,6 +16,14 @@ namespace Autodesk.Revit.DB
             return Elementos.FirstOrDefault(e => t.IsInstanceOfType(e))?.Id ?? ElementId.InvalidElementId;
         }
 
+        /// <summary>A versao que o arquivo tem: nula enquanto o documento nunca foi salvo.</summary>
+        public static DocumentVersion GetDocumentVersion(Document doc)
+            => string.IsNullOrEmpty(doc?.PathName) ? null : new DocumentVersion(doc._guidDoArquivo ??= System.Guid.NewGuid(), 1);
+        private System.Guid? _guidDoArquivo;
+
+        /// <summary>O caminho do central: so num modelo compartilhado.</summary>
+        public ModelPath GetWorksharingCentralModelPath() => IsWorkshared ? new ModelPath { Texto = PathName ?? "" } : null;
+
     }
 
     public partial class SaveAsOptions

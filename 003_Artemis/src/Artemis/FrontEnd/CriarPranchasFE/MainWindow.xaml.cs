@@ -138,7 +138,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             string guardado = ArmazemDePrevias.Obter(_plano?.Id, chave, out vence);
             // Unlike the per-sheet paths, a disk hit here never checks expiry or queues a renewal.
             if (guardado != null) { _carimbosCaminho[tipoId] = guardado; _previasDoDisco++; return; }
-            _Enfileirar(new PedidoPrevia { Chave = chave, CarimboId = tipoId });
+            _Enfileirar(new PedidoPrevia { Chave = chave, CarimboId = tipoId }, false);
         }
         private bool _AceitaRecorte(VistaNaFolha v, PlaceableItem it)
         {
@@ -380,7 +380,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                 avisos.Add("Ampliar só mostra o limite até gravar e reexportar");
             if (_CorteSoNaAnotacao(it, _alcaL, _alcaR, _alcaT, _alcaB))
                 avisos.Add("Parte do corte fica na anotação fora do recorte: o Revit mantém essa anotação");
-            if (mudou) _DepoisDeEditar(visualizar: false, recorte: true);
+            if (mudou) _DepoisDeEditar();
             else _RenderFolha();
             // All warnings are joined into a single footer message, so none of them hides another.
             if (avisos.Count > 0) { _avisoTela = string.Join(". ", avisos); _AtualizarRodapeTelaNova(); }

@@ -22,7 +22,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             _imgEscAtiva = false;
             _alcaAtiva = false;
             _imgEscEl = null;
-            if (mudou) _DepoisDeEditar(semLaudo: false, resetarTempo: true);
+            if (mudou) _DepoisDeEditar();
             else _RenderFolha();
         }
 
@@ -475,7 +475,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                         if (esc2.TextosJuntos && !esc2.TextoMinimo && _AbaixoDoMinimo(c, esc2.Fator))
                         {
                             _edicao!.DefinirTextos(id, false);
-                            _DepoisDeEditar(semLaudo: false, resetarTempo: true);
+                            _DepoisDeEditar();
                             _avisoTela = $"O texto ficaria abaixo de {1.0.ToString("0.#", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"))} mm: " +
                                 "os textos mantêm o tamanho. Veja as opções na faixa do detalhe";
                             _AtualizarRodapeTelaNova();
@@ -483,7 +483,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                         else if (mantida && esc2.TextoMinimo && !_AbaixoDoMinimo(c, esc2.Fator))
                         {
                             _edicao!.DefinirTextos(id, esc2.TextosJuntos);
-                            _DepoisDeEditar(semLaudo: false, resetarTempo: true);
+                            _DepoisDeEditar();
                         }
                     }
                 }

@@ -45,7 +45,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE {
                     return;
                 }
                 _divAtiva = true; _divAndou = false; _divDaDireita = daDireita;
-                _divEl = div; _divPega = _PosMouse(e, (Visual)_paginaDasColunas);
+                _divEl = div; _divPega = _PosMouse(e, _paginaDasColunas);
                 // The drag works from the actual width at the press, so the new width is that
                 // width plus the pointer movement.
                 _divW0 = daDireita ? _ColDir().ActualWidth : _ColEsq().ActualWidth;
@@ -53,7 +53,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE {
             };
             div.MouseMove += (s, e) => {
                 if (_divAtiva && div.IsMouseCaptured)
-                    _MoverDivisa(_PosMouse(e, (Visual)_paginaDasColunas));
+                    _MoverDivisa(_PosMouse(e, _paginaDasColunas));
             };
             div.MouseLeftButtonUp += (s, e) => {
                 if (!_divAtiva) return;

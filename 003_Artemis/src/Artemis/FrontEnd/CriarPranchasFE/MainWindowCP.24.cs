@@ -72,7 +72,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             // remaining sheet, or null when none is left.
             if (_chaveSel != null && (_edicao.Prancha(_chaveSel) == null || _edicao.Prancha(_chaveSel).Apagada))
                 _chaveSel = _PrimeiraPrancha()?.Chave;
-            _DepoisDeEditar(apagado: true);
+            _DepoisDeEditar();
         }
 
         void _RefreshPendencias()
@@ -231,7 +231,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             _chaveSel = p.Chave;
             // The new sheet becomes the only selection, so any earlier multi-selection is dropped.
             _selecaoPranchas?.Clear();
-            _DepoisDeEditar(apagado: true);
+            _DepoisDeEditar();
             return null;
         }
 
@@ -264,7 +264,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             // back after the refresh.
             string aviso = _avisoTela;
             _chaveSel = ultima?.Chave ?? _chaveSel;
-            _DepoisDeEditar(apagado: true);
+            _DepoisDeEditar();
             _avisoTela = aviso;   // sobrevive ao refresh e ao rodapé da tela nova
             _AtualizarRodapeTelaNova();
             return criadas;
@@ -320,13 +320,13 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                 // The view is centred on the sheet: with the default 841 x 594 sheet it goes at
                 // (420.5, 297).
                 _AplicarPadraoNaVista(_edicao.ColocarVista(novaPr.Chave, _IdDe(escolhida), escolhida.Name, cw / 2, ch / 2,
-                    escolhida.Papel.LarguraMm, escolhida.Papel.AlturaMm), escolhida);
+                    escolhida.Papel.LarguraMm, escolhida.Papel.AlturaMm, _EhTabela(escolhida)), escolhida);
                 _chaveSel = keep;
                 ultima = novaPr; criadas++;
             }
             if (criadas == 0) { erro = "Nenhum pavimento com planta livre de " + sigla + "."; return 0; }
             _chaveSel = ultima?.Chave ?? _chaveSel;
-            _DepoisDeEditar(apagado: true);
+            _DepoisDeEditar();
             return criadas;
         }
 

@@ -126,7 +126,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                 if (nv != null) _AplicarPadraoNaVista(nv, it);
             }
             finally { _chaveSel = sel0; }
-            _DepoisDeEditar(grava: true, visual: true);
+            _DepoisDeEditar();
 
             // The off-sheet wording is chosen by comparing X with the sheet width: a spot to the
             // right of the sheet means the view landed outside.

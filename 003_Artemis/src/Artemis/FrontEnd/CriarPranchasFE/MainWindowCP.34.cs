@@ -339,10 +339,10 @@ public partial class MainWindowCP {
                 var pa = pais.Where(x => !caminho.Contains(x)).ToList();
                 if (pa.Count > 0) p.Arvore.Children.Add(new TextBlock { Text = "Ligada a", FontSize = 10.5, FontFamily = M_FONTE,
                     Foreground = ArtemisTheme.TextoDicaBrush });
-                foreach (var x in pa) _LinhaDaArvore(p, x, 0, visitados, pai: true, origem: g.FonteDe(x, p.Id));
+                foreach (var x in pa) _LinhaDaArvore(p, x, 0, visitados, fonteDada: g.FonteDe(x, p.Id));
             }
         } else {
-            foreach (var k in kids) _LinhaDaArvore(p, k, 0, visitados, pai: false, origem: null, fonte: p.Item);
+            foreach (var k in kids) _LinhaDaArvore(p, k, 0, visitados, paiNaArvore: p.Item);
         }
         _SecaoGeralDaArvore(p, visitados);
         _AjustarBaloes(p);

@@ -264,7 +264,7 @@ public partial class MainWindowCP
     {
         _camadaAmpliada.Children.Clear();
         CriarPranchasEngine.MarcaNaImagem marca = p.MarcaCalc;
-        if (marca.Tipo == CriarPranchasEngine.TipoDaMarca.Nenhuma) return;
+        if (marca.Tipo == CriarPranchasEngine.TipoMarca.Nenhuma) return;
         double w = _imgAmpliada.ActualWidth, h = _imgAmpliada.ActualHeight;
         FrameworkElement grade = (FrameworkElement)_imgAmpliada.Parent;
         // With Uniform stretch the image is centred in its grid, so the mark layer is shifted by

@@ -351,8 +351,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                         // O refazer esquece a falha anterior.
                         if (p.Repeticao)
                             PreviaDeVista.EsquecerFalhas(p.FolhaImagemId);
-                        path = PreviaDeVista.Obter(
-                            _doc, ElementIdDe.De(p.FolhaImagemId), out motivo, timeoutMs: 2400);
+                        path = PreviaDeVista.Obter(_doc, ElementIdDe.De(p.FolhaImagemId), out motivo);
                     }
                     else if (_rigExportarFolha != null)
                         path = _rigExportarFolha(p.FolhaImagemId);
@@ -392,7 +391,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                         // O pedido refeito tira a vista da casa das falhas.
                         if (p.Repeticao)
                             PreviaDeVista.EsquecerFalhas(_IdDe(p.Item));
-                        path = PreviaDeVista.Obter(_doc, p.Item.Id, out motivo, timeoutMs: 700);
+                        path = PreviaDeVista.Obter(_doc, p.Item.Id, out motivo);
                     }
                     else if (_rigExportarVista != null)
                         path = _rigExportarVista(_IdDe(p.Item));
@@ -449,7 +448,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                 depois();
                 return;
             }
-            _NoContextoRevit(atual, depois, _RotuloDe(p), pesado: true);
+            _NoContextoRevit(atual, depois, _RotuloDe(p));
         }
 
         /// <summary>
@@ -477,7 +476,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                 {
                     // If storing fails, the exported temporary path is used instead.
                     var guardado = ArmazemDePrevias.Guardar(chave, p.Chave, _MarcaNoArmazem(marca), caminho,
-                        out msg, preset: _chavesDePreset.Contains(p.Chave)) ?? caminho;
+                        out msg, guardarAnterior: _chavesDePreset.Contains(p.Chave)) ?? caminho;
                     // The image cache forgets this path so the new file on disk is read again.
                     _EsquecerImagem(guardado);
                     if (ehCarimbo)
@@ -512,7 +511,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                     // The type's title-block drawing is always stored as a preset and without a
                     // version marker, so it never goes stale.
                     var guardado = ArmazemDePrevias.Guardar(chave, p.Chave, null, caminho,
-                        out msg, preset: true);
+                        out msg, guardarAnterior: true);
                     _carimbosCaminho[p.CarimboId] = guardado ?? caminho;
                 }
                 else
@@ -543,7 +542,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                     if (!string.IsNullOrEmpty(chave))
                         ArmazemDePrevias.GuardarTexto(
                             chave, p.Chave, _MarcaNoArmazem(marca), tab.Serializar(), out msg,
-                            preset: _chavesDePreset.Contains(p.Chave));
+                            guardarAnterior: _chavesDePreset.Contains(p.Chave));
                 }
                 else
                     // tabela sem conteúdo na tela: o motivo aparece na área de prévia
@@ -666,12 +665,12 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                         // just counts.
                         var g = string.Equals(jaN, it.PreviaCaminho, StringComparison.OrdinalIgnoreCase)
                             ? jaN : ArmazemDePrevias.Guardar(_plano?.Id, chImg,
-                                _MarcaNoArmazem(it.MarcaVersao), it.PreviaCaminho, out msg, preset: true);
+                                _MarcaNoArmazem(it.MarcaVersao), it.PreviaCaminho, out msg, guardarAnterior: true);
                         if (g != null) feitos++;
                     }
                     else if (_tabelasTela.TryGetValue(viewIdx, out var t)
                              && ArmazemDePrevias.GuardarTexto(_plano?.Id, chTab,
-                                    _MarcaNoArmazem(it.MarcaVersao), t.Serializar(), out msg, preset: true) != null)
+                                    _MarcaNoArmazem(it.MarcaVersao), t.Serializar(), out msg, guardarAnterior: true) != null)
                         feitos++;
                     else if (!_tabelasTela.ContainsKey(viewIdx))
                         _GarantirPrevia(it, false, false);
@@ -686,7 +685,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                         var jaN = ArmazemDePrevias.Obter(_plano?.Id, chImg, out m);
                         var g = string.Equals(jaN, it.PreviaCaminho, StringComparison.OrdinalIgnoreCase)
                             ? jaN : ArmazemDePrevias.Guardar(_plano?.Id, chImg,
-                                _MarcaNoArmazem(it.MarcaVersao), it.PreviaCaminho, out msg, preset: true);
+                                _MarcaNoArmazem(it.MarcaVersao), it.PreviaCaminho, out msg, guardarAnterior: true);
                         if (g != null) feitos++;
                     }
                     else

@@ -310,7 +310,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             {
                 // Only views tied to a level (NivelId >= 0) count; views without a level never
                 // create a discipline.
-                if (it != null && it.NivelId >= 0 && it.Type == PlaceableItemType.View)
+                if (it != null && it.NivelId >= 0 && it.Type == PlaceableType.PlantaBaixa)
                 {
                     if (string.IsNullOrEmpty(it.Sigla)) semSigla = true;
                     else presentes.Add(it.Sigla);
@@ -505,7 +505,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                     // A level without a plan of this discipline still gets a row, but unticked and
                     // flagged to be created without a view.
                     bool temPlanta = (_allItems ?? new List<PlaceableItem>()).Any(it =>
-                        it != null && it.Type == PlaceableItemType.View && it.NivelId == nv.Id
+                        it != null && it.Type == PlaceableType.PlantaBaixa && it.NivelId == nv.Id
                         && string.Equals(it.Sigla ?? "", sig ?? "", StringComparison.OrdinalIgnoreCase));
                     _plano.Linhas.Add(new PlanoLinha
                     {

@@ -32,9 +32,9 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             try
             {
                 var f = (_carimbosMontar ?? new List<(ElementId Id, string Familia, string Tipo)>())
-                    .FirstOrDefault(x => x.Id != null && ElementIdCompat.ValorId(x.Id).ToString() == tb);
+                    .FirstOrDefault(x => x.id != null && ElementIdCompat.ValorId(x.id).ToString() == tb);
                 // A default tuple has a null Id, which means no title block matched.
-                if (f.Id != null) return string.IsNullOrEmpty(f.Familia) ? f.Tipo : f.Familia + " : " + f.Tipo;
+                if (f.id != null) return string.IsNullOrEmpty(f.fam) ? f.tipo : f.fam + " : " + f.tipo;
             }
             catch { }
             return "carimbo " + tb;

@@ -71,7 +71,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
         {
             // The decode counter is saved at the start so the log shows how much of a slow redraw
             // (100 ms or more) went into decoding images.
-            long _t = System.Diagnostics.Stopwatch.GetTimestamp(), _dec0 = _decodeMs;
+            long _t = System.Diagnostics.Stopwatch.GetTimestamp(); double _dec0 = _decodeMs;
             try { _RenderFolhaMiolo(); }
             finally
             {
@@ -154,7 +154,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                     {
                         if (rg.RegionType == "divisor")
                             continue;
-                        var el = MiniaturaDeLayout.DesenharRegiao(_canvasFolha, rg, _geoFolha, preenchido: true, desenharBlocos: true);
+                        var el = MiniaturaDeLayout.DesenharRegiao(_canvasFolha, rg, _geoFolha, true, false);
                         el.IsHitTestVisible = false;
                     }
 
@@ -294,7 +294,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             // The preview is chosen by priority: a detail image beats a per-column table image,
             // which beats the plain preview. Because `tIm` is kept, a table image changes
             // alignment even when the detail image wins.
-            BitmapSource prIm = it != null && _RenderPrevias ? _BitmapSemBranco(it.PreviaCaminho, _DegrauDaFolha(it.PreviaCaminho, rc.Width, v.VistaId, false, saindo: noVidro)) : null;
+            BitmapSource prIm = it != null && _RenderPrevias ? _BitmapSemBranco(it.PreviaCaminho, _DegrauDaFolha(it.PreviaCaminho, rc.Width, v.VistaId, false, noVidro)) : null;
             BitmapSource tIm = v.EhTabela ? _ImagemRealDasColunas(v, rc.Width, noVidro) : null;
             if (tIm != null)
             {

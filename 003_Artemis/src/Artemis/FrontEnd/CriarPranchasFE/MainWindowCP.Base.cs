@@ -164,14 +164,14 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 		Canvas _canvasFamilias;
 		Canvas _canvasFolha;
 		CanvasInteractionMode _canvasMode;
-		IInputElement _canvasMontar;
+		Canvas _canvasMontar;
 		Border _cardDir;
 		Border _cardEsq;
 		Border _cardLayouts;
 		string _carimboEmprestadoDe;
 		Dictionary<long, string> _carimbosCaminho;
 		Dictionary<long, string> _carimbosFolha;
-		List<(ElementId Id, string Familia, string Tipo)> _carimbosMontar;
+		List<(ElementId id, string fam, string tipo)> _carimbosMontar;
 		FrameworkElement _cartaoPropriedades;
 		HashSet<string> _categoriasAbertas;
 		Grid _centroMontar;
@@ -224,7 +224,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 		StackPanel _corpoPreferencias;
 		int _corR;
 		SheetSize _currentSheetSize;
-		long _decodeMs;
+		double _decodeMs;
 		int _decodes;
 		List<Desagrupado> _desagrupados;
 		bool _detAndou;
@@ -258,7 +258,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 		EdicaoPranchas _edicao;
 		bool _editandoLinha;
 		LayoutTemplate _editingTemplate;
-		IInputElement _editorCanvas;
+		Canvas _editorCanvas;
 		bool _editorEditMode;
 		bool _editorPanning;
 		Point _editorPanStart;
@@ -358,7 +358,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 		StackPanel _gerarResumoPanel;
 		Grid _ghost;
 		Rectangle _ghostBorda;
-		int _ghostH;
+		double _ghostH;
 		double _ghostW;
 		GrafoDeVistas _grafoVistas;
 		StackPanel _groupsListPanel;
@@ -486,7 +486,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 		string _organizacaoVistas;
 		OrganizacaoPranchas _orgPranchas;
 		bool _ortoLigado;
-		Point _ortoUltimoPx;
+		Point? _ortoUltimoPx;
 		Canvas _overlayMontar;
 		Canvas _overlayTela;
 		Dictionary<string, PacoteDeLayout> _pacotesLidos;
@@ -577,7 +577,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 		List<LinhaRelatorio> _relatorio;
 		FrameworkElement _relatorioConteudo;
 		bool _renderAdiado;
-		bool _renderPrevias;
+		bool? _renderPrevias;
 		bool _renovarTudoNoFundo;
 		double _resizeStartHPct;
 		Point _resizeStartMouse;
@@ -707,5 +707,16 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 		bool _zoomEmCurso;
 		List<Action> _zoomFila = new List<Action>();
 		Image _zoomImgCarimbo;
+		// os que os ajudantes escritos aqui usam
+		readonly Dictionary<string, ZoomDaFolha> _zoomPorFolha = new Dictionary<string, ZoomDaFolha>();
+		readonly Dictionary<string, double> _colunasAltura = new Dictionary<string, double>();
+		TextBlock _lblZoom;
+		DispatcherTimer _timerRascunho;
+		bool _sincronizandoLayoutTela;
+		int _travadas, _estPedidos, _estAcordou;
+		double _travadasMs;
+		long _estEsperaMs, _estAcordouMs, _estAcordouMaiorMs;
+		ResultadoDoConteudo _resultadoDoConteudo;
+		StackPanel _listaRelatorio;
 	}
 }

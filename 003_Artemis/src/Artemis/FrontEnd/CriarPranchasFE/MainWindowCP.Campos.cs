@@ -124,7 +124,7 @@ public partial class MainWindowCP
             erro.Text = "";
             // Number and name feed the schedule, so this edit publishes it and saves, unlike
             // parameter edits.
-            _DepoisDeEditar(publicarSchedule: true, salvar: true);
+            _DepoisDeEditar();
             _RefreshArvoreElementos(p);
         }
         // Leaving the box and pressing Enter both commit; the equality check turns the second call
@@ -143,7 +143,7 @@ public partial class MainWindowCP
                 return;
             }
             erro.Text = "";
-            _DepoisDeEditar(publicarSchedule: true, salvar: true);
+            _DepoisDeEditar();
             _RefreshArvoreElementos(p);
         }
         nome.LostFocus += (s, e) => IrNome();
@@ -229,7 +229,7 @@ public partial class MainWindowCP
     {
         _edicao!.EditarParametro(p.Chave, e, pr, valor, exibido);
         // Parameter edits do not publish the schedule or save right away.
-        _DepoisDeEditar(publicarSchedule: false, salvar: false);
+        _DepoisDeEditar();
         _RefreshArvoreElementos(p);
     }
 
@@ -261,7 +261,7 @@ public partial class MainWindowCP
             // On refusal the engine's message is shown and the box returns to the stored detail
             // number; null means accepted and clears the message.
             if(er != null) { tsig.Text = v.NumeroDetalhe; return; }
-            _DepoisDeEditar(publicarSchedule: false, salvar: true);
+            _DepoisDeEditar();
         }
         tsig.LostFocus += (s, e) => IrSig();
         tsig.KeyDown += (s, e) => { if(e.Key == Key.Return) { e.Handled = true; IrSig(); } };
@@ -301,7 +301,7 @@ public partial class MainWindowCP
             var t = tipos.FirstOrDefault(x => x.Id == id);
             if(t == null) return;
             _edicao!.TrocarTipoViewport(p.Chave, v.VistaId, t);
-            _DepoisDeEditar(publicarSchedule: false, salvar: true);
+            _DepoisDeEditar();
             _RefreshPainelParametros();
         };
         _camposElemento.Children.Add(_LinhaCampo("Tipo de viewport", cTipo, null));
@@ -397,7 +397,7 @@ public partial class MainWindowCP
                 NumberStyles.Integer, CultureInfo.InvariantCulture, out int mostrar)) return;
             _edicao!.CombinarViewport(p.Chave, v.VistaId, fam,
                 itemFam.Content as string, mostrar);
-            _DepoisDeEditar(publicarSchedule: false, salvar: true);
+            _DepoisDeEditar();
             _RefreshPainelParametros();
         };
         cFam.SelectionChanged += aplicar;

@@ -65,7 +65,7 @@ public partial class MainWindowCP
         }
         // The fill runs in the Revit context and the dialog opens afterwards, so the check sees
         // the completed package.
-        _NoContextoRevit(buscar, mostrar, "completar layout", somenteLeitura: false);
+        _NoContextoRevit(buscar, mostrar, "completar layout");
     }
 
     private void _MostrarSalvarLayout(PranchaTela p, PacoteDeLayout pac,
@@ -334,7 +334,7 @@ public partial class MainWindowCP
                         : (res.Total - res.Copiados) + " de " + res.Total + " itens não foram guardados")
                     : "";
                 _AtualizarRodapeTelaNova();
-            }, "outro", somenteLeitura: false);
+            }, "outro");
     }
 
     private string _NomeDoAlvo(PranchaTela p, Dictionary<string, CaixaDeElo> cx, EloDeFolha e)

@@ -14,7 +14,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 			public string Tipo, Id, Nome, Meio;
 			public int Ponto;
 			public double X, Y, X0, Y0, X1, Y1;
-			public bool Interno;
+			public bool Interno, Recusado;
 		}
 
 		// um pedido da fila de previas; os ids que nao vem no pedido ficam -1
@@ -35,6 +35,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 			public PlaceableItem Item;
 			public long Id, FilhaId = -1;
 			public FrameworkElement Card, Capa, Baixo, Marca;
+			public PreviaAberta Origem;
 			public Panel HostImagem, Arvore;
 			public Canvas Camada;
 			public TextBox CaixaEscala;
