@@ -77,6 +77,11 @@ namespace Artemis.BackEnd.Detalhamento
 
         public void Stop() { if (_parado < 0) _parado = Agora(); }
 
+        public bool IsRunning { get { return _parado < 0; } }
+
+        /// <summary>Retoma depois de Stop: o tempo parado nao conta.</summary>
+        public void Start() { if (_parado >= 0) { _inicio += Agora() - _parado; _parado = -1; } }
+
         /// <summary>Um no da busca: e o que anda o relogio no modo deterministico.</summary>
         public void Passo() { _passos++; }
     }
