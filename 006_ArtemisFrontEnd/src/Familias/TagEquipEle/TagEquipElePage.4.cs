@@ -97,7 +97,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipEle
                     _lblMapeamentoHeader.Text = "Mapeamento de Disciplinas";
                 // With no family the preview render is cancelled so a stale image is not shown for
                 // the previous selection.
-                Artemis.FrontEnd.Shared.PreviaMotor.CancelarNaJanela(_imgPreview, "TagEquipEle: nenhuma familia selecionada");
+                Artemis.FrontEnd.Familias.PreviaMotor.CancelarNaJanela(_imgPreview, "TagEquipEle: nenhuma familia selecionada");
                 return;
             }
 
