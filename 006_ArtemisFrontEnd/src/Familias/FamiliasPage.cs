@@ -33,6 +33,7 @@ namespace Artemis.FrontEnd.Familias
             new Aba { Id = "TagAcessorio", Rotulo = "Acessórios", Criar = (d, w) => new TagAcessorio.TagAcessorioPage(d, w) },
             new Aba { Id = "TagColuna", Rotulo = "Colunas", Criar = (d, w) => new TagColuna.TagColunaPage(d, w) },
             new Aba { Id = "TagEquipHidr", Rotulo = "Equip. hidráulicos", Criar = (d, w) => new TagEquipHidr.TagEquipHidrPage(d, w) },
+            new Aba { Id = "TagEquipMec", Rotulo = "Equip. mecânicos", Criar = (d, w) => new TagEquipMec.TagEquipMecPage(d, w) },
             new Aba { Id = "TagEquipEle", Rotulo = "Equip. elétricos", Criar = (d, w) => new TagEquipEle.TagEquipElePage(d, w) },
             new Aba { Id = "Cotas", Rotulo = "Cotas", Criar = (d, w) => new Cotas.CotasPage(d, w) },
             new Aba { Id = "FamiliasGerais", Rotulo = "Famílias gerais", Criar = (d, w) => new FamiliasGerais.FamiliasGeraisPage(d, w) },

@@ -421,7 +421,7 @@ public partial class TagEquipMecPage : ITagPage
         // Any family document left open by an earlier preview is closed before a new preview is
         // requested, so only one stays open at a time.
         EditarFamiliaAction.FecharFamiliaAberta(ref _familyDocAberto, ref _viewPreviewAberta);
-        PreviaMotor.PedirDoRevit("TagEquipMec", _imgPreview, _doc, simboloId, comProjecao: false, img =>
+        PreviaMotor.PedirDoRevit("TagEquipMec", _imgPreview, _doc, simboloId, false, img =>
         {
             // The callback may run after the image is gone, so it checks again.
             if (_imgPreview == null) return;
