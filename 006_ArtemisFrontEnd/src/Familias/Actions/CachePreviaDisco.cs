@@ -209,7 +209,12 @@ namespace Artemis.FrontEnd.Familias.Actions
             byte[] png;
             try { png = PngDaChave(c, out motivo); }
             catch (Exception ex) { motivo = ex.Message; png = null; }
-            if (png == null) return null;
+            return png == null ? null : Decodificar(png);
+        }
+
+        /// <summary>O PNG como imagem congelada, pronta para qualquer thread.</summary>
+        internal static BitmapImage Decodificar(byte[] png)
+        {
             var img = new BitmapImage();
             img.BeginInit();
             img.CacheOption = BitmapCacheOption.OnLoad;

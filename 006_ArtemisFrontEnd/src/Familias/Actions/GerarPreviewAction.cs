@@ -84,13 +84,7 @@ namespace Artemis.FrontEnd.Familias.Actions
                     byte[] png = File.ReadAllBytes(a);
                     if (r == null && CachePreviaDisco.EhPng(png))
                     {
-                        var img = new BitmapImage();
-                        img.BeginInit();
-                        img.CacheOption = BitmapCacheOption.OnLoad;
-                        img.StreamSource = new MemoryStream(png);
-                        img.EndInit();
-                        img.Freeze();
-                        r = new PreviaProcessada { Imagem = img, Png = png };
+                        r = new PreviaProcessada { Imagem = CachePreviaDisco.Decodificar(png), Png = png };
                     }
                 }
                 catch { }

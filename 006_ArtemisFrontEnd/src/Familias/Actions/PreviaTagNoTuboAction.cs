@@ -198,20 +198,9 @@ namespace Artemis.FrontEnd.Familias.Actions
             {
                 byte[] png = File.ReadAllBytes(a);
                 if (!CachePreviaDisco.EhPng(png)) continue;
-                return _Decodificar(png);
+                return CachePreviaDisco.Decodificar(png);
             }
             return null;
-        }
-
-        private static BitmapSource _Decodificar(byte[] png)
-        {
-            var img = new BitmapImage();
-            img.BeginInit();
-            img.CacheOption = BitmapCacheOption.OnLoad;
-            img.StreamSource = new MemoryStream(png);
-            img.EndInit();
-            img.Freeze();
-            return img;
         }
 
         // As duas camadas num PNG só: a base à esquerda, a tag à direita.
@@ -267,7 +256,7 @@ namespace Artemis.FrontEnd.Familias.Actions
             double px, py;
             if (!double.TryParse(partes[partes.Length - 2], NumberStyles.Float, CultureInfo.InvariantCulture, out px)
                 || !double.TryParse(partes[partes.Length - 1], NumberStyles.Float, CultureInfo.InvariantCulture, out py)) return null;
-            BitmapSource lados = _Decodificar(png);
+            BitmapSource lados = CachePreviaDisco.Decodificar(png);
             int w = lados.PixelWidth / 2;
             if (w < 1) return null;
             var baseImg = new CroppedBitmap(lados, new Int32Rect(0, 0, w, lados.PixelHeight));
@@ -283,7 +272,7 @@ namespace Artemis.FrontEnd.Familias.Actions
             string extra;
             byte[] png = _MaisNovoNoDisco(familia, tipo, versao,
                 _Base(pos, inclinado) + "pronta|" + offsetMm.ToString("0.##", CultureInfo.InvariantCulture), out extra);
-            return png == null || OffsetDoExtraTubo(extra) != offsetMm.ToString("0.##", CultureInfo.InvariantCulture) ? null : _Decodificar(png);
+            return png == null || OffsetDoExtraTubo(extra) != offsetMm.ToString("0.##", CultureInfo.InvariantCulture) ? null : CachePreviaDisco.Decodificar(png);
         }
     }
 }
