@@ -146,7 +146,7 @@ namespace DetalharCorte
                 // steps.
                 Artemis.BackEnd.Detalhamento.BatchLog.Iniciar(
                     "04.2 Corte — " + (corte?.Name ?? "(?)"),
-                    fixo: false);
+                    perguntarReplica: false);
             }
             catch { }
             // Registra no log as travas configuradas para as etapas.
