@@ -139,8 +139,6 @@ namespace Artemis.FrontEnd.DetalharVistasFE
 
         internal static readonly object TAG_MARCA_ALTERADA = new object();
 
-        private enum _Btn { Primario = 0, Secundario = 1, Perigo = 2, Ghost = 3 }
-
         private class _PranchaInfo
         {
             public long Id;
