@@ -164,7 +164,7 @@ namespace DetalharVistas
                 try { NivelProcessamento.Aplicar(nivelDoLote); } catch { }
                 TelaDoLote = null;
                 if (PausouNaVista) prog?.FimDoLotePausado();
-                else if (!ModoAutomaticoSemRelatorio) prog?.FimDoLote();
+                else prog?.FimDoLote();
                 try { BatchLog.Log("  [DV] fim do lote: " + ok + " ok, " + falhas + " com falha" + (cancelado ? ", cancelado" : "") + " | " + RevisaoDoLote.Resumo()); BatchLog.Flush(); } catch { }
             }
 
