@@ -9,6 +9,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
+using static Artemis.Shared.PoliticaEscrita;
 
 namespace DetalharColunas
 {

@@ -11,14 +11,6 @@ namespace DetalharColunas
         // ET.05 Nome unico das colunas: prefixo + numero (C01, AF02, ...)
         // ====================================================================
 
-        // Um nome de coluna: comeca por letra e termina no numero.
-        private static bool EhNomenclaturaValida(string nome)
-        {
-            if (string.IsNullOrWhiteSpace(nome)) return false;
-            string limpo = nome.Trim();
-            return char.IsLetter(limpo[0]) && char.IsDigit(limpo[limpo.Length - 1]);
-        }
-
         // O texto da tag mostra um nome quando traz algum numero.
         private static bool TextoTemNomeD0811(string texto)
         {
@@ -31,12 +23,10 @@ namespace DetalharColunas
             return detalhado ? aviso + " (tubos " + listaTubos + ")" : aviso;
         }
 
-        // Valor gravado pelo plugin: a sigla seguida so do numero.
-        private static Func<string, bool> _TesteDoPluginDaColuna(string sigla)
+        // Valor gravado pelo plugin com esta sigla (PoliticaEscrita.TestePorPrefixo, com os sufixos de fase).
+        private Func<string, bool> _TesteDoPluginDaColuna(string sigla)
         {
-            return valor => valor != null && valor.Length > sigla.Length
-                && valor.Substring(sigla.Length).TrimStart('-', ' ').Length > 0
-                && valor.Substring(sigla.Length).TrimStart('-', ' ').All(char.IsDigit);
+            return Artemis.Shared.PoliticaEscrita.TestePorPrefixo(sigla, _faseSufixoExistente, _faseSufixoDemolido);
         }
 
         // Nome gravado no parametro de nomenclatura do tubo, ou null.
@@ -63,40 +53,10 @@ namespace DetalharColunas
             return !string.IsNullOrEmpty(JaTemNomeDeColuna(el));
         }
 
-        // Grava o nome unico: em cada prefixo os tubos (ja ordenados pela posicao na vista) recebem
-        // os numeros livres em sequencia, depois dos nomes que as colunas da vista ja tem; todos os
-        // segmentos da prumada recebem o nome do seu representante.
+        // O nome unico na vista: o caminho de hoje, por prefixo (_NumerarColunasNoModeloPorVista).
         private void NumerarColunasNoModelo(Dictionary<string, List<TuboEntry>> porPrefixo, bool modoFamilia)
         {
-            var usados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var t in _colunasDaVista ?? new List<TuboEntry>())
-            {
-                string nome = t?.el != null ? _NomeAtualDaColuna(t.el) : null;
-                if (nome != null) usados.Add(nome);
-            }
-            using (var tr = new Transaction(_doc, "RaltaTix - Nome das colunas"))
-            {
-                tr.Start();
-                foreach (var kv in porPrefixo)
-                {
-                    int n = 0;
-                    foreach (var t in kv.Value)
-                    {
-                        string nome;
-                        do { nome = NomeNumerado(kv.Key, ++n); } while (usados.Contains(nome));
-                        usados.Add(nome);
-                        var segmentos = new List<Element> { t.el };
-                        if (_membrosPorRepr.TryGetValue(t.ElId, out var membros) && membros != null)
-                            segmentos.AddRange(membros.Where(m => m?.el != null && m.el.Id != t.el.Id).Select(m => m.el));
-                        foreach (var seg in segmentos)
-                        {
-                            try { EscolherParametroNomenclatura(seg)?.Set(nome); }
-                            catch (Exception ex) { Artemis.BackEnd.Detalhamento.BatchLog.LogErro("NumerarColunasNoModelo", ex); }
-                        }
-                    }
-                }
-                tr.Commit();
-            }
+            _NumerarColunasNoModeloPorVista(porPrefixo, modoFamilia);
         }
     }
 }
