@@ -17,8 +17,8 @@ namespace DetalharConexoes
         {
             internal void fxe()
             {
-                var parte2 = new adb();
-                parte2.fxg = this;
+                var parte2 = new EscopoFase3();
+                parte2.externo = this;
                 bool vagarParalelo = LerBoolCfg("conexao_paralelo", true);
                 swFase1 = RelogioMotor.StartNew();
                 fxd._cotoveloSeparados = 0L; fxd._cotoveloEmLPreservado = 0;
@@ -28,8 +28,8 @@ namespace DetalharConexoes
                 foreach (var item in paraTagear)
                 {
                     var atual = new adc { entry = item };
-                    var conexao = new ade();
-                    conexao.fxi = parte2;
+                    var conexao = new EscopoCandidatos();
+                    conexao.fase3 = parte2;
                     fxd._prog.ProximoElemento(paraTagear.Count);
                     CancelamentoRapido.AbortarSeCancelado();
                     EfeitoTentativas.Pulso();
@@ -64,7 +64,7 @@ namespace DetalharConexoes
                     // Scans the sweep candidates plus the direct ones; only the first nVarredura
                     // entries of the pool are sweep candidates, so the count passed here must
                     // match how the pool was built.
-                    conexao.fxj(pool, nVarredura, ref atual);
+                    conexao.FiltrarPosicoes(pool, nVarredura, ref atual);
                     // When nothing survives the level's grid, the sweep is repeated on a 1 mm
                     // grid. It is skipped in degraded mode, which must stay cheap, and when the
                     // grid is already 1 mm or finer, since the retry would give nothing new.
@@ -82,7 +82,7 @@ namespace DetalharConexoes
                         var poolFino = fxd.GerarCandidatosVarredura(atual.entry, 1.0);
                         // The fine pool has no direct candidates appended, so all of it counts as
                         // sweep.
-                        conexao.fxj(poolFino, poolFino.Count, ref atual);
+                        conexao.FiltrarPosicoes(poolFino, poolFino.Count, ref atual);
                         if (conexao.posOk.Count > 0) fxd._nivelResgatesFino++;
                         else fxd._nivelResgatesFalhos++;
                         LogMotor(string.Format(CultureInfo.InvariantCulture,
@@ -111,7 +111,7 @@ namespace DetalharConexoes
                     var extremos = conexao.posOk.FindAll(pc => pc.extremo);
                     conexao.posOk = conexao.posOk.FindAll(pc => !pc.extremo);
                     conexao.limOutNota = LimiteOutlierTukey(conexao.posOk.ConvertAll(pc => (double)pc.nota));
-                    conexao.posOk = conexao.posOk.FindAll(conexao.fxk);
+                    conexao.posOk = conexao.posOk.FindAll(conexao.DentroLimiteNota);
                     var notaQCotL = new List<double>();
                     // The quartile is taken over distinct scores, not over every position, so a
                     // score shared by many positions does not pull the cut toward it.
@@ -127,7 +127,7 @@ namespace DetalharConexoes
                     // Ceiling makes the cut inclusive of whole-number scores. For example, a
                     // quartile of 2.3 keeps every score up to 3.
                     conexao.tetoNota = Math.Ceiling(QuartilDeCorte(notaQCotL));
-                    conexao.posOk = conexao.posOk.FindAll(conexao.fxl);
+                    conexao.posOk = conexao.posOk.FindAll(conexao.DentroTetoNota);
                     int nAntesEnv = conexao.posOk.Count;
                     var proximas = new List<PosicaoCandidata>(conexao.posOk);
                     conexao.limOutDist = LimiteOutlierTukey(proximas.ConvertAll(pc => pc.distMm));
@@ -135,15 +135,15 @@ namespace DetalharConexoes
                     // quartile ceiling over distinct distance bands. The bands come from
                     // FaixaQuartil, so nearby distances collapse into one value before the
                     // quartile is taken.
-                    proximas = proximas.FindAll(conexao.fxm);
+                    proximas = proximas.FindAll(conexao.DentroLimiteDist);
                     var faixasQ = new List<double>();
                     for (int i = 0; i < proximas.Count; i++) { double f = FaixaQuartil(proximas[i].distMm); if (!faixasQ.Contains(f)) faixasQ.Add(f); }
                     faixasQ.Sort();
                     conexao.tetoDist = Math.Ceiling(QuartilDeCorte(faixasQ));
-                    proximas = proximas.FindAll(conexao.fxn);
+                    proximas = proximas.FindAll(conexao.DentroTetoDist);
                     var resgatadasD1 = new List<PosicaoCandidata>();
                     conexao.jaProximas = new HashSet<PosicaoCandidata>(proximas);
-                    var primeiras = conexao.posOk.FindAll(conexao.fxo);
+                    var primeiras = conexao.posOk.FindAll(conexao.AindaNaoProxima);
                     // The density rescue runs only with at least 4 positions, because quartiles
                     // and the IQR over fewer points say little. With fewer than 4, no position is
                     // rescued by density.
@@ -185,7 +185,7 @@ namespace DetalharConexoes
                     conexao.cntParB = new int[nPos, 8];
                     conexao.accParB = new PontaDoElemento[nPos];
                     conexao.entryB = atual.entry; conexao.ignB = conexao.ign; conexao.alvosPertoB = conexao.alvosPerto;
-                    Action<int> fasePosicao = conexao.fxp;
+                    Action<int> fasePosicao = conexao.AvaliarPosicao;
                     // Parallel evaluation pays off only from 32 positions up. Below that, the loop
                     // runs in order on the calling thread.
                     if (vagarParalelo && nPos >= 32)
@@ -259,7 +259,7 @@ namespace DetalharConexoes
                         // scores, mirroring the head filter above.
                         conexao.tetoNotaB = Math.Ceiling(QuartilDeCorte(notasLeque));
                         var comLead = OrdenarUniversoConexao(possibilidades);
-                        var conjuntoFinal = comLead.FindAll(conexao.fxq);
+                        var conjuntoFinal = comLead.FindAll(conexao.DentroTetoNotaRegua);
                         // Only a positive LEQUE_AMPLO_MAX caps the fan; zero or less means no cap.
                         // The final set is cut to the same size so it never holds more than the
                         // wide fan.
@@ -306,10 +306,10 @@ namespace DetalharConexoes
                 // running now, and only the first time; after that it runs at once.
                 if (fxd._d466Conexao && fxd._parte2Conexao == null)
                 {
-                    fxd._parte2Conexao = parte2.fxh;
+                    fxd._parte2Conexao = parte2.ConcluirFase3;
                     return;
                 }
-                parte2.fxh();
+                parte2.ConcluirFase3();
             }
         }
     }

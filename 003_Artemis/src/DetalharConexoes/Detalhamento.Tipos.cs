@@ -294,5 +294,24 @@ namespace DetalharConexoes
         {
             public ElementEntry entry;
         }
+
+        // Estado do motor individual (fase 1) que fxe e os escopos das fases leem: o comando (fxd),
+        // as conexoes a tagear, o resultado e as listas que a fase enche, o relogio e a degradacao
+        // por tempo, e se a negociacao global e o voo estao ligados.
+        private sealed partial class ada
+        {
+            public Detalhamento fxd;
+            public List<ElementEntry> paraTagear;
+            public List<(double, double, ElementEntry)> tagsPosicionadas;
+            public ResultadoFase1 resultado;
+            public List<ElementEntry> semPosicao;
+            public List<ElementEntry> degradadasJ0;
+            public Artemis.BackEnd.Detalhamento.RelogioMotor swFase1;
+            public Artemis.BackEnd.Detalhamento.TempoPorEtapa.Voltas vF3m;
+            public bool degradado;
+            public int nDegradadas;
+            public bool negGlobalLigada;
+            public bool emVoo;
+        }
     }
 }

@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using Artemis.BackEnd.Detalhamento;
+
+namespace DetalharConexoes
+{
+    public partial class Detalhamento
+    {
+        // Motor individual: a fase 1 (fxe) posiciona cada conexao pelo seu leque e deixa a fase 2
+        // (negociacao) para ConcluirFase3, agora ou, no modo D466, guardada para depois.
+        private void PosicionarIndividualMotor(List<ElementEntry> paraTagear, List<(double, double, ElementEntry)> tagsPosicionadas)
+        {
+            var motor = new ada
+            {
+                fxd = this,
+                paraTagear = paraTagear,
+                tagsPosicionadas = tagsPosicionadas,
+                resultado = new ResultadoFase1(),
+                semPosicao = new List<ElementEntry>(),
+                degradadasJ0 = new List<ElementEntry>(),
+                vF3m = new TempoPorEtapa.Voltas("conexao-fase1"),
+                negGlobalLigada = NegociacaoGlobal.Ligada,
+                emVoo = EtapasEmVoo.PodeAdiarAgora("conexao"),
+            };
+            motor.fxe();
+        }
+    }
+}
