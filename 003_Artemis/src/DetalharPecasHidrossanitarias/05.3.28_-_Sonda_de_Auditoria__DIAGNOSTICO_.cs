@@ -231,7 +231,7 @@ namespace DetalharPecasHidrossanitarias
         // SOBRE_OUTRA_PECA_ALVO). Sem rota, sem nota, sem desenho da linha de chamada.
 
         private void SondaMorteFaseAPeca(double u, double v, Detalhamento.AlvoEntry e,
-            string veredito, long culpado)
+            string veredito, long culpado = -1)
         {
             if (!_sondaPecaAtiva) return;
             // Probe work pauses the time budget so the diagnostic does not use up the time the

@@ -155,7 +155,7 @@ namespace DetalharPecasHidrossanitarias
             long msEstag = ParadaPorEstagnacaoTeste.Efetivo();
             Func<bool> estagnou = () => false;
             bool sondaPecaArmada = sonda.Armar("peca", k);
-            if (sondaPecaArmada) estagnou = () => sonda.Estagnou(msEstag);
+            if (sondaPecaArmada) estagnou = () => sonda.Estagnou(swc.ElapsedMilliseconds, msUltMelhoraEst, (int)msEstag);
             // The stop test checks the pair budget, then the time ceiling, then stagnation. In a
             // section, the section's ceiling replaces the cluster's.
             Func<bool> deveParar = secao == null ? (Func<bool>)(() =>
@@ -471,7 +471,7 @@ namespace DetalharPecasHidrossanitarias
                             // The sub-search deadline is the probe's deadline, or the last
                             // improvement plus the stagnation window, capped by the cluster
                             // ceiling.
-                            int ague = sondaPecaArmada ? sonda.Prazo(msTetoCluster, msUltMelhoraEst, msEstag)
+                            int ague = sondaPecaArmada ? sonda.Prazo(msTetoCluster, msUltMelhoraEst, (int)msEstag)
                                      : msEstag > 0 ? (int)Math.Min(msTetoCluster, Math.Max(0, msUltMelhoraEst) + msEstag) : msTetoCluster;
                             int[] achou2 = BuscarMelhorCombinacaoPeca(comp, cols, parOk, blocoPorTag, consulta,
                                 true, alugelCpus4, incumbente, swc, ague,
@@ -563,7 +563,7 @@ namespace DetalharPecasHidrossanitarias
             if (estagnou())
             {
                 NegLogPeca($"  [ESTAGNACAO-TESTE] (peca) cluster [{string.Join(",", comp.Select(x => (long)x))}] k={k}: parou em {swc.ElapsedMilliseconds} ms, "
-                    + $"ultima melhoria em {msUltMelhoraEst} ms (janela {msEstag} ms, teto {msTetoCluster} ms)" + sonda.SufixoEstagnacao(msUltMelhoraEst, msEstag));
+                    + $"ultima melhoria em {msUltMelhoraEst} ms (janela {msEstag} ms, teto {msTetoCluster} ms)" + sonda.SufixoEstagnacao(msUltMelhoraEst, (int)msEstag));
             }
             int[] fixedT = null;
             bool refT = false, fastC = false;

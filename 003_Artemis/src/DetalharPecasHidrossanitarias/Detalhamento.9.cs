@@ -166,7 +166,7 @@ namespace DetalharPecasHidrossanitarias
             if (cota < 1) cota = 1;
             List<PosicaoCandidataPeca> cortados = new List<PosicaoCandidataPeca>(teto + 4);
             cortados.AddRange(ilhasPos);
-            SelecionarPorFaixasPeca(restantes, cota, cortados);
+            SelecionarPorFaixasPeca(restantes, cota, cortados, "");
             // Counts how many were dropped. This total is the last format argument ({16}) in the
             // view summary.
             _telVarrePosStride += (pos.Count - cortados.Count);

@@ -18,6 +18,7 @@ namespace DetalharPecasHidrossanitarias
             public long Celulas;
             public long CelulasMax;
             public long NaoGuardadas;
+            public long Soltas;
             public int Solturas;
             public int Reordenacoes;
             public int[] ConjuntoDe;
@@ -30,6 +31,8 @@ namespace DetalharPecasHidrossanitarias
             public long MortosHerdados;
             public long MortosFiltro;
             public readonly Dictionary<long, Dictionary<long, byte>> Memo = new Dictionary<long, Dictionary<long, byte>>();
+            // Pares (PackPar) já provados por um conjunto negociado antes: 1 = livres, 0 = chocam.
+            public readonly Dictionary<long, byte> ParMemo = new Dictionary<long, byte>();
             public readonly List<MortosDoFiltroNegoPeca> Mortos = new List<MortosDoFiltroNegoPeca>();
             public readonly List<ConjuntoNegociadoPeca> Conjuntos = new List<ConjuntoNegociadoPeca>();
         }
@@ -86,6 +89,10 @@ namespace DetalharPecasHidrossanitarias
             public long ChqComLeader;
             public long ChqAnuladas;
             public long Combinacoes;
+            public int Reparos;
+            public int ReparoMovs;
+            public long Recusadas;
+            public bool PulouReparoSemFixos;
             public int HClusters;
             public int HSementesTentadas;
             public int HSementesAdotadas;
@@ -121,9 +128,11 @@ namespace DetalharPecasHidrossanitarias
             public int Movimentos;
             public bool Terminal;
             public bool Esgotado;
+            public bool Juntado;
             public ReguaGuardadaPeca Regua;
             public CtxTarefaNegoPeca Ctx;
             public Exception Erro;
+            public string LinhaSolturaT5;
         }
 
         private sealed class FotoRodadaNegoPeca
@@ -135,6 +144,13 @@ namespace DetalharPecasHidrossanitarias
         private sealed class ReguaGuardadaPeca
         {
             public bool Valida;
+            public int K;
+            public double Dim;
+            public double Degrau;
+            public double Limite;
+            public int NotaMax;
+            public int Pagaram;
+            public bool PorTukey;
         }
 
         // Piso do bloco: soma dos mínimos de cada tag entre as possibilidades vivas da janela,
