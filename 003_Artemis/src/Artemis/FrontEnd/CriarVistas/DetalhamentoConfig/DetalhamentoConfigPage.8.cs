@@ -493,7 +493,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
 
         private void _AbrirGerenciarEAplicar()
         {
-            var viewer = new DetalharVistasFE.PreferenciasViewer(_doc);
+            var viewer = new PreferenciasViewer(_doc);
             viewer.ShowDialog();
             // "Use once" takes priority over "saved as template". The temporary values are kept
             // only in this page.
@@ -538,7 +538,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                 OnHideWindow?.Invoke();
                 janelaOculta = true;
 
-                var viewer = new DetalharVistasFE.PreferenciasViewer(_doc, cfgPath, prefOnly: true);
+                var viewer = new PreferenciasViewer(_doc, cfgPath, somenteLeitura: true);
                 viewer.ShowDialog();
             }
             catch (Exception ex)
