@@ -62,5 +62,11 @@ namespace Artemis.BackEnd.Detalhamento
             XYZ p = tag.TagHeadPosition;
             return _retangulos.Any(q => p.X >= q.uMin && p.X <= q.uMax && p.Y >= q.vMin && p.Y <= q.vMax);
         }
+
+        // A tag foi lancada por esta rodada da vista (nao estava na captura do inicio).
+        public static bool CriadaNestaRodada(IndependentTag tag, View vista)
+        {
+            return RodadaAtiva(vista) && !_tagsAntes.Contains(ElementIdCompat.ValorId(tag.Id));
+        }
     }
 }
