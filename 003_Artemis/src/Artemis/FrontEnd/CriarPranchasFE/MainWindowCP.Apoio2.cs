@@ -146,10 +146,10 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 
 		private void _SalvarRascunhoAgora()
 		{
-			if (_plano == null || _edicao == null || _plano.Id == null) return;
+			if (!_telaNova || _plano == null || _edicao == null || _plano.Id == null) return;
 			try
 			{
-				_plano.LinhasEdicao = _edicao.LinhasDoRascunho();
+				_TelaNovaAntesDeSalvar();
 				RascunhoDoPlano.Salvar(_plano);
 			}
 			catch (Exception ex) { try { global::CriarVistas.DiagVistas.Log("Criar Pranchas: rascunho nao salvo: " + ex.Message); } catch { } }
