@@ -73,6 +73,7 @@ namespace DetalharTubos
             plano.OffsetMm = sc.OffsetMm;
             plano.OffsetSentido = sc.Sentido;
             plano.Modelo = sc.Modelo;
+            if (_grupoDoSymTubo.TryGetValue(sc, out string g)) _grupoDoPlanoTubo[plano] = g;
         }
 
         // o texto le da esquerda para a direita e de baixo para cima: a direcao do tubo e virada

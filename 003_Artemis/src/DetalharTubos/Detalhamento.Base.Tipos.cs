@@ -107,7 +107,7 @@ namespace DetalharTubos
             public readonly int[] ComCondicao = new int[2], Flechas = new int[2];
             public readonly string[] FamiliaSemTipo = new string[2], OndeSemTipo = new string[2];
             public readonly List<string>[] TiposSemTipo = { new List<string>(), new List<string>() };
-            public readonly List<long> TubosSemTagPorTipo = new List<long>();
+            public readonly HashSet<long> TubosSemTagPorTipo = new HashSet<long>();
             public int MaiorN, LinhasDeModelo, Tubos, TubosGrupoVazio, TubosNenhumCasa, TubosSemTipoDoSentido;
             public int ParesFiltradosCondicao, ParesSemTipoDoSentido, Avaliacoes, Contextos, ContextosFalhos;
         }

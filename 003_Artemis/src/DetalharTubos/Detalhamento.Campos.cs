@@ -114,7 +114,7 @@ namespace DetalharTubos
         private bool _capturarPreparoTubo;
         private long _cardGulosoPosTubo;
         private Dictionary<long, CasamentoTubo> _casaModeloPorTubo = new Dictionary<long, CasamentoTubo>();
-        private int _choqueDoRigTubo;
+        private Func<PossibilidadeTagTubo, PossibilidadeTagTubo, bool> _choqueDoRigTubo;
         private long _chqComLeaderTubo;
         private long _chqConflitosTubo;
         private long _chqSoCabecaTubo;
@@ -264,7 +264,7 @@ namespace DetalharTubos
         private int _d388Longe;
         private Dictionary<long, LequeD466Tubo> _d466LequeTubo = new Dictionary<long, LequeD466Tubo>();
         private bool _d466SessaoTubo;
-        private List<long> _dentroD347 = new List<long>();
+        private HashSet<long> _dentroD347 = new HashSet<long>();
         private int _desempatesReservatorioD347;
         private bool _desinflarTagTubo;
         private int _duvAndados;
@@ -345,7 +345,7 @@ namespace DetalharTubos
         private bool _gradeFluxoTentada;
         private Dictionary<string, GradeFluxoDoc> _gradesFluxo = new Dictionary<string, GradeFluxoDoc>();
         private Func<Result> _gravarSessaoTubo;
-        private int _gravidadeDoRigTubo;
+        private Func<PossibilidadeTagTubo, PossibilidadeTagTubo, int> _gravidadeDoRigTubo;
         private Dictionary<string, FluxoGravidade.Saida> _gravPorDoc;
         private Dictionary<string, int> _gravPorIndicio = new Dictionary<string, int>();
         private bool _gravReaproveitado;
@@ -439,7 +439,7 @@ namespace DetalharTubos
         private int _medTiposPonto;
         private int _medTiposPrimeiroTrocado;
         private int _medVistaFora;
-        private int _meiaVisivelDoRigTubo;
+        private Func<long, double> _meiaVisivelDoRigTubo;
         private Dictionary<Plano, HashSet<long>> _meioDoPlanoD343 = new Dictionary<Plano, HashSet<long>>();
         private HashSet<long> _meioIdsDutoSemLadoD343 = new HashSet<long>();
         private HashSet<long> _meioIdsParalelosD343 = new HashSet<long>();
@@ -548,7 +548,7 @@ namespace DetalharTubos
         private int _pontaLivreTubos;
         private Dictionary<long, PontasFluxoD0711> _pontasFluxoD0711 = new Dictionary<long, PontasFluxoD0711>();
         private int _pontasNaCaixaD347;
-        private Dictionary<long, HashSet<long>> _pontasTubo = new Dictionary<long, HashSet<long>>();
+        private ConcurrentDictionary<long, HashSet<long>> _pontasTubo = new ConcurrentDictionary<long, HashSet<long>>();
         private string[] _posComInc;
         private Dictionary<object, string> _posicaoDaVarianteTubo = new Dictionary<object, string>();
         private Dictionary<Plano, PossibilidadeTagTubo> _possDoPlanoTubo = new Dictionary<Plano, PossibilidadeTagTubo>();
@@ -641,7 +641,7 @@ namespace DetalharTubos
         private int _semTagD343Omitidos;
         private bool _sessaoNaVagaTubo;
         private Dictionary<SessaoDaPassadaTubo, Detalhamento> _sessoesPlanejadasTubo = new Dictionary<SessaoDaPassadaTubo, Detalhamento>();
-        private int _simboloDoRigTubo;
+        private Func<SymClass, bool> _simboloDoRigTubo;
         private HashSet<long> _simbolosDependentesTubo = new HashSet<long>();
         private int _simbolosIguaisTubo;
         private int _sondaOutroTubo;
@@ -674,7 +674,7 @@ namespace DetalharTubos
         private int _tabForaDaTabela;
         private int _tabNaoAgua;
         private int _tabRespondidas;
-        private List<(double, double, double, double, long)> _tagsColocadas = new List<(double, double, double, double, long)>();
+        private List<(double uMin, double vMin, double uMax, double vMax, long dono)> _tagsColocadas = new List<(double uMin, double vMin, double uMax, double vMax, long dono)>();
         private List<ObbTagColocadaTubo> _tagsColocadasObb = new List<ObbTagColocadaTubo>();
         private Task _tarefaSessaoPendente;
         private ReguaDistancia.TelemetriaRegua _telReguaTubo = new ReguaDistancia.TelemetriaRegua("05.3 tubos", "tubo_regua_distancia", "tubo");
@@ -855,5 +855,8 @@ namespace DetalharTubos
         private double TUBO_PASSO_RADIAL_MM;
         private string TUBO_POS_PREFERIDA;
         private bool TUBO_VERTICAL_FORA_PLANTA;
+        private int _d466N0TagsColocadas;
+        private int _motorClasseTrocada;
+        private static bool _rigT5SemParVazioTubo;
     }
 }

@@ -130,6 +130,12 @@ namespace DetalharTubos
             public int pesoAnelD388;
             public int pesoApertoPonta;
             public bool alemDaPonta;
+
+            // rotulo do diario: altura, fase e deslocamento ao longo do tubo
+            public string Rotulo
+            {
+                get { return (altura ?? "?") + (fase == 2 ? " c/ leader" : "") + " s=" + s.ToString("0.###", CultureInfo.InvariantCulture); }
+            }
         }
 
         // escolha de um tubo na negociacao: o leque de possibilidades e o indice escolhido
@@ -262,6 +268,8 @@ namespace DetalharTubos
             public HashSet<long> Ignorar;
             public Artemis.FrontEnd.Shared.ContextoConexao Contexto;
             public bool ContextoLido;
+            // o tubo nao tem tag de texto na lista (so a flecha serve)
+            public bool SemTextoDaLista;
         }
 
         // o que a preparacao de um tubo entrega a varredura das posicoes
