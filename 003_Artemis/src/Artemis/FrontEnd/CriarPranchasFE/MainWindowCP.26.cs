@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Artemis.Core;
-using Artemis.Preferencias;
 using Artemis.FrontEnd.Shared;
 using CriarPranchasEngine;
 
@@ -127,7 +126,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                 if (nv != null) _AplicarPadraoNaVista(nv, it);
             }
             finally { _chaveSel = sel0; }
-            _DepoisDeEditar(grava: true, visual: true);
+            _DepoisDeEditar();
 
             // The off-sheet wording is chosen by comparing X with the sheet width: a spot to the
             // right of the sheet means the view landed outside.
