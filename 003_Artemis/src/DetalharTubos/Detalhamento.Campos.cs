@@ -411,7 +411,7 @@ namespace DetalharTubos
         private int _lequeTubos;
         private int _lequeUniverso;
         private int _lequeUniversoEstrato;
-        private Artemis.BackEnd.Detalhamento.VistaLeveDeMedida _leveMedidaTubo;
+        private Artemis.BackEnd.Detalhamento.VistaLeveDeMedida.Sessao _leveMedidaTubo;
         private int _ligacoesReservatorioD347;
         private double _limiarMolduraTubo;
         private List<string> _linhasD386 = new List<string>();
