@@ -38,5 +38,24 @@ namespace Artemis.BackEnd.Detalhamento
         public static bool LogsReduzidos(int nivel) { return Clamp(nivel) < 50; }
 
         public static bool LogsMinimos(int nivel) { return Clamp(nivel) < 20; }
+
+        /// <summary>Fim do lote: o nivel volta a qualidade cheia.</summary>
+        public static void Limpar() { Atual = 100; }
+
+        /// <summary>O nivel em poucas palavras (a zona que ele controla: qualidade de 50 a 100, velocidade abaixo).</summary>
+        public static string Pilula(int nivel)
+        {
+            return Clamp(nivel).ToString(CultureInfo.InvariantCulture) + "% · " + (Clamp(nivel) >= 50 ? "qualidade" : "velocidade");
+        }
+
+        /// <summary>O que o nivel muda nos motores.</summary>
+        public static string Resumo(int nivel)
+        {
+            if (T(nivel) <= 0) return Pilula(nivel) + ": busca completa, sem teto de tempo na negociacao.";
+            return string.Format(CultureInfo.InvariantCulture,
+                "{0}: varredura a cada {1:0.#} mm, ate {2} posicoes, {3} rodadas de negociacao, teto de {4:0.#} s por vista{5}.",
+                Pilula(nivel), PassoVarreduraMm(nivel), PosRamificamMax(nivel), Rodadas(nivel), MsVistaNegociacao(nivel) / 1000.0,
+                LogsMinimos(nivel) ? ", log minimo" : LogsReduzidos(nivel) ? ", log reduzido" : "");
+        }
     }
 }
