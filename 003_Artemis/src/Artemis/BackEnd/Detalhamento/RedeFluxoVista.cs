@@ -38,7 +38,7 @@ namespace Artemis.BackEnd.Detalhamento
             public string Nome, Tipo;
             /// <summary>Elementos fisicamente ligados a este conector, e o id do conector do outro lado.</summary>
             public List<long> FisElem = new List<long>();
-            public List<int> FisCon = new List<int>();
+            public List<int> FisChave = new List<int>();
             /// <summary>0 sem leitura, 1 entra no elemento, 2 sai do elemento.</summary>
             public int Fluxo;
             public bool FluxoLido;
@@ -59,7 +59,7 @@ namespace Artemis.BackEnd.Detalhamento
 
         public sealed class Elem
         {
-            public long Id, Cat;
+            public long Id, Categoria;
             public string PartType;
             public bool Tubo, Vertical;
             public ListaCons Cons = new ListaCons();
@@ -93,7 +93,7 @@ namespace Artemis.BackEnd.Detalhamento
             {
                 Elem e;
                 if (Elems.TryGetValue(id, out e)) return e;
-                e = new Elem { Id = id, Cat = cat, PartType = partType, Tubo = tubo, DxLido = dx, DyLido = dy, DzLido = dz };
+                e = new Elem { Id = id, Categoria = cat, PartType = partType, Tubo = tubo, DxLido = dx, DyLido = dy, DzLido = dz };
                 Elems[id] = e;
                 return e;
             }
@@ -104,7 +104,7 @@ namespace Artemis.BackEnd.Detalhamento
                 Elem e = Elems[elemId];
                 var c = new Con { Elem = elemId, Chave = chave, X = x, Y = y, Z = z, DX = dx, DY = dy, DZ = dz, TemDir = temDir, Nome = nome, Tipo = tipo, Dentro = dentro };
                 if (fe != null) c.FisElem.AddRange(fe);
-                if (fc != null) c.FisCon.AddRange(fc);
+                if (fc != null) c.FisChave.AddRange(fc);
                 e.Cons.Add(c);
                 return c;
             }
@@ -119,8 +119,8 @@ namespace Artemis.BackEnd.Detalhamento
             public int PapelDe(Elem e)
             {
                 if (e == null || e.Tubo) return 0;
-                if (e.Cat == (long)BuiltInCategory.OST_PlumbingFixtures) return 1;
-                if (Array.IndexOf(CATS_EQUIPAMENTO, e.Cat) >= 0 || e.Bomba) return 3;
+                if (e.Categoria == (long)BuiltInCategory.OST_PlumbingFixtures) return 1;
+                if (Array.IndexOf(CATS_EQUIPAMENTO, e.Categoria) >= 0 || e.Bomba) return 3;
                 return 0;
             }
 
@@ -380,7 +380,7 @@ namespace Artemis.BackEnd.Detalhamento
             Con p;
             if (m.Passagens != null && m.Passagens.TryGetValue(c, out p) && p != null && p.Elem == o.Id) return p;
             int i = c.FisElem.IndexOf(o.Id);
-            if (i >= 0 && i < c.FisCon.Count) { Con k = o.Cons.FirstOrDefault(x => x.Chave == c.FisCon[i]); if (k != null) return k; }
+            if (i >= 0 && i < c.FisChave.Count) { Con k = o.Cons.FirstOrDefault(x => x.Chave == c.FisChave[i]); if (k != null) return k; }
             return o.Cons.Where(k => k.FisElem.Contains(q)).OrderBy(k => (k.X - c.X) * (k.X - c.X) + (k.Y - c.Y) * (k.Y - c.Y) + (k.Z - c.Z) * (k.Z - c.Z)).FirstOrDefault();
         }
 
