@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ElementTypeGroup { TextNoteType, ViewportType, DimensionType, FilledRegionType }
+    public enum ElementTypeGroup { TextNoteType, ViewportType, DimensionType, FilledRegionType, LinearDimensionType }
 
     public partial class Document
     {
@@ -13,6 +13,8 @@ namespace Autodesk.Revit.DB
         public ElementId GetDefaultElementTypeId(ElementTypeGroup g)
         {
             System.Type t = g == ElementTypeGroup.TextNoteType ? typeof(TextNoteType) : g == ElementTypeGroup.FilledRegionType ? typeof(FilledRegionType) : typeof(ElementType);
+            if (g == ElementTypeGroup.LinearDimensionType)
+                return Elementos.OfType<DimensionType>().FirstOrDefault(d => d.StyleType == DimensionStyleType.Linear)?.Id ?? ElementId.InvalidElementId;
             return Elementos.FirstOrDefault(e => t.IsInstanceOfType(e))?.Id ?? ElementId.InvalidElementId;
         }
 
