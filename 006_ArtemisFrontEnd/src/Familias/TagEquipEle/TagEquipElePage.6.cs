@@ -12,6 +12,13 @@ namespace Artemis.FrontEnd.Familias.TagEquipEle
     {
         private sealed partial class nr
         {
+            public EditorCondicao cbw;
+            public ComboBox cP, cO, cV, cU;
+            public TextBox tV;
+            public System.Action atuValores, atuOps;
+            public (ComboBox, ComboBox, TextBox, ComboBox, ComboBox, string[], Grid) tuple;
+            public Grid itemWrap;
+
             /// <summary>
             /// Syncs the value inputs with the chosen parameter and operator: operators that take
             /// no value hide both inputs, equality tests show a list of known values, and every
@@ -41,7 +48,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipEle
                     // selection.
                     string atual = cV.SelectedItem?.ToString() ?? tV.Text;
                     cV.Items.Clear();
-                    foreach (var v in cbw.car._ObterValoresParametro(p))
+                    foreach (var v in cbw.pagina._ObterValoresParametro(p))
                         cV.Items.Add(v);
                     if (!string.IsNullOrEmpty(atual))
                         for (int k = 0; k < cV.Items.Count; k++)

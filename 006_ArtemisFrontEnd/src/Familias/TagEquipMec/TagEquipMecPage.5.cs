@@ -16,7 +16,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
         {
             // Nothing can be configured without loaded families, so the dialog is never built in
             // that case; the user gets a notice instead.
-            if (CatEquipMecEstado.Familias.Count == 0) { DialogoAviso.Info(SharedUI.JanelaPai, "Carregue uma categoria primeiro.", "Sem categorias"); return; }
+            if (_familias.Count == 0) { DialogoAviso.Info(_window, "Carregue uma categoria primeiro.", "Sem categorias"); return; }
 
             // Borderless transparent window, so the rounded border built below (with its 8 px
             // margin for the drop shadow) forms the whole visible frame, including the header and
@@ -29,7 +29,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
                 MinWidth         = 600,
                 MinHeight        = 450,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Owner            = SharedUI.JanelaPai,
+                Owner            = _window,
                 WindowStyle      = WindowStyle.None,
                 AllowsTransparency = true,
                 Background       = System.Windows.Media.Brushes.Transparent,
@@ -58,13 +58,11 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
             // ═══════════════════════════════════════════════════════
             // MINIMAL HEADER — timeline app style
             // ═══════════════════════════════════════════════════════
-            var header = AppCommon.PaletaPadrao(win);
-            ((System.Windows.FrameworkElement)header.subMenu.Children[1]).Visibility = Visibility.Visible;
-            ((System.Windows.FrameworkElement)header.cmdAdicionar.Children[0]).SetValue(System.Windows.Controls.DockPanel.DockProperty, System.Windows.Controls.Dock.Left);
-            ((System.Windows.FrameworkElement)header.cmdAdicionar.Children[1]).SetValue(System.Windows.Controls.DockPanel.DockProperty, System.Windows.Controls.Dock.Right);
+            var header = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 
-            var cmbTag     = header.cmbTag;
-            var cmbTagTipo = header.cmbTagTipo;
+            var cmbTag     = new ComboBox { FontSize = 12, Height = 34, Width = 220, Margin = new Thickness(0, 0, 8, 0) };
+            var cmbTagTipo = new ComboBox { FontSize = 12, Height = 34, Width = 160 };
+            header.Children.Add(cmbTag); header.Children.Add(cmbTagTipo);
 
             // ═══════════════════════════════════════════════════════
             // CONTENT CARD
@@ -101,11 +99,13 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
             // ═══════════════════════════════════════════════════════
             // parameterss LIST
             // ═══════════════════════════════════════════════════════
-            var parametros = ObterParametros();
             // Maps a parameter name to its Revit StorageType. Only Double and Integer count as
             // numeric below, and only numeric parameters get a unit combo and the numeric operator
             // set.
-            var paramMap = SharedUI.TxtParm.paramMap;
+            var paramMap = new Dictionary<string, StorageType> { ["Nome da familia"] = StorageType.String, ["Tipo da familia"] = StorageType.String, ["Sistema"] = StorageType.String };
+            foreach (var el in new Autodesk.Revit.DB.FilteredElementCollector(_doc).OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_MechanicalEquipment).WhereElementIsNotElementType().Take(30))
+                foreach (Autodesk.Revit.DB.Parameter p in el.Parameters) if (p?.Definition != null && !paramMap.ContainsKey(p.Definition.Name)) paramMap[p.Definition.Name] = p.StorageType;
+            var parametros = paramMap.Keys.ToArray();
             // One entry per visible rule row, in display order. Save reads the rules from this
             // list, and index 0 is always the first row, whose connector column is hidden.
             var regraWidgets = new List<(ComboBox cP, ComboBox cO, TextBox tV, ComboBox cV, ComboBox cU, string[] conector, Grid row)>();
@@ -437,14 +437,14 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
                 // Preview text is empty until atualizar has produced output; in that case only a
                 // notice is shown.
                 if (string.IsNullOrEmpty(res)) { DialogoAviso.Info(win, "Sem resultado. Salve uma condição primeiro.", "Aviso"); return; }
-                ResultViewer.Mostrar($"Regras — {CatEquipMecEstado.CategoriaSel}", res);
+                DialogoAviso.Info(win, res, $"Regras — {CATEGORIA_ALVO}");
             };
             stack.Children.Add(btnRes);
             stack.Children.Add(txtRes);
 
-            // The preview is built from CatEquipMecEstado's selected category and its current
-            // conditions, not read from the row widgets.
-            atualizar = () => { txtRes.Text = CondicaoPecaXml.Converter(CatEquipMecEstado.CatSel, CatEquipMecEstado.CondicoesCategoriaAtuais()); };
+            // The preview is built from the page's current conditions (their rule summaries), not
+            // read from the row widgets.
+            atualizar = () => { txtRes.Text = string.Join(Environment.NewLine, _condicoes.Select(TagPecaPage._ResumoRegras)); };
 
             // ═══════════════════════════════════════════════════════
             // BUTTONS BAR (SALVAR / CANCELAR)
@@ -456,7 +456,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
 
             // The condition object is created when the dialog opens. Save fills it in place;
             // Cancel leaves its fields untouched.
-            var cond = CatEquipMecEstado.CriarCondicao();
+            var cond = new CondicaoPeca();
 
             var btnSalvar = new Button
             {
@@ -534,7 +534,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(44) });
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            root.Children.Add(header.header);
+            root.Children.Add(header);
             Grid.SetRow(scroll, 1);
             root.Children.Add(scroll);
             Grid.SetRow(barGrid, 2);
@@ -561,11 +561,8 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
             // Posiciona comboboxes ao lado do meio do header
             Grid.SetColumn(cmbTag, 1); Grid.SetRow(cmbTag, 0);
             Grid.SetColumn(cmbTagTipo, 1); Grid.SetRow(cmbTagTipo, 0);
-            // Tag families are loaded from the active document only the first time, when the map
-            // is still empty.
-            if (SharedUI.TxtParm.famMap.Count == 0)
-                SharedUI.TxtParm.CarregarFamilias(SharedUI.JanelaPai.Document);
-            foreach (var k in SharedUI.TxtParm.famMap.Keys.OrderBy(k => k))
+            // Tag families are the page's own, collected from the document when the page was built.
+            foreach (var k in _familias.Select(f => f.Nome).OrderBy(k => k))
                 cmbTag.Items.Add(k);
             cmbTag.SelectedIndex = 0;
 
@@ -574,18 +571,18 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
             void _AtualizarTipos() {
                 cmbTagTipo.Items.Clear(); cmbTagTipo.Items.Add("-- Qualquer --");
                 string fam = cmbTag.SelectedItem?.ToString() ?? "";
-                if (SharedUI.TxtParm.famMap.TryGetValue(fam, out var fi)) {
-                    foreach (var kv in fi.Tipos.OrderBy(kv => kv.Key))
-                        cmbTagTipo.Items.Add(kv.Key);
+                if (_familias.FirstOrDefault(f => f.Nome == fam) is { } fi) {
+                    foreach (var kv in fi.Tipos.OrderBy(kv => kv))
+                        cmbTagTipo.Items.Add(kv);
                 }
                 cmbTagTipo.SelectedIndex = 0;
             }
 
-            // Edits the current condition when one exists; otherwise the rows are seeded from the
-            // selected category's own rules.
-            if (CatEquipMecEstado.Condicoes.Count > 0)
+            // Edits the current condition when one exists; otherwise the rows start with one blank
+            // rule.
+            if (_condicoes.Count > 0)
             {
-                var cat = CatEquipMecEstado.CondicaoAtual;
+                var cat = _condicoes[_condicoes.Count - 1];
                 txtNome.Text = cat.Nome;
                 // A saved family name that is not in the list leaves the first family selected.
                 if (cat.TagFamiliaNome is { Length: > 0 } cf)
@@ -601,11 +598,11 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
                 foreach (var r in cat.Regras) adicionarRegra(r);
             }
             else
-                foreach (var r in CatEquipMecEstado.CatSel.Regras) adicionarRegra(r);
+                adicionarRegra(null);
             _AtualizarTipos();
 
             // Blocks until Save or Cancel sets DialogResult, which closes the window.
-            win.ShowDialog();
+            if (win.ShowDialog() == true) { _condicoes.Add(cond); _RefreshCondicoes(); }
         }
     }
 }
