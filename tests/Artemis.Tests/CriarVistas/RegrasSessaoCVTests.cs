@@ -104,5 +104,24 @@ namespace Artemis.Tests.CriarVistas
             Assert.Equal("Bloco A" + IdentidadeVistaCV.SUFIXO_ESCALA + "25", p.CriarComNome);
             Assert.Equal(1, IdentidadeVistaCV.PlanejarMaeDaEscala(existentes, 1, 50).UsarId);
         }
+            [Fact]
+        public void Padrao_de_nome_renomeia_so_a_vista_com_o_nome_que_o_plugin_gerou()
+        {
+            string extra = PadraoNomeVistaCV.ExtraNaCriacao("", "Bloco A - Hidráulico", null);
+            EntradaPadraoNomeCV E(string atual, string ext, bool ocupado = false) => new EntradaPadraoNomeCV
+            { NomeAtual = atual, NomeGerado = "Bloco A - HID", Extra = ext, NomeNovoOcupado = ocupado };
+
+            PlanoPadraoNomeCV p = PadraoNomeVistaCV.Planejar(E("Bloco A - Hidráulico", extra));
+            Assert.Equal(AcaoNomePadraoCV.Renomear, p.Nome);
+            Assert.Equal("Bloco A - HID", p.NomeNovo);
+            // Depois de renomear, o padrão de hoje já é o nome: nada a fazer.
+            Assert.Equal(AcaoNomePadraoCV.Igual, PadraoNomeVistaCV.Planejar(E("Bloco A - HID", p.ExtraNovo)).Nome);
+
+            Assert.Equal(AcaoNomePadraoCV.MantidoAMao, PadraoNomeVistaCV.Planejar(E("Nome do usuário", extra)).Nome);
+            Assert.Equal(AcaoNomePadraoCV.Legado, PadraoNomeVistaCV.Planejar(E("Bloco A - Hidráulico", "")).Nome);
+            p = PadraoNomeVistaCV.Planejar(E("Bloco A - Hidráulico", extra, ocupado: true));
+            Assert.Equal(AcaoNomePadraoCV.NomeOcupado, p.Nome);
+            Assert.Null(p.NomeNovo);
+        }
     }
 }
