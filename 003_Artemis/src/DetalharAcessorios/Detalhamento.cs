@@ -465,7 +465,7 @@ namespace DetalharAcessorios
                 // A null batch view leaves nothing to look up, and execution goes on as a normal
                 // pass.
                 var pend = vistaPend == null ? null : EtapasEmVoo.Retirar(ElementIdCompat.ValorId(vistaPend.Id), "acessorio");
-                if (pend != null) return pend();
+                if (pend is Func<Result> retomar) return retomar();
             }
 
             // A failure to reload the configuration is ignored, so the command goes on with the
