@@ -146,5 +146,14 @@ namespace DetalharTubos
             _fixosNegoTubo = null;
             _possDoPlanoTubo.Clear();
         }
+
+        // as chaves da negociacao entre tags: a incremental (com D-089, paralelo e nivel), a
+        // telemetria do D-089 zerada e a reaproximacao
+        private void CarregarFlagsDaNegociacaoEntreTagsTubo()
+        {
+            CarregarFlagsDaNegociacaoIncrementalTubo();
+            ZerarTelemetriaD089Tubo();
+            CarregarFlagsDaReaproxTubo();
+        }
     }
 }

@@ -858,5 +858,7 @@ namespace DetalharTubos
         private int _d466N0TagsColocadas;
         private int _motorClasseTrocada;
         private static bool _rigT5SemParVazioTubo;
+        // valor forcado por um teste para tubo_conexao_trechos_fora_eixos (null: vale o cfg)
+        internal static bool? ConexaoTrechosForcadoTeste;
     }
 }
