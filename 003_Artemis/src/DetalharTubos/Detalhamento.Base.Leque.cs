@@ -136,7 +136,7 @@ namespace DetalharTubos
         // a nota que conta na escolha: obstaculos mais a regua de distancia
         private static int NotaComReguaTubo(PossibilidadeTagTubo p) { return p.nota + p.notaRegua; }
 
-        private int PenalPrefNegoTubo(PossibilidadeTagTubo p) { return p.penalPref; }
+        private static int PenalPrefNegoTubo(PossibilidadeTagTubo p) { return p.penalPref; }
 
         // chave lexicografica: nota, depois a penalidade de preferencia, a faixa do leader e a distancia
         private static int CmpChaveMonotonaTubo(PossibilidadeTagTubo a, PossibilidadeTagTubo b)

@@ -70,5 +70,8 @@ namespace DetalharTubos
                 id = idTubo, idx = idxStart, idxPartida = idxStart, leque = leque, ignorar = ignorar, dimReguaMm = dimRegua
             });
         }
+
+        // o filtro da tela: as chaves e a caixa de corte (section box) que limitam o que se mede
+        private void CarregarFiltroTelaTubo() { PrepararCaixaRealTubo(); }
     }
 }

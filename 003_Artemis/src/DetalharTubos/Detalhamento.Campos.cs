@@ -125,7 +125,7 @@ namespace DetalharTubos
         private int _classicoTubosD293;
         private List<EscolhaTuboNego> _colsNegoTubo = new List<EscolhaTuboNego>();
         private Dictionary<long, ConectorDutoD343> _conectorDutoD343 = new Dictionary<long, ConectorDutoD343>();
-        private Dictionary<long, long[]> _conexPontaApertoTubo = new Dictionary<long, long[]>();
+        private ConcurrentDictionary<long, long[]> _conexPontaApertoTubo = new ConcurrentDictionary<long, long[]>();
         private int _confAntes;
         private int _confAvisos;
         private int _confJuncoes;
