@@ -88,10 +88,12 @@ namespace DetalharVistas
             TelaDoLote = TelaPreAberta;
             // Sem tela local (recalculo da revisao) o progresso vai para o dialog da revisao.
             ProgressoDoLote prog = null;
-            try { prog = new ProgressoDoLote(TelaPreAberta, vistas.Select(_TipoDoLote).ToList(), BatchLog.Log, BatchLog.Caminho); }
+            // Tipo "base@nivel" de cada vista: a barra usa o historico do nivel em que ela vai rodar.
+            int nivelDoLote = NivelProcessamento.Atual;
+            var niveis = vistas.Select(v => _NivelDaVista(v, nivelDoLote)).ToList();
+            try { prog = new ProgressoDoLote(TelaPreAberta, vistas.Select((v, k) => HistoricoTempoVistas.ChaveTipoNivel(_TipoDoLote(v), niveis[k])).ToList(), BatchLog.Log, BatchLog.Caminho); }
             catch { }
 
-            int nivelDoLote = NivelProcessamento.Atual;
             bool semAbrir = false;
             try { semAbrir = VistaDoLote.ChaveLigada(); } catch { }
             int ok = 0, falhas = 0;
@@ -145,7 +147,9 @@ namespace DetalharVistas
                     else if (r == Result.Succeeded) ok++;
                     RevisaoDoLote.RegistrarVista(v, falhou ? StatusRevisaoVista.Falha : StatusRevisaoVista.Ok, motivo, sw.Elapsed.TotalSeconds);
                     prog?.ConcluirVista(i, nome, sw.Elapsed.TotalSeconds, falhou, r == Result.Cancelled);
-                    BatchLog.Log("  [DV] vista " + (i + 1) + "/" + vistas.Count + " '" + nome + "': " + r + " em " + sw.ElapsedMilliseconds + " ms");
+                    // Linha do historico de tempos (HistoricoTempoVistas): k/n, tipo, total e nivel.
+                    BatchLog.Log("[FASE-VISTA] " + (i + 1) + "/" + vistas.Count + " tipo=" + _TipoDoLote(v) + " total=" + sw.ElapsedMilliseconds
+                        + "ms ok=" + (r == Result.Succeeded ? "sim" : "nao") + " nivel=" + niveis[i] + " '" + nome + "'");
 
                     if (!cancelado && _Cancelado()) { cancelado = true; prog?.RegistrarCancelamento(i, nome, "entre vistas"); }
                     // Pausa so entre vistas: a que acabou fica gravada, as seguintes vao para a retomada.
@@ -165,7 +169,7 @@ namespace DetalharVistas
                 TelaDoLote = null;
                 if (PausouNaVista) prog?.FimDoLotePausado();
                 else prog?.FimDoLote();
-                try { BatchLog.Log("  [DV] fim do lote: " + ok + " ok, " + falhas + " com falha" + (cancelado ? ", cancelado" : "") + " | " + RevisaoDoLote.Resumo()); BatchLog.Flush(); } catch { }
+                try { BatchLog.Log("[BATCH-TOTAL] fim do lote: " + ok + " ok, " + falhas + " com falha" + (cancelado ? ", cancelado" : "") + " | " + RevisaoDoLote.Resumo()); BatchLog.Flush(); } catch { }
             }
 
             if (!PausouNaVista && !ModoAutomaticoSemRelatorio && (ok + falhas) > 0)
@@ -201,11 +205,16 @@ namespace DetalharVistas
         /// <summary>Nivel e cfg proprios da vista, e a vista do lote sem abrir quando a chave esta ligada.</summary>
         private void _EntrarNaVista(View v, long vid, int nivelDoLote, bool semAbrir)
         {
-            int nivel;
-            NivelProcessamento.Aplicar(AjustesPorVista != null && AjustesPorVista.NivelProprio(vid, out nivel) ? nivel : nivelDoLote);
+            NivelProcessamento.Aplicar(_NivelDaVista(v, nivelDoLote));
             string cfg = AjustesPorVista != null ? AjustesPorVista.EntrarCfg(vid) : null;
             if (cfg != null) BatchLog.Log("  [DV] ajustes da vista '" + v.Name + "': " + cfg);
             if (semAbrir) VistaDoLote.Definir(v);
+        }
+
+        private int _NivelDaVista(View v, int nivelDoLote)
+        {
+            int nivel;
+            return AjustesPorVista != null && AjustesPorVista.NivelProprio(ElementIdCompat.ValorId(v.Id), out nivel) ? nivel : nivelDoLote;
         }
 
         private void _SairDaVista(bool semAbrir)

@@ -37,7 +37,7 @@ namespace Artemis.BackEnd.Detalhamento
         {
             lock (_lk)
             {
-                _buf.Append(DateTime.Now.ToString("HH:mm:ss.fff")).Append(' ').AppendLine(s);
+                _buf.Append('[').Append(DateTime.Now.ToString("HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)).Append("] ").AppendLine(s);
                 if (_buf.Length > 64 * 1024) _Gravar();
             }
         }
