@@ -16,7 +16,7 @@ namespace Artemis.Tests.DetalharVistas
         [Fact]
         public void Marca_o_meio_dos_tubos_longos_acima_do_eixo_e_nao_repete()
         {
-            var doc = new Document();
+            var doc = new Document { Title = "Comprimento " + Guid.NewGuid().ToString("N") };   // a foto da vista e por documento
             var terreo = doc.Adicionar(new Level { Name = "Térreo", Elevation = 0 });
             var planta = doc.Adicionar(new ViewPlan { Name = "Térreo Hidráulico", Scale = 50 });
             doc.ActiveView = planta;

@@ -20,6 +20,27 @@ namespace Artemis.Tests.DetalharVistas
         }
 
         [Fact]
+        public void Plano_por_vista_nivel_clampado_sem_entradas_vazias_e_layouts_por_camada()
+        {
+            var plano = new PlanoPorVista();
+            var a = LayoutDaVista.DeArquivo("/lay/A.artemis");
+            plano.DefinirNivel(1, 130);
+            plano.DefinirLayout(2, a);
+            plano.DefinirLayout(3, LayoutDaVista.DeArquivo("/lay/a.ARTEMIS"));
+            plano.DefinirNivel(4, 20);
+            plano.DefinirNivel(4, null);   // volta ao global: a vista sai do plano
+
+            Assert.Equal(100, plano.NivelEfetivo(1, 40));
+            Assert.Equal(0, plano.NivelEfetivo(2, -5));
+            Assert.Equal(new long[] { 1, 2, 3 }, plano.Ids());
+            Assert.Single(plano.LayoutsDistintos());
+            Assert.Equal(new long[] { 2, 3 }, plano.VistasComArquivoAusente(f => f.EndsWith("x")));
+            Assert.Equal(new long[] { 2 }, plano.SoDe(new long[] { 2, 4 }).Ids());
+            Assert.Contains("Velocidade x qualidade desta vista", plano.Dica(1, 50));
+            Assert.Equal("", plano.Dica(4, 50));
+        }
+
+        [Fact]
         public void Agenda_de_previas_urgente_fura_a_fila_e_o_fundo_espera_o_quieto_e_o_descanso()
         {
             long agora = 1000;
