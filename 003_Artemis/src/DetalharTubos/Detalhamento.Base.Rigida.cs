@@ -64,11 +64,14 @@ namespace DetalharTubos
                 _alt3DTentadas, _alt3DCorrigidas, _alt3DSemCorte, _alt3DAntesMin, _alt3DDepoisMax);
         }
 
-        // D-376: a cabeca de uma tag com leader so desliza enquanto fica no trecho do tubo
+        // D-376: a cabeca de uma tag com leader so desliza enquanto fica no trecho do tubo (a
+        // projecao dela no eixo cai entre as pontas, com a tolerancia)
         private static bool CabecaDentroDoTrechoD376(double u, double v, double su0, double sv0, double su1, double sv1, double tol)
         {
-            PeNoSegmentoTubo(u, v, su0, sv0, su1, sv1, out double pu, out double pv);
-            return Math.Sqrt((u - pu) * (u - pu) + (v - pv) * (v - pv)) <= tol;
+            double du = su1 - su0, dv = sv1 - sv0, len = Math.Sqrt(du * du + dv * dv);
+            if (len < 1e-12) return Math.Sqrt((u - su0) * (u - su0) + (v - sv0) * (v - sv0)) <= tol;
+            double t = ((u - su0) * du + (v - sv0) * dv) / len;
+            return t >= -tol && t <= len + tol;
         }
 
         // Cabeca (o retangulo no centro rigido) e linha (da cabeca ao pe no tubo) de uma tag

@@ -19,6 +19,8 @@ namespace DetalharTubos
         {
             var pres = new List<PreparoTagTubo>();
             int passiveis = 0;
+            AbrirPulsoTubo();
+            RegistrarRepresentantesDaMedidaTubo(paraTagear);
             foreach (Element p in paraTagear)
             {
                 if ((_view is ViewPlan) ? !TuboEhHorizontal(p) : !TuboEntraNaVistaD245(p)) continue;
@@ -108,20 +110,33 @@ namespace DetalharTubos
             return n;
         }
 
-        // D-466: o leque inteiro guardado de cada tubo da sessao volta para a escolha; a partida
-        // passa a ser a 1a possibilidade sem nota de conflito quando a de agora tem nota.
+        // D-466: o leque da sessao foi montado sem os STARTs das sessoes anteriores; a partida que
+        // cai sobre um deles passa para a 1a possibilidade livre do leque inteiro guardado.
         private void AdaptarSessaoD466Tubo(List<ItemFilaTubo> fila, long vid)
         {
+            var starts = new List<double[]>();
+            foreach (TagsPlanejadas.Planejada pl in TagsPlanejadas.DaVistaSempre(vid, MotorPlanejadasTubo()))
+            {
+                if (pl?.Motor == null || !pl.Motor.EndsWith("~start", StringComparison.Ordinal) || pl.Motor == MotorPlanejadasTubo() + "~start") continue;
+                TagsPlanejadas.Obstaculos(pl.Forma, out double u0, out double v0, out double u1, out double v1, null);
+                starts.Add(new[] { u0, v0, u1, v1 });
+            }
+            Func<PossibilidadeTagTubo, bool> choca = x => starts.Any(b => x.u - x.aabbHU < b[2] && x.u + x.aabbHU > b[0] && x.v - x.aabbHV < b[3] && x.v + x.aabbHV > b[1]);
             int trocadas = 0;
             foreach (ItemFilaTubo it in fila)
             {
-                if (it?.Esc?.leque == null || it.Esc.idx < 0 || it.Esc.idx >= it.Esc.leque.Count || it.Esc.leque[it.Esc.idx].nota == 0) continue;
-                int livre = it.Esc.leque.FindIndex(x => x.nota == 0);
-                if (livre < 0) continue;
-                it.Esc.idx = livre;
+                if (it?.Start == null || it.Esc?.leque == null || it.Esc.idx < 0 || it.Esc.idx >= it.Esc.leque.Count || !choca(it.Esc.leque[it.Esc.idx])) continue;
+                if (!_d466LequeTubo.TryGetValue(IdTuboF(it.Pipe), out LequeD466Tubo guardado) || guardado.Leque == null) continue;
+                PossibilidadeTagTubo livre = guardado.Leque.FirstOrDefault(x => x != null && !choca(x));
+                if (livre == null) continue;
+                it.Esc.leque.Add(livre);
+                it.Esc.idx = it.Esc.idxPartida = it.Esc.leque.Count - 1;
+                Plano st = it.Start;
+                st.Sym = livre.sym?.Sym; st.UTag = livre.u; st.VTag = livre.v; st.TagW = livre.w; st.TagH = livre.h;
+                st.HeadOffU = livre.offU; st.HeadOffV = livre.offV; st.AabbHalfU = livre.aabbHU; st.AabbHalfV = livre.aabbHV; st.ForcarLeader = livre.comLeader;
                 trocadas++;
             }
-            LogTubo("  [D-466] (tubo, vista " + vid + ") " + _d466LequeTubo.Count + " leque(s) guardado(s); " + trocadas + " partida(s) trocada(s) por uma sem nota");
+            LogTubo("  [D-466] (tubo, " + MotorPlanejadasTubo() + ") " + starts.Count + " START(s) de sessao anterior; " + trocadas + " partida(s) trocada(s) pelo leque guardado");
         }
 
         private void GarantirPontaDeSetaDaTagTubo(List<Plano> entries)
