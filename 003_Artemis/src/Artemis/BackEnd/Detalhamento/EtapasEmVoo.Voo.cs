@@ -76,8 +76,8 @@ namespace Artemis.BackEnd.Detalhamento
             Log("vista " + vid + ": " + motor + " pendente");
         }
 
-        /// <summary>A continuacao guardada do motor nesta vista (Func&lt;Result&gt;), ou null.</summary>
-        public static object Retirar(long vid, string motor)
+        /// <summary>A continuacao guardada do motor nesta vista, ou null.</summary>
+        public static Func<Result> Retirar(long vid, string motor)
         {
             lock (_lk)
             {
@@ -99,6 +99,14 @@ namespace Artemis.BackEnd.Detalhamento
             if (!PodeAdiarAgora(motor) || !TemPendente(vid)) return false;
             _Guardar(vid, motor, continuar);
             agora();
+            return true;
+        }
+
+        /// <summary>Sem calculo em voo: o calculo e a gravacao ficam guardados para quando a vista voltar; true se adiou.</summary>
+        public static bool AdiarSemCalculo(long vid, string motor, Action calculo, Func<Result> gravar)
+        {
+            if (!PodeAdiarAgora(motor)) return false;
+            AdiarDividido(vid, motor, calculo, gravar);
             return true;
         }
 

@@ -63,6 +63,19 @@ namespace Artemis.BackEnd.Detalhamento
             return _retangulos.Any(q => p.X >= q.uMin && p.X <= q.uMax && p.Y >= q.vMin && p.Y <= q.vMax);
         }
 
+        // O tubo inteiro cai num callout da planta na rodada: a tag dele sairia no fim, salvo com a chave
+        // do grupo (det_pbl_tubos por padrao) liberada.
+        public static bool TuboSeraFiltradoNaRodada(Element tubo, View vista, string grupo = null)
+        {
+            if (!RodadaAtiva(vista) || !(vista is ViewPlan vp) || !(tubo?.Location is LocationCurve lc)) return false;
+            string chave = grupo != null ? (Artemis.FrontEnd.Shared.ArtemisConfig.ChaveDetTuboSubitem("pbl", grupo) ?? "det_pbl_tubos") : "det_pbl_tubos";
+            if (Artemis.Shared.TravaDetalhamento.ChaveLiberada(chave)) return false;
+            if (_retangulos == null) _retangulos = RetangulosDosCallouts(vista.Document, vp);
+            XYZ a = lc.Curve.GetEndPoint(0), b = lc.Curve.GetEndPoint(1);
+            return _retangulos.Any(q => a.X >= q.uMin && a.X <= q.uMax && a.Y >= q.vMin && a.Y <= q.vMax
+                && b.X >= q.uMin && b.X <= q.uMax && b.Y >= q.vMin && b.Y <= q.vMax);
+        }
+
         // A tag foi lancada por esta rodada da vista (nao estava na captura do inicio).
         public static bool CriadaNestaRodada(IndependentTag tag, View vista)
         {

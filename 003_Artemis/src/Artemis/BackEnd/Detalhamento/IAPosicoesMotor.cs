@@ -14,12 +14,26 @@ namespace Artemis.BackEnd.Detalhamento
     {
         public string Motor;
         public IASentido.Modelo Modelo;
-        public bool Gravar, Sombra, Partida;
+        public bool Gravar, Sombra, Partida, Ordenar;
         public string Arquivo;
         public Action<string> Log;
 
         private readonly Dictionary<long, int> _primeiraDaIa = new Dictionary<long, int>();
         private readonly Dictionary<long, int> _finais = new Dictionary<long, int>();
+
+        public IAPosicoesMotor() { }
+
+        // Motor que so ordena (sem vista): as chaves ia_posicoes_<motor>_* pelo leitor do motor; o modelo
+        // %AppData%\Artemis\IA\modelo_posicoes_v1.txt so e lido com a ordem ligada.
+        public IAPosicoesMotor(string motor, string rotulo, Func<string, bool, bool> lerBool, Func<string, double, double> lerDouble, Action<string> log)
+        {
+            Motor = motor; Log = log;
+            Ordenar = lerBool("ia_posicoes_" + motor + "_aplica", false);
+            Partida = lerBool("ia_posicoes_" + motor + "_partida", true);
+            if (!Ordenar) return;
+            try { Modelo = IASentido.Carregar(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Artemis", "IA", "modelo_posicoes_v1.txt")); }
+            catch (Exception e) { log?.Invoke("  [IA-POSICOES] (" + rotulo + ") modelo NAO carregado (segue a ordem de hoje): " + e.Message); }
+        }
 
         public static IAPosicao.Cand NovaCand(int i, int ger, bool start, double u, double v, double hu, double hv, double[] f)
         {

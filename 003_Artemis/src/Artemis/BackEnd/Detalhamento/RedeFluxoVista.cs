@@ -18,7 +18,7 @@ namespace Artemis.BackEnd.Detalhamento
     /// 4 fonte, 8 equipamento, 11 misturador, 16 ponta livre. Aresta r liga A[r] a B[r] pelos
     /// conectores de chave ConA[r]/ConB[r]; SentidoFinal[r] e +1 de A para B, -1 de B para A, 0 sem sentido.
     /// </summary>
-    public static class RedeFluxoVista
+    public static partial class RedeFluxoVista
     {
         public enum ClasseAgua { Indefinida = 0, Fria = 1, Quente = 2, Recirculacao = 3 }
 
@@ -69,6 +69,8 @@ namespace Artemis.BackEnd.Detalhamento
             public bool Reservatorio, Placa, Bomba, Retorno, Firme;
             public string NotaSistema, NotaFamilia, NotaMaterial, NotaColuna;
             public double DxLido, DyLido, DzLido;
+            /// <summary>Peca, plug ou equipamento dentro de um reservatorio (conta como a entrada dele).</summary>
+            public bool DentroDeReservatorio;
         }
 
         public sealed class Regra
@@ -86,6 +88,11 @@ namespace Artemis.BackEnd.Detalhamento
             public Dictionary<long, Elem> Elems = new Dictionary<long, Elem>();
             /// <summary>Bordas ligadas por baixo da vista (PassagemForaDaVista.Ligar); null quando nenhum andar rodou.</summary>
             public Dictionary<Con, Con> Passagens;
+            /// <summary>Do projeto (FluxoDoProjeto): distancia de cada elemento a fonte e a placa, e as raizes do retorno.</summary>
+            public Dictionary<long, int> DistFonte, DistPlaca;
+            public HashSet<string> RaizesRetorno = new HashSet<string>();
+            /// <summary>Ligacoes "elemento|reservatorio" das saidas que ficam dentro de um reservatorio.</summary>
+            public List<string> LigacoesReservatorio = new List<string>();
 
             public bool Tem(long id) { return Elems.ContainsKey(id); }
 
@@ -152,6 +159,8 @@ namespace Artemis.BackEnd.Detalhamento
             public int Soma, Contra;
             /// <summary>Lado (indice em Cons) que o tubo tinha antes do voto; -1 sem lado.</summary>
             public int LadoAntes = -1;
+            /// <summary>Lado (indice em Cons) que o voto deu ao tubo.</summary>
+            public int Lado = -1;
             public string Criterios;
         }
 
@@ -168,6 +177,17 @@ namespace Artemis.BackEnd.Detalhamento
             public Dictionary<Con, long[]> ForaDaBorda = new Dictionary<Con, long[]>();
             public int Entradas;
             public bool Teto;
+            // Contagens da rede para o relatorio do motor (DetalharTubos, D-247/D-347).
+            public int Finais, Bordas, BordasFora, BordasVao, BordasOlha, Vaos, Virtuais20, VirtuaisDentro, RecusaSistema, Misturadores,
+                Desempates, SemPreferida, Incompletos, TrechosMistos, PorSistema, CortesRetorno, LigacoesPlaca, VoltasDaPlaca,
+                BordasEntradaProjeto, BordasSaidaProjeto, BordasSemProjeto, PontasConexaoLivre, TubosPontaLivre, EquipConsome,
+                AneisOrientados, ArestasAnel, LigacoesReservatorio, DesempatesReservatorio, VirtuaisReservatorio, PontasNaCaixa,
+                ReservatorioForaDaVista, OrientadasEntreReservatorios, MisturadoresSaidaRamal, MisturadoresSaida;
+            public List<string> LogPontaLivre = new List<string>();
+            /// <summary>Reservatorios que entraram como fonte da rede.</summary>
+            public List<long> ReservatoriosFonte = new List<long>();
+            /// <summary>Tubos cuja rede pede a poda inteira (o sentido sai da rede toda, D-173).</summary>
+            public HashSet<long> PedeRedeInteira = new HashSet<long>();
         }
 
         // ------------------------------------------------------------------ nomes
@@ -312,7 +332,19 @@ namespace Artemis.BackEnd.Detalhamento
                 }
             }
             R.Entradas = fontes.Count;
+            if (passada == 2) R.Desempates++;
+            for (int v = 0; v < R.Tipo.Length; v++)
+            {
+                if (R.Tipo[v] != (int)NoTipo.Ponta) continue;
+                int nv = R.Natureza[v];
+                if (nv == NAT_BORDA) { R.Bordas++; if (R.ForaDaBorda.ContainsKey(R.ConDoNo[v])) R.BordasFora++; }
+                else if (nv == NAT_MISTURADOR) R.Misturadores++;
+                else if (nv == NAT_EQUIPAMENTO && !fontes.Contains(v)) R.EquipConsome++;
+                else if (nv == NAT_FONTE && m.Elems[R.ElemDoNo[v]].Reservatorio && !R.ReservatoriosFonte.Contains(R.ElemDoNo[v])) R.ReservatoriosFonte.Add(R.ElemDoNo[v]);
+                if (!fontes.Contains(v) && (nv == NAT_PECA || nv == NAT_LIVRE || nv == NAT_MISTURADOR || nv == NAT_EQUIPAMENTO)) R.Finais++;
+            }
             Orientar(m, R, fontes, passada, null);
+            R.Incompletos = R.Atravessados.Count(q => m.Elems[q].Tubo && !R.Montante.ContainsKey(q));
             return R;
         }
 
@@ -478,7 +510,7 @@ namespace Artemis.BackEnd.Detalhamento
                 int ganha = soma > 0 ? 0 : 1;
                 contra = lado[1 - ganha];
                 montante[id] = e.Cons[ganha];
-                votos.Add(new VotoTubo { Id = id, Soma = Math.Abs(soma), Contra = contra, LadoAntes = -1, Criterios = "vizinhos " + string.Join(",", crit) });
+                votos.Add(new VotoTubo { Id = id, Soma = Math.Abs(soma), Contra = contra, LadoAntes = -1, Lado = ganha, Criterios = "vizinhos " + string.Join(",", crit) });
             }
             return votos;
         }
