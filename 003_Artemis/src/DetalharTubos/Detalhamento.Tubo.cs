@@ -1,3 +1,4 @@
+using Artemis.BackEnd.Detalhamento.Cotas.Paredes;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
