@@ -63,6 +63,62 @@ namespace Artemis.BackEnd.Detalhamento
             return _retangulos.Any(q => p.X >= q.uMin && p.X <= q.uMax && p.Y >= q.vMin && p.Y <= q.vMax);
         }
 
+        // A chave det_pbl_* da categoria do elemento; null: a categoria nao passa pelo filtro.
+        private static string _ChaveDe(Element el)
+        {
+            long cat = el?.Category == null ? 0 : ElementIdCompat.ValorId(el.Category.Id);
+            return cat == (long)BuiltInCategory.OST_PipeCurves ? "det_pbl_tubos"
+                : cat == (long)BuiltInCategory.OST_PipeAccessory ? "det_pbl_acessorios"
+                : cat == (long)BuiltInCategory.OST_PlumbingFixtures ? "det_pbl_pecas"
+                : cat == (long)BuiltInCategory.OST_PipeFitting ? "det_pbl_conexoes" : null;
+        }
+
+        private static bool _CaixaNumCallout(BoundingBoxXYZ bb)
+        {
+            return bb != null && _retangulos.Any(q => bb.Min.X >= q.uMin && bb.Max.X <= q.uMax && bb.Min.Y >= q.vMin && bb.Max.Y <= q.vMax);
+        }
+
+        // O alvo (acessorio, peca) inteiro cai num callout na rodada, com a chave da categoria travada: a tag sairia no fim.
+        public static bool AlvoSeraFiltradoNaRodada(Element alvo, string familia, View vista)
+        {
+            string chave = _ChaveDe(alvo);
+            if (!RodadaAtiva(vista) || !(vista is ViewPlan vp) || chave == null || Artemis.Shared.TravaDetalhamento.ChaveLiberada(chave)) return false;
+            if (_retangulos == null) _retangulos = RetangulosDosCallouts(vista.Document, vp);
+            return _CaixaNumCallout(alvo.get_BoundingBox(null));
+        }
+
+        // ET.07: apaga as tags lancadas nesta rodada com a cabeca num callout, quando a chave da categoria
+        // do hospedeiro esta travada. Devolve quantas sairam.
+        public static int Aplicar(Document doc, ViewPlan vista)
+        {
+            var sai = new FilteredElementCollector(doc, vista.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
+                .Where(t => TagSeraFiltrada(t, vista) && t.GetTaggedLocalElementIds().Select(doc.GetElement).Any(h =>
+                    _ChaveDe(h) is string c && !Artemis.Shared.TravaDetalhamento.ChaveLiberada(c)))
+                .Select(t => t.Id).ToList();
+            if (sai.Count == 0) return 0;
+            using (var t = new Transaction(doc, "Filtro Planta Baixa (Local)")) { t.Start(); doc.Delete(sai); t.Commit(); }
+            BatchLog.Log("  [FiltroPBL] " + sai.Count + " tag(s) dentro de callouts removida(s)");
+            return sai.Count;
+        }
+
+        // A vista volta depois (etapa no voo): a captura do inicio fica guardada para a retomada.
+        private static readonly Dictionary<long, HashSet<long>> _guardadas = new Dictionary<long, HashSet<long>>();
+
+        public static void GuardarRodadaParaVoo()
+        {
+            if (_rodadaVista >= 0) _guardadas[_rodadaVista] = _tagsAntes;
+            EncerrarRodada();
+        }
+
+        public static void RetomarRodadaDoVoo(ViewPlan vista)
+        {
+            if (!_guardadas.TryGetValue(ElementIdCompat.ValorId(vista.Id), out var antes)) { IniciarRodada(vista.Document, vista); return; }
+            _guardadas.Remove(ElementIdCompat.ValorId(vista.Id));
+            _rodadaVista = ElementIdCompat.ValorId(vista.Id);
+            _tagsAntes = antes;
+            _retangulos = null;
+        }
+
         // O tubo inteiro cai num callout da planta na rodada: a tag dele sairia no fim, salvo com a chave
         // do grupo (det_pbl_tubos por padrao) liberada.
         public static bool TuboSeraFiltradoNaRodada(Element tubo, View vista, string grupo = null)
