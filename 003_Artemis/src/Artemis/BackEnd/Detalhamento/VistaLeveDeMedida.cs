@@ -30,6 +30,24 @@ namespace Artemis.BackEnd.Detalhamento
                     if (elementos[i] != null && pontos != null && i < pontos.Count && pontos[i] != null) r[i] = Vista;
                 return r;
             }
+
+            /// <summary>A vista em que a tag de teste foi lancada (a da sessao).</summary>
+            public View VistaDaTag(IndependentTag tag) { return Vista; }
+
+            private int _leves, _originais;
+            private long _msLeve, _msOriginal;
+
+            /// <summary>Medidas feitas pela medida leve (n tags numa regeneracao de ms).</summary>
+            public void ContarLeve(int n, long ms) { _leves += n; _msLeve += ms; }
+
+            /// <summary>Medidas que ficaram no caminho de sempre (uma por alvo).</summary>
+            public void ContarOriginal(int n, long ms) { _originais += n; _msOriginal += ms; }
+
+            public void Logar()
+            {
+                BatchLog.Log(string.Format(CultureInfo.InvariantCulture, "  [MEDIDA-LEVE] ({0}) {1} medida(s) leves em {2} ms | {3} pelo caminho de sempre em {4} ms",
+                    Motor, _leves, _msLeve, _originais, _msOriginal));
+            }
         }
 
         public static Sessao Abrir(Document doc, View view, int alvos, string motor)
