@@ -47,5 +47,34 @@ namespace Artemis.BackEnd.Detalhamento
             return alvos.Select((el, i) => new { el, i, n = TextosDaTag(el, cat).Sum(t => t.Length) })
                 .OrderByDescending(x => x.n).ThenBy(x => x.i).Select(x => x.el).ToList();
         }
+        /// <summary>
+        /// Diagnostico (so log): as tags lancadas mostram texto? Por par tag x elemento: ok, tag vazia
+        /// (o elemento tem valor e a tag nao mostra), elemento sem valor nos campos da categoria, ou sem par.
+        /// </summary>
+        public static void ConferirTagsDoUsuario(Document doc, IList<IndependentTag> tags, IList<Element> els,
+                                                 CategoriaTagRaltaTix cat, string motor)
+        {
+            int ok = 0, vazias = 0, semValor = 0, semPar = 0;
+            var exemplos = new List<string>();
+            int n = Math.Max(tags?.Count ?? 0, els?.Count ?? 0);
+            for (int i = 0; i < n; i++)
+            {
+                IndependentTag t = tags != null && i < tags.Count ? tags[i] : null;
+                Element el = els != null && i < els.Count ? els[i] : null;
+                if (t == null || el == null) { semPar++; continue; }
+                bool temValor = TextosDaTag(el, cat).Any(x => !string.IsNullOrEmpty(x));
+                string texto = "";
+                try { texto = t.TagText ?? ""; } catch { }
+                if (!temValor) semValor++;
+                else if (texto.Trim().Length == 0)
+                {
+                    vazias++;
+                    if (exemplos.Count < 8) exemplos.Add(ElementIdCompat.ValorId(el.Id).ToString());
+                }
+                else ok++;
+            }
+            BatchLog.Log("  [CONFERIR-TAGS] " + motor + ": " + n + " par(es) tag x elemento: ok " + ok + ", tag vazia " + vazias
+                + (exemplos.Count > 0 ? " (" + string.Join(", ", exemplos) + ")" : "") + ", elemento sem valor " + semValor + ", sem par " + semPar);
+        }
     }
 }
