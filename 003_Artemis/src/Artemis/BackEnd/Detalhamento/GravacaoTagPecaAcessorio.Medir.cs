@@ -47,6 +47,7 @@ namespace Artemis.BackEnd.Detalhamento
             return alvos.Select((el, i) => new { el, i, n = TextosDaTag(el, cat).Sum(t => t.Length) })
                 .OrderByDescending(x => x.n).ThenBy(x => x.i).Select(x => x.el).ToList();
         }
+
         /// <summary>
         /// Diagnostico (so log): as tags lancadas mostram texto? Por par tag x elemento: ok, tag vazia
         /// (o elemento tem valor e a tag nao mostra), elemento sem valor nos campos da categoria, ou sem par.
