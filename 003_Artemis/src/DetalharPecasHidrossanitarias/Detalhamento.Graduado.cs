@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 
 namespace DetalharPecasHidrossanitarias
@@ -38,6 +39,53 @@ namespace DetalharPecasHidrossanitarias
             _silhBandaConsultasPeca = _silhBandaPassosPeca = _silhDensArestasPeca = _silhDensPontosPeca = 0;
             _silhCoberturaDescartadosPeca = _silhMeioSemCorpoPeca = _silhRetaAplicadaPeca = 0;
             _silhRetaRejeitadaTolPeca = _silhRetaSnapPeca = _silhRetaSemPontoRealPeca = 0;
+        }
+        // Modo graduado: a cabeca paga o peso na fracao da sua caixa coberta pela forma (piso
+        // PISO_GRAD_PECA); sobreposicao ate a tolerancia nao conta.
+        private int _PontosGraduados(double uC, double vC, double mu, double mv,
+            double u0, double v0, double u1, double v1, int peso, out bool zero)
+        {
+            double ou = Math.Min(uC + mu, u1) - Math.Max(uC - mu, u0);
+            double ov = Math.Min(vC + mv, v1) - Math.Max(vC - mv, v0);
+            zero = ou <= _tolGradPeca || ov <= _tolGradPeca;
+            if (zero) return 0;
+            double frac = Math.Min(1.0, ou * ov / Math.Max(4 * mu * mv, 1e-12));
+            return Math.Max(PISO_GRAD_PECA, (int)Math.Ceiling(peso * frac));
+        }
+
+        private int PontosCabecaDoLotePeca(double uC, double vC, double mu, double mv,
+            double tU, double tV, double oMu, double oMv)
+        {
+            _gCabLote++;
+            int p = _PontosGraduados(uC, vC, mu, mv, tU - oMu, tV - oMv, tU + oMu, tV + oMv, PENALIDADE_ANNOT, out bool zero);
+            if (zero) _gCabLoteZero++;
+            else if (p >= PENALIDADE_ANNOT) _gCabLoteMil++;
+            return p;
+        }
+
+        private int PontosCabecaSobreFormaPeca(double uC, double vC, double mu, double mv, ObstaculoRect o, int k, int peso)
+        {
+            _gCabAnot++;
+            int p = _PontosGraduados(uC, vC, mu, mv, o.UMin, o.VMin, o.UMax, o.VMax, peso, out bool zero);
+            if (zero) _gCabAnotZero++;
+            return p;
+        }
+
+        // A soma graduada do lote fica entre o piso e o teto da penalidade plana de um toque.
+        private int PisoDoLoteNoTetoPeca(int ann) => ann <= 0 ? 0 : Math.Max(PISO_GRAD_PECA, Math.Min(ann, PENALIDADE_ANNOT));
+
+        // O leader nao e medido dentro da forma: paga o peso inteiro (binario).
+        private int PontosLeaderSobreFormaPeca(RoteamentoTag r, double uC, double vC, ObstaculoRect ob, int i, int peso)
+        {
+            _gLinAnot++;
+            _gLinAnotBin++;
+            return peso;
+        }
+
+        private int PontosLeaderSobreCabecaDoLotePeca(RoteamentoTag r, double uC, double vC, ObstaculoRect cabeca)
+        {
+            _gLinLote++;
+            return PESO_LEADER_HEAD_PECA;
         }
     }
 }

@@ -53,5 +53,9 @@ namespace DetalharPecasHidrossanitarias
                 if (cols[comp[t]].iaOrdem == 2) { if (sem == null) sem = new bool[comp.Count]; sem[t] = true; }
             return sem;
         }
+        // Nota da cabeca na posicao (a de ScorePosCabecaComHoje); notaHoje e a nota plana, a do funil.
+        private int NotaDaCabecaPecaComHoje(double u, double v, double mu, double mv,
+            List<(double u, double v, AlvoEntry dono)> tagsPos, HashSet<long> ign, out int notaHoje)
+            => ScorePosCabecaComHoje(u, v, mu, mv, tagsPos, ign, out notaHoje);
     }
 }
