@@ -57,5 +57,13 @@ namespace DetalharPecasHidrossanitarias
         private int NotaDaCabecaPecaComHoje(double u, double v, double mu, double mv,
             List<(double u, double v, AlvoEntry dono)> tagsPos, HashSet<long> ign, out int notaHoje)
             => ScorePosCabecaComHoje(u, v, mu, mv, tagsPos, ign, out notaHoje);
+        // Par do cluster livre quando as duas possibilidades nao chocam (D-088).
+        private bool resolverParAcoplado(PossibilidadeTagPeca a, PossibilidadeTagPeca b, AlvoEntry ea, AlvoEntry eb)
+            => !NegoChoquePeca(a, ea, b, eb);
+
+        // A semente herdada so entra se a possibilidade da tag clu nao choca com as tags fixas.
+        private bool SementeRespeitaFixoPeca(int clu, int valv, List<int> comp, List<EscolhaPecaNego> cols,
+            List<PossibilidadeTagPeca>[] possByI, AlvoEntry[] entriesC)
+            => !ChocaComFixoNegoPeca(possByI[clu][valv], entriesC[clu]);
     }
 }
