@@ -239,7 +239,7 @@ namespace DetalharPecasHidrossanitarias
             NegoParadaIA.Recarregar();
         }
 
-        private List<(PossibilidadeTagPeca, AlvoEntry)> _fixosNegoPeca
+        private List<(PossibilidadeTagPeca pt, AlvoEntry ea)> _fixosNegoPeca
         {
             get { return _tsFixosNegoPeca; }
             set { _tsFixosNegoPeca = value; }
@@ -369,7 +369,7 @@ namespace DetalharPecasHidrossanitarias
         private Dictionary<int, EspeculadoNegoPeca> EspecularRodadaPeca(List<EscolhaPecaNego> cols, int[] idx,
             Dictionary<int, List<int>> porRaiz, HashSet<int> raizConflita, bool congelar, bool[] congelado,
             List<HashSet<int>> terminais, List<HashSet<int>> esgotadosTempo,
-            Func<HashSet<int>, List<(PossibilidadeTagPeca, AlvoEntry)>> fixosFora, out FotoRodadaNegoPeca foto)
+            Func<HashSet<int>, List<(PossibilidadeTagPeca pt, AlvoEntry ea)>> fixosFora, out FotoRodadaNegoPeca foto)
         {
             foto = null;
             if (!NEGO_INCREMENTAL_PECA) return null;

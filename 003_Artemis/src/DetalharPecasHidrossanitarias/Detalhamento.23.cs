@@ -19,7 +19,7 @@ namespace DetalharPecasHidrossanitarias
     public partial class Detalhamento : IExternalCommand
     {
         // ---------------- cache das dimensões reais da TAG ----------------
-        private readonly Dictionary<(long elId, long symbolId), (double dx, double dy)> _tagSizes
+        private readonly Dictionary<(long elId, long symbolId), (double w, double h)> _tagSizes
             = new();
 
         private readonly Dictionary<long, (long catId, long famId)> _chaveMedidaPorEl = new();
@@ -28,7 +28,7 @@ namespace DetalharPecasHidrossanitarias
         // ---------------- obstáculos ----------------
         private List<ObstaculoRect> _obstPhys             = new();   // coluna / mecânico / terminal-aparelho
         private List<ObstaculoRect> _obstAnnot            = new();   // outro dimensionamento / tag / head tag
-        private List<(XYZ origem, long idDono)> _connCache = new();
+        private List<(XYZ Pt, long ElId)> _connCache = new();
         private List<(XYZ origem, XYZ J, bool terminal, long idDono)> _connCacheEx = new();
 
         private bool PECA_PULAR_INTERNO_DE_LOUCA = true;

@@ -599,7 +599,7 @@ namespace DetalharPecasHidrossanitarias
         private static bool _rigT5SemParVazioPeca;
         private static bool _rigT5SemSolturaPeca;
         [ThreadStatic]
-        private static List<(PossibilidadeTagPeca, AlvoEntry)> _tsFixosNegoPeca;
+        private static List<(PossibilidadeTagPeca pt, AlvoEntry ea)> _tsFixosNegoPeca;
         [ThreadStatic]
         private static Dictionary<PossibilidadeTagPeca, bool> _tsCacheFixoNegoPeca;
         [ThreadStatic]
