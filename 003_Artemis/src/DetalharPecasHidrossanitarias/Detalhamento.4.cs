@@ -161,7 +161,7 @@ namespace DetalharPecasHidrossanitarias
             }
         }
 
-        private (double U, double V, int Score) BuscarMelhorDirecao(AlvoEntry entry, double mu, double mv, List<(double, double, AlvoEntry)> tagsSess, HashSet<long> ignorarIds)
+        private (double u, double v, int notaConflito) BuscarMelhorDirecao(AlvoEntry entry, double mu, double mv, List<(double, double, AlvoEntry)> tagsSess, HashSet<long> ignorarIds)
         {
             double melhorU = 0.0, melhorV = 0.0;
             int melhorScore = int.MaxValue;
