@@ -165,7 +165,7 @@ namespace DetalharPecasHidrossanitarias
                     double halfVft = MmP(TAG_ALTURA_MM_FALLBACK) / 2.0;
                     var vb = _viewUvModelo.Value;
                     if (MedicaoTagNaVista.PontoPuxadoParaDentro(u, v, halfUft, halfVft,
-                                                                vb.uMin, vb.uMax, vb.vMin, vb.vMax,
+                                                                vb.L, vb.R, vb.B, vb.T,
                                                                 out double pu2, out double pv2))
                     {
                         pts.Add(PtDeUv(pu2, pv2, cx));
