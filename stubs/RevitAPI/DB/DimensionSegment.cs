@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         public XYZ TextPosition { get; set; }
         public string ValueString { get; set; } = "";
         public XYZ LeaderEndPosition { get; set; }
+        public bool IsTextPositionAdjustable() => true;
     }
 }

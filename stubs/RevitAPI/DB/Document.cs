@@ -60,7 +60,8 @@ namespace Autodesk.Revit.DB
             if (!IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Documento fora de transação.");
         }
 
-        public void Regenerate() { }
+        /// <summary>Regenerar mede as cotas criadas (NewDimension) pelas suas referências.</summary>
+        public void Regenerate() { foreach (var d in _elementos.Values.OfType<Dimension>().ToList()) d._Medir(); }
         public void Dispose() { }
     }
 }

@@ -3,5 +3,8 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class EdgeArray : List<Edge> { }
+    public partial class EdgeArray : List<Edge>
+    {
+        public int Size => Count;
+    }
 }

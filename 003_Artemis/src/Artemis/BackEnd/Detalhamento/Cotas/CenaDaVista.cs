@@ -129,7 +129,7 @@ namespace Artemis.BackEnd.Detalhamento.Cotas
                             {
                                 // The element itself is excluded from the search so it does not
                                 // match its own open connector.
-                                var ids = new List<long> { Artemis.BackEnd.Detalhamento.Cotas.Paredes.ReaplicacaoRevit.Id(e.Id) };
+                                var ids = new List<long> { ReaplicacaoRevit.Id(e.Id) };
                                 double dmm;
                                 Connector pv = Paredes.ConexaoVirtual.PontaSoltaMaisProxima(e.Document, c, ids, out dmm);
                                 if (pv != null) { o["encaixe"] = Proj(v, pv.Origin); o["encaixe_mm"] = Math.Round(dmm, 1); }

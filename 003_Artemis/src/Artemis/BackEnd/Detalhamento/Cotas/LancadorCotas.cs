@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
+using Artemis.BackEnd.Detalhamento.Cotas.Paredes;
 
 namespace Artemis.BackEnd.Detalhamento.Cotas
 {

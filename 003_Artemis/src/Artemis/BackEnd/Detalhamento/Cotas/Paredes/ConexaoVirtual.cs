@@ -15,5 +15,28 @@ namespace Artemis.BackEnd.Detalhamento.Cotas.Paredes
             if (filtro != null) col = col.WherePasses(filtro);
             return col.ToElements().ToList();
         }
+
+        /// <summary>
+        /// A ponta solta mais proxima de c: o conector de tubulacao livre de outro elemento (fora de ids)
+        /// a ate 50 mm, o raio da conexao virtual da rede (RedeFluxoVista.CandidatoVirtual). Sem nenhuma, null.
+        /// </summary>
+        public static Connector PontaSoltaMaisProxima(Document doc, Connector c, ICollection<long> ids, out double distMm)
+        {
+            distMm = double.MaxValue;
+            Connector melhor = null;
+            double r = 50.0 / 304.8;
+            foreach (Element e in Vizinhos(doc, c.Origin, r, null))
+            {
+                if (ids != null && ids.Contains(ReaplicacaoRevit.Id(e.Id))) continue;
+                ConnectorManager cm = e is FamilyInstance fi ? fi.MEPModel?.ConnectorManager : (e as MEPCurve)?.ConnectorManager;
+                foreach (Connector o in CenaDaVista.ConectoresOrdenados(cm))
+                {
+                    if (o.Domain != Domain.DomainPiping || o.IsConnected) continue;
+                    double d = o.Origin.DistanceTo(c.Origin) * 304.8;
+                    if (d <= 50.0 && d < distMm) { distMm = d; melhor = o; }
+                }
+            }
+            return melhor;
+        }
     }
 }
