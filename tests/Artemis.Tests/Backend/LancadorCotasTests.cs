@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using System.Linq;
+using Artemis.BackEnd.Detalhamento.Cotas;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+using Xunit;
+
+namespace Artemis.Tests.Backend
+{
+    public class LancadorCotasTests
+    {
+        private const double CM = 30.48;
+
+        [Fact]
+        public void Planta_com_dois_tubos_e_uma_parede_le_a_cena_e_lanca_a_cota_nativa()
+        {
+            var doc = new Document();
+            var v = doc.Adicionar(new ViewPlan { Name = "Terreo", ViewType = ViewType.FloorPlan, Scale = 50 });
+            Pipe Tubo(double x) => doc.Adicionar(new Pipe { Diameter = 0.1, Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(x, 0, 1), new XYZ(x, 10, 1)) } });
+            var t1 = Tubo(0); var t2 = Tubo(2);
+            var parede = doc.Adicionar(new Wall { Width = 0.5, Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(5, -2, 0), new XYZ(5, 12, 0)) } });
+
+            // A cena lida do Revit chega ao conversor: os tubos viram alvos, a parede, duas faces.
+            CenaDaVistaRevit cr = CotasDoLote.Cena(doc, v, out string como);
+            Assert.Equal("planta", cr.TipoVista);
+            Assert.Same(parede, cr.Paredes[parede.Id.Value].Parede);
+            CenaCotas cena = ConversorCenaRevit.Converter(cr.Arvore);
+            var tubos = J.Lista(cena.Dados, "elementos").Select(J.Obj).Where(e => (string)e["categoria"] == "tubos").ToList();
+            Assert.Equal(2, tubos.Count);
+            Assert.Equal(2, J.Lista(cena.Dados, "faces_parede").Count);
+
+            // Cota em x: eixo de cada tubo e a face da parede; o ponto a 30 cm do eixo do tubo fica sem referencia.
+            var alvo = new CotaAlvo { Eixo = 'x', LinhaCm = 400, Origem = "teste" };
+            alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t1.Id.Value, ACm = 0, Rotulo = "t1" });
+            alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t2.Id.Value, ACm = 2 * CM, Rotulo = "t2" });
+            alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.ParedeFace, ElemId = parede.Id.Value, ACm = 4.75 * CM, Rotulo = "parede" });
+            alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t1.Id.Value, ACm = 30, Rotulo = "longe" });
+            ResultadoLancamento res;
+            using (var t = new Transaction(doc, "RaltaTix - Cotas"))
+            {
+                t.Start();
+                res = LancadorCotas.Lancar(doc, v, cr, new List<CotaAlvo> { alvo }, LancadorCotas.TipoPadrao(doc));
+                t.Commit();
+            }
+
+            Assert.Equal(1, res.Criadas);
+            Assert.Equal(1, res.PontosSemReferencia);
+            var cota = (Dimension)doc.GetElement(res.Ids[0]);
+            Assert.Equal(v.Id, cota.OwnerViewId);
+            Assert.Equal(new[] { 2 * CM, 2.75 * CM }, cota.Segments.Cast<DimensionSegment>().Select(s => s.Value.Value * CM), new ToleranciaCm());
+        }
+
+        private sealed class ToleranciaCm : IEqualityComparer<double>
+        {
+            public bool Equals(double a, double b) => System.Math.Abs(a - b) < 0.01;
+            public int GetHashCode(double x) => 0;
+        }
+    }
+}
