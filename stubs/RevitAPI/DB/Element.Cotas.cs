@@ -8,9 +8,14 @@ namespace Autodesk.Revit.DB
     {
         public GeometryObject GetGeometryObjectFromReference(Reference reference) => reference?.Objeto;
 
-        /// <summary>Num elemento MEP linear, os objetos não visíveis incluem o eixo (a curva de locação), com referência.</summary>
-        private GeometryElement _ComEixo(GeometryElement geo, Options options)
+        /// <summary>
+        /// O que a caixa não dá: o DWG importado é uma instância do seu desenho; num elemento MEP linear, os
+        /// objetos não visíveis incluem o eixo (a curva de locação), com referência.
+        /// </summary>
+        private GeometryElement _GeometriaPropria(GeometryElement geo, Options options)
         {
+            if (this is ImportInstance ii && ii.Desenho.Count > 0)
+                return new GeometryElement(new List<GeometryObject> { new GeometryInstance(new GeometryElement(ii.Desenho)) { Transform = ii.Posicao } });
             if (!(this is MEPCurve) || options == null || !options.IncludeNonVisibleObjects || !(Location is LocationCurve lc) || !(lc.Curve is Line l)) return geo;
             var eixo = Line.CreateBound(l.GetEndPoint(0), l.GetEndPoint(1));
             if (options.ComputeReferences) eixo.Reference = new Reference(this) { Objeto = eixo };

@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
         public GeometryElement get_Geometry(Options options)
         {
             var bb = get_BoundingBox(null);
-            return _ComEixo(bb == null ? null : new GeometryElement(new List<GeometryObject> { new Solid(bb.Min, bb.Max) }), options);
+            return _GeometriaPropria(bb == null ? null : new GeometryElement(new List<GeometryObject> { new Solid(bb.Min, bb.Max) }), options);
         }
     }
 }

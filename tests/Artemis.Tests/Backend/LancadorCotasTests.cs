@@ -50,6 +50,33 @@ namespace Artemis.Tests.Backend
             Assert.Equal(new[] { 2 * CM, 2.75 * CM }, cota.Segments.Cast<DimensionSegment>().Select(s => s.Value.Value * CM), new ToleranciaCm());
         }
 
+        [Fact]
+        public void Planta_com_DWG_leva_as_paredes_detectadas_na_vaga_para_a_conversao()
+        {
+            var doc = new Document();
+            var v = doc.Adicionar(new ViewPlan { Name = "Terreo", ViewType = ViewType.FloorPlan, Scale = 50 });
+            // A planta do DWG em metros (face externa e quatro comodos, paredes de 15 cm), posta em pes.
+            var dwg = new ImportInstance();
+            void Ret(double x0, double y0, double x1, double y1)
+            {
+                var p = new[] { new XYZ(x0, y0, 0), new XYZ(x1, y0, 0), new XYZ(x1, y1, 0), new XYZ(x0, y1, 0) };
+                for (int i = 0; i < 4; i++) dwg.Desenho.Add(Line.CreateBound(p[i] / 0.3048, p[(i + 1) % 4] / 0.3048));
+            }
+            double e = 0.15;
+            Ret(-e, -e, 8 + e, 6 + e);
+            Ret(0, 0, 4 - e / 2, 3 - e / 2); Ret(4 + e / 2, 0, 8, 3 - e / 2);
+            Ret(0, 3 + e / 2, 4 - e / 2, 6); Ret(4 + e / 2, 3 + e / 2, 8, 6);
+            doc.Adicionar(dwg);
+
+            CenaDaVistaRevit cr = CotasDoLote.Cena(doc, v, out string como);
+            Assert.Equal(20, cr.LinhasDwg.Count);
+            // O mesmo caminho do detalhador: o recorte vai a vaga das paredes e as faces voltam a cena.
+            CenaCotas cena = ConversorCenaRevit.Converter(cr.Arvore, rec => CotasDoLote.ParedesPara(CotasDoLote.SegsDoRecorte(v, cr, rec)).Valor.Faces);
+            var faces = J.Lista(cena.Dados, "faces_parede").Select(J.Obj).ToList();
+            Assert.Equal(16, faces.Count);
+            Assert.All(faces, f => Assert.Equal("dwg", f["origem"]));
+        }
+
         private sealed class ToleranciaCm : IEqualityComparer<double>
         {
             public bool Equals(double a, double b) => System.Math.Abs(a - b) < 0.01;

@@ -137,5 +137,12 @@ namespace Artemis.BackEnd.Detalhamento
         {
             return RodadaAtiva(vista) && !_tagsAntes.Contains(ElementIdCompat.ValorId(tag.Id));
         }
+
+        // O elemento inteiro (a caixa dele na vista) cai num dos retangulos [minX, minY, maxX, maxY] dos callouts.
+        public static bool DentroDeCallout(Element el, View vista, List<double[]> rets)
+        {
+            BoundingBoxXYZ bb = el?.get_BoundingBox(vista);
+            return bb != null && rets != null && rets.Any(q => bb.Min.X >= q[0] && bb.Max.X <= q[2] && bb.Min.Y >= q[1] && bb.Max.Y <= q[3]);
+        }
     }
 }
