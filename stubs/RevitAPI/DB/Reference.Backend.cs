@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
         {
             Element e = doc?.GetElement((representation ?? "").Split(':')[0]);
             if (e == null) throw new Autodesk.Revit.Exceptions.ArgumentException("Referência estável inválida.");
-            return new Reference(e);
+            return _NoConector(new Reference(e), e, representation);
         }
     }
 }

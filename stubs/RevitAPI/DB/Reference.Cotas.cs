@@ -18,5 +18,14 @@ namespace Autodesk.Revit.DB
             var bb = e?.get_BoundingBox(null);
             return bb == null ? null : (bb.Min + bb.Max) * 0.5;
         }
+
+        /// <summary>A forma "UniqueId:(3000 + id do conector)" aponta a boca da família: a referência mede na origem dela.</summary>
+        private static Reference _NoConector(Reference r, Element e, string representacao)
+        {
+            string[] p = representacao.Split(':');
+            ConnectorManager cm = (e as FamilyInstance)?.MEPModel?.ConnectorManager ?? (e as MEPCurve)?.ConnectorManager;
+            if (p.Length == 2 && int.TryParse(p[1], out int n) && n >= 3000 && cm?.Lookup(n - 3000) is Connector c) r.GlobalPoint = c.Origin;
+            return r;
+        }
     }
 }

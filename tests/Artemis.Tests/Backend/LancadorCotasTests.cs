@@ -19,6 +19,9 @@ namespace Artemis.Tests.Backend
             Pipe Tubo(double x) => doc.Adicionar(new Pipe { Diameter = 0.1, Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(x, 0, 1), new XYZ(x, 10, 1)) } });
             var t1 = Tubo(0); var t2 = Tubo(2);
             var parede = doc.Adicionar(new Wall { Width = 0.5, Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(5, -2, 0), new XYZ(5, 12, 0)) } });
+            // Lavatorio com a boca meio pe ao lado do ponto de insercao: a cota vai na boca.
+            var lav = doc.Adicionar(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_PlumbingFixtures), Location = new LocationPoint { Point = new XYZ(8, 5, 0) } });
+            lav.MEPModel.ConnectorManager.Adicionar(new XYZ(8.5, 5, 0), -XYZ.BasisY);
 
             // A cena lida do Revit chega ao conversor: os tubos viram alvos, a parede, duas faces.
             CenaDaVistaRevit cr = CotasDoLote.Cena(doc, v, out string como);
@@ -29,11 +32,12 @@ namespace Artemis.Tests.Backend
             Assert.Equal(2, tubos.Count);
             Assert.Equal(2, J.Lista(cena.Dados, "faces_parede").Count);
 
-            // Cota em x: eixo de cada tubo e a face da parede; o ponto a 30 cm do eixo do tubo fica sem referencia.
+            // Cota em x: eixo de cada tubo, a face da parede e a boca do lavatorio; o ponto a 30 cm do eixo do tubo fica sem referencia.
             var alvo = new CotaAlvo { Eixo = 'x', LinhaCm = 400, Origem = "teste" };
             alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t1.Id.Value, ACm = 0, Rotulo = "t1" });
             alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t2.Id.Value, ACm = 2 * CM, Rotulo = "t2" });
             alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.ParedeFace, ElemId = parede.Id.Value, ACm = 4.75 * CM, Rotulo = "parede" });
+            alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Peca, ElemId = lav.Id.Value, ACm = 8.5 * CM, Conectores = new List<int> { 0 }, Rotulo = "lavatorio" });
             alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t1.Id.Value, ACm = 30, Rotulo = "longe" });
             ResultadoLancamento res;
             using (var t = new Transaction(doc, "RaltaTix - Cotas"))
@@ -47,7 +51,7 @@ namespace Artemis.Tests.Backend
             Assert.Equal(1, res.PontosSemReferencia);
             var cota = (Dimension)doc.GetElement(res.Ids[0]);
             Assert.Equal(v.Id, cota.OwnerViewId);
-            Assert.Equal(new[] { 2 * CM, 2.75 * CM }, cota.Segments.Cast<DimensionSegment>().Select(s => s.Value.Value * CM), new ToleranciaCm());
+            Assert.Equal(new[] { 2 * CM, 2.75 * CM, 3.75 * CM }, cota.Segments.Cast<DimensionSegment>().Select(s => s.Value.Value * CM), new ToleranciaCm());
         }
 
         [Fact]
