@@ -219,6 +219,14 @@ namespace DetalharAcessorios
             var subsFracasso = new List<HashSet<int>>();
             bool congelarTerminal = NEGO_INCREMENTAL_ACESSORIO && NEGO_CONGELAR_TERMINAL_ACESSORIO;
             var congelado = new bool[n];
+            // As escolhidas das tags congeladas fora de excl (todas, com excl null): espaço fixo ocupado.
+            List<(PossibilidadeTagAcessorio, AlvoEntry)> FixosForaDoCompAcessorio(HashSet<int> excl)
+            {
+                var ocupa = new List<(PossibilidadeTagAcessorio, AlvoEntry)>();
+                for (int m = 0; m < n; m++)
+                    if (congelado[m] && (excl == null || !excl.Contains(m))) ocupa.Add((cols[m].leque[idx[m]], cols[m].entry));
+                return ocupa;
+            }
             ZerarTelemetriaD089Acessorio();
             ZerarTelemetriaParaleloAcessorio();
             var fixosFora = new Func<HashSet<int>, List<(PossibilidadeTagAcessorio, AlvoEntry)>>(FixosForaDoCompAcessorio);

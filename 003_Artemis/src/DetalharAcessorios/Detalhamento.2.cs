@@ -190,14 +190,14 @@ namespace DetalharAcessorios
                    vC - mv < vist.vMin || vC + mv > vist.vMax;
         }
 
-        (double uP, double vP) UvDePt(XYZ pt)
+        (double u, double v) UvDePt(XYZ pt)
         { double u = pt.X*_right.X + pt.Y*_right.Y + pt.Z*_right.Z; double v = pt.X*_up.X + pt.Y*_up.Y + pt.Z*_up.Z; return (u, v); }
 
         XYZ PtDeUv(double uAlvo, double vAlvo, XYZ refPt)
         { var (uR, vR) = UvDePt(refPt); double du = uAlvo - uR, dv = vAlvo - vR;
           return new XYZ(refPt.X + _right.X*du + _up.X*dv, refPt.Y + _right.Y*du + _up.Y*dv, refPt.Z + _right.Z*du + _up.Z*dv); }
 
-        (double umin, double vmin, double umax, double vmax)? BbParaUv(BoundingBoxXYZ bb)
+        (double uMin, double vMin, double uMax, double vMax)? BbParaUv(BoundingBoxXYZ bb)
         {
             if (bb == null) return null;
             var cs = new[] {

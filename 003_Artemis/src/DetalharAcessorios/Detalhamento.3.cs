@@ -303,8 +303,8 @@ namespace DetalharAcessorios {
             MedirTagSizes(Artemis.BackEnd.Detalhamento.GravacaoTagPecaAcessorio.OrdenarParaMedir(alvos, Artemis.Shared.CategoriaTagRaltaTix.Acessorio));
             _fbW = MmP(TAG_LARGURA_MM_FALLBACK);
             _fbH = MmP(TAG_ALTURA_MM_FALLBACK);
-            _maxW = _tagSizes.Count > 0 ? _tagSizes.Values.Max(x => x.w) : _fbW;
-            _maxH = _tagSizes.Count > 0 ? _tagSizes.Values.Max(x => x.h) : _fbH;
+            _maxW = _tagSizes.Count > 0 ? _tagSizes.Values.Max(x => x.W) : _fbW;
+            _maxH = _tagSizes.Count > 0 ? _tagSizes.Values.Max(x => x.H) : _fbH;
             _tagLargG = _maxW; _tagAlturaG = _maxH;
             _meiaUG = _tagLargG / 2.0; _meiaVG = _tagAlturaG / 2.0;
             // Vertical step is one tag height plus a 2 mm gap.

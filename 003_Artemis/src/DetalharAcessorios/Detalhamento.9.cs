@@ -291,7 +291,7 @@ namespace DetalharAcessorios {
             var elsPlContadores = LoteDoModelo.ElementosDoLote(_doc, BuiltInCategory.OST_PipeAccessory, "05.5");
             // When the batch returns null, every pipe accessory instance in the document is
             // collected instead.
-            foreach (var el in elsPlContadores ?? new FilteredElementCollector(_doc)
+            foreach (var el in (IEnumerable<Element>)elsPlContadores ?? new FilteredElementCollector(_doc)
                 .OfCategory(BuiltInCategory.OST_PipeAccessory).WhereElementIsNotElementType()) {
                 if (!(el is FamilyInstance)) continue;
                 if (AlvoDeveSkip(el)) continue;

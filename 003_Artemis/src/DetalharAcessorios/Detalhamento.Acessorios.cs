@@ -168,7 +168,7 @@ namespace DetalharAcessorios
                     var box = _viewUvModelo.Value;
                     if (Artemis.BackEnd.Detalhamento.MedicaoTagNaVista.PontoPuxadoParaDentro(
                         pU.u, pU.v, MmP(TAG_LARGURA_MM_FALLBACK) / 2.0, MmP(TAG_ALTURA_MM_FALLBACK) / 2.0,
-                        box.minU, box.minV, box.maxU, box.maxV, out uM, out vM))
+                        box.uMin, box.vMin, box.uMax, box.vMax, out uM, out vM))
                         cand.Add(PtDeUv(uM, vM, pAcc));
                 }
             }

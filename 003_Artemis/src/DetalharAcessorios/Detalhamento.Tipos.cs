@@ -158,6 +158,10 @@ namespace DetalharAcessorios
             /// will lump those entries together.
             /// </summary>
             public long ElId => _elId;
+
+            // Ordem estável do passe final (ResolverSobreposicaoFinal): cota do centro, depois o id.
+            public double zOrg => centro != null ? centro.Z : 0.0;
+            public long ZpbeamID => _elId;
         }
 
         private sealed class GradeEspacialAcessorio

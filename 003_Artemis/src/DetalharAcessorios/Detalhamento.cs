@@ -223,13 +223,13 @@ namespace DetalharAcessorios
         private const double DENS_EPS_MM2_ACESSORIO  = 25.0;
         private const double DENS_PESO_MAX_MM2_ACESSORIO = 400.0;
         private const double DENS_K_ACESSORIO        = 20.0;
-        private readonly List<PontoDensidadeAcessorio> _pontosDensidadeAcessorio = new();
+        private List<PontoDensidadeAcessorio> _pontosDensidadeAcessorio = new();
         private int _densAcessAvaliados = 0;
         private int _densAcessTrocou    = 0;
         private double _densAcessDistExtraMm    = 0.0;
         private double _densAcessDistExtraMaxMm = 0.0;
 
-        private readonly RelogioMotor _swMotorAcessorio = new RelogioMotor();
+        private RelogioMotor _swMotorAcessorio = new RelogioMotor();
         private bool _motorDegradado = false;
 
         // Contadores de telemetria da varredura, so na linha de telemetria do log.
@@ -573,6 +573,7 @@ namespace DetalharAcessorios
             // Snapshot of every entry taken before reapplication removes some; the save at the end
             // must cover reused placements as well as new ones.
             var todasEntriesReap = new List<AlvoEntry>(entries);
+            _posicionadasAcessorio = positioned; _todasEntriesAcessorio = todasEntriesReap;
             // Reapplication runs before any search: entries with a usable earlier placement are
             // inserted directly and removed from the list, so the sweep only sees what could not
             // be reused.
