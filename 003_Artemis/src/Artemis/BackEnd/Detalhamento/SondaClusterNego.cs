@@ -353,4 +353,29 @@ internal sealed class SondaClusterNego
 		s.Append(string.Create(CI, $" | resto {resto} ms"));
 		return s.ToString();
 	}
+
+	private long _consultasAbertas = -1;
+
+	/// <summary>
+	/// Chamada a cada teste de parada da busca: a cada 16384 consultas abre uma amostra de tempo e a
+	/// fecha RAJADA consultas depois (a conta de LinhaTempo); aproveita para ver o cancelamento.
+	/// </summary>
+	public void Consulta(long novas, long consultas, int msTeto, long msEstag)
+	{
+		if (_consultasAbertas < 0)
+		{
+			if ((consultas >> 14) == (_consultasFechadas >> 14)) return;
+			CancelamentoRapido.AbortarSeCancelado();
+			_consultasAbertas = consultas;
+			AbrirAmostra(novas);
+		}
+		else if (consultas - _consultasAbertas >= RAJADA)
+		{
+			FecharAmostra(novas);
+			_consultasFechadas = consultas;
+			_consultasAbertas = -1;
+		}
+	}
+
+	private long _consultasFechadas;
 }
