@@ -95,6 +95,7 @@ namespace DetalharAcessorios
             {
                 if (pares >= tetoPares) { paresEstourados = true; return true; }
                 if (swc.ElapsedMilliseconds >= msTeto) return true;
+                sonda.Consulta(pares, consultas, msTeto, msEstag);
                 return estagnou();
             }
 
