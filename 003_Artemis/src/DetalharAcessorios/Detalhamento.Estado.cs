@@ -34,7 +34,7 @@ namespace DetalharAcessorios
         private readonly List<(double u, double v, XYZ ponta)> _toquesAcessorio = new();
 
         // Cardápio: toda cabeça vê o mesmo cardápio do acessório (borda + interior visível).
-        private const bool CARDAPIO_POR_PECA_ACESSORIO = true;
+        private bool CARDAPIO_POR_PECA_ACESSORIO = true;
         private readonly HashSet<(long, long)> _pontasLequeAcess = new();
         private int _cardapioAcessPontasMin = int.MaxValue;
 
