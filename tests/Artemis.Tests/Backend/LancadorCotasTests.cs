@@ -81,9 +81,31 @@ namespace Artemis.Tests.Backend
             Assert.All(faces, f => Assert.Equal("dwg", f["origem"]));
         }
 
+        [Fact]
+        public void Corte_le_os_niveis_na_altura_da_vista_e_o_tubo_que_atravessa_vira_ponto()
+        {
+            var doc = new Document();
+            var recorte = Transform.Identity; recorte.BasisY = XYZ.BasisZ; recorte.BasisZ = -XYZ.BasisY;
+            var v = doc.Adicionar(new ViewSection { Name = "Corte A", ViewType = ViewType.Section, RightDirection = XYZ.BasisX, UpDirection = XYZ.BasisZ, ViewDirection = -XYZ.BasisY,
+                CropBoxActive = true, CropBox = new BoundingBoxXYZ { Min = new XYZ(-5, -2, 0), Max = new XYZ(20, 15, 5), Transform = recorte } });
+            doc.Adicionar(new Level { Name = "Terreo", Elevation = 0 });
+            doc.Adicionar(new Level { Name = "Superior", Elevation = 10 });
+            doc.Adicionar(new Level { Name = "Cobertura", Elevation = 40 });
+            doc.Adicionar(new Pipe { Diameter = 0.1, Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(3, -3, 1), new XYZ(3, 3, 1)) } });
+
+            CenaCotas cena = ConversorCenaRevit.Converter(CotasDoLote.Cena(doc, v, out string como).Arvore);
+            // So os niveis dentro do recorte (ate 15 pes de altura) ficam, na altura em cm.
+            Assert.Equal(new[] { 0.0, 10 * CM }, J.Lista(cena.Dados, "niveis").Select(n => J.Num(J.Obj(n)["y"])));
+            var tubo = J.Obj(J.Lista(cena.Dados, "elementos").Single());
+            Assert.Equal("tubo_atravessa", J.Obj(J.Lista(tubo["origens"])[0])["tipo"]);
+            Assert.Equal(new[] { 3 * CM, 1 * CM }, J.Vet(J.Lista(tubo["pontos"])[0]), new ToleranciaCm(0.1));
+        }
+
         private sealed class ToleranciaCm : IEqualityComparer<double>
         {
-            public bool Equals(double a, double b) => System.Math.Abs(a - b) < 0.01;
+            private readonly double _tol;
+            public ToleranciaCm(double tol = 0.01) { _tol = tol; }
+            public bool Equals(double a, double b) => System.Math.Abs(a - b) < _tol;
             public int GetHashCode(double x) => 0;
         }
     }
