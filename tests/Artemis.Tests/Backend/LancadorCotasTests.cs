@@ -43,12 +43,17 @@ namespace Artemis.Tests.Backend
             using (var t = new Transaction(doc, "RaltaTix - Cotas"))
             {
                 t.Start();
-                res = LancadorCotas.Lancar(doc, v, cr, new List<CotaAlvo> { alvo }, LancadorCotas.TipoPadrao(doc));
+                // Com mais de uma cota, o lancamento vai em lote (um Regenerate so).
+                var entreTubos = new CotaAlvo { Eixo = 'x', LinhaCm = 500, Origem = "teste" };
+                entreTubos.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t1.Id.Value, ACm = 0, Rotulo = "t1" });
+                entreTubos.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t2.Id.Value, ACm = 2 * CM, Rotulo = "t2" });
+                res = LancadorCotas.Lancar(doc, v, cr, new List<CotaAlvo> { alvo, entreTubos }, LancadorCotas.TipoPadrao(doc));
                 t.Commit();
             }
 
-            Assert.Equal(1, res.Criadas);
+            Assert.Equal(2, res.NoLote);
             Assert.Equal(1, res.PontosSemReferencia);
+            Assert.Equal(2 * CM, ((Dimension)doc.GetElement(res.Ids[1])).Value.Value * CM, 2);
             var cota = (Dimension)doc.GetElement(res.Ids[0]);
             Assert.Equal(v.Id, cota.OwnerViewId);
             Assert.Equal(new[] { 2 * CM, 2.75 * CM, 3.75 * CM }, cota.Segments.Cast<DimensionSegment>().Select(s => s.Value.Value * CM), new ToleranciaCm());
