@@ -262,7 +262,7 @@ namespace DetalharEqHidr
             View res = Artemis.BackEnd.Detalhamento.VistaDoLote.Resolver(_uidoc);
             if (res == null || res.IsTemplate)
             {
-                Artemis.FrontEnd.Shared.DialogoAviso.Alerta(null,
+                _Alerta(
                     "Abra uma planta, corte, elevação ou vista 3D do projeto e tente de novo.",
                     "Esta vista não pode ser detalhada");
                 return false;
@@ -272,7 +272,7 @@ namespace DetalharEqHidr
             View3D _v3d216 = res as View3D;
             if (_v3d216 != null && !_v3d216.IsLocked)
             {
-                Artemis.FrontEnd.Shared.DialogoAviso.Alerta(null,
+                _Alerta(
                     "Tags só podem ser colocadas em vista 3D com a orientação bloqueada. Bloqueie a vista e tente de novo.",
                     "A vista 3D não está bloqueada");
                 return false;
@@ -455,7 +455,7 @@ namespace DetalharEqHidr
 
             if (familiasTag.Count == 0)
             {
-                Artemis.FrontEnd.Shared.DialogoAviso.Alerta(null,
+                _Alerta(
                     "Carregue no projeto uma família de tag de equipamento hidráulico e tente de novo.",
                     "Nenhuma família de tag de equipamento hidráulico");
                 return false;
@@ -465,7 +465,7 @@ namespace DetalharEqHidr
             if (!Artemis.BackEnd.Detalhamento.EscolhaConfigurada.SubstituicaoEhLegitima(_cfgFamiliaPeca) && !familiasTag.ContainsKey(_cfgFamiliaPeca))
             {
                 Artemis.BackEnd.Detalhamento.EscolhaConfigurada.LogarAusencia(_cfgFamiliaPeca, "família de tag de equipamento hidráulico", "neste projeto");
-                Artemis.FrontEnd.Shared.DialogoAviso.Alerta(null,
+                _Alerta(
                     Artemis.BackEnd.Detalhamento.EscolhaConfigurada.MensagemAusente(_cfgFamiliaPeca, "família de tag de equipamento hidráulico", "neste projeto"),
                     "Família de tag de equipamento hidráulico não encontrada");
                 return false;
@@ -529,7 +529,7 @@ namespace DetalharEqHidr
 
             if (_symTagAcc == null)
             {
-                Artemis.FrontEnd.Shared.DialogoAviso.Alerta(null,
+                _Alerta(
                     "A família de tag de equipamento hidráulico não tem um tipo que possa ser usado. Confira a família em Preferências e tente de novo.",
                     "Nenhum tipo de tag disponível");
                 return false;
@@ -2642,6 +2642,13 @@ namespace DetalharEqHidr
             new Artemis.BackEnd.Detalhamento.TelemetriaPontaD210();
         private int _d216Gravadas = -1;
         private string _d216Commit = "InserirTags nao rodou";
+
+        // O aviso (WPF) fica num metodo a parte: o motor roda sem carregar a tela quando nao avisa.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void _Alerta(string texto, string titulo)
+        {
+            Artemis.FrontEnd.Shared.DialogoAviso.Alerta(null, texto, titulo);
+        }
 
         // Caixa orientada do tubo na vista (ObbDeTubo), como obstaculo fisico.
         private ObstaculoRect? ExtrairObbTubo(Element el)

@@ -36,7 +36,7 @@ namespace DetalharSentidoDeFluxo
             View vista = VistaDoLote.Resolver(_uidoc);
             if (vista == null || vista.IsTemplate)
             {
-                DialogoAviso.Alerta(null, "Abra uma planta, corte, elevação ou vista 3D do projeto e tente de novo.", "Esta vista não pode ser detalhada");
+                _Alerta("Abra uma planta, corte, elevação ou vista 3D do projeto e tente de novo.", "Esta vista não pode ser detalhada");
                 return Result.Failed;
             }
             _view = vista;
@@ -48,7 +48,7 @@ namespace DetalharSentidoDeFluxo
 
             if (!string.IsNullOrEmpty(_tipoFluxoAusente))
             {
-                DialogoAviso.Alerta(null,
+                _Alerta(
                     EscolhaConfigurada.MensagemAusente(_tipoFluxoAusente, ROTULO_FLUXO, "neste projeto"),
                     "Tag de sentido de fluxo não encontrada");
                 return Result.Failed;
@@ -464,6 +464,13 @@ namespace DetalharSentidoDeFluxo
                 if (vi > maxV) maxV = vi;
             }
             return (minU, minV, maxU, maxV);
+        }
+
+        // O aviso (WPF) fica num metodo a parte: a etapa roda sem carregar a tela quando nao avisa.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void _Alerta(string texto, string titulo)
+        {
+            DialogoAviso.Alerta(null, texto, titulo);
         }
 
         private double MmP(double mmPapel)

@@ -1,15 +1,18 @@
 // Stand-in for the Revit API (RevitAPI.dll): a plain in-memory model of what the add-in calls, not Autodesk code.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
 
-    /// <summary>Transação com estado real; o desfazer de um RollBack não é modelado.</summary>
+    /// <summary>Transação com estado real; o RollBack desfaz os elementos criados nela (não as mudanças de valor).</summary>
     public partial class Transaction : IDisposable
     {
         private readonly Document _doc;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
+        private HashSet<long> _idsAntes;
         public string Name { get; set; }
         public Transaction(Document doc) { _doc = doc; }
         public Transaction(Document doc, string name) { _doc = doc; Name = name; }
@@ -18,6 +21,7 @@ namespace Autodesk.Revit.DB
         {
             if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transação já iniciada.");
             _doc.TransacoesAbertas++;
+            _idsAntes = new HashSet<long>(_doc.Elementos.Select(e => e.Id.Value));
             return _status = TransactionStatus.Started;
         }
         public TransactionStatus Start(string name) { Name = name; return Start(); }
@@ -32,6 +36,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus RollBack()
         {
             if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transação não iniciada.");
+            foreach (var e in _doc.Elementos.Where(e => !_idsAntes.Contains(e.Id.Value)).ToList()) _doc.Delete(e.Id);
             _doc.TransacoesAbertas--;
             return _status = TransactionStatus.RolledBack;
         }
