@@ -231,7 +231,7 @@ namespace DetalharEqHidr
                 });
 
             int d;
-            if (!int.TryParse(Artemis.FrontEnd.Shared.ArtemisConfig.GetRaw("poluicao_eq. hidraulico", "50"), out d)) d = 50;
+            if (!int.TryParse(Artemis.FrontEnd.Shared.ArtemisConfig.GetRaw("poluicao_equiphidr", "50"), out d)) d = 50;
             if (d < 0) d = 0; if (d > 100) d = 100;
             _densidadePoluicao = d;
 
