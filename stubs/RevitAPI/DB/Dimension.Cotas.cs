@@ -10,31 +10,35 @@ namespace Autodesk.Revit.DB
 
         /// <summary>
         /// Mede a cota ao regenerar: a posição de cada referência ao longo da linha; com duas, o valor
-        /// fica na própria cota, com mais, um trecho por par vizinho. Referência sem ponto: nada medido.
+        /// fica na própria cota, com mais, um trecho por par vizinho (o texto já posto fica onde está).
+        /// Referência sem ponto: nada medido.
         /// </summary>
         internal void _Medir()
         {
             if (!(Curve is Line ln) || References == null) return;
             XYZ dir = ln.Direction, o = ln.Origin;
             var pos = new List<double>();
-            Segments.Clear(); Value = null;
             foreach (Reference r in References)
             {
                 XYZ p = r._Ponto(Document);
-                if (p == null) return;
+                if (p == null) { Segments.Clear(); Value = null; return; }
                 pos.Add((p - o).DotProduct(dir));
             }
             pos.Sort();
+            if (pos.Count == 2)
+            {
+                Value = pos[1] - pos[0]; Origin = o + dir * ((pos[0] + pos[1]) / 2); TextPosition ??= Origin;
+                ValueString = (Value.Value * 30.48).ToString("0.#", CultureInfo.InvariantCulture);
+                return;
+            }
+            Value = null;
+            if (Segments.Count != pos.Count - 1) { Segments.Clear(); for (int i = 0; i + 1 < pos.Count; i++) Segments.Add(new DimensionSegment()); }
             for (int i = 0; i + 1 < pos.Count; i++)
             {
-                XYZ meio = o + dir * ((pos[i] + pos[i + 1]) / 2);
-                var s = new DimensionSegment { Value = pos[i + 1] - pos[i], Origin = meio, TextPosition = meio };
+                DimensionSegment s = Segments[i];
+                s.Value = pos[i + 1] - pos[i]; s.Origin = o + dir * ((pos[i] + pos[i + 1]) / 2); s.TextPosition ??= s.Origin;
                 s.ValueString = (s.Value.Value * 30.48).ToString("0.#", CultureInfo.InvariantCulture);
-                Segments.Add(s);
             }
-            if (Segments.Count != 1) return;
-            Value = Segments[0].Value; Origin = Segments[0].Origin; TextPosition ??= Origin; ValueString = Segments[0].ValueString;
-            Segments.Clear();
         }
     }
 }
