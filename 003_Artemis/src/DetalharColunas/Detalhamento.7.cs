@@ -1098,6 +1098,7 @@ public partial class Detalhamento : IExternalCommand
         }
 
         _colunasDaVista = entries;
+        Artemis.BackEnd.Detalhamento.Cotas.ColunasDoLote.Registrar(_doc.PathName ?? _doc.Title, _view.Id.ValorId(), entries.Select(e => e.ElId), "05.1");
         if (_ehPlanta && _colunasPorOrigem.Count > 0)
         {
             Dbg("\n=== Sumario filtro de coluna — distribuicao por origem ===\n");

@@ -302,7 +302,7 @@ public class Detalhamento : IExternalCommand
         // With det_pbl_cotas on, dimensions inside callouts are kept and no element is marked.
         if (deqPBL) return "[COTAS] callouts: det_pbl_cotas ligado - cota tambem dentro das chamadas de detalhe";
         List<double[]> rets;
-        try { rets = FiltroPlantaBaixaLocal.RetangulosDosCallouts(doc, v); }
+        try { rets = FiltroPlantaBaixaLocal.RetangulosDosCallouts(doc, (ViewPlan)v); }
         catch { return "[COTAS] callouts: nao lidos"; }
         // A null list and an empty one are both treated as no callouts.
         if (rets == null || rets.Count == 0) return "[COTAS] callouts: nenhum nesta planta";
