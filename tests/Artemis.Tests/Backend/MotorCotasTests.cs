@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Artemis.BackEnd.Detalhamento.Cotas;
 using Autodesk.Revit.DB;
@@ -32,6 +33,36 @@ namespace Artemis.Tests.Backend
             Assert.Equal("61", texto.Valor);
             Assert.Equal(1 * CM, texto.CentroCm, 1);
             Assert.Equal(2, res.Pontos);
+        }
+
+        [Fact]
+        public void Corte_cota_do_nivel_abaixo_e_a_preferencia_isolada_da_uma_cota_por_ponto()
+        {
+            var doc = new Document();
+            var recorte = Transform.Identity; recorte.BasisY = XYZ.BasisZ; recorte.BasisZ = -XYZ.BasisY;
+            var v = doc.Adicionar(new ViewSection { Name = "Corte A", ViewType = ViewType.Section, RightDirection = XYZ.BasisX, UpDirection = XYZ.BasisZ, ViewDirection = -XYZ.BasisY,
+                CropBoxActive = true, CropBox = new BoundingBoxXYZ { Min = new XYZ(-5, -2, 0), Max = new XYZ(20, 15, 5), Transform = recorte } });
+            doc.Adicionar(new Level { Name = "Terreo", Elevation = 0 });
+            doc.Adicionar(new Level { Name = "Superior", Elevation = 10 });
+            Pipe Tubo(double x, double z) => doc.Adicionar(new Pipe { Diameter = 0.1, Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(x, -3, z), new XYZ(x, 3, z)) } });
+            // Os pontos ficam mais perto do Superior, mas a cota sobe do nivel abaixo deles.
+            Tubo(3, 9); Tubo(8, 9.5);
+            var arvore = CotasDoLote.Cena(doc, v, out string como).Arvore;
+
+            // Agrupada (padrao): uma cadeia no nivel logo abaixo do ponto mais baixo, a que mede os dois.
+            var cadeia = Assert.Single(MotorCotas.Resolver(ConversorCenaRevit.Converter(arvore), default, 100).Cotas);
+            Assert.Equal("y", cadeia.Eixo);
+            Assert.Equal("nivel", cadeia.Base.Tipo);
+            Assert.Equal(0, cadeia.Base.ACm, 1);
+            Assert.Equal(new[] { "274", "15" }, cadeia.Textos.Select(t => t.Valor));
+
+            // Isolada: cada ponto na sua cota, as duas do mesmo nivel.
+            CenaCotas cena = ConversorCenaRevit.Converter(arvore);
+            cena.SobreporCategorias = new Dictionary<string, object> { ["tubos"] = new Dictionary<string, object> { ["preferencia"] = "isolada" } };
+            ResultadoCotas res = MotorCotas.Resolver(cena, default, 100);
+            Assert.Equal(2, res.Cotas.Count);
+            Assert.All(res.Cotas, c => Assert.Equal("Terreo", c.Base.ElemId));
+            Assert.Equal(new[] { "274", "290" }, res.Cotas.Select(c => Assert.Single(c.Textos).Valor));
         }
     }
 }
