@@ -174,6 +174,7 @@ namespace DetalharConexoes
             // steps receive the entries in this order.
             entries.Sort((a, b) => b.VEl.CompareTo(a.VEl));
             var posicionados = new List<(double left, double right, ElementEntry e)>();
+            _entriesDaExecucao = entries;
 
             voltaE8b.Marca("entradas");
             // When reapply has written the tags, both blocks and individual placement are skipped,

@@ -323,7 +323,7 @@ namespace DetalharConexoes
         private void ClampUv(double u, double v, out double cu, out double cv)
         {
             if (_viewUv == null) { cu = u; cv = v; return; }
-            var vu = _viewUv.Value;
+            (double minUmin, double minVmin, double maxUmax, double maxVmax) vu = _viewUv.Value;
             // The centre is limited so the whole tag box (half sizes _meiaU and _meiaV) stays
             // inside. Without a UV window, the point is returned unchanged.
             cu = Math.Max(vu.minUmin + _meiaU, Math.Min(u, vu.maxUmax - _meiaU));
@@ -400,7 +400,7 @@ namespace DetalharConexoes
         bool ForaDaVista(double uC, double vC)
         {
             if (_viewUv == null) return false;
-            var vu = _viewUv.Value;
+            (double minUmin, double minVmin, double maxUmax, double maxVmax) vu = _viewUv.Value;
             // The comparisons are strict, so a tag touching the window edge exactly still counts
             // as inside.
             return uC - _meiaU < vu.minUmin || uC + _meiaU > vu.maxUmax
@@ -564,30 +564,31 @@ namespace DetalharConexoes
                 double uEsqBase = grupo.Min(e => e.UEl) - _offset - _meiaU;
                 double uDirBase = grupo.Max(e => e.UEl) + _offset + _meiaU;
 
+                var esc = new acq { fwd = new EscopoGrupo { grupo = grupo, fvy = new EscopoOrganizar { fvt = this } }, uEsqBase = uEsqBase, uDirBase = uDirBase, vTopo = vTopo };
                 var metodos = new List<(string nome, Func<List<(double U, double V)>> f, int prio)>();
                 if (_metodosAtivos.Contains("Split"))
-                    metodos.Add(("Split Posicional",  SplitPosicional,         0));
+                    metodos.Add(("Split Posicional",  esc.DuasColunas,         0));
                 if (_metodosAtivos.Contains("Cascata"))
                 {
-                    metodos.Add(("Cascata ESQ",     () => Cascata(uEsqBase),         1));
-                    metodos.Add(("Cascata DIR",     () => Cascata(uDirBase),         1));
+                    metodos.Add(("Cascata ESQ",     esc.EscadaEsq,         1));
+                    metodos.Add(("Cascata DIR",     esc.EscadaDir,         1));
                 }
                 if (_metodosAtivos.Contains("Coluna"))
                 {
-                    metodos.Add(("Coluna ESQ",      () => Coluna(uEsqBase),          2));
-                    metodos.Add(("Coluna DIR",      () => Coluna(uDirBase),          2));
+                    metodos.Add(("Coluna ESQ",      esc.ColunaEsq,          2));
+                    metodos.Add(("Coluna DIR",      esc.ColunaDir,          2));
                 }
                 if (_metodosAtivos.Contains("Linha"))
-                    metodos.Add(("Linha",             () => LinhaHorizontal(vTopo),    3));
+                    metodos.Add(("Linha",             esc.Linha,    3));
                 if (_metodosAtivos.Contains("Escalonado"))
                 {
-                    metodos.Add(("Escalonado ESQ",  () => Escalonado(uEsqBase),      4));
-                    metodos.Add(("Escalonado DIR",  () => Escalonado(uDirBase),      4));
+                    metodos.Add(("Escalonado ESQ",  esc.ZigueZagueEsq,      4));
+                    metodos.Add(("Escalonado DIR",  esc.ZigueZagueDir,      4));
                 }
                 // Individual: SEMPRE calculado como fallback.
                 // Tie-break por prioridade: menor = mais elegante = ganha empate.
                 // Individual recebe prio alta (99) para perder tie vs Coluna/Linha/etc.
-                metodos.Add(("Individual",      () => CalcularIndividual(),       99));
+                metodos.Add(("Individual",      () => grupo.Select(e => (e.UTag, e.VTag)).ToList(),       99));
 
                 int melhorConf = int.MaxValue;
                 List<(double U, double V)> melhorPos = null;

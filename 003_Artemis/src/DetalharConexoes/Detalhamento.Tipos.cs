@@ -250,7 +250,7 @@ namespace DetalharConexoes
         private sealed class SilhuetaAlvo
         {
             public bool Ok;
-            public List<(double u, double v, XYZ p)> Pontos;
+            public List<(double u, double v)> Pontos;
             public double USemente;
             public double VSemente;
             public XYZ PSemente;
@@ -261,7 +261,7 @@ namespace DetalharConexoes
             public double[] FxUMax;
             public double[] FxVMin;
             public double[] FxVMax;
-            public List<(double u, double v, XYZ p)> Cardapio;
+            public List<(double u, double v)> Cardapio;
         }
 
         private sealed class PontaDoElemento
@@ -281,11 +281,11 @@ namespace DetalharConexoes
         {
         }
 
-        internal sealed class MascaraUv
+        internal sealed partial class MascaraUv
         {
         }
 
-        private sealed class GradeEspacial
+        private sealed partial class GradeEspacial
         {
         }
 
