@@ -20,7 +20,7 @@ namespace DetalharConexoes
 		/// </summary>
 		private List<(double u, double v, string alvo)> CandidatosDiretos(ElementEntry e)
         {
-            var c = CorpoUv(e);
+            (double minU, double minV, double maxU, double maxV) c = CorpoUv(e);
             return new List<(double, double, string)>
             {
                 (c.maxU + _offset + _meiaU, e.VEl, "DIR"),
@@ -125,7 +125,7 @@ namespace DetalharConexoes
                     _vistaComVizinhoCobridor++;
                     if (morreu) _vistaMortasComVizinhoCobridor++;
                 }
-                var c = CorpoUv(e);
+                (double minU, double minV, double maxU, double maxV) c = CorpoUv(e);
                 // mm de folha de ambas as arestas
                 double du = DistMmFolha(0, 0, c.maxU - c.minU, 0);
                 double dv = DistMmFolha(0, 0, 0, c.maxV - c.minV);
@@ -223,7 +223,7 @@ namespace DetalharConexoes
 		private List<RoteamentoLeader> RoteamentosValidosDeUmToque(double uTag, double vTag, ElementEntry e, double uT, double vT)
         {
             var reams = new List<RoteamentoLeader>(2);
-            var tan = CorpoUv(e);
+            (double minU, double minV, double maxU, double maxV) tan = CorpoUv(e);
             // O marcador está dentro da faixa do corpo na horizontal / vertical?
             bool temClearH = vTag > tan.minV && vTag < tan.maxV;
             bool temClearV = uTag > tan.minU && uTag < tan.maxU;
@@ -537,7 +537,7 @@ namespace DetalharConexoes
             bool comSeg2 = !r.reto;
             if (RECORTE_NO_PROPRIO_CORPO && comSeg2)
             {
-                var c = CorpoUv(e);
+                (double minU, double minV, double maxU, double maxV) c = CorpoUv(e);
                 // The returned flag drops segment two when the clip leaves nothing to test.
                 comSeg2 = RecortarAteEntrarNoRetangulo(r.cotU, r.cotV, r.uToque, r.vToque,
                     c.minU, c.minV, c.maxU, c.maxV, out uPonta, out vPonta);
@@ -549,7 +549,7 @@ namespace DetalharConexoes
                 if (outra == null) continue;
                 long id = IdDoEntry(outra);
                 if (id == 0 || id == proprio) continue;
-                var o = CorpoUv(outra);
+                (double minU, double minV, double maxU, double maxV) o = CorpoUv(outra);
                 // Bounding-box reject before the exact segment test.
                 if (o.maxU < uMin || o.minU > uMax || o.maxV < vMin || o.minV > vMax) continue;
                 var corpo = ObstaculoRect.FromAABB(o.minU, o.minV, o.maxU, o.maxV, id, TipoObstaculo.HeadTag);

@@ -130,7 +130,7 @@ namespace DetalharConexoes
                 sd.DistStart = DistAoCorpoMm(start.u, start.v, entry);
                 sd.DistFinal = DistAoCorpoMm(cp.uTag, cp.vTag, entry);
 
-                var brutos = GerarCandidatosVarredura(entry);
+                List<(double u, double v, string alvo)> brutos = GerarCandidatosVarredura(entry);
                 brutos.AddRange(CandidatosDiretos(entry));
                 var posBrutas = new List<double[]>(brutos.Count);
                 foreach (var c in brutos) { var cl = ClampUvMotor(c.u, c.v); posBrutas.Add(new double[] { cl.u, cl.v }); }

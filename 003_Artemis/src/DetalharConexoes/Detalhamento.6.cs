@@ -326,8 +326,8 @@ namespace DetalharConexoes
             var vu = _viewUv.Value;
             // The centre is limited so the whole tag box (half sizes _meiaU and _meiaV) stays
             // inside. Without a UV window, the point is returned unchanged.
-            cu = Math.Max(vu.minUmin + _meiaU, Math.Min(u, vu.maxUmax - _meiaU));
-            cv = Math.Max(vu.minVmin + _meiaV, Math.Min(v, vu.maxVmax - _meiaV));
+            cu = Math.Max(vu.uMin + _meiaU, Math.Min(u, vu.uMax - _meiaU));
+            cv = Math.Max(vu.vMin + _meiaV, Math.Min(v, vu.vMax - _meiaV));
         }
 
         private (double U, double V) ClampUvTuple(double u, double v) => ClampUv(u, v);
@@ -403,8 +403,8 @@ namespace DetalharConexoes
             var vu = _viewUv.Value;
             // The comparisons are strict, so a tag touching the window edge exactly still counts
             // as inside.
-            return uC - _meiaU < vu.minUmin || uC + _meiaU > vu.maxUmax
-                || vC - _meiaV < vu.minVmin || vC + _meiaV > vu.maxVmax;
+            return uC - _meiaU < vu.uMin || uC + _meiaU > vu.uMax
+                || vC - _meiaV < vu.vMin || vC + _meiaV > vu.vMax;
         }
         void PosicionarIndividual(List<Detalhamento.ElementEntry> entries,
             List<(double U, double V, Detalhamento.ElementEntry entry)> tagsPosicionadas)

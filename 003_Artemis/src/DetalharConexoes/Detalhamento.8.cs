@@ -16,7 +16,7 @@ namespace DetalharConexoes
         /// Meias dimensoes U/V da cabeca da tag, medidas do ponto da cabeca ate a borda mais
         /// proxima da caixa da tag na vista. Sem medida valida, fica com _meiaU/_meiaV.
         /// </summary>
-        private (double, double) ObterDimsHeadTag(IndependentTag tg)
+        private (double w, double h) ObterDimsHeadTag(IndependentTag tg)
         {
             double padraoU = _meiaU;
             double padraoV = _meiaV;

@@ -151,6 +151,11 @@ namespace DetalharConexoes
             public long id;
             public TipoObstaculo tipo;
 
+            public double UMin => cU - Math.Abs(hU * cosA) - Math.Abs(hV * sinA);
+            public double UMax => cU + Math.Abs(hU * cosA) + Math.Abs(hV * sinA);
+            public double VMin => cV - Math.Abs(hU * sinA) - Math.Abs(hV * cosA);
+            public double VMax => cV + Math.Abs(hU * sinA) + Math.Abs(hV * cosA);
+
             public static ObstaculoRect FromAABB(double uMin, double vMin, double uMax, double vMax, long id, TipoObstaculo tipo = TipoObstaculo.ElementoFisico)
             {
                 return new ObstaculoRect
@@ -204,6 +209,15 @@ namespace DetalharConexoes
             public long MortosFiltro;
             public readonly Dictionary<long, Dictionary<long, byte>> Memo = new Dictionary<long, Dictionary<long, byte>>();
             public readonly List<MortosDoFiltroNego> Mortos = new List<MortosDoFiltroNego>();
+            public readonly List<ConjuntoNegociado> Conjuntos = new List<ConjuntoNegociado>();
+        }
+
+        private sealed class ConjuntoNegociado
+        {
+            public int Id;
+            public int Tags;
+            public int Fronteira;
+            public bool Livre;
         }
 
         private sealed class MortosDoFiltroNego
@@ -232,6 +246,8 @@ namespace DetalharConexoes
 
         private sealed class CtxTarefaNego
         {
+            public SecaoNego Secao;
+            public int[] Exposto;
             public long CelulasNovas;
             public long NaoGuardadas;
             public List<MortosDoFiltroNego> Mortos;
@@ -241,19 +257,37 @@ namespace DetalharConexoes
             public long MortosFiltro;
             public long ChqTestes;
             public long ChqConflitos;
+            public long ChqSoCabeca;
+            public long ChqComLeader;
+            public int Reparos;
+            public int ReparoMovs;
             public long Combinacoes;
+            public readonly Dictionary<long, Dictionary<long, byte>> Camada = new Dictionary<long, Dictionary<long, byte>>();
+            public readonly List<MortosDoFiltroNego> MortosNovos = new List<MortosDoFiltroNego>();
+            public readonly HashSet<MortosDoFiltroNego> MortosTirados = new HashSet<MortosDoFiltroNego>();
             public readonly Dictionary<long, Dictionary<long, byte>> Memo = new Dictionary<long, Dictionary<long, byte>>();
             public readonly List<KeyValuePair<List<MortosDoFiltroNego>, MortosDoFiltroNego>> OpsMortos = new List<KeyValuePair<List<MortosDoFiltroNego>, MortosDoFiltroNego>>();
             public readonly List<string> Log = new List<string>();
         }
 
+        // A secao de uma tarefa paralela: relogio, culturas da thread do Revit e o aborto.
+        private sealed class SecaoNego
+        {
+            public long CelulasFoto;
+            public long CelulasMax;
+            public bool Unico;
+            public Artemis.BackEnd.Detalhamento.RelogioMotor Sw;
+            public System.Globalization.CultureInfo Cultura;
+            public System.Globalization.CultureInfo CulturaUi;
+            public volatile bool Aborto;
+        }
+
         private sealed class SilhuetaAlvo
         {
             public bool Ok;
-            public List<(double u, double v, XYZ p)> Pontos;
+            public List<(double u, double v)> Pontos;
             public double USemente;
             public double VSemente;
-            public XYZ PSemente;
             public double BinTam;
             public double UMin;
             public double VMin;
@@ -261,24 +295,56 @@ namespace DetalharConexoes
             public double[] FxUMax;
             public double[] FxVMin;
             public double[] FxVMax;
-            public List<(double u, double v, XYZ p)> Cardapio;
+            public List<(double, double)> Cardapio;
+            public MascaraUv Mascara;
+            public bool MascaraDecide;
         }
 
+        // Contas da ponta da linha de chamada de um elemento, somadas por posicao.
         private sealed class PontaDoElemento
         {
+            public int Rotas;
+            public int ComPontaOk;
+            public int Vetadas;
+            public int Posicoes;
+            public int PosTodasFora;
+
+            // Toda rota do elemento saiu com a ponta fora do desenho.
+            public bool TodasFora { get { return Rotas > 0 && ComPontaOk == 0; } }
         }
 
         private sealed class EfeitoConexaoGuardado
         {
             public int Tamanho;
+            public int IdxFinal = -1;
+            public readonly Dictionary<int, double[]> Pos = new Dictionary<int, double[]>();
         }
 
         private sealed class ReguaGuardadaConexao
         {
+            public bool Valida;
+            public int K;
+            public double Dim;
+            public double Degrau;
+            public double Limite;
+            public int NotaMax;
+            public int Pagaram;
+            public bool PorTukey;
         }
 
+        // Shared parameters de uma familia de tag, lidos uma vez por lote.
         private sealed class FamiliaTagLidaConexao
         {
+            public readonly HashSet<Guid> Guids = new HashSet<Guid>();
+            public readonly List<SpeLidoConexao> Spes = new List<SpeLidoConexao>();
+        }
+
+        private sealed class SpeLidoConexao
+        {
+            public Guid Guid;
+            public bool TemDef;
+            public string Nome;
+            public ForgeTypeId Spec;
         }
 
         internal sealed class MascaraUv

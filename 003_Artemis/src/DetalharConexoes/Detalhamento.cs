@@ -71,7 +71,7 @@ namespace DetalharConexoes
         /// Nullable: null means the view's extent in U/V has not been worked out or could not be.
         /// The four values are the bounds in view coordinates.
         /// </summary>
-        private (double, double, double, double)? _viewUv;
+        private (double uMin, double vMin, double uMax, double vMax)? _viewUv;
         private Artemis.BackEnd.Detalhamento.ProfundidadeDaVista.FiltroDoMotor _profMotor;
         private List<Element> _elegiveisVista;
         private HashSet<long> _idsJaTagueadosVista;
@@ -93,7 +93,7 @@ namespace DetalharConexoes
         /// Only valid once _cropModeloUvCalc is true. A null value after that means the extent was
         /// computed and found to be absent, not that it is still pending.
         /// </summary>
-        private (double, double, double, double)? _cropModeloUv;
+        private (double uMin, double vMin, double uMax, double vMax)? _cropModeloUv;
         private bool _cropModeloUvCalc;
         private bool _vistaEhPlanta;
         private List<ObstaculoRect> _obstaculosLeaderRelevantes;
