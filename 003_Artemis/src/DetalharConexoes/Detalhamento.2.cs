@@ -132,12 +132,7 @@ namespace DetalharConexoes
                           $"apos densidade: {totalDepDensidade} (densidade={_densidadeTag}%)";
             try { BatchLog.Log("  [CONEXOES] " + diag); } catch { }
             if (_exibirLog && !PoliticaEscrita.EmLote)
-                DialogoAviso.Info(null, "Quantas conexões passaram por cada filtro nesta vista.", "Diagnóstico das conexões", new OpcoesAviso
-                {
-                    Itens = new[] { $"Coletadas: {totalCol}",
-                                    $"Ainda sem tag: {totalSemTag}",
-                                    $"Depois do filtro de densidade ({_densidadeTag}%): {totalDepDensidade}" },
-                });
+                _InfoDiagnostico(totalCol, totalSemTag, totalDepDensidade);
             var entries = new List<ElementEntry>();
             foreach (var el in conexoesSemTag)
             {
@@ -239,6 +234,17 @@ namespace DetalharConexoes
                 return Result.Succeeded;
 
             return FecharExecucao();
+        }
+
+        // O diagnostico na tela fica num metodo so dele: o motor roda sem carregar a interface quando nao mostra nada.
+        private void _InfoDiagnostico(int totalCol, int totalSemTag, int totalDepDensidade)
+        {
+            DialogoAviso.Info(null, "Quantas conexões passaram por cada filtro nesta vista.", "Diagnóstico das conexões", new OpcoesAviso
+            {
+                Itens = new[] { $"Coletadas: {totalCol}",
+                                $"Ainda sem tag: {totalSemTag}",
+                                $"Depois do filtro de densidade ({_densidadeTag}%): {totalDepDensidade}" },
+            });
         }
 
         /// <summary>Aviso ordinário do detalhamento: no lote vai para o log; fora dele, para a tela.</summary>

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Artemis.FrontEnd.Shared;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Xunit;
+
+namespace Artemis.Tests.Conexoes
+{
+    // O comando "Detalhar Conexões" numa planta do documento em memória.
+    [Collection("Sessao")]
+    public class DetalharConexoesTests
+    {
+        private static FamilyInstance _Conexao(Document doc, FamilySymbol tipo, XYZ p)
+        {
+            double r = 0.1;
+            return doc.Adicionar(new FamilyInstance
+            {
+                Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeFitting), Symbol = tipo, TipoId = tipo.Id,
+                Location = new LocationPoint { Point = p }, Caixa = new BoundingBoxXYZ { Min = p - new XYZ(r, r, r), Max = p + new XYZ(r, r, r) }
+            });
+        }
+
+        [Fact]
+        public void Tagueia_e_numera_as_conexoes_pula_a_ignorada_e_afasta_a_tag_que_sobreporia()
+        {
+            var doc = new Document { Title = "Conexoes " + Guid.NewGuid().ToString("N") };
+            doc.Adicionar(new Level { Name = "Térreo", Elevation = 0 });
+            var planta = doc.Adicionar(new ViewPlan { Name = "Térreo Hidráulico", Scale = 50 });
+            doc.ActiveView = planta;
+            var famTag = doc.Adicionar(new Family { Name = "Tag Conexao" });
+            doc.Adicionar(new FamilySymbol { Name = "Padrao", Family = famTag, Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeFittingTags) });
+            var famJoelho = doc.Adicionar(new Family { Name = "Joelho PVC" });
+            var joelho50 = doc.Adicionar(new FamilySymbol { Name = "50", Family = famJoelho, Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeFitting) });
+            var joelho75 = doc.Adicionar(new FamilySymbol { Name = "75", Family = famJoelho, Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeFitting) });
+            var tampao = doc.Adicionar(new FamilySymbol { Name = "50", Family = doc.Adicionar(new Family { Name = "Tampao PVC" }), Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeFitting) });
+            // Dois joelhos a 15 cm um do outro: a 1:50 as tags (15 x 5 mm no papel) se sobreporiam lado a lado.
+            var a = _Conexao(doc, joelho50, new XYZ(0, 0, 1));
+            var b = _Conexao(doc, joelho75, new XYZ(0, 0.5, 1));
+            var c = _Conexao(doc, tampao, new XYZ(20, 0, 1));
+            var ignorar = FiltrosIgnorar.DePalavra("tampao");
+            var chaves = FiltrosIgnorar.LinhasParaSalvar(FiltrosIgnorar.PREFIXO_CFG_CONEXAO, new List<FiltroIgnorar> { ignorar })
+                .Select(l => l.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p[1]);
+            chaves["selfam_conexao"] = "Tag Conexao";
+            ArtemisConfig.GravarChaves(chaves);
+            var dados = new ExternalCommandData { Application = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) } };
+            try
+            {
+                // O corpo do comando: o Execute so o envolve no escopo de escrita, cujo aviso de saida e WPF.
+                var args = new object[] { dados, "", new ElementSet() };
+                Assert.Equal(Result.Succeeded, typeof(DetalharConexoes.Detalhamento).GetMethod("_ExecuteComEscopo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(new DetalharConexoes.Detalhamento(), args));
+                var tags = doc.Elementos.OfType<IndependentTag>().ToDictionary(t => t.GetTaggedLocalElementIds().Single().Value);
+                Assert.Equal(new[] { a.Id.Value, b.Id.Value }, tags.Keys.OrderBy(k => k));
+                // As cabecas (15 x 5 mm no papel = 2,46 x 0,82 pes a 1:50) nao se sobrepoem.
+                XYZ pa = tags[a.Id.Value].TagHeadPosition, pb = tags[b.Id.Value].TagHeadPosition;
+                Assert.True(Math.Abs(pa.X - pb.X) >= 15 * 50 / 304.8 - 1e-6 || Math.Abs(pa.Y - pb.Y) >= 5 * 50 / 304.8 - 1e-6, pa + " x " + pb);
+                // Numeracao pelo resto das regras (G, 1 digito), na ordem de leitura da vista: a de cima primeiro.
+                string Codigo(Element el) => el.LookupParameter("RaltaTix - Conexão - Tag")?.AsString();
+                Assert.Equal("G1", Codigo(b));
+                Assert.Equal("G2", Codigo(a));
+                Assert.True(string.IsNullOrEmpty(Codigo(c)));
+            }
+            finally
+            {
+                ArtemisConfig.GravarChaves(chaves.ToDictionary(k => k.Key, k => (string)null));
+            }
+        }
+    }
+}
