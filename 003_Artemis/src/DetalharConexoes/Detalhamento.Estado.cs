@@ -9,8 +9,8 @@ namespace DetalharConexoes
         // Estado da execucao que as pecas do motor leem, como no motor de colunas: obstaculos da
         // vista, medida da tag, progresso, leques do motor e os parametros da tag.
         private List<ObstaculoRect> _obstaculos = new List<ObstaculoRect>();
-        private double _tagLargMm = 8.0;
-        private double _tagAlturaMm = 10.5;
+        private double _tagLargMm = TAG_LARG_MM;
+        private double _tagAlturaMm = TAG_ALTURA_MM;
         private ProgressoMotorTags _prog =>
             _progCampo ?? (_progCampo = new ProgressoMotorTags("conexoes"));
         private readonly Dictionary<long, List<PossibilidadeTag>> _lequeMotor
