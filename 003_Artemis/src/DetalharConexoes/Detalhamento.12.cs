@@ -528,7 +528,7 @@ namespace DetalharConexoes
 
         // Tesselação dos sólidos/meshes/curvas da geometria da peça.
         // Com a máscara ligada, também acumula as faces/triângulos e os segmentos das curvas.
-        private void ColetarPontosDeGeometria(GeometryElement ge, bool temCaixa, Transform inv, List<(double u, double v)> saida, int prof,
+        private void ColetarPontosDeGeometria(GeometryElement ge, bool temCaixa, Transform inv, List<(double u, double v)> saida, int prof = 0,
             List<double> tris = null, List<double> segs = null)
         {
             // Nested instance geometry is followed only three levels deep; anything deeper is

@@ -130,10 +130,10 @@ namespace DetalharConexoes
                 sd.DistStart = DistAoCorpoMm(start.u, start.v, entry);
                 sd.DistFinal = DistAoCorpoMm(cp.uTag, cp.vTag, entry);
 
-                List<(double u, double v, string alvo)> brutos = GerarCandidatosVarredura(entry);
+                var brutos = GerarCandidatosVarredura(entry);
                 brutos.AddRange(CandidatosDiretos(entry));
                 var posBrutas = new List<double[]>(brutos.Count);
-                foreach (var c in brutos) { var cl = ClampUvMotor(c.u, c.v); posBrutas.Add(new double[] { cl.u, cl.v }); }
+                foreach ((double u, double v, string) c in brutos) { var cl = ClampUvMotor(c.u, c.v); posBrutas.Add(new double[] { cl.u, cl.v }); }
                 // The distance cap is the larger of the start and final distances. 2000 is passed
                 // through to SelecionarPosicoesJ0 as given.
                 var posJ0 = NegociacaoGlobal.SelecionarPosicoesJ0(posBrutas, (a, b) => DistAoCorpoMm(a, b, entry), Math.Max(sd.DistStart, sd.DistFinal), 2000);

@@ -295,7 +295,7 @@ namespace DetalharConexoes
             LogarFronteira();
             // Elements are checked for being legitimate targets before the depth filter runs. The
             // frontier log is written between these two steps.
-            return ProfMotor.Candidatos<Element>(legitimos);
+            return ProfMotor.Candidatos(legitimos);
         }
 
         /// <summary>

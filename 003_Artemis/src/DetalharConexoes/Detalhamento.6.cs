@@ -323,11 +323,11 @@ namespace DetalharConexoes
         private void ClampUv(double u, double v, out double cu, out double cv)
         {
             if (_viewUv == null) { cu = u; cv = v; return; }
-            var vu = _viewUv.Value;
+            (double minUmin, double minVmin, double maxUmax, double maxVmax) vu = _viewUv.Value;
             // The centre is limited so the whole tag box (half sizes _meiaU and _meiaV) stays
             // inside. Without a UV window, the point is returned unchanged.
-            cu = Math.Max(vu.uMin + _meiaU, Math.Min(u, vu.uMax - _meiaU));
-            cv = Math.Max(vu.vMin + _meiaV, Math.Min(v, vu.vMax - _meiaV));
+            cu = Math.Max(vu.minUmin + _meiaU, Math.Min(u, vu.maxUmax - _meiaU));
+            cv = Math.Max(vu.minVmin + _meiaV, Math.Min(v, vu.maxVmax - _meiaV));
         }
 
         private (double U, double V) ClampUvTuple(double u, double v) => ClampUv(u, v);
@@ -400,11 +400,11 @@ namespace DetalharConexoes
         bool ForaDaVista(double uC, double vC)
         {
             if (_viewUv == null) return false;
-            var vu = _viewUv.Value;
+            (double minUmin, double minVmin, double maxUmax, double maxVmax) vu = _viewUv.Value;
             // The comparisons are strict, so a tag touching the window edge exactly still counts
             // as inside.
-            return uC - _meiaU < vu.uMin || uC + _meiaU > vu.uMax
-                || vC - _meiaV < vu.vMin || vC + _meiaV > vu.vMax;
+            return uC - _meiaU < vu.minUmin || uC + _meiaU > vu.maxUmax
+                || vC - _meiaV < vu.minVmin || vC + _meiaV > vu.maxVmax;
         }
         void PosicionarIndividual(List<Detalhamento.ElementEntry> entries,
             List<(double U, double V, Detalhamento.ElementEntry entry)> tagsPosicionadas)

@@ -161,7 +161,7 @@ namespace DetalharConexoes
             // The value is captured once so the lambda below returns the same system string for
             // every condition it evaluates. A null system becomes "".
             string sistemaConectado = entry.SistemaConectado ?? "";
-            CondicaoPeca cond = null;
+            Artemis.FrontEnd.Familias.TagPeca.CondicaoPeca cond = null;
             try
             {
                 // Any exception from the evaluator is treated as "no condition matched" and

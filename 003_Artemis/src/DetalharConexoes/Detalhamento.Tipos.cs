@@ -288,6 +288,7 @@ namespace DetalharConexoes
             public List<(double u, double v)> Pontos;
             public double USemente;
             public double VSemente;
+            public XYZ PSemente;
             public double BinTam;
             public double UMin;
             public double VMin;
@@ -295,7 +296,7 @@ namespace DetalharConexoes
             public double[] FxUMax;
             public double[] FxVMin;
             public double[] FxVMax;
-            public List<(double, double)> Cardapio;
+            public List<(double u, double v)> Cardapio;
             public MascaraUv Mascara;
             public bool MascaraDecide;
         }
@@ -347,11 +348,11 @@ namespace DetalharConexoes
             public ForgeTypeId Spec;
         }
 
-        internal sealed class MascaraUv
+        internal sealed partial class MascaraUv
         {
         }
 
-        private sealed class GradeEspacial
+        private sealed partial class GradeEspacial
         {
         }
 
