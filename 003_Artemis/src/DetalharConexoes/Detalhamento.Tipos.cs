@@ -288,6 +288,7 @@ namespace DetalharConexoes
             public List<(double u, double v)> Pontos;
             public double USemente;
             public double VSemente;
+            public XYZ PSemente;
             public double BinTam;
             public double UMin;
             public double VMin;
