@@ -19,6 +19,9 @@ namespace Artemis.Tests.Backend
             Pipe Tubo(double x) => doc.Adicionar(new Pipe { Diameter = 0.1, Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(x, 0, 1), new XYZ(x, 10, 1)) } });
             var t1 = Tubo(0); var t2 = Tubo(2);
             var parede = doc.Adicionar(new Wall { Width = 0.5, Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(5, -2, 0), new XYZ(5, 12, 0)) } });
+            // Lavatorio com a boca meio pe ao lado do ponto de insercao: a cota vai na boca.
+            var lav = doc.Adicionar(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_PlumbingFixtures), Location = new LocationPoint { Point = new XYZ(8, 5, 0) } });
+            lav.MEPModel.ConnectorManager.Adicionar(new XYZ(8.5, 5, 0), -XYZ.BasisY);
 
             // A cena lida do Revit chega ao conversor: os tubos viram alvos, a parede, duas faces.
             CenaDaVistaRevit cr = CotasDoLote.Cena(doc, v, out string como);
@@ -29,25 +32,31 @@ namespace Artemis.Tests.Backend
             Assert.Equal(2, tubos.Count);
             Assert.Equal(2, J.Lista(cena.Dados, "faces_parede").Count);
 
-            // Cota em x: eixo de cada tubo e a face da parede; o ponto a 30 cm do eixo do tubo fica sem referencia.
+            // Cota em x: eixo de cada tubo, a face da parede e a boca do lavatorio; o ponto a 30 cm do eixo do tubo fica sem referencia.
             var alvo = new CotaAlvo { Eixo = 'x', LinhaCm = 400, Origem = "teste" };
             alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t1.Id.Value, ACm = 0, Rotulo = "t1" });
             alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t2.Id.Value, ACm = 2 * CM, Rotulo = "t2" });
             alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.ParedeFace, ElemId = parede.Id.Value, ACm = 4.75 * CM, Rotulo = "parede" });
+            alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Peca, ElemId = lav.Id.Value, ACm = 8.5 * CM, Conectores = new List<int> { 0 }, Rotulo = "lavatorio" });
             alvo.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t1.Id.Value, ACm = 30, Rotulo = "longe" });
             ResultadoLancamento res;
             using (var t = new Transaction(doc, "RaltaTix - Cotas"))
             {
                 t.Start();
-                res = LancadorCotas.Lancar(doc, v, cr, new List<CotaAlvo> { alvo }, LancadorCotas.TipoPadrao(doc));
+                // Com mais de uma cota, o lancamento vai em lote (um Regenerate so).
+                var entreTubos = new CotaAlvo { Eixo = 'x', LinhaCm = 500, Origem = "teste" };
+                entreTubos.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t1.Id.Value, ACm = 0, Rotulo = "t1" });
+                entreTubos.Pontos.Add(new PontoAlvo { Tipo = TipoPontoAlvo.Tubo, ElemId = t2.Id.Value, ACm = 2 * CM, Rotulo = "t2" });
+                res = LancadorCotas.Lancar(doc, v, cr, new List<CotaAlvo> { alvo, entreTubos }, LancadorCotas.TipoPadrao(doc));
                 t.Commit();
             }
 
-            Assert.Equal(1, res.Criadas);
+            Assert.Equal(2, res.NoLote);
             Assert.Equal(1, res.PontosSemReferencia);
+            Assert.Equal(2 * CM, ((Dimension)doc.GetElement(res.Ids[1])).Value.Value * CM, 2);
             var cota = (Dimension)doc.GetElement(res.Ids[0]);
             Assert.Equal(v.Id, cota.OwnerViewId);
-            Assert.Equal(new[] { 2 * CM, 2.75 * CM }, cota.Segments.Cast<DimensionSegment>().Select(s => s.Value.Value * CM), new ToleranciaCm());
+            Assert.Equal(new[] { 2 * CM, 2.75 * CM, 3.75 * CM }, cota.Segments.Cast<DimensionSegment>().Select(s => s.Value.Value * CM), new ToleranciaCm());
         }
 
         [Fact]
@@ -77,9 +86,31 @@ namespace Artemis.Tests.Backend
             Assert.All(faces, f => Assert.Equal("dwg", f["origem"]));
         }
 
+        [Fact]
+        public void Corte_le_os_niveis_na_altura_da_vista_e_o_tubo_que_atravessa_vira_ponto()
+        {
+            var doc = new Document();
+            var recorte = Transform.Identity; recorte.BasisY = XYZ.BasisZ; recorte.BasisZ = -XYZ.BasisY;
+            var v = doc.Adicionar(new ViewSection { Name = "Corte A", ViewType = ViewType.Section, RightDirection = XYZ.BasisX, UpDirection = XYZ.BasisZ, ViewDirection = -XYZ.BasisY,
+                CropBoxActive = true, CropBox = new BoundingBoxXYZ { Min = new XYZ(-5, -2, 0), Max = new XYZ(20, 15, 5), Transform = recorte } });
+            doc.Adicionar(new Level { Name = "Terreo", Elevation = 0 });
+            doc.Adicionar(new Level { Name = "Superior", Elevation = 10 });
+            doc.Adicionar(new Level { Name = "Cobertura", Elevation = 40 });
+            doc.Adicionar(new Pipe { Diameter = 0.1, Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(3, -3, 1), new XYZ(3, 3, 1)) } });
+
+            CenaCotas cena = ConversorCenaRevit.Converter(CotasDoLote.Cena(doc, v, out string como).Arvore);
+            // So os niveis dentro do recorte (ate 15 pes de altura) ficam, na altura em cm.
+            Assert.Equal(new[] { 0.0, 10 * CM }, J.Lista(cena.Dados, "niveis").Select(n => J.Num(J.Obj(n)["y"])));
+            var tubo = J.Obj(J.Lista(cena.Dados, "elementos").Single());
+            Assert.Equal("tubo_atravessa", J.Obj(J.Lista(tubo["origens"])[0])["tipo"]);
+            Assert.Equal(new[] { 3 * CM, 1 * CM }, J.Vet(J.Lista(tubo["pontos"])[0]), new ToleranciaCm(0.1));
+        }
+
         private sealed class ToleranciaCm : IEqualityComparer<double>
         {
-            public bool Equals(double a, double b) => System.Math.Abs(a - b) < 0.01;
+            private readonly double _tol;
+            public ToleranciaCm(double tol = 0.01) { _tol = tol; }
+            public bool Equals(double a, double b) => System.Math.Abs(a - b) < _tol;
             public int GetHashCode(double x) => 0;
         }
     }
