@@ -68,3 +68,42 @@ namespace Artemis.Tests.Conexoes
         }
     }
 }
+
+namespace Artemis.Tests.Conexoes
+{
+    using DetalharConexoes;
+
+    // Regras do motor de conexoes que nao dependem do Revit.
+    public class RegrasDoMotorDeConexoesTests
+    {
+        [Fact]
+        public void Caixa_da_cabeca_existente_so_usa_o_lado_do_desenho_que_passa_do_leader()
+        {
+            // Cabeca em (10, 5); leader de (10, 5) a (14, 5) com a seta alcancando 0,5 na ponta.
+            var fontes = new int[4];
+            Detalhamento.CabecaExistenteReal(10, 5, 8, 4, 14.3, 6, new double[] { 10, 14 }, new double[] { 5, 5 }, new double[] { 0, 0.5 },
+                false, 0, 0, 0, 0, 1.5, 0.5, 0.1, out double u0, out double v0, out double u1, out double v1, fontes, null);
+            // Esquerda, baixo e cima: o desenho real passa do leader; a direita (14,3 < 14 + 0,5 + 0,1) cai no simulado.
+            Assert.Equal(new[] { Detalhamento.CAB_LADO_BB, Detalhamento.CAB_LADO_BB, Detalhamento.CAB_LADO_SIMETRICO, Detalhamento.CAB_LADO_BB }, fontes);
+            Assert.Equal((8.0, 4.0, 11.5, 6.0), (u0, v0, u1, v1));
+            Assert.Equal(50, Detalhamento.DensidadeDoCfg("abc"));
+            Assert.Equal(100, Detalhamento.DensidadeDoCfg("150"));
+        }
+
+        [Fact]
+        public void Celulas_cheias_do_retangulo_contam_so_centros_dentro_com_ou_sem_tabela_integral()
+        {
+            // Mascara 4 x 3 de celulas de 1 a partir de (0, 0): a coluna 1 inteira e a celula (3, 2) cheias.
+            var m = new Detalhamento.MascaraUv { U0 = 0, V0 = 0, Cel = 1, NU = 4, NV = 3, Cheia = new bool[12] };
+            foreach (var (i, j) in new[] { (1, 0), (1, 1), (1, 2), (3, 2) }) { m.Cheia[j * 4 + i] = true; m.Cheias++; }
+            int[] integral = Detalhamento.IntegralDaMascaraS0(m);
+            foreach (var t in new[] { integral, null })
+            {
+                Assert.Equal(4, Detalhamento.CheiasNoRetanguloS0(m, t, 0, 0, 4, 3));
+                // O centro da coluna 1 (u = 1,5) fica fora de (1,5; 4): so a (3, 2) conta.
+                Assert.Equal(1, Detalhamento.CheiasNoRetanguloS0(m, t, 1.5, 0, 4, 3));
+                Assert.Equal(3, Detalhamento.CheiasNoRetanguloS0(m, t, 1.2, 1.2, 3.9, 2.9));
+            }
+        }
+    }
+}
