@@ -462,6 +462,7 @@ namespace DetalharPecasHidrossanitarias
                 CelulasFoto = heranca.Celulas,
                 CelulasMax = heranca.CelulasMax,
                 Unico = alvos.Count == 1,
+                tetoMs = NEGO_MS_TETO_ABS_PECA,
                 Sw = RelogioMotor.StartNew(),
                 Cultura = Thread.CurrentThread.CurrentCulture,
                 CulturaUi = Thread.CurrentThread.CurrentUICulture

@@ -338,15 +338,16 @@ namespace DetalharPecasHidrossanitarias
         }
 
         /// <summary>
-        /// Pontos da haste roteada: anotações cruzadas, obstáculos físicos cruzados (peso de leader
-        /// × fator) e, com o cruzamento ligado, as outras tags do lote.
+        /// Pontos da haste roteada (a rota dada ou a de hoje até a ligação): anotações cruzadas,
+        /// obstáculos físicos cruzados (peso de leader × fator) e, com o cruzamento ligado, as
+        /// outras tags do lote.
         /// </summary>
         private int PontosDoLeader(double uC, double vC, AlvoEntry e, HashSet<long> ids,
-            List<(double, double, AlvoEntry)> outras, int pesoAnot, int fator, bool tabelaPorClasse = false)
+            List<(double, double, AlvoEntry)> outras, int pesoAnot, int fator, bool tabelaPorClasse = false, RoteamentoTag? rota = null)
         {
             if (!CUSTO_LEADER_PECA) return 0;
             if (e == null) return 0;
-            RoteamentoTag r = RoteamentoDaTag(uC, vC, e);
+            RoteamentoTag r = rota ?? RoteamentoDaTag(uC, vC, e);
             CaixaDoLeader(r, uC, vC, out double uMin, out double vMin, out double uMax, out double vMax);
             int soma = 0;
             if (_obstAnnot != null)

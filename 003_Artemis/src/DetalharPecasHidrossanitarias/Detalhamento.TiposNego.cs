@@ -118,6 +118,8 @@ namespace DetalharPecasHidrossanitarias
             public CultureInfo Cultura;
             public CultureInfo CulturaUi;
             public volatile bool Aborto;
+            // Teto de tempo de cada cluster da secao (ms): o absoluto, que a vista nao corta.
+            public int tetoMs;
         }
 
         private sealed class EspeculadoNegoPeca
