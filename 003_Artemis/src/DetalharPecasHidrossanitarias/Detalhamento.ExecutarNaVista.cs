@@ -18,7 +18,7 @@ namespace DetalharPecasHidrossanitarias
         // PASSE NA VISTA: preferências → parâmetros → famílias → vista → alvos → filtros →
         // obstáculos → entradas → reaplicação/blocos → motor (ou clássico) → lançar e guardar
         // ════════════════════════════════════════════════════════════════
-        private Result ExecutarNaVista(UIDocument uidoc)
+        internal Result ExecutarNaVista(UIDocument uidoc)
         {
             if (uidoc == null) return Result.Failed;
             _uidoc = uidoc;

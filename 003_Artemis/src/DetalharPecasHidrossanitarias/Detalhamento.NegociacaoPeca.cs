@@ -250,7 +250,7 @@ namespace DetalharPecasHidrossanitarias
                 : "estagnou (so terminais) — pode restar choque nao resolvido";
             // After running out of rounds, rodada is one past the limit; Math.Min reports the
             // limit instead.
-            NegLogPeca($"  [NEGOCIA-PECA] fim: {Math.Min(rodada, NEGO_TETO_RODADAS_PECA)} rodada(s), {rodadasFeitas} cluster(s), {movimentos} movimento(s) ({aplicados} aplicado(s)), {nChq} par(es) testado(s), {cron.ElapsedMilliseconds} ms — {estado}");
+            NegLogPeca($"  [NEGOCIA-PECA] fim: {Math.Min(rodada, NEGO_TETO_RODADAS_PECA)} rodada(s), {rodadasFeitas} cluster(s), {movimentos} movimento(s) ({aplicados} aplicado(s)), {nChq} par(es) testado(s), {cron.ElapsedMilliseconds} ms — {estado}" + (_m_sim.DominioBits > 0 ? $" | dominio de bits {_m_sim.DominioBits:N0} byte(s)" : ""));
 
             // The guard and the ternaries avoid dividing by zero when nothing was tested or no
             // conflicts were found.
