@@ -115,8 +115,9 @@ namespace DetalharPecasHidrossanitarias
         void Parte2VarreduraPecaD466(List<AlvoEntry> entries, List<(double u, double v, AlvoEntry e)> tagsPos,
             TempoPorEtapa.Voltas vF3m, bool emVoo, Task fase1P)
         {
-            // A falha da fase 1 sobe aqui.
-            fase1P.GetAwaiter().GetResult();
+            // A falha da fase 1 sobe aqui; a marca D-466 vale so para esta vista.
+            try { fase1P.GetAwaiter().GetResult(); }
+            finally { _d466Peca = false; }
             InjetarPlanejadasTardiasPeca(_d466VidPeca, _d466TardiosPeca);
             tagsPos.Clear();
             ZerarUniversoNegociacaoPeca();
