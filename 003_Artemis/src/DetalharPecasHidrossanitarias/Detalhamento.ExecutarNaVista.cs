@@ -109,6 +109,7 @@ namespace DetalharPecasHidrossanitarias
         private Result _LancarEGuardarPecas(List<AlvoEntry> entries, List<AlvoEntry> todas)
         {
             GarantirPontaDeSetaDaTagPeca(entries);
+            MostrarEfeitoTentativasPeca(entries);
             var (ok, err) = InserirTags(entries);
             NegLogPeca("  [REAPLICA] (peca) gravar: " + GuardarPeca(todas));
             return ok == 0 && err > 0 ? Result.Failed : Result.Succeeded;

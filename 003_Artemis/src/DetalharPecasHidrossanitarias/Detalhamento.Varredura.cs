@@ -91,12 +91,16 @@ namespace DetalharPecasHidrossanitarias
                     nRamificaram, leque.Count, esc, cruzou);
             }
             LogResumoVarreduraPeca(entries.Count);
+            LogarResumoCustoLeader();
             LogPerfilPeca(t0);
             vF3m.Marca("fase1");
             // Com as tardias ainda em voo (D-466), a negociação fica para a parte 2.
             if (!_d466Peca)
             {
+                // O efeito concorrente abre antes da negociação, só fora do voo.
+                if (!emVoo) AbrirEfeitoConcorrentePeca();
                 NegociarEntreTagsPeca(tagsPos);
+                ExportarParaNegGlobalPeca(entries);
                 vF3m.Marca("negociacao");
             }
         }
@@ -147,6 +151,7 @@ namespace DetalharPecasHidrossanitarias
             NegLogPeca("  [D-466] (peca) parte 2: " + _d466FinalPeca.Count + " leque(s) renotado(s) contra as tardias ("
                 + string.Join(",", _d466TardiosPeca ?? new HashSet<string>()) + "), " + mudaram + " escolhida(s) mudaram");
             NegociarEntreTagsPeca(tagsPos);
+            ExportarParaNegGlobalPeca(entries);
             vF3m.Marca("d466_parte2");
         }
 
