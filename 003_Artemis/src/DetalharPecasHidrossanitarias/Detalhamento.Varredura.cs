@@ -187,7 +187,16 @@ namespace DetalharPecasHidrossanitarias
             if (e.ToquesD050 != null && e.ToquesD050.Count > 0)
                 foreach (ToqueD050 t in e.ToquesD050) _toquesPeca.Add((t.u, t.v, t.p));
             else if (TOQUE_GEOM_REAL_PECA && (sil = SilhuetaDaPeca(e)) != null && sil.Ok && sil.Pontos != null && sil.Pontos.Count > 0)
+            {
                 MontarToquesDaSilhuetaPeca(sil, u, v, _toquesPeca);
+                // Com o cardápio por peça, toda cabeça vê o mesmo cardápio da peça.
+                if (CARDAPIO_POR_PECA_HIDRO && sil.Cardapio != null && sil.Cardapio.Count > 0)
+                {
+                    _toquesPeca.Clear();
+                    _toquesPeca.AddRange(sil.Cardapio);
+                    ContarMenuPeca(e, sil.Cardapio.Count);
+                }
+            }
             else
                 _toquesPeca.Add((e.uConn, e.vConn, e.PtConn));
             foreach (var (tu, tv, tp) in _toquesPeca)
@@ -197,6 +206,20 @@ namespace DetalharPecasHidrossanitarias
                 if (Math.Abs(tv - v) >= e.meiaV)
                     AcrescentarRoteamentoPeca(saida, _RotaPeca(u, tv, tu, tv, tp), e, sil, 1);
             }
+        }
+
+        // Telemetria do menu: cabeças que viram o cardápio e, uma vez por peça, os pontos dele.
+        private void ContarMenuPeca(AlvoEntry e, int n)
+        {
+            _menuPecaCabecas++;
+            if (n == 1) _menuPecaCabecasComUm++;
+            _menuPecaPontosTotal += n;
+            double f = FracaoDaSilhuetaPeca(e);
+            if (f >= 0) _menuPecaFracaoSoma += f;
+            if (!_menuPecaSet.Add(e.ElId)) return;
+            _menuPecaComMenu++;
+            _menuPecaDistintosTotal += n;
+            if (n > _menuPecaDistintosMax) _menuPecaDistintosMax = n;
         }
 
         private static RoteamentoTag _RotaPeca(double cotU, double cotV, double uFim, double vFim, XYZ pFim)
