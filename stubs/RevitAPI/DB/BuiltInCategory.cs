@@ -54,7 +54,7 @@ namespace Autodesk.Revit.DB
         OST_MechanicalEquipmentTags = -1999952,
         OST_MultiCategoryLoadTags = -1999951,
         OST_MultiCategoryTags = -1999950,
-        OST_PipeAccessory = -1999949,
+        OST_PipeAccessory = -2008055,
         OST_PipeAccessoryTags = -1999948,
         OST_PipeCurveInsulation = -1999947,
         OST_PipeCurves = -2008044,

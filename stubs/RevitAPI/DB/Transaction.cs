@@ -5,7 +5,7 @@ namespace Autodesk.Revit.DB
 {
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
 
-    /// <summary>Transação com estado real; o desfazer de um RollBack não é modelado.</summary>
+    /// <summary>Transação com estado real; o RollBack desfaz a criação dos elementos novos (só ela).</summary>
     public partial class Transaction : IDisposable
     {
         private readonly Document _doc;
@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
         {
             if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transação já iniciada.");
             _doc.TransacoesAbertas++;
+            _primeiroIdNovo = _doc.ProximoId;
             return _status = TransactionStatus.Started;
         }
         public TransactionStatus Start(string name) { Name = name; return Start(); }
@@ -33,6 +34,7 @@ namespace Autodesk.Revit.DB
         {
             if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transação não iniciada.");
             _doc.TransacoesAbertas--;
+            _doc.TirarDesde(_primeiroIdNovo);
             return _status = TransactionStatus.RolledBack;
         }
 
@@ -41,5 +43,7 @@ namespace Autodesk.Revit.DB
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public bool IsValidObject => true;
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
+
+        private long _primeiroIdNovo;
     }
 }
