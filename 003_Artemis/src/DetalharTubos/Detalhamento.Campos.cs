@@ -150,7 +150,7 @@ namespace DetalharTubos
         private int _conTuboPecaSemZona;
         private int _conTuboZonas;
         private int _corposD372PecasFora;
-        private TelemetriaCorrCabTubo _corrCab;
+        private TelemetriaCorrCabTubo _corrCab = new TelemetriaCorrCabTubo();
         private List<TagCorrNegoTubo> _corrCabFinal = new List<TagCorrNegoTubo>();
         private int _corrMovidas;
         private int _corrNegComLeader;
@@ -382,7 +382,7 @@ namespace DetalharTubos
         private int _invFluxoAvaliados;
         private Dictionary<long, bool> _invFluxoCasa = new Dictionary<long, bool>();
         private Func<bool> _invFluxoEhAgua;
-        private List<Artemis.FrontEnd.Shared.FiltroIgnorar> _invFluxoLista = new List<Artemis.FrontEnd.Shared.FiltroIgnorar>();
+        private List<Artemis.FrontEnd.Shared.FiltroIgnorar> _invFluxoLista;
         private SortedDictionary<string, int> _invFluxoPorCondicao;
         private IDictionary<string, int> _invFluxoPorDesfecho;
         private long _invFluxoTicks;

@@ -28,7 +28,8 @@ namespace Artemis.Tests.Acessorios
         [Fact]
         public void Tagueia_com_a_familia_da_regra_fora_do_obstaculo_e_pula_o_ja_tagueado()
         {
-            var doc = new Document { Title = "Acessorios " + Guid.NewGuid().ToString("N") };
+            string nome = "Acessorios " + Guid.NewGuid().ToString("N");   // a memoria de reaplicacao e por documento
+            var doc = new Document { Title = nome, PathName = nome + ".rvt" };
             doc.Adicionar(new Level { Name = "Térreo", Elevation = 0 });
             var planta = doc.Adicionar(new ViewPlan { Name = "Térreo Hidráulico", Scale = 50 });
             doc.ActiveView = planta;
