@@ -18,7 +18,7 @@ namespace DetalharPecasHidrossanitarias
         // PASSE NA VISTA: preferências → parâmetros → famílias → vista → alvos → filtros →
         // obstáculos → entradas → reaplicação/blocos → motor (ou clássico) → lançar e guardar
         // ════════════════════════════════════════════════════════════════
-        private Result ExecutarNaVista(UIDocument uidoc)
+        internal Result ExecutarNaVista(UIDocument uidoc)
         {
             if (uidoc == null) return Result.Failed;
             _uidoc = uidoc;
@@ -109,6 +109,7 @@ namespace DetalharPecasHidrossanitarias
         private Result _LancarEGuardarPecas(List<AlvoEntry> entries, List<AlvoEntry> todas)
         {
             GarantirPontaDeSetaDaTagPeca(entries);
+            MostrarEfeitoTentativasPeca(entries);
             var (ok, err) = InserirTags(entries);
             NegLogPeca("  [REAPLICA] (peca) gravar: " + GuardarPeca(todas));
             return ok == 0 && err > 0 ? Result.Failed : Result.Succeeded;
