@@ -7,8 +7,6 @@ namespace Autodesk.Revit.DB
 {
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
 
-    /// <summary>Transação com estado real; o RollBack desfaz a criação dos elementos novos (só ela).</summary>
-    /// <summary>Transação com estado real; o RollBack desfaz os elementos criados nela (o resto não é desfeito).</summary>
     /// <summary>Transação com estado real; o RollBack desfaz os elementos criados nela (não as mudanças de valor).</summary>
     public partial class Transaction : IDisposable
     {
@@ -23,8 +21,6 @@ namespace Autodesk.Revit.DB
         {
             if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transação já iniciada.");
             _doc.TransacoesAbertas++;
-            _primeiroIdNovo = _doc.ProximoId;
-            _idInicio = _doc.ProximoId;
             _idsAntes = new HashSet<long>(_doc.Elementos.Select(e => e.Id.Value));
             return _status = TransactionStatus.Started;
         }
@@ -42,8 +38,6 @@ namespace Autodesk.Revit.DB
             if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transação não iniciada.");
             foreach (var e in _doc.Elementos.Where(e => !_idsAntes.Contains(e.Id.Value)).ToList()) _doc.Delete(e.Id);
             _doc.TransacoesAbertas--;
-            _doc.TirarDesde(_primeiroIdNovo);
-            _doc.DesfazerCriadosDesde(_idInicio);
             return _status = TransactionStatus.RolledBack;
         }
 
@@ -52,8 +46,5 @@ namespace Autodesk.Revit.DB
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public bool IsValidObject => true;
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
-
-        private long _primeiroIdNovo;
-        private long _idInicio;
     }
 }
