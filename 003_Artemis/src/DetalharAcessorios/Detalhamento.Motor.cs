@@ -36,18 +36,20 @@ namespace DetalharAcessorios
             ConstruirMapaDensidadeAcessorio();
             LogMotorAcessorioInicio(entries);
 
-            Action fase1 = () => Fase1VarreduraAcessorio(entries, positioned);
+            bool emVoo = EtapasEmVoo.PodeAdiarAgora("acessorio");
             _vooTarefaAcessorio = null;
-            // Em voo o cálculo segue fora da linha do Revit; o Execute adia a gravação.
-            if (EtapasEmVoo.PodeAdiarAgora("acessorio"))
+            // Em voo o cálculo segue fora da linha do Revit (silhuetas lidas antes, aqui); o
+            // Execute adia a gravação.
+            if (emVoo)
             {
-                _vooTarefaAcessorio = EtapasEmVoo.Lancar(fase1);
+                foreach (var e in entries) try { SilhuetaDaAcessorio(e); } catch { }
+                _vooTarefaAcessorio = EtapasEmVoo.Lancar(() => Fase1VarreduraAcessorio(entries, positioned, true));
                 return;
             }
-            fase1();
+            Fase1VarreduraAcessorio(entries, positioned, false);
         }
 
-        private void Fase1VarreduraAcessorio(List<AlvoEntry> entries, List<(double s, double n, AlvoEntry a)> positioned)
+        private void Fase1VarreduraAcessorio(List<AlvoEntry> entries, List<(double s, double n, AlvoEntry a)> positioned, bool emVoo)
         {
             var tagsPos = new List<(double u, double v, AlvoEntry e)>();
             var rotas = new List<RoteamentoTag>();
@@ -117,7 +119,7 @@ namespace DetalharAcessorios
             LogarResumoCustoLeader();
 
             // Sem voo, a negociação roda já; em voo fica para a fase 3, na volta da vista.
-            if (_vooTarefaAcessorio == null) NegociarEntreTagsAcessorio(tagsPos);
+            if (!emVoo) NegociarEntreTagsAcessorio(tagsPos);
             foreach (var t in tagsPos) positioned.Add((t.u, t.v, t.e));
         }
 
