@@ -12,12 +12,14 @@ namespace Artemis.Tests.Backend
         private const double CM = 30.48;
 
         [Fact]
-        public void Planta_sem_paredes_cota_os_dois_tubos_paralelos_entre_si_numa_cadeia()
+        public void Planta_cota_os_dois_tubos_paralelos_entre_si_numa_cadeia_quando_a_parede_fica_fora_da_vista()
         {
             var doc = new Document();
             var v = doc.Adicionar(new ViewPlan { Name = "Terreo", ViewType = ViewType.FloorPlan, Scale = 50 });
             Pipe Tubo(double x) => doc.Adicionar(new Pipe { Diameter = 0.1, Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(x, 0, 1), new XYZ(x, 10, 1)) } });
             var t1 = Tubo(0); var t2 = Tubo(2);
+            // A janela da planta vai so ate os tubos: a face da parede fica fora e nao serve de referencia.
+            doc.Adicionar(new Wall { Width = 0.5, Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(5, -2, 0), new XYZ(5, 12, 0)) } });
 
             CenaCotas cena = ConversorCenaRevit.Converter(CotasDoLote.Cena(doc, v, out string como).Arvore);
             ResultadoCotas res = MotorCotas.Resolver(cena, default, 100);

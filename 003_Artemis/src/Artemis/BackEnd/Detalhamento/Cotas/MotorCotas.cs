@@ -126,10 +126,12 @@ namespace Artemis.BackEnd.Detalhamento.Cotas
             => pt.Ancoras.Select(a => eixo + "|" + a.Elem + "|" + Py.RoundInt(a.ACm).ToString(CultureInfo.InvariantCulture)).ToList();
 
         /// <summary>A referencia da cadeia no eixo: no corte, o nivel logo abaixo do ponto mais baixo;
-        /// senao a mais proxima dos pontos. Null quando o eixo nao tem referencia.</summary>
+        /// senao a mais proxima dos pontos. So conta a que cai dentro da vista (a linha ate ela
+        /// sairia da vista); null quando o eixo nao tem nenhuma.</summary>
         private static Ref _Referencia(Cena c, string eixo, List<Ponto> pontos)
         {
-            var refs = c.Refs.Where(r => r.Eixo == eixo).ToList();
+            double tol = c.P.FOLGA_VISIVEL_MM, ini = eixo == "x" ? c.Crop.X1 : c.Crop.Y1, fim = eixo == "x" ? c.Crop.X2 : c.Crop.Y2;
+            var refs = c.Refs.Where(r => r.Eixo == eixo && r.A >= ini - tol && r.A <= fim + tol).ToList();
             if (refs.Count == 0) return null;
             double lo = pontos[0].Ancoras[0].ACm, hi = pontos[pontos.Count - 1].Ancoras[0].ACm;
             if (c.Tipo == "corte")
