@@ -14,6 +14,8 @@ namespace DetalharConexoes
     {
         // As conexoes da vista que esta execucao fecha (as dos blocos, as do motor e as reaplicadas).
         private List<ElementEntry> _entriesDaExecucao;
+        // As que o motor individual deixou sem posicao (nao recebem tag).
+        private List<ElementEntry> _semPosicaoDoMotor;
 
         // ==================== FECHAMENTO DA EXECUCAO ====================
 
@@ -25,7 +27,7 @@ namespace DetalharConexoes
         {
             var todas = _entriesDaExecucao ?? new List<ElementEntry>();
             // As conexoes que o motor deixou SEM posicao nao recebem tag.
-            var fora = _resultadoFase1 != null ? new HashSet<ElementEntry>(_resultadoFase1.semPosicao) : new HashSet<ElementEntry>();
+            var fora = new HashSet<ElementEntry>(_semPosicaoDoMotor ?? _resultadoFase1?.semPosicao ?? new List<ElementEntry>());
             var lancar = todas.Where(e => !fora.Contains(e)).ToList();
             _prog.Preparar(0.90);
             GarantirPontaDeSetaDaTag();
@@ -110,6 +112,8 @@ namespace DetalharConexoes
         {
             MASCARA_FACES = LerBoolCfg("conexao_mascara_faces", MASCARA_FACES_PADRAO);
             SUBCOMP_CONEXAO = LerBoolCfg("conexao_subcomponentes", SUBCOMP_CONEXAO_PADRAO);
+            // A mascara e medida quando pedida e sempre que ela decide a ponta.
+            MascaraLigada = LerBoolCfg("conexao_mascara_medir", MASCARA_MEDIR_PADRAO) || MASCARA_FACES;
             CarregarFlagsS0();
         }
 

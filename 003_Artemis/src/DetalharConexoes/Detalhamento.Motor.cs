@@ -22,6 +22,10 @@ namespace DetalharConexoes
                 emVoo = EtapasEmVoo.PodeAdiarAgora("conexao"),
             };
             motor.fxe();
+            // A fase 3 ja rodou (fora do D466): o efeito e as planejadas saem agora; as conexoes sem
+            // posicao ficam guardadas para o fechamento nao as tagear.
+            _semPosicaoDoMotor = motor.semPosicao;
+            if (_parte2Conexao == null) motor.ExportarEfeito();
         }
     }
 }

@@ -45,7 +45,7 @@ namespace DetalharConexoes
                 comp.Sort();
                 var copia = (int[])idx.Clone();
                 long testes = 0;
-                int mov = ResolverClusterIncremental(cols, comp, copia, ref testes, out bool resolvido, out bool registrar, true);
+                int mov = ResolverClusterIncremental(cols, comp, copia, ref testes, out bool resolvido, out bool registrar);
                 res[kv.Key] = new ClusterEspeculadoNego
                 {
                     Comp = comp, Escolha = comp.Select(i => copia[i]).ToArray(), Movidas = mov,
@@ -76,7 +76,7 @@ namespace DetalharConexoes
                 _parUsados++;
                 return e.Movidas;
             }
-            return ResolverClusterIncremental(cols, comp, idx, ref testes, out resolvido, out registrar, true);
+            return ResolverClusterIncremental(cols, comp, idx, ref testes, out resolvido, out registrar);
         }
 
         private void LogParaleloNego()
