@@ -9,6 +9,9 @@ namespace DetalharConexoes
         // (negociacao) para ConcluirFase3, agora ou, no modo D466, guardada para depois.
         private void PosicionarIndividualMotor(List<ElementEntry> paraTagear, List<(double, double, ElementEntry)> tagsPosicionadas)
         {
+            // Silhuetas, mascaras e o censo da ponta sao desta vista.
+            ResetSilhuetaPorVista();
+            ResetPontaPorVista();
             var motor = new ada
             {
                 fxd = this,
