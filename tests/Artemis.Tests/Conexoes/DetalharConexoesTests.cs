@@ -22,8 +22,11 @@ namespace Artemis.Tests.Conexoes
             });
         }
 
-        [Fact]
-        public void Tagueia_e_numera_as_conexoes_pula_a_ignorada_e_afasta_a_tag_que_sobreporia()
+        // O motor novo (leque, negociacao) e a sequencia antiga (individual, grupos, sobreposicao global, cascata).
+        [Theory]
+        [InlineData("true")]
+        [InlineData("false")]
+        public void Tagueia_e_numera_as_conexoes_pula_a_ignorada_e_afasta_a_tag_que_sobreporia(string motorNovo)
         {
             var doc = new Document { Title = "Conexoes " + Guid.NewGuid().ToString("N") };
             doc.Adicionar(new Level { Name = "Térreo", Elevation = 0 });
@@ -43,6 +46,7 @@ namespace Artemis.Tests.Conexoes
             var chaves = FiltrosIgnorar.LinhasParaSalvar(FiltrosIgnorar.PREFIXO_CFG_CONEXAO, new List<FiltroIgnorar> { ignorar })
                 .Select(l => l.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p[1]);
             chaves["selfam_conexao"] = "Tag Conexao";
+            chaves["conexao_motor_novo"] = motorNovo;
             ArtemisConfig.GravarChaves(chaves);
             var dados = new ExternalCommandData { Application = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) } };
             try
