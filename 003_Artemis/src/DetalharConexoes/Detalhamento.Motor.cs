@@ -9,6 +9,9 @@ namespace DetalharConexoes
         // (negociacao) para ConcluirFase3, agora ou, no modo D466, guardada para depois.
         private void PosicionarIndividualMotor(List<ElementEntry> paraTagear, List<(double, double, ElementEntry)> tagsPosicionadas)
         {
+            // Silhuetas, mascaras e o censo da ponta sao desta vista.
+            ResetSilhuetaPorVista();
+            ResetPontaPorVista();
             var motor = new ada
             {
                 fxd = this,
@@ -22,6 +25,10 @@ namespace DetalharConexoes
                 emVoo = EtapasEmVoo.PodeAdiarAgora("conexao"),
             };
             motor.fxe();
+            // A fase 3 ja rodou (fora do D466): o efeito e as planejadas saem agora; as conexoes sem
+            // posicao ficam guardadas para o fechamento nao as tagear.
+            _semPosicaoDoMotor = motor.semPosicao;
+            if (_parte2Conexao == null) motor.ExportarEfeito();
         }
     }
 }
