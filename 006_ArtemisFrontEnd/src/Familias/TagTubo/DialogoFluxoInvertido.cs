@@ -14,6 +14,7 @@ using Artemis.FrontEnd.Familias.Siglas;
 using Artemis.FrontEnd.Familias.TagConexao;
 using Artemis.FrontEnd.Shared;
 using Grid = System.Windows.Controls.Grid;
+using Rectangle = System.Windows.Shapes.Rectangle;
 namespace Artemis.FrontEnd.Familias.TagTubo
 {
     internal sealed class DialogoFluxoInvertido

@@ -10,7 +10,7 @@ namespace Artemis.BackEnd.Detalhamento
     {
         private static long _rodadaVista = -1;
         private static HashSet<long> _tagsAntes = new HashSet<long>();
-        private static List<(double uMin, double vMin, double uMax, double vMax)> _retangulos;
+        private static List<double[]> _retangulos;
 
         // Abre a rodada da planta: as tags que ja existem ficam; os retangulos dos callouts sao lidos.
         public static void IniciarRodada(Document doc, ViewPlan vista)
@@ -39,17 +39,18 @@ namespace Artemis.BackEnd.Detalhamento
             _retangulos = null;
         }
 
-        // Retangulos (XY) dos callouts da planta: as vistas de chamada filhas e as chamadas de referencia.
-        public static List<(double uMin, double vMin, double uMax, double vMax)> RetangulosDosCallouts(Document doc, ViewPlan vista)
+        // Retangulos (XY) dos callouts da planta: as vistas de chamada filhas e as chamadas de referencia;
+        // cada um {xMin, yMin, xMax, yMax}.
+        public static List<double[]> RetangulosDosCallouts(Document doc, ViewPlan vista)
         {
-            var r = new List<(double, double, double, double)>();
+            var r = new List<double[]>();
             foreach (var v in doc.Elementos.OfType<View>().Where(v => v.IsCallout && v.CalloutParentId == vista.Id && v.CropBox != null))
-                r.Add((v.CropBox.Min.X, v.CropBox.Min.Y, v.CropBox.Max.X, v.CropBox.Max.Y));
+                r.Add(new[] { v.CropBox.Min.X, v.CropBox.Min.Y, v.CropBox.Max.X, v.CropBox.Max.Y });
             foreach (var id in vista.GetReferenceCallouts())
             {
                 var forma = View.GetCropRegionShapeManagerForReferenceCallout(doc, id)?.GetCropShape();
                 var pts = forma?.SelectMany(l => l).Select(c => c.GetEndPoint(0)).ToList();
-                if (pts != null && pts.Count > 0) r.Add((pts.Min(p => p.X), pts.Min(p => p.Y), pts.Max(p => p.X), pts.Max(p => p.Y)));
+                if (pts != null && pts.Count > 0) r.Add(new[] { pts.Min(p => p.X), pts.Min(p => p.Y), pts.Max(p => p.X), pts.Max(p => p.Y) });
             }
             return r;
         }
@@ -60,7 +61,7 @@ namespace Artemis.BackEnd.Detalhamento
             if (!RodadaAtiva(vista) || !(vista is ViewPlan vp) || _tagsAntes.Contains(ElementIdCompat.ValorId(tag.Id))) return false;
             if (_retangulos == null) _retangulos = RetangulosDosCallouts(vista.Document, vp);
             XYZ p = tag.TagHeadPosition;
-            return _retangulos.Any(q => p.X >= q.uMin && p.X <= q.uMax && p.Y >= q.vMin && p.Y <= q.vMax);
+            return _retangulos.Any(q => p.X >= q[0] && p.X <= q[2] && p.Y >= q[1] && p.Y <= q[3]);
         }
 
         // A chave det_pbl_* da categoria do elemento; null: a categoria nao passa pelo filtro.
@@ -75,7 +76,7 @@ namespace Artemis.BackEnd.Detalhamento
 
         private static bool _CaixaNumCallout(BoundingBoxXYZ bb)
         {
-            return bb != null && _retangulos.Any(q => bb.Min.X >= q.uMin && bb.Max.X <= q.uMax && bb.Min.Y >= q.vMin && bb.Max.Y <= q.vMax);
+            return bb != null && _retangulos.Any(q => bb.Min.X >= q[0] && bb.Max.X <= q[2] && bb.Min.Y >= q[1] && bb.Max.Y <= q[3]);
         }
 
         // O alvo (acessorio, peca) inteiro cai num callout na rodada, com a chave da categoria travada: a tag sairia no fim.
@@ -128,8 +129,8 @@ namespace Artemis.BackEnd.Detalhamento
             if (Artemis.Shared.TravaDetalhamento.ChaveLiberada(chave)) return false;
             if (_retangulos == null) _retangulos = RetangulosDosCallouts(vista.Document, vp);
             XYZ a = lc.Curve.GetEndPoint(0), b = lc.Curve.GetEndPoint(1);
-            return _retangulos.Any(q => a.X >= q.uMin && a.X <= q.uMax && a.Y >= q.vMin && a.Y <= q.vMax
-                && b.X >= q.uMin && b.X <= q.uMax && b.Y >= q.vMin && b.Y <= q.vMax);
+            return _retangulos.Any(q => a.X >= q[0] && a.X <= q[2] && a.Y >= q[1] && a.Y <= q[3]
+                && b.X >= q[0] && b.X <= q[2] && b.Y >= q[1] && b.Y <= q[3]);
         }
 
         // A tag foi lancada por esta rodada da vista (nao estava na captura do inicio).

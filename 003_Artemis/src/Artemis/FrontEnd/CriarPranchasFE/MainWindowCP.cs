@@ -14,6 +14,7 @@ using Autodesk.Revit.DB;
 using CriarPranchasEngine;
 using Artemis.FrontEnd.Shared;
 using Grid = System.Windows.Controls.Grid;
+using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace Artemis.FrontEnd.CriarPranchasFE
 {

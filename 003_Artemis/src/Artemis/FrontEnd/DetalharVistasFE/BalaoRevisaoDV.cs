@@ -357,9 +357,9 @@ namespace Artemis.FrontEnd.DetalharVistasFE
             _pos.Text = (indice + 1) + "/" + total;
             _nome.Text = r.Nome ?? "";
             _nome.ToolTip = r.Nome; // trimming não dá tooltip sozinho
-            // "Aprovada" only counts when the status is not SemConflito. An approved view with no
+            // "Aprovada" only counts when the status is not Ok. An approved view with no
             // conflicts shows the "SEM ERRO" seal.
-            bool err = r.ComErro, done = r.Aprovada && r.Status != StatusRevisaoVista.SemConflito;
+            bool err = r.ComErro, done = r.Aprovada && r.Status != StatusRevisaoVista.Ok;
 
             if (err) _selo.Content = EstiloRevisaoDV.Selo("COM ERRO", ArtemisTheme.StatusErroFundoBrush, ArtemisTheme.StatusErroTextoBrush);
             else if (done) _selo.Content = EstiloRevisaoDV.Selo("APROVADA", ArtemisTheme.StatusOkFundoBrush, ArtemisTheme.StatusOkTextoBrush);

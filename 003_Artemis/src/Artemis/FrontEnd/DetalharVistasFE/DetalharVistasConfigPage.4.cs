@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Artemis.Core.Utilidades;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Json;
 using System.Windows;

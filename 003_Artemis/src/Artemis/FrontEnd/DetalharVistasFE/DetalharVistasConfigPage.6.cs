@@ -79,14 +79,14 @@ namespace Artemis.FrontEnd.DetalharVistasFE
             {
                 if (lay == null) continue;
                 if (!jaNoMenu.Add(lay.Id)) continue;
-                MenuItem itemImp = _ItemLayout(id, lay, layAtual);
-                itemImp.Click += delegate
+                MenuItem itemLay = _ItemLayout(id, lay, layAtual);
+                itemLay.Click += delegate
                 {
                     _PresetDaVista.Remove(id);
                     _Personalizadas.Remove(id);
                     _PintarSeletorPreset();
                 };
-                cm.Items.Add(itemImp);
+                cm.Items.Add(itemLay);
             }
             cm.Items.Add(new Separator());
             MenuItem miGravar = new MenuItem();

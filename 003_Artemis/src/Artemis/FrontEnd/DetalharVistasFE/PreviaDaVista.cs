@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Artemis.BackEnd.Acesso;
 using Artemis.BackEnd.Detalhamento;
 using Point = System.Windows.Point;
 using Transform = Autodesk.Revit.DB.Transform;

@@ -12,6 +12,7 @@ using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Artemis.BackEnd.Detalhamento;
+using Artemis.FrontEnd.Shared;
 using Artemis.FrontEnd.RelatorioDetalhamento;
 
 namespace Artemis.FrontEnd.DetalharVistasFE
