@@ -62,13 +62,14 @@ namespace DetalharVistas
         public Result ExecutarCom(UIApplication app, ElementSet elements, ExternalCommandData data)
         {
             if (!GuardaDetalhamento.Entrar(GUARDA)) return Result.Cancelled;
-            try { return _Lote(app.ActiveUIDocument, elements, data); }
+            try { return _Lote(app, elements, data); }
             finally { GuardaDetalhamento.Sair(GUARDA); }
         }
 
-        private Result _Lote(UIDocument uidoc, ElementSet elements, ExternalCommandData data)
+        private Result _Lote(UIApplication app, ElementSet elements, ExternalCommandData data)
         {
-            Document doc = uidoc.Document;
+            Document doc = app.ActiveUIDocument.Document;
+            var swLote = Stopwatch.StartNew();
             PausouNaVista = false;
             VistasQueFaltam = new List<ElementId>();
             VistasGravadasAntesDaPausa = 0;
@@ -174,7 +175,7 @@ namespace DetalharVistas
 
             if (!PausouNaVista && !ModoAutomaticoSemRelatorio && (ok + falhas) > 0)
             {
-                try { _Resumo(ok, falhas, cancelado); } catch { }
+                try { _Relatorio(app, ok + falhas, falhas, cancelado, swLote.Elapsed); } catch { }
             }
             if (cancelado && ok == 0) return Result.Cancelled;
             return falhas > 0 && ok == 0 ? Result.Failed : Result.Succeeded;
@@ -260,15 +261,13 @@ namespace DetalharVistas
             try { return Artemis.FrontEnd.DetalharVistasFE.PausaDoLoteDV.PedidaNaTela(TelaPreAberta); } catch { return false; }
         }
 
+        /// <summary>O relatório do lote; dele o usuário abre a revisão das vistas com erro ou sem erro.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void _Resumo(int ok, int falhas, bool cancelado)
+        private void _Relatorio(UIApplication app, int vistas, int falhas, bool cancelado, TimeSpan duracao)
         {
-            string texto = ok + " vista(s) detalhada(s)"
-                + (falhas > 0 ? ", " + falhas + " com falha" : "")
-                + (cancelado ? ". O lote foi cancelado: as vistas que faltavam ficaram sem detalhar." : ".");
-            if (AvisosImportacaoFrontEnd != null && AvisosImportacaoFrontEnd.Count > 0)
-                texto += "\n\n" + string.Join("\n", AvisosImportacaoFrontEnd);
-            DialogoAviso.Info(null, texto, "Detalhamento concluído");
+            var resumo = new Artemis.FrontEnd.RelatorioDetalhamento.ResumoDetalhamento { Vistas = vistas, Falhas = falhas, Cancelado = cancelado, Duracao = duracao };
+            if (AvisosImportacaoFrontEnd != null) resumo.Avisos.AddRange(AvisosImportacaoFrontEnd);
+            Artemis.FrontEnd.RelatorioDetalhamento.RelatorioDetalhamentoWindow.Mostrar(app, resumo);
         }
     }
 }
