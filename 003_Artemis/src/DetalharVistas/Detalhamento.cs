@@ -86,13 +86,13 @@ namespace DetalharVistas
             _LogDoFrontEnd();
             RevisaoDoLote.IniciarLote(doc);
             Artemis.Shared.PoliticaEscrita.EmLote = true;
-            TelaDoLote = TelaPreAberta;
+            try { _PublicarTela(true); } catch { }
             // Sem tela local (recalculo da revisao) o progresso vai para o dialog da revisao.
             ProgressoDoLote prog = null;
             // Tipo "base@nivel" de cada vista: a barra usa o historico do nivel em que ela vai rodar.
             int nivelDoLote = NivelProcessamento.Atual;
             var niveis = vistas.Select(v => _NivelDaVista(v, nivelDoLote)).ToList();
-            try { prog = new ProgressoDoLote(TelaPreAberta, vistas.Select((v, k) => HistoricoTempoVistas.ChaveTipoNivel(_TipoDoLote(v), niveis[k])).ToList(), BatchLog.Log, BatchLog.Caminho); }
+            try { prog = _NovaBarra(vistas.Select((v, k) => HistoricoTempoVistas.ChaveTipoNivel(_TipoDoLote(v), niveis[k])).ToList()); }
             catch { }
 
             bool semAbrir = false;
@@ -109,12 +109,12 @@ namespace DetalharVistas
                     string pular = AjustesPorVista != null ? AjustesPorVista.MotivoPular(vid) : null;
                     Detalhador detalhador = pular == null ? _DetalhadorDe(v) : null;
                     if (pular == null && detalhador == null) pular = "tipo de vista sem detalhamento (" + v.ViewType + ")";
-                    prog?.IniciarVista(i, nome);
+                    _Barra(prog, p => p.IniciarVista(i, nome));
                     var sw = Stopwatch.StartNew();
                     if (pular != null)
                     {
                         BatchLog.Log("  [DV] vista '" + nome + "' pulada: " + pular);
-                        prog?.ConcluirVista(i, nome, 0, false, true);
+                        _Barra(prog, p => p.ConcluirVista(i, nome, 0, false, true));
                         continue;
                     }
 
@@ -130,7 +130,7 @@ namespace DetalharVistas
                     catch (CancelamentoDoLote)
                     {
                         cancelado = true;
-                        prog?.RegistrarCancelamento(i, nome, "vista '" + nome + "'");
+                        _Barra(prog, p => p.RegistrarCancelamento(i, nome, "vista '" + nome + "'"));
                         motivo = "cancelado pelo usuario";
                     }
                     catch (Exception ex)
@@ -147,12 +147,13 @@ namespace DetalharVistas
                     if (falhou) falhas++;
                     else if (r == Result.Succeeded) ok++;
                     RevisaoDoLote.RegistrarVista(v, falhou ? StatusRevisaoVista.Falha : StatusRevisaoVista.Ok, motivo, sw.Elapsed.TotalSeconds);
-                    prog?.ConcluirVista(i, nome, sw.Elapsed.TotalSeconds, falhou, r == Result.Cancelled);
+                    double segundos = sw.Elapsed.TotalSeconds;
+                    _Barra(prog, p => p.ConcluirVista(i, nome, segundos, falhou, r == Result.Cancelled));
                     // Linha do historico de tempos (HistoricoTempoVistas): k/n, tipo, total e nivel.
                     BatchLog.Log("[FASE-VISTA] " + (i + 1) + "/" + vistas.Count + " tipo=" + _TipoDoLote(v) + " total=" + sw.ElapsedMilliseconds
                         + "ms ok=" + (r == Result.Succeeded ? "sim" : "nao") + " nivel=" + niveis[i] + " '" + nome + "'");
 
-                    if (!cancelado && _Cancelado()) { cancelado = true; prog?.RegistrarCancelamento(i, nome, "entre vistas"); }
+                    if (!cancelado && _Cancelado()) { cancelado = true; _Barra(prog, p => p.RegistrarCancelamento(i, nome, "entre vistas")); }
                     // Pausa so entre vistas: a que acabou fica gravada, as seguintes vao para a retomada.
                     if (!cancelado && i + 1 < vistas.Count && _PausaPedida())
                     {
@@ -167,9 +168,9 @@ namespace DetalharVistas
             finally
             {
                 try { NivelProcessamento.Aplicar(nivelDoLote); } catch { }
-                TelaDoLote = null;
-                if (PausouNaVista) prog?.FimDoLotePausado();
-                else prog?.FimDoLote();
+                try { _PublicarTela(false); } catch { }
+                if (PausouNaVista) _Barra(prog, p => p.FimDoLotePausado());
+                else _Barra(prog, p => p.FimDoLote());
                 try { BatchLog.Log("[BATCH-TOTAL] fim do lote: " + ok + " ok, " + falhas + " com falha" + (cancelado ? ", cancelado" : "") + " | " + RevisaoDoLote.Resumo()); BatchLog.Flush(); } catch { }
             }
 
@@ -179,6 +180,25 @@ namespace DetalharVistas
             }
             if (cancelado && ok == 0) return Result.Cancelled;
             return falhas > 0 && ok == 0 ? Result.Failed : Result.Succeeded;
+        }
+
+        // A barra do lote fala com a tela (WPF): criada e tocada em metodos a parte, que so compilam quando ha barra.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private ProgressoDoLote _NovaBarra(List<string> tipos)
+        {
+            return new ProgressoDoLote(TelaPreAberta, tipos, BatchLog.Log, BatchLog.Caminho);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void _PublicarTela(bool noLote)
+        {
+            TelaDoLote = noLote ? TelaPreAberta : null;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void _Barra(ProgressoDoLote prog, Action<ProgressoDoLote> acao)
+        {
+            if (prog != null) acao(prog);
         }
 
         private delegate Result Detalhador(View v, ExternalCommandData data, ref string message, ElementSet elements);
@@ -245,20 +265,28 @@ namespace DetalharVistas
         private bool _Cancelado()
         {
             try { if (RevisaoDoLote.CancelamentoExterno != null && RevisaoDoLote.CancelamentoExterno()) return true; } catch { }
-            if (TelaPreAberta == null) return false;
-            try { return _TelaCancelada(TelaPreAberta); } catch { return false; }
+            try { return _TelaCancelada(); } catch { return false; }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static bool _TelaCancelada(TelaCarregamentoPage tela)
+        private bool _TelaCancelada()
         {
-            return tela.Cancelado;
+            return TelaPreAberta != null && TelaPreAberta.Cancelado;
         }
+
+        /// <summary>Pausa pedida fora da tela do lote (como RevisaoDoLote.CancelamentoExterno para o cancelamento).</summary>
+        internal static Func<bool> PausaExterna { get; set; }
 
         private bool _PausaPedida()
         {
-            if (TelaPreAberta == null) return false;
-            try { return Artemis.FrontEnd.DetalharVistasFE.PausaDoLoteDV.PedidaNaTela(TelaPreAberta); } catch { return false; }
+            try { if (PausaExterna != null && PausaExterna()) return true; } catch { }
+            try { return _PausaNaTela(); } catch { return false; }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool _PausaNaTela()
+        {
+            return TelaPreAberta != null && Artemis.FrontEnd.DetalharVistasFE.PausaDoLoteDV.PedidaNaTela(TelaPreAberta);
         }
 
         /// <summary>O relatório do lote; dele o usuário abre a revisão das vistas com erro ou sem erro.</summary>
