@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB
 
     /// <summary>Transação com estado real; o RollBack desfaz os elementos criados nela (o resto não é desfeito).</summary>
     /// <summary>Transação com estado real; o RollBack desfaz os elementos criados nela (não as mudanças de valor).</summary>
+    /// <summary>Transação com estado real; o RollBack desfaz a criação dos elementos novos (só ela).</summary>
     public partial class Transaction : IDisposable
     {
         private readonly Document _doc;
@@ -24,6 +25,7 @@ namespace Autodesk.Revit.DB
             _doc.TransacoesAbertas++;
             _idInicio = _doc.ProximoId;
             _idsAntes = new HashSet<long>(_doc.Elementos.Select(e => e.Id.Value));
+            _primeiroIdNovo = _doc.ProximoId;
             return _status = TransactionStatus.Started;
         }
         public TransactionStatus Start(string name) { Name = name; return Start(); }
@@ -41,6 +43,7 @@ namespace Autodesk.Revit.DB
             foreach (var e in _doc.Elementos.Where(e => !_idsAntes.Contains(e.Id.Value)).ToList()) _doc.Delete(e.Id);
             _doc.TransacoesAbertas--;
             _doc.DesfazerCriadosDesde(_idInicio);
+            _doc.TirarDesde(_primeiroIdNovo);
             return _status = TransactionStatus.RolledBack;
         }
 
@@ -50,5 +53,7 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject => true;
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
         private long _idInicio;
+
+        private long _primeiroIdNovo;
     }
 }
