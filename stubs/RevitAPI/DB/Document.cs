@@ -58,6 +58,10 @@ namespace Autodesk.Revit.DB
 
         /// <summary>O RollBack de uma transação tira os elementos criados depois do id dado.</summary>
         internal void DesfazerCriadosDesde(long id)
+        {
+            foreach (long k in _elementos.Keys.Where(k => k >= id).ToList()) _elementos.Remove(k);
+        }
+
         /// <summary>Tira os elementos criados a partir do id dado (o RollBack de uma transação).</summary>
         internal void TirarDesde(long id)
         {
