@@ -62,13 +62,14 @@ namespace DetalharVistas
         public Result ExecutarCom(UIApplication app, ElementSet elements, ExternalCommandData data)
         {
             if (!GuardaDetalhamento.Entrar(GUARDA)) return Result.Cancelled;
-            try { return _Lote(app.ActiveUIDocument, elements, data); }
+            try { return _Lote(app, elements, data); }
             finally { GuardaDetalhamento.Sair(GUARDA); }
         }
 
-        private Result _Lote(UIDocument uidoc, ElementSet elements, ExternalCommandData data)
+        private Result _Lote(UIApplication app, ElementSet elements, ExternalCommandData data)
         {
-            Document doc = uidoc.Document;
+            Document doc = app.ActiveUIDocument.Document;
+            var swLote = Stopwatch.StartNew();
             PausouNaVista = false;
             VistasQueFaltam = new List<ElementId>();
             VistasGravadasAntesDaPausa = 0;
@@ -85,13 +86,13 @@ namespace DetalharVistas
             _LogDoFrontEnd();
             RevisaoDoLote.IniciarLote(doc);
             Artemis.Shared.PoliticaEscrita.EmLote = true;
-            TelaDoLote = TelaPreAberta;
+            try { _PublicarTela(true); } catch { }
             // Sem tela local (recalculo da revisao) o progresso vai para o dialog da revisao.
             ProgressoDoLote prog = null;
             // Tipo "base@nivel" de cada vista: a barra usa o historico do nivel em que ela vai rodar.
             int nivelDoLote = NivelProcessamento.Atual;
             var niveis = vistas.Select(v => _NivelDaVista(v, nivelDoLote)).ToList();
-            try { prog = new ProgressoDoLote(TelaPreAberta, vistas.Select((v, k) => HistoricoTempoVistas.ChaveTipoNivel(_TipoDoLote(v), niveis[k])).ToList(), BatchLog.Log, BatchLog.Caminho); }
+            try { prog = _NovaBarra(vistas.Select((v, k) => HistoricoTempoVistas.ChaveTipoNivel(_TipoDoLote(v), niveis[k])).ToList()); }
             catch { }
 
             bool semAbrir = false;
@@ -108,12 +109,12 @@ namespace DetalharVistas
                     string pular = AjustesPorVista != null ? AjustesPorVista.MotivoPular(vid) : null;
                     Detalhador detalhador = pular == null ? _DetalhadorDe(v) : null;
                     if (pular == null && detalhador == null) pular = "tipo de vista sem detalhamento (" + v.ViewType + ")";
-                    prog?.IniciarVista(i, nome);
+                    _Barra(prog, p => p.IniciarVista(i, nome));
                     var sw = Stopwatch.StartNew();
                     if (pular != null)
                     {
                         BatchLog.Log("  [DV] vista '" + nome + "' pulada: " + pular);
-                        prog?.ConcluirVista(i, nome, 0, false, true);
+                        _Barra(prog, p => p.ConcluirVista(i, nome, 0, false, true));
                         continue;
                     }
 
@@ -129,7 +130,7 @@ namespace DetalharVistas
                     catch (CancelamentoDoLote)
                     {
                         cancelado = true;
-                        prog?.RegistrarCancelamento(i, nome, "vista '" + nome + "'");
+                        _Barra(prog, p => p.RegistrarCancelamento(i, nome, "vista '" + nome + "'"));
                         motivo = "cancelado pelo usuario";
                     }
                     catch (Exception ex)
@@ -146,12 +147,13 @@ namespace DetalharVistas
                     if (falhou) falhas++;
                     else if (r == Result.Succeeded) ok++;
                     RevisaoDoLote.RegistrarVista(v, falhou ? StatusRevisaoVista.Falha : StatusRevisaoVista.Ok, motivo, sw.Elapsed.TotalSeconds);
-                    prog?.ConcluirVista(i, nome, sw.Elapsed.TotalSeconds, falhou, r == Result.Cancelled);
+                    double segundos = sw.Elapsed.TotalSeconds;
+                    _Barra(prog, p => p.ConcluirVista(i, nome, segundos, falhou, r == Result.Cancelled));
                     // Linha do historico de tempos (HistoricoTempoVistas): k/n, tipo, total e nivel.
                     BatchLog.Log("[FASE-VISTA] " + (i + 1) + "/" + vistas.Count + " tipo=" + _TipoDoLote(v) + " total=" + sw.ElapsedMilliseconds
                         + "ms ok=" + (r == Result.Succeeded ? "sim" : "nao") + " nivel=" + niveis[i] + " '" + nome + "'");
 
-                    if (!cancelado && _Cancelado()) { cancelado = true; prog?.RegistrarCancelamento(i, nome, "entre vistas"); }
+                    if (!cancelado && _Cancelado()) { cancelado = true; _Barra(prog, p => p.RegistrarCancelamento(i, nome, "entre vistas")); }
                     // Pausa so entre vistas: a que acabou fica gravada, as seguintes vao para a retomada.
                     if (!cancelado && i + 1 < vistas.Count && _PausaPedida())
                     {
@@ -166,18 +168,37 @@ namespace DetalharVistas
             finally
             {
                 try { NivelProcessamento.Aplicar(nivelDoLote); } catch { }
-                TelaDoLote = null;
-                if (PausouNaVista) prog?.FimDoLotePausado();
-                else prog?.FimDoLote();
+                try { _PublicarTela(false); } catch { }
+                if (PausouNaVista) _Barra(prog, p => p.FimDoLotePausado());
+                else _Barra(prog, p => p.FimDoLote());
                 try { BatchLog.Log("[BATCH-TOTAL] fim do lote: " + ok + " ok, " + falhas + " com falha" + (cancelado ? ", cancelado" : "") + " | " + RevisaoDoLote.Resumo()); BatchLog.Flush(); } catch { }
             }
 
             if (!PausouNaVista && !ModoAutomaticoSemRelatorio && (ok + falhas) > 0)
             {
-                try { _Resumo(ok, falhas, cancelado); } catch { }
+                try { _Relatorio(app, ok + falhas, falhas, cancelado, swLote.Elapsed); } catch { }
             }
             if (cancelado && ok == 0) return Result.Cancelled;
             return falhas > 0 && ok == 0 ? Result.Failed : Result.Succeeded;
+        }
+
+        // A barra do lote fala com a tela (WPF): criada e tocada em metodos a parte, que so compilam quando ha barra.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private ProgressoDoLote _NovaBarra(List<string> tipos)
+        {
+            return new ProgressoDoLote(TelaPreAberta, tipos, BatchLog.Log, BatchLog.Caminho);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void _PublicarTela(bool noLote)
+        {
+            TelaDoLote = noLote ? TelaPreAberta : null;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void _Barra(ProgressoDoLote prog, Action<ProgressoDoLote> acao)
+        {
+            if (prog != null) acao(prog);
         }
 
         private delegate Result Detalhador(View v, ExternalCommandData data, ref string message, ElementSet elements);
@@ -244,31 +265,37 @@ namespace DetalharVistas
         private bool _Cancelado()
         {
             try { if (RevisaoDoLote.CancelamentoExterno != null && RevisaoDoLote.CancelamentoExterno()) return true; } catch { }
-            if (TelaPreAberta == null) return false;
-            try { return _TelaCancelada(TelaPreAberta); } catch { return false; }
+            try { return _TelaCancelada(); } catch { return false; }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static bool _TelaCancelada(TelaCarregamentoPage tela)
+        private bool _TelaCancelada()
         {
-            return tela.Cancelado;
+            return TelaPreAberta != null && TelaPreAberta.Cancelado;
         }
+
+        /// <summary>Pausa pedida fora da tela do lote (como RevisaoDoLote.CancelamentoExterno para o cancelamento).</summary>
+        internal static Func<bool> PausaExterna { get; set; }
 
         private bool _PausaPedida()
         {
-            if (TelaPreAberta == null) return false;
-            try { return Artemis.FrontEnd.DetalharVistasFE.PausaDoLoteDV.PedidaNaTela(TelaPreAberta); } catch { return false; }
+            try { if (PausaExterna != null && PausaExterna()) return true; } catch { }
+            try { return _PausaNaTela(); } catch { return false; }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void _Resumo(int ok, int falhas, bool cancelado)
+        private bool _PausaNaTela()
         {
-            string texto = ok + " vista(s) detalhada(s)"
-                + (falhas > 0 ? ", " + falhas + " com falha" : "")
-                + (cancelado ? ". O lote foi cancelado: as vistas que faltavam ficaram sem detalhar." : ".");
-            if (AvisosImportacaoFrontEnd != null && AvisosImportacaoFrontEnd.Count > 0)
-                texto += "\n\n" + string.Join("\n", AvisosImportacaoFrontEnd);
-            DialogoAviso.Info(null, texto, "Detalhamento concluído");
+            return TelaPreAberta != null && Artemis.FrontEnd.DetalharVistasFE.PausaDoLoteDV.PedidaNaTela(TelaPreAberta);
+        }
+
+        /// <summary>O relatório do lote; dele o usuário abre a revisão das vistas com erro ou sem erro.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void _Relatorio(UIApplication app, int vistas, int falhas, bool cancelado, TimeSpan duracao)
+        {
+            var resumo = new Artemis.FrontEnd.RelatorioDetalhamento.ResumoDetalhamento { Vistas = vistas, Falhas = falhas, Cancelado = cancelado, Duracao = duracao };
+            if (AvisosImportacaoFrontEnd != null) resumo.Avisos.AddRange(AvisosImportacaoFrontEnd);
+            Artemis.FrontEnd.RelatorioDetalhamento.RelatorioDetalhamentoWindow.Mostrar(app, resumo);
         }
     }
 }

@@ -7,7 +7,9 @@ namespace Autodesk.Revit.DB
 {
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
 
+    /// <summary>Transação com estado real; o RollBack desfaz os elementos criados nela (o resto não é desfeito).</summary>
     /// <summary>Transação com estado real; o RollBack desfaz os elementos criados nela (não as mudanças de valor).</summary>
+    /// <summary>Transação com estado real; o RollBack desfaz a criação dos elementos novos (só ela).</summary>
     public partial class Transaction : IDisposable
     {
         private readonly Document _doc;
@@ -21,7 +23,9 @@ namespace Autodesk.Revit.DB
         {
             if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transação já iniciada.");
             _doc.TransacoesAbertas++;
+            _idInicio = _doc.ProximoId;
             _idsAntes = new HashSet<long>(_doc.Elementos.Select(e => e.Id.Value));
+            _primeiroIdNovo = _doc.ProximoId;
             return _status = TransactionStatus.Started;
         }
         public TransactionStatus Start(string name) { Name = name; return Start(); }
@@ -38,6 +42,8 @@ namespace Autodesk.Revit.DB
             if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transação não iniciada.");
             foreach (var e in _doc.Elementos.Where(e => !_idsAntes.Contains(e.Id.Value)).ToList()) _doc.Delete(e.Id);
             _doc.TransacoesAbertas--;
+            _doc.DesfazerCriadosDesde(_idInicio);
+            _doc.TirarDesde(_primeiroIdNovo);
             return _status = TransactionStatus.RolledBack;
         }
 
@@ -46,5 +52,8 @@ namespace Autodesk.Revit.DB
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public bool IsValidObject => true;
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
+        private long _idInicio;
+
+        private long _primeiroIdNovo;
     }
 }
