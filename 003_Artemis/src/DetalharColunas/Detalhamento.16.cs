@@ -137,10 +137,8 @@ namespace DetalharColunas
                     sb.AppendLine("Log:");
                     foreach (var l in log) sb.AppendLine($"  {l}");
                 }
-                Artemis.FrontEnd.Shared.DialogoAviso.Info(null,
-                    "Resumo técnico da verificação final: tags que se sobrepunham e para onde foram movidas.",
-                    "Relatório de sobreposição de tags",
-                    new Artemis.FrontEnd.Shared.OpcoesAviso { Detalhes = sb.ToString(), RotuloDetalhes = "Mostrar relatório" });
+                _Relatorio("Resumo técnico da verificação final: tags que se sobrepunham e para onde foram movidas.",
+                    "Relatório de sobreposição de tags", sb.ToString());
             }
         }
 

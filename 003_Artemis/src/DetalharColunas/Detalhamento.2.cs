@@ -28,7 +28,7 @@ namespace DetalharColunas
                 // The dialog depends on _Mostrar. The view is rejected either way.
                 if (_Mostrar(true))
                 {
-                    DialogoAviso.Alerta(null, ERRO_VISTA_INVALIDA_MSG, ERRO_VISTA_INVALIDA_TITULO);
+                    _Alerta(ERRO_VISTA_INVALIDA_MSG, ERRO_VISTA_INVALIDA_TITULO);
                 }
 
                 return false;
@@ -41,7 +41,7 @@ namespace DetalharColunas
                 // other view kinds continue.
                 if (_Mostrar(true))
                 {
-                    DialogoAviso.Alerta(null, ERRO_VISTA_3D_BLOQUEADA_MSG, ERRO_VISTA_3D_BLOQUEADA_TITULO);
+                    _Alerta(ERRO_VISTA_3D_BLOQUEADA_MSG, ERRO_VISTA_3D_BLOQUEADA_TITULO);
                 }
 
                 return false;

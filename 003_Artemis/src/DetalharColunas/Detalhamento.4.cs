@@ -301,14 +301,11 @@ namespace DetalharColunas
                         + "neste projeto. Resolva um dos pontos abaixo e tente de novo.";
                     string tit = "Família de tag de coluna não encontrada";
 
-                    var opc = new Artemis.FrontEnd.Shared.OpcoesAviso();
-                    opc.Itens = new[] {
+                    _Alerta(msg, tit, new[] {
                         "Carregue a família no projeto pelo botão Importar Família, em Preferências.",
                         "Confira se o nome é exatamente o mesmo, com acentos, espaços e maiúsculas.",
                         "Confira também as famílias mapeadas por sistema no painel de Mapeamento."
-                    };
-
-                    Artemis.FrontEnd.Shared.DialogoAviso.Alerta(null, msg, tit, opc);
+                    });
                 }
                 return false;
             }
@@ -350,8 +347,7 @@ namespace DetalharColunas
             if (fallbackTipos.Count == 0)
             {
                 if (_Mostrar(true))
-                    Artemis.FrontEnd.Shared.DialogoAviso.Alerta(null,
-                        ERRO_FAMILIA_NAO_ENCONTRADA_MSG, ERRO_FAMILIA_NAO_ENCONTRADA_TITULO);
+                    _Alerta(ERRO_FAMILIA_NAO_ENCONTRADA_MSG, ERRO_FAMILIA_NAO_ENCONTRADA_TITULO);
                 return false;
             }
 
@@ -363,8 +359,7 @@ namespace DetalharColunas
 
             if (_Mostrar(true))
             {
-                Artemis.FrontEnd.Shared.DialogoAviso.Alerta(null,
-                    $"A família \"{_famEfetiva}\" não está neste projeto; " +
+                _Alerta($"A família \"{_famEfetiva}\" não está neste projeto; " +
                     $"as colunas vão usar \"{fallbackTipos[0].nome}\". " +
                     "Para usar outra, carregue-a no projeto ou escolha outra em Preferências.",
                     AVISO_FAMILIA_FALLBACK_TITULO);

@@ -27,7 +27,7 @@ namespace DetalharColunas
             LinhaDeTempoEt04();
             if (tubos.Count == 0)
             {
-                if (_Mostrar(AVISO_NENHUM_TUBO_ATIVO)) DialogoAviso.Alerta(null, AVISO_NENHUM_TUBO_MSG, AVISO_NENHUM_TUBO_TITULO);
+                if (_Mostrar(AVISO_NENHUM_TUBO_ATIVO)) _Alerta(AVISO_NENHUM_TUBO_MSG, AVISO_NENHUM_TUBO_TITULO);
                 return Result.Succeeded;
             }
             if (SoIdentificar) return Result.Succeeded;
@@ -36,7 +36,7 @@ namespace DetalharColunas
             if (paraTagear.Count == 0)
             {
                 NomeUnicoSemTagNova();
-                if (_Mostrar(AVISO_TODOS_TAGUEADOS_ATIVO)) DialogoAviso.Alerta(null, AVISO_TODOS_TAGUEADOS_MSG, AVISO_TODOS_TAGUEADOS_TITULO);
+                if (_Mostrar(AVISO_TODOS_TAGUEADOS_ATIVO)) _Alerta(AVISO_TODOS_TAGUEADOS_MSG, AVISO_TODOS_TAGUEADOS_TITULO);
                 return Result.Succeeded;
             }
             NumerarColunas(paraTagear);

@@ -480,6 +480,20 @@ namespace DetalharColunas
             return MOSTRAR_AVISOS_GERAL & flagIndividual;
         }
 
+        // Os avisos (WPF) ficam em metodos a parte: o motor roda sem carregar a tela quando nao avisa.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void _Alerta(string texto, string titulo, string[] itens = null)
+        {
+            Artemis.FrontEnd.Shared.DialogoAviso.Alerta(null, texto, titulo, itens == null ? null : new Artemis.FrontEnd.Shared.OpcoesAviso { Itens = itens });
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void _Relatorio(string texto, string titulo, string detalhes)
+        {
+            Artemis.FrontEnd.Shared.DialogoAviso.Info(null, texto, titulo,
+                new Artemis.FrontEnd.Shared.OpcoesAviso { Detalhes = detalhes, RotuloDetalhes = "Mostrar relatório" });
+        }
+
         /// <summary>
         /// Every setting is read inside one try with an empty catch. If a read throws partway
         /// through, the fields already assigned keep their new values and the rest keep their
