@@ -113,10 +113,12 @@ namespace DetalharTubos
             TUBO_FLUXO_Z_INCLINACAO = LerBoolCfgTubo("tubo_fluxo_z_inclinacao", true);
             TUBO_FLUXO_GRAVIDADE = LerBoolCfgTubo("tubo_fluxo_gravidade", true);
             CarregarFluxoBordaD247();
+            // chamado nas flags, antes da vista: a rede fica nula e o primeiro uso a monta
+            if (_doc == null || _view == null) { _fluxoMontante = null; return; }
             _fluxoMontante = new System.Collections.Generic.Dictionary<long, XYZ>();
             _fluxoPelaRede = _fluxoSemRede = _fluxoComZ = _fluxoRedes = _fluxoElementos = 0;
             _fluxoFinais = _fluxoEntradas = _fluxoVirtuais = 0;
-            if (!TUBO_FLUXO_REDE || _doc == null || _view == null) return;
+            if (!TUBO_FLUXO_REDE) return;
             long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
             foreach (Element tubo in new FilteredElementCollector(_doc, _view.Id)
                          .OfCategory(BuiltInCategory.OST_PipeCurves).WhereElementIsNotElementType())
