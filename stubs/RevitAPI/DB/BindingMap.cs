@@ -49,7 +49,9 @@ namespace Autodesk.Revit.DB
         {
             if (!(d is ExternalDefinition ext)) return d;
             var spe = SharedParameterElement.Lookup(_doc, ext.GUID) ?? _doc.Adicionar(new SharedParameterElement(ext.GUID, ext.Name));
-            return spe.GetDefinition();
+            var di = spe.GetDefinition();
+            di.TipoDeDado ??= ext.GetDataType();
+            return di;
         }
 
         private void _Aplicar(Definition d, Binding b)
@@ -58,12 +60,22 @@ namespace Autodesk.Revit.DB
             if (cats == null) return;
             var guid = _Guid(d);
             bool tipo = b is TypeBinding;
+            var spec = (d as ExternalDefinition)?.GetDataType() ?? d.GetDataType();
             foreach (var e in _doc.Elementos.ToList())
             {
                 if (e.Category == null || !cats.Contains(e.Category) || (e is ElementType) != tipo) continue;
-                var p = e.DefinirParametro(d.Name, StorageType.String);
+                var p = e.DefinirParametro(d.Name, _Armazenamento(spec));
                 p.GUID = guid;
+                p.Definition.TipoDeDado = spec;
             }
+        }
+
+        // O valor segue a spec: texto em string, inteiro e sim/não em inteiro, as medidas e números em double.
+        private static StorageType _Armazenamento(ForgeTypeId spec)
+        {
+            if (spec == null || spec.Empty() || spec == SpecTypeId.String.Text) return StorageType.String;
+            if (spec == SpecTypeId.Int.Integer || spec == SpecTypeId.Boolean.YesNo) return StorageType.Integer;
+            return StorageType.Double;
         }
     }
 }

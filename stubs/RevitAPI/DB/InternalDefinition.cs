@@ -16,6 +16,6 @@ namespace Autodesk.Revit.DB
             doc._ExigirTransacao();
             VariesAcrossGroups = permitir;
         }
-        public ForgeTypeId GetDataType() => SpecTypeId.String.Text;
+        public ForgeTypeId GetDataType() => TipoDeDado ?? SpecTypeId.String.Text;
     }
 }

@@ -105,7 +105,7 @@ namespace Artemis.Tests.Dimensionamento
 
         private const double MM = 1 / 304.8;
 
-        private static Pipe _Tubo(Document doc, string nome, XYZ a, XYZ b)
+        internal static Pipe _Tubo(Document doc, string nome, XYZ a, XYZ b)
         {
             var p = new Pipe { Name = nome, Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeCurves),
                 Location = new LocationCurve { Curve = Line.CreateBound(a, b) } };
@@ -114,7 +114,7 @@ namespace Artemis.Tests.Dimensionamento
             return doc.Adicionar(p);
         }
 
-        private static FamilyInstance _Aparelho(Document doc, string nome, XYZ ponto, XYZ direcao)
+        internal static FamilyInstance _Aparelho(Document doc, string nome, XYZ ponto, XYZ direcao)
         {
             var fi = new FamilyInstance { Name = nome, Category = Category.GetCategory(doc, BuiltInCategory.OST_PlumbingFixtures),
                 Location = new LocationPoint { Point = ponto } };
@@ -122,7 +122,7 @@ namespace Artemis.Tests.Dimensionamento
             return doc.Adicionar(fi);
         }
 
-        private static Connector _C(Element e, int i) =>
+        internal static Connector _C(Element e, int i) =>
             (e as MEPCurve)?.ConnectorManager.Connectors[i] ?? ((FamilyInstance)e).MEPModel.ConnectorManager.Connectors[i];
 
         [Fact]
@@ -225,6 +225,83 @@ namespace Artemis.Tests.Dimensionamento
                 Assert.Equal(0.25, ConfigDHManager.Carregar().CoeficientePesos);
                 ConfigDHManager.ResetarParaPadrao();
                 Assert.Equal(HydraulicMethod.DarcyWeisbach, ConfigDHManager.Carregar().MetodoPerda);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", antes);
+                try { Directory.Delete(pasta, true); } catch { }
+            }
+        }
+    }
+
+    /// <summary>O botão Dimensionar como a janela o roda (analisar, calcular, gravar), com %APPDATA% temporário.</summary>
+    [Collection("Sessao")]
+    public class GravacaoDHTests
+    {
+        [Fact]
+        public void Dimensionar_grava_pressao_e_vazao_na_coluna()
+        {
+            string antes = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            string pasta = Path.Combine(Path.GetTempPath(), "dh_gravar_" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", pasta);
+            try
+            {
+                // Reservatório → coluna DN32 → tê → ramais ao chuveiro e ao lavatório.
+                var doc = new Document();
+                var res = new FamilyInstance { Name = "Reservatorio", Category = Category.GetCategory(doc, BuiltInCategory.OST_MechanicalEquipment),
+                    Location = new LocationPoint { Point = new XYZ(0, 0, 20) } };
+                res.MEPModel.ConnectorManager.Adicionar(new XYZ(0, 0, 20), -XYZ.BasisZ);
+                doc.Adicionar(res);
+                var coluna = RedeTests._Tubo(doc, "Coluna", new XYZ(0, 0, 20), new XYZ(0, 0, 3));
+                var te = new FamilyInstance { Name = "Tê", Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeFitting),
+                    Location = new LocationPoint { Point = new XYZ(0, 0, 3) } };
+                te.MEPModel.ConnectorManager.Adicionar(new XYZ(0, 0, 3), XYZ.BasisZ);
+                te.MEPModel.ConnectorManager.Adicionar(new XYZ(0.1, 0, 3), XYZ.BasisX);
+                te.MEPModel.ConnectorManager.Adicionar(new XYZ(-0.1, 0, 3), -XYZ.BasisX);
+                doc.Adicionar(te);
+                var r1 = RedeTests._Tubo(doc, "Ramal chuveiro", new XYZ(0.1, 0, 3), new XYZ(5, 0, 3));
+                var r2 = RedeTests._Tubo(doc, "Ramal lavatorio", new XYZ(-0.1, 0, 3), new XYZ(-5, 0, 3));
+                var chuveiro = RedeTests._Aparelho(doc, "Chuveiro", new XYZ(5, 0, 3), -XYZ.BasisX);
+                var lavatorio = RedeTests._Aparelho(doc, "Lavatório", new XYZ(-5, 0, 3), XYZ.BasisX);
+                foreach (var c in coluna.ConnectorManager.Connectors) c.Radius = 16 / 304.8;
+                RedeTests._C(res, 0).ConnectTo(RedeTests._C(coluna, 0));
+                RedeTests._C(coluna, 1).ConnectTo(RedeTests._C(te, 0));
+                RedeTests._C(te, 1).ConnectTo(RedeTests._C(r1, 0));
+                RedeTests._C(te, 2).ConnectTo(RedeTests._C(r2, 0));
+                RedeTests._C(r1, 1).ConnectTo(RedeTests._C(chuveiro, 0));
+                RedeTests._C(r2, 1).ConnectTo(RedeTests._C(lavatorio, 0));
+
+                // Análise: pontas, ligações virtuais, grafo e cargas nas pontas (como _OnAnalisarRedeClick).
+                var an = new NetworkAnalyzer(doc);
+                an.DetectEndpoints(20, null);
+                an.ResolveVirtualConnections(20);
+                an.BuildNetworkGraph(20);
+                var niveis = AtribuidorDeVazao.ColetarNiveisM(doc);
+                foreach (var no in an.AllNodes.Where(n => n.IsEndpoint))
+                {
+                    var va = AtribuidorDeVazao.Atribuir(doc, no, niveis);
+                    no.FlowRate = va.VazaoLs; no.HydraulicWeight = va.Peso;
+                }
+
+                // Dimensionar (como _OnIniciarDimensionamentoClick).
+                var cfg = new ConfigDH();
+                var motor = new HydraulicEngine(doc, an.RootNode, an.AllNodes) { TemperaturaC = cfg.TemperaturaC,
+                    UsarMetodoDosPesos = cfg.MetodoVazao == MetodoVazao.Pesos, CoeficientePesos = cfg.CoeficientePesos, Config = cfg };
+                var r = motor.Calculate(HydraulicMethod.HazenWilliams, cfg.PressaoInicialMca, PipeMaterial.Unknown, -1);
+                Assert.True(EscritorDeParametros.GarantirParametros(doc, out var erro), erro);
+                var resumo = EscritorDeParametros.Gravar(doc, r);
+                Assert.Equal(0, resumo.Falhas);
+
+                var seg = r.Segments.Single(s => s.Node.ElementId == coluna.Id);
+                Assert.Equal(0.251, seg.FlowRate, 3);
+                var pressao = coluna.get_Parameter(new Guid(EscritorDeParametros.GUID_PRESSAO));
+                var vazao = coluna.get_Parameter(new Guid(EscritorDeParametros.GUID_VAZAO));
+                Assert.Equal(StorageType.Double, pressao.StorageType);
+                Assert.Equal(SpecTypeId.PipingPressure, pressao.Definition.GetDataType());
+                Assert.Equal(seg.Pressure, UnitUtils.ConvertFromInternalUnits(pressao.AsDouble(), UnitTypeId.Kilopascals) / 9.80665, 6);
+                Assert.Equal(seg.FlowRate, UnitUtils.ConvertFromInternalUnits(vazao.AsDouble(), UnitTypeId.LitersPerSecond), 6);
+                var def = SharedParameterElement.Lookup(doc, new Guid(EscritorDeParametros.GUID_VAZAO)).GetDefinition();
+                Assert.Equal(SpecTypeId.Flow, def.GetDataType());
             }
             finally
             {
