@@ -7,23 +7,11 @@ namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
-        /// <summary>Carrega a família do arquivo: o nome é o do arquivo; os tipos são as linhas FamilySymbol da
-        /// listagem do stand-in (senão um tipo com o nome da família). false quando já está carregada.</summary>
-        public bool LoadFamily(string filename, out Family family)
-        {
-            _ExigirTransacao();
-            if (!File.Exists(filename)) throw new Autodesk.Revit.Exceptions.ArgumentException("Arquivo não existe: " + filename);
-            string nome = Path.GetFileNameWithoutExtension(filename);
-            family = null;
-            if (Elementos.OfType<Family>().Any(f => f.Name == nome)) return false;
-            family = Adicionar(new Family { Name = nome });
-            var tipos = LerListagem(filename).Where(c => c[1] == nameof(FamilySymbol)).Select(c => c[2]).ToList();
-            if (tipos.Count == 0) tipos.Add(nome);
-            foreach (var t in tipos) Adicionar(new FamilySymbol { Name = t, Family = family, FamilyName = nome });
-            return true;
-        }
+        /// <summary>Lê o .rfa do stand-in como a outra sobrecarga, sem opções: já carregada, false.</summary>
+        public bool LoadFamily(string filename, out Family family) => LoadFamily(filename, null, out family);
 
-        /// <summary>Grava a listagem do stand-in no caminho dado, que passa a ser o do documento.</summary>
+        /// <summary>Grava no caminho dado, que passa a ser o do documento: a família de EditFamily no formato .rfa do
+        /// stand-in (Document.Familias.cs), com a versão da aplicação e os seus tipos; outro documento, a listagem.</summary>
         public void SaveAs(string filepath, SaveAsOptions options)
         {
             if (File.Exists(filepath) && (options == null || !options.OverwriteExistingFile))
@@ -31,7 +19,9 @@ namespace Autodesk.Revit.DB
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filepath)));
             PathName = filepath;
             Title = Path.GetFileNameWithoutExtension(filepath);
-            Save();
+            if (FamiliaEditada == null) Save();
+            else File.WriteAllText(filepath, string.Join("\n", FamiliaEditada.GetFamilySymbolIds().Select(id => "Tipo: " + FamiliaEditada.Document.GetElement(id).Name)
+                .Prepend("Format: " + Application.VersionNumber)), System.Text.Encoding.Unicode);
         }
 
         /// <summary>As linhas (id, classe, nome) que Save grava.</summary>

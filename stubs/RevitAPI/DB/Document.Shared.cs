@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
         public Document EditFamily(Family fam)
         {
             if (IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("EditFamily com transação aberta.");
-            return fam.DocumentoDaFamilia ?? (fam.DocumentoDaFamilia = new Document { IsFamilyDocument = true, Title = fam.Name, FamiliaEditada = fam });
+            return fam.DocumentoDaFamilia ?? (fam.DocumentoDaFamilia = new Document { IsFamilyDocument = true, Title = fam.Name, FamiliaEditada = fam, Application = Application });
         }
 
         public bool Close(bool saveModified) { Fechado = true; return true; }

@@ -30,9 +30,9 @@ namespace Artemis.Tests.Produtividade
         [Fact]
         public void SalvaFamiliaEPreModelagemNaPastaECarregaNumProjetoNovo()
         {
-            var origem = new Document { Title = "Obra" };
+            var origem = new Document { Title = "Obra", Application = { VersionNumber = "2026" } };
             var fam = origem.Adicionar(new Family { Name = "Registro", FamilyCategory = Category.GetCategory(origem, BuiltInCategory.OST_PipeAccessory) });
-            origem.Adicionar(new FamilySymbol { Name = "DN25", Family = fam });
+            foreach (var t in new[] { "DN25", "DN32" }) origem.Adicionar(new FamilySymbol { Name = t, Family = fam });
             var nivel = origem.Adicionar(new Level { Name = "Terreo", Elevation = 10 });
             var planta = origem.Adicionar(new ViewPlan { Name = "Planta", GenLevel = nivel });
             var ids = new[] { 11.0, 12.0 }.Select(z => origem.Adicionar(new FamilyInstance { Name = "Caixa", Caixa = new BoundingBoxXYZ { Min = new XYZ(0, 0, z), Max = new XYZ(1, 1, z + 1) } }).Id)
@@ -45,14 +45,16 @@ namespace Artemis.Tests.Produtividade
             var itens = BibliotecaAction.Listar();
             var rfa = itens.Single(i => i.Tipo == TipoItem.Familia);
             var rvt = itens.Single(i => i.Tipo == TipoItem.Modelo);
-            Assert.Equal(("PipeAccessory", "Registro", "DN25", (int?)2025), (rfa.Categoria, rfa.Nome, string.Join("|", rfa.Tipos), rfa.VersaoRevit));
+            Assert.Equal(("PipeAccessory", "Registro", "DN25|DN32", (int?)2026), (rfa.Categoria, rfa.Nome, string.Join("|", rfa.Tipos.OrderBy(t => t)), rfa.VersaoRevit));
+            // a versão que a janela mostra é a do .rfa gravado
+            Assert.Equal(2026, BibliotecaAction.LerVersaoArquivoRevit(rfa.CaminhoArquivo));
             Assert.Equal(1.0, BibliotecaAction.ObterOffsetZNivel(origem, rvt.CaminhoArquivo));
 
             var destino = new Document { Application = origem.Application };
             destino.Adicionar(new Level { Name = "Terreo", Elevation = 20 });
             Assert.Equal(1, BibliotecaAction.CarregarVarias(destino, itens, out int falhas, out Family ultima));
             Assert.Equal((0, "Registro"), (falhas, ultima.Name));
-            Assert.Single(destino.Elementos.OfType<FamilySymbol>(), s => s.Family == ultima);
+            Assert.Equal(new[] { "DN25", "DN32" }, destino.Elementos.OfType<FamilySymbol>().Where(s => s.Family == ultima).Select(s => s.Name).OrderBy(n => n));
 
             var tipo = BibliotecaAction.PrepararGrupoDoModelo(destino, rvt.CaminhoArquivo, rvt.Nome, out ElementId seed, out bool fixarQ, 21, 1);
             Assert.True(fixarQ);
