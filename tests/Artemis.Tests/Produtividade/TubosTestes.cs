@@ -90,11 +90,19 @@ namespace Artemis.Tests.Produtividade
             Tubo(_doc, XYZ.Zero, new XYZ(10, 0, 0), _tipo, _sistema, _pvc);
             var existente = _doc.Create.NewFamilyInstance(XYZ.Zero, bucha, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
             existente.FacingOrientation = XYZ.BasisX;   // virada para dentro do tubo
+            // Trecho de dois tubos emendados ao longo de X: uma bucha nova em cada ponta, de frente para fora
+            var a = Tubo(_doc, new XYZ(0, 5, 0), new XYZ(10, 5, 0), _tipo, _sistema, _pvc);
+            var b = Tubo(_doc, new XYZ(10, 5, 0), new XYZ(20, 5, 0), _tipo, _sistema, _pvc);
+            _doc.Create.NewUnionFitting(a.ConnectorManager.Lookup(1), b.ConnectorManager.Lookup(0));
 
             var r = BuchaLatraoAction.Executar(_doc, new BuchaConfig { TipoBuchaId = bucha.Id });
 
-            Assert.Equal((1, 1), (r.BuchasInseridas, r.BuchasReorientadas));
+            Assert.Equal((3, 1), (r.BuchasInseridas, r.BuchasReorientadas));
             Assert.True(existente.FacingOrientation.IsAlmostEqualTo(-XYZ.BasisX));
+            FamilyInstance Em(XYZ p) => new FilteredElementCollector(_doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+                .Single(f => f.GetTypeId() == bucha.Id && ((LocationPoint)f.Location).Point.IsAlmostEqualTo(p));
+            Assert.True(Em(new XYZ(0, 5, 0)).FacingOrientation.IsAlmostEqualTo(-XYZ.BasisX));
+            Assert.True(Em(new XYZ(20, 5, 0)).FacingOrientation.IsAlmostEqualTo(XYZ.BasisX));
         }
 
         [Fact]

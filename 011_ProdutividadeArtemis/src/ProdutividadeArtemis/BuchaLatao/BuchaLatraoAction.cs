@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
@@ -44,13 +45,25 @@ namespace ProdutividadeArtemis.BuchaLatao
                     if (bucha == null)
                     {
                         bucha = doc.Create.NewFamilyInstance(c.Origin, simbolo, StructuralType.NonStructural);
-                        if (bucha.FacingOrientation.DotProduct(fora) < 0) bucha.flipFacing();
+                        _VirarParaFora(doc, bucha, fora);
                         r.BuchasInseridas++;
                     }
-                    else if (cfg.AjustarSentidoExistentes && bucha.FacingOrientation.DotProduct(fora) < 0 && bucha.flipFacing())
+                    else if (cfg.AjustarSentidoExistentes && _VirarParaFora(doc, bucha, fora))
                         r.BuchasReorientadas++;
                 }
             return r;
+        }
+
+        /// <summary>Gira a bucha em torno da vertical pelo seu ponto até ficar de frente para fora; num tubo vertical o giro
+        /// não muda a frente, e ela só é virada quando está de frente para dentro. Diz se a bucha mudou.</summary>
+        static bool _VirarParaFora(Document doc, FamilyInstance bucha, XYZ fora)
+        {
+            XYZ f = bucha.FacingOrientation, p = ((LocationPoint)bucha.Location).Point;
+            if (Math.Abs(fora.Z) > 1 - 1e-9) return f.DotProduct(fora) < 0 && bucha.flipFacing();
+            double giro = Math.Atan2(fora.Y, fora.X) - Math.Atan2(f.Y, f.X);
+            if (Math.Abs(Math.Sin(giro / 2)) < 1e-6) return false;
+            ElementTransformUtils.RotateElement(doc, bucha.Id, Line.CreateUnbound(p, XYZ.BasisZ), giro);
+            return true;
         }
     }
 }
