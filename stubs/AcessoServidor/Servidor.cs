@@ -59,7 +59,8 @@ namespace AcessoServidor
             using (var s = new Servidor(porta))
             {
                 Console.WriteLine("Servidor de acesso (stand-in, sempre recusa) em " + s.Url + " — Enter encerra.");
-                Console.ReadLine();
+                // Em segundo plano (entrada fechada, fim da entrada) segue atendendo até ser encerrado.
+                if (Console.ReadLine() == null) System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
         }
     }
