@@ -111,6 +111,9 @@ namespace Artemis.Tests.Instalador
                     Assert.Contains("Addins/" + ano + "/RaltaTix/RaltaTix.dll", nomes);
                     Assert.Contains(nomes, n => n.StartsWith("Addins/" + ano + "/RaltaTix/Modelos/") && n.EndsWith(".rvt"));
                 }
+                // Comum/ goes beside RaltaTix.dll in every year, where TutoriaisDados looks (<dll folder>/Tutoriais)
+                Assert.Contains("Comum/Tutoriais/tutoriais.json", nomes);
+                Assert.Contains(nomes, n => n.StartsWith("Comum/Tutoriais/Imagens/"));
                 Assert.DoesNotContain(nomes, n => n.EndsWith("/RevitAPI.dll") || n.EndsWith("/RevitAPIUI.dll"));
                 Assert.DoesNotContain("Familias/ID.CONEXÃO - ARTEMIS.rfa", nomes);
                 Assert.Equal(5, ModelosIA.Instalar(zip, Path.Combine(_dir, "IA"), null, DateTime.Now).Novos);
