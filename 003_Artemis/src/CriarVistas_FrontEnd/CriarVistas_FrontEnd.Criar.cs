@@ -128,6 +128,11 @@ namespace CriarVistas_FrontEnd
                     AlvoVistaCV alvo = c.dpw(nome, "sub", ea._areaNome, sub.Nome, null, sg, sub.Escala);
                     c.CriarComNome(nome, alvo, n =>
                     {
+                        // A chamada mostra o identificador do tipo da mae (a dependente herda o tipo): o das Preferencias.
+                        FamilySymbol simb = FamiliaTagPecaAcessorio.SimboloDaFamilia(c.doc, new FilteredElementCollector(c.doc).OfClass(typeof(Family))
+                            .Cast<Family>().FirstOrDefault(f => f.Name == ArtemisConfig.AnotChamadaFamilia), ArtemisConfig.AnotChamadaTipos);
+                        ElementId tipoMae = simb != null ? _ResolverOuCriarViewPlanType(c.doc, mae.GetTypeId(), simb.Id) : ElementId.InvalidElementId;
+                        if (tipoMae != ElementId.InvalidElementId) mae.ChangeTypeId(tipoMae);
                         ViewPlan dep = ViewCreator.CriarDependente(c.doc, mae, n, sub.BB, sub.Escala, c.erros, c.viewAtiva, sg, ea.area.BB);
                         if (dep != null && c.RegistrarCriada(dep, "sub", ea._areaNome, sub.Nome, null, sg))
                         {
@@ -136,6 +141,12 @@ namespace CriarVistas_FrontEnd
                             ea.depsPorEscPorDisc[sg][sub.Escala].Add(dep);
                             c.vistasPorDisc[sg].Add(dep); c.vistasArea.Add(dep);
                             c.AplicarTitulo(dep, "detalhe", sg, ea._areaNome, sub.Nome);
+                            // Chamada da dependente na mae, girada com a sub-area; sem a forma girada, envolvente alinhada a mae.
+                            if (!_CriarChamadaGirada(c.doc, mae, dep, sub.BB, RotacaoVista.AnguloDaCaixa(sub.BB), RotacaoVista.Angulo(mae), c.erros))
+                            {
+                                RotacaoVista.EnvolventeNoReferencial(sub.BB, mae.CropBox, out XYZ p1, out XYZ p2);
+                                ViewSection.CreateReferenceCallout(c.doc, mae.Id, dep.Id, new XYZ(p1.X, p1.Y, 0), new XYZ(p2.X, p2.Y, 0));
+                            }
                         }
                         c.criadasLog.Add("  " + n);
                     });

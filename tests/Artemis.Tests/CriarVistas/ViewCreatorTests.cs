@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Artemis.FrontEnd.Shared;
 using Artemis.Shared;
 using Autodesk.Revit.DB;
 using CriarVistas;
@@ -7,6 +10,7 @@ using Xunit;
 namespace Artemis.Tests.CriarVistas
 {
     // O motor do Criar Vistas sobre o documento em memória: planta, dependente, corte e 3D de uma área.
+    [Collection("Sessao")]
     public class ViewCreatorTests
     {
         private static Document _Doc(out Level nivel)
@@ -65,6 +69,36 @@ namespace Artemis.Tests.CriarVistas
                 Assert.Empty(ocultar);
                 // Do canto sudoeste, o olho olha para nordeste.
                 Assert.True(frente.X > 0 && frente.Y > 0);
+            }
+
+            // O lote do comando: "Bloco A" a 1:100 com BWC e Cozinha; cada dependente ganha uma chamada na mãe,
+            // e a mãe o tipo cujo identificador de chamada é a família das Preferências.
+            doc = _Doc(out nivel);
+            erros.Clear();
+            new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.FloorPlan)
+                .DefinirParametro("Identificador de chamada de detalhe", StorageType.ElementId).Set(ElementId.InvalidElementId);
+            var simbolo = doc.Adicionar(new FamilySymbol { Name = "Padrao", Family = doc.Adicionar(new Family { Name = "Chamada RaltaTix" }),
+                Category = Category.GetCategory(doc, BuiltInCategory.OST_GenericAnnotation) });
+            var area = new AreaPrincipal { Nome = "Bloco A", Escala = 100, BB = bb };
+            foreach (string nome in new[] { "BWC", "Cozinha" })
+                area.Subs.Add(new SubArea { Nome = nome, Escala = 50, BB = nome == "BWC" ? sub : new BoundingBoxXYZ { Min = new XYZ(6, 2, -1), Max = new XYZ(9, 6, 12) } });
+            var marcadas = new Dictionary<string, Dictionary<string, bool>> { ["HID"] = new Dictionary<string, bool> { ["Bloco A_BWC"] = true, ["Bloco A_Cozinha"] = true } };
+            ArtemisConfig.GravarChaves(new Dictionary<string, string> { ["anot_chamada_familia"] = "Chamada RaltaTix" });
+            try
+            {
+                object[] args = { doc, null, nivel, new List<AreaPrincipal> { area }, null, marcadas, null, new List<ElementId>(), new List<string>(), erros,
+                    new Dictionary<long, HierarquiaVista>(), null, 0, null, null };
+                Assert.True((bool)typeof(CriarVistas_FrontEnd.CriarVistas_FrontEnd).GetMethod("_CriarVistasNoRevit", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(new CriarVistas_FrontEnd.CriarVistas_FrontEnd(), args), string.Join("; ", erros));
+            }
+            finally { ArtemisConfig.GravarChaves(new Dictionary<string, string> { ["anot_chamada_familia"] = null }); }
+            var deps = doc.Elementos.OfType<ViewPlan>().Where(v => v.GetPrimaryViewId() != ElementId.InvalidElementId).ToList();
+            Assert.True(deps.Count >= 2, string.Join("; ", erros));
+            foreach (ViewPlan dep in deps)
+            {
+                var mae = (ViewPlan)doc.GetElement(dep.GetPrimaryViewId());
+                Assert.Single(mae.GetReferenceCallouts(), id => ((ChamadaReferencia)doc.GetElement(id)).VistaReferenciadaId == dep.Id);
+                Assert.Equal(simbolo.Id, doc.GetElement(mae.GetTypeId()).LookupParameter("Identificador de chamada de detalhe").AsElementId());
             }
         }
 
