@@ -43,7 +43,7 @@ namespace Artemis.FrontEnd.Exportar
                 // Padrão do RaltaTix; se não houver, qualquer uma.
                 _configIFC =
                     configs.FirstOrDefault(c =>
-                        c.Nome != null && c.Nome.StartsWith("Artemis"))
+                        c.Nome != null && c.Nome.StartsWith("RaltaTix"))
                     ?? configs.FirstOrDefault();
 
                 // The repository entry is cloned so edits made in the configuration window stay

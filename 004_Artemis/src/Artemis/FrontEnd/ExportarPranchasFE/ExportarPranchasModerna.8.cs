@@ -166,18 +166,16 @@ namespace Artemis.FrontEnd.ExportarPranchasFE
 
             // 5) Nomes resolvidos antes. Chave = Id da prancha, não o nome do arquivo: duas pranchas com o
             // mesmo nome de arquivo nunca se confundem.
-            List<string> nomesArquivo = NomesDosArquivos(
-                selecionadas.Select(sh => sh.SheetNumber + " - " + sh.Name).ToList(),
-                out int nomesDuplicados);
+            List<string> nomesArquivo = _ResolverNomes(pattern, int.MaxValue, out int nomesDuplicados);
             // The names list is paired with the sheets by index, in the same order. The loop is
             // bounded by both counts, so sheets past the end of a shorter list fall back to the
             // lambda's default.
             var nomePorFolha = new Dictionary<ElementId, string>();
             for (int i = 0; i < selecionadas.Count && i < nomesArquivo.Count; i++)
                 nomePorFolha[selecionadas[i].Id] = nomesArquivo[i];
-            // Unresolved sheets use "number - name" with no duplicate handling.
+            // Unresolved sheets take the pattern too, with no duplicate handling.
             Func<ViewSheet, string> nomeArquivo = sh =>
-                nomePorFolha.TryGetValue(sh.Id, out string n) ? n : (sh.SheetNumber + " - " + sh.Name);
+                nomePorFolha.TryGetValue(sh.Id, out string n) ? n : ExportUtils.ResolvePattern(_doc, pattern, sh);
 
             // 6) Lista de etapas da tela de progresso, na ordem em que são executadas.
             var updates = new List<string>();
