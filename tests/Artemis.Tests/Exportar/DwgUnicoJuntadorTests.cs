@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using ACadSharp;
 using ACadSharp.IO;
+using Artemis.FrontEnd.ExportarPranchasFE;
 using Autodesk.Revit.DB;
 using ExportarPranchas;
 using Xunit;
@@ -81,6 +82,37 @@ namespace Artemis.Tests.Exportar
             Assert.StartsWith("erro na junção — não consegui ler o DWG de uma das pranchas: ", ilegivel.Erro);
             Assert.Equal(DwgUnicoJuntador.VERSAO, versao.Codigo);
             Assert.False(File.Exists(Path.Combine(_pasta, "unico.dwg")));
+        }
+
+        [Fact]
+        public void Pranchas_exportadas_pelo_Revit_viram_um_DWG_unico_com_uma_folha_cada()
+        {
+            var doc = new Document();
+            var folhas = new List<ViewSheet>
+            {
+                doc.Adicionar(new ViewSheet { SheetNumber = "HID-01", Name = "Água fria" }),
+                doc.Adicionar(new ViewSheet { SheetNumber = "HID-02", Name = "Esgoto" }),
+            };
+            var planta = doc.Adicionar(new ViewPlan { Name = "Térreo", Scale = 50, CropBox = new BoundingBoxXYZ { Max = new Autodesk.Revit.DB.XYZ(40, 30, 0) } });
+            using (var t = new Transaction(doc, "vista na folha")) { t.Start(); Viewport.Create(doc, folhas[0].Id, planta.Id, new Autodesk.Revit.DB.XYZ(0.7, 0.5, 0)); t.Commit(); }
+            Func<ViewSheet, string> nome = sh => sh.SheetNumber;
+
+            // como a janela monta a entrega do DWG único (ExportarPranchasModerna._ExecutarExportacao)
+            using (var entrega = new EntregaDwgPranchas<ViewSheet>(folhas, _pasta, new ExportSettings(), true,
+                (sh, st) => ExportarPranchasPre.PrepararDwgSheet(doc, sh, st, _pasta, nome),
+                (sh, st, pasta) => ExportarPranchasPre.NomeDwgSheet(doc, sh, st, pasta, nome),
+                sh => sh.SheetNumber, sh => sh.SheetNumber + " - " + sh.Name, nome, DwgUnicoJuntador.CaminhoLog))
+            {
+                Assert.All(folhas, f => Assert.Null(entrega.ExportarPrancha(f)));
+                List<string> msgs = entrega.Concluir(null, () => false);
+
+                Assert.True(entrega.UnicoGerado, string.Join("\n", msgs));
+                CadDocument unico = DwgReader.Read(entrega.Juncao.Arquivo, null, null);
+                var layouts = unico.Layouts.Where(l => l.Name != "Model").OrderBy(l => l.TabOrder).ToList();
+                Assert.Equal(new[] { "HID-01 - Água fria", "HID-02 - Esgoto" }, layouts.Select(l => l.Name));
+                Assert.Equal(2, layouts[0].AssociatedBlock.Entities.OfType<ACadSharp.Entities.Viewport>().Count());
+                Assert.Contains(layouts[1].AssociatedBlock.Entities.OfType<ACadSharp.Entities.TextEntity>(), x => x.Value == "HID-02");
+            }
         }
     }
 }
