@@ -9,7 +9,12 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
-        public Category(BuiltInCategory bic, string nome) { BuiltInCategory = bic; Id = new ElementId(bic); Name = nome ?? bic.ToString(); }
+        public Category(BuiltInCategory bic, string nome)
+        {
+            BuiltInCategory = bic; Id = new ElementId(bic); Name = nome ?? bic.ToString();
+            // As categorias de tag e a anotação genérica são de anotação, como no Revit.
+            if (bic == BuiltInCategory.OST_GenericAnnotation || bic.ToString().EndsWith("Tags")) CategoryType = CategoryType.Annotation;
+        }
 
         /// <summary>A categoria única de cada BuiltInCategory (o documento não muda as categorias).</summary>
         public static Category GetCategory(Document doc, BuiltInCategory bic)

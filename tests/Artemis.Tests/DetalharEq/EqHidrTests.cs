@@ -15,7 +15,7 @@ namespace Artemis.Tests.DetalharEq
             var doc = new Document { Title = "EqHidr " + Guid.NewGuid().ToString("N") };
             var planta = doc.Adicionar(new ViewPlan { Name = "Térreo", Scale = 50 });
             doc.ActiveView = planta;
-            var famTag = doc.Adicionar(new Family { Name = "Tag Eq", FamilyCategory = Category.GetCategory(doc, (BuiltInCategory)(-2008235)) });
+            var famTag = doc.Adicionar(new Family { Name = "Tag Eq", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_PlumbingEquipmentTags) });
             var tipoTag = doc.Adicionar(new FamilySymbol { Name = "Padrao", Family = famTag });
             var famEq = doc.Adicionar(new Family { Name = "Bomba" });
             var tipoEq = doc.Adicionar(new FamilySymbol { Name = "B1", Family = famEq });

@@ -18,14 +18,18 @@ namespace Artemis.Tests.ListaMateriais
 
         // Os pavimentos como a janela e o um clique os montam: do mais alto ao mais baixo, o de cima com 3 m.
         // O dicionário do usuário já nomeia o tubo e o joelho de 90° (a semente só vale uma vez por sessão).
-        private static Dictionary<string, List<ResumoLM>> _Apurar()
+        private static Dictionary<string, List<ResumoLM>> _Apurar(Autodesk.Revit.UI.UIApplication app = null)
         {
-            NomenclaturaManager.SalvarDicionario(new Dictionary<string, string>
+            if (app == null)
             {
-                ["Tubo PVC Soldável || Água Fria || 25 mm"] = "Tubo PVC soldável 25 mm",
-                ["Joelho PVC Soldável || Padrão || 90 || 25 mm"] = "Joelho 90° PVC soldável 25 mm"
-            });
-            var app = ModeloHidraulico.Criar(out var doc);
+                NomenclaturaManager.SalvarDicionario(new Dictionary<string, string>
+                {
+                    ["Tubo PVC Soldável || Água Fria || 25 mm"] = "Tubo PVC soldável 25 mm",
+                    ["Joelho PVC Soldável || Padrão || 90 || 25 mm"] = "Joelho 90° PVC soldável 25 mm"
+                });
+                app = ModeloHidraulico.Criar(out _);
+            }
+            var doc = app.ActiveUIDocument.Document;
             var niveis = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderByDescending(l => l.Elevation).ToList();
             var nodes = niveis.Select((l, i) => new NivelNode
             {
@@ -61,6 +65,26 @@ namespace Artemis.Tests.ListaMateriais
                 string texto = File.ReadAllText(xls);
                 Assert.Contains("4,57m / 1 Barra<", texto);
                 Assert.Contains("10,67m / 2 Barras<", texto);
+            });
+        }
+
+        [Fact]
+        public void Peca_sanitaria_chamada_tubo_conta_por_unidade_com_o_comprimento_no_nome()
+        {
+            ModeloHidraulico.ComAppDataLimpo(_ =>
+            {
+                // Um tubo flexível lançado como peça sanitária (a categoria -2001160 do Revit), com 1 m de caixa.
+                var doc = new Document { Title = "Ducha" };
+                var terreo = doc.Adicionar(new Level { Name = "Térreo", Elevation = 0 });
+                var tipo = doc.Adicionar(new FamilySymbol { FamilyName = "Tubo Flexível", Name = "Malha de Aço" });
+                doc.Adicionar(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_PlumbingFixtures), TipoId = tipo.Id, Symbol = tipo,
+                    LevelId = terreo.Id, Caixa = new BoundingBoxXYZ { Min = new XYZ(0, 0, 1), Max = new XYZ(1 / 0.3048, 0.1, 1.1) } });
+
+                var linha = _Apurar(new Autodesk.Revit.UI.UIApplication(doc.Application) { ActiveUIDocument = new Autodesk.Revit.UI.UIDocument(doc) })["Térreo"].Single();
+                // Vai por peça, com o comprimento do trecho no nome, e não em metros como os tubos.
+                Assert.Equal("un", linha.Unidade);
+                Assert.Equal(1, linha.Quantidade);
+                Assert.EndsWith(" m)", linha.Descricao);
             });
         }
 

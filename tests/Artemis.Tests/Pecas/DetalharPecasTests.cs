@@ -32,7 +32,7 @@ namespace Artemis.Tests.Pecas
             var terreo = doc.Adicionar(new Level { Name = "Térreo", Elevation = 0 });
             var planta = doc.Adicionar(new ViewPlan { Name = "Térreo Hidráulico", Scale = 50 });
             doc.ActiveView = planta;
-            var famTag = doc.Adicionar(new Family { Name = "Tag Peca", FamilyCategory = Category.GetCategory(doc, (BuiltInCategory)(-2005010)) });
+            var famTag = doc.Adicionar(new Family { Name = "Tag Peca", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_PlumbingFixtureTags) });
             var outro = doc.Adicionar(new FamilySymbol { Name = "Outro", Family = famTag, Category = famTag.FamilyCategory });
             var padrao = doc.Adicionar(new FamilySymbol { Name = "Padrao", Family = famTag, Category = famTag.FamilyCategory });
             var famPeca = doc.Adicionar(new Family { Name = "Lavatorio" });

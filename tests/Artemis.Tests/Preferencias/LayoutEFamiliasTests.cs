@@ -4,11 +4,12 @@ using System.IO;
 using System.Linq;
 using Artemis.FrontEnd;
 using Artemis.FrontEnd.Familias.Actions;
+using Autodesk.Revit.DB;
 using Xunit;
 
 namespace Artemis.Tests.Preferencias
 {
-    // Pacote de layout e prévias em disco: o que o Importar Layout e o motor das prévias fazem atrás da janela.
+    // Pacote de layout, prévias em disco e a lista de famílias: o que o Importar Layout, o motor das prévias e as abas de Famílias fazem atrás da janela.
     [Collection("Sessao")]
     public class LayoutEFamiliasTests : IDisposable
     {
@@ -71,6 +72,27 @@ namespace Artemis.Tests.Preferencias
 
             Assert.Equal(1, CachePreviaDisco.EsquecerFamilia("tag ação", "teste"));
             Assert.Null(CachePreviaDisco.PngDaChave(c, out _));
+        }
+
+        [Fact]
+        public void Lista_a_familia_de_tag_de_tubo_com_seus_tipos_e_nao_a_de_modelo()
+        {
+            var doc = new Document();
+            Family Familia(string nome, BuiltInCategory bic, params string[] tipos)
+            {
+                var fam = doc.Adicionar(new Family { Name = nome, FamilyCategory = Category.GetCategory(doc, bic) });
+                foreach (string t in tipos)
+                    doc.Adicionar(new FamilySymbol { Name = t, Family = fam, Category = fam.FamilyCategory })
+                        .DefinirParametro("Nome do tipo", StorageType.String, BuiltInParameter.SYMBOL_NAME_PARAM).Set(t);
+                return fam;
+            }
+            Familia("Joelho", BuiltInCategory.OST_PipeFitting, "90");
+            var tag = Familia("Tag Tubo", BuiltInCategory.OST_PipeTags, "Diâmetro", "Cota");
+
+            var lista = ColetarFamiliasAction.Execute(doc);
+            Assert.Equal("Tag Tubo", Assert.Single(lista).Nome);
+            Assert.Equal(new[] { "Cota", "Diâmetro" }, lista[0].Tipos);
+            Assert.Equal(tag.GetFamilySymbolIds().First(), lista[0].PrimeiroSimboloId);
         }
     }
 }

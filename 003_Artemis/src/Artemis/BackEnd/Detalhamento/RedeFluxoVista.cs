@@ -27,7 +27,7 @@ namespace Artemis.BackEnd.Detalhamento
         public const int NAT_BORDA = 1, NAT_PECA = 2, NAT_FONTE = 4, NAT_EQUIPAMENTO = 8, NAT_MISTURADOR = 11, NAT_LIVRE = 16;
 
         /// <summary>Categorias tratadas como equipamento (as mesmas que o DetalharTubos le como equipamento).</summary>
-        private static readonly long[] CATS_EQUIPAMENTO = { (long)BuiltInCategory.OST_MechanicalEquipment, -2001140L, -2008234L, -2001350L, -2000151L };
+        private static readonly long[] CATS_EQUIPAMENTO = { -2001140L, -2008234L, -2001350L, -2000151L };
 
         public sealed class Con
         {
