@@ -12,13 +12,11 @@ namespace Autodesk.Revit.DB
         public static readonly ElementId LevelBelow = new ElementId(-5);
         public static readonly ElementId Unlimited = new ElementId(-2);
 
-        private readonly Dictionary<PlanViewPlane, ElementId> _nivel = new Dictionary<PlanViewPlane, ElementId>();
-        private readonly Dictionary<PlanViewPlane, double> _desloc = new Dictionary<PlanViewPlane, double>();
-
-        public ElementId GetLevelId(PlanViewPlane p) => _nivel.TryGetValue(p, out var id) ? id : Current;
-        public void SetLevelId(PlanViewPlane p, ElementId id) => _nivel[p] = id;
-        public double GetOffset(PlanViewPlane p) => _desloc.TryGetValue(p, out var d) ? d : 0;
-        public void SetOffset(PlanViewPlane p, double d) => _desloc[p] = d;
+        // Os planos e deslocamentos (com os padrões do Revit: corte a 4 pés, topo a 7,5) estão em PlanViewRange.cs.
+        public ElementId GetLevelId(PlanViewPlane p) => _niveis.TryGetValue(p, out var id) ? id : Current;
+        public void SetLevelId(PlanViewPlane p, ElementId id) => _niveis[p] = id;
+        public double GetOffset(PlanViewPlane p) => _offsets.TryGetValue(p, out var d) ? d : 0;
+        public void SetOffset(PlanViewPlane p, double d) => _offsets[p] = d;
     }
 
     public partial class ViewPlan

@@ -19,7 +19,7 @@ namespace Artemis.Tests.DetalharVistas
             string nome = "Fluxo " + Guid.NewGuid().ToString("N");
             var doc = new Document { Title = nome, PathName = nome + ".rvt" };
             var terreo = doc.Adicionar(new Level { Name = "Térreo", Elevation = 0 });
-            var planta = doc.Adicionar(new ViewPlan { Name = "Térreo Hidráulico", Scale = 50 });
+            var planta = doc.Adicionar(new ViewPlan { Name = "Térreo Hidráulico", ViewType = ViewType.FloorPlan, Scale = 50, GenLevel = terreo });
             doc.ActiveView = planta;
             var cat = Category.GetCategory(doc, BuiltInCategory.OST_PipeTags);
             var familia = doc.Adicionar(new Family { Name = "Flecha", FamilyCategory = cat });
