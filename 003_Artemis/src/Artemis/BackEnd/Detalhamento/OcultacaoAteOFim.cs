@@ -331,6 +331,8 @@ namespace Artemis.BackEnd.Detalhamento
             }
             finally
             {
+                // A etapa gravou tags: a proxima relê a vista em vez de usar a foto desta.
+                FotoDaVista.Limpar();
                 _profEtapa--;
                 EfeitoTentativas.EtapaTerminou(etapa);
             }
