@@ -39,7 +39,9 @@ namespace Autodesk.Revit.DB
 
         public Parameter LookupParameter(string name) => _parametros.FirstOrDefault(p => p.Definition.Name == name);
         public IList<Parameter> GetParameters(string name) => _parametros.Where(p => p.Definition.Name == name).ToList();
-        public Parameter get_Parameter(BuiltInParameter bip) => _parametros.FirstOrDefault(p => p.BuiltIn == bip && bip != BuiltInParameter.INVALID);
+        public Parameter get_Parameter(BuiltInParameter bip) => _parametros.FirstOrDefault(p => p.BuiltIn == bip && bip != BuiltInParameter.INVALID) ?? _ParametroDoRevit(bip);
+        /// <summary>Os parâmetros que o Revit dá por si a cada elemento da sua classe (nome do tipo, escala da vista...); nenhum por omissão.</summary>
+        protected virtual Parameter _ParametroDoRevit(BuiltInParameter bip) => null;
         public Parameter get_Parameter(Guid guid) => _parametros.FirstOrDefault(p => p.GUID == guid);
         public Parameter get_Parameter(Definition d) => _parametros.FirstOrDefault(p => p.Definition.Name == d?.Name);
 
