@@ -8,10 +8,15 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public partial class Application
     {
-        /// <summary>Lê a listagem que o stand-in grava (não o formato .rvt): recria cada elemento pela classe e pelo nome.</summary>
+        /// <summary>Um .rfa do stand-in (Document.Familias.cs) abre como o documento de EditFamily da família que LoadFamily
+        /// lê dele; outro arquivo, a listagem que o stand-in grava (não o formato .rvt): recria cada elemento pela classe e pelo nome.</summary>
         public Document OpenDocumentFile(string fileName)
         {
             if (!File.Exists(fileName)) throw new Autodesk.Revit.Exceptions.ArgumentException("Arquivo não existe: " + fileName);
+            var projeto = new Document { Application = this };
+            Family familia;
+            using (var t = new Transaction(projeto)) { t.Start(); if (projeto.LoadFamily(fileName, out familia)) t.Commit(); }
+            if (familia != null) { var fd = projeto.EditFamily(familia); fd.PathName = fileName; return fd; }
             var doc = new Document { Application = this, PathName = fileName, Title = Path.GetFileNameWithoutExtension(fileName),
                 IsFamilyDocument = Path.GetExtension(fileName).Equals(".rfa", StringComparison.OrdinalIgnoreCase) };
             var tipos = typeof(Element).Assembly.GetTypes().Where(t => typeof(Element).IsAssignableFrom(t) && !t.IsAbstract).ToList();

@@ -64,6 +64,16 @@ namespace Artemis.Tests.Produtividade
             // segunda vez: o tipo do projeto é reaproveitado, sem semente nova
             Assert.Same(tipo, BibliotecaAction.PrepararGrupoDoModelo(destino, rvt.CaminhoArquivo, rvt.Nome, out seed, out fixarQ, 21, 1));
             Assert.Equal(ElementId.InvalidElementId, seed);
+
+            // uma família de versão anterior, atualizada para a versão em uso, segue com os seus tipos
+            var antiga = Path.Combine(_pasta, "Anotações", "Tag Conexão Obra.rfa");
+            Directory.CreateDirectory(Path.GetDirectoryName(antiga));
+            File.WriteAllText(antiga, "Format: 2023\nTipo: Nome\nTipo: Nome e DN", System.Text.Encoding.Unicode);
+            MetaBiblioteca.Gravar(antiga, new InfoFamilia { VersaoRevit = 2023 });
+            Assert.Equal(1, BibliotecaAction.AtualizarFamiliasParaVersaoAtual(destino, BibliotecaAction.Listar(), 2026, null, out falhas));
+            Assert.Equal((0, (int?)2026), (falhas, BibliotecaAction.LerVersaoArquivoRevit(antiga)));
+            Assert.Equal(1, BibliotecaAction.CarregarVarias(destino, BibliotecaAction.Listar().Where(i => i.CaminhoArquivo == antiga).ToList(), out falhas, out ultima));
+            Assert.Equal(new[] { "Nome", "Nome e DN" }, destino.Elementos.OfType<FamilySymbol>().Where(s => s.Family == ultima).Select(s => s.Name).OrderBy(n => n));
         }
 
         [Fact]
