@@ -14,13 +14,11 @@ namespace Artemis.Tests.CriarPranchas
             var carimbo = doc.Adicionar(new FamilySymbol { Name = "A1 Carimbo", Category = Category.GetCategory(doc, BuiltInCategory.OST_TitleBlocks) });
             ViewPlan Planta(string nome)
             {
-                var v = doc.Adicionar(new ViewPlan
+                return doc.Adicionar(new ViewPlan
                 {
                     Name = nome, Scale = 50, CropBoxActive = true,
                     CropBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(20, 10, 3) },
                 });
-                v.DefinirParametro("Escala", StorageType.Integer, BuiltInParameter.VIEW_SCALE).Set(50);
-                return v;
             }
             var terreo = Planta("PAV TERREO - HID");
             var cobertura = Planta("COBERTURA - HID");

@@ -39,11 +39,14 @@ namespace Artemis.Tests.Produtividade
         {
             var doc = new Document();
             var terreo = doc.Adicionar(new Level { Name = "Terreo" });
-            var vistas = new[] { "Planta", "Esgoto" }.Select(n => (View)doc.Adicionar(new ViewPlan { Name = n, GenLevel = terreo, Scale = 50 })).ToList();
+            var vistas = new[] { "Esgoto", "Agua Fria" }.Select(n => (View)doc.Adicionar(new ViewPlan { Name = n, GenLevel = terreo, Scale = 50 })).ToList();
+            vistas[0].get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).Set("esgoto");
 
             Assert.Equal(2, RenomearAction.Renomear(vistas, AlvoRenomeacao.NomeVista, "{n}. {nivel} - {nome} {escala}", 3));
+            Assert.Equal(2, RenomearAction.Renomear(vistas, AlvoRenomeacao.TituloNoCarimbo, "{nome} - PROJETO"));
 
-            Assert.Equal(new[] { "3. Terreo - Planta 1:50", "4. Terreo - Esgoto 1:50" }, vistas.Select(v => v.Name));
+            Assert.Equal(new[] { "3. Terreo - Esgoto 1:50", "4. Terreo - Agua Fria 1:50" }, vistas.Select(v => v.Name));
+            Assert.Equal(new[] { "esgoto - PROJETO", " - PROJETO" }, vistas.Select(v => v.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).AsString()));
         }
 
         [Theory]
