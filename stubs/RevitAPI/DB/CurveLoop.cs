@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> _curvas = new List<Curve>();
         public static CurveLoop Create(IList<Curve> curves) { var l = new CurveLoop(); l._curvas.AddRange(curves); return l; }
+        public void Append(Curve curve) { _curvas.Add(curve); }
         public IEnumerator<Curve> GetEnumerator() => _curvas.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

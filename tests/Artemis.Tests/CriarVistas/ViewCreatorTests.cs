@@ -92,12 +92,20 @@ namespace Artemis.Tests.CriarVistas
                     .Invoke(new CriarVistas_FrontEnd.CriarVistas_FrontEnd(), args), string.Join("; ", erros));
             }
             finally { ArtemisConfig.GravarChaves(new Dictionary<string, string> { ["anot_chamada_familia"] = null }); }
+            Assert.DoesNotContain(erros, e => e.StartsWith("Chamada:"));
             var deps = doc.Elementos.OfType<ViewPlan>().Where(v => v.GetPrimaryViewId() != ElementId.InvalidElementId).ToList();
             Assert.True(deps.Count >= 2, string.Join("; ", erros));
             foreach (ViewPlan dep in deps)
             {
                 var mae = (ViewPlan)doc.GetElement(dep.GetPrimaryViewId());
-                Assert.Single(mae.GetReferenceCallouts(), id => ((ChamadaReferencia)doc.GetElement(id)).VistaReferenciadaId == dep.Id);
+                ElementId chamada = Assert.Single(mae.GetReferenceCallouts(), id => ((ChamadaReferencia)doc.GetElement(id)).VistaReferenciadaId == dep.Id);
+                // A forma relida da chamada tem os quatro lados da sub-área.
+                BoundingBoxXYZ caixa = area.Subs.Single(s => dep.Name.Contains(s.Nome)).BB;
+                var lados = View.GetCropRegionShapeManagerForReferenceCallout(doc, chamada).GetCropShape().Single().ToList();
+                Assert.Equal(4, lados.Count);
+                Assert.All(lados.SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) }), p => Assert.True(
+                    (p.X == caixa.Min.X || p.X == caixa.Max.X) && (p.Y == caixa.Min.Y || p.Y == caixa.Max.Y), p.ToString()));
+                Assert.Equal(2 * (caixa.Max.X - caixa.Min.X + caixa.Max.Y - caixa.Min.Y), lados.Sum(c => c.Length), 6);
                 Assert.Equal(simbolo.Id, doc.GetElement(mae.GetTypeId()).LookupParameter("Identificador de chamada de detalhe").AsElementId());
             }
         }
