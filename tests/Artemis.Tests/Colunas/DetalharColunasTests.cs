@@ -21,8 +21,7 @@ namespace Artemis.Tests.Colunas
             // A família padrão de tag de coluna, com os tipos Sobe/Desce de esgoto (a disciplina padrão).
             var famTag = doc.Adicionar(new Family { Name = "RaltaTix - Tag Coluna", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_PipeTags) });
             foreach (string tipo in new[] { "Coluna - Esgoto - Sobe", "Coluna - Esgoto - Desce" })
-                doc.Adicionar(new FamilySymbol { Name = tipo, Family = famTag, Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeTags) })
-                    .DefinirParametro("Nome do tipo", StorageType.String, BuiltInParameter.SYMBOL_NAME_PARAM).Set(tipo);
+                doc.Adicionar(new FamilySymbol { Name = tipo, Family = famTag, Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeTags) });
             // Duas prumadas que atravessam a planta, cada uma com o parâmetro de texto "Coluna" que recebe o nome.
             Pipe Coluna(double x)
             {

@@ -24,8 +24,7 @@ namespace Artemis.Tests.DetalharVistas
             var cat = Category.GetCategory(doc, BuiltInCategory.OST_PipeTags);
             var familia = doc.Adicionar(new Family { Name = "Flecha", FamilyCategory = cat });
             foreach (string seta in new[] { "→", "←" })
-                doc.Adicionar(new FamilySymbol { Name = seta, Family = familia, Category = cat })
-                    .DefinirParametro("Nome do tipo", StorageType.String, BuiltInParameter.SYMBOL_NAME_PARAM).Set(seta);
+                doc.Adicionar(new FamilySymbol { Name = seta, Family = familia, Category = cat });
             Pipe[] tubos;
             using (var t = new Transaction(doc, "tubos"))
             {

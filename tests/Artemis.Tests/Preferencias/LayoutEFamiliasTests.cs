@@ -82,8 +82,7 @@ namespace Artemis.Tests.Preferencias
             {
                 var fam = doc.Adicionar(new Family { Name = nome, FamilyCategory = Category.GetCategory(doc, bic) });
                 foreach (string t in tipos)
-                    doc.Adicionar(new FamilySymbol { Name = t, Family = fam, Category = fam.FamilyCategory })
-                        .DefinirParametro("Nome do tipo", StorageType.String, BuiltInParameter.SYMBOL_NAME_PARAM).Set(t);
+                    doc.Adicionar(new FamilySymbol { Name = t, Family = fam, Category = fam.FamilyCategory });
                 return fam;
             }
             Familia("Joelho", BuiltInCategory.OST_PipeFitting, "90");
