@@ -163,9 +163,9 @@ public class TourOverlay
         // ---- FORMATAÇÃO: teclas
         _window.PreviewKeyDown += (s, e) =>
         {
-            if (e.Key == Key.Escape)                  _Cancelar();
-            else if (e.Key == Key.Right || e.Key == Key.Enter)  _Proximo();
-            else if (e.Key == Key.Left)                 _Anterior();
+            if (e.Key == Key.Escape)                  { _Cancelar(); e.Handled = true; }
+            else if (e.Key == Key.Right || e.Key == Key.Enter)  { _Proximo(); e.Handled = true; }
+            else if (e.Key == Key.Left)                 { _Anterior(); e.Handled = true; }
         };
 
         // ---- FORMATAÇÃO: click na máscara avança (UX padrão de tutorial)
