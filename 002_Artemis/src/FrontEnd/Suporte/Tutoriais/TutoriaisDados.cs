@@ -177,7 +177,7 @@ namespace Artemis.FrontEnd.Suporte.Tutoriais {
             return Passos.Where(p => p.TutId == tutId &&
                 (capId != null
                     ? p.CapId == capId
-                    : (Capitulos.TryGetValue(p.CapId, out Capitulo c) && !c.Receita && !c.Extra)))
+                    : (p.CapId != null && Capitulos.TryGetValue(p.CapId, out Capitulo c) && !c.Receita && !c.Extra)))
                 .ToList();
         }
 
