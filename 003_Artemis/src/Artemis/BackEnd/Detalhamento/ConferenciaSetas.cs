@@ -179,9 +179,9 @@ namespace Artemis.BackEnd.Detalhamento
                 {
                     if (k.Livre)
                     {
-                        // A free connector counts as outgoing, yet its state is still sent on to
+                        // A free connector counts as free, and its state is sent on to
                         // ClassificarV2.
-                        jv.Bocas.Add(new BocaV2 { Estado = B_SAI, Texto = "ponta solta" });
+                        jv.Bocas.Add(new BocaV2 { Estado = B_LIVRE, Texto = "ponta solta" });
                         continue;
                     }
                     // When several elements share a connector, the smallest id is used, so the
