@@ -546,7 +546,7 @@ internal static partial class Motor
 
                     if (sc.Count > 0)
                         if (!sc.All(j => kw[j].Tipo == "muro_cand"))
-                            continue;
+                        { both = false; break; }
 
                     both = true;
                 }
