@@ -236,7 +236,7 @@ public static void JuntaArcos(Geo G, double tol = 0.1, double cm = 0.01)
       foreach (int ci in cand) if (!temPai.Contains(ci) && !usados.Contains(ci))
       { var idxs = new List<int> { ci }; usados.Add(ci); double total = a1[ci];
         while (nxt.ContainsKey(idxs[idxs.Count - 1]) && !usados.Contains(nxt[idxs[idxs.Count - 1]]))
-        { int cur = idxs[idxs.Count - 1], nxtId = nxt[cur]; total += PyMod(PyMod(a0[nxtId] - (a0[cur] + a1[cur]), 360), 360) + a1[nxtId]; idxs.Add(nxtId); usados.Add(nxtId); }
+        { int cur = idxs[idxs.Count - 1], nxtId = nxt[cur]; double gap = PyMod(a0[nxtId] - (a0[cur] + a1[cur]), 360); total += (gap >= 359.999999 ? gap - 360 : gap) + a1[nxtId]; idxs.Add(nxtId); usados.Add(nxtId); }
         seqs.Add((a0[ci], total, idxs)); }
       foreach (int ci in cand) if (!usados.Contains(ci)) { seqs.Add((a0[ci], a1[ci], new List<int> { ci })); usados.Add(ci); }
       // The merged sweep is capped at 360, so a chain that wraps past a full turn is emitted as
