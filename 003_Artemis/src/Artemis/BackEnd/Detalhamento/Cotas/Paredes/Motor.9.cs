@@ -178,13 +178,13 @@ namespace Artemis.BackEnd.Detalhamento.Cotas.Paredes;
         }
 
         /// <summary>
-        /// Reverses RecortaEscala for k = 1/r: points are multiplied by k, lengths are divided by k
-        /// and rounded to 3 decimals. Id and Regiao are shifted by the given bases.
+        /// Reverses RecortaEscala for k = r: points and lengths are divided by k, lengths
+        /// rounded to 3 decimals. Id and Regiao are shifted by the given bases.
         /// </summary>
         static PW VoltaEscala(PW w0, double k, int id0, int reg0)
         {
             // A null point stays null instead of throwing.
-            double[] Sp(double[]? p) => p is null ? null! : new[] { p[0] * k, p[1] * k };
+            double[] Sp(double[]? p) => p is null ? null! : p.Select(v => v / k).ToArray();
             var w = w0.Copia();
             w.Id += id0;
             // A negative Regiao means no region and is left unshifted.
