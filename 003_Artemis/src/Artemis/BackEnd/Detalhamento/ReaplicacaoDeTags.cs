@@ -59,10 +59,10 @@ namespace Artemis.BackEnd.Detalhamento
             // The file is read only once per path. Changing CaminhoForcado makes the next call
             // reload from the new path.
             if (_mem != null && _carregadoDe == p) return;
+            var linhas = File.Exists(p) ? File.ReadAllLines(p, Encoding.UTF8) : new string[0];
             _mem = new Dictionary<string, Tuple<string, Dictionary<long, PosicaoGuardada>>>(StringComparer.Ordinal);
             _carregadoDe = p;
-            if (!File.Exists(p)) return;
-            foreach (var ln in File.ReadAllLines(p, Encoding.UTF8))
+            foreach (var ln in linhas)
             {
                 // Lines with fewer than 12 columns, or fields that fail to parse, are dropped
                 // silently, so one bad line never blocks loading.
