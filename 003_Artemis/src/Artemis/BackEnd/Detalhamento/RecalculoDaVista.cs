@@ -204,6 +204,7 @@ namespace Artemis.BackEnd.Detalhamento
                 foreach (var tr in novo.Tags)
                 {
                     FormaTag f = tr.Atual; Real x = casados[tr];
+                    if (f == null) continue;
                     double[] d = { x.U - f.U, x.V - f.V };
                     dif[tr] = d;
                     if (deslocadas.Contains(tr)) continue;
@@ -223,6 +224,7 @@ namespace Artemis.BackEnd.Detalhamento
                 foreach (var tr in novo.Tags)
                 {
                     FormaTag f = tr.Atual;
+                    if (f == null) continue;
                     double[] d = dif[tr];
                     double[] dt;
                     if (!tip.TryGetValue(Grupo(tr, f), out dt)) dt = new double[2];
