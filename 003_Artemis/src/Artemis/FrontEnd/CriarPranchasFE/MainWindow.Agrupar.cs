@@ -389,9 +389,9 @@ var countText = new TextBlock
                 string ext = System.IO.Path.GetExtension(srcPath).ToLowerInvariant();
                 // A file with no extension is saved as .png.
                 if (string.IsNullOrEmpty(ext)) ext = ".png";
-                // Every group's logo goes to the same file name for a given extension, so loading
-                // a new logo overwrites the file another group may still point to.
-                string destPath = System.IO.Path.Combine(pasta, "logo" + ext);
+                // Every load gets its own file name, so a new logo never overwrites the file
+                // another group may still point to.
+                string destPath = System.IO.Path.Combine(pasta, "logo_" + Guid.NewGuid().ToString("N") + ext);
                 System.IO.File.Copy(srcPath, destPath, true);
                 _groups[_selectedGroupForPreview].LogoPath = destPath;
                 _AtualizarPreviewLogo(_groups[_selectedGroupForPreview]);
