@@ -265,9 +265,9 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             // The flag is cleared before the caller releases capture. Otherwise LostMouseCapture
             // would run _CancelarColuna and undo the width that was just saved.
             _colAtiva = false;
-            // A press that never moved past 2 px saves nothing. It only redraws to clear the
-            // preview that any small movement may have drawn.
-            if (!_colAndou) { _RenderFolha(); return; }                 // toque parado: nada muda
+            // A press that never moved past 2 px saves nothing. It puts back the starting widths
+            // and redraws to clear the preview that any small movement may have drawn.
+            if (!_colAndou) { if (_colRotulo != null) _CancelarColuna(); else _RenderFolha(); return; }   // toque parado: nada muda
             PranchaTela p = _edicao.Prancha(_chaveSel);
             VistaNaFolha v = p?.Vista(_colVista);
             if (v == null) return;
