@@ -185,6 +185,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                         }
                         else if (e.Key == Key.Escape)
                         {
+                            nameEdit.Text = _groups[capturedIdx].Name;   // hiding fires LostFocus, which then confirms the old name
                             nameEdit.Visibility = Visibility.Collapsed;
                             nameDisplay.Visibility = Visibility.Visible;
                             e.Handled = true;

@@ -114,10 +114,12 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             tb.SelectAll();
 
             int idx = regIdx;
+            bool cancelado = false;
             // Confirm can run twice (Enter, then LostFocus when the refresh removes the box); it
             // only writes the trimmed name and redraws, so repeating it is harmless. The index is
             // re-checked because regions may have changed meanwhile.
             Action confirmar = () => {
+                if (cancelado) return;
                 if (idx >= 0 && idx < _editingTemplate.Regions.Count)
                     _editingTemplate.Regions[idx].Name = (tb.Text ?? "").Trim();
                 _RefreshEditorCanvasInteractive();
@@ -134,6 +136,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                 {
                     // Escape redraws without saving; the refresh discards the text box and, with
                     // it, the edit.
+                    cancelado = true;
                     _RefreshEditorCanvasInteractive();
                     e.Handled = true;
                 }
