@@ -19,8 +19,8 @@ public partial class MainWindowCP
     {
         if (_padPrevia == null)
             return;
-        // Rows are queued as factories rather than built here, so each element is created only
-        // when the list asks for it.
+        // Rows are queued as factories and built together just before they are handed to the
+        // list.
         var itens = new List<Func<FrameworkElement>>();
         var regras = _PadRegras;
         int nMudam = _padResultados.Count(x => x.Muda);
@@ -51,7 +51,7 @@ public partial class MainWindowCP
             var x0 = x;
             itens.Add(() => _PadLinhaPrevia(x0, true));
         }
-        _padPrevia.ItemsSource = itens;
+        _padPrevia.ItemsSource = itens.Select(f => f()).ToList();
     }
 
     private static TextBlock _PadRotuloPrevia(string t)
