@@ -263,7 +263,13 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             };
             // Callbacks deferred by a gesture are run before the first exclusive so that they stay
             // ahead of it.
-            if (!livre && System.Threading.Volatile.Read(ref _exclusivosPendentes) == 0) _DespejarAdiados();
+            if (!livre && System.Threading.Volatile.Read(ref _exclusivosPendentes) == 0)
+            {
+                bool naUIAgora = false;
+                try { naUIAgora = disp.CheckAccess(); } catch { }
+                if (naUIAgora) _DespejarAdiados();
+                else { try { disp.BeginInvoke(DispatcherPriority.Loaded, new System.Action(_DespejarAdiados)); } catch { } }
+            }
 
             bool contou = false;
             System.Action voltar = () =>
