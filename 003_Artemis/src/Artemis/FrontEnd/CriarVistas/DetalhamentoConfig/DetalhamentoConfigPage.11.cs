@@ -195,6 +195,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                     continue;
                 }
                 var v = lbi.Tag as View;
+                if (_SemGrupo(lbi)) grupoDela = null;
                 long vid;
                 // A row with no View gets -1 and is skipped, unless -1 is in the target set.
                 try { vid = v != null ? v.Id.ValorId() : -1; } catch { continue; }

@@ -298,6 +298,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                 // A header counts as having children only if at least one non-header row follows
                 // it before the next header.
                 if (it.Tag is MarcaGrupo) ultimoCab = it;
+                else if (_SemGrupo(it)) ultimoCab = null;
                 else if (ultimoCab != null) temFilhos.Add(ultimoCab);
             }
             // semeia com o ultimo estado so na primeira vez (depois trocar escala etc. repopula
@@ -322,18 +323,25 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                 m.Recolhido = m.Chave != null && _gruposRecolhidos.Contains(m.Chave);
                 _GirarChevron(it, m.Recolhido ? -90 : 0);
             }
-            // Each view row belongs to the nearest header above it, whatever its level, so only
-            // that header's state decides its visibility.
+            // Each grouped view row belongs to the nearest header above it, whatever its level, so
+            // only that header's state decides its visibility; ungrouped rows belong to none.
             ListBoxItem dono = null;
             foreach (var it in itens)
             {
                 if (it.Tag is MarcaGrupo) dono = it;
+                else if (_SemGrupo(it)) dono = null;
                 else
                 {
                     var mgr = dono?.Tag as MarcaGrupo;
                     if (mgr != null && mgr.Recolhido) it.Visibility = System.Windows.Visibility.Collapsed;
                 }
             }
+        }
+
+        private bool _SemGrupo(ListBoxItem item)
+        {
+            var v = item.Tag as Autodesk.Revit.DB.View;
+            return v != null && !(_hierarquia != null && _hierarquia.TryGetValue(ElementIdCompat.ValorId(v.Id), out var h) && h != null);
         }
 
         private static void _GirarChevron(ListBoxItem cabecalho, double angulo)
@@ -434,7 +442,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
             return item;
         }
 
-        /// <summary>Mostra/oculta os filhos do cabeçalho: as linhas seguintes até o próximo cabeçalho.</summary>
+        /// <summary>Mostra/oculta os filhos do cabeçalho: as linhas seguintes até o próximo cabeçalho ou vista sem grupo.</summary>
         private void _AplicarRecolhimento(ListBoxItem cabecalho, MarcaGrupo marca)
         {
             int idx = _lstVistas.Items.IndexOf(cabecalho);
@@ -445,6 +453,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
             {
                 if (!(_lstVistas.Items[i] is ListBoxItem irmao)) continue;
                 if (irmao.Tag is MarcaGrupo) break;   // chegou no próximo cabeçalho
+                if (_SemGrupo(irmao)) break;
                 irmao.Visibility = marca.Recolhido ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
             }
         }
