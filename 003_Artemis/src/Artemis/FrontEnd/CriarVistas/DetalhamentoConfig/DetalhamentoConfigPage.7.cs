@@ -337,11 +337,11 @@ public partial class DetalhamentoConfigPage
                             // box, rotation, template, marker and title texts must all be read
                             // above this line, because the old element is gone after it.
                             _doc.Delete(v.Id);
-                            // WithDetailing duplicates the new-scale parent as a dependent, so the
+                            // AsDependent duplicates the new-scale parent as a dependent, so the
                             // result takes the parent's scale. The parent's per-view parameters
                             // come with it and overwrite the old values, which is why params2 is
                             // reapplied below.
-                            ElementId novaId = ((View)maeNova).Duplicate(ViewDuplicateOption.WithDetailing);
+                            ElementId novaId = ((View)maeNova).Duplicate(ViewDuplicateOption.AsDependent);
                             var novaDep = _doc.GetElement(novaId) as View;
                             if (novaDep == null) erro = "O Revit nao criou a dependente nova.";
                             else
