@@ -14,11 +14,12 @@ namespace Artemis.FrontEnd.DetalharVistasFE
   {
    try
    {
-    // Names from the stored sessions are normalized before comparing, but the argument is compared
-    // as given, ignoring case.
+    // Names from the stored sessions and the argument are both normalized before comparing,
+    // ignoring case.
+    string alvo = SessoesTagTubo.NormalizarNome(nome);
     foreach (SessaoTagTubo s in SessoesTagTubo.Carregar())
     {
-     if (s != null && string.Equals(SessoesTagTubo.NormalizarNome(s.Nome), nome, StringComparison.OrdinalIgnoreCase))
+     if (s != null && string.Equals(SessoesTagTubo.NormalizarNome(s.Nome), alvo, StringComparison.OrdinalIgnoreCase))
       return s.Id;
     }
    }
