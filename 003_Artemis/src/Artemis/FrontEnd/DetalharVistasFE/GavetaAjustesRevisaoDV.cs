@@ -451,8 +451,8 @@ namespace Artemis.FrontEnd.DetalharVistasFE
             Visibility = Visibility.Visible;
             UpdateLayout();
             double h = ActualHeight > 0 ? ActualHeight : 600;
-            _desloca.Y = h;
-            Opacity = 0;
+            _desloca.Y = 0;
+            Opacity = 1;
             _Animar(h, 0, true, null);
         }
 
