@@ -220,6 +220,7 @@ namespace Artemis.FrontEnd.DetalharVistasFE
                             _indices.Add(tgm.AddControl(new InCanvasControlData(c.Aviso ? imgSeta : img, xyz), v.Id));
                             n++;
                         }
+                        catch (ModificationOutsideTransactionException) { throw; }
                         catch (Exception ex) { SessaoRevisaoDV.Log("circulo: " + ex.Message); }
                     }
                 }
