@@ -69,7 +69,8 @@ namespace Artemis.FrontEnd.DetalharVistasFE
                     {
                         if (!e.FullName.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase)) continue;
                         int prof = _Profundidade(e.FullName);
-                        bool residente = e.FullName.StartsWith("familias/", StringComparison.OrdinalIgnoreCase);
+                        bool residente = e.FullName.StartsWith("familias/", StringComparison.OrdinalIgnoreCase)
+                            || e.FullName.StartsWith("familias\\", StringComparison.OrdinalIgnoreCase);
                         // Depth 0 is the archive root; depth 1 is allowed only under familias/.
                         // Example: "x.rfa" and "familias/x.rfa" are kept, "outra/x.rfa" and
                         // "familias/sub/x.rfa" are not.
