@@ -133,7 +133,7 @@ namespace CriarCorte
             XYZ dirNorm = direcao.Normalize();
             Transform t = Transform.Identity;
             t.Origin = origem;
-            t.BasisX = dirNorm.CrossProduct(XYZ.BasisZ).Normalize(); // direita do corte
+            t.BasisX = XYZ.BasisZ.CrossProduct(dirNorm).Normalize(); // direita do corte
             t.BasisY = XYZ.BasisZ;                                   // cima do corte
             t.BasisZ = dirNorm;                                      // normal do corte
 
@@ -168,7 +168,7 @@ namespace CriarCorte
             if (dir == "N" || dir == "S")
             {
                 // corte na face N ou S
-                right = new XYZ(1, 0, 0);
+                right = dir == "N" ? new XYZ(-1, 0, 0) : new XYZ(1, 0, 0);
                 up = new XYZ(0, 0, 1);
                 normal = dir == "N" ? new XYZ(0, 1, 0) : new XYZ(0, -1, 0);
                 double face = dir == "N" ? bb.Max.Y : bb.Min.Y;
@@ -181,7 +181,7 @@ namespace CriarCorte
             else
             {
                 // corte na face L ou O
-                right = new XYZ(0, 1, 0);
+                right = dir == "L" ? new XYZ(0, 1, 0) : new XYZ(0, -1, 0);
                 up = new XYZ(0, 0, 1);
                 normal = dir == "L" ? new XYZ(1, 0, 0) : new XYZ(-1, 0, 0);
                 double face = dir == "L" ? bb.Max.X : bb.Min.X;
