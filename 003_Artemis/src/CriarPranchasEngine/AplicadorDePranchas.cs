@@ -233,8 +233,12 @@ namespace CriarPranchasEngine
                     if (p.CarimboTipoId < 0) { r.Erros.Add("Criar " + rot + ": sem carimbo"); continue; }
                     if (p.Numero.Length > 0 && usados.Contains(EdicaoPranchas.ChaveNum(p.Numero))) { r.Erros.Add("Criar " + rot + ": o número já existe no projeto"); continue; }
                     var vs = ViewSheet.Create(doc, ElementIdCompat.DeId(p.CarimboTipoId));
-                    if (p.Numero.Length > 0) vs.SheetNumber = p.Numero;
-                    if (p.Nome.Length > 0) vs.Name = p.Nome;
+                    try
+                    {
+                        if (p.Numero.Length > 0) vs.SheetNumber = p.Numero;
+                        if (p.Nome.Length > 0) vs.Name = p.Nome;
+                    }
+                    catch { try { doc.Delete(vs.Id); } catch { } throw; }
                     usados.Add(EdicaoPranchas.ChaveNum(vs.SheetNumber));
                     // A failure to write the plan mark leaves the sheet created and only raises a
                     // warning.
