@@ -328,6 +328,12 @@ namespace CriarPranchasEngine
                     // The mark goes on the new region before the old one is deleted, so the shape
                     // always keeps an element that carries its id.
                     MarcaDeForma.Marcar(nova, a.Id);
+                    // travada antes e depois: a região recriada fica travada
+                    if (o.Travada && a.Travada)
+                    {
+                        nova.Pinned = true;
+                        r.PinosDeForma++;
+                    }
                     doc.Delete(el.Id);
                     r.Avisos.Add(rot + ": o limite da região não é editável pela API; ela foi recriada");
                     return nova;
