@@ -233,10 +233,17 @@ public static class GravadorDeLayouts
     private static ElementId _Trazer(Contexto c, ItemDoLayout i, PassoDeImportacao s)
     {
         // Cache key is layout plus item key, so the same item of one layout is copied into the
-        // project only once, across all sheets.
+        // project only once, across all sheets; a drafting view already placed on another sheet
+        // is duplicated with its detailing for each further sheet.
         string chave = c.Layout + "|" + i.Chave;
         if (c.Trazidos.TryGetValue(chave, out long jaTrazido))
-            return ElementIdCompat.DeId(jaTrazido);
+        {
+            ElementId ja = ElementIdCompat.DeId(jaTrazido);
+            if (i.Tipo == TipoDeItemDoLayout.VistaDeDesenho && c.Doc.GetElement(ja) is View vistaJa &&
+                !Viewport.CanAddViewToSheet(c.Doc, c.Sheet.Id, ja))
+                return vistaJa.Duplicate(ViewDuplicateOption.WithDetailing);
+            return ja;
+        }
         if (s.Acao == AcaoNaImportacao.Reaproveitar)
         {
             // Reaproveitar takes the first non-template view with the same name, ignoring case; if
