@@ -127,7 +127,9 @@ namespace CriarPranchasEngine
                         mudouTravas = true;
                     // A locked title keeps its viewport id in the lock set even when nothing else
                     // changed, so the rewritten set does not drop it.
-                    if (!mudouTit && !mudouPinV && !v.TituloTravado) continue;
+                    if (!mudouTit && !mudouPinV && !v.TituloTravado &&
+                        !(orig == null && (Math.Abs(v.TituloRelXMm) > 0.05 || Math.Abs(v.TituloRelYMm) > 0.05)))
+                        continue;
                     Viewport vp = _ViewportDe(doc, sheet, v.VistaId);
                     if (vp == null) continue;
                     // Viewport novo: o título está no meio, o lugar do catálogo vira offset.
