@@ -101,7 +101,7 @@ namespace CriarPranchasEngine
                     {
                         // com teto, a retirada conta no número.
                         if (pode) qtd++;
-                        else p.Folhas.Add(alvo);
+                        else p.Folhas.Add(alvo.CopiaParaLer());
                         continue;
                     }
                     // a folha só é refeita se algo nela mudou em relação ao projeto.
@@ -164,7 +164,7 @@ namespace CriarPranchasEngine
                         qtd++;
                     else
                     {
-                        p.Folhas.Add(alvo);
+                        p.Folhas.Add(alvo.CopiaParaLer());
                         continue;
                     }
                     // The id, unique id, title block, size and line all come from the project
