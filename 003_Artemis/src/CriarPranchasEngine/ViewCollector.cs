@@ -120,6 +120,7 @@ namespace CriarPranchasEngine
       // This is kept for LerMarcasDaPlanta, which reads the marks later when adiarPapel skipped
       // them here.
       _itensDasMarcas = items;
+      _porNomeDasMarcas = null;
       if (!adiarPapel)
       {
         // A failure reading the marks is logged and the list is still returned.
@@ -698,6 +699,8 @@ namespace CriarPranchasEngine
         // Placeholder sheets were left out above, so views only on them are not marked as placed.
         foreach (var vpId in sheet.GetAllPlacedViews())
           if (!placed.ContainsKey(vpId)) placed[vpId] = sheet.SheetNumber;
+        foreach (var ssi in new FilteredElementCollector(_doc, sheet.Id).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>())
+          if (!placed.ContainsKey(ssi.ScheduleId)) placed[ssi.ScheduleId] = sheet.SheetNumber;
       }
 
       foreach (var item in items)
