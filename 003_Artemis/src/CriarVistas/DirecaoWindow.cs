@@ -80,10 +80,9 @@ namespace CriarVistas
  // que aqui so serviria de moldura — a seta e o nome da direcao precisam
  // ler em qualquer um dos dois temas.
  bool escuro = ArtemisTheme.IsEscuro;
- // In the dark theme the accent follows the theme's primary button colour, and the light theme
- // uses a fixed blue. The soft accent below follows the same split, so hover and focus fills stay
- // distinct from the stroke colour in both themes.
- string corAccent = escuro ? ArtemisTheme.BotaoPrimarioHex : "#1464BE";
+ // The accent uses the fixed shell blue in both themes. The soft accent below splits by theme,
+ // so hover and focus fills stay distinct from the stroke colour in both themes.
+ string corAccent = "#1464BE";
  string corAccSuave = escuro ? "#1B2144" : "#E8F1FB";
  string corDica = ArtemisTheme.TextoDicaHex;
  string corTitulo = ArtemisTheme.TextoTituloHex; // azul-noite
