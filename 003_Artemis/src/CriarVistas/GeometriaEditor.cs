@@ -415,12 +415,12 @@ namespace CriarVistas
         }
 
         /// <summary>
-        /// The inverse of SuportaPelosFatos: true exactly when the editor refuses the view.
+        /// The same answer as SuportaPelosFatos: true exactly when the editor supports the view.
         /// </summary>
         public static bool AlcasNoCard(FatosVista f)
         {
             ModoEditor m; string s;
-            return !SuportaPelosFatos(f, out m, out s);
+            return SuportaPelosFatos(f, out m, out s);
         }
     }
 }
