@@ -453,15 +453,16 @@ public partial class Detalhamento : IExternalCommand
                     double uMin, uMax;
                     // Only the side with the visible bubble is blocked: from the far end of the
                     // curve to the box edge. When both bubbles show, End1 wins.
+                    double uP1 = UvDePt(p1).u, uP2 = UvDePt(p2).u;
                     if (v1)
                     {
-                        uMin = UvDePt(p2).u;
-                        uMax = rect.Value.uMax;
+                        uMin = uP2 >= uP1 ? uP2 : rect.Value.uMin;
+                        uMax = uP2 >= uP1 ? rect.Value.uMax : uP2;
                     }
                     else if (v0)
                     {
-                        uMin = rect.Value.uMin;
-                        uMax = UvDePt(p1).u;
+                        uMin = uP1 <= uP2 ? rect.Value.uMin : uP1;
+                        uMax = uP1 <= uP2 ? uP1 : rect.Value.uMax;
                     }
                     else
                     {

@@ -1447,8 +1447,9 @@ namespace DetalharEqHidr
                         var bbU = BbParaUv(bb);
                         if (!bbU.HasValue) continue;
                         double uMin, uMax;
-                        if (v1) { uMin = UvDePt(ep1).u; uMax = bbU.Value.uMax; }
-                        else if (v0) { uMin = bbU.Value.uMin; uMax = UvDePt(ep0).u; }
+                        double u0 = UvDePt(ep0).u, u1 = UvDePt(ep1).u;
+                        if (v1) { uMin = u1 >= u0 ? u1 : bbU.Value.uMin; uMax = u1 >= u0 ? bbU.Value.uMax : u1; }
+                        else if (v0) { uMin = u0 <= u1 ? bbU.Value.uMin : u0; uMax = u0 <= u1 ? u0 : bbU.Value.uMax; }
                         else continue;
                         _obstAnnot.Add(ObstaculoRect.FromAABB(uMin, bbU.Value.vMin, uMax, bbU.Value.vMax, ElementIdCompat.ValorId(el.Id)));
                     }

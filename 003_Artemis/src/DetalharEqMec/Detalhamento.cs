@@ -1531,15 +1531,16 @@ namespace DetalharEqMec
                         if (!bbUv.HasValue) continue;
 
                         double uMin, uMax;
+                        double u0 = UvDePt(p0).U, u1 = UvDePt(p1).U;
                         if (showEnd)
                         {
-                            uMin = UvDePt(p1).U;       // SINGLE-BUBBLE: só o END-bubble visível (padrão A.13 Linhas)
-                            uMax = bbUv.Value.uMax;
+                            uMin = u1 >= u0 ? u1 : bbUv.Value.uMin;       // SINGLE-BUBBLE: só o END-bubble visível (padrão A.13 Linhas)
+                            uMax = u1 >= u0 ? bbUv.Value.uMax : u1;
                         }
                         else if (showStart)
                         {
-                            uMin = bbUv.Value.uMin;
-                            uMax = UvDePt(p0).U;
+                            uMin = u0 <= u1 ? bbUv.Value.uMin : u0;
+                            uMax = u0 <= u1 ? u0 : bbUv.Value.uMax;
                         }
                         else continue;
 

@@ -522,17 +522,16 @@ namespace DetalharPecasHidrossanitarias
                         // The obstacle runs from the visible line end out to the bubble side of
                         // the box, so the rest of the level line stays free. End1 is checked first
                         // when both are visible.
+                        double uA = UvDePt(p0).Item1, uB = UvDePt(p1).Item1;
                         if (end1Vis)
                         {
-                            double u0 = UvDePt(p1).Item1;
-                            obUMin = u0;
-                            obUMax = bubbleBb.Value.uMax;
+                            obUMin = uB >= uA ? uB : bubbleBb.Value.uMin;
+                            obUMax = uB >= uA ? bubbleBb.Value.uMax : uB;
                         }
                         else if (end0Vis)
                         {
-                            double u0 = UvDePt(p0).Item1;
-                            obUMin = bubbleBb.Value.uMin;
-                            obUMax = u0;
+                            obUMin = uA <= uB ? bubbleBb.Value.uMin : uA;
+                            obUMax = uA <= uB ? uA : bubbleBb.Value.uMax;
                         }
                         else continue;
 
