@@ -543,7 +543,7 @@ public partial class Detalhamento : IExternalCommand
         {
             int c = 0;
             // Counts crossings inside the label's own route by testing consecutive segment pairs.
-            for (int i = 2; i < rota.Count - 3; i++)
+            for (int i = 1; i < rota.Count - 2; i++)
                 if (TestaCruzamentoSegmento(rota[i - 1], rota[i], rota[i + 1], rota[i + 2]))
                     c++;
             return c;
