@@ -330,7 +330,7 @@ public partial class Detalhamento : IExternalCommand
                         if (CheckLista(cB.u, cB.v, bloq.meiaU, bloq.meiaV, _obstPhys, ignAB) > 0) continue;
                         if (CheckLista(cB.u, cB.v, bloq.meiaU, bloq.meiaV, _obstAnnot, ignAB) > 0) continue;
                         if (LeaderBateEmAnotacao(cB.u, cB.v, bloq, ignAB)) continue;
-                        if (ConflitaComAlgumaTag(cB.u, cB.v, bloq.meiaU, bloq.meiaV, tagsSim, ignAB)) continue;
+                        if (ConflitaComAlgumaTag(cB.u, cB.v, bloq.meiaU, bloq.meiaV, tagsSim, new HashSet<long> { bloq.ElId })) continue;
 
                         // Passada pré-score: bin caro no 1º ciclo; cruzamento liberado no 2º
                         if (tent == 0 && LeaderCruzaAlgumDoLote(cB.u, cB.v, bloq, tagsSim)) continue;

@@ -583,7 +583,7 @@ namespace DetalharColunas
                             var ignRX = new HashSet<long> { ruim.ElId, bloqueador.ElId };
                             if (ContarConflitos(uX, vX, ignRX, true) <= 0
                                 && !ForaDaVista(uX, vX)
-                                && !ConflitaComAlgumaTag(uX, vX, semRuimEBloqueador, ignRX)
+                                && !ConflitaComAlgumaTag(uX, vX, semRuimEBloqueador, ignXDens)
                                 && PenalidadeLeaderContraExternos(bloqueador, uX, vX, bloqueador.leaderVertical, semRuimEBloqueador, ignXDens) <= penalAtualX)
                             {
                                 // Both moves are applied only after a valid spot for the blocker

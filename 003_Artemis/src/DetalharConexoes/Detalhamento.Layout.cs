@@ -109,7 +109,7 @@ namespace DetalharConexoes
                             .OrderBy(c => DistMmFolha(c.u, c.v, bloqueador.UEl, bloqueador.VEl))
                             .ThenBy(c => DensidadeNormalizada(c.u, c.v, ignX)))
                         {
-                            if (ContarConflitos(uX, vX, ignRX) > 0 || ForaDaVista(uX, vX) || ConflitaComAlgumaTag(uX, vX, semOsDois, ignRX)) continue;
+                            if (ContarConflitos(uX, vX, ignRX) > 0 || ForaDaVista(uX, vX) || ConflitaComAlgumaTag(uX, vX, semOsDois, ignX)) continue;
                             MoverTag(ruim, uCand, vCand, tagsPos);
                             MoverTag(bloqueador, uX, vX, tagsPos);
                             moveu = true;

@@ -2231,7 +2231,7 @@ namespace DetalharEqHidr
                             var idsRX = new HashSet<long> { ElementIdCompat.ValorId(R.el.Id), ElementIdCompat.ValorId(X.el.Id) };
                             if (CheckLista(uB, vB, X.meiaU, X.meiaV, _obstPhys, idsRX) > 0) continue;
                             if (CheckLista(uB, vB, X.meiaU, X.meiaV, _obstAnnot, idsRX) > 0) continue;
-                            if (ConflitaComAlgumaTag(uB, vB, X.meiaU, X.meiaV, tagsSimuladas, idsRX)) continue;
+                            if (ConflitaComAlgumaTag(uB, vB, X.meiaU, X.meiaV, tagsSimuladas, new HashSet<long> { ElementIdCompat.ValorId(X.el.Id) })) continue;
 
                             MoverTag(R, uCand, vCand, tagsPos);
                             MoverTag(X, uB, vB, tagsPos);

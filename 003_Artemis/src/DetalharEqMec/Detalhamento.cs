@@ -2452,7 +2452,7 @@ namespace DetalharEqMec
                                     if (CheckLista(b2u, b2v, bloqueador.meiaU, bloqueador.meiaV, _obstPhys, idsLocal2) <= 0 &&
                                         CheckLista(b2u, b2v, bloqueador.meiaU, bloqueador.meiaV, _obstAnnot, idsLocal2) <= 0 &&
                                         !ConflitaComAlgumaTag(b2u, b2v, bloqueador.meiaU, bloqueador.meiaV,
-                                            tagsSimBump, idsLocal2))
+                                            tagsSimBump, new HashSet<long> { ElementIdCompat.ValorId(bloqueador.el.Id) }))
                                     {
                                         MoverTag(R, bu, bv, tagsPos);
                                         MoverTag(bloqueador, b2u, b2v, tagsPos);
