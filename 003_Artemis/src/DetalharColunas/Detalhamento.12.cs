@@ -556,7 +556,21 @@ namespace DetalharColunas
                 GarantirMapaViewerParaView();
                 if (_mapaViewerParaView == null) return null;
                 long viewerId = viewerEl.Id.ValorId();
-                if (!_mapaViewerParaView.TryGetValue(viewerId, out View foundView)) return null;
+                if (!_mapaViewerParaView.TryGetValue(viewerId, out View foundView))
+                {
+                    // The viewer element id differs from the view id, so the associated view is
+                    // looked up among the viewer's dependent elements.
+                    foundView = null;
+                    foreach (ElementId depId in viewerEl.GetDependentElements(null))
+                    {
+                        if (_mapaViewerParaView.TryGetValue(depId.ValorId(), out View depView))
+                        {
+                            foundView = depView;
+                            break;
+                        }
+                    }
+                    if (foundView == null) return null;
+                }
                 // With cropping off this returns null, so the caller falls back to the element's
                 // own bounding box.
                 if (!foundView.CropBoxActive) return null;
