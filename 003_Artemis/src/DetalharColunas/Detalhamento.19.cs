@@ -361,6 +361,11 @@ namespace DetalharColunas
                         nDens, nRots, nFora, nSobre, nConfl, nFis, nEnv, antNota, corteB);
                     LogLeque(tubo, santo.Count, santo);
 
+                    if (santo.Count == 0)
+                    {
+                        semPosicao.Add(tubo);
+                        continue;
+                    }
                     var escolhido = santo[0];
                     tubo.uTag = escolhido.u; tubo.vTag = escolhido.v;
                     tubo.conflitos = escolhido.nota;
