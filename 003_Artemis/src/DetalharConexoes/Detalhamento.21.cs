@@ -83,20 +83,20 @@ namespace DetalharConexoes
             // Linha horizontal acima do topo, sem sobreposição entre tags vizinhas.
             internal List<(double, double)> Linha()
             {
-                // Unlike the other layouts, the result follows ascending U rather than fwd.grupo
-                // order.
-                var ordenados = fwd.grupo.OrderBy(e => e.UEl).ToList();
-                var posicoes = new List<(double, double)>();
+                // Spacing is applied in ascending U, but the result is indexed by the original
+                // position, so it stays aligned with fwd.grupo.
+                var ordenados = Enumerable.Range(0, fwd.grupo.Count).OrderBy(i => fwd.grupo[i].UEl).ToList();
+                var posicoes = new (double, double)[fwd.grupo.Count];
                 double uAnterior = double.MinValue;
-                foreach (var entrada in ordenados)
+                foreach (int idx in ordenados)
                 {
-                    double u = entrada.UEl;
+                    double u = fwd.grupo[idx].UEl;
                     if (uAnterior != double.MinValue)
                         u = System.Math.Max(u, uAnterior + 2d * fwd.fvy.fvt._meiaU + fwd.fvy.fvt._espaco);
                     uAnterior = u;
-                    posicoes.Add((u, vTopo + fwd.fvy.fvt._offset + fwd.fvy.fvt._meiaV));
+                    posicoes[idx] = (u, vTopo + fwd.fvy.fvt._offset + fwd.fvy.fvt._meiaV);
                 }
-                return posicoes;
+                return posicoes.ToList();
             }
 
             // Escada diagonal partindo do lado escolhido.
