@@ -153,7 +153,7 @@ namespace DetalharConexoes
                         DensidadeEntrePosicoes(primeiras, dens);
                         var dOrd = new List<double>(dens);
                         dOrd.Sort();
-                        double q25 = PercentilOrdenado(dOrd, MASCARA_CEL_MM_PADRAO);
+                        double q25 = PercentilOrdenado(dOrd, 0.25);
                         double qHi = PercentilOrdenado(dOrd, CORTE_PERCENTIL_PADRAO);
                         double iqr = qHi - q25;
                         // A zero IQR means all densities are equal, so no upper fence applies and

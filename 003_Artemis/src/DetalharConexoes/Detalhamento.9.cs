@@ -637,7 +637,7 @@ namespace DetalharConexoes
             if (valoresBrutos == null || valoresBrutos.Count < 4) return double.MaxValue;
             List<double> ord = new List<double>(valoresBrutos);
             ord.Sort();
-            double q25 = PercentilOrdenado(ord, MASCARA_CEL_MM_PADRAO);
+            double q25 = PercentilOrdenado(ord, 0.25);
             double q75 = PercentilOrdenado(ord, CORTE_PERCENTIL_PADRAO);
             double iqr = q75 - q25;
             if (iqr <= 0) return double.MaxValue;
