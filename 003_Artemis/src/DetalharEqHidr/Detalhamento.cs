@@ -501,7 +501,7 @@ namespace DetalharEqHidr
                 if (_symTagAcc != null) break;
             }
 
-            if (_symTagAcc == null)
+            if (_symTagAcc == null && (string.IsNullOrEmpty(_cfgFamiliaPeca) || !familiasTag.ContainsKey(_cfgFamiliaPeca)))
                 foreach (Family f in familiasTag.Values)
                 {
                     foreach (string nome in ordemTipos)

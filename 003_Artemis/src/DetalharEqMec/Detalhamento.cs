@@ -555,7 +555,7 @@ namespace DetalharEqMec
                 }
             }
 
-            if (_symTagAcc == null)
+            if (_symTagAcc == null && (string.IsNullOrEmpty(_cfgFamiliaPeca) || !familyTagsByName.ContainsKey(_cfgFamiliaPeca)))
             {
                 foreach (Family fam in familyTagsByName.Values)
                 {
