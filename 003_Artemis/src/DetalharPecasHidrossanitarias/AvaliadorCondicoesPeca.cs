@@ -296,9 +296,9 @@ namespace DetalharPecasHidrossanitarias
         private static bool TryParseDouble(string s, out double v)
         {
             // Invariant culture first, so "1.5" works. If it fails, commas become dots, so "1,5"
-            // also reads as 1.5. NumberStyles.Any also accepts thousands separators, so "1,000"
-            // reads as 1000 on the first try.
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return true;
+            // also reads as 1.5. Thousands separators are not accepted on the first try, so a
+            // comma is always read as the decimal separator.
+            if (double.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out v)) return true;
             if (double.TryParse(s?.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return true;
             v = 0; return false;
         }
