@@ -598,6 +598,8 @@ namespace DetalharPecasHidrossanitarias
             {
                 // Sem livre: busca curta do universo inteiro pela de menos violacoes.
                 bool[][] parOkU = new bool[k][];
+                if (blocos == 0)
+                    for (int vm = 0; vm < k; vm++) blocoPorTag[vm] = Math.Min(Math.Min(blocoF, maxRank), possByI[vm].Count);
                 for (int ti = 0; ti < k; ti++) { parOkU[ti] = new bool[blocoPorTag[ti]]; Array.Fill(parOkU[ti], true); }
                 if (_fixosNegoPeca != null) parOkU = MascaraSemFixosNegoPeca(k, blocoPorTag, possByI, entriesC);
                 var swcFb = RelogioMotor.StartNewNego();
