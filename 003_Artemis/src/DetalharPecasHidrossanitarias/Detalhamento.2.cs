@@ -173,7 +173,7 @@ namespace DetalharPecasHidrossanitarias
             string fName = "";
             string tName = "";
             try { fName = (ftype as FamilySymbol)?.FamilyName ?? ""; } catch { }
-            try { tName = ftype.get_Parameter(BuiltInParameter.SYMBOL_FAMILY_AND_TYPE_NAMES_PARAM)?.AsString() ?? ""; } catch { }
+            try { tName = ftype.Name ?? ""; } catch { }
 
             string fLow = fName.ToLower();
             string tLow = tName.ToLower();
