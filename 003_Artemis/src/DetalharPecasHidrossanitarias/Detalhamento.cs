@@ -144,10 +144,10 @@ namespace DetalharPecasHidrossanitarias
         // ---- Categorias de interesse de colisao ----
         static readonly BuiltInCategory[] CATS_FISICO = new[] {
             BuiltInCategory.OST_PipeCurves,
-            BuiltInCategory.OST_FabricationHangerTags,
+            BuiltInCategory.OST_PipeFitting,
             BuiltInCategory.OST_FabricationHangers,
             BuiltInCategory.OST_FabricationServiceFitting,
-            BuiltInCategory.OST_MultiCategoryLoadTags,
+            BuiltInCategory.OST_PipeAccessory,
         };
         /// <summary>
         /// Only generic tags count as annotation obstacles; tags of other categories are not in
