@@ -134,9 +134,16 @@ namespace DetalharTubos
 
                 // Both branches leave a Task, so TabelaDoProjeto waits the same way whether the
                 // table was resolved in the background or right here on the Revit thread.
-                pedido.Tarefa = pedido.Paralelo
-                              ? Task.Run(() => Artemis.BackEnd.Detalhamento.SentidoDoProjeto.Resolver(modelo, regra))
-                              : Task.FromResult(Artemis.BackEnd.Detalhamento.SentidoDoProjeto.Resolver(modelo, regra));
+                try
+                {
+                    pedido.Tarefa = pedido.Paralelo
+                                  ? Task.Run(() => Artemis.BackEnd.Detalhamento.SentidoDoProjeto.Resolver(modelo, regra))
+                                  : Task.FromResult(Artemis.BackEnd.Detalhamento.SentidoDoProjeto.Resolver(modelo, regra));
+                }
+                catch (Exception e)
+                {
+                    pedido.Tarefa = Task.FromResult(new Artemis.BackEnd.Detalhamento.SentidoDoProjeto.Tabela { Erro = e.Message });
+                }
             }
 
             _tabelaProjeto = pedido;
