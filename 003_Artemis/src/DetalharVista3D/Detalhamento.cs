@@ -206,6 +206,9 @@ namespace DetalharVista3D
             var sw = Stopwatch.StartNew();
 
             string msg = "";
+            DetalharColunas.Detalhamento colunasCmd = null;
+            try
+            {
 
             // Lista só as etapas que vamos realmente rodar (checkbox marcado), para o
             // progresso mostrar em qual etapa o detalhamento está.
@@ -246,7 +249,6 @@ namespace DetalharVista3D
             void Feita(string e) => EtapasEmVoo.Feita(vidVoo, e);
 
             // Ordem: coluna → peça → tubo → acessório → conexão → fim.
-            DetalharColunas.Detalhamento colunasCmd = null;
             // The column gate is asked only when columns are enabled, but Feita("coluna") is
             // always called so the later gates see this step as finished.
             if (incColunas && Rodar("coluna"))
@@ -340,7 +342,9 @@ namespace DetalharVista3D
             // The total time shown in the report covers only the stages; it does not include the
             // unlock transaction below.
             sw.Stop();
-
+            }
+            finally
+            {
             // Destrava — só se a gente que travou (se já estava travada, deixa como tava)
             if (!jaoTravado && view3d.IsLocked)
             {
@@ -350,6 +354,7 @@ namespace DetalharVista3D
                     view3d.Unlock();
                     tx.Commit();
                 }
+            }
             }
 
             // Monta relatório
