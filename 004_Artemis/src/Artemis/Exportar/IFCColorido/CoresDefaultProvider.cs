@@ -89,9 +89,8 @@ namespace Artemis.Exportar.IFCColorido
 
             /* 3. Sigla + hardcode */
             string sigla = _ExtrairSigla(nomeSistema, classificacao);
-            // The abbreviation is a plain substring match, so it runs before the Portuguese
-            // keywords and shadows them. For example, "Esgoto" contains "ES" and never reaches the
-            // "esgoto" keyword entry.
+            // The abbreviation must stand apart from other letters in the name. When it does, it
+            // runs before the Portuguese keywords and shadows them.
             if(sigla != null && HARDCODED.ContainsKey(sigla)) return HARDCODED[sigla];
 
             /* 4. Palavras-chave PT-BR */
@@ -489,13 +488,27 @@ namespace Artemis.Exportar.IFCColorido
                 if(string.IsNullOrEmpty(t)) continue;
                 foreach(var s in HARDCODED.Keys)
                 {
-                    // This matches anywhere in the text with no word boundary, so "PL" matches
-                    // "Pluvial" and "DR" matches "Drenagem". The texts are tried in argument
+                    // The abbreviation only matches when no letter touches it on either side, so
+                    // "ES" inside "Residencial" does not count. The texts are tried in argument
                     // order.
-                    if(t.IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0) return s;
+                    if(_ContemSiglaIsolada(t, s)) return s;
                 }
             }
             return null;
+        }
+
+        private static bool _ContemSiglaIsolada(string t, string s)
+        {
+            int i = t.IndexOf(s, StringComparison.OrdinalIgnoreCase);
+            while(i >= 0)
+            {
+                int fim = i + s.Length;
+                bool antesOk = i == 0 || !char.IsLetter(t[i - 1]);
+                bool depoisOk = fim >= t.Length || !char.IsLetter(t[fim]);
+                if(antesOk && depoisOk) return true;
+                i = t.IndexOf(s, i + 1, StringComparison.OrdinalIgnoreCase);
+            }
+            return false;
         }
 
         private class _AccCor
