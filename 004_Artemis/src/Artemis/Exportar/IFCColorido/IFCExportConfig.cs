@@ -90,7 +90,7 @@ namespace Artemis.Exportar.IFCColorido
             var cfg = new IFCExportConfig();
             _DeserializarEm(cfg, raw);
             // The name inside the JSON wins; the file name is only a fallback when Nome is missing
-            // or empty, so a renamed file keeps showing its old name.
+            // or empty, so a file renamed outside Renomear keeps showing its old name.
             if (string.IsNullOrEmpty(cfg.Nome)) cfg.Nome = nomeBase;
             return cfg;
         }
@@ -137,9 +137,12 @@ namespace Artemis.Exportar.IFCColorido
             if (!File.Exists(oldJson) || File.Exists(newJson)) return false; // origem ausente ou conflito
             try
             {
-                // Only the file moves; the Nome stored inside the JSON is unchanged, and Carregar
-                // prefers it over the file name.
+                // The file moves and the Nome stored inside the JSON is rewritten to the new name,
+                // because Carregar prefers it over the file name.
                 File.Move(oldJson, newJson);
+                IFCExportConfig cfg = Carregar(newJson);
+                cfg.Nome = nomeNovo;
+                File.WriteAllText(newJson, _Serializar(cfg), new UTF8Encoding(false));
                 return true;
             }
             catch
