@@ -337,8 +337,9 @@ namespace Artemis.Exportar.Sketchfab
                             // link drops the material texture.
                             return;
                         }
-                        // Sem override de cor — lê do material no doc dono
-                        _AplicarCorMaterialELinkado(mat, node, _linkDocAtual);
+                        // Sem override de cor — lê do material no doc dono (com cor da categoria travada, só a textura)
+                        if (_corTravadaPorElemento) _curTexturaCaminho = _ResolverTextura(_linkDocAtual, mat);
+                        else _AplicarCorMaterialELinkado(mat, node, _linkDocAtual);
                         return;
                     }
                 }
