@@ -544,7 +544,7 @@ namespace Artemis.Exportar.Sketchfab
             // point. Otherwise u and v stay at 0 and no UV is stored.
             bool temUV = uvs != null && uvs.Count >= nPts && mb.TexturaCaminho != null;
 
-            // Vértices iguais (posição + normal) são reaproveitados dentro do mesmo mesh.
+            // Vértices iguais (posição + normal, e UV em mesh com textura) são reaproveitados dentro do mesmo mesh.
             var remap = new uint[nPts];
             for (int i = 0; i < nPts; i++)
             {
@@ -560,6 +560,7 @@ namespace Artemis.Exportar.Sketchfab
                 if (temUV) { u = (float)uvs[i].U; v = (float)uvs[i].V; }
 
                 long hv = HashVertice(x, y, z, (float)nrm.X, (float)nrm.Y, (float)nrm.Z);
+                if (mb.TexturaCaminho != null) hv = unchecked(hv * 1099511628211L ^ HashVertice(u, v, 0f, 0f, 0f, 0f));
                 // Deduplication relies on the 64-bit hash alone, with no compare of the stored
                 // values. Two different vertices whose hashes collide would share an index.
                 if (mb.VertexDedupCache.TryGetValue(hv, out uint existente))

@@ -472,7 +472,7 @@ namespace Artemis.Exportar.Sketchfab
                 float px = sc.P[3 * v];
                 float py = sc.P[3 * v + 1];
                 float pz = sc.P[3 * v + 2];
-                // DEDUP por posição e normal.
+                // DEDUP por posição e normal (e UV em balde com textura).
                 float nx = sc.N[3 * v];
                 float ny = sc.N[3 * v + 1];
                 float nz = sc.N[3 * v + 2];
@@ -483,9 +483,13 @@ namespace Artemis.Exportar.Sketchfab
                     vu = sc.U[2 * v];
                     vv = sc.U[2 * v + 1];
                 }
-                // The dedup key leaves out UV, so vertices with the same position and normal but
-                // different UVs collapse into the first one seen.
+                // In a textured bucket the dedup key also mixes in the UV, so vertices with the
+                // same position and normal but different UVs stay separate.
                 long chave = GlbExportContext.HashVertice(px, py, pz, nx, ny, nz);
+                if (comUv)
+                {
+                    chave = unchecked(chave * 1099511628211L ^ GlbExportContext.HashVertice(vu, vv, 0f, 0f, 0f, 0f));
+                }
                 uint achado;
                 if (memo.TryGetValue(chave, out achado))
                 {
