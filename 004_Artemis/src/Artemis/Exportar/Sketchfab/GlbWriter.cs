@@ -214,8 +214,7 @@ namespace Artemis.Exportar.Sketchfab
                 // --------------------------------------------------------
                 int nrmAcc = -1;
                 // Normals are emitted only when there is one normal per position. If the
-                // deduplication has changed the vertex count, the counts no longer match and
-                // NORMAL is omitted.
+                // counts do not match, NORMAL is omitted.
                 if (mesh.Normals != null && mesh.Normals.Count == mesh.Positions.Count)
                 {
                     _Pad4(bin);
@@ -564,23 +563,28 @@ namespace Artemis.Exportar.Sketchfab
             // → 1.24.
             double scale = tolMeters > 0 ? 1.0 / tolMeters : 1_000_000.0;
 
-            var map = new Dictionary<_Key3, int>(vertCount);
+            bool temUv  = m.UVs != null && m.UVs.Count == vertCount * 2;
+            bool temNrm = m.Normals != null && m.Normals.Count == vertCount * 3;
+            var map = new Dictionary<(long X, long Y, long Z, float U, float V), int>(vertCount);
             var newPos = new List<float>(vertCount * 3);
+            var newUv  = temUv ? new List<float>(vertCount * 2) : null;
+            var newNrm = temNrm ? new List<float>(vertCount * 3) : null;
             var remap = new int[vertCount];
 
             for (int i = 0; i < vertCount; i++)
             {
                 float px = m.Positions[i*3+0], py = m.Positions[i*3+1], pz = m.Positions[i*3+2];
-                var key = new _Key3
-                {
-                    X = (int)Math.Round(px * scale),
-                    Y = (int)Math.Round(py * scale),
-                    Z = (int)Math.Round(pz * scale)
-                };
+                var key = (X: (long)Math.Round(px * scale),
+                           Y: (long)Math.Round(py * scale),
+                           Z: (long)Math.Round(pz * scale),
+                           U: temUv ? m.UVs[i*2+0] : 0f,
+                           V: temUv ? m.UVs[i*2+1] : 0f);
                 if (!map.TryGetValue(key, out int newIdx))
                 {
                     newIdx = newPos.Count / 3;
                     map[key] = newIdx;
+                    if (temUv) { newUv.Add(m.UVs[i*2+0]); newUv.Add(m.UVs[i*2+1]); }
+                    if (temNrm) { newNrm.Add(m.Normals[i*3+0]); newNrm.Add(m.Normals[i*3+1]); newNrm.Add(m.Normals[i*3+2]); }
                     // The stored position is snapped onto the grid. Every vertex merged into it
                     // shares that snapped point, not the first vertex's original value.
                     if (tolMeters > 0)
@@ -594,6 +598,12 @@ namespace Artemis.Exportar.Sketchfab
                         newPos.Add(px); newPos.Add(py); newPos.Add(pz);
                     }
                 }
+                else if (temNrm && (newNrm[newIdx*3+0] != m.Normals[i*3+0] || newNrm[newIdx*3+1] != m.Normals[i*3+1] || newNrm[newIdx*3+2] != m.Normals[i*3+2]))
+                {
+                    // Vertices merged with different normals leave NORMAL out of the mesh, and the
+                    // viewer computes flat normals instead.
+                    temNrm = false;
+                }
                 remap[i] = newIdx;
             }
 
@@ -601,6 +611,8 @@ namespace Artemis.Exportar.Sketchfab
                 m.Indices[i] = (uint)remap[(int)m.Indices[i]];
 
             m.Positions = newPos;
+            if (temUv) m.UVs = newUv;
+            if (temNrm) m.Normals = newNrm;
         }
 
         static void _Pad4(Stream ms)
