@@ -303,7 +303,8 @@ namespace Artemis.Exportar.Sketchfab
         public static IReadOnlyDictionary<string, byte[]> ListarCoresMateriais(long linkId)
         {
             // The stored dictionary itself is returned, not a copy, so later setter calls show up
-            // through it. This method does not trigger loading.
+            // through it. The file is loaded first if needed.
+            GarantirCarregado();
             return _coresMateriais.TryGetValue(linkId, out var d) ? d : new Dictionary<string, byte[]>();
         }
     }
