@@ -70,7 +70,9 @@ namespace Artemis.Exportar.Sketchfab
             }
 
             // Fallback: toString (decimal, Guid, enums, etc.)
-            sb.Append(Convert.ToString(v, CultureInfo.InvariantCulture));
+            if (v is decimal || v is short || v is ushort || v is byte || v is sbyte || v is ulong)
+            { sb.Append(Convert.ToString(v, CultureInfo.InvariantCulture)); return; }
+            _WriteString(sb, Convert.ToString(v, CultureInfo.InvariantCulture));
         }
 
         // Escapa aspas, barra invertida e caracteres de controle.
