@@ -584,7 +584,7 @@ namespace Artemis.Exportar.Sketchfab
             }
 
             // No rung fit: the last pass's file is left in place (it may exceed the cap), and true
-            // is still returned if it exists.
+            // is still returned if this run wrote it and it exists.
             onLog("Aviso: nao foi possivel cair em " + (MaxEfetivo / 1024 / 1024) + " MB com nenhuma combinacao. Considere reduzir o escopo da vista 3D.");
             try
             {
@@ -594,7 +594,7 @@ namespace Artemis.Exportar.Sketchfab
             {
             }
 
-            return System.IO.File.Exists(caminhoGlbSaida);
+            return _gravouNestaExecucao && System.IO.File.Exists(caminhoGlbSaida);
         }
 
         /// <summary>Laco de busca do caminho em memoria: escada de estrategias + ajuste do volume minimo de elemento, cada tentativa medida pelo executor.</summary>
@@ -726,8 +726,8 @@ namespace Artemis.Exportar.Sketchfab
 
             onLog("Aviso: nao foi possivel cair em " + (MaxEfetivo / 1024 / 1024) + " MB com nenhuma combinacao. Considere reduzir o escopo da vista 3D.");
             // Even after failure the executor is asked to conclude, so whatever it holds can still
-            // be delivered.
-            return executor.Concluir();
+            // be delivered; a file this run never wrote does not count.
+            return executor.Concluir() && _gravouNestaExecucao;
         }
 
         /// <summary>
