@@ -188,7 +188,7 @@ namespace Artemis.FrontEnd.ListaMateriais
             int insertIdx = idx.First();
             // Ordered by current list position, computed while the items are still in the list.
             // The top offset comes from the first in list order and the base offset from the last.
-            List<NivelNode> ordenados = selecionados.OrderBy(_IndiceNaLista).ToList();
+            List<NivelNode> ordenados = selecionados.Where(n => _IndiceNaLista(n) != int.MaxValue).OrderBy(_IndiceNaLista).ToList();
             string newName = string.Join(" + ", ordenados.Select(n => n.Name));
 
             NivelNode pai = new NivelNode
