@@ -259,9 +259,10 @@ namespace ComprasDoMeuJeito
             string tipo = partes.Length > 1 ? partes[1] : "";
             string ang = partes.Length > 2 ? partes[2] : "";
             string diam = partes.Length > 3 ? partes[3] : "";
+            if (partes.Length == 3 && ang != "45" && ang != "90" && !ang.StartsWith("[INEXISTENTE")) { diam = ang; ang = ""; }
 
             // Splitting by " || " matches the key layout. When the angle slot was collapsed, the
-            // diameter ends up in the angle position.
+            // diameter is moved back from the angle position.
             var nomeFam = string.IsNullOrEmpty(tipo) ? fam : ListaMateriaisCore.NomenclaturaInteligente.FallbackFamiliaTipo(fam, tipo, null);
 
             if (nomeFam.IndexOf("Te_Juncao", System.StringComparison.OrdinalIgnoreCase) >= 0)
