@@ -27,6 +27,10 @@ namespace ExportarPranchas
 
         private const string MarcaJaCorrigida = "/RaltaTixImgFix";
 
+        // estados graficos transparentes da pagina em varredura, lidos por _Varrer
+        [ThreadStatic]
+        private static HashSet<String> _gsVarredura;
+
         /// <summary> Quanto um pixel do painel pode divergir da cor dominante dele e ainda contar
         /// como painel liso. </summary>
         private const int ToleranciaLiso = 10;
@@ -134,6 +138,7 @@ namespace ExportarPranchas
             var caminho = new List<double[]>();
             var ordem = 0;
 
+            _gsVarredura = _GsTransparentes(page);
             _Varrer(seq, nomesImagem, imagens, fills, ref ctm, pilha, caminho, ref ordem);
             est.Imagens += imagens.Count;
 
@@ -166,8 +171,8 @@ namespace ExportarPranchas
                     if (fill.Ordem <= img.Ordem)
                         continue;
                     // Fills inside a graphics state with reduced opacity are treated as
-                    // see-through. Opacidade stays at 1 in this scan because nothing updates it,
-                    // so this condition does not currently skip any fill.
+                    // see-through. Opacidade drops below 1 once a gs selects a transparent
+                    // graphics state, and q/Q save and restore it.
                     if (fill.Opacidade < 0.99)
                         continue;
                     // Example: a 100x100 image with a fill overlapping 95x100 gives 0.95, which
@@ -358,6 +363,13 @@ namespace ExportarPranchas
                 {
                     var n = _Nums(op, 6);
                     if (n != null) ctm = _Mul(n, ctm);
+                    break;
+                }
+                case "gs":
+                {
+                    var gs = _PrimeiroNome(op);
+                    if (gs != null && _gsVarredura != null && _gsVarredura.Contains(gs))
+                        opacidade = 0d;
                     break;
                 }
                 case "m":
