@@ -506,7 +506,7 @@ namespace ListaMateriaisCore.CondicoesAvancadas
                 if (registrarTrilha)
                 {
                     if (trilhaPorCond.ContainsKey(cond.Id ?? ""))
-                        d.TrilhaAvaliacao = trilhaPorCond[cond.Id];
+                        d.TrilhaAvaliacao = trilhaPorCond[cond.Id ?? ""];
                 }
                 r.CondicoesQueDispararam.Add(d);
             }
