@@ -288,7 +288,7 @@ namespace ListaMateriaisCore.CondicoesAvancadas
                 BuscaNome(CHAVES_NOME_OBJETO)));
 
             // Each row is { value assigned, search terms... }. Rows are placed from most specific
-            // to least specific because priority rises by one per row (see below).
+            // to least specific because priority falls by one per row (see below).
             string[][] J =
             {
                 new[] { "Joelho 90",
@@ -333,9 +333,9 @@ namespace ListaMateriaisCore.CondicoesAvancadas
                         "conexão", "conexao" },
             };
 
-            // Priority starts at 100 and goes up by one per row, so "Joelho 90" gets 100 and
-            // "Conexão (genérico)" gets 119. Moving a row changes its priority.
-            var pi = 100;
+            // Priority starts at 119 and goes down by one per row, so "Joelho 90" gets 119 and
+            // "Conexão (genérico)" gets 100. Moving a row changes its priority.
+            var pi = 100 + J.Length - 1;
             foreach (var par in J)
             {
                 // Element 0 is the label and the rest are search terms. A row holding only a label
@@ -345,7 +345,7 @@ namespace ListaMateriaisCore.CondicoesAvancadas
                 // Removing " (genérico)" turns the label "Conexão (genérico)" into the assigned
                 // value "Conexão"; the other labels are used unchanged.
                 conds.Add(Card(
-                    par[0], catNome.Id, pi++,
+                    par[0], catNome.Id, pi--,
                     par[0].Replace(" (genérico)", ""),
                     Busca(CHAVES_NOME_OBJETO, outros)));
             }
@@ -375,13 +375,15 @@ namespace ListaMateriaisCore.CondicoesAvancadas
                 new[] { "150 mm (esgoto)", "150 mm", "150mm", "DN150" },
             };
 
-            // Every diameter card has the same priority, 100, so an item whose text holds terms
-            // from two rows matches both cards with equal weight.
+            // Rows whose terms contain another row's terms get a higher priority, so an item whose
+            // text holds terms from two rows is labeled by the more specific card.
+            int[] prioD = { 110, 110, 100, 120, 120, 100, 120, 100, 100, 100, 130 };
+            var iD = 0;
             foreach (var d in D)
             {
                 var termos = new string[d.Length - 1];
                 Array.Copy(d, 1, termos, 0, termos.Length);
-                conds.Add(Card(d[0], catDiametro.Id, 100, d[0],
+                conds.Add(Card(d[0], catDiametro.Id, prioD[iD++], d[0],
                     Busca(CHAVES_DIAMETRO, termos)));
             }
 
