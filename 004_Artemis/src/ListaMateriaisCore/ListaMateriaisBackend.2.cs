@@ -185,7 +185,7 @@ namespace ListaMateriaisCore
                 // of digits, spaces, dots or dashes, must not look like a web address or
                 // placeholder, and must not be a lone discipline or material word such as "PVC" or
                 // "água fria".
-                if (v.Length >= 2 && v.Length <= 40 && !Regex.IsMatch(v, @"^[\d\s.\-]+$") && !Regex.IsMatch(v, @"(?i)\.com|www\.|http|generic|padrao|n/?a$|^z+$") && !Regex.IsMatch(v, @"(?i)^(hidr[aá]ulic[ao]|hidrossanit[aá]ri[ao]|sanit[aá]ri[ao]|pluvial|esgoto|el[eé]tric[ao]|inc[eê]ndio|g[aá]s|[aá]gua(\s+(fria|quente))?|metal|pvc|a[cç]o)$")) return v;
+                if (v.Length >= 2 && v.Length <= 40 && !Regex.IsMatch(v, @"^[\d\s.\-]+$") && !Regex.IsMatch(v, @"(?i)\.com|www\.|http|generic|padrao|^n/?a$|^z+$") && !Regex.IsMatch(v, @"(?i)^(hidr[aá]ulic[ao]|hidrossanit[aá]ri[ao]|sanit[aá]ri[ao]|pluvial|esgoto|el[eé]tric[ao]|inc[eê]ndio|g[aá]s|[aá]gua(\s+(fria|quente))?|metal|pvc|a[cç]o)$")) return v;
             }
             catch { }
             return null;
@@ -209,7 +209,7 @@ namespace ListaMateriaisCore
                 // A trailing company-form suffix such as "S.A.", "Ltda" or "ME" is removed before
                 // the length checks.
                 v = Regex.Replace(v, @"(?i)\s+(S\.?\s*/?\s*A\.?|Ltda\.?|EIRELI|ME)$", "").Trim();
-                if (v.Length >= 3 && v.Length <= 30 && !v.Contains("©") && !Regex.IsMatch(v, @"^\d+$") && !Regex.IsMatch(v, @"(?i)^z+$|generic|padrao|n/?a$|copyright|in\s*loco|moldad|\.com|www\.") && !Regex.IsMatch(v, @"(?i)\bbim\b|bim$|^@|unmep|ofcdesk|autodesk|revit") && !Regex.IsMatch(v, @"(?i)^n(um|º|°)?\.?\s*\d+$") && !v.Equals(tipoFab != null ? tipoFab.Name : null, StringComparison.OrdinalIgnoreCase) && !v.Equals(tipoFab != null ? tipoFab.FamilyName : null, StringComparison.OrdinalIgnoreCase)) return v;
+                if (v.Length >= 3 && v.Length <= 30 && !v.Contains("©") && !Regex.IsMatch(v, @"^\d+$") && !Regex.IsMatch(v, @"(?i)^z+$|generic|padrao|^n/?a$|copyright|in\s*loco|moldad|\.com|www\.") && !Regex.IsMatch(v, @"(?i)\bbim\b|bim$|^@|unmep|ofcdesk|autodesk|revit") && !Regex.IsMatch(v, @"(?i)^n(um|º|°)?\.?\s*\d+$") && !v.Equals(tipoFab != null ? tipoFab.Name : null, StringComparison.OrdinalIgnoreCase) && !v.Equals(tipoFab != null ? tipoFab.FamilyName : null, StringComparison.OrdinalIgnoreCase)) return v;
             }
             catch { }
             return null;
