@@ -210,10 +210,10 @@ namespace ListaMateriaisCore
                     if (usados.Contains(nomeAba))
                     {
                         int sufixo = 2;
-                        // The base is cut to 28 characters before " (n)" is appended, so a
+                        // The base is cut to 27 characters before " (n)" is appended, so a
                         // single-digit suffix keeps the name within Excel's 31-character sheet
                         // limit; suffixes of 10 or more can go past it.
-                        string baseTrunc = base0.Length > 28 ? base0.Substring(0, 28) : base0;
+                        string baseTrunc = base0.Length > 27 ? base0.Substring(0, 27) : base0;
                         while (usados.Contains(baseTrunc + " (" + sufixo + ")")) sufixo++;
                         nomeAba = baseTrunc + " (" + sufixo + ")";
                     }
