@@ -685,7 +685,7 @@ namespace ListaMateriaisCore
             try
             {
                 // Only numbers followed by "mm" are reformatted.
-                var ms = Regex.Matches(diam, RX_NUM + @"\s*mm");
+                var ms = Regex.Matches(diam, RX_NUM + @"(?=\s*(?:[xX×]\s*\d[\d.,]*\s*)?mm)");
                 if (ms.Count == 0)
                     return diam.Trim();   // feet/inch/polegada - como veio
                 Func<string, string> fmt = (v) =>
