@@ -79,5 +79,6 @@ namespace Autodesk.Revit.DB
         VIEW_SCALE_PULLDOWN_METRIC = -999926,
         VIS_GRAPHICS_RVT_LINKS = -999925,
         VIS_GRAPHICS_IMPORT = -999924,
+        DIM_LEADER_ARROWHEAD = -999923,
     }
 }

@@ -120,7 +120,7 @@ namespace Artemis.FrontEnd.Familias.Cotas
             catch { }
             try
             {
-                Parameter marca = tipo.get_Parameter(BuiltInParameter.LEADER_ARROWHEAD);
+                Parameter marca = tipo.get_Parameter(BuiltInParameter.DIM_LEADER_ARROWHEAD);
                 Element elementoMarca = marca != null ? doc.GetElement(marca.AsElementId()) : null;
                 string nomeMarca = elementoMarca == null ? "" : (elementoMarca.Name ?? "");
                 estilo.NomeMarca = nomeMarca;
