@@ -15,7 +15,7 @@ namespace Artemis.FrontEnd.Familias
 {
     /// <summary>
     /// O MOTOR da previa. Cada janela tem o SEU (uma por thread de interface); o Iniciar abaixo guarda um
-    /// por dona e a aba le o motor pela propriedade Atual. Toda a fiacao mora AQUI: slot com Geracao + Pendente +
+    /// por dona e a aba le o motor da sua thread (_DaThread). Toda a fiacao mora AQUI: slot com Geracao + Pendente +
     /// Ultimo, o pedido que morre com Unloaded e volta ao slot com Loaded, o aviso so quando a aba aparece
     /// (IsVisibleChanged), o circulo de carregando, o erro 'Previa indisponivel' e o encerramento da janela.
     ///
@@ -192,7 +192,16 @@ namespace Artemis.FrontEnd.Familias
             {
                 // If this motor is inside an API call, _FecharDocumento only sets _fecharAoVoltar.
                 // The real close then happens in E1 or E2 once the call returns.
-                try { m._FecharDocumento("acao de familia: " + quem); }
+                try
+                {
+                    PreviaMotor alvo = m;
+                    if (alvo._disp.CheckAccess()) alvo._FecharDocumento("acao de familia: " + quem);
+                    else alvo._disp.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
+                    {
+                        try { alvo._FecharDocumento("acao de familia: " + quem); }
+                        catch { }
+                    });
+                }
                 catch { }
             }
         }
@@ -1154,7 +1163,7 @@ namespace Artemis.FrontEnd.Familias
             if (img == null || aplicar == null) return null;
             try
             {
-                PreviaMotor motor = Atual;
+                PreviaMotor motor = _DaThread();
                 if (motor == null)
                 {
                     _Diario("previa " + aba + ": SEM motor da previa (pagina fora de uma janela das Preferencias) - previa nao gerada");
@@ -1186,7 +1195,7 @@ namespace Artemis.FrontEnd.Familias
         {
             try
             {
-                PreviaMotor motor = Atual;
+                PreviaMotor motor = _DaThread();
                 if (motor != null && img != null) motor.Cancelar(img, motivo);
             }
             catch { }
@@ -1222,6 +1231,16 @@ namespace Artemis.FrontEnd.Familias
         }
         #endregion
         #region Diario
+        /// <summary>O motor mais novo cuja janela roda na thread de quem chama, ou nulo.</summary>
+        private static PreviaMotor _DaThread()
+        {
+            lock (_travaVivos)
+            {
+                for (int i = _vivos.Count - 1; i >= 0; i--) if (_vivos[i]._disp.CheckAccess()) return _vivos[i];
+                return null;
+            }
+        }
+
         private static void _Diario(string msg)
         {
             // Logging never throws into the motor, because every path, including catch blocks and
