@@ -70,7 +70,7 @@ namespace Artemis.FrontEnd.Familias.Siglas
             if (string.IsNullOrEmpty(s) || double.IsNaN(largura) || double.IsInfinity(largura))
                 return s ?? "";
             // Pequena folga: permite que `largura` venha arredondada sem gerar "…".
-            double alvo = largura - 1;
+            double alvo = largura + 1;
             if (_Largura(s) <= alvo)
                 return s;
 
