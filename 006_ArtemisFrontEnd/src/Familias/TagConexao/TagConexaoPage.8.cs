@@ -122,9 +122,10 @@ namespace Artemis.FrontEnd.Familias.TagConexao
                 montarOps();
                 var c = campos[cmbCampo.SelectedIndex < 0 ? 0 : cmbCampo.SelectedIndex];
                 no.Campo = c.Campo;
-                // A named parameter entry writes its name into the node. The generic entry keeps
+                // A named parameter entry writes its name into the node. The generic entry takes
                 // whatever the user typed in txtParam.
                 if (c.Campo == CampoRegra.ParametroCustom && c.Parametro != null) no.NomeParametroCustom = c.Parametro;
+                else if (c.Campo == CampoRegra.ParametroCustom && txtParam.Text != (no.NomeParametroCustom ?? "")) no.NomeParametroCustom = txtParam.Text;
                 // The free-text parameter name box appears only for the generic custom-parameter
                 // entry.
                 txtParam.Visibility = (c.Campo == CampoRegra.ParametroCustom && c.Parametro == null) ? Visibility.Visible : Visibility.Collapsed;
