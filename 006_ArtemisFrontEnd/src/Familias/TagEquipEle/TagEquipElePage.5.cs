@@ -95,11 +95,11 @@ namespace Artemis.FrontEnd.Familias.TagEquipEle
             foreach (var tag in tags) cmbTag.Items.Add(tag);
             // The first tag is preselected, so saving without touching the combo still has a tag.
             if (cmbTag.Items.Count > 0) cmbTag.SelectedIndex = 0;
-            // When MostrarTodasTags is off, every recognized tag type is listed. When it is on,
+            // When MostrarTodasTags is on, every recognized tag type is listed. When it is off,
             // only codes with fewer than two families in the model are listed. With no open
             // document, uidoc is null and null is passed on.
             foreach (var tr in TagNomes.Reconhecidas(tags))
-                if (!TagNomes.MostrarTodasTags
+                if (TagNomes.MostrarTodasTags
                     || TagNomes.QuantidadeFamilias(uidoc?.Document, tr.Codigo) < 2)
                     cmbTagTipo.Items.Add($"[{tr.Codigo}] — {TagNomes.Explicacao(tr.Codigo)}");
             // No type is preselected, so saving without a choice stores an empty type name.
@@ -353,7 +353,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipEle
                     int idxAtual = cO.SelectedIndex;
                     var escolhida = Coletor.ParametrosEscolhidos(cP.SelectedItem?.ToString() ?? "");
                     cO.Items.Clear();
-                    foreach (string op in Coletor.OpcoesDoParametro(cP.SelectedItem?.ToString() ?? "", escolhida))
+                    foreach (string op in OperadoresCondicao.SimboloParaOp.Keys)
                         cO.Items.Add(op);
                     // This keeps the previous operator position when the list is refilled, clamped
                     // to the new length. A new combo starts at -1 and stays unselected, and an
