@@ -177,7 +177,7 @@ namespace Artemis.FrontEnd.Familias.TagPeca
             // Sem filtros lidos do cfg: parte das palavras do skip e dos filtros de fábrica
             _painelExcecoes.Definir(_filtrosIgnorarLidos
                 ?? FiltrosIgnorar.ComNovasDeFabrica("filtro_ignorar_peca_",
-                    FiltrosIgnorar.DePalavras(_txtSkipKeywords != null ? _txtSkipKeywords.Text : SKIP_KEYWORDS_DEFAULT)));
+                    FiltrosIgnorar.DePalavras(_txtSkipKeywords != null ? _txtSkipKeywords.Text : _skipKeywordsSalvas ?? SKIP_KEYWORDS_DEFAULT)));
             // Sets the factory filters the panel offers, apart from the filters it was given to
             // show.
             _painelExcecoes.DefinirFabrica(FiltrosIgnorar.NovasDeFabrica("filtro_ignorar_peca_"));

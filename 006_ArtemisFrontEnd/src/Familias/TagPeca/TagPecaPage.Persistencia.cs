@@ -52,9 +52,9 @@ namespace Artemis.FrontEnd.Familias.TagPeca
                 }
             }
 
-            // An empty text box saves an empty list; the default applies only when the box itself
-            // is missing.
-            string skipKeywords = _txtSkipKeywords?.Text?.Trim() ?? SKIP_KEYWORDS_DEFAULT;
+            // An empty text box saves an empty list; when the box itself is missing, the value read
+            // from the cfg is kept, or the default if none was read.
+            string skipKeywords = _txtSkipKeywords?.Text?.Trim() ?? _skipKeywordsSalvas ?? SKIP_KEYWORDS_DEFAULT;
             all.Add("peca_skip_keywords=" + skipKeywords);
 
             // Exceções do filtro "Ignorar"
