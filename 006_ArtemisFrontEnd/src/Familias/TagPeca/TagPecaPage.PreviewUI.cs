@@ -73,7 +73,8 @@ namespace Artemis.FrontEnd.Familias.TagPeca
                 return;
             }
 
-            if (_imgPreview != null)
+            // A saved type above "-- Nenhum --" was already requested by the combo's selection handler.
+            if (_imgPreview != null && (_cmbPreviewTipo == null || _cmbPreviewTipo.SelectedIndex <= 0))
             {
                 _imgPreview.Source = null;
                 _imgPreview.StretchDirection = StretchDirection.Both;
