@@ -629,6 +629,8 @@ namespace Artemis.FrontEnd
                 _window.FindName("btnRestaurarPadroes") as Button);
 
             // As páginas já montadas guardam as brushes antigas: descarta e remonta a seção atual.
+            // Com alterações não salvas na janela, as páginas são mantidas como estão.
+            if (_alterouNestaJanela) return;
             try { Artemis.FrontEnd.Familias.FamiliasPage.EsquecerPaginas(null); } catch { }
             _familiasPage = null;
             _detalhamentoPage = null;
@@ -636,6 +638,7 @@ namespace Artemis.FrontEnd
             _ajudaPage = null;
             _splashPage = null;
             if (!string.IsNullOrEmpty(_secaoAtual)) _CarregarConteudo(_secaoAtual);
+            if (_focado && _preferenciasPage != null && _secaoAtual == "Preferencias") _preferenciasPage.IrParaSecao(_focoSecao);
         }
 
         private void _StartSidebarLogoAnimation()
@@ -757,7 +760,15 @@ namespace Artemis.FrontEnd
                 btnConfirm.Click += (s, e) =>
                 {
                     // If the save throws, the toast and the Focado close are skipped.
-                    _SalvarTudo("Salvar como Modelo");
+                    try
+                    {
+                        _SalvarTudo("Salvar como Modelo");
+                    }
+                    catch (Exception ex)
+                    {
+                        DialogHelper.Aviso("Não foi possível salvar", ex.Message, true, _window);
+                        return;
+                    }
                     // Na Focada o botão conclui e fecha a janela, sem toast.
                     if (_focado) { _origemFechamento = OrigemFechamento.Concluir; _window.Close(); return; }
                     _MostrarToastSalvo();
@@ -776,6 +787,7 @@ namespace Artemis.FrontEnd
             _window.Closing += _AoFechar;
             _window.Closed += (s, e) =>
             {
+                ArtemisTheme.TemaChanged -= _AplicarTema;
                 try
                 {
                     Artemis.FrontEnd.Detalhamento.PreviasDetalhamento.Liberar();
@@ -1515,7 +1527,15 @@ namespace Artemis.FrontEnd
 
         private void _EnsurePreferenciasPage()
         {
-            if (_preferenciasPage == null) _preferenciasPage = new PreferenciasPage(_doc);
+            if (_preferenciasPage == null)
+            {
+                _preferenciasPage = new PreferenciasPage(_doc);
+                if (_focado)
+                {
+                    _preferenciasPage.NavBloqueada = true;
+                    _preferenciasPage.DisciplinaSelecionada = _focoSigla;
+                }
+            }
             // The callbacks are set again on every call, even when the page already exists.
             _preferenciasPage.AoRestaurarPadroes = () =>
                 Artemis.FrontEnd.Familias.Actions.CarregarFamiliasPadraoAction.Execute(_doc);
