@@ -24,8 +24,8 @@ public partial class PreferenciasPage : IParteRestauravel
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
 
             // Keys of elevation fields that still follow the section pattern. Collected before the
-            // field values are copied so they can be dropped from both the key set and the
-            // in-memory values below, leaving them absent from the file.
+            // field values are copied so their old file lines can be dropped and their in-memory
+            // values removed below, leaving them absent from the file.
             var elevHerdadaFinal = _ElevacaoAindaHerdada();
 
             foreach (var tb in _textFields) _valoresSalvos[tb.Key] = tb.Value.Text;
@@ -48,7 +48,7 @@ public partial class PreferenciasPage : IParteRestauravel
             // Elevação ainda herdada não é gravada.
             foreach (var k in elevHerdadaFinal)
             {
-                allKeys.Remove(k);
+                allKeys.Add(k);
                 _valoresSalvos.Remove(k);
             }
 
