@@ -489,6 +489,9 @@ namespace Artemis.FrontEnd.Preferencias
             CheckBox cb;
             if (_toggleFields.TryGetValue(chave, out cb))
                 return cb.IsChecked.GetValueOrDefault() ? "1" : "0";
+            ComboBox co;
+            if (_comboFields.TryGetValue(chave, out co))
+                return co.SelectedItem?.ToString() ?? "";
             return null;
         }
 
