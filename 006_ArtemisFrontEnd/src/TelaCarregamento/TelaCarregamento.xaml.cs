@@ -25,7 +25,7 @@ namespace Artemis.FrontEnd.TelaCarregamento
             if (_ledCanvas is null || W < 10 || H < 10) return;
             // Clearing first lets a resize call this again without stacking a second set of dots
             // on the old ones.
-            _ledCanvas.Children.Clear();
+            _PararBorderLed();
 
             // Corner fractions are distances along the perimeter, so the dot moves at constant
             // speed on every edge. Example: W=400, H=200 gives P=1200, top-right at 1/3,
