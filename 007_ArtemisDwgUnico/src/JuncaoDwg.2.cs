@@ -85,6 +85,7 @@ namespace Artemis.DwgUnico
                 for (int n = 2; n < 1000; n++)
                 {
                     string c = e.Name + "$" + n.ToString("00", CI);
+                    if (fonte.Any(delegate (T x) { return !ReferenceEquals(x, e) && string.Equals(x.Name, c, StringComparison.OrdinalIgnoreCase); })) continue;
                     string s;
                     if (!dest.TryGetValue(c, out s)) { livre = c; break; }
                     if (s == mine) { livre = c; break; } // mesma definicao ja feita antes
