@@ -261,6 +261,7 @@ namespace Artemis.FrontEnd.DimensionamentoFE
             // and the graph node and marks its source Manual.
             Action confirmarQ = () =>
             {
+                if (txtQ.Text == carga.Vazao.VazaoLs.ToString("F2", ci)) return;
                 double valor = _ParseDouble(txtQ.Text, double.NaN);
                 if (!double.IsNaN(valor) && valor >= 0)
                 {

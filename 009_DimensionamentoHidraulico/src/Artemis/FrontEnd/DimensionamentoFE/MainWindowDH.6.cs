@@ -27,6 +27,7 @@ namespace Artemis.FrontEnd.DimensionamentoFE
             };
             tb.LostFocus += (s, e) =>
             {
+                if (tb.Text == get().ToString(fmt, CultureInfo.InvariantCulture)) return;
                 double v = _ParseDouble(tb.Text, double.NaN);
                 if (!double.IsNaN(v) && valid(v))
                 {
