@@ -162,8 +162,9 @@ namespace DimensionamentoHidraulico
             // the default.
             if (vizinhos.Count == 0) return true;
 
-            // Se a origem do tronco fica mais perto de algum vizinho do que a posição do nó,
-            // o fluxo vira pela derivação ("passagem lateral").
+            // Um vizinho está do lado da derivação quando a origem do tronco fica mais perto dele
+            // do que a posição do nó. Se o Parent está nesse lado, ou nenhum filho segue pelo
+            // principal, o fluxo vira pela derivação ("passagem lateral").
             XYZ posTronco;
             try { posTronco = tronco.Origin; } catch { return true; }
 
@@ -174,9 +175,11 @@ namespace DimensionamentoHidraulico
                 // If the node has no position, every trunk distance is smaller, so the result is
                 // always lateral.
                 double distBranch = no.Position != null ? no.Position.DistanceTo(v.Position) : double.MaxValue;
-                if (distTronco < distBranch) return true; // tronco é caminho normal → lateral
+                bool ladoDerivacao = distTronco < distBranch;
+                if (v == no.Parent) { if (ladoDerivacao) return true; } // entra pela derivação → lateral
+                else if (!ladoDerivacao) return false; // filho segue pelo principal → passagem direta
             }
-            return false; // branch é o caminho normal → passagem direta
+            return true; // nenhum filho segue pelo principal → lateral
         }
 
         private static void _ClassificarAcessorio(Document doc, NetworkNode no)
