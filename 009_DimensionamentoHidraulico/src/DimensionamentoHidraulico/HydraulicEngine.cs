@@ -77,6 +77,12 @@ namespace DimensionamentoHidraulico
         // Materiais em que Fair-Whipple-Hsiao não vale e o cálculo caiu em Darcy-Weisbach.
         private readonly HashSet<PipeMaterial> _MateriaisTrocadosParaDarcy = new HashSet<PipeMaterial>();
 
+        // Vazão própria de cada nó interno e a vazão total gravada por cima dela em FlowRateLs. É
+        // estática porque a janela cria um motor novo a cada cálculo sobre os mesmos nós; se
+        // FlowRateLs não é mais a total gravada, o usuário a editou e ela vale como vazão própria.
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<NetworkNode, double[]> _VazaoPropriaOriginal =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<NetworkNode, double[]>();
+
         public HydraulicEngine(Document doc, NetworkNode rootNode, List<NetworkNode> allNodes)
         {
             _doc = doc;
@@ -340,7 +346,10 @@ namespace DimensionamentoHidraulico
                     // Soma pesos e vazões dos filhos
                     double sumWeight = n.HydraulicWeight;
                     // The node's own weight and flow count too, not only its children.
-                    double sumFlow = n.FlowRateLs;
+                    double vazaoPropria = n.FlowRateLs;
+                    if (_VazaoPropriaOriginal.TryGetValue(n, out var guardada) && guardada[1] == n.FlowRateLs)
+                        vazaoPropria = guardada[0];
+                    double sumFlow = vazaoPropria;
                     foreach (var c in n.Children)
                     {
                         sumWeight += c.AccumulatedWeight;
@@ -366,6 +375,7 @@ namespace DimensionamentoHidraulico
                         // Vazao do no = soma das vazoes dos filhos (todos simultaneos)
                         n.FlowRateLs = sumFlow;
                     }
+                    _VazaoPropriaOriginal.AddOrUpdate(n, new[] { vazaoPropria, n.FlowRateLs });
                 }
             }
         }
