@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 
@@ -154,7 +155,7 @@ namespace DimensionamentoHidraulico
                 if (diameterMm <= 50) return 0.9;
                 return 1.2;
             }
-            else if (typeLower.Contains("te") || typeLower.Contains("tee"))
+            else if (Regex.IsMatch(typeLower, @"\bt[eê]\b") || typeLower.Contains("tee"))
             {
                 if (diameterMm <= 25) return 0.7;
                 if (diameterMm <= 32) return 0.8;
