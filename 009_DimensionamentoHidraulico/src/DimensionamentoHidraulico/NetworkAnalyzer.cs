@@ -221,9 +221,9 @@ namespace DimensionamentoHidraulico
                         if (nearbyConn.IsConnected) continue;
                         double distMm = danglingOrigin.DistanceTo(nearbyConn.Origin) * FEET_TO_MM;
 
-                        // Distances under 0.1 mm are skipped, which excludes connectors sitting at
-                        // the same point as the open one.
-                        if (distMm > searchRadiusMm || distMm < 0.1) continue;
+                        // Distances beyond the radius are skipped. Connectors sitting at the same
+                        // point as the open one are kept.
+                        if (distMm > searchRadiusMm) continue;
 
                         long srcId = ElementIdCompat.ValorId(endpoint.ElementId);
                         long tgtId = ElementIdCompat.ValorId(nearbyElem.Id);
