@@ -474,9 +474,8 @@ namespace FuracaoPlugin
             };
             ((Button)source.FindName("btnVer3D")).Click += (s, e) =>
             {
-                // The beam list is checked first. If both lists have a selection, the beam group
-                // wins.
-                var selectedGroup = (_lstClashVigas.SelectedItem ?? _lstClashLajes.SelectedItem) as HoleClashGroup;
+                // The group comes from the list on the visible tab (index 1 is the slab tab).
+                var selectedGroup = (_tabClashResults?.SelectedIndex == 1 ? _lstClashLajes.SelectedItem : _lstClashVigas.SelectedItem) as HoleClashGroup;
                 if (selectedGroup != null)
                 {
                     _handler.ActionToExecute = app => IsolarGrupoNo3D(selectedGroup);
@@ -485,7 +484,7 @@ namespace FuracaoPlugin
             };
             ((Button)source.FindName("btnApagarFuros")).Click += (s, e) =>
             {
-                var selectedGroup = (_lstClashVigas.SelectedItem ?? _lstClashLajes.SelectedItem) as HoleClashGroup;
+                var selectedGroup = (_tabClashResults?.SelectedIndex == 1 ? _lstClashLajes.SelectedItem : _lstClashVigas.SelectedItem) as HoleClashGroup;
                 if (selectedGroup != null)
                 {
                     // The checked ids are read now, on the UI thread, before the action is queued.
@@ -507,7 +506,7 @@ namespace FuracaoPlugin
             };
             ((Button)source.FindName("btnUnirShaft")).Click += (s, e) =>
             {
-                var selectedGroup = (_lstClashVigas.SelectedItem ?? _lstClashLajes.SelectedItem) as HoleClashGroup;
+                var selectedGroup = (_tabClashResults?.SelectedIndex == 1 ? _lstClashLajes.SelectedItem : _lstClashVigas.SelectedItem) as HoleClashGroup;
                 if (selectedGroup != null)
                 {
                     var ids = GetIdsFromCheckboxes(selectedGroup);
@@ -1819,10 +1818,10 @@ namespace FuracaoPlugin
                 if (holeLine == null) continue;
 
                 string holeName = holeElem.Name ?? "";
-                // The name decides the system. "Laje" or "Shaft" means slab, and "Viga" means
-                // beam. Only unnamed holes fall back to orientation, and both flags can be true
-                // together.
-                bool sysIsLaje = (holeName.IndexOf("Laje", StringComparison.OrdinalIgnoreCase) >= 0 || holeName.IndexOf("Shaft", StringComparison.OrdinalIgnoreCase) >= 0);
+                // The name decides the system. "Laje", or "Shaft" without "Viga", means slab, and
+                // "Viga" means beam. Only unnamed holes fall back to orientation, and both flags
+                // can be true together.
+                bool sysIsLaje = (holeName.IndexOf("Laje", StringComparison.OrdinalIgnoreCase) >= 0 || (holeName.IndexOf("Shaft", StringComparison.OrdinalIgnoreCase) >= 0 && holeName.IndexOf("Viga", StringComparison.OrdinalIgnoreCase) < 0));
                 bool sysIsViga = (holeName.IndexOf("Viga", StringComparison.OrdinalIgnoreCase) >= 0);
                 bool isVertDir = Math.Abs(holeLine.Direction.Z) > 0.5;
 
