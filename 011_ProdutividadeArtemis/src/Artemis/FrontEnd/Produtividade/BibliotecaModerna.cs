@@ -302,7 +302,9 @@ namespace Artemis.FrontEnd.Produtividade
                     return;
                 }
                 // The category folder is created before the copy; File.Copy would fail on a
-                // missing directory.
+                // missing directory. The user's folder is selected again here because a reload
+                // during the download may have changed the base folder.
+                BibliotecaAction.BaseOverride = null;
                 BibliotecaAction.CriarCategoria(categoria);
                 var destDir = Path.Combine(BibliotecaAction.PastaBase, categoria);
                 var invalidos = Path.GetInvalidFileNameChars();
