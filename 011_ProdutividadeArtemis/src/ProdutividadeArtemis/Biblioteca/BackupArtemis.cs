@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text.Json;
 
 namespace ProdutividadeArtemis.Biblioteca
@@ -30,10 +31,10 @@ namespace ProdutividadeArtemis.Biblioteca
                 var raizes = BibliotecaConfig.LerRaizes() ?? new List<string>();
                 using (var zip = ZipFile.Open(zipDestino, ZipArchiveMode.Create))
                 {
-                    _AddPasta(zip, _DirArtemis,  "config/Artemis",  progresso);
-                    _AddPasta(zip, _DirRaltaTix, "config/RaltaTix", progresso);
+                    _AddPasta(zip, _DirArtemis,  "config/Artemis",  progresso, zipDestino);
+                    _AddPasta(zip, _DirRaltaTix, "config/RaltaTix", progresso, zipDestino);
                     for (int i = 0; i < raizes.Count; i++)
-                        _AddPasta(zip, raizes[i], "bibliotecas/" + i, progresso);
+                        _AddPasta(zip, raizes[i], "bibliotecas/" + i, progresso, zipDestino);
 
                     var manifesto = new ManifestoBackup
                     {
@@ -49,7 +50,7 @@ namespace ProdutividadeArtemis.Biblioteca
             catch (Exception ex) { return ex.Message; }
         }
 
-        static void _AddPasta(ZipArchive zip, string origem, string prefixo, Action<string> progresso)
+        static void _AddPasta(ZipArchive zip, string origem, string prefixo, Action<string> progresso, string zipDestino)
         {
             try
             {
@@ -57,6 +58,8 @@ namespace ProdutividadeArtemis.Biblioteca
                 string origemL = origem.TrimEnd('\\', '/');
                 foreach (var arq in Directory.GetFiles(origemL, "*", SearchOption.AllDirectories))
                 {
+                    // O próprio .zip em gravação pode estar dentro de uma pasta copiada: fica de fora.
+                    if (Path.GetFullPath(arq).Equals(Path.GetFullPath(zipDestino), StringComparison.OrdinalIgnoreCase)) continue;
                     try
                     {
                         string rel = arq.Substring(origemL.Length).TrimStart('\\', '/');
@@ -66,10 +69,10 @@ namespace ProdutividadeArtemis.Biblioteca
                         zip.CreateEntryFromFile(arq, prefixo + "/" + rel.Replace('\\', '/'),
                                                  CompressionLevel.Fastest);
                     }
-                    catch { }
+                    catch { throw; }
                 }
             }
-            catch { }
+            catch { throw; }
         }
 
         /// <summary>Restaura o .zip de backup. progresso(nomeArquivo) é chamado por
@@ -166,6 +169,10 @@ namespace ProdutividadeArtemis.Biblioteca
                 destino = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                     "RaltaTix Bibliotecas Restauradas", nome);
+                string destinoBase = destino;
+                int n = 2;
+                while (cache.Values.Any(v => v.Equals(destino, StringComparison.OrdinalIgnoreCase)))
+                    destino = destinoBase + " (" + n++ + ")";
                 Directory.CreateDirectory(destino);
             }
             cache[original ?? ""] = destino;
