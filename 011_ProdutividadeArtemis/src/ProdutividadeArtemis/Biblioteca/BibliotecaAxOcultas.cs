@@ -33,13 +33,15 @@ namespace ProdutividadeArtemis.Biblioteca
                         foreach (string l in File.ReadAllLines(_Caminho))
                             if (!string.IsNullOrWhiteSpace(l)) _set.Add(l.Trim());
                 }
-                catch { }
+                catch { _set = null; return new HashSet<string>(StringComparer.OrdinalIgnoreCase); }
                 return _set;
             }
         }
 
         private static void _Salvar()
         {
+            // Se a leitura falhou, nada é gravado: o arquivo no disco não é sobrescrito.
+            if (_set == null) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(_Caminho));

@@ -40,7 +40,7 @@ namespace ProdutividadeArtemis.Biblioteca
                         foreach (string l in File.ReadAllLines(_Caminho))
                             if (!string.IsNullOrWhiteSpace(l)) _set.Add(l.Trim());
                 }
-                catch { }
+                catch { _set = null; return new HashSet<string>(StringComparer.OrdinalIgnoreCase); }
                 return _set;
             }
         }
@@ -111,6 +111,8 @@ namespace ProdutividadeArtemis.Biblioteca
 
         private static void _Salvar(HashSet<string> s)
         {
+            // Only the set actually loaded from disk is written back; if reading failed, nothing is saved.
+            if (s == null || !ReferenceEquals(s, _set)) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(_Caminho));
