@@ -287,11 +287,10 @@ namespace ProdutividadeArtemis.BuscarSubstituir
                             if (int.TryParse(novoValor, out int iv)) { p.Set(iv); mudados++; }
                             break;
                         case StorageType.Double:
-                            // The comma becomes a dot and the text is parsed invariantly, so "1,5"
-                            // gives 1.5; the number goes in as Revit internal units, not the unit
-                            // shown in the display string.
-                            if (double.TryParse(novoValor?.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double dv))
-                            { p.Set(dv); mudados++; }
+                            // The text is read in the unit shown in the display string (as in the
+                            // value list) and Revit converts it to internal units.
+                            if (novoValor != null && p.SetValueString(novoValor))
+                            { mudados++; }
                             break;
                     }
                 }
