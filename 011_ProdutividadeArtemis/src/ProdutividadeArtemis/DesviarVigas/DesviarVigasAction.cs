@@ -102,8 +102,12 @@ namespace ProdutividadeArtemis.DesviarVigas
                     var conn1Inf = PegarConectorEm(trechoDesceso, pontoCorteBaixo1);
                     if (conn1Sup != null && conn1Inf != null)
                     {
-                        var elbow1 = doc.Create.NewElbowFitting(conn1Sup, conn1Inf);
+                        var prumada1 = CriarPrumada(doc, pipeSuperior, pontoCorte1, pontoCorteBaixo1);
+                        r.NovosElementos.Add(prumada1.Id);
+                        var elbow1 = doc.Create.NewElbowFitting(conn1Sup, PegarConectorEm(prumada1, pontoCorte1));
                         if (elbow1 != null) r.NovosElementos.Add(elbow1.Id);
+                        var elbow1b = doc.Create.NewElbowFitting(PegarConectorEm(prumada1, pontoCorteBaixo1), conn1Inf);
+                        if (elbow1b != null) r.NovosElementos.Add(elbow1b.Id);
                     }
                 }
 
@@ -113,8 +117,12 @@ namespace ProdutividadeArtemis.DesviarVigas
                     var conn2Inf = PegarConectorEm(pipeSuperiorDir, pontoCorte2);
                     if (conn2Sup != null && conn2Inf != null)
                     {
-                        var elbow2 = doc.Create.NewElbowFitting(conn2Sup, conn2Inf);
+                        var prumada2 = CriarPrumada(doc, pipeSuperiorDir, pontoCorteBaixo2, pontoCorte2);
+                        r.NovosElementos.Add(prumada2.Id);
+                        var elbow2 = doc.Create.NewElbowFitting(conn2Sup, PegarConectorEm(prumada2, pontoCorteBaixo2));
                         if (elbow2 != null) r.NovosElementos.Add(elbow2.Id);
+                        var elbow2b = doc.Create.NewElbowFitting(PegarConectorEm(prumada2, pontoCorte2), conn2Inf);
+                        if (elbow2b != null) r.NovosElementos.Add(elbow2b.Id);
                     }
                 }
 
@@ -129,6 +137,14 @@ namespace ProdutividadeArtemis.DesviarVigas
             }
 
             return r;
+        }
+
+        static Pipe CriarPrumada(Document doc, Pipe modelo, XYZ inicio, XYZ fim)
+        {
+            var sistemaId = modelo.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).AsElementId();
+            var prumada = Pipe.Create(doc, sistemaId, modelo.GetTypeId(), modelo.ReferenceLevel.Id, inicio, fim);
+            prumada.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(modelo.Diameter);
+            return prumada;
         }
 
         static Connector PegarConectorEm(Pipe p, XYZ ponto)
