@@ -71,7 +71,7 @@ namespace ProdutividadeArtemis.Versoes
                 string txt = File.ReadAllText(arq);
                 return _ParseJson(txt);
             }
-            catch { return new Manifest(); }
+            catch { throw; }
         }
 
         // ════════ Salvar manifest ════════
@@ -313,8 +313,8 @@ namespace ProdutividadeArtemis.Versoes
             sb.Append("\"");
             foreach (char c in s)
             {
-                // Only backslash, quote, CR, LF and tab are escaped. _ParseJson removes none of
-                // these escapes, so such characters do not round-trip.
+                // Only backslash, quote, CR, LF and tab are escaped. _ParseJson removes these
+                // escapes when reading.
                 if (c == '\\' || c == '"') { sb.Append('\\'); sb.Append(c); }
                 else if (c == '\n') sb.Append("\\n");
                 else if (c == '\r') sb.Append("\\r");
@@ -338,16 +338,16 @@ namespace ProdutividadeArtemis.Versoes
                 int ibr0 = txt.IndexOf("{", ibr);
                 int ibr1 = txt.IndexOf("}", ibr0);
                 string branchesTxt = txt.Substring(ibr0 + 1, ibr1 - ibr0 - 1);
-                foreach (var par in branchesTxt.Split(','))
+                foreach (var par in _DividirForaDeAspas(branchesTxt))
                 {
                     string p = par.Trim();
                     if (string.IsNullOrEmpty(p)) continue;
                     int icol = p.IndexOf(':');
                     if (icol < 0) continue;
-                    string k = p.Substring(0, icol).Trim().Trim('"');
+                    string k = _LerValor(p.Substring(0, icol).Trim());
                     string v = p.Substring(icol + 1).Trim();
                     if (v == "null") m.Branches[k] = null;
-                    else m.Branches[k] = v.Trim('"');
+                    else m.Branches[k] = _LerValor(v);
                 }
                 // Commits
                 int ic = txt.IndexOf("\"commits\":", ibr1);
@@ -361,12 +361,12 @@ namespace ProdutividadeArtemis.Versoes
                     string it = item.Trim().TrimStart('{').TrimEnd('}').Trim();
                     if (string.IsNullOrEmpty(it)) continue;
                     var c = new Commit();
-                    foreach (var par in it.Split(','))
+                    foreach (var par in _DividirForaDeAspas(it))
                     {
                         int col = par.IndexOf(':');
                         if (col < 0) continue;
                         string k = par.Substring(0, col).Trim().Trim('"');
-                        string v = par.Substring(col + 1).Trim().Trim('"');
+                        string v = _LerValor(par.Substring(col + 1).Trim());
                         switch (k)
                         {
                             case "id": c.Id = v == "null" ? null : v; break;
@@ -387,6 +387,43 @@ namespace ProdutividadeArtemis.Versoes
             return m;
         }
 
+        private static List<string> _DividirForaDeAspas(string s)
+        {
+            var partes = new List<string>();
+            var sb = new StringBuilder();
+            bool emAspas = false;
+            for (int i = 0; i < s.Length; i++)
+            {
+                char c = s[i];
+                if (emAspas && c == '\\' && i + 1 < s.Length) { sb.Append(c); sb.Append(s[++i]); continue; }
+                if (c == '"') emAspas = !emAspas;
+                if (c == ',' && !emAspas) { partes.Add(sb.ToString()); sb.Clear(); continue; }
+                sb.Append(c);
+            }
+            partes.Add(sb.ToString());
+            return partes;
+        }
+
+        private static string _LerValor(string v)
+        {
+            if (v.Length < 2 || v[0] != '"' || v[v.Length - 1] != '"') return v;
+            var sb = new StringBuilder();
+            for (int i = 1; i < v.Length - 1; i++)
+            {
+                char c = v[i];
+                if (c == '\\' && i + 1 < v.Length - 1)
+                {
+                    char n = v[++i];
+                    if (n == 'n') sb.Append('\n');
+                    else if (n == 'r') sb.Append('\r');
+                    else if (n == 't') sb.Append('\t');
+                    else sb.Append(n);
+                }
+                else sb.Append(c);
+            }
+            return sb.ToString();
+        }
+
         /// <summary>
         /// Reads a quoted value after the key and advances idxStart past it. A comma that comes
         /// before the next quote means the value is null.
@@ -405,9 +442,11 @@ namespace ProdutividadeArtemis.Versoes
                 idxStart = virgula > 0 ? virgula : v0;
                 return null;
             }
-            int q2 = txt.IndexOf("\"", q1 + 1);
+            // The closing quote is the first one not escaped by a backslash; escapes are removed.
+            int q2 = q1 + 1;
+            while (q2 < txt.Length && txt[q2] != '"') q2 += txt[q2] == '\\' ? 2 : 1;
             idxStart = q2 + 1;
-            return txt.Substring(q1 + 1, q2 - q1 - 1);
+            return _LerValor(txt.Substring(q1, q2 - q1 + 1));
         }
     }
 }
