@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Artemis.BackEnd.Detalhamento;
 using Autodesk.Revit.DB;
@@ -91,6 +92,30 @@ namespace Artemis.Tests.Backend
             var semDesempate = RedeFluxoVista.Resolver(m, 31, new RedeFluxoVista.Regra { Desempate = false });
             Assert.Empty(semDesempate.Montante);
             Assert.Equal(new long[] { 99 }, semDesempate.ForaDaBorda[baixo]);
+        }
+
+        [Fact]
+        public void Conferencia_de_setas_cala_a_juncao_com_ponta_solta()
+        {
+            // Joelho (classe 1) com um conector solto e o outro no tubo P1, que sai dele.
+            var m = new RedeFluxoVista.Modelo();
+            m.AddElem(3, 0, "Elbow", false, 0, 0, 0).Classe = 1;
+            m.AddCon(3, 0, -1, 0, 0, 0, 0, 0, false, "AF", "DomesticColdWater", true, null, null);
+            m.AddCon(3, 1, 0, 0, 0, 0, 0, 0, false, "AF", "DomesticColdWater", true, new long[] { 11 }, new[] { 0 });
+            m.AddElem(11, 0, "", true, 5, 0, 0);
+            m.AddCon(11, 0, 0, 0, 0, 0, 0, 0, false, "AF", "DomesticColdWater", true, new long[] { 3 }, new[] { 1 });
+            m.AddCon(11, 1, 5, 0, 0, 0, 0, 0, false, "AF", "DomesticColdWater", true, null, null);
+            var lado = new Dictionary<long, int> { { 11, 0 } };
+            var ladoFis = new Dictionary<long, int> { { 11, 0 } };
+            var pontas = new Dictionary<long, double[][]> { { 11, new[] { new double[] { 0, 0, 0 }, new double[] { 5, 0, 0 } } } };
+            var juncoes = new[] { new ConferenciaSetas.Juncao { Id = 3, Conectores = 2 } };
+
+            var saida = ConferenciaSetas.RodarV2(juncoes, lado, ladoFis, pontas,
+                new SentidoDoProjeto.Tabela { Modelo = m }, new RedeFluxoVista.Regra());
+
+            Assert.Equal(0, saida.Acusados);
+            Assert.Equal(0, saida.Avisos);
+            Assert.Empty(saida.ParaRevisao);
         }
     }
 }
