@@ -5,6 +5,8 @@ using Artemis.FrontEnd.Shared;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Xunit;
+using PosicaoGuardada = Artemis.BackEnd.Detalhamento.PosicaoGuardada;
+using ReaplicacaoDeTags = Artemis.BackEnd.Detalhamento.ReaplicacaoDeTags;
 
 namespace Artemis.Tests.Conexoes
 {
@@ -68,6 +70,35 @@ namespace Artemis.Tests.Conexoes
             finally
             {
                 ArtemisConfig.GravarChaves(chaves.ToDictionary(k => k.Key, k => (string)null));
+            }
+        }
+
+        // A memoria das posicoes que o comando reaplica: uma leitura que falha (arquivo preso por outro
+        // processo) nao pode deixar a memoria vazia como lida, senao a gravacao seguinte apaga o resto.
+        [Fact]
+        public void Memoria_de_reaplicacao_nao_perde_as_posicoes_quando_a_leitura_falha()
+        {
+            string pasta = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "reaplica-" + Guid.NewGuid().ToString("N"));
+            string arquivo = System.IO.Path.Combine(pasta, "reaplica_usuario.txt");
+            try
+            {
+                ReaplicacaoDeTags.CaminhoForcado = arquivo;
+                ReaplicacaoDeTags.Gravar("v1", "conexao", new[] { new PosicaoGuardada { ElemId = 1, UTag = 2, VTag = 3 } });
+                ReaplicacaoDeTags.CaminhoForcado = System.IO.Path.Combine(pasta, "outro.txt");
+                ReaplicacaoDeTags.Buscar("v1", "conexao");
+                ReaplicacaoDeTags.CaminhoForcado = arquivo;
+                using (new System.IO.FileStream(arquivo, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None))
+                    Assert.Empty(ReaplicacaoDeTags.Buscar("v1", "conexao"));
+
+                ReaplicacaoDeTags.Gravar("v2", "conexao", new[] { new PosicaoGuardada { ElemId = 5, UTag = 6, VTag = 7 } });
+
+                Assert.Equal(2, ReaplicacaoDeTags.Buscar("v1", "conexao")[1].UTag);
+                Assert.Equal(6, ReaplicacaoDeTags.Buscar("v2", "conexao")[5].UTag);
+            }
+            finally
+            {
+                ReaplicacaoDeTags.CaminhoForcado = null;
+                try { System.IO.Directory.Delete(pasta, true); } catch { }
             }
         }
     }
