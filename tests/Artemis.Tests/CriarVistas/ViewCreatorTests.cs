@@ -111,6 +111,32 @@ namespace Artemis.Tests.CriarVistas
         }
 
         [Fact]
+        public void Trocar_a_escala_da_dependente_a_recria_dependente_da_mae_da_escala_nova()
+        {
+            var doc = _Doc(out Level nivel);
+            var bb = new BoundingBoxXYZ { Min = new XYZ(0, 0, -1), Max = new XYZ(10, 10, 12) };
+            var sub = new BoundingBoxXYZ { Min = new XYZ(2, 2, -1), Max = new XYZ(5, 5, 12) };
+            var erros = new List<string>();
+            ViewPlan planta, dep;
+            using (var t = new Transaction(doc, "criar"))
+            {
+                t.Start();
+                planta = ViewCreator.CriarPlanta(doc, "Bloco A", bb, 100, ElementId.InvalidElementId, nivel.Id, erros, null, "HID", null, null, false, "planta");
+                dep = ViewCreator.CriarDependente(doc, planta, "Bloco A - BWC", sub, 100, erros, null, "HID", null);
+                t.Commit();
+            }
+
+            var res = Artemis.FrontEnd.CriarVistas.DetalhamentoConfig.DetalhamentoConfigPage.TrocarEscalaNucleo(dep, 50, doc, new Dictionary<long, HierarquiaVista>());
+
+            Assert.Null(res.Erro);
+            Assert.Equal("Bloco A - BWC", res.Criada.Name);
+            var maeNova = (ViewPlan)doc.GetElement(res.Criada.GetPrimaryViewId());   // continua dependente, agora da mãe a 1:50
+            Assert.NotEqual(planta.Id, maeNova.Id);
+            Assert.Equal(50, maeNova.Scale);
+            Assert.Contains(res.Criada.Id, maeNova.GetDependentViewIds());
+        }
+
+        [Fact]
         public void Faixa_de_vista_mede_o_topo_do_nivel_de_topo_e_a_base_do_nivel_abaixo()
         {
             var doc = _Doc(out Level nivel);
