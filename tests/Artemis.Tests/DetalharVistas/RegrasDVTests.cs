@@ -41,6 +41,24 @@ namespace Artemis.Tests.DetalharVistas
         }
 
         [Fact]
+        public void Pacote_gravado_com_barra_invertida_lista_as_familias_de_familias()
+        {
+            string pacote = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pacote_" + System.Guid.NewGuid().ToString("N") + ".artemis");
+            try
+            {
+                using (var zip = System.IO.Compression.ZipFile.Open(pacote, System.IO.Compression.ZipArchiveMode.Create))
+                {
+                    zip.CreateEntry("preferencias.cfg");
+                    zip.CreateEntry("familias\\Tag Tubo.rfa");
+                    zip.CreateEntry("outra\\Solta.rfa");
+                }
+                var rfas = PacoteDoLayout.RfasNoPacote(pacote);
+                Assert.Equal(new[] { "familias\\Tag Tubo.rfa" }, rfas.Values);   // a de outra pasta fica fora
+            }
+            finally { System.IO.File.Delete(pacote); }
+        }
+
+        [Fact]
         public void Agenda_de_previas_urgente_fura_a_fila_e_o_fundo_espera_o_quieto_e_o_descanso()
         {
             long agora = 1000;
