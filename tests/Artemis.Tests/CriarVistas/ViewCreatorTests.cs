@@ -137,6 +137,25 @@ namespace Artemis.Tests.CriarVistas
         }
 
         [Fact]
+        public void Comando_Criar_Corte_monta_a_caixa_com_direita_cima_e_normal_num_triedro_direito()
+        {
+            var doc = _Doc(out _);
+            var sala = new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(10, 6, 3) };
+            var cortes = new List<ViewSection>();
+            using (var t = new Transaction(doc, "corte"))
+            {
+                t.Start();
+                foreach (string lado in new[] { "N", "O" })
+                    cortes.Add(new global::CriarCorte.Detalhamento { NomeVista = "Corte " + lado, Escala = 50, BBReferencia = sala, DirecaoCardinal = lado }.CriarCorte(doc));
+                cortes.Add(new global::CriarCorte.Detalhamento { NomeVista = "Corte V", Escala = 50, Origem = new XYZ(5, 3, 1), Direcao = XYZ.BasisY }.CriarCorte(doc));
+                t.Commit();
+            }
+            // Na face norte, olhando para o sul, a direita é o oeste; uma caixa de triedro esquerdo o Revit recusa.
+            Assert.True(cortes[0].RightDirection.IsAlmostEqualTo(-XYZ.BasisX));
+            Assert.All(cortes, c => Assert.True(c.RightDirection.CrossProduct(c.UpDirection).IsAlmostEqualTo(c.ViewDirection), c.Name));
+        }
+
+        [Fact]
         public void Faixa_de_vista_mede_o_topo_do_nivel_de_topo_e_a_base_do_nivel_abaixo()
         {
             var doc = _Doc(out Level nivel);
