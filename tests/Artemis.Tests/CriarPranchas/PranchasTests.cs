@@ -97,6 +97,26 @@ namespace Artemis.Tests.CriarPranchas
         }
 
         [Fact]
+        public void AplicadorDePranchas_PoeOTituloDaVistaRecemColocadaNoLugarPedido()
+        {
+            var (doc, carimbo, _, cobertura, _) = _Projeto();
+            var ed = new EdicaoPranchas(LeitorDePranchas.Ler(doc));
+            var nova = ed.NovaPrancha("HID-02", "Cobertura", "", carimbo.Id.Value, carimbo.Name, 841, 594);
+            var v = ed.ColocarVista(nova.Chave, cobertura.Id.Value, cobertura.Name, 200, 300, 120, 60, false);
+            // O lugar do título vindo do catálogo, a partir do centro da vista; sem pino e sem trava.
+            v.TituloRelXMm = -40; v.TituloRelYMm = -45;
+
+            var r = AplicadorDePranchas.Aplicar(doc, ed, "plano-teste", null);
+
+            Assert.Empty(r.Erros);
+            var vp = doc.Elementos.OfType<Viewport>().Single(x => x.ViewId == cobertura.Id);
+            XYZ c = vp.GetBoxCenter();
+            Outline o = vp.GetLabelOutline();
+            Assert.Equal(c.X * 304.8 - 40, (o.MinimumPoint.X + o.MaximumPoint.X) / 2 * 304.8, 1);
+            Assert.Equal(c.Y * 304.8 - 45, (o.MinimumPoint.Y + o.MaximumPoint.Y) / 2 * 304.8, 1);
+        }
+
+        [Fact]
         public void NumeradorDePranchas_NumeraPorDisciplinaEAvisaONumeroDeOutraPrancha()
         {
             var ed = new EdicaoPranchas(new RetratoDoProjeto());
