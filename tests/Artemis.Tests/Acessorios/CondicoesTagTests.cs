@@ -41,5 +41,14 @@ namespace Artemis.Tests.Acessorios
             Assert.Same(geral, AvaliadorCondicoesPeca.PrimeiraQueCasa(peca, new[] { geral, numerica }));
             Assert.Null(AvaliadorCondicoesPeca.PrimeiraQueCasa(peca, new[] { _Cond("1,5 m", "Tag D", _Regra("Diametro", "maior ou igual", "1,5", "E", "m")) }));
         }
+
+        [Fact]
+        public void O_valor_com_virgula_decimal_e_lido_como_decimal()
+        {
+            // 50 mm e maior que 4,5 cm (45 mm), nao que 45 cm.
+            var peca = _Peca("Registro Gaveta", 50 / 304.8);
+            var cond = _Cond("acima de 4,5 cm", "Tag E", _Regra("Diametro", "maior que", "4,5", "E", "cm"));
+            Assert.Same(cond, AvaliadorCondicoesPeca.PrimeiraQueCasa(peca, new[] { cond }));
+        }
     }
 }
