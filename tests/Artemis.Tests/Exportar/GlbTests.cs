@@ -53,5 +53,26 @@ namespace Artemis.Tests.Exportar
             }
             finally { File.Delete(arq); }
         }
+
+        [Fact]
+        public void Glb_de_tubo_a_3_km_da_origem_mantem_os_quatro_vertices()
+        {
+            string arq = Path.Combine(Path.GetTempPath(), "artemis_" + Guid.NewGuid().ToString("N") + ".glb");
+            try
+            {
+                GlbWriter.Escrever(arq, new[] { _Tubo(1, 0, 0, 255, 3000) }, null, long.MaxValue);
+
+                byte[] b = File.ReadAllBytes(arq);
+                int jsonLen = (int)BitConverter.ToUInt32(b, 12);
+                using var json = JsonDocument.Parse(Encoding.UTF8.GetString(b, 20, jsonLen).TrimEnd(' ', '\0'));
+                var raiz = json.RootElement;
+                int acc = raiz.GetProperty("meshes")[0].GetProperty("primitives")[0].GetProperty("attributes").GetProperty("POSITION").GetInt32();
+                var pos = raiz.GetProperty("accessors")[acc];
+                Assert.Equal(4, pos.GetProperty("count").GetInt32());
+                Assert.Equal(3000.0, pos.GetProperty("min")[0].GetDouble());
+                Assert.Equal(3001.0, pos.GetProperty("max")[0].GetDouble());
+            }
+            finally { File.Delete(arq); }
+        }
     }
 }
