@@ -65,6 +65,23 @@ namespace Artemis.Tests.Exportar
         }
 
         [Fact]
+        public void Sigla_dentro_de_uma_palavra_nao_conta_e_o_tipo_cai_na_palavra_chave()
+        {
+            var doc = new Document();
+            var vista = doc.Adicionar(new View3D { Name = "3D" });
+            doc.ActiveView = vista;
+            var tipo = doc.Adicionar(new PipeType { Name = "Agua Fria Residencial" });
+            doc.Adicionar(new Pipe
+            {
+                Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeCurves), TipoId = tipo.Id, Diameter = 0.1,
+                Location = new LocationCurve { Curve = Line.CreateBound(new XYZ(0, 0, 0), new XYZ(5, 0, 0)) }
+            });
+
+            // "ES" de "Residencial" não é a sigla de esgoto sabão: vale "agua fria".
+            _Cor(0x20, 0x80, 0xC8, ColetarTiposTuboAtivosAction.Execute(doc, vista).Single().CorEscolhida);
+        }
+
+        [Fact]
         public void Preset_IFC_salvo_entra_na_lista_apos_os_built_ins_e_carrega_igual()
         {
             ModeloHidraulico.ComAppDataLimpo(_ =>
