@@ -82,6 +82,23 @@ namespace Artemis.Tests.Exportar
         }
 
         [Fact]
+        public void Preset_IFC_renomeado_lista_com_o_nome_novo_e_exclui_por_ele()
+        {
+            ModeloHidraulico.ComAppDataLimpo(_ =>
+            {
+                var cfg = IFCConfigRepository.ObterBuiltIns()[0].Clone();
+                cfg.IsBuiltIn = false;
+                cfg.Nome = "Obra Torre A";
+                IFCConfigRepository.Salvar(cfg);
+
+                Assert.True(IFCConfigRepository.Renomear("Obra Torre A", "Obra Torre B"));
+                Assert.Equal("Obra Torre B", IFCConfigRepository.ListarDoUsuario().Single().Nome);
+                Assert.True(IFCConfigRepository.Excluir("Obra Torre B"));
+                Assert.Empty(IFCConfigRepository.ListarDoUsuario());
+            });
+        }
+
+        [Fact]
         public void Preset_IFC_salvo_entra_na_lista_apos_os_built_ins_e_carrega_igual()
         {
             ModeloHidraulico.ComAppDataLimpo(_ =>
