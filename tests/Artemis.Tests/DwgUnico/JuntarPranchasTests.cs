@@ -72,6 +72,26 @@ namespace Artemis.Tests.DwgUnico
             Assert.Contains("C2 model: 4 entidades no unico, soma das fontes 4", relatorio);
         }
 
+        [Fact]
+        public void Camada_renomeada_nao_toma_o_nome_de_outra_camada_da_mesma_prancha()
+        {
+            Action<CadDocument, string, short> linha = (d, camada, cor) =>
+            {
+                Layer l = new Layer { Name = camada, Color = new Color(cor) };
+                d.Layers.Add(l);
+                d.ModelSpace.Entities.Add(new Line { Layer = l, StartPoint = new XYZ(0, cor * 100, 0), EndPoint = new XYZ(1000, cor * 100, 0) });
+            };
+            // a 2a prancha ja traz um "A$02" (de uma juncao anterior) ao lado do "A" que difere do da 1a
+            var (codigo, linhas) = _Juntar(_Prancha("p1", d => linha(d, "A", 1)), _Prancha("p2", d => { linha(d, "A", 2); linha(d, "A$02", 3); }));
+
+            Assert.True(codigo == 0, string.Join("\n", linhas));
+            CadDocument doc = DwgReader.Read(Path.Combine(_pasta, "unico.dwg"), new DwgReaderConfiguration(), null);
+            var nasCamadasA = doc.ModelSpace.Entities.OfType<Line>().Where(l => l.Layer != null && l.Layer.Name.StartsWith("A")).ToList();
+            // cada linha fica numa camada sua, com a cor da camada de origem
+            Assert.Equal(new short[] { 1, 2, 3 }, nasCamadasA.Select(l => l.Layer.Color.Index).OrderBy(c => c));
+            Assert.Equal(3, nasCamadasA.Select(l => l.Layer.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count());
+        }
+
         [Theory]
         [InlineData("xref", 10)]
         [InlineData("versao", 16)]
