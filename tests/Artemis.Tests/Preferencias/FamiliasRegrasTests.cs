@@ -41,6 +41,20 @@ namespace Artemis.Tests.Preferencias
         }
 
         [Fact]
+        public void Previa_da_cota_le_a_marca_do_tipo_de_cota()
+        {
+            var doc = new Autodesk.Revit.DB.Document();
+            var marca = doc.Adicionar(new Autodesk.Revit.DB.ElementType { Name = "Ponto 2mm" });
+            var tipo = doc.Adicionar(new Autodesk.Revit.DB.DimensionType { Name = "Cota Artemis", StyleType = Autodesk.Revit.DB.DimensionStyleType.Linear });
+            tipo.DefinirParametro("Marca", Autodesk.Revit.DB.StorageType.ElementId, Autodesk.Revit.DB.BuiltInParameter.DIM_LEADER_ARROWHEAD).Set(marca.Id);
+
+            var estilo = EstiloCotaPrevia.Ler(doc, "Cota Artemis");
+
+            Assert.Equal("ponto", estilo.Marca);
+            Assert.Equal("Ponto 2mm", estilo.NomeMarca);
+        }
+
+        [Fact]
         public void Condicao_de_peca_acima_com_tag_encobre_a_mais_estreita_abaixo_e_a_linha_ilegivel_vira_aviso()
         {
             Func<string, string, string> linha = (nome, termo) => "peca_condicao=" + new CondicaoPeca
