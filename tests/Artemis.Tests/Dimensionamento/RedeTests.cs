@@ -69,6 +69,20 @@ namespace Artemis.Tests.Dimensionamento
         }
 
         [Fact]
+        public void Calcular_de_novo_na_mesma_rede_nao_infla_as_vazoes()
+        {
+            // Soma das vazões, calculada duas vezes no mesmo motor e depois num motor novo, como o botão Dimensionar faz.
+            var nos = _Rede();
+            var motor = new HydraulicEngine(new Document(), nos[0], nos) { UsarMetodoDosPesos = false };
+            motor.Calculate(HydraulicMethod.HazenWilliams, 10, PipeMaterial.PVC_Soldavel);
+            motor.Calculate(HydraulicMethod.HazenWilliams, 10, PipeMaterial.PVC_Soldavel);
+            Assert.Equal(0.35, nos[1].FlowRateLs, 9);
+            new HydraulicEngine(new Document(), nos[0], nos) { UsarMetodoDosPesos = false }.Calculate(HydraulicMethod.HazenWilliams, 10, PipeMaterial.PVC_Soldavel);
+            Assert.Equal(0.35, nos[1].FlowRateLs, 9);
+            Assert.Equal(0.35, nos[0].FlowRateLs, 9);
+        }
+
+        [Fact]
         public void Calculate_usa_o_C_da_configuracao_e_troca_FWH_por_Darcy_fora_do_PVC()
         {
             var nos = _Rede();
