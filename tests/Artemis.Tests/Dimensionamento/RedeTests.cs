@@ -191,6 +191,23 @@ namespace Artemis.Tests.Dimensionamento
         }
 
         [Fact]
+        public void Aparelho_encostado_na_ponta_sem_ligacao_entra_na_rede()
+        {
+            var doc = new Document();
+            var a = _Tubo(doc, "A", new XYZ(0, 0, 0), new XYZ(10, 0, 0));
+            var f = _Aparelho(doc, "Lavatorio", new XYZ(10, 0, 0), -XYZ.BasisX);
+
+            var an = new NetworkAnalyzer(doc);
+            an.DetectEndpoints(20, null);
+            an.ResolveVirtualConnections(20);
+            Assert.Equal(0, Assert.Single(an.VirtualConnections).Distance, 6);
+
+            an.BuildNetworkGraph(20);
+            Assert.Single(an.ComponentRoots);
+            Assert.Equal(a.Id, an.AllNodes.Single(n => n.ElementId == f.Id).Parent.ElementId);
+        }
+
+        [Fact]
         public void Atribuir_pelo_nome_e_pela_altura()
         {
             var doc = new Document();
