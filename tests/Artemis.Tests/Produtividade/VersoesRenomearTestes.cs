@@ -35,6 +35,24 @@ namespace Artemis.Tests.Produtividade
         }
 
         [Fact]
+        public void Versoes_DescricaoEBranchComVirgulaEAspasVoltamIguaisDoManifest()
+        {
+            string pasta = Directory.CreateTempSubdirectory("versoes").FullName;
+            var doc = new Document { PathName = Path.Combine(pasta, "Projeto.rvt") };
+            doc.Save();
+            const string descricao = "Ajustes, cotas \"AF\" e C:\\obra";
+            VersoesAction.Commit(doc, descricao);
+            VersoesAction.CriarBranch(doc, "estudo, fase 2");
+            VersoesAction.Commit(doc, "segunda");
+
+            var m = VersoesAction.LerManifest(VersoesAction.PastaVersoes(doc));
+            Assert.Equal(new[] { descricao, "segunda" }, m.Commits.Select(c => c.Descricao));
+            Assert.Equal(new[] { "estudo, fase 2", "main" }, m.Branches.Keys.OrderBy(k => k));
+            Assert.Equal("estudo, fase 2", m.BranchAtual);
+            Assert.Equal("estudo, fase 2", m.Commits[1].Branch);
+        }
+
+        [Fact]
         public void Renomear_AplicaTemplateComPlaceholdersEmDuasVistas()
         {
             var doc = new Document();
