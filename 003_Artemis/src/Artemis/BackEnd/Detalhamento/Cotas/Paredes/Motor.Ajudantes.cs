@@ -3,12 +3,12 @@ using System.Collections.Generic;
 
 namespace Artemis.BackEnd.Detalhamento.Cotas.Paredes;
 
-/// <summary>Uniao de conjuntos (union-find) com compressao de caminho: componentes ligadas por U(a, b).</summary>
-internal sealed class Uf
+/// <summary>Uniao de conjuntos (union-find) com compressao de caminho: componentes ligadas por Une(a, b).</summary>
+internal sealed class UniaoDeConjuntos
 {
     private readonly int[] _pai;
 
-    public Uf(int n)
+    public UniaoDeConjuntos(int n)
     {
         _pai = new int[n];
         for (int i = 0; i < n; i++) _pai[i] = i;
@@ -20,7 +20,7 @@ internal sealed class Uf
         return a;
     }
 
-    public void U(int a, int b)
+    public void Une(int a, int b)
     {
         int ra = _Raiz(a), rb = _Raiz(b);
         if (ra != rb) _pai[Math.Max(ra, rb)] = Math.Min(ra, rb);

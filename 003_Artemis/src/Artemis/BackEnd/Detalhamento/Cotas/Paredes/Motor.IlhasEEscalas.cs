@@ -101,10 +101,10 @@ namespace Artemis.BackEnd.Detalhamento.Cotas.Paredes;
                 List<int> cid = Tiras.Mascara(mpar);
                 double[] exs = cid.Select(k => Mx[k]).ToArray(), eys = cid.Select(k => My[k]).ToArray();
                 var kd = new KdTree(exs, eys);
-                var uf = new Uf(cid.Count);
+                var uf = new UniaoDeConjuntos(cid.Count);
                 // Pair midpoints closer than 40·d are joined; each connected component becomes one
                 // candidate region.
-                foreach (long pid_ in kd.Pairs(40.0 * d)) uf.U(KdTree.PA(pid_), KdTree.PB(pid_));
+                foreach (long pid_ in kd.Pairs(40.0 * d)) uf.Une(KdTree.PA(pid_), KdTree.PB(pid_));
                 int[]? rot = uf.Rotulos(out int nComp);
                 for (int g = 0; g < nComp; g++)
                 {

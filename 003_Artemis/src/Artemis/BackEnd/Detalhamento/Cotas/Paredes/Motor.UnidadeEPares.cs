@@ -431,7 +431,7 @@ internal static partial class Motor
         // are further apart. Example: median 0.2 gives 0.1 + 0.12 + 0.125 = 0.345.
         double r = Np.Median(d) / 2.0 + radiusExtra + step / 2.0;
         var tree = new KdTree(ex, ey);
-        var uf = new Uf(n);
+        var uf = new UniaoDeConjuntos(n);
         HashSet<long> eset = returnEdges ? new HashSet<long>() : null;
         var ball = new List<int>();
         for (int a = 0; a < ex.Length; a++)
@@ -445,7 +445,7 @@ internal static partial class Motor
                 if (b <= a) continue;  // each sample pair once
                 int ob = owner[b];
                 if (oa == ob) continue;
-                uf.U(oa, ob);
+                uf.Une(oa, ob);
                 // The edge key packs the smaller index high and the larger low, so sorted keys
                 // follow (min, max) order.
                 if (eset != null) eset.Add(((long)Math.Min(oa, ob) << 32) | (uint)Math.Max(oa, ob));
