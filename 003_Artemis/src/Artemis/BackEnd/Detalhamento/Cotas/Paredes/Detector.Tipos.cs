@@ -10,7 +10,7 @@ internal sealed class PW
     public string Tipo = "parede", Subtipo = "";
     public double[] Eixo, FaceA, FaceB, FaceNucA, FaceNucB, FaceExtA, FaceExtB;
     public bool SementeLimpa, Curva, Curto, Divisa, V21a;
-    public Ev5 Evid;
+    public EvidenciaV5 Evid;
     public double? EscalaV19d;
 
     /// <summary>

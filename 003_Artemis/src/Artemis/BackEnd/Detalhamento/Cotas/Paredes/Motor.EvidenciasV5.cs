@@ -303,7 +303,7 @@ internal static partial class Motor
             else if (encosto[k] || comodoL[k]) w.Tipo = "movel";
             else w.Tipo = "solto";
             w.Escore = proba[k];
-            w.Ev5 = new Ev5
+            w.EvidenciaV5 = new EvidenciaV5
             {
                 Tipica = Np.PyRound(tipica[k], 2), Comodo = comodoL[k] ? "mesmo_dos_2_lados" : regL[k] ? "aberto" : ladoR[k] ? "fechado" : "nao",
                 Juncoes = contig[k], Continua = contigP[k],

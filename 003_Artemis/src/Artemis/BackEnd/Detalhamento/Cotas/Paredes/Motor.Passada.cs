@@ -419,7 +419,7 @@ internal static partial class Motor
                     AcabamentoM = ex2 is not null ? ex2.Acab : 0,
                     Camadas = new List<string> { G.Layers[w.Lay0], G.Layers[w.Lay1] },
                     Confianca = Np.PyRound(w.Conf, 2), SementeLimpa = w.Seed, Tipo = w.Tipo == "muro" ? "parede" : w.Tipo,
-                    Subtipo = w.Tipo == "muro" ? "muro/platibanda" : "", Escore = Np.PyRound(w.Escore, 3), Evid = w.Ev5
+                    Subtipo = w.Tipo == "muro" ? "muro/platibanda" : "", Escore = Np.PyRound(w.Escore, 3), Evid = w.EvidenciaV5
                 });
             }
             T("saida");

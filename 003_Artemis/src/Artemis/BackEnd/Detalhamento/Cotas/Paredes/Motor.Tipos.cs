@@ -25,12 +25,12 @@ internal sealed class W
     public double Espessura, Comprimento, Conf, Escore;
     public bool Seed;
     public string Ev;
-    public Ev5 Ev5;
+    public EvidenciaV5 EvidenciaV5;
     public bool Keep = true;
     public string Tipo = "parede";
 }
 
-internal sealed class Ev5
+internal sealed class EvidenciaV5
 {
     public double Tipica;
     public string Comodo;
