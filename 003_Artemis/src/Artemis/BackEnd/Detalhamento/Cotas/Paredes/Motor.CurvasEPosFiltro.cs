@@ -13,14 +13,14 @@ internal static partial class Motor
         if (A.N == 0) return res;
         // Sweep in degrees, taken modulo 360 with a zero result read as a full circle, so an arc
         // whose end equals its start counts as 360 and not as 0.
-        double qAng(int i) { var d = Np.PyMod(A.A1[i] - A.A0[i], 360); return d == 0 ? 360 : d; }
+        double VarreduraGraus(int i) { var d = Np.PyMod(A.A1[i] - A.A0[i], 360); return d == 0 ? 360 : d; }
         // Centre of arc i, and the whole degrees its sweep covers (0..359).
-        double qfx(int i) => A.X[i];
-        double qfy(int i) => A.Y[i];
-        HashSet<int> qfz(int i) { var z = new HashSet<int>(); int a = (int)Math.Ceiling(A.A0[i]); for (int g = a; g <= A.A0[i] + qAng(i); g++) z.Add((int)Np.PyMod(g, 360)); return z; }
+        double CentroX(int i) => A.X[i];
+        double CentroY(int i) => A.Y[i];
+        HashSet<int> GrausCobertos(int i) { var z = new HashSet<int>(); int a = (int)Math.Ceiling(A.A0[i]); for (int g = a; g <= A.A0[i] + VarreduraGraus(i); g++) z.Add((int)Np.PyMod(g, 360)); return z; }
         var paird = new List<int>();
         for (int i = 0; i < A.N; i++)
-            if (A.R[i] >= GAP_MIN && Np.Rad(qAng(i)) * A.R[i] >= 0.3) paird.Add(i);
+            if (A.R[i] >= GAP_MIN && Np.Rad(VarreduraGraus(i)) * A.R[i] >= 0.3) paird.Add(i);
         if (paird.Count < 2) return new();
 
         var wpary = walls.Where(w => w.Keep && w.Tipo == "parede").ToList();
@@ -48,12 +48,12 @@ internal static partial class Motor
         }
 
         var qi = paird.ToArray(); int q = qi.Length;
-        var kq = new KdScipy(qi.Select(qfx).ToArray(), qi.Select(qfy).ToArray());
+        var kq = new KdScipy(qi.Select(CentroX).ToArray(), qi.Select(CentroY).ToArray());
         // Centre and both radii rounded to two decimals, so near-duplicate arc pairs yield one
         // wall only.
         var aceitos = new HashSet<(double, double, double, double)>();
         var visBuf = new List<int>();
-        // Pairs come from points within 0.02 of each other in the kq index (as qfx/qfy give them);
+        // Pairs come from points within 0.02 of each other in the kq index (as CentroX/CentroY give them);
         // a single candidate gives no pairs.
         foreach (var (ii, jj) in q > 1 ? kq.Pares(0.02) : new List<(int, int)>())
         {
@@ -62,8 +62,8 @@ internal static partial class Motor
             double dr = A.R[iOut] - A.R[iIn];
             // The gap between radii is the wall thickness and must lie between DMIN and 0.45.
             if (!(DMIN <= dr && dr <= 0.45)) continue;
-            // Degrees shared by both arcs, as qfz gives them; a wall needs at least two.
-            var conj = qfz(iIn); conj.IntersectWith(qfz(iOut));
+            // Degrees shared by both arcs, as GrausCobertos gives them; a wall needs at least two.
+            var conj = GrausCobertos(iIn); conj.IntersectWith(GrausCobertos(iOut));
             var mem = conj.OrderBy(z => z).ToList();
             if (mem.Count < 2) continue;
             var runs = new List<List<int>> { new List<int> { mem[0] } };
