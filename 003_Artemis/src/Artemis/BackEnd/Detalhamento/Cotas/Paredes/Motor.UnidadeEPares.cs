@@ -396,15 +396,15 @@ internal static partial class Motor
             int lf = F.Lo[i], uf = F.Up[i];
             // t is a fraction along the face line, so lo and hi must share one parameterisation
             // for both faces.
-            void dla(int f, double t, out double x, out double y)
+            void PontoNaFace(int f, double t, out double x, out double y)
             {
                 x = M.X0[f] + t * (M.X1[f] - M.X0[f]);
                 y = M.Y0[f] + t * (M.Y1[f] - M.Y0[f]);
             }
-            dla(lf, lo, out double flax, out double flay);
-            dla(lf, hi, out double flbx, out double flby);
-            dla(uf, lo, out double fuax, out double fuay);
-            dla(uf, hi, out double fubx, out double fuby);
+            PontoNaFace(lf, lo, out double flax, out double flay);
+            PontoNaFace(lf, hi, out double flbx, out double flby);
+            PontoNaFace(uf, lo, out double fuax, out double fuay);
+            PontoNaFace(uf, hi, out double fubx, out double fuby);
             S.FA0x[k] = flax; S.FA0y[k] = flay; S.FA1x[k] = flbx; S.FA1y[k] = flby;
             S.FB0x[k] = fuax; S.FB0y[k] = fuay; S.FB1x[k] = fubx; S.FB1y[k] = fuby;
             S.A0x[k] = (flax + fuax) / 2.0; S.A0y[k] = (flay + fuay) / 2.0;
