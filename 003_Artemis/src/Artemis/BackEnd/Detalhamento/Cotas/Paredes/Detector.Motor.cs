@@ -154,8 +154,9 @@ public static class DetectorParedes
             Unidade = res.UnidadeNome,
             Log = res.Log,
         };
-        // Escala is DWG units per metre, so dividing gives metres: Escala 100 turns 250 into 2.5.
-        double fator = 1.0 / res.Escala;        // unidades do DWG para metros
+        // Escala is metres per DWG unit, so dividing turns the engine's metres back into DWG
+        // units: Escala 0.001 (mm) turns 2.5 into 2500.
+        double fator = 1.0 / res.Escala;        // metros para unidades do DWG
         // The source lines are in DWG units, so the metre tolerance is brought back into them.
         double tol = op.TolLinhaM / res.Escala;
         var indice = new IndiceLinhas(linhas);
