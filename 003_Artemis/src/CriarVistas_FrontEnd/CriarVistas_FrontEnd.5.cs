@@ -1,6 +1,0 @@
-namespace CriarVistas_FrontEnd
-{
-    public partial class CriarVistas_FrontEnd
-    {
-    }
-}
