@@ -14,7 +14,7 @@ namespace CriarVistas_FrontEnd
 {
     public partial class CriarVistas_FrontEnd : IExternalCommand
     {
-        private sealed partial class dw
+        private sealed partial class Criacao
         {
             // Padrao de nome (D-234) aplicado a uma vista ja existente, achada pelo marcador.
             internal CriarVistas.PlanoPadraoNomeCV AplicarPadraoNome(CriarVistas.CasamentoVistaCV cas, CriarVistas.AlvoVistaCV alvo)
@@ -480,7 +480,7 @@ namespace CriarVistas_FrontEnd
             public Dictionary<string, string> rotPorDisc;
             public Dictionary<string, List<ViewPlan>> depsPorDisc;
             public Dictionary<string, Dictionary<int, List<ViewPlan>>> depsPorEscPorDisc;
-            public dw criacao;
+            public Criacao criacao;
 
             // Rotulo do grupo das sub-areas avulsas no navegador.
             internal string RotuloGrupo(bool areaPedida, string padraoPlanta)
@@ -571,7 +571,7 @@ namespace CriarVistas_FrontEnd
             internal void Criar3D(string nome)
             {
                 EstadoArea estadoArea = contexto.drl.dre.dqx;
-                dw criacao = estadoArea.criacao;
+                Criacao criacao = estadoArea.criacao;
                 (View3D vista, List<ElementId> ocultar) = CriarVistas.ViewCreator.Criar3D(criacao.doc, nome, bb3, contexto.drl.det.Escala, criacao.tid[dd.Sigla + "|3d"], contexto.cnt, criacao.erros, contexto.drl.det.Direcao, dd.Sigla, criacao._copia3d, criacao._cfgCopia.Caixa3DAntes);
                 if (vista != null)
                 {

@@ -29,7 +29,7 @@ namespace CriarVistas_FrontEnd
             List<string> erros, Dictionary<long, HierarquiaVista> hier, ElementId nivelTopoId, int escalaAtualizada,
             DesfazerPadraoNomeCV desfazerPadrao, ContadorCota cota)
         {
-            dw c = new dw(doc, viewAtiva, nivel, nivelTopoId, erros, desfazerPadrao, cota);
+            Criacao c = new Criacao(doc, viewAtiva, nivel, nivelTopoId, erros, desfazerPadrao, cota);
             c.Diag("pavimento \"" + nivel.Name + "\": " + areas.Count + " area(s), " + c.discs.Count + " disciplina(s)"
                 + (escalaAtualizada > 0 ? ", " + escalaAtualizada + " escala(s) atualizada(s) antes" : ""));
             using (Transaction tx = new Transaction(doc, "RaltaTix - Criar Vistas"))
@@ -72,7 +72,7 @@ namespace CriarVistas_FrontEnd
             return true;
         }
 
-        private static void _CriarArea(dw c, AreaPrincipal area, Dictionary<string, Dictionary<string, bool>> checksArea,
+        private static void _CriarArea(Criacao c, AreaPrincipal area, Dictionary<string, Dictionary<string, bool>> checksArea,
             Dictionary<string, Dictionary<string, bool>> checksSub, Dictionary<string, Dictionary<string, bool>> checksDet)
         {
             EstadoArea ea = new EstadoArea
@@ -115,7 +115,7 @@ namespace CriarVistas_FrontEnd
             }
         }
 
-        private static void _CriarSub(dw c, EstadoArea ea, DisciplinaVistaDef d, SubArea sub,
+        private static void _CriarSub(Criacao c, EstadoArea ea, DisciplinaVistaDef d, SubArea sub,
             Dictionary<string, Dictionary<string, bool>> checksSub, Dictionary<string, Dictionary<string, bool>> checksDet)
         {
             string sg = d.Sigla;
@@ -200,7 +200,7 @@ namespace CriarVistas_FrontEnd
             public Dictionary<string, int> cnt;
         }
 
-        private sealed partial class dw
+        private sealed partial class Criacao
         {
             internal readonly Document doc;
             internal readonly View viewAtiva;
@@ -237,7 +237,7 @@ namespace CriarVistas_FrontEnd
             internal int _novas, _puladas, _preExistentes, _marcadas, _falhasMarca;
             private int _achadasPeloMarcador, _nomeDifereAchadas, _escalaPresumida, _subDiscGravadas, _subDiscSemParametro;
 
-            internal dw(Document doc, View viewAtiva, Level nivel, ElementId nivelTopoId, List<string> erros, DesfazerPadraoNomeCV desfazer, ContadorCota cota)
+            internal Criacao(Document doc, View viewAtiva, Level nivel, ElementId nivelTopoId, List<string> erros, DesfazerPadraoNomeCV desfazer, ContadorCota cota)
             {
                 this.doc = doc; this.viewAtiva = viewAtiva; this.nivel = nivel; this.nivelTopoId = nivelTopoId;
                 this.erros = erros; this.cota = cota; _desfazerLote = desfazer ?? new DesfazerPadraoNomeCV();
