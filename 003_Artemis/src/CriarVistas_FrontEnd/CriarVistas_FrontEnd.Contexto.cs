@@ -566,7 +566,7 @@ namespace CriarVistas_FrontEnd
         {
             public BoundingBoxXYZ bb3;
             public DisciplinaVistaDef dd;
-            public fd contexto;
+            public Contexto3D contexto;
 
             internal void Criar3D(string nome)
             {

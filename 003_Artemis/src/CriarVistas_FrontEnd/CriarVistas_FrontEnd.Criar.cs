@@ -158,7 +158,7 @@ namespace CriarVistas_FrontEnd
                 BoundingBoxXYZ bb = det.BB ?? sub.BB;
                 if (det.Tipo == TipoDetalhe.Tridimensional)
                 {
-                    Estado3D e3 = new Estado3D { bb3 = bb, dd = d, contexto = new fd { cnt = ViewCreator.ContarPorLado(c.doc, c.viewAtiva, bb),
+                    Estado3D e3 = new Estado3D { bb3 = bb, dd = d, contexto = new Contexto3D { cnt = ViewCreator.ContarPorLado(c.doc, c.viewAtiva, bb),
                         drl = new EstadoDetalhe { det = det, dre = new EstadoSub { dqx = ea, _subNome = sub.Nome } } } };
                     string nome3 = css(d.Nome3D, ea._areaNome, sub.Nome, det.Nome);
                     c.CriarComNome(nome3, c.dpw(nome3, "3d", ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), e3.Criar3D);
@@ -194,7 +194,7 @@ namespace CriarVistas_FrontEnd
         }
 
         // Contexto de uma 3D: o detalhe e a contagem por lado da caixa.
-        private sealed class fd
+        private sealed class Contexto3D
         {
             public EstadoDetalhe drl;
             public Dictionary<string, int> cnt;
