@@ -570,19 +570,19 @@ namespace CriarVistas_FrontEnd
 
             internal void Criar3D(string nome)
             {
-                EstadoArea estadoArea = contexto.estadoDetalhe.dre.dqx;
+                EstadoArea estadoArea = contexto.estadoDetalhe.estadoSub.dqx;
                 Criacao criacao = estadoArea.criacao;
                 (View3D vista, List<ElementId> ocultar) = CriarVistas.ViewCreator.Criar3D(criacao.doc, nome, bb3, contexto.estadoDetalhe.det.Escala, criacao.tid[dd.Sigla + "|3d"], contexto.cnt, criacao.erros, contexto.estadoDetalhe.det.Direcao, dd.Sigla, criacao._copia3d, criacao._cfgCopia.Caixa3DAntes);
                 if (vista != null)
                 {
                     long tMarcador = CriarVistas.EtapaCV.Agora();
-                    criacao.RegistrarCriada(vista, "3d", estadoArea._areaNome, contexto.estadoDetalhe.dre._subNome, contexto.estadoDetalhe.det.Nome, dd.Sigla, 0);
+                    criacao.RegistrarCriada(vista, "3d", estadoArea._areaNome, contexto.estadoDetalhe.estadoSub._subNome, contexto.estadoDetalhe.det.Nome, dd.Sigla, 0);
                     CriarVistas.EtapaCV.Linha("criar.3d.marcador", CriarVistas.EtapaCV.Ms(tMarcador), 1, vista, null);
                     // The elements to hide are queued with the view and hidden later, not during
                     // creation.
                     criacao.sbOcultar.Add((vista, ocultar));
                     long tTitulo = CriarVistas.EtapaCV.Agora();
-                    criacao.AplicarTitulo(vista, "3d", dd.Sigla, estadoArea._areaNome, contexto.estadoDetalhe.dre._subNome, contexto.estadoDetalhe.det.Nome);
+                    criacao.AplicarTitulo(vista, "3d", dd.Sigla, estadoArea._areaNome, contexto.estadoDetalhe.estadoSub._subNome, contexto.estadoDetalhe.det.Nome);
                     CriarVistas.EtapaCV.Linha("criar.3d.titulo", CriarVistas.EtapaCV.Ms(tTitulo), 1, vista, null);
                 }
                 criacao.criadasLog.Add("  3D: " + nome);
