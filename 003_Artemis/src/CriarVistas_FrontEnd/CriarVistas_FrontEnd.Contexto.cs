@@ -570,7 +570,7 @@ namespace CriarVistas_FrontEnd
 
             internal void Criar3D(string nome)
             {
-                EstadoArea estadoArea = contexto.estadoDetalhe.estadoSub.dqx;
+                EstadoArea estadoArea = contexto.estadoDetalhe.estadoSub.estadoArea;
                 Criacao criacao = estadoArea.criacao;
                 (View3D vista, List<ElementId> ocultar) = CriarVistas.ViewCreator.Criar3D(criacao.doc, nome, bb3, contexto.estadoDetalhe.det.Escala, criacao.tid[dd.Sigla + "|3d"], contexto.cnt, criacao.erros, contexto.estadoDetalhe.det.Direcao, dd.Sigla, criacao._copia3d, criacao._cfgCopia.Caixa3DAntes);
                 if (vista != null)

@@ -159,7 +159,7 @@ namespace CriarVistas_FrontEnd
                 if (det.Tipo == TipoDetalhe.Tridimensional)
                 {
                     Estado3D e3 = new Estado3D { bb3 = bb, dd = d, contexto = new Contexto3D { cnt = ViewCreator.ContarPorLado(c.doc, c.viewAtiva, bb),
-                        estadoDetalhe = new EstadoDetalhe { det = det, estadoSub = new EstadoSub { dqx = ea, _subNome = sub.Nome } } } };
+                        estadoDetalhe = new EstadoDetalhe { det = det, estadoSub = new EstadoSub { estadoArea = ea, _subNome = sub.Nome } } } };
                     string nome3 = css(d.Nome3D, ea._areaNome, sub.Nome, det.Nome);
                     c.CriarComNome(nome3, c.dpw(nome3, "3d", ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), e3.Criar3D);
                     continue;
@@ -183,7 +183,7 @@ namespace CriarVistas_FrontEnd
 
         private sealed class EstadoSub
         {
-            public EstadoArea dqx;
+            public EstadoArea estadoArea;
             public string _subNome;
         }
 
