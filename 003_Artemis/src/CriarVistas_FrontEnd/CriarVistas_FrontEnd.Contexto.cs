@@ -532,7 +532,7 @@ namespace CriarVistas_FrontEnd
                 }
                 string nomeMae = NomeVistaPadrao.Mae(dd.NomePlanta, rotPorDisc[sigla], escala);
                 ViewPlan criada = null;
-                CriarVistas.AlvoVistaCV alvo = criacao.dpw(nomeMae, "mae", _areaNome, null, null, sigla, escala);
+                CriarVistas.AlvoVistaCV alvo = criacao.Alvo(nomeMae, "mae", _areaNome, null, null, sigla, escala);
                 criacao.CriarComNome(nomeMae, alvo, nome =>
                 {
                     criada = CriarVistas.ViewCreator.CriarPlanta(criacao.doc, nome, area.BB, escala, criacao.tid[sigla + "|prancha"], criacao.nivel.Id, criacao.erros, criacao.viewAtiva, sigla, caixaSub, criacao._copiaPlantas, criacao._cfgCopia.PlantaRegen, "planta");

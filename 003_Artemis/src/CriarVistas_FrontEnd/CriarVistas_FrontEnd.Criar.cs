@@ -94,7 +94,7 @@ namespace CriarVistas_FrontEnd
                 if (areaPedida)
                 {
                     string nome = css(d.NomePlanta, ea._areaNome, "", "");
-                    AlvoVistaCV alvo = c.dpw(nome, "area", ea._areaNome, null, null, sg, area.Escala);
+                    AlvoVistaCV alvo = c.Alvo(nome, "area", ea._areaNome, null, null, sg, area.Escala);
                     ViewPlan planta = null;
                     c.CriarComNome(nome, alvo, n =>
                     {
@@ -125,7 +125,7 @@ namespace CriarVistas_FrontEnd
                 if (mae != null)
                 {
                     string nome = css(d.NomeDepend, ea._areaNome, sub.Nome, "");
-                    AlvoVistaCV alvo = c.dpw(nome, "sub", ea._areaNome, sub.Nome, null, sg, sub.Escala);
+                    AlvoVistaCV alvo = c.Alvo(nome, "sub", ea._areaNome, sub.Nome, null, sg, sub.Escala);
                     c.CriarComNome(nome, alvo, n =>
                     {
                         // A chamada mostra o identificador do tipo da mae (a dependente herda o tipo): o das Preferencias.
@@ -161,14 +161,14 @@ namespace CriarVistas_FrontEnd
                     Estado3D e3 = new Estado3D { bb3 = bb, dd = d, contexto = new Contexto3D { cnt = ViewCreator.ContarPorLado(c.doc, c.viewAtiva, bb),
                         estadoDetalhe = new EstadoDetalhe { det = det, estadoSub = new EstadoSub { estadoArea = ea, _subNome = sub.Nome } } } };
                     string nome3 = css(d.Nome3D, ea._areaNome, sub.Nome, det.Nome);
-                    c.CriarComNome(nome3, c.dpw(nome3, "3d", ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), e3.Criar3D);
+                    c.CriarComNome(nome3, c.Alvo(nome3, "3d", ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), e3.Criar3D);
                     continue;
                 }
                 // Elevação: o motor não tem marcador de elevação; sai como corte na direção pedida.
                 bool elev = det.Tipo == TipoDetalhe.Elevacao;
                 string papel = elev ? "elevacao" : "corte";
                 string nomeC = css(elev ? d.NomeElevacao : d.NomeCorte, ea._areaNome, sub.Nome, det.Nome);
-                c.CriarComNome(nomeC, c.dpw(nomeC, papel, ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), n =>
+                c.CriarComNome(nomeC, c.Alvo(nomeC, papel, ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), n =>
                 {
                     ViewSection v = ViewCreator.CriarCorte(c.doc, n, bb, det.Escala, c.tid[sg + "|" + papel], det.Direcao, c.erros, sg);
                     if (v != null && c.RegistrarCriada(v, papel, ea._areaNome, sub.Nome, det.Nome, sg))
@@ -266,7 +266,7 @@ namespace CriarVistas_FrontEnd
             internal void Diag(string s) => DiagVistas.Log("Criar Vistas: " + s);
 
             // Alvo (identidade) da vista que o lote vai pedir.
-            internal AlvoVistaCV dpw(string nome, string papel, string area, string sub, string det, string sigla, int escala)
+            internal AlvoVistaCV Alvo(string nome, string papel, string area, string sub, string det, string sigla, int escala)
                 => new AlvoVistaCV
                 {
                     Nome = nome ?? "", Papel = papel ?? "", NivelUniqueId = nivel?.UniqueId ?? "", Pavimento = nivel?.Name ?? "",
