@@ -552,9 +552,9 @@ namespace CriarVistas_FrontEnd
                     }
                     criacao.criadasLog.Add(nome);
                 });
-                // If nothing was created, because of a match, the quota or an error, dpx is used
+                // If nothing was created, because of a match, the quota or an error, VistaExistente is used
                 // to try to find an existing view for the target.
-                if (criada == null) criada = criacao.dpx(alvo) as ViewPlan;
+                if (criada == null) criada = criacao.VistaExistente(alvo) as ViewPlan;
                 // The result is cached even when null, so each scale is tried only once for each
                 // area and discipline.
                 maes[escala] = criada;

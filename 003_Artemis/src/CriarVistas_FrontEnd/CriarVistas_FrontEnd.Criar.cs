@@ -107,7 +107,7 @@ namespace CriarVistas_FrontEnd
                         }
                         c.criadasLog.Add(n);
                     });
-                    ea.plantaArea[sg] = planta ?? c.dpx(alvo) as ViewPlan;
+                    ea.plantaArea[sg] = planta ?? c.VistaExistente(alvo) as ViewPlan;
                 }
                 ea.rotPorDisc[sg] = ea.RotuloGrupo(areaPedida, d.NomePlanta);
                 foreach (SubArea sub in area.Subs)
@@ -274,7 +274,7 @@ namespace CriarVistas_FrontEnd
                 };
 
             // A vista que já existe para o alvo (pelo marcador ou pelo nome), ou null.
-            internal View dpx(AlvoVistaCV alvo)
+            internal View VistaExistente(AlvoVistaCV alvo)
             {
                 CasamentoVistaCV cas = _indiceVistas.Casar(alvo);
                 if (cas != null && cas.Existe) return doc.GetElement(ElementIdCompat.DeId(cas.Id)) as View;
