@@ -402,10 +402,10 @@ namespace CriarVistas_FrontEnd
                 if (v == null) return;
                 string nomeParametro = DisciplinasVista.TituloDe(siglaDisc, "titulo");
                 if (string.IsNullOrEmpty(nomeParametro)) return;
-                // If the role has no title pattern, no title is written, but dpy still runs.
+                // If the role has no title pattern, no title is written, but GravarTituloGerado still runs.
                 if ((DisciplinasVista.TituloDe(siglaDisc, qual) ?? "").Trim().Length == 0)
                 {
-                    dpy(v, siglaDisc);
+                    GravarTituloGerado(v, siglaDisc);
                     return;
                 }
                 Parameter p = v.LookupParameter(nomeParametro);
@@ -413,12 +413,12 @@ namespace CriarVistas_FrontEnd
                 string titulo = csp(qual, siglaDisc, v.Name, a, sb, dt);
                 if (titulo == null)
                 {
-                    dpy(v, siglaDisc);
+                    GravarTituloGerado(v, siglaDisc);
                     return;
                 }
                 try { p.Set(titulo); }
                 catch { }
-                dpy(v, siglaDisc);
+                GravarTituloGerado(v, siglaDisc);
             }
 
             internal bool TemCortesParaOcultar(DisciplinaVistaDef d)

@@ -283,7 +283,7 @@ namespace CriarVistas_FrontEnd
             }
 
             // Guarda no marcador o título gerado agora (cv_tgen), ou o remove quando não há.
-            internal void dpy(View v, string siglaDisc)
+            internal void GravarTituloGerado(View v, string siglaDisc)
             {
                 try
                 {
