@@ -290,7 +290,7 @@ namespace CriarVistas_FrontEnd
         /// <summary>
         /// Parametro de titulo da vista na disciplina (texto e gravavel), ou null.
         /// </summary>
-        internal static Parameter cso(Autodesk.Revit.DB.View v, string siglaDisc)
+        internal static Parameter ParametroTitulo(Autodesk.Revit.DB.View v, string siglaDisc)
         {
             if (v == null) return null;
             string chave = DisciplinasVista.TituloDe(siglaDisc, "titulo");

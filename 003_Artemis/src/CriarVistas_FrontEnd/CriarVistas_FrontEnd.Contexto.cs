@@ -31,7 +31,7 @@ namespace CriarVistas_FrontEnd
                     string qualTitulo = CriarVistas.PadraoNomeVistaCV.QualTitulo(alvo.Papel);
                     // The title parameter is only looked up when the role has a title pattern;
                     // with no parameter, both planned titles stay null.
-                    Parameter pTitulo = qualTitulo != null ? cso(vista, alvo.Disciplina) : null;
+                    Parameter pTitulo = qualTitulo != null ? ParametroTitulo(vista, alvo.Disciplina) : null;
                     string nomeAtual = vista.Name ?? "";
                     CriarVistas.EntradaPadraoNomeCV entrada = new CriarVistas.EntradaPadraoNomeCV
                     {

@@ -287,7 +287,7 @@ namespace CriarVistas_FrontEnd
             {
                 try
                 {
-                    Parameter p = cso(v, siglaDisc);
+                    Parameter p = ParametroTitulo(v, siglaDisc);
                     string titulo = p != null && (DisciplinasVista.TituloDe(siglaDisc, "titulo") ?? "").Length > 0 ? p.AsString() : null;
                     _titGerado[ElementIdCompat.ValorId(v.Id)] = titulo;
                     MarcaVistaRaltaTix marca = MarcadorVistaRaltaTix.Ler(v);
