@@ -305,7 +305,7 @@ namespace CriarVistas_FrontEnd
         /// Titulo da vista na disciplina, montado pelo padrao da disciplina.
         /// Null quando o padrao esta vazio ou o resultado fica vazio.
         /// </summary>
-        internal static string csp(string qual, string siglaDisc, string nomeVista, string a, string sb, string dt)
+        internal static string TituloDaVista(string qual, string siglaDisc, string nomeVista, string a, string sb, string dt)
         {
             string tmpl = DisciplinasVista.TituloDe(siglaDisc, qual) ?? "";
             // A template that is null or only whitespace means the discipline has no title, so

@@ -41,8 +41,8 @@ namespace CriarVistas_FrontEnd
                         NomeNovoOcupado = _indiceVistas.NomeEmUsoPorOutra(alvo.Nome, cas.Id),
                         TituloEditavel = pTitulo != null,
                         TituloAtual = pTitulo == null ? "" : (pTitulo.AsString() ?? ""),
-                        TituloSeMantem = pTitulo != null ? csp(qualTitulo, alvo.Disciplina, nomeAtual, alvo.Area, alvo.Sub, alvo.Detalhe) : null,
-                        TituloSeRenomeia = pTitulo != null ? csp(qualTitulo, alvo.Disciplina, alvo.Nome, alvo.Area, alvo.Sub, alvo.Detalhe) : null
+                        TituloSeMantem = pTitulo != null ? TituloDaVista(qualTitulo, alvo.Disciplina, nomeAtual, alvo.Area, alvo.Sub, alvo.Detalhe) : null,
+                        TituloSeRenomeia = pTitulo != null ? TituloDaVista(qualTitulo, alvo.Disciplina, alvo.Nome, alvo.Area, alvo.Sub, alvo.Detalhe) : null
                     };
                     CriarVistas.PlanoPadraoNomeCV plano = CriarVistas.PadraoNomeVistaCV.Planejar(entrada);
                     bool renomeou = false;
@@ -410,7 +410,7 @@ namespace CriarVistas_FrontEnd
                 }
                 Parameter p = v.LookupParameter(nomeParametro);
                 if (p == null || p.IsReadOnly || p.StorageType != StorageType.String) return;
-                string titulo = csp(qual, siglaDisc, v.Name, a, sb, dt);
+                string titulo = TituloDaVista(qual, siglaDisc, v.Name, a, sb, dt);
                 if (titulo == null)
                 {
                     GravarTituloGerado(v, siglaDisc);
