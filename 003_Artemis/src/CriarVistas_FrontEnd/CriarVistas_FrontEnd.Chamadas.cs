@@ -323,7 +323,7 @@ namespace CriarVistas_FrontEnd
         /// Nome sugerido de planta de subdisciplina: hierarquia exata + tipo da
         /// vista + disciplina. O pavimento so entra quando nao ha mais nada.
         /// </summary>
-        internal static string csq(CriarVistas.AlvoVistaCV a)
+        internal static string NomeSugerido(CriarVistas.AlvoVistaCV a)
         {
             var segs = new System.Collections.Generic.List<string>();
             // Whitespace-only parts are skipped, and repeats after trimming appear once. Example:

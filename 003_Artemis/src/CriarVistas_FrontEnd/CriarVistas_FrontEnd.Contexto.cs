@@ -183,10 +183,10 @@ namespace CriarVistas_FrontEnd
                     }
                 }
                 // This also catches a name that is empty after cleaning, so every view gets a
-                // fallback name from csq.
+                // fallback name from NomeSugerido.
                 if (string.IsNullOrWhiteSpace(nome))
                 {
-                    string reserva = csq(alvo);
+                    string reserva = NomeSugerido(alvo);
                     Diag("NOME VAZIO: o padrao de nome das Preferencias deu \"\" (papel " + alvo.Papel + ", " + alvo.Disciplina + ") - usando \"" + reserva + "\"");
                     motivo = CriarVistas.MotivoNomeCV.SemNome;
                     nome = reserva;
