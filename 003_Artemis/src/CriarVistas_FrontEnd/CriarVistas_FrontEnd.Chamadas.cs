@@ -354,7 +354,7 @@ namespace CriarVistas_FrontEnd
             return nome.Trim();
         }
 
-        internal static string css(string pattern, string a, string s = "", string d = "") => Artemis.Shared.NomeVistaPadrao.Aplicar(pattern, a, s, d);
+        internal static string AplicarPadrao(string pattern, string a, string s = "", string d = "") => Artemis.Shared.NomeVistaPadrao.Aplicar(pattern, a, s, d);
 
         private sealed class CtxMarcasUmaConsulta
         {

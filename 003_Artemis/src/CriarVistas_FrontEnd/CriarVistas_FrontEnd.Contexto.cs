@@ -491,7 +491,7 @@ namespace CriarVistas_FrontEnd
                 {
                     // The plan name with an empty area and the sub-area's name shows whether that
                     // sub-area was created as a standalone view.
-                    if (s != null && criacao.nomesExistentes.Contains(css(padraoPlanta, "", s.Nome, "")))
+                    if (s != null && criacao.nomesExistentes.Contains(AplicarPadrao(padraoPlanta, "", s.Nome, "")))
                     {
                         temSub = true;
                         break;
@@ -504,7 +504,7 @@ namespace CriarVistas_FrontEnd
                     rotulo = rotulo + " " + criacao.nivel.Name.Trim();
                 // If the label is already taken by another area's detail group, the area name is
                 // added so the groups stay apart.
-                if (!criacao.nomesExistentes.Contains(css(padraoPlanta, rotulo, "", "") + " - Detalhes"))
+                if (!criacao.nomesExistentes.Contains(AplicarPadrao(padraoPlanta, rotulo, "", "") + " - Detalhes"))
                     return rotulo;
                 return rotulo + " " + _areaNome;
             }

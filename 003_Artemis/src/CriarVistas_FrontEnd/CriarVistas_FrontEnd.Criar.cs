@@ -93,7 +93,7 @@ namespace CriarVistas_FrontEnd
                 bool areaPedida = !area.Implicita && RegraCheckVista.Marcada(checksArea, sg, chA);
                 if (areaPedida)
                 {
-                    string nome = css(d.NomePlanta, ea._areaNome, "", "");
+                    string nome = AplicarPadrao(d.NomePlanta, ea._areaNome, "", "");
                     AlvoVistaCV alvo = c.Alvo(nome, "area", ea._areaNome, null, null, sg, area.Escala);
                     ViewPlan planta = null;
                     c.CriarComNome(nome, alvo, n =>
@@ -124,7 +124,7 @@ namespace CriarVistas_FrontEnd
                 ViewPlan mae = ea.MaeDaEscala(sub.Escala, sg, sub.BB);
                 if (mae != null)
                 {
-                    string nome = css(d.NomeDepend, ea._areaNome, sub.Nome, "");
+                    string nome = AplicarPadrao(d.NomeDepend, ea._areaNome, sub.Nome, "");
                     AlvoVistaCV alvo = c.Alvo(nome, "sub", ea._areaNome, sub.Nome, null, sg, sub.Escala);
                     c.CriarComNome(nome, alvo, n =>
                     {
@@ -160,14 +160,14 @@ namespace CriarVistas_FrontEnd
                 {
                     Estado3D e3 = new Estado3D { bb3 = bb, dd = d, contexto = new Contexto3D { cnt = ViewCreator.ContarPorLado(c.doc, c.viewAtiva, bb),
                         estadoDetalhe = new EstadoDetalhe { det = det, estadoSub = new EstadoSub { estadoArea = ea, _subNome = sub.Nome } } } };
-                    string nome3 = css(d.Nome3D, ea._areaNome, sub.Nome, det.Nome);
+                    string nome3 = AplicarPadrao(d.Nome3D, ea._areaNome, sub.Nome, det.Nome);
                     c.CriarComNome(nome3, c.Alvo(nome3, "3d", ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), e3.Criar3D);
                     continue;
                 }
                 // Elevação: o motor não tem marcador de elevação; sai como corte na direção pedida.
                 bool elev = det.Tipo == TipoDetalhe.Elevacao;
                 string papel = elev ? "elevacao" : "corte";
-                string nomeC = css(elev ? d.NomeElevacao : d.NomeCorte, ea._areaNome, sub.Nome, det.Nome);
+                string nomeC = AplicarPadrao(elev ? d.NomeElevacao : d.NomeCorte, ea._areaNome, sub.Nome, det.Nome);
                 c.CriarComNome(nomeC, c.Alvo(nomeC, papel, ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), n =>
                 {
                     ViewSection v = ViewCreator.CriarCorte(c.doc, n, bb, det.Escala, c.tid[sg + "|" + papel], det.Direcao, c.erros, sg);
