@@ -314,9 +314,9 @@ namespace CriarVistas_FrontEnd
             string nomeDisc = DisciplinasVista.Por(siglaDisc)?.Nome;
             // When the discipline has no registered name, its abbreviation is used in its place.
             if (string.IsNullOrWhiteSpace(nomeDisc)) nomeDisc = siglaDisc ?? "";
-            string go = Artemis.Shared.NomeVistaPadrao.Titulo(
+            string titulo = Artemis.Shared.NomeVistaPadrao.Titulo(
                 tmpl, nomeDisc, nomeVista, a ?? "", sb ?? "", dt ?? "");
-            return go.Length == 0 ? null : go;
+            return titulo.Length == 0 ? null : titulo;
         }
 
         /// <summary>
