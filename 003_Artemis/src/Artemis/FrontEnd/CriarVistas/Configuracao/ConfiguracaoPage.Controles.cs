@@ -476,7 +476,7 @@ namespace Artemis.FrontEnd.CriarVistas.Configuracao
         internal static readonly object TAG_ACAO_DA_LINHA = new object();
 
         // Substitui os marcadores {area}, {subarea}, {ambiente} e {detalhe} do padrão.
-        internal static string dkd(string pattern, string a, string s = "", string d = "")
+        internal static string AplicarPadrao(string pattern, string a, string s = "", string d = "")
             => (pattern ?? "")
                 .Replace("{area}",      a ?? "")
                 .Replace("{subarea}",   s ?? "")
