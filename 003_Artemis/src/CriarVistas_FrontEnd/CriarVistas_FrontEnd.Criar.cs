@@ -278,8 +278,7 @@ namespace CriarVistas_FrontEnd
             {
                 CasamentoVistaCV cas = _indiceVistas.Casar(alvo);
                 if (cas != null && cas.Existe) return doc.GetElement(ElementIdCompat.DeId(cas.Id)) as View;
-                View v = ViewCreator.VistaComNome(doc, alvo.Nome);
-                return v;
+                return ViewCreator.VistaComNome(doc, alvo.Nome);
             }
 
             // Guarda no marcador o título gerado agora (cv_tgen), ou o remove quando não há.
