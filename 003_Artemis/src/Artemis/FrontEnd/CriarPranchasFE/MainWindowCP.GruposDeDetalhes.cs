@@ -417,8 +417,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                 else
                     pilha.Children.Add(new Border { Height = 10, Background = ArtemisTheme.BordaSutilBrush, Margin = new Thickness(0, 0, 0, 1) });
             }
-            Border miniatura = new Border { Width = 36, Height = 36, Background = System.Windows.Media.Brushes.White, Padding = new Thickness(2), Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center, ClipToBounds = true, Child = pilha, Tag = "grupo-mini" };
-            return miniatura;
+            return new Border { Width = 36, Height = 36, Background = System.Windows.Media.Brushes.White, Padding = new Thickness(2), Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center, ClipToBounds = true, Child = pilha, Tag = "grupo-mini" };
         }
 
         // Botão de ícone da linha de membro (expandir/colapsar miniatura, fechar)
