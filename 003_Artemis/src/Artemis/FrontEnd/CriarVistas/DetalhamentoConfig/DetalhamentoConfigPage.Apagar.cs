@@ -144,8 +144,8 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                 {
                     try
                     {
-                        return !idsRemovidos.Contains(((Element)v).Id.ValorId()) &&
-                               _doc.GetElement(((Element)v).Id) != null;
+                        return !idsRemovidos.Contains(v.Id.ValorId()) &&
+                               _doc.GetElement(v.Id) != null;
                     }
                     catch
                     {
@@ -158,7 +158,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
             {
                 // The current view is cleared if it was deleted, or if its lookup fails, so
                 // nothing keeps pointing at a dead element.
-                try { if (_doc.GetElement(((Element)_vistaAtual).Id) == null) _vistaAtual = null; }
+                try { if (_doc.GetElement(_vistaAtual.Id) == null) _vistaAtual = null; }
                 catch { _vistaAtual = null; }
             }
             // Check states are removed only for ids that really left the model. This includes
