@@ -341,7 +341,7 @@ public partial class DetalhamentoConfigPage
                             // result takes the parent's scale. The parent's per-view parameters
                             // come with it and overwrite the old values, which is why params2 is
                             // reapplied below.
-                            ElementId novaId = ((View)maeNova).Duplicate(ViewDuplicateOption.AsDependent);
+                            ElementId novaId = maeNova.Duplicate(ViewDuplicateOption.AsDependent);
                             var novaDep = _doc.GetElement(novaId) as View;
                             if (novaDep == null) erro = "O Revit nao criou a dependente nova.";
                             else
@@ -457,9 +457,9 @@ public partial class DetalhamentoConfigPage
                     // The name is compared ordinally, so a new name that differs only in letter
                     // case still causes a rename.
                     if (!string.IsNullOrEmpty(novoNome) &&
-                        !string.Equals(((Element)mae).Name, novoNome, StringComparison.Ordinal))
+                        !string.Equals(mae.Name, novoNome, StringComparison.Ordinal))
                     {
-                        try { ((Element)mae).Name = novoNome; }
+                        try { mae.Name = novoNome; }
                         catch (Exception exNome) { erro = "a vista-mãe não pôde se chamar “" + novoNome + "” (" + exNome.Message + ") - nada mudou"; }
                     }
                     if (erro == null)
@@ -501,7 +501,7 @@ public partial class DetalhamentoConfigPage
             // it, the parent could look empty and be deleted.
             _doc.Regenerate(); // os Duplicates recém-criados precisam contar como dependentes
             long idMae = ElementIdCompat.ValorId(mae.Id);
-            string nomeMae = ((Element)mae).Name;
+            string nomeMae = mae.Name;
             if (!_MaeVaziaDescartavel(mae, out string motivo, out VereditoMaeVazia vereditoVazio, _doc, _hierarquia))
             {
                 if (MaesVaziasCV.PoupadaPeloMarcador(vereditoVazio)) DiagVistas.Log("Escala: mae vazia mantida (D-048) - " + motivo + " - " + idMae + " \"" + nomeMae + "\"");
