@@ -383,7 +383,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 		private void _LigarTabNaFolha(Grid page)
 		{
 			_LigarMenuContexto(page);
-			((UIElement)page).PreviewKeyDown += page_PreviewKeyDown_Tab;
+			page.PreviewKeyDown += page_PreviewKeyDown_Tab;
 			_canvasFolha.MouseMove += (s, e) =>
 			{
 				// Mouse andando sem Tab: o ciclo zera (senao o primeiro Tab
@@ -457,7 +457,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 					_RepassarTecla(page, e, Keyboard.PreviewKeyUpEvent);
 			};
 			liga();
-			((FrameworkElement)page).Loaded += (s, e) => liga();
+			page.Loaded += (s, e) => liga();
 		}
 
 		// Repassa pra pagina uma tecla que nasceu fora dela.
