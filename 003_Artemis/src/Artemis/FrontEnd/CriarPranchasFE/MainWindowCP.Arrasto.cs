@@ -81,7 +81,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                     };
                 }
                 // Views whose type does not match the zone are drawn with reduced opacity.
-                if (!tipo) ((UIElement)el).Opacity = ESCALA_IMAGEM_TIPO;
+                if (!tipo) el.Opacity = ESCALA_IMAGEM_TIPO;
                 Canvas.SetLeft(el, rc.X);
                 Canvas.SetTop(el, rc.Y);
                 vistas.Children.Add(el);
