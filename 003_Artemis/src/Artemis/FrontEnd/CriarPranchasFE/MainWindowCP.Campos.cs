@@ -168,7 +168,7 @@ public partial class MainWindowCP
                 IsEnabled = !pr.SomenteLeitura,
                 VerticalAlignment = VerticalAlignment.Center, Tag = marca };
             // The window's CheckBox style is applied explicitly to a box created in code.
-            var estilo = ((FrameworkElement)_window!)?.TryFindResource(
+            var estilo = _window?.TryFindResource(
                 typeof(System.Windows.Controls.CheckBox)) as Style;
             if(estilo != null) c.Style = estilo;
             if(!pr.SomenteLeitura) {
