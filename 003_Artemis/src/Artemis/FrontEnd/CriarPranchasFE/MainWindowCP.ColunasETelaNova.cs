@@ -487,7 +487,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
         {
             try
             {
-                Button cancelarOld = ((FrameworkElement)_window)?.FindName("btnCancelar") as Button;
+                Button cancelarOld = _window?.FindName("btnCancelar") as Button;
                 if (_btnGerarFooter == null) return;
                 var rowP = _btnGerarFooter.Parent as Panel;
                 if (rowP == null) return;
@@ -496,7 +496,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
                     Content = "Descartar",
                     FontSize = 12.5, Padding = new Thickness(16, 8, 16, 8),
                     Margin = new Thickness(0, 0, 10, 0), Cursor = Cursors.Hand };
-                var valo = ((FrameworkElement)_window)?.TryFindResource("BtnPillOutline") as Style;
+                var valo = _window?.TryFindResource("BtnPillOutline") as Style;
                 if (valo != null) _btnDescartarTela.Style = valo;
                 _btnDescartarTela.Click += (s, e) => _PedirDescartar();
                 // Descartar e os botões de desfazer logo antes do Gerar.
