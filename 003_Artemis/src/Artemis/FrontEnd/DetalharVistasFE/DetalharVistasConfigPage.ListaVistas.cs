@@ -311,7 +311,7 @@ namespace Artemis.FrontEnd.DetalharVistasFE
             {
                 long vid = _vistaAtual.Id.ValorId();
                 return FiltroVistasDV.AtualForaDaLista(
-                    _vistasDisponiveis == null ? null : _vistasDisponiveis.Select(v => (long)v.Id.ValorId()),
+                    _vistasDisponiveis == null ? null : _vistasDisponiveis.Select(v => v.Id.ValorId()),
                     vid);
             }
             catch { return false; }
