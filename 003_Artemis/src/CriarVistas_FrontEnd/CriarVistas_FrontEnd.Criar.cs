@@ -29,7 +29,7 @@ namespace CriarVistas_FrontEnd
             List<string> erros, Dictionary<long, HierarquiaVista> hier, ElementId nivelTopoId, int escalaAtualizada,
             DesfazerPadraoNomeCV desfazerPadrao, ContadorCota cota)
         {
-            dw c = new dw(doc, viewAtiva, nivel, nivelTopoId, erros, desfazerPadrao, cota);
+            Criacao c = new Criacao(doc, viewAtiva, nivel, nivelTopoId, erros, desfazerPadrao, cota);
             c.Diag("pavimento \"" + nivel.Name + "\": " + areas.Count + " area(s), " + c.discs.Count + " disciplina(s)"
                 + (escalaAtualizada > 0 ? ", " + escalaAtualizada + " escala(s) atualizada(s) antes" : ""));
             using (Transaction tx = new Transaction(doc, "RaltaTix - Criar Vistas"))
@@ -72,7 +72,7 @@ namespace CriarVistas_FrontEnd
             return true;
         }
 
-        private static void _CriarArea(dw c, AreaPrincipal area, Dictionary<string, Dictionary<string, bool>> checksArea,
+        private static void _CriarArea(Criacao c, AreaPrincipal area, Dictionary<string, Dictionary<string, bool>> checksArea,
             Dictionary<string, Dictionary<string, bool>> checksSub, Dictionary<string, Dictionary<string, bool>> checksDet)
         {
             EstadoArea ea = new EstadoArea
@@ -93,8 +93,8 @@ namespace CriarVistas_FrontEnd
                 bool areaPedida = !area.Implicita && RegraCheckVista.Marcada(checksArea, sg, chA);
                 if (areaPedida)
                 {
-                    string nome = css(d.NomePlanta, ea._areaNome, "", "");
-                    AlvoVistaCV alvo = c.dpw(nome, "area", ea._areaNome, null, null, sg, area.Escala);
+                    string nome = AplicarPadrao(d.NomePlanta, ea._areaNome, "", "");
+                    AlvoVistaCV alvo = c.Alvo(nome, "area", ea._areaNome, null, null, sg, area.Escala);
                     ViewPlan planta = null;
                     c.CriarComNome(nome, alvo, n =>
                     {
@@ -107,7 +107,7 @@ namespace CriarVistas_FrontEnd
                         }
                         c.criadasLog.Add(n);
                     });
-                    ea.plantaArea[sg] = planta ?? c.dpx(alvo) as ViewPlan;
+                    ea.plantaArea[sg] = planta ?? c.VistaExistente(alvo) as ViewPlan;
                 }
                 ea.rotPorDisc[sg] = ea.RotuloGrupo(areaPedida, d.NomePlanta);
                 foreach (SubArea sub in area.Subs)
@@ -115,7 +115,7 @@ namespace CriarVistas_FrontEnd
             }
         }
 
-        private static void _CriarSub(dw c, EstadoArea ea, DisciplinaVistaDef d, SubArea sub,
+        private static void _CriarSub(Criacao c, EstadoArea ea, DisciplinaVistaDef d, SubArea sub,
             Dictionary<string, Dictionary<string, bool>> checksSub, Dictionary<string, Dictionary<string, bool>> checksDet)
         {
             string sg = d.Sigla;
@@ -124,8 +124,8 @@ namespace CriarVistas_FrontEnd
                 ViewPlan mae = ea.MaeDaEscala(sub.Escala, sg, sub.BB);
                 if (mae != null)
                 {
-                    string nome = css(d.NomeDepend, ea._areaNome, sub.Nome, "");
-                    AlvoVistaCV alvo = c.dpw(nome, "sub", ea._areaNome, sub.Nome, null, sg, sub.Escala);
+                    string nome = AplicarPadrao(d.NomeDepend, ea._areaNome, sub.Nome, "");
+                    AlvoVistaCV alvo = c.Alvo(nome, "sub", ea._areaNome, sub.Nome, null, sg, sub.Escala);
                     c.CriarComNome(nome, alvo, n =>
                     {
                         // A chamada mostra o identificador do tipo da mae (a dependente herda o tipo): o das Preferencias.
@@ -158,17 +158,17 @@ namespace CriarVistas_FrontEnd
                 BoundingBoxXYZ bb = det.BB ?? sub.BB;
                 if (det.Tipo == TipoDetalhe.Tridimensional)
                 {
-                    Estado3D e3 = new Estado3D { bb3 = bb, dd = d, contexto = new fd { cnt = ViewCreator.ContarPorLado(c.doc, c.viewAtiva, bb),
-                        drl = new EstadoDetalhe { det = det, dre = new EstadoSub { dqx = ea, _subNome = sub.Nome } } } };
-                    string nome3 = css(d.Nome3D, ea._areaNome, sub.Nome, det.Nome);
-                    c.CriarComNome(nome3, c.dpw(nome3, "3d", ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), e3.Criar3D);
+                    Estado3D e3 = new Estado3D { bb3 = bb, dd = d, contexto = new Contexto3D { cnt = ViewCreator.ContarPorLado(c.doc, c.viewAtiva, bb),
+                        estadoDetalhe = new EstadoDetalhe { det = det, estadoSub = new EstadoSub { estadoArea = ea, _subNome = sub.Nome } } } };
+                    string nome3 = AplicarPadrao(d.Nome3D, ea._areaNome, sub.Nome, det.Nome);
+                    c.CriarComNome(nome3, c.Alvo(nome3, "3d", ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), e3.Criar3D);
                     continue;
                 }
                 // Elevação: o motor não tem marcador de elevação; sai como corte na direção pedida.
                 bool elev = det.Tipo == TipoDetalhe.Elevacao;
                 string papel = elev ? "elevacao" : "corte";
-                string nomeC = css(elev ? d.NomeElevacao : d.NomeCorte, ea._areaNome, sub.Nome, det.Nome);
-                c.CriarComNome(nomeC, c.dpw(nomeC, papel, ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), n =>
+                string nomeC = AplicarPadrao(elev ? d.NomeElevacao : d.NomeCorte, ea._areaNome, sub.Nome, det.Nome);
+                c.CriarComNome(nomeC, c.Alvo(nomeC, papel, ea._areaNome, sub.Nome, det.Nome, sg, det.Escala), n =>
                 {
                     ViewSection v = ViewCreator.CriarCorte(c.doc, n, bb, det.Escala, c.tid[sg + "|" + papel], det.Direcao, c.erros, sg);
                     if (v != null && c.RegistrarCriada(v, papel, ea._areaNome, sub.Nome, det.Nome, sg))
@@ -183,24 +183,24 @@ namespace CriarVistas_FrontEnd
 
         private sealed class EstadoSub
         {
-            public EstadoArea dqx;
+            public EstadoArea estadoArea;
             public string _subNome;
         }
 
         private sealed class EstadoDetalhe
         {
-            public EstadoSub dre;
+            public EstadoSub estadoSub;
             public DetalheItem det;
         }
 
         // Contexto de uma 3D: o detalhe e a contagem por lado da caixa.
-        private sealed class fd
+        private sealed class Contexto3D
         {
-            public EstadoDetalhe drl;
+            public EstadoDetalhe estadoDetalhe;
             public Dictionary<string, int> cnt;
         }
 
-        private sealed partial class dw
+        private sealed partial class Criacao
         {
             internal readonly Document doc;
             internal readonly View viewAtiva;
@@ -237,7 +237,7 @@ namespace CriarVistas_FrontEnd
             internal int _novas, _puladas, _preExistentes, _marcadas, _falhasMarca;
             private int _achadasPeloMarcador, _nomeDifereAchadas, _escalaPresumida, _subDiscGravadas, _subDiscSemParametro;
 
-            internal dw(Document doc, View viewAtiva, Level nivel, ElementId nivelTopoId, List<string> erros, DesfazerPadraoNomeCV desfazer, ContadorCota cota)
+            internal Criacao(Document doc, View viewAtiva, Level nivel, ElementId nivelTopoId, List<string> erros, DesfazerPadraoNomeCV desfazer, ContadorCota cota)
             {
                 this.doc = doc; this.viewAtiva = viewAtiva; this.nivel = nivel; this.nivelTopoId = nivelTopoId;
                 this.erros = erros; this.cota = cota; _desfazerLote = desfazer ?? new DesfazerPadraoNomeCV();
@@ -266,7 +266,7 @@ namespace CriarVistas_FrontEnd
             internal void Diag(string s) => DiagVistas.Log("Criar Vistas: " + s);
 
             // Alvo (identidade) da vista que o lote vai pedir.
-            internal AlvoVistaCV dpw(string nome, string papel, string area, string sub, string det, string sigla, int escala)
+            internal AlvoVistaCV Alvo(string nome, string papel, string area, string sub, string det, string sigla, int escala)
                 => new AlvoVistaCV
                 {
                     Nome = nome ?? "", Papel = papel ?? "", NivelUniqueId = nivel?.UniqueId ?? "", Pavimento = nivel?.Name ?? "",
@@ -274,20 +274,19 @@ namespace CriarVistas_FrontEnd
                 };
 
             // A vista que já existe para o alvo (pelo marcador ou pelo nome), ou null.
-            internal View dpx(AlvoVistaCV alvo)
+            internal View VistaExistente(AlvoVistaCV alvo)
             {
                 CasamentoVistaCV cas = _indiceVistas.Casar(alvo);
                 if (cas != null && cas.Existe) return doc.GetElement(ElementIdCompat.DeId(cas.Id)) as View;
-                View v = ViewCreator.VistaComNome(doc, alvo.Nome);
-                return v;
+                return ViewCreator.VistaComNome(doc, alvo.Nome);
             }
 
             // Guarda no marcador o título gerado agora (cv_tgen), ou o remove quando não há.
-            internal void dpy(View v, string siglaDisc)
+            internal void GravarTituloGerado(View v, string siglaDisc)
             {
                 try
                 {
-                    Parameter p = cso(v, siglaDisc);
+                    Parameter p = ParametroTitulo(v, siglaDisc);
                     string titulo = p != null && (DisciplinasVista.TituloDe(siglaDisc, "titulo") ?? "").Length > 0 ? p.AsString() : null;
                     _titGerado[ElementIdCompat.ValorId(v.Id)] = titulo;
                     MarcaVistaRaltaTix marca = MarcadorVistaRaltaTix.Ler(v);

@@ -290,7 +290,7 @@ namespace CriarVistas_FrontEnd
         /// <summary>
         /// Parametro de titulo da vista na disciplina (texto e gravavel), ou null.
         /// </summary>
-        internal static Parameter cso(Autodesk.Revit.DB.View v, string siglaDisc)
+        internal static Parameter ParametroTitulo(Autodesk.Revit.DB.View v, string siglaDisc)
         {
             if (v == null) return null;
             string chave = DisciplinasVista.TituloDe(siglaDisc, "titulo");
@@ -305,7 +305,7 @@ namespace CriarVistas_FrontEnd
         /// Titulo da vista na disciplina, montado pelo padrao da disciplina.
         /// Null quando o padrao esta vazio ou o resultado fica vazio.
         /// </summary>
-        internal static string csp(string qual, string siglaDisc, string nomeVista, string a, string sb, string dt)
+        internal static string TituloDaVista(string qual, string siglaDisc, string nomeVista, string a, string sb, string dt)
         {
             string tmpl = DisciplinasVista.TituloDe(siglaDisc, qual) ?? "";
             // A template that is null or only whitespace means the discipline has no title, so
@@ -314,16 +314,16 @@ namespace CriarVistas_FrontEnd
             string nomeDisc = DisciplinasVista.Por(siglaDisc)?.Nome;
             // When the discipline has no registered name, its abbreviation is used in its place.
             if (string.IsNullOrWhiteSpace(nomeDisc)) nomeDisc = siglaDisc ?? "";
-            string go = Artemis.Shared.NomeVistaPadrao.Titulo(
+            string titulo = Artemis.Shared.NomeVistaPadrao.Titulo(
                 tmpl, nomeDisc, nomeVista, a ?? "", sb ?? "", dt ?? "");
-            return go.Length == 0 ? null : go;
+            return titulo.Length == 0 ? null : titulo;
         }
 
         /// <summary>
         /// Nome sugerido de planta de subdisciplina: hierarquia exata + tipo da
         /// vista + disciplina. O pavimento so entra quando nao ha mais nada.
         /// </summary>
-        internal static string csq(CriarVistas.AlvoVistaCV a)
+        internal static string NomeSugerido(CriarVistas.AlvoVistaCV a)
         {
             var segs = new System.Collections.Generic.List<string>();
             // Whitespace-only parts are skipped, and repeats after trimming appear once. Example:
@@ -354,7 +354,7 @@ namespace CriarVistas_FrontEnd
             return nome.Trim();
         }
 
-        internal static string css(string pattern, string a, string s = "", string d = "") => Artemis.Shared.NomeVistaPadrao.Aplicar(pattern, a, s, d);
+        internal static string AplicarPadrao(string pattern, string a, string s = "", string d = "") => Artemis.Shared.NomeVistaPadrao.Aplicar(pattern, a, s, d);
 
         private sealed class CtxMarcasUmaConsulta
         {

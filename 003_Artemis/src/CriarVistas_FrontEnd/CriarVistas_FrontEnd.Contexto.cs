@@ -14,7 +14,7 @@ namespace CriarVistas_FrontEnd
 {
     public partial class CriarVistas_FrontEnd : IExternalCommand
     {
-        private sealed partial class dw
+        private sealed partial class Criacao
         {
             // Padrao de nome (D-234) aplicado a uma vista ja existente, achada pelo marcador.
             internal CriarVistas.PlanoPadraoNomeCV AplicarPadraoNome(CriarVistas.CasamentoVistaCV cas, CriarVistas.AlvoVistaCV alvo)
@@ -31,7 +31,7 @@ namespace CriarVistas_FrontEnd
                     string qualTitulo = CriarVistas.PadraoNomeVistaCV.QualTitulo(alvo.Papel);
                     // The title parameter is only looked up when the role has a title pattern;
                     // with no parameter, both planned titles stay null.
-                    Parameter pTitulo = qualTitulo != null ? cso(vista, alvo.Disciplina) : null;
+                    Parameter pTitulo = qualTitulo != null ? ParametroTitulo(vista, alvo.Disciplina) : null;
                     string nomeAtual = vista.Name ?? "";
                     CriarVistas.EntradaPadraoNomeCV entrada = new CriarVistas.EntradaPadraoNomeCV
                     {
@@ -41,8 +41,8 @@ namespace CriarVistas_FrontEnd
                         NomeNovoOcupado = _indiceVistas.NomeEmUsoPorOutra(alvo.Nome, cas.Id),
                         TituloEditavel = pTitulo != null,
                         TituloAtual = pTitulo == null ? "" : (pTitulo.AsString() ?? ""),
-                        TituloSeMantem = pTitulo != null ? csp(qualTitulo, alvo.Disciplina, nomeAtual, alvo.Area, alvo.Sub, alvo.Detalhe) : null,
-                        TituloSeRenomeia = pTitulo != null ? csp(qualTitulo, alvo.Disciplina, alvo.Nome, alvo.Area, alvo.Sub, alvo.Detalhe) : null
+                        TituloSeMantem = pTitulo != null ? TituloDaVista(qualTitulo, alvo.Disciplina, nomeAtual, alvo.Area, alvo.Sub, alvo.Detalhe) : null,
+                        TituloSeRenomeia = pTitulo != null ? TituloDaVista(qualTitulo, alvo.Disciplina, alvo.Nome, alvo.Area, alvo.Sub, alvo.Detalhe) : null
                     };
                     CriarVistas.PlanoPadraoNomeCV plano = CriarVistas.PadraoNomeVistaCV.Planejar(entrada);
                     bool renomeou = false;
@@ -183,10 +183,10 @@ namespace CriarVistas_FrontEnd
                     }
                 }
                 // This also catches a name that is empty after cleaning, so every view gets a
-                // fallback name from csq.
+                // fallback name from NomeSugerido.
                 if (string.IsNullOrWhiteSpace(nome))
                 {
-                    string reserva = csq(alvo);
+                    string reserva = NomeSugerido(alvo);
                     Diag("NOME VAZIO: o padrao de nome das Preferencias deu \"\" (papel " + alvo.Papel + ", " + alvo.Disciplina + ") - usando \"" + reserva + "\"");
                     motivo = CriarVistas.MotivoNomeCV.SemNome;
                     nome = reserva;
@@ -402,23 +402,23 @@ namespace CriarVistas_FrontEnd
                 if (v == null) return;
                 string nomeParametro = DisciplinasVista.TituloDe(siglaDisc, "titulo");
                 if (string.IsNullOrEmpty(nomeParametro)) return;
-                // If the role has no title pattern, no title is written, but dpy still runs.
+                // If the role has no title pattern, no title is written, but GravarTituloGerado still runs.
                 if ((DisciplinasVista.TituloDe(siglaDisc, qual) ?? "").Trim().Length == 0)
                 {
-                    dpy(v, siglaDisc);
+                    GravarTituloGerado(v, siglaDisc);
                     return;
                 }
                 Parameter p = v.LookupParameter(nomeParametro);
                 if (p == null || p.IsReadOnly || p.StorageType != StorageType.String) return;
-                string titulo = csp(qual, siglaDisc, v.Name, a, sb, dt);
+                string titulo = TituloDaVista(qual, siglaDisc, v.Name, a, sb, dt);
                 if (titulo == null)
                 {
-                    dpy(v, siglaDisc);
+                    GravarTituloGerado(v, siglaDisc);
                     return;
                 }
                 try { p.Set(titulo); }
                 catch { }
-                dpy(v, siglaDisc);
+                GravarTituloGerado(v, siglaDisc);
             }
 
             internal bool TemCortesParaOcultar(DisciplinaVistaDef d)
@@ -480,7 +480,7 @@ namespace CriarVistas_FrontEnd
             public Dictionary<string, string> rotPorDisc;
             public Dictionary<string, List<ViewPlan>> depsPorDisc;
             public Dictionary<string, Dictionary<int, List<ViewPlan>>> depsPorEscPorDisc;
-            public dw criacao;
+            public Criacao criacao;
 
             // Rotulo do grupo das sub-areas avulsas no navegador.
             internal string RotuloGrupo(bool areaPedida, string padraoPlanta)
@@ -491,7 +491,7 @@ namespace CriarVistas_FrontEnd
                 {
                     // The plan name with an empty area and the sub-area's name shows whether that
                     // sub-area was created as a standalone view.
-                    if (s != null && criacao.nomesExistentes.Contains(css(padraoPlanta, "", s.Nome, "")))
+                    if (s != null && criacao.nomesExistentes.Contains(AplicarPadrao(padraoPlanta, "", s.Nome, "")))
                     {
                         temSub = true;
                         break;
@@ -504,7 +504,7 @@ namespace CriarVistas_FrontEnd
                     rotulo = rotulo + " " + criacao.nivel.Name.Trim();
                 // If the label is already taken by another area's detail group, the area name is
                 // added so the groups stay apart.
-                if (!criacao.nomesExistentes.Contains(css(padraoPlanta, rotulo, "", "") + " - Detalhes"))
+                if (!criacao.nomesExistentes.Contains(AplicarPadrao(padraoPlanta, rotulo, "", "") + " - Detalhes"))
                     return rotulo;
                 return rotulo + " " + _areaNome;
             }
@@ -532,7 +532,7 @@ namespace CriarVistas_FrontEnd
                 }
                 string nomeMae = NomeVistaPadrao.Mae(dd.NomePlanta, rotPorDisc[sigla], escala);
                 ViewPlan criada = null;
-                CriarVistas.AlvoVistaCV alvo = criacao.dpw(nomeMae, "mae", _areaNome, null, null, sigla, escala);
+                CriarVistas.AlvoVistaCV alvo = criacao.Alvo(nomeMae, "mae", _areaNome, null, null, sigla, escala);
                 criacao.CriarComNome(nomeMae, alvo, nome =>
                 {
                     criada = CriarVistas.ViewCreator.CriarPlanta(criacao.doc, nome, area.BB, escala, criacao.tid[sigla + "|prancha"], criacao.nivel.Id, criacao.erros, criacao.viewAtiva, sigla, caixaSub, criacao._copiaPlantas, criacao._cfgCopia.PlantaRegen, "planta");
@@ -552,9 +552,9 @@ namespace CriarVistas_FrontEnd
                     }
                     criacao.criadasLog.Add(nome);
                 });
-                // If nothing was created, because of a match, the quota or an error, dpx is used
+                // If nothing was created, because of a match, the quota or an error, VistaExistente is used
                 // to try to find an existing view for the target.
-                if (criada == null) criada = criacao.dpx(alvo) as ViewPlan;
+                if (criada == null) criada = criacao.VistaExistente(alvo) as ViewPlan;
                 // The result is cached even when null, so each scale is tried only once for each
                 // area and discipline.
                 maes[escala] = criada;
@@ -566,23 +566,23 @@ namespace CriarVistas_FrontEnd
         {
             public BoundingBoxXYZ bb3;
             public DisciplinaVistaDef dd;
-            public fd contexto;
+            public Contexto3D contexto;
 
             internal void Criar3D(string nome)
             {
-                EstadoArea estadoArea = contexto.drl.dre.dqx;
-                dw criacao = estadoArea.criacao;
-                (View3D vista, List<ElementId> ocultar) = CriarVistas.ViewCreator.Criar3D(criacao.doc, nome, bb3, contexto.drl.det.Escala, criacao.tid[dd.Sigla + "|3d"], contexto.cnt, criacao.erros, contexto.drl.det.Direcao, dd.Sigla, criacao._copia3d, criacao._cfgCopia.Caixa3DAntes);
+                EstadoArea estadoArea = contexto.estadoDetalhe.estadoSub.estadoArea;
+                Criacao criacao = estadoArea.criacao;
+                (View3D vista, List<ElementId> ocultar) = CriarVistas.ViewCreator.Criar3D(criacao.doc, nome, bb3, contexto.estadoDetalhe.det.Escala, criacao.tid[dd.Sigla + "|3d"], contexto.cnt, criacao.erros, contexto.estadoDetalhe.det.Direcao, dd.Sigla, criacao._copia3d, criacao._cfgCopia.Caixa3DAntes);
                 if (vista != null)
                 {
                     long tMarcador = CriarVistas.EtapaCV.Agora();
-                    criacao.RegistrarCriada(vista, "3d", estadoArea._areaNome, contexto.drl.dre._subNome, contexto.drl.det.Nome, dd.Sigla, 0);
+                    criacao.RegistrarCriada(vista, "3d", estadoArea._areaNome, contexto.estadoDetalhe.estadoSub._subNome, contexto.estadoDetalhe.det.Nome, dd.Sigla, 0);
                     CriarVistas.EtapaCV.Linha("criar.3d.marcador", CriarVistas.EtapaCV.Ms(tMarcador), 1, vista, null);
                     // The elements to hide are queued with the view and hidden later, not during
                     // creation.
                     criacao.sbOcultar.Add((vista, ocultar));
                     long tTitulo = CriarVistas.EtapaCV.Agora();
-                    criacao.AplicarTitulo(vista, "3d", dd.Sigla, estadoArea._areaNome, contexto.drl.dre._subNome, contexto.drl.det.Nome);
+                    criacao.AplicarTitulo(vista, "3d", dd.Sigla, estadoArea._areaNome, contexto.estadoDetalhe.estadoSub._subNome, contexto.estadoDetalhe.det.Nome);
                     CriarVistas.EtapaCV.Linha("criar.3d.titulo", CriarVistas.EtapaCV.Ms(tTitulo), 1, vista, null);
                 }
                 criacao.criadasLog.Add("  3D: " + nome);
