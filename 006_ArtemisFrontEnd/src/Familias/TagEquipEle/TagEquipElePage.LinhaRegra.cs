@@ -10,9 +10,9 @@ namespace Artemis.FrontEnd.Familias.TagEquipEle
 {
     public partial class TagEquipElePage : ITagPage
     {
-        private sealed partial class nr
+        private sealed partial class LinhaRegra
         {
-            public EditorCondicao cbw;
+            public EditorCondicao editor;
             public ComboBox cP, cO, cV, cU;
             public TextBox tV;
             public System.Action atuValores, atuOps;
@@ -24,13 +24,13 @@ namespace Artemis.FrontEnd.Familias.TagEquipEle
             /// no value hide both inputs, equality tests show a list of known values, and every
             /// other operator shows free text.
             /// </summary>
-            internal void cca()
+            internal void AtualizarValores()
             {
                 var p = (cP.SelectedItem?.ToString()) ?? "";
                 var op = OperadoresCondicao.Valor(cO.SelectedItem);
                 bool igualOuDif = op == "e igual a" || op == "diferente de";
                 bool semValor = OperadoresCondicao.SemValor(op);
-                bool temEsq = cbw.paramMap.TryGetValue(p, out var s)
+                bool temEsq = editor.paramMap.TryGetValue(p, out var s)
                               && (s == StorageType.Double || s == StorageType.Integer);
                 cU.Visibility = temEsq && !semValor ? Visibility.Visible : Visibility.Collapsed;
                 if (semValor)
@@ -48,7 +48,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipEle
                     // selection.
                     string atual = cV.SelectedItem?.ToString() ?? tV.Text;
                     cV.Items.Clear();
-                    foreach (var v in cbw.pagina._ObterValoresParametro(p))
+                    foreach (var v in editor.pagina._ObterValoresParametro(p))
                         cV.Items.Add(v);
                     if (!string.IsNullOrEmpty(atual))
                         for (int k = 0; k < cV.Items.Count; k++)
@@ -72,10 +72,10 @@ namespace Artemis.FrontEnd.Familias.TagEquipEle
             /// Rebuilds the operator list for the chosen parameter, keeping the old operator when
             /// its label is still offered.
             /// </summary>
-            internal void ccb()
+            internal void AtualizarOperadores()
             {
                 var p = (cP.SelectedItem?.ToString()) ?? "";
-                bool temEsq = cbw.paramMap.TryGetValue(p, out var s)
+                bool temEsq = editor.paramMap.TryGetValue(p, out var s)
                               && (s == StorageType.Double || s == StorageType.Integer);
                 var ops = OperadoresCondicao.Para(temEsq, p);
                 // Capture the label before Clear, since clearing the items resets the selection.
@@ -91,27 +91,27 @@ namespace Artemis.FrontEnd.Familias.TagEquipEle
                 atuValores.Invoke();
             }
 
-            internal void ccc(object s, System.Windows.Controls.SelectionChangedEventArgs e)
+            internal void CP_SelectionChanged(object s, System.Windows.Controls.SelectionChangedEventArgs e)
             {
                 atuOps.Invoke();
-                cbw.atualizar?.Invoke();
+                editor.atualizar?.Invoke();
             }
 
-            internal void ccd(object s, System.Windows.Controls.SelectionChangedEventArgs e)
+            internal void CO_SelectionChanged(object s, System.Windows.Controls.SelectionChangedEventArgs e)
             {
                 atuValores.Invoke();
-                cbw.atualizar?.Invoke();
+                editor.atualizar?.Invoke();
             }
 
-            internal void cce(object s, System.Windows.RoutedEventArgs e)
+            internal void Remover_Click(object s, System.Windows.RoutedEventArgs e)
             {
-                cbw.regraWidgets.Remove(tuple);
-                cbw.stackRegras.Children.Remove(itemWrap);
+                editor.regraWidgets.Remove(tuple);
+                editor.stackRegras.Children.Remove(itemWrap);
                 // After a removal a different row can become first, so its Item7 control is hidden
                 // again.
-                if (cbw.regraWidgets.Count > 0)
-                    cbw.regraWidgets[0].Item7.Visibility = System.Windows.Visibility.Collapsed;
-                cbw.atualizar?.Invoke();
+                if (editor.regraWidgets.Count > 0)
+                    editor.regraWidgets[0].Item7.Visibility = System.Windows.Visibility.Collapsed;
+                editor.atualizar?.Invoke();
             }
         }
     }
