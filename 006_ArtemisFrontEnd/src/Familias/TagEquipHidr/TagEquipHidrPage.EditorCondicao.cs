@@ -56,9 +56,9 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
             }
         }
 
-        private sealed partial class nd
+        private sealed partial class EditorCondicao
         {
-            public TagEquipHidrPage bxv;
+            public TagEquipHidrPage pagina;
 
             public System.Windows.Media.SolidColorBrush brDim;
 
@@ -120,23 +120,23 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
 
             public System.Windows.Controls.TextBox txtNome;
 
-            public System.Windows.Controls.TextChangedEventHandler bxw;
+            public System.Windows.Controls.TextChangedEventHandler textoAlteradoHandler;
 
-            public System.Windows.Controls.SelectionChangedEventHandler bxx;
+            public System.Windows.Controls.SelectionChangedEventHandler selecaoAlteradaHandlerA;
 
-            public System.Windows.Controls.SelectionChangedEventHandler bxy;
+            public System.Windows.Controls.SelectionChangedEventHandler selecaoAlteradaHandlerB;
 
-            public nd()
+            public EditorCondicao()
             {
             }
 
-            internal bool bxz(Artemis.FrontEnd.Shared.FamiliaInfo f)
+            internal bool EhCategoriaTag(Artemis.FrontEnd.Shared.FamiliaInfo f)
             {
                 // Any exception while reading the element counts as no match, so one unreadable
                 // family just drops out of the list.
                 try
                 {
-                    FamilySymbol fs = this.bxv._doc.GetElement(f.PrimeiroSimboloId) as FamilySymbol;
+                    FamilySymbol fs = this.pagina._doc.GetElement(f.PrimeiroSimboloId) as FamilySymbol;
                     // A family is kept only when its first symbol resolves to a FamilySymbol with
                     // a category whose id equals -2005009; a missing symbol or category rejects
                     // it.
@@ -150,7 +150,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
         /// background comes from the template trigger and the hover glyph colour from the mouse
         /// events.
         /// </summary>
-        internal System.Windows.Controls.Button bya(string glyph, System.Windows.Media.SolidColorBrush hoverBg, System.Windows.Media.SolidColorBrush hoverFg, System.Windows.CornerRadius cr)
+        internal System.Windows.Controls.Button CriarBotaoJanela(string glyph, System.Windows.Media.SolidColorBrush hoverBg, System.Windows.Media.SolidColorBrush hoverFg, System.Windows.CornerRadius cr)
             {
                 var b = new Button
                 {
@@ -194,28 +194,28 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
                 return b;
             }
 
-            internal void byb(object s, System.Windows.RoutedEventArgs e)
+            internal void Minimizar_Click(object s, System.Windows.RoutedEventArgs e)
             {
                 this.win.WindowState = WindowState.Minimized;
             }
 
-        internal void byc(object s, System.Windows.RoutedEventArgs e)
+        internal void Fechar_Click(object s, System.Windows.RoutedEventArgs e)
             {
                 // The caller of ShowDialog receives false.
                 this.win.DialogResult = false;
                 this.win.Close();
             }
 
-        internal string byd()
+        internal string ImportarFamilia()
             {
-                return this.bxv._ImportarFamiliaDaCondicao(this.win);
+                return this.pagina._ImportarFamiliaDaCondicao(this.win);
             }
 
         /// <summary>
         /// Refills the type combo for the named family. The "-- Qualquer --" entry is always at
         /// index 0 and selected, even for an empty name, an unknown family or a failure.
         /// </summary>
-        internal void bye(string nomeFam)
+        internal void PopularTipos(string nomeFam)
             {
                 this.cmbTagTipo.Items.Clear();
                 this.cmbTagTipo.Items.Add("-- Qualquer --");
@@ -225,11 +225,11 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
                     {
                         // Only the first family whose name matches exactly is used; a family of
                         // that name with other casing is not found.
-                        var fam = new FilteredElementCollector(this.bxv._doc).OfClass(typeof(Family))
+                        var fam = new FilteredElementCollector(this.pagina._doc).OfClass(typeof(Family))
                             .Cast<Family>().FirstOrDefault(f => f.Name == nomeFam);
                         if (fam != null)
                             foreach (var sid in fam.GetFamilySymbolIds())
-                                if (this.bxv._doc.GetElement(sid) is FamilySymbol fs)
+                                if (this.pagina._doc.GetElement(sid) is FamilySymbol fs)
                                     this.cmbTagTipo.Items.Add(fs.Name);
                     }
                     catch { }
@@ -237,39 +237,39 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
                 this.cmbTagTipo.SelectedIndex = 0;
             }
 
-        internal void byf(object s, System.Windows.Controls.SelectionChangedEventArgs e)
+        internal void CmbTag_SelectionChanged(object s, System.Windows.Controls.SelectionChangedEventArgs e)
             {
                 // With no tag family selected, an empty name is passed, leaving only "-- Qualquer
                 // --".
                 this.popularTipos(this.cmbTag.SelectedItem?.ToString() ?? "");
             }
 
-        internal void byg(object s, System.Windows.Input.MouseEventArgs e)
+        internal void BtnAdd_MouseEnter(object s, System.Windows.Input.MouseEventArgs e)
             {
                 this.btnAddInner.Background = this.brInput;
             }
 
-        internal void byh(object s, System.Windows.Input.MouseEventArgs e)
+        internal void BtnAdd_MouseLeave(object s, System.Windows.Input.MouseEventArgs e)
             {
                 this.btnAddInner.Background = System.Windows.Media.Brushes.Transparent;
             }
 
-        internal void byi(object s, System.Windows.Input.MouseEventArgs e)
+        internal void BtnCancel_MouseEnter(object s, System.Windows.Input.MouseEventArgs e)
             {
                 this.btnCancelInner.Background = this.brCancelHover;
             }
 
-        internal void byj(object s, System.Windows.Input.MouseEventArgs e)
+        internal void BtnCancel_MouseLeave(object s, System.Windows.Input.MouseEventArgs e)
             {
                 this.btnCancelInner.Background = System.Windows.Media.Brushes.Transparent;
             }
 
-        internal void byk(object s, System.Windows.Input.MouseEventArgs e)
+        internal void BtnSave_MouseEnter(object s, System.Windows.Input.MouseEventArgs e)
             {
                 this.btnSaveInner.Background = this.brBlueHover;
             }
 
-        internal void byl(object s, System.Windows.Input.MouseEventArgs e)
+        internal void BtnSave_MouseLeave(object s, System.Windows.Input.MouseEventArgs e)
             {
                 this.btnSaveInner.Background = this.brBlue;
             }
@@ -278,7 +278,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
         /// Rebuilds the logic line from scratch from the current widgets, so it can be called after
         /// any change without leaving old runs behind.
         /// </summary>
-        internal void bym()
+        internal void AtualizarResumo()
             {
                 this.lblLogica.Inlines.Clear();
                 bool primeiro = true;
