@@ -564,7 +564,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
             if (_hostExc != null)
             {
                 _painelExcecoes = new Artemis.FrontEnd.Familias.Siglas.PainelExcecoes(
-                    "filtro_ignorar_equiphidr_", (Autodesk.Revit.DB.BuiltInCategory)(-2008234), _doc,
+                    "filtro_ignorar_equiphidr_", CATEGORIA_ELEMENTO, _doc,
                     () => _window, "O equipamento");
                 // Values already read take precedence; when _excecoesLidas is null the panel is
                 // seeded from the legacy word filter text via FiltrosIgnorar.DePalavrasSoFamilia.
@@ -628,19 +628,19 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
             // The family actions receive _familias by ref so they can replace the list; these
             // lambdas capture the field, so each click sees the current list.
             if (btnImportar != null) btnImportar.Click += (s, e) =>
-                ImportarFamiliaAction.Execute(_doc, _window, ref _familias, _lstFamilias, (Autodesk.Revit.DB.BuiltInCategory)(-2005009));
+                ImportarFamiliaAction.Execute(_doc, _window, ref _familias, _lstFamilias, CATEGORIA_FILTRO);
 
             if (btnCopiar != null) btnCopiar.Click += (s, e) =>
-                CopiarFamiliaAction.Execute(_doc, _window, _famSelecionada, ref _familias, _lstFamilias, (Autodesk.Revit.DB.BuiltInCategory)(-2005009));
+                CopiarFamiliaAction.Execute(_doc, _window, _famSelecionada, ref _familias, _lstFamilias, CATEGORIA_FILTRO);
 
             if (btnRenomear != null) btnRenomear.Click += (s, e) =>
-                RenomearFamiliaAction.Execute(_doc, _window, _famSelecionada, ref _familias, _lstFamilias, (Autodesk.Revit.DB.BuiltInCategory)(-2005009));
+                RenomearFamiliaAction.Execute(_doc, _window, _famSelecionada, ref _familias, _lstFamilias, CATEGORIA_FILTRO);
 
             // After deleting, the selection is cleared and both views refreshed so the preview and
             // mapping do not show the removed family.
             if (btnExcluir != null) btnExcluir.Click += (s, e) =>
             {
-                ExcluirFamiliaAction.Execute(_doc, _famSelecionada, ref _familias, _lstFamilias, (Autodesk.Revit.DB.BuiltInCategory)(-2005009));
+                ExcluirFamiliaAction.Execute(_doc, _famSelecionada, ref _familias, _lstFamilias, CATEGORIA_FILTRO);
                 _famSelecionada = null;
                 _RefreshMapeamento();
                 _RefreshPrevia();
