@@ -22,7 +22,7 @@ namespace Artemis.FrontEnd.Familias.TagPeca
                                Artemis.FrontEnd.Preferencias.IParteRestauravel
     {
         // categoria da aba de tags de peça
-        const BuiltInCategory CATEGORIA_TAG_PECA = (BuiltInCategory)(-2005010);
+        const BuiltInCategory CATEGORIA_TAG_PECA = BuiltInCategory.OST_PlumbingFixtureTags;
 
         // ----------------------------------------------------------------
         //  Cores dos avisos dos cartões — par fixo: âmbar ESCURO no tema escuro e

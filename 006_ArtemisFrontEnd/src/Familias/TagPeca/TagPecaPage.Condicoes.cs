@@ -18,7 +18,7 @@ public partial class TagPecaPage
     /// all work is done on a copy.
     /// </summary>
     private CondicaoPeca? _AbrirDialogCondicao(CondicaoPeca? existente)
-        => AbrirDialogCondicao(_doc, _window, _familias, (BuiltInCategory)(-2005010), _ObterValoresParametro, _ImportarFamiliaDaCondicao, existente);
+        => AbrirDialogCondicao(_doc, _window, _familias, CATEGORIA_FILTRO, _ObterValoresParametro, _ImportarFamiliaDaCondicao, existente);
 
     /// <summary>
     /// O mesmo diálogo para as outras páginas de tag: as famílias de tag oferecidas são as da
