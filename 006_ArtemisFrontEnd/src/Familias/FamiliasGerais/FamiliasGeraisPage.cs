@@ -2673,7 +2673,7 @@ namespace Artemis.FrontEnd.Familias.FamiliasGerais
                 SubTitulo  = "Seta de direcao inserida no eixo do tubo",
                 KeyFamilia = "fluxo_familia",
                 KeyTipos   = "fluxo_tipos",
-                Categoria  = (BuiltInCategory)(-2008047L),
+                Categoria  = BuiltInCategory.OST_PipeTags,
             },
             new SecaoDef
             {
@@ -2681,7 +2681,7 @@ namespace Artemis.FrontEnd.Familias.FamiliasGerais
                 SubTitulo  = "Tag afastada do tubo com o comprimento",
                 KeyFamilia = "comprimento_familia",
                 KeyTipos   = "comprimento_tipos",
-                Categoria  = (BuiltInCategory)(-2008047L),
+                Categoria  = BuiltInCategory.OST_PipeTags,
             },
             new SecaoDef
             {

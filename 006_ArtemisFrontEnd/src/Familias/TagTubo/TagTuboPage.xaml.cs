@@ -32,7 +32,7 @@ namespace Artemis.FrontEnd.Familias.TagTubo {
         public Dictionary<string, string> TiposPorDisciplina { get; private set; }
 
         private const BuiltInCategory CATEGORIA_FILTRO =
-            (BuiltInCategory)(-2008047);
+            BuiltInCategory.OST_PipeTags;
 
         // Sessões: definições (Id, Nome exibido na aba, Usar). As ABAS são
         // derivadas daqui (SessoesTag.Grupos), não escritas à parte.
