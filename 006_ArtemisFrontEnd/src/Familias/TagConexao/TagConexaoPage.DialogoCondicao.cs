@@ -58,9 +58,9 @@ namespace Artemis.FrontEnd.Familias.TagConexao
                 .Where(f => f.PrimeiroSimboloId != null)
                 .Where(f =>
                 {
-                    // The category is passed as a raw BuiltInCategory value; the as-cast can hand
-                    // ServeNaAba a null symbol, and any exception counts as "not usable".
-                    try { return TagMulticategoriaRevit.ServeNaAba(_doc.GetElement(f.PrimeiroSimboloId) as FamilySymbol, (BuiltInCategory)(-2008060)); }
+                    // The as-cast can hand ServeNaAba a null symbol, and any exception counts as
+                    // "not usable".
+                    try { return TagMulticategoriaRevit.ServeNaAba(_doc.GetElement(f.PrimeiroSimboloId) as FamilySymbol, CATEGORIA_FILTRO); }
                     catch { return false; }
                 })
                 .Select(f => f.Nome).OrderBy(n => n).ToList();
