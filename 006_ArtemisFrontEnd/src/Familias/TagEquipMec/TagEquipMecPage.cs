@@ -542,7 +542,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
             _CarregarPoluicao();
 
             // 2. Atualiza visuais com valor restaurado
-            if ((object)_sliderPoluicao != null)
+            if (_sliderPoluicao != null)
             {
                 // The ValueChanged handler is attached only after this assignment, so restoring
                 // the saved value does not go through it, and the badge is refreshed explicitly
@@ -560,15 +560,15 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
             }
 
             // Garante CornerRadius nos toggles
-            if ((object)_btnOrgSistema != null) _btnOrgSistema.CornerRadius = new CornerRadius(8);
-            if ((object)_btnOrgFamilia != null) _btnOrgFamilia.CornerRadius = new CornerRadius(8);
+            if (_btnOrgSistema != null) _btnOrgSistema.CornerRadius = new CornerRadius(8);
+            if (_btnOrgFamilia != null) _btnOrgFamilia.CornerRadius = new CornerRadius(8);
 
             // The organization toggles are Borders, not Buttons, so they react to
             // MouseLeftButtonDown. true goes with the system-type toggle and false with the
             // piping-family one.
-            if ((object)_btnOrgSistema != null)
+            if (_btnOrgSistema != null)
                 _btnOrgSistema.MouseLeftButtonDown += (s, e) => _SetOrganizacao(true);
-            if ((object)_btnOrgFamilia != null)
+            if (_btnOrgFamilia != null)
                 _btnOrgFamilia.MouseLeftButtonDown += (s, e) => _SetOrganizacao(false);
 
             _btnPlantaBaixa    = _FindName<Border>(raiz, "btnPlantaBaixa");
@@ -588,13 +588,13 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
             _PreencherCardsMetodo(_stackElevacao, "Elevacao");
             _PreencherCardsMetodo(_stackVista3D, "Vista3D");
 
-            if ((object)_btnPlantaBaixa != null)
+            if (_btnPlantaBaixa != null)
                 _btnPlantaBaixa.MouseLeftButtonDown += (s, e) => _TrocarMetodo("PlantaBaixa");
-            if ((object)_btnCorte != null)
+            if (_btnCorte != null)
                 _btnCorte.MouseLeftButtonDown += (s, e) => _TrocarMetodo("Corte");
-            if ((object)_btnElevacao != null)
+            if (_btnElevacao != null)
                 _btnElevacao.MouseLeftButtonDown += (s, e) => _TrocarMetodo("Elevacao");
-            if ((object)_btnVista3D != null)
+            if (_btnVista3D != null)
                 _btnVista3D.MouseLeftButtonDown += (s, e) => _TrocarMetodo("Vista3D");
 
             // Botões CRUD
@@ -607,13 +607,13 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
             // Each lambda reads _doc and _famSelecionada at click time, not when it is wired.
             // _familias is passed by ref so the action can assign a new list to the field, and
             // _lstFamilias is passed so the displayed list can follow.
-            if ((object)btnImportar != null)
+            if (btnImportar != null)
                 btnImportar.Click += (s, e) => ImportarFamiliaAction.Execute(_doc, _window, ref _familias, _lstFamilias, CATEGORIA_ALVO);
-            if ((object)btnCopiar != null)
+            if (btnCopiar != null)
                 btnCopiar.Click += (s, e) => CopiarFamiliaAction.Execute(_doc, _window, _famSelecionada, ref _familias, _lstFamilias, CATEGORIA_ALVO);
-            if ((object)btnRenomear != null)
+            if (btnRenomear != null)
                 btnRenomear.Click += (s, e) => RenomearFamiliaAction.Execute(_doc, _window, _famSelecionada, ref _familias, _lstFamilias, CATEGORIA_ALVO);
-            if ((object)btnExcluir != null)
+            if (btnExcluir != null)
                 btnExcluir.Click += (s, e) =>
                 {
                     // The selection is cleared after the deletion and before the refreshes, so the
@@ -622,7 +622,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
                     _famSelecionada = null;
                     _RefreshMapeamento(); _RefreshPrevia();
                 };
-            if ((object)btnEditar != null)
+            if (btnEditar != null)
                 btnEditar.Click += (s, e) => {
                     // Captured before editing, because the refresh callback can leave the preview
                     // without an image.
@@ -636,11 +636,11 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
                         () => AtualizarDadosFamiliaAction.Execute(_doc, _famSelecionada, _cmbPreviewTipo, _lblTagTipo),
                         () => { _RefreshPrevia(); });
                     // Se nova view nao gerou imagem, restaurar a anterior (nao limpar)
-                    if ((object)_imgPreview != null && _imgPreview.Source == null && (object)imagemAntiga != null)
+                    if (_imgPreview != null && _imgPreview.Source == null && imagemAntiga != null)
                         _imgPreview.Source = imagemAntiga;
                 };
 
-            if ((object)_cmbPreviewTipo != null)
+            if (_cmbPreviewTipo != null)
                 _cmbPreviewTipo.SelectionChanged += _OnPreviewTipoChanged;
 
             _stackMapeamento   = _FindName<StackPanel>(raiz, "stackMapeamento");
@@ -667,7 +667,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
                     : null;
 
                 // Limpa tagPadrao ao trocar de familia
-                if ((object)_famSelecionada != null && nomeAnterior != null && nomeAnterior != _famSelecionada.Nome)
+                if (_famSelecionada != null && nomeAnterior != null && nomeAnterior != _famSelecionada.Nome)
                 {
                     // Reached only when one family replaces another. On the first selection
                     // nomeAnterior is null, and on deselection _famSelecionada is null, so a saved
@@ -705,12 +705,12 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
             _RefreshCondicoes();
 
             var btnAdd = _FindName<Button>(raiz, "btnAdicionarCondicao");
-            if ((object)btnAdd != null)
+            if (btnAdd != null)
                 btnAdd.Click += (s, e) =>
                 {
                     // null asks the dialog for a new condition; a null result adds nothing.
                     var c = _AbrirDialogCondicao(null);
-                    if ((object)c != null) { _condicoes.Add(c); _RefreshCondicoes(); }
+                    if (c != null) { _condicoes.Add(c); _RefreshCondicoes(); }
                 };
         }
     }
