@@ -107,15 +107,15 @@ namespace Artemis.FrontEnd.Preferencias
             var mapeamentoDefs = new[]
             {
                 new { chave = "planta",   tipoModelo = "prancha", rotulo = "Planta Baixa",
-                      icone = "M3,3 H15 V15 H3 Z M3,9 H15 M9,9 V15", faixa = (string)"planta" },
+                      icone = "M3,3 H15 V15 H3 Z M3,9 H15 M9,9 V15", faixa = "planta" },
                 new { chave = "depend",   tipoModelo = "depend", rotulo = "Ambiente",
-                      icone = "M3,3 H11 V11 H3 Z M7,7 H15 V15 H7 Z", faixa = (string)"depend" },
+                      icone = "M3,3 H11 V11 H3 Z M7,7 H15 V15 H7 Z", faixa = "depend" },
                 new { chave = "corte",    tipoModelo = "corte", rotulo = "Corte",
-                      icone = "M9,2.5 L15.5,9 L9,15.5 L2.5,9 Z", faixa = (string)"corte" },
+                      icone = "M9,2.5 L15.5,9 L9,15.5 L2.5,9 Z", faixa = "corte" },
                 new { chave = "elevacao", tipoModelo = "elevacao", rotulo = "Elevação",
-                      icone = "M3.5,4 H14.5 V13 H3.5 Z M2.5,15.5 H15.5 M6.5,13 V8.5 H11.5 V13", faixa = (string)"elevacao" },
+                      icone = "M3.5,4 H14.5 V13 H3.5 Z M2.5,15.5 H15.5 M6.5,13 V8.5 H11.5 V13", faixa = "elevacao" },
                 new { chave = "3d",       tipoModelo = "3d", rotulo = "Vista 3D",
-                      icone = "M9,2.5 L15.5,6.2 V12.8 L9,16.5 L2.5,12.8 V6.2 Z M9,9 L15.5,6.2 M9,9 L2.5,6.2 M9,9 V16.5", faixa = (string)"3d" },
+                      icone = "M9,2.5 L15.5,6.2 V12.8 L9,16.5 L2.5,12.8 V6.2 Z M9,9 L15.5,6.2 M9,9 L2.5,6.2 M9,9 V16.5", faixa = "3d" },
             };
 
             var cabMapeamento = new Grid { Margin = new Thickness(0, 0, 0, 2) };
