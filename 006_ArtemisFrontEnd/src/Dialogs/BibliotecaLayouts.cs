@@ -11,7 +11,7 @@ using Artemis.FrontEnd.Familias.Actions;
 namespace Artemis.FrontEnd.Dialogs
 {
     /// <summary>
-    /// BIBLIOTECA DE LAYOUTS no computador (issue #364).
+    /// BIBLIOTECA DE LAYOUTS no computador.
     /// </summary>
     public static class BibliotecaLayouts
     {
@@ -123,7 +123,7 @@ namespace Artemis.FrontEnd.Dialogs
                     {
                         // chavesValidadas vale mesmo quando o arquivo já está
                         // na biblioteca — o chamador pode estar entregando as
-                        // chaves mescladas (#392). Sem isso, importar o mesmo
+                        // chaves mescladas. Sem isso, importar o mesmo
                         // layout duas vezes mandava o arquivo antigo (que não
                         // tinha mais a chave escondida pela mescla)
                         if (chavesValidadas != null)

@@ -27,7 +27,7 @@ namespace Artemis.FrontEnd.Dialogs
         /// <param name="todas">Chaves -> valor atual</param>
         /// <param name="log">Mensagem no log de Operações (pode ser nulo)</param>
         /// <param name="linhasDaTela">Chaves com mais de uma linha = as LINHAS DA TELA,
-        /// na ordem dela. Sem isto o pacote guardava a ordem alfabética do arquivo (#370)</param>
+        /// na ordem dela. Sem isto o pacote guardava a ordem alfabética do arquivo</param>
         public static void Executar(
             Window dono,
             Document doc,
@@ -184,7 +184,7 @@ namespace Artemis.FrontEnd.Dialogs
         /// <summary>Resumo do que o pacote levou/deixou fora (de
         /// ExportarFamiliasAction + a completagem de famílias). Guardado
         /// em campo porque _Empacotar é síncrono e retorna void — a trilha
-        /// (issue #369) pergunta depois</summary>
+        /// pergunta depois</summary>
         internal static string _UltimoResumoFamilias = null;
 
         /// <summary>
@@ -298,7 +298,7 @@ namespace Artemis.FrontEnd.Dialogs
                     // completion step go on and use stored copies.
                     if (rfas == null) rfas = new List<string>();
 
-                    // COMPLETAR COM A COPIA GUARDADA (#379/#384): a cópia
+                    // COMPLETAR COM A COPIA GUARDADA: a cópia
                     // guardada por família entra sozinha; as que faltam
                     // voltam na lista de fora
                     int anoHost = 0;
@@ -366,7 +366,7 @@ namespace Artemis.FrontEnd.Dialogs
                         }
                     }
 
-                    // PRÉVIA de cada família (#384): miniatura do Revit vira
+                    // PRÉVIA de cada família: miniatura do Revit vira
                     // PNG guardado ao lado do arquivo certo, para quem abrir
                     // em outro projeto reconhecer a porta sem ela estar lá
                     PacoteLayout.ExportarPrevias(
