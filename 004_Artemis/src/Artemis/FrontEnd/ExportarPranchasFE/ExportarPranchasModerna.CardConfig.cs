@@ -246,7 +246,7 @@ namespace Artemis.FrontEnd.ExportarPranchasFE
             // === Bloco de opções de pasta dedicadas ===
             _bdOpcoesPastas = _BuildBlocoOpcoesPastas();
             // Starts collapsed. Showing and hiding it follows the PDF/DWG ticks through
-            // _AtualualizarSecaoPastasPorModo.
+            // _AtualizarSecaoPastasPorModo.
             _bdOpcoesPastas.Visibility = Visibility.Collapsed;
             topStk.Children.Add(_bdOpcoesPastas);
 
@@ -254,7 +254,7 @@ namespace Artemis.FrontEnd.ExportarPranchasFE
             topStk.Children.Add(_lblPastaPrincipal);
             // One shared handler for all four PDF/DWG tick events, so the folder section is
             // rebuilt from both formats' state whatever changed.
-            Action atualizarSecaoPastas = _AtualualizarSecaoPastasPorModo;
+            Action atualizarSecaoPastas = _AtualizarSecaoPastasPorModo;
 
            _chkPdf.Checked += (s, e) => atualizarSecaoPastas();
             _chkPdf.Unchecked += (s, e) => atualizarSecaoPastas();

@@ -9,7 +9,7 @@ namespace Artemis.FrontEnd.ExportarPranchasFE
     public partial class ExportarPranchasModerna : Window
     {
         // PDF/DWG marcados: o bloco de modos só aparece com os dois; o rótulo da pasta diz de qual formato ela é.
-        private void _AtualualizarSecaoPastasPorModo()
+        private void _AtualizarSecaoPastasPorModo()
         {
             bool pdf = _chkPdf?.IsChecked == true, dwg = _chkDwg?.IsChecked == true;
             if (_bdOpcoesPastas != null) _bdOpcoesPastas.Visibility = pdf && dwg ? Visibility.Visible : Visibility.Collapsed;
@@ -33,7 +33,7 @@ namespace Artemis.FrontEnd.ExportarPranchasFE
                 bd.BorderThickness = new Thickness(sel ? 2 : 1);
                 ((Ellipse)tag[1]).Visibility = sel ? Visibility.Visible : Visibility.Collapsed;
             }
-            _AtualualizarSecaoPastasPorModo();
+            _AtualizarSecaoPastasPorModo();
         }
 
         // Editor do padrão de nomenclatura; o padrão só muda ao confirmar.
