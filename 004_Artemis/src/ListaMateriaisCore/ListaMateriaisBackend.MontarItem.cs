@@ -516,14 +516,14 @@ namespace ListaMateriaisCore
                     continue;
                 double mm;
                 if (m.Groups[1].Success) mm = NomenclaturaInteligente.PolegadaParaMm(m.Groups[1].Value);
-                else mm = NomenclaturaInteligente_ParseNum(m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
+                else mm = _ParseNum(m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
                 // The first value between 8 and 400 mm wins; inch forms are converted first, e.g.
                 // 3/4" → about 20.
                 if (mm >= 8 && mm <= 400) return mm;   // bitola de material (8–400mm): exclui espessura (0,5mm) e deca1057 'Cx.25mm'
             }
             return 0;
         }
-        private static double NomenclaturaInteligente_ParseNum(string s)
+        private static double _ParseNum(string s)
         {
             // A comma is turned into a point before parsing; text that cannot be parsed gives 0.
             double v; return double.TryParse((s ?? "").Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out v) ? v : 0;
