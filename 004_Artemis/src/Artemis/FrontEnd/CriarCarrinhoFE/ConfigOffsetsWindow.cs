@@ -85,10 +85,10 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             var segWrap = new Border
             {
                 CornerRadius = new CornerRadius(8),
-                BorderBrush = (Brush)ArtemisTheme.BordaBrush,
+                BorderBrush = ArtemisTheme.BordaBrush,
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(2),
-                Background = (Brush)ArtemisTheme.FundoCardBrush,
+                Background = ArtemisTheme.FundoCardBrush,
                 Margin = new Thickness(0, 0, 0, 10),
             };
             var segGrid = new Grid();
@@ -113,7 +113,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                                              FontWeight = FontWeights.SemiBold,
                                              TextTrimming = TextTrimming.CharacterEllipsis };
                 ln.TxtResumo = new TextBlock { FontSize = 11, Margin = new Thickness(0, 2, 0, 0),
-                                               Foreground = (Brush)ArtemisTheme.TextoDicaBrush };
+                                               Foreground = ArtemisTheme.TextoDicaBrush };
                 var stack = new StackPanel();
                 stack.Children.Add(ln.TxtNome);
                 stack.Children.Add(ln.TxtResumo);
@@ -134,7 +134,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                 it.MouseLeftButtonDown += (s, e) => { e.Handled = true; try { it.Focus(); } catch { } _Selecionar(ci); };
                 // Hover tinting skips the selected item so its active background is not
                 // overwritten.
-                it.MouseEnter += (s, e) => { if (_sel != ci) it.Background = (Brush)ArtemisTheme.FundoSecaoSutilBrush; };
+                it.MouseEnter += (s, e) => { if (_sel != ci) it.Background = ArtemisTheme.FundoSecaoSutilBrush; };
                 it.MouseLeave += (s, e) => { if (_sel != ci) it.Background = Brushes.Transparent; };
                 lista.Children.Add(it);
             }
@@ -143,8 +143,8 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                                                HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
             var cardEsq = new Border
             {
-                Background = (Brush)ArtemisTheme.FundoCardBrush,
-                BorderBrush = (Brush)ArtemisTheme.BordaBrush, BorderThickness = new Thickness(1),
+                Background = ArtemisTheme.FundoCardBrush,
+                BorderBrush = ArtemisTheme.BordaBrush, BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12), Padding = new Thickness(6),
                 Child = scrollEsq,
             };
@@ -161,14 +161,14 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             topoDir.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             topoDir.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             _titulo = new TextBlock { FontSize = 14.5, FontWeight = FontWeights.Bold,
-                                      Foreground = (Brush)ArtemisTheme.TextoTituloBrush,
+                                      Foreground = ArtemisTheme.TextoTituloBrush,
                                       TextTrimming = TextTrimming.CharacterEllipsis,
                                       VerticalAlignment = VerticalAlignment.Center };
             topoDir.Children.Add(_titulo);
             var usar = new TextBlock
             {
                 Text = "Igual em todos os pavimentos",
-                FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = (Brush)ArtemisTheme.AcaoLinkBrush,
+                FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = ArtemisTheme.AcaoLinkBrush,
                 Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Center,
                 Padding = new Thickness(6, 3, 6, 3),   // hit area
             };
@@ -231,9 +231,9 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             // example, a channel of 200 becomes 174.
             var primH = new SolidColorBrush(System.Windows.Media.Color.FromRgb(   // mais escuro (×0,87)
                 (byte)(azulP.R * 0.87), (byte)(azulP.G * 0.87), (byte)(azulP.B * 0.87)));
-            bdSalvar.Background = (Brush)ArtemisTheme.BotaoPrimarioBrush;
+            bdSalvar.Background = ArtemisTheme.BotaoPrimarioBrush;
             botaoSalvar.MouseEnter += (s, e) => bdSalvar.Background = primH;
-            botaoSalvar.MouseLeave += (s, e) => bdSalvar.Background = (Brush)ArtemisTheme.BotaoPrimarioBrush;
+            botaoSalvar.MouseLeave += (s, e) => bdSalvar.Background = ArtemisTheme.BotaoPrimarioBrush;
             rp.Children.Add(bdSalvar);
             rodape.Child = rp;
             Grid.SetRow(rodape, 2);
@@ -254,7 +254,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             SourceInitialized += (s, e) =>
             {
                 // With no Owner, the window itself gives the monitor to measure.
-                double u = FaixaCapturaPainel.AlturaUtilDip(Owner ?? (Window)this);
+                double u = FaixaCapturaPainel.AlturaUtilDip(Owner ?? this);
                 // The window only shrinks. The usable height must be finite, above 300 and below
                 // the requested height (708). Otherwise the original height stays.
                 if (!double.IsInfinity(u) && u > 300 && u < Height) { MaxHeight = u; Height = u; }
@@ -404,8 +404,8 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
         {
             Linha ln = _linhas[i];
             bool ativo = i == _sel;
-            ln.Item.Background = ativo ? (Brush)ArtemisTheme.NavAtivoFundoBrush : Brushes.Transparent;
-            ln.TxtNome.Foreground = ativo ? (Brush)ArtemisTheme.AcaoLinkBrush : (Brush)ArtemisTheme.TextoTituloBrush;
+            ln.Item.Background = ativo ? ArtemisTheme.NavAtivoFundoBrush : Brushes.Transparent;
+            ln.TxtNome.Foreground = ativo ? ArtemisTheme.AcaoLinkBrush : ArtemisTheme.TextoTituloBrush;
         }
 
         // ============================================================================
@@ -441,9 +441,9 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
         private static void _PintarSegmento(Border b, bool on)
         {
             if (b == null) return;
-            b.Background = on ? (Brush)ArtemisTheme.BotaoPrimarioBrush : Brushes.Transparent;
+            b.Background = on ? ArtemisTheme.BotaoPrimarioBrush : Brushes.Transparent;
             if (b.Child is TextBlock t)
-                t.Foreground = (Brush)(on ? ArtemisTheme.TextoSobreAcentoBrush : ArtemisTheme.TextoDicaBrush);
+                t.Foreground = on ? ArtemisTheme.TextoSobreAcentoBrush : ArtemisTheme.TextoDicaBrush;
         }
 
         // ============================================================================
