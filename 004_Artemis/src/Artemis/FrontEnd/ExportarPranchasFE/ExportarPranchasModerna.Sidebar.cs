@@ -20,8 +20,8 @@ namespace Artemis.FrontEnd.ExportarPranchasFE {
         {
             var border = new Border
             {
-                Background      = (Brush)_BgCard(),
-                BorderBrush     = (Brush)_Borda(),
+                Background      = _BgCard(),
+                BorderBrush     = _Borda(),
                 BorderThickness = new Thickness(1),
                 CornerRadius    = new CornerRadius(10),
                 Padding         = new Thickness(18, 16, 18, 16),
@@ -47,7 +47,7 @@ namespace Artemis.FrontEnd.ExportarPranchasFE {
             header.Children.Add(new TextBlock
             {
                 Text              = titulo,
-                Foreground        = (Brush)_Texto(),
+                Foreground        = _Texto(),
                 FontSize          = 13,
                 FontWeight        = FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -73,7 +73,7 @@ namespace Artemis.FrontEnd.ExportarPranchasFE {
         TextBlock _LabelCampo(string texto) => new TextBlock
         {
             Text       = texto,
-            Foreground = (Brush)_Texto(),
+            Foreground = _Texto(),
             FontSize   = 12,
             FontWeight = FontWeights.Medium,
             Margin     = new Thickness(0, 6, 0, 6),
@@ -105,7 +105,7 @@ namespace Artemis.FrontEnd.ExportarPranchasFE {
             var sidebar = new Border
             {
                 Background      = bgNavOficial,
-                BorderBrush     = (Brush)_Borda(),
+                BorderBrush     = _Borda(),
                 BorderThickness = new Thickness(0, 0, 1, 0),
             };
 
@@ -119,7 +119,7 @@ namespace Artemis.FrontEnd.ExportarPranchasFE {
             stack.Children.Add(new Border
             {
                 Height       = 2,
-                Background   = (Brush)acentoNav,
+                Background   = acentoNav,
                 Margin       = new Thickness(14, 0, 14, 20),
                 Opacity      = 0.9,
                 CornerRadius = new CornerRadius(1),
