@@ -120,7 +120,7 @@ namespace Artemis.FrontEnd.ListaMateriais
             // Tag must be written here because the hover handlers in _CardFormato read it to
             // decide whether to repaint the border.
             card.Tag = sel;
-            card.BorderBrush = sel ? (Brush)new SolidColorBrush(accent) : ArtemisTheme.BordaBrush;
+            card.BorderBrush = sel ? new SolidColorBrush(accent) : ArtemisTheme.BordaBrush;
             // The thicker 2px border marks the selection; unselected goes back to the 1.5px used
             // at creation.
             card.BorderThickness = new Thickness(sel ? 2 : 1.5);
@@ -130,7 +130,7 @@ namespace Artemis.FrontEnd.ListaMateriais
 
             if (radio != null)
             {
-                radio.BorderBrush = sel ? (Brush)new SolidColorBrush(accent) : ArtemisTheme.BordaBrush;
+                radio.BorderBrush = sel ? new SolidColorBrush(accent) : ArtemisTheme.BordaBrush;
                 // The inner dot exists only while selected; clearing Child removes it rather than
                 // hiding it.
                 radio.Child = sel ? new Border
@@ -395,9 +395,9 @@ namespace Artemis.FrontEnd.ListaMateriais
 
             // Active background is a new gradient per call; the inactive state is transparent.
             tile.Background = ativo ? _NavBgAtivo() : Brushes.Transparent;
-            if (acc != null) acc.Fill = ativo ? (Brush)txtAtivo : Brushes.Transparent;
-            if (ico != null) ico.Foreground = ativo ? Brushes.White : (Brush)txtNormal;
-            if (lbl != null) lbl.Foreground = ativo ? Brushes.White : (Brush)txtNormal;
+            if (acc != null) acc.Fill = ativo ? txtAtivo : Brushes.Transparent;
+            if (ico != null) ico.Foreground = ativo ? Brushes.White : txtNormal;
+            if (lbl != null) lbl.Foreground = ativo ? Brushes.White : txtNormal;
         }
 
         private static Brush _NavBgAtivo()
