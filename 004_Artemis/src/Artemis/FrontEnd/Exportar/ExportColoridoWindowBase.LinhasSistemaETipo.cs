@@ -449,7 +449,7 @@ namespace Artemis.FrontEnd.Exportar
                 Width = 22, Height = 22,
                 CornerRadius = new CornerRadius(4),
                 BorderBrush = sub.CorEscolhida != null
-                    ? (Brush)ArtemisTheme.AccentSecundarioBrush
+                    ? ArtemisTheme.AccentSecundarioBrush
                     : ArtemisTheme.BordaBrush,
                 BorderThickness = new Thickness(1),
                 Cursor = System.Windows.Input.Cursors.Hand,
