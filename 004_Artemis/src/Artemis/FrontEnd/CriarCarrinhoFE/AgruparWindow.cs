@@ -171,7 +171,7 @@ public class AgruparWindow : Window
             // Blocos da sugestao (so os marcados)
             foreach (var sug in _sugBlocos)
             {
-                var chk = (CheckBox)sug.Chk;
+                var chk = sug.Chk;
                 if (chk.IsChecked == true && sug.Bloco.Count >= 2)
                 {
                     GruposParaAgrupar.Add(new List<NivelNode>(sug.Bloco));
