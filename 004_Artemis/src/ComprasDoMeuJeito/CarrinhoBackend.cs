@@ -967,7 +967,7 @@ namespace ComprasDoMeuJeito
                         System.Globalization.CultureInfo.InvariantCulture, out d)) return d;
                 }
                 if (p.StorageType == StorageType.Integer)
-                    return (double)p.AsInteger();
+                    return p.AsInteger();
             }
             catch { }
             return null;
