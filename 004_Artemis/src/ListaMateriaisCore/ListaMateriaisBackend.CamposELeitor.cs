@@ -197,7 +197,7 @@ namespace ListaMateriaisCore
 
             static void _GarantirVigia()
             {
-                System.Threading.Interlocked.Exchange(ref _ultimoUso, (long)Environment.TickCount);
+                System.Threading.Interlocked.Exchange(ref _ultimoUso, Environment.TickCount);
                 if (_vigia != null && _vigia.IsAlive) return;
                 _vigia = new System.Threading.Thread(() =>
                 {
