@@ -124,7 +124,7 @@ namespace ListaMateriaisCore
             if (doc == null) return saida;
             // The category list is copied once and the same filter is reused for the host and
             // every linked document.
-            ElementMulticategoryFilter emf = new ElementMulticategoryFilter((ICollection<BuiltInCategory>)new List<BuiltInCategory>(cats));
+            ElementMulticategoryFilter emf = new ElementMulticategoryFilter(new List<BuiltInCategory>(cats));
             // Contagem por arquivo no ATO da coleta: mesmo RVT vinculado 2x soma 2x
             // no material (comportamento intencional — pavimento tipo). Avisa o caso
             // pra não virar surpresa depois.
