@@ -22,7 +22,7 @@ namespace DetalharTubos
 
         private struct RectTag { public double u, v, hu, hv; public bool leader; }
 
-        private sealed partial class ajp
+        private sealed partial class GravacaoEscolhaFinal
         {
             internal void GravarEscolhaFinal()
             {
