@@ -136,14 +136,14 @@ namespace DetalharTubos
         private void ConsolidarENormalizarTubos(List<ItemFilaTubo> fila, List<Plano> entries,
             List<EscolhaTuboNego> cols, int semTag, bool negociou)
         {
-            new GravacaoEscolhaFinal { gze = this, fila = fila, entries = entries, cols = cols, semTag = semTag, negociou = negociou || _negociouTubo }
+            new GravacaoEscolhaFinal { dono = this, fila = fila, entries = entries, cols = cols, semTag = semTag, negociou = negociou || _negociouTubo }
                 .GravarEscolhaFinal();
         }
 
         // o estado que a gravacao da escolha final le: o motor, a fila e a saida
         private sealed partial class GravacaoEscolhaFinal
         {
-            public Detalhamento gze;
+            public Detalhamento dono;
             public List<ItemFilaTubo> fila;
             public List<Plano> entries;
             public List<EscolhaTuboNego> cols;

@@ -31,15 +31,15 @@ namespace DetalharTubos
                 int cT = entries.Count;
                 // Snapshots of the placed AABBs and OBBs are taken before _tagsColocadas is
                 // cleared, so the catch can restore the greedy state.
-                var tagsAntesGravar = new List<(double uMin, double vMin, double uMax, double vMax, long dono)>(gze._tagsColocadas);
-                var tagsAntesGravarObb = new List<Detalhamento.ObbTagColocadaTubo>(gze._tagsColocadasObb);
+                var tagsAntesGravar = new List<(double uMin, double vMin, double uMax, double vMax, long dono)>(dono._tagsColocadas);
+                var tagsAntesGravarObb = new List<Detalhamento.ObbTagColocadaTubo>(dono._tagsColocadasObb);
                 int trocas = 0, soLeader = 0, empilhadaAposNeg = 0, soLeaderObstaculo = 0;
                 var possNaoEscolhidas = new List<Detalhamento.PossibilidadeTagTubo>();
                 if (negociou)
                 {
                     try
                     {
-                        gze._tagsColocadas.Clear();
+                        dono._tagsColocadas.Clear();
                         foreach (var it in fila)
                         {
                             // Items without a START placement get no tag either way, and they are
@@ -53,7 +53,7 @@ namespace DetalharTubos
                             if (it.Esc != null && it.Esc.idx >= 0)
                             {
                                 var escolhida = it.Esc.leque[it.Esc.idx];
-                                novo = gze.MontarPlano(
+                                novo = dono.MontarPlano(
                                     p.Pipe, escolhida.sym != null ? escolhida.sym.Sym : null,
                                     escolhida.u, escolhida.v,
                                     p.UPipe, p.VPipe, p.RefPt,
@@ -64,9 +64,9 @@ namespace DetalharTubos
                                 // Offset marking and the middle-height registration apply only to
                                 // phase-1 possibilities.
                                 if (escolhida.fase == 1)
-                                    gze.MarcarOffsetNoPlanoTubo(novo, escolhida.sym);
+                                    dono.MarcarOffsetNoPlanoTubo(novo, escolhida.sym);
                                 if (escolhida.altura == "meio" && escolhida.fase == 1)
-                                    gze.RegistrarMeioDoPlanoD343(novo, gze.IgnorarDoMeioJaCalculadoD343(it.Esc.ignorar, escolhida.w));
+                                    dono.RegistrarMeioDoPlanoD343(novo, dono.IgnorarDoMeioJaCalculadoD343(it.Esc.ignorar, escolhida.w));
                                 if (it.Esc.idx != it.Esc.idxPartida) trocas++;
                                 if (escolhida.comLeader) soLeader++;
                                 if (escolhida.nota > 0) soLeaderObstaculo++;
@@ -74,14 +74,14 @@ namespace DetalharTubos
                                 // Despite the name, this list holds the chosen possibilities. It
                                 // feeds the final overlap count below.
                                 possNaoEscolhidas.Add(escolhida);
-                                gze.IAPosGravarEscolha(it.Esc.id, escolhida,
+                                dono.IAPosGravarEscolha(it.Esc.id, escolhida,
                                     it.Esc.idxPartida >= 0 && it.Esc.idxPartida < it.Esc.leque.Count
                                         ? it.Esc.leque[it.Esc.idxPartida] : null);
-                                gze._possDoPlanoTubo[novo] = escolhida;
+                                dono._possDoPlanoTubo[novo] = escolhida;
                             }
                             else
                             {
-                                novo = gze.MontarPlano(
+                                novo = dono.MontarPlano(
                                     p.Pipe, p.Sym,
                                     p.UTag, p.VTag,
                                     p.UPipe, p.VPipe, p.RefPt,
@@ -92,7 +92,7 @@ namespace DetalharTubos
                                 novo.OffsetMm = p.OffsetMm;
                                 novo.Modelo = p.Modelo;
                                 novo.OffsetSentido = p.OffsetSentido;
-                                gze.CopiarGrupoDoPlanoTubo(p, novo);
+                                dono.CopiarGrupoDoPlanoTubo(p, novo);
                             }
                             entries.Add(novo);
                         }
@@ -105,11 +105,11 @@ namespace DetalharTubos
                         // Every column is reset to its starting index so later checks see the
                         // greedy choice.
                         foreach (var c in cols) c.idx = c.idxPartida;
-                        gze._possDoPlanoTubo.Clear();
-                        gze._tagsColocadas.Clear();
-                        gze._tagsColocadas.AddRange(tagsAntesGravar);
-                        gze._tagsColocadasObb.Clear();
-                        gze._tagsColocadasObb.AddRange(tagsAntesGravarObb);
+                        dono._possDoPlanoTubo.Clear();
+                        dono._tagsColocadas.Clear();
+                        dono._tagsColocadas.AddRange(tagsAntesGravar);
+                        dono._tagsColocadasObb.Clear();
+                        dono._tagsColocadasObb.AddRange(tagsAntesGravarObb);
                         if (entries.Count > cT) entries.RemoveRange(cT, entries.Count - cT);
                         trocas = soLeader = empilhadaAposNeg = soLeaderObstaculo = 0;
                         possNaoEscolhidas.Clear();
@@ -122,7 +122,7 @@ namespace DetalharTubos
                 {
                     foreach (var it in fila) if (it.Start != null) entries.Add(it.Start);
                 }
-                gze._negociouTubo = negociou;
+                dono._negociouTubo = negociou;
                 if (negociou)
                 {
                     foreach (var it in fila)
@@ -130,16 +130,16 @@ namespace DetalharTubos
                         // A class swap needs both a start index and a final index. Items missing
                         // either are skipped.
                         if (it.Start == null || it.Esc == null || it.Esc.idx < 0 || it.Esc.idxPartida < 0) continue;
-                        gze.TrocarClasseDoMotorTubo(it.Esc.leque[it.Esc.idxPartida],
+                        dono.TrocarClasseDoMotorTubo(it.Esc.leque[it.Esc.idxPartida],
                             it.Esc.leque[it.Esc.idx]);
                     }
-                    gze.ConferirEscolhaFinalTubo(cols);
-                    gze.LogMedidaDasTagsTubo(fila);
+                    dono.ConferirEscolhaFinalTubo(cols);
+                    dono.LogMedidaDasTagsTubo(fila);
                 }
                 else
                     foreach (var it in fila)
                         if (it.Start != null)
-                            gze.ConferirNotaEscolhida(it.Start);
+                            dono.ConferirNotaEscolhida(it.Start);
                 int cruzamentosDepois = 0;
                 // O(n²) count of chosen AABB pairs that still overlap. Without negotiation the
                 // list is empty and the count is 0.
@@ -150,11 +150,11 @@ namespace DetalharTubos
                         if (Detalhamento.AabbSeCruzam(A.u, A.v, A.aabbHU, A.aabbHV, B.u, B.v, B.aabbHU, B.aabbHV))
                             cruzamentosDepois++;
                     }
-                gze._prog.Inserir();
+                dono._prog.Inserir();
                 string resSum =
-                    $"  [NEGOCIA-TUBO] plano: {entries.Count} tubo(s) com tag ({trocas} com a escolha TROCADA pela negociacao, {soLeader} com leader, {soLeaderObstaculo} sobre obstaculo estatico - nota > 0, {empilhadaAposNeg} com a linha de chamada sobre obstaculo estatico) | {semTag} sem tag (sem START: fica sem tag, como hoje) | {(negociou ? "_tagsColocadas REFEITO com a escolha final" : "SEM negociacao: os START ficam")} | pares de ENVOLVENTES que se sobrepoem no arranjo final: {cruzamentosDepois} (o juiz e o ORIENTADO; o PLANEJADO do [TUBO-CHOQUE] conta o orientado desde 26/09, D-116) | [TUBO-MOTOR] e [NOTA-TUBO] contam a escolha FINAL ({gze._motorClasseTrocada} tubo(s) mudaram de classe fase 1 pref/fallback/fase 2)";
+                    $"  [NEGOCIA-TUBO] plano: {entries.Count} tubo(s) com tag ({trocas} com a escolha TROCADA pela negociacao, {soLeader} com leader, {soLeaderObstaculo} sobre obstaculo estatico - nota > 0, {empilhadaAposNeg} com a linha de chamada sobre obstaculo estatico) | {semTag} sem tag (sem START: fica sem tag, como hoje) | {(negociou ? "_tagsColocadas REFEITO com a escolha final" : "SEM negociacao: os START ficam")} | pares de ENVOLVENTES que se sobrepoem no arranjo final: {cruzamentosDepois} (o juiz e o ORIENTADO; o PLANEJADO do [TUBO-CHOQUE] conta o orientado desde 26/09, D-116) | [TUBO-MOTOR] e [NOTA-TUBO] contam a escolha FINAL ({dono._motorClasseTrocada} tubo(s) mudaram de classe fase 1 pref/fallback/fase 2)";
                 Detalhamento.LogTubo(resSum);
-                gze.IAPosSombraFim();
+                dono.IAPosSombraFim();
             }
         }
         private sealed class BuscaNegoTubo
