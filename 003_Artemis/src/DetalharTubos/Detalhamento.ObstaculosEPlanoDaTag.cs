@@ -536,7 +536,7 @@ namespace DetalharTubos
             };
         }
 
-        private static bool pOda(Parameter p)
+        private static bool ParametroTemValor(Parameter p)
         {
             return p != null && p.HasValue;
         }
