@@ -16,7 +16,7 @@ namespace DetalharTubos
             HerdarMedidasDaVistaTubo();
             ResetGiroTubo();
             List<Autodesk.Revit.DB.FamilySymbol> simbolos = TodosOsSimbolosDosModelosTubo()
-                .Where(sc => (object)sc?.Sym != null)
+                .Where(sc => sc?.Sym != null)
                 .Select(sc => sc.Sym)
                 .Distinct()
                 .ToList();
@@ -24,7 +24,7 @@ namespace DetalharTubos
             // type.
             foreach (Detalhamento.SymClass sc in _symsFlechaTubo)
             {
-                if ((object)sc?.Sym != null && !simbolos.Contains(sc.Sym))
+                if (sc?.Sym != null && !simbolos.Contains(sc.Sym))
                     simbolos.Add(sc.Sym);
             }
             PrepararSimbolosDependentesTubo(simbolos);
@@ -137,11 +137,11 @@ namespace DetalharTubos
                                 candidato = cand;
                                 break;
                             }
-                            if ((object)candidato == null) continue;
+                            if (candidato == null) continue;
                             try
                             {
                                 Autodesk.Revit.DB.LocationCurve lc = candidato.Location as Autodesk.Revit.DB.LocationCurve;
-                                if ((object)lc == null) continue;
+                                if (lc == null) continue;
                                 // The tag point is the midpoint of the pipe curve, the normalized
                                 // parameter 0.5.
                                 pendentes.Add((sym, idSym, idTipo, candidato, lc.Curve.Evaluate(0.5, true)));
@@ -185,7 +185,7 @@ namespace DetalharTubos
                             var indicesCriados = new List<int>();
                             for (int i = 0; i < pendentes.Count; i++)
                             {
-                                bool temLeve = (object)vistasLeves[i] != null;
+                                bool temLeve = vistasLeves[i] != null;
                                 // Pass 0 handles only entries that have a light view; pass 1
                                 // handles entries without one plus those recorded in falhasLeve,
                                 // so an entry with a light view that succeeded is never tagged
@@ -233,7 +233,7 @@ namespace DetalharTubos
                                     try
                                     {
                                         Autodesk.Revit.DB.BoundingBoxXYZ bb = c.Tag.get_BoundingBox(VistaDaTagMedidaTubo(c.Tag));
-                                        if ((object)bb != null)
+                                        if (bb != null)
                                         {
                                             var uv = BbParaUv(bb);
                                             if (uv.HasValue)
@@ -375,7 +375,7 @@ namespace DetalharTubos
                                 try
                                 {
                                     Autodesk.Revit.DB.LocationCurve lc = cand.Location as Autodesk.Revit.DB.LocationCurve;
-                                    if ((object)lc == null) continue;
+                                    if (lc == null) continue;
                                     Autodesk.Revit.DB.XYZ ponto = lc.Curve.Evaluate(0.5, true);
                                     Autodesk.Revit.DB.IndependentTag tag = Autodesk.Revit.DB.IndependentTag.Create(
                                         _doc, sym.Id, _view.Id, new Autodesk.Revit.DB.Reference(cand), false,
@@ -390,7 +390,7 @@ namespace DetalharTubos
                                     _doc.Regenerate();
                                     Artemis.BackEnd.Detalhamento.MedidaUnicaDaVista.Contar(_view, "tubo (laco)", 0, 1, cronoRegen.ElapsedMilliseconds);
                                     Autodesk.Revit.DB.BoundingBoxXYZ bb = tag.get_BoundingBox(_view);
-                                    if ((object)bb != null)
+                                    if (bb != null)
                                     {
                                         var uv = BbParaUv(bb);
                                         if (uv.HasValue)
@@ -483,7 +483,7 @@ namespace DetalharTubos
         /// </summary>
         private (double, double, double, double)? ObterDimensoesMedidas(Autodesk.Revit.DB.FamilySymbol sym, Autodesk.Revit.DB.Element pipe)
         {
-            if ((object)sym == null || (object)pipe == null)
+            if (sym == null || pipe == null)
                 return null;
             long idSym = IdSymF(sym);
             long idTipo = TipoDaMedidaDoParTubo(idSym, pipe);
