@@ -381,11 +381,11 @@ namespace DetalharTubos
                 //    ligado (o mais próximo, que pode ser o PERPENDICULAR) diz outra direção que a do
                 //    tubo de verdade - e a Tag All, que orienta pela palavra, foi por ele.
                 var tag = _doc.GetElement(id) as IndependentTag;
-                if ((object)tag == null) return false;
+                if (tag == null) return false;
                 foreach (var tid in tag.GetTaggedLocalElementIds())
                 {
                     var lc = _doc.GetElement(tid)?.Location as LocationCurve;
-                    if ((object)lc == null || (object)lc.Curve == null) continue;
+                    if (lc == null || lc.Curve == null) continue;
                     double ua, va, ub, vb;
                     UvDePt(lc.Curve.GetEndPoint(0), out ua, out va);
                     UvDePt(lc.Curve.GetEndPoint(1), out ub, out vb);
