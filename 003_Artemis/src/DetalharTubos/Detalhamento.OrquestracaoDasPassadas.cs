@@ -173,7 +173,7 @@ namespace DetalharTubos
                     // a cancel inside a session propagates from RodarSessaoTubo.
                     Artemis.BackEnd.Detalhamento.CancelamentoRapido.AbortarSeCancelado();   // cancelou -> a corrida para AGORA
                     LogTubo(LinhaInicioDaSessaoTubo(s, ctx));
-                    var msg = (string)null;
+                    string msg = null;
                     // sessao ja planejada -> replay: grava as tags planejadas.
                     Detalhamento existente = null;
                     // Replay only applies when the planned instance still holds its recording
