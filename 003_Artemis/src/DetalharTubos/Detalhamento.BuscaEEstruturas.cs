@@ -467,7 +467,7 @@ namespace DetalharTubos
             internal long NotaDaCombinacao(int[] c)
             {
                 Detalhamento.CustoDaCombinacaoNegoTubo(U, c, out int nota, out int penal, out int maxFx, out int somaFx, out double dist);
-                return (long)nota;
+                return nota;
             }
         }
 
