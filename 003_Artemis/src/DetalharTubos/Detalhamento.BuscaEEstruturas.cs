@@ -34,7 +34,7 @@ namespace DetalharTubos
                 var tagsAntesGravar = new List<(double uMin, double vMin, double uMax, double vMax, long dono)>(dono._tagsColocadas);
                 var tagsAntesGravarObb = new List<Detalhamento.ObbTagColocadaTubo>(dono._tagsColocadasObb);
                 int trocas = 0, soLeader = 0, empilhadaAposNeg = 0, soLeaderObstaculo = 0;
-                var possNaoEscolhidas = new List<Detalhamento.PossibilidadeTagTubo>();
+                var possEscolhidas = new List<Detalhamento.PossibilidadeTagTubo>();
                 if (negociou)
                 {
                     try
@@ -71,9 +71,8 @@ namespace DetalharTubos
                                 if (escolhida.comLeader) soLeader++;
                                 if (escolhida.nota > 0) soLeaderObstaculo++;
                                 if (escolhida.notaLeader > 0) empilhadaAposNeg++;
-                                // Despite the name, this list holds the chosen possibilities. It
-                                // feeds the final overlap count below.
-                                possNaoEscolhidas.Add(escolhida);
+                                // This list feeds the final overlap count below.
+                                possEscolhidas.Add(escolhida);
                                 dono.IAPosGravarEscolha(it.Esc.id, escolhida,
                                     it.Esc.idxPartida >= 0 && it.Esc.idxPartida < it.Esc.leque.Count
                                         ? it.Esc.leque[it.Esc.idxPartida] : null);
@@ -112,7 +111,7 @@ namespace DetalharTubos
                         dono._tagsColocadasObb.AddRange(tagsAntesGravarObb);
                         if (entries.Count > cT) entries.RemoveRange(cT, entries.Count - cT);
                         trocas = soLeader = empilhadaAposNeg = soLeaderObstaculo = 0;
-                        possNaoEscolhidas.Clear();
+                        possEscolhidas.Clear();
                         Detalhamento.LogTubo("  [NEGOCIA-TUBO] FALHOU ao montar o Plano da escolha final " +
                             $"({exN.GetType().Name}: {exN.Message}) - as tags ficaram no START (o guloso), que e valido.");
                     }
@@ -143,10 +142,10 @@ namespace DetalharTubos
                 int cruzamentosDepois = 0;
                 // O(n²) count of chosen AABB pairs that still overlap. Without negotiation the
                 // list is empty and the count is 0.
-                for (int i = 0; i < possNaoEscolhidas.Count; i++)
-                    for (int j = i + 1; j < possNaoEscolhidas.Count; j++)
+                for (int i = 0; i < possEscolhidas.Count; i++)
+                    for (int j = i + 1; j < possEscolhidas.Count; j++)
                     {
-                        var A = possNaoEscolhidas[i]; var B = possNaoEscolhidas[j];
+                        var A = possEscolhidas[i]; var B = possEscolhidas[j];
                         if (Detalhamento.AabbSeCruzam(A.u, A.v, A.aabbHU, A.aabbHV, B.u, B.v, B.aabbHU, B.aabbHV))
                             cruzamentosDepois++;
                     }
