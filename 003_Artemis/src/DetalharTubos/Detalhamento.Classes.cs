@@ -372,20 +372,20 @@ namespace DetalharTubos
                     int comNotaNoStart = 0;
                     int fechadas = 0;
                     int somaNotaFinal = 0;
-                    foreach (ItemFilaTubo item2 in fila)
+                    foreach (ItemFilaTubo item in fila)
                     {
                         // Entries without a fan or with a negative index were never settled and
                         // are left out of every count.
-                        if (item2 != null && item2.Esc != null && item2.Esc.leque != null && item2.Esc.idx >= 0)
+                        if (item != null && item.Esc != null && item.Esc.leque != null && item.Esc.idx >= 0)
                         {
                             fechadas++;
-                            PossibilidadeTagTubo final = item2.Esc.leque[item2.Esc.idx];
+                            PossibilidadeTagTubo final = item.Esc.leque[item.Esc.idx];
                             if (final.nota > 0)
                             {
                                 invertidas++;
                                 somaNotaFinal += final.nota;
                             }
-                            if (item2.Esc.idxPartida >= 0 && item2.Esc.idxPartida < item2.Esc.leque.Count && item2.Esc.leque[item2.Esc.idxPartida].nota > 0)
+                            if (item.Esc.idxPartida >= 0 && item.Esc.idxPartida < item.Esc.leque.Count && item.Esc.leque[item.Esc.idxPartida].nota > 0)
                             {
                                 comNotaNoStart++;
                             }
