@@ -276,7 +276,7 @@ namespace DetalharTubos
                     CancelamentoRapido.AbortarSeCancelado();
                     // Counts taken before planning let the code tell whether this pipe added a new
                     // choice and whether its fan failed.
-                    int num = dono._escolhasNegoTubo.Count;
+                    int escolhasAntes = dono._escolhasNegoTubo.Count;
                     int lequeFalhas = dono._lequeFalhas;
                     dono._textoNaoCoubeTubo = false;
                     dono._geoFlechaTubo = null;
@@ -287,7 +287,7 @@ namespace DetalharTubos
                     // The last choice is attached only if planning appended one and added no fan
                     // failure; otherwise the item keeps no choice and is left out of negotiation
                     // statistics.
-                    EscolhaTuboNego escolha = (dono._escolhasNegoTubo.Count > num && dono._lequeFalhas == lequeFalhas) ? dono._escolhasNegoTubo[dono._escolhasNegoTubo.Count - 1] : null;
+                    EscolhaTuboNego escolha = (dono._escolhasNegoTubo.Count > escolhasAntes && dono._lequeFalhas == lequeFalhas) ? dono._escolhasNegoTubo[dono._escolhasNegoTubo.Count - 1] : null;
                     long _td = Stopwatch.GetTimestamp();
                     if (plano == null)
                     {
