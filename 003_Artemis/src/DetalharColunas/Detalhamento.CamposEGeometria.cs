@@ -210,7 +210,7 @@ namespace DetalharColunas
         /// and degenerate solids are left out. The count only ever increases, so the caller must
         /// start a.n at its wanted value.
         /// </summary>
-        private static void ctw(GeometryElement g, ref amp a)
+        private static void ctw(GeometryElement g, ref ContagemSolidos a)
         {
             foreach (GeometryObject g_ in g)
             {

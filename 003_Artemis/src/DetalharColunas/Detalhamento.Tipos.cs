@@ -4,7 +4,7 @@ namespace DetalharColunas
     {
         // Estados que ctw/ctz/cua/cub/cuc/cue recebem por ref (contagem de solidos, extensao UV
         // e a geometria das colunas de tags).
-        private struct amp
+        private struct ContagemSolidos
         {
             public int n;
         }
