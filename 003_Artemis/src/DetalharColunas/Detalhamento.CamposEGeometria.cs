@@ -210,7 +210,7 @@ namespace DetalharColunas
         /// and degenerate solids are left out. The count only ever increases, so the caller must
         /// start a.n at its wanted value.
         /// </summary>
-        private static void ctw(GeometryElement g, ref ContagemSolidos a)
+        private static void ContarSolidos(GeometryElement g, ref ContagemSolidos a)
         {
             foreach (GeometryObject g_ in g)
             {
@@ -220,7 +220,7 @@ namespace DetalharColunas
                     if (gi != null)
                     {
                         GeometryElement sg = gi.GetSymbolGeometry();
-                        if (sg != null) ctw(sg, ref a);
+                        if (sg != null) ContarSolidos(sg, ref a);
                     }
                     else if (g_ is Solid s && s.Faces != null && s.Faces.Size > 0 && s.Volume > LEADER_SEG_MIN_FT)
                         a.n++;
