@@ -212,17 +212,17 @@ namespace DetalharColunas
         /// </summary>
         private static void ContarSolidos(GeometryElement g, ref ContagemSolidos a)
         {
-            foreach (GeometryObject g_ in g)
+            foreach (GeometryObject go in g)
             {
                 try
                 {
-                    GeometryInstance gi = g_ as GeometryInstance;
+                    GeometryInstance gi = go as GeometryInstance;
                     if (gi != null)
                     {
                         GeometryElement sg = gi.GetSymbolGeometry();
                         if (sg != null) ContarSolidos(sg, ref a);
                     }
-                    else if (g_ is Solid s && s.Faces != null && s.Faces.Size > 0 && s.Volume > LEADER_SEG_MIN_FT)
+                    else if (go is Solid s && s.Faces != null && s.Faces.Size > 0 && s.Volume > LEADER_SEG_MIN_FT)
                         a.n++;
                 }
                 catch { }
