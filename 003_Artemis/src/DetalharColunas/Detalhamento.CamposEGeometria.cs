@@ -235,9 +235,9 @@ namespace DetalharColunas
         /// category, or any exception. This way geometry is dropped only when its category is known
         /// to be hidden.
         /// </summary>
-        private bool cty(ElementId styleId)
+        private bool EstiloVisivelNaVista(ElementId styleId)
         {
-            #region cty
+            #region EstiloVisivelNaVista
             if (styleId == null || styleId == ElementId.InvalidElementId)
                 return true;
             try {
@@ -284,7 +284,7 @@ namespace DetalharColunas
             {
                 try
                 {
-                    if (!cty(go.GraphicsStyleId)) continue;
+                    if (!EstiloVisivelNaVista(go.GraphicsStyleId)) continue;
                     if (go is GeometryInstance gi)
                     {
                         GeometryElement inner = gi.GetSymbolGeometry();
