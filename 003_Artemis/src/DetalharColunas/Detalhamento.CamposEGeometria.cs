@@ -254,7 +254,7 @@ namespace DetalharColunas
         /// through the box's own Transform and then through the accumulated instance transform, in
         /// that order. Reversing the order would place instance geometry wrongly.
         /// </summary>
-        private void ctz(BoundingBoxXYZ bb, Transform xform, ref amq a)
+        private void ctz(BoundingBoxXYZ bb, Transform xform, ref ExtensaoUv a)
         {
             if (bb == null) return;
             Transform tf = bb.Transform;
@@ -278,7 +278,7 @@ namespace DetalharColunas
         /// Computes the in-plane extent of solids whose graphics style the view shows. Hidden-style
         /// objects are skipped before recursion, so a hidden instance hides its entire subtree.
         /// </summary>
-        private void cua(GeometryElement geomEl, Transform xform, ref amq a)
+        private void cua(GeometryElement geomEl, Transform xform, ref ExtensaoUv a)
         {
             foreach (GeometryObject go in geomEl)
             {

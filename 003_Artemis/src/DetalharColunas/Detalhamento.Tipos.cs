@@ -9,7 +9,7 @@ namespace DetalharColunas
             public int n;
         }
 
-        private struct amq
+        private struct ExtensaoUv
         {
             public double uMin;
             public double uMax;
