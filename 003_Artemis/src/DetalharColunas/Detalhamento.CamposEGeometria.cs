@@ -254,7 +254,7 @@ namespace DetalharColunas
         /// through the box's own Transform and then through the accumulated instance transform, in
         /// that order. Reversing the order would place instance geometry wrongly.
         /// </summary>
-        private void ctz(BoundingBoxXYZ bb, Transform xform, ref ExtensaoUv a)
+        private void AcumularCaixaUv(BoundingBoxXYZ bb, Transform xform, ref ExtensaoUv a)
         {
             if (bb == null) return;
             Transform tf = bb.Transform;
@@ -296,7 +296,7 @@ namespace DetalharColunas
                     }
                     else if (go is Solid solid && solid.Faces != null && solid.Faces.Size > 0)
                     {
-                        ctz(solid.GetBoundingBox(), xform, ref a);
+                        AcumularCaixaUv(solid.GetBoundingBox(), xform, ref a);
                     }
                 }
                 catch { }
@@ -304,7 +304,7 @@ namespace DetalharColunas
         }
 
         /// <summary>
-        /// Like ctz, but only corners that PontosVisiveisDaCaixa keeps contribute. This lets the
+        /// Like AcumularCaixaUv, but only corners that PontosVisiveisDaCaixa keeps contribute. This lets the
         /// extent reflect the visible part of the box rather than its full size.
         /// </summary>
         private void cub(BoundingBoxXYZ bb, Transform xform, ref amr a)
