@@ -278,7 +278,7 @@ namespace DetalharColunas
         /// Computes the in-plane extent of solids whose graphics style the view shows. Hidden-style
         /// objects are skipped before recursion, so a hidden instance hides its entire subtree.
         /// </summary>
-        private void cua(GeometryElement geomEl, Transform xform, ref ExtensaoUv a)
+        private void AcumularSolidosVisiveisUv(GeometryElement geomEl, Transform xform, ref ExtensaoUv a)
         {
             foreach (GeometryObject go in geomEl)
             {
@@ -292,7 +292,7 @@ namespace DetalharColunas
                         // Composes the parent transform with the instance transform so nested
                         // symbols land in model coordinates. A null parent is treated as identity.
                         Transform tf = (xform ?? Transform.Identity).Multiply(gi.Transform);
-                        cua(inner, tf, ref a);
+                        AcumularSolidosVisiveisUv(inner, tf, ref a);
                     }
                     else if (go is Solid solid && solid.Faces != null && solid.Faces.Size > 0)
                     {
@@ -319,7 +319,7 @@ namespace DetalharColunas
         }
 
         /// <summary>
-        /// Computes the visible in-plane extent of solids, curves and meshes. Unlike cua, it
+        /// Computes the visible in-plane extent of solids, curves and meshes. Unlike AcumularSolidosVisiveisUv, it
         /// applies no graphics-style visibility filter.
         /// </summary>
         private void cuc(GeometryElement geomEl, Transform xform, ref amr a)
