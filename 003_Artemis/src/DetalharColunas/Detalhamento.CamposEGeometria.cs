@@ -307,7 +307,7 @@ namespace DetalharColunas
         /// Like AcumularCaixaUv, but only corners that PontosVisiveisDaCaixa keeps contribute. This lets the
         /// extent reflect the visible part of the box rather than its full size.
         /// </summary>
-        private void cub(BoundingBoxXYZ bb, Transform xform, ref amr a)
+        private void cub(BoundingBoxXYZ bb, Transform xform, ref ExtensaoUvVisivel a)
         {
             if (bb == null) return;
             foreach (XYZ p in PontosVisiveisDaCaixa(CantosDeBb(bb, xform)))
@@ -322,7 +322,7 @@ namespace DetalharColunas
         /// Computes the visible in-plane extent of solids, curves and meshes. Unlike AcumularSolidosVisiveisUv, it
         /// applies no graphics-style visibility filter.
         /// </summary>
-        private void cuc(GeometryElement geomEl, Transform xform, ref amr a)
+        private void cuc(GeometryElement geomEl, Transform xform, ref ExtensaoUvVisivel a)
         {
             foreach (GeometryObject go in geomEl)
             {

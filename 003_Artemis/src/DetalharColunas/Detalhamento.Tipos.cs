@@ -18,7 +18,7 @@ namespace DetalharColunas
             public bool achou;
         }
 
-        private struct amr
+        private struct ExtensaoUvVisivel
         {
             public double uMin;
             public double uMax;
