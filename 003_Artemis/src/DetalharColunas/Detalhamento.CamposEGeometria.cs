@@ -307,7 +307,7 @@ namespace DetalharColunas
         /// Like AcumularCaixaUv, but only corners that PontosVisiveisDaCaixa keeps contribute. This lets the
         /// extent reflect the visible part of the box rather than its full size.
         /// </summary>
-        private void cub(BoundingBoxXYZ bb, Transform xform, ref ExtensaoUvVisivel a)
+        private void AcumularCaixaVisivelUv(BoundingBoxXYZ bb, Transform xform, ref ExtensaoUvVisivel a)
         {
             if (bb == null) return;
             foreach (XYZ p in PontosVisiveisDaCaixa(CantosDeBb(bb, xform)))
@@ -337,7 +337,7 @@ namespace DetalharColunas
                     }
                     else if (go is Solid solid && solid.Faces != null && solid.Faces.Size > 0)
                     {
-                        cub(solid.GetBoundingBox(), xform, ref a);
+                        AcumularCaixaVisivelUv(solid.GetBoundingBox(), xform, ref a);
                     }
                     else if (go is Curve cv)
                     {
