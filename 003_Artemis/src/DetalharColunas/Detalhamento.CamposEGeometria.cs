@@ -322,7 +322,7 @@ namespace DetalharColunas
         /// Computes the visible in-plane extent of solids, curves and meshes. Unlike AcumularSolidosVisiveisUv, it
         /// applies no graphics-style visibility filter.
         /// </summary>
-        private void cuc(GeometryElement geomEl, Transform xform, ref ExtensaoUvVisivel a)
+        private void AcumularGeometriaVisivelUv(GeometryElement geomEl, Transform xform, ref ExtensaoUvVisivel a)
         {
             foreach (GeometryObject go in geomEl)
             {
@@ -333,7 +333,7 @@ namespace DetalharColunas
                         GeometryElement inner = gi.GetSymbolGeometry();
                         if (inner == null) continue;
                         Transform tf = (xform ?? Transform.Identity).Multiply(gi.Transform);
-                        cuc(inner, tf, ref a);
+                        AcumularGeometriaVisivelUv(inner, tf, ref a);
                     }
                     else if (go is Solid solid && solid.Faces != null && solid.Faces.Size > 0)
                     {

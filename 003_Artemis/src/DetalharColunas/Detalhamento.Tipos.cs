@@ -2,7 +2,7 @@ namespace DetalharColunas
 {
     public partial class Detalhamento
     {
-        // Estados que ContarSolidos/AcumularCaixaUv/AcumularSolidosVisiveisUv/AcumularCaixaVisivelUv/cuc/cue recebem por ref (contagem de solidos, extensao UV
+        // Estados que ContarSolidos/AcumularCaixaUv/AcumularSolidosVisiveisUv/AcumularCaixaVisivelUv/AcumularGeometriaVisivelUv/cue recebem por ref (contagem de solidos, extensao UV
         // e a geometria das colunas de tags).
         private struct ContagemSolidos
         {
