@@ -175,7 +175,7 @@ namespace DetalharColunas
                     int nLinhasMax = n > 0 ? linha.Max() : 0;
                     double larguraTag = 2.0 * hwg.huz.huw._meiaU;
                     double alturaTag = 2.0 * hwg.huz.huw._meiaV;
-                    amx colunas = default;
+                    ParametrosColunas colunas = default;
                     colunas.xCol1Esq = uMin - diam - folga - larguraTag / 2.0;
                     colunas.xCol2Esq = uMin - diam - 2.0 * folga - 3.0 * larguraTag / 2.0;
                     colunas.xCol1Dir = uMax + diam + folga + larguraTag / 2.0;

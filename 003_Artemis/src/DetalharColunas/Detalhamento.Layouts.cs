@@ -109,7 +109,7 @@ namespace DetalharColunas
             double uMin = grupo.Min(e => e.uPipe), uMax = grupo.Max(e => e.uPipe);
             double vMin = grupo.Min(e => e.vPipe), vMax = grupo.Max(e => e.vPipe);
             double diam = 2.0 * grupo.Max(e => e.raioFt), folga = MmP(0.5), vMeio = (vMin + vMax) / 2.0;
-            var colunas = new amx
+            var colunas = new ParametrosColunas
             {
                 xCol1Esq = uMin - diam - folga - _meiaU,
                 xCol2Esq = uMin - diam - 2.0 * folga - 3.0 * _meiaU,

@@ -26,7 +26,7 @@ namespace DetalharColunas
             public double vMax;
         }
 
-        private struct amx
+        private struct ParametrosColunas
         {
             public double xCol1Esq;
             public double xCol2Esq;
