@@ -394,7 +394,7 @@ namespace DetalharColunas
         /// right; infSorted is split the same way. Every index in both lists gets exactly one slot
         /// in outPos, so outPos must be sized to hold the largest index.
         /// </summary>
-        private static void cue(List<int> supSorted, List<int> infSorted, int nSupEsq, int nInfEsq, (double x, double y)[] outPos, ref ParametrosColunas a)
+        private static void DistribuirEmDuasColunas(List<int> supSorted, List<int> infSorted, int nSupEsq, int nInfEsq, (double x, double y)[] outPos, ref ParametrosColunas a)
         {
             var supEsq = supSorted.Take(nSupEsq).ToList();
             // The right-hand share is reversed, so the last items of the sorted list take the rows

@@ -226,7 +226,7 @@ namespace DetalharColunas
                             for (int k2 = 0; k2 <= segundo.Count; k2++)
                             {
                                 var cand = new (double u, double v)[n];
-                                cue(primeiro, segundo, k1, k2, cand, ref colunas);
+                                DistribuirEmDuasColunas(primeiro, segundo, k1, k2, cand, ref colunas);
                                 var candLista = cand.ToList();
                                 int score = hwh(candLista);
                                 // A worse score is skipped before the displacement is computed,

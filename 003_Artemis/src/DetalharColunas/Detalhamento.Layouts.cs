@@ -122,7 +122,7 @@ namespace DetalharColunas
             var sup = Enumerable.Range(0, n).Where(i => grupo[i].vPipe >= vMeio).OrderBy(i => grupo[i].uPipe).ToList();
             var inf = Enumerable.Range(0, n).Where(i => grupo[i].vPipe < vMeio).OrderBy(i => grupo[i].uPipe).ToList();
             var pos = new (double x, double y)[n];
-            cue(sup, inf, (sup.Count + 1) / 2, (inf.Count + 1) / 2, pos, ref colunas);
+            DistribuirEmDuasColunas(sup, inf, (sup.Count + 1) / 2, (inf.Count + 1) / 2, pos, ref colunas);
             return pos.Select(p => (p.x, p.y)).ToList();
         }
 

@@ -2,8 +2,9 @@ namespace DetalharColunas
 {
     public partial class Detalhamento
     {
-        // Estados que ContarSolidos/AcumularCaixaUv/AcumularSolidosVisiveisUv/AcumularCaixaVisivelUv/AcumularGeometriaVisivelUv/cue recebem por ref (contagem de solidos, extensao UV
-        // e a geometria das colunas de tags).
+        // Estados que ContarSolidos/AcumularCaixaUv/AcumularSolidosVisiveisUv/AcumularCaixaVisivelUv/
+        // AcumularGeometriaVisivelUv/DistribuirEmDuasColunas recebem por ref (contagem de solidos,
+        // extensao UV e a geometria das colunas de tags).
         private struct ContagemSolidos
         {
             public int n;
