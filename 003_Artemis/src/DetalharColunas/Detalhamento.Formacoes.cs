@@ -301,7 +301,7 @@ namespace DetalharColunas
                             for (int k2 = 0; k2 <= segundo.Count; k2++)
                             {
                                 var cand = new (double u, double v)[n];
-                                cuf(primeiro, segundo, k1, k2, cand, ref linhasTag);
+                                DistribuirEmDuasLinhas(primeiro, segundo, k1, k2, cand, ref linhasTag);
                                 var candLista = cand.ToList();
                                 int score = hwh(candLista);
                                 if (score > melhorScore) continue;
