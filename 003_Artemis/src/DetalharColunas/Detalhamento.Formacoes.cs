@@ -258,7 +258,7 @@ namespace DetalharColunas
                     int nColunasMax = n > 0 ? coluna.Max() : 0;
                     double larguraTag = 2.0 * hwg.huz.huw._meiaU;
                     double alturaTag = 2.0 * hwg.huz.huw._meiaV;
-                    amy linhasTag = default;
+                    ParametrosLinhas linhasTag = default;
                     linhasTag.yLin1Sup = vMax + diam + folga + alturaTag / 2.0;
                     linhasTag.yLin2Sup = vMax + diam + 2.0 * folga + 3.0 * alturaTag / 2.0;
                     linhasTag.yLin1Inf = vMin - diam - folga - alturaTag / 2.0;
