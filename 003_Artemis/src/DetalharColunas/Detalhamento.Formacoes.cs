@@ -10,7 +10,7 @@ namespace DetalharColunas
         // ====================================================================
         // Formações candidatas para as tags de um grupo de tubos
         // ====================================================================
-        private sealed partial class ana
+        private sealed partial class FormacoesDoGrupo
         {
             // Escada diagonal a partir da base do lado escolhido.
             internal List<(double u, double v)> FormacaoEscada(string lado)
@@ -439,7 +439,7 @@ namespace DetalharColunas
             public List<int> idx = null!;
             public double vPrim;
             public double vSec;
-            public ana pai = null!;
+            public FormacoesDoGrupo pai = null!;
 
             internal List<(double u, double v)> Posicionar(int nPrim, double du)
             {
@@ -488,7 +488,7 @@ namespace DetalharColunas
         {
             public double uBase;
             public double uDesl;
-            public ana pai = null!;
+            public FormacoesDoGrupo pai = null!;
 
             internal (double u, double v) Posicao(TuboEntry e, int i)
             {
@@ -509,7 +509,7 @@ namespace DetalharColunas
             public double uBase;
             public double uStep;
             public double vStep;
-            public ana pai = null!;
+            public FormacoesDoGrupo pai = null!;
 
             internal (double u, double v) Posicao(TuboEntry e, int i)
             {
@@ -527,7 +527,7 @@ namespace DetalharColunas
             public double uAlvo;
             public string lado = null!;
             public double uOutro;
-            public ana pai = null!;
+            public FormacoesDoGrupo pai = null!;
         }
     }
 }
