@@ -32,7 +32,7 @@ namespace DetalharColunas
             // Formação encostada na parede do lado escolhido.
             internal List<List<(double u, double v)>> FormacaoParede(string lado)
             {
-                var ctx = new anh();
+                var ctx = new GeradorParede();
                 ctx.pai = this;
                 ctx.lado = lado;
                 ctx.n = hwg.grupo.Count;
@@ -519,7 +519,7 @@ namespace DetalharColunas
             }
         }
 
-        private sealed partial class anh
+        private sealed partial class GeradorParede
         {
             public int n;
             public double vCentro;
