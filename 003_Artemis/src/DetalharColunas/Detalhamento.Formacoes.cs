@@ -51,7 +51,7 @@ namespace DetalharColunas
             // Divide os tubos entre esquerda e direita pela média de u.
             internal List<List<(double u, double v)>> FormacaoEsqDir()
             {
-                var ctx = new anj();
+                var ctx = new GeradorEsqDir();
                 ctx.hxq = this;
                 ctx.n = hwg.grupo.Count;
                 ctx.vCentroG = (vTopo + vBase) / 2.0;
