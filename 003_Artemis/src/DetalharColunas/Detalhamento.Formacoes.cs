@@ -84,7 +84,7 @@ namespace DetalharColunas
             // Divide os tubos entre superior e inferior pelo centro vertical.
             internal List<List<(double u, double v)>> FormacaoSupInf()
             {
-                var ctx = new amw();
+                var ctx = new GeradorSupInf();
                 ctx.hwa = this;
                 ctx.n = hwg.grupo.Count;
                 double vCentro = (vTopo + vBase) / 2.0;
