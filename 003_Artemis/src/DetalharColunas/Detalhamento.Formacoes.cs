@@ -412,7 +412,7 @@ namespace DetalharColunas
             // Escada centrada verticalmente no meio da planta.
             internal List<List<(double u, double v)>> FormacaoEscadaCentrada(string lado)
             {
-                var ctx = new amz();
+                var ctx = new GeradorEscadaCentrada();
                 ctx.hwd = this;
                 ctx.n = hwg.grupo.Count;
                 ctx.uBase = lado == "esq" ? uEsqBase : uDirBase;
