@@ -52,7 +52,7 @@ namespace DetalharColunas
             internal List<List<(double u, double v)>> FormacaoEsqDir()
             {
                 var ctx = new GeradorEsqDir();
-                ctx.hxq = this;
+                ctx.pai = this;
                 ctx.n = hwg.grupo.Count;
                 ctx.vCentroG = (vTopo + vBase) / 2.0;
                 // Pipes exactly at the mean u go to whichever side has fewer so far, with ties
