@@ -85,7 +85,7 @@ namespace DetalharColunas
             internal List<List<(double u, double v)>> FormacaoSupInf()
             {
                 var ctx = new GeradorSupInf();
-                ctx.hwa = this;
+                ctx.pai = this;
                 ctx.n = hwg.grupo.Count;
                 double vCentro = (vTopo + vBase) / 2.0;
                 ctx.sup0 = new List<int>();
