@@ -413,7 +413,7 @@ namespace DetalharColunas
             internal List<List<(double u, double v)>> FormacaoEscadaCentrada(string lado)
             {
                 var ctx = new GeradorEscadaCentrada();
-                ctx.hwd = this;
+                ctx.pai = this;
                 ctx.n = hwg.grupo.Count;
                 ctx.uBase = lado == "esq" ? uEsqBase : uDirBase;
                 double folga = hwg.huz.huw.MmP(0.5);
