@@ -45,7 +45,7 @@ namespace DetalharColunas
                     .OrderByDescending(i => hwg.grupo[i].vPipe)
                     .ThenBy(i => i)
                     .ToList();
-                return hwj(ctx.hxn());
+                return hwj(ctx.Candidatos());
             }
 
             // Divide os tubos entre esquerda e direita pela média de u.
