@@ -78,7 +78,7 @@ namespace DetalharColunas
                     ctx.esq0 = porU.Take(metade).ToList();
                     ctx.dir0 = porU.Skip(metade).ToList();
                 }
-                return hwj(ctx.hxs());
+                return hwj(ctx.Candidatos());
             }
 
             // Divide os tubos entre superior e inferior pelo centro vertical.
