@@ -112,7 +112,7 @@ namespace DetalharColunas
                     ctx.sup0 = porV.Take(metade).ToList();
                     ctx.inf0 = porV.Skip(metade).ToList();
                 }
-                return hwj(ctx.hwc());
+                return hwj(ctx.Candidatos());
             }
 
             // Tags em colunas (laterais) ou em linhas (acima/abaixo) do feixe,
