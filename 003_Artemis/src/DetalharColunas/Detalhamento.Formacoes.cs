@@ -424,7 +424,7 @@ namespace DetalharColunas
                 // s, the first sits at centre + s and the last at centre − s.
                 ctx.vPrimeiro = vCentro + (ctx.n - 1) * ctx.vStepEsc / 2.0;
                 ctx.vUltimo = vCentro - (ctx.n - 1) * ctx.vStepEsc / 2.0;
-                return hwj(ctx.hwf());
+                return hwj(ctx.Candidatos());
             }
 
             internal int AvaliarC(List<(double u, double v)> pos) => hwi(pos);
