@@ -71,14 +71,14 @@ private SondaJ0 SondaJ0Coluna(TuboEntry e, double uS, double vS, double lim,
         }
         // At most 2000 positions within lim are kept. Each returned array carries u, v and, at
         // index 2, its distance in mm to the body.
-        List<double[]> ate = NegociacaoGlobal.SelecionarPosicoesJ0(
+        List<double[]> selecionadas = NegociacaoGlobal.SelecionarPosicoesJ0(
             candBrutos,
             (u, v) => DistAoCorpoMm(u, v, e),
             lim,
             2000);
 
-        NegociacaoGlobal.MarcarCoberturaJ0(s, ate);
-        foreach (double[] atb in ate)
+        NegociacaoGlobal.MarcarCoberturaJ0(s, selecionadas);
+        foreach (double[] atb in selecionadas)
         {
             double u = atb[0];
             double v = atb[1];
