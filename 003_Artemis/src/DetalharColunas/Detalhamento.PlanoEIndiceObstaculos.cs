@@ -78,10 +78,10 @@ private SondaJ0 SondaJ0Coluna(TuboEntry e, double uS, double vS, double lim,
             2000);
 
         NegociacaoGlobal.MarcarCoberturaJ0(s, selecionadas);
-        foreach (double[] atb in selecionadas)
+        foreach (double[] pos in selecionadas)
         {
-            double u = atb[0];
-            double v = atb[1];
+            double u = pos[0];
+            double v = pos[1];
             s.Testadas++;
 
             // VETO_TAG_SOBRE_COLUNA: recusa TAMBEM a posicao sobre o corpo de
@@ -114,7 +114,7 @@ private SondaJ0 SondaJ0Coluna(TuboEntry e, double uS, double vS, double lim,
             VetadaJ0 guarda = new VetadaJ0
             {
                 Cabeca = NegociacaoGlobal.CabecaJ0(u, v, _meiaU, _meiaV),
-                DistMm = atb[2],
+                DistMm = pos[2],
                 Nota = notaC,
                 SoRodada = dominaStart && corpoAceit,
                 Vetores = vetores
@@ -122,7 +122,7 @@ private SondaJ0 SondaJ0Coluna(TuboEntry e, double uS, double vS, double lim,
             // So conta domina-start se sobrou posicao a preservar (TemStart)
             guarda.DominaStart =
                 !semPosicao && guarda.SoRodada
-                && NegociacaoGlobal.DominaStart(notaC, atb[2],
+                && NegociacaoGlobal.DominaStart(notaC, pos[2],
                     s.NotaStart, s.DistStart);
             if (guarda.SoRodada) s.VetadasRodada++; else s.VetadasOutras++;
             NegociacaoGlobal.GuardarVetadaJ0(s, guarda);
