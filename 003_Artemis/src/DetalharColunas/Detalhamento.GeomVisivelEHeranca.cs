@@ -197,7 +197,7 @@ namespace DetalharColunas
         {
             int n = cols.Count;
             // The memo cell limit never drops below 10000, whatever NEGO_MEMO_MAX holds.
-            var cib = new HerancaNegociacao
+            var heranca = new HerancaNegociacao
             {
                 Persistente = persistente,
                 N = n,
@@ -208,11 +208,11 @@ namespace DetalharColunas
             };
             for (int a = 0; a < n; a++)
             {
-                cib.Tamanho[a] = Universo(cols[a]).Count;
+                heranca.Tamanho[a] = Universo(cols[a]).Count;
                 // -1 marks a column that does not yet belong to any set.
-                cib.ConjuntoDe[a] = -1;
+                heranca.ConjuntoDe[a] = -1;
             }
-            return cib;
+            return heranca;
         }
     }
 }
