@@ -211,10 +211,10 @@ namespace DetalharColunas
                     if (eixoHoriz)
                     {
                         double trendeA = Mediana(group.Select(e => e.uTag).ToList());
-                        var ain = group.OrderByDescending(e => e.vTag).ThenBy(e => e.ElId).ToList();
-                        double vTop = ain[0].vTag;
-                        for (int k = 0; k < ain.Count; k++)
-                            alvo[ain[k]] = (trendeA, vTop - k * passoV);
+                        var porV = group.OrderByDescending(e => e.vTag).ThenBy(e => e.ElId).ToList();
+                        double vTop = porV[0].vTag;
+                        for (int k = 0; k < porV.Count; k++)
+                            alvo[porV[k]] = (trendeA, vTop - k * passoV);
                     }
                     else
                     {
