@@ -219,10 +219,10 @@ namespace DetalharColunas
                     else
                     {
                         double trendeA2 = Mediana(group.Select(e => e.vTag).ToList());
-                        var acoluna = group.OrderBy(e => e.uTag).ThenBy(e => e.ElId).ToList();
-                        double uBase = acoluna[0].uTag;
-                        for (int k = 0; k < acoluna.Count; k++)
-                            alvo[acoluna[k]] = (uBase + k * passoL, trendeA2);
+                        var porU = group.OrderBy(e => e.uTag).ThenBy(e => e.ElId).ToList();
+                        double uBase = porU[0].uTag;
+                        for (int k = 0; k < porU.Count; k++)
+                            alvo[porU[k]] = (uBase + k * passoL, trendeA2);
                     }
 
                     grupoIds = new HashSet<long>(group.Select(e => e.ElId));
