@@ -210,11 +210,11 @@ namespace DetalharColunas
                     bool alvoOk = true;
                     if (eixoHoriz)
                     {
-                        double trendeA = Mediana(group.Select(e => e.uTag).ToList());
+                        double uMediano = Mediana(group.Select(e => e.uTag).ToList());
                         var porV = group.OrderByDescending(e => e.vTag).ThenBy(e => e.ElId).ToList();
                         double vTop = porV[0].vTag;
                         for (int k = 0; k < porV.Count; k++)
-                            alvo[porV[k]] = (trendeA, vTop - k * passoV);
+                            alvo[porV[k]] = (uMediano, vTop - k * passoV);
                     }
                     else
                     {
