@@ -218,11 +218,11 @@ namespace DetalharColunas
                     }
                     else
                     {
-                        double trendeA2 = Mediana(group.Select(e => e.vTag).ToList());
+                        double vMediano = Mediana(group.Select(e => e.vTag).ToList());
                         var porU = group.OrderBy(e => e.uTag).ThenBy(e => e.ElId).ToList();
                         double uBase = porU[0].uTag;
                         for (int k = 0; k < porU.Count; k++)
-                            alvo[porU[k]] = (uBase + k * passoL, trendeA2);
+                            alvo[porU[k]] = (uBase + k * passoL, vMediano);
                     }
 
                     grupoIds = new HashSet<long>(group.Select(e => e.ElId));
