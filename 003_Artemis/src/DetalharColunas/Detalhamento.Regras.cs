@@ -9,7 +9,7 @@ namespace DetalharColunas
     {
         // Penalidade de uma posicao no reposicionamento final: fora da vista pesa PESO_FORA_VISTA,
         // sobre outra tag pesa o obstaculo de cabeca, mais os conflitos ponderados e o leader em mm.
-        private int ScoreCandidatoReposicionamento(double u, double v, List<(double u, double c23, TuboEntry e)> tagsPos,
+        private int ScoreCandidatoReposicionamento(double u, double v, List<(double u, double v, TuboEntry e)> tagsPos,
             HashSet<long> ign, bool conflitaTag, bool foraVista, TuboEntry entry)
         {
             int pen = ContarConflitosPonderado(u, v, ign, entry.groupId >= 0);

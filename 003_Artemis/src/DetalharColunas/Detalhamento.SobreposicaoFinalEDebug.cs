@@ -12,7 +12,7 @@ namespace DetalharColunas
         // ═══════════════════════════════════════════════
         //  ET.11 — Reposicionamento final (sem sobreposição)
         // ═══════════════════════════════════════════════
-        private void ResolverSobreposicaoFinal(List<TuboEntry> entries, List<(double u, double c23, TuboEntry e)> tagsPos)
+        private void ResolverSobreposicaoFinal(List<TuboEntry> entries, List<(double u, double v, TuboEntry e)> tagsPos)
         {
             var candidatos = new List<TuboEntry>();
             foreach (var e in entries)
@@ -149,7 +149,7 @@ namespace DetalharColunas
         /// deslocamento limitado, sem conflitos, dentro da vista, sem sobrepor outras tags
         /// e sem piorar as leaders.
         /// </summary>
-        private void AlinharTagsAcumuladas(List<TuboEntry> entries, List<(double u, double c23, TuboEntry e)> tagsPos)
+        private void AlinharTagsAcumuladas(List<TuboEntry> entries, List<(double u, double v, TuboEntry e)> tagsPos)
         {
             try
             {
@@ -369,7 +369,7 @@ namespace DetalharColunas
         /// Retorna null se não achar.
         /// </summary>
         private TuboEntry IdentificarBloqueador(double u, double v, TuboEntry R,
-            List<(double u, double c23, TuboEntry e)> tagsPos)
+            List<(double u, double v, TuboEntry e)> tagsPos)
         {
             // The first overlapping tag in list order is returned. The test is strict, so boxes
             // that only touch edge to edge do not block.
@@ -388,7 +388,7 @@ namespace DetalharColunas
         /// Verifica se a posição (u,v) colide com qualquer tag (exceto as do ignorar set).
         /// </summary>
         private bool ConflitaComAlgumaTag(double u, double v,
-            List<(double u, double c23, TuboEntry e)> tagsSim,
+            List<(double u, double v, TuboEntry e)> tagsSim,
             HashSet<long> ignorar)
         {
             foreach (var (cu, cv, bloq) in tagsSim)
@@ -404,7 +404,7 @@ namespace DetalharColunas
 
         /// <summary>Atualiza uTag/vTag do TuboEntry E na lista tagsPos compartilhada.</summary>
         private void MoverTag(TuboEntry e, double u, double v,
-            List<(double u, double c23, TuboEntry e)> tagsPos)
+            List<(double u, double v, TuboEntry e)> tagsPos)
         {
             e.uTag = u;
             e.vTag = v;
