@@ -826,7 +826,7 @@ namespace DetalharColunas
 
             public long Ms(int trecho)
             {
-                return (long)Math.Round(_ticks[trecho] * LIMITE_FAM_MM / Stopwatch.Frequency);
+                return (long)Math.Round(_ticks[trecho] * 1000.0 / Stopwatch.Frequency);
             }
         }
 

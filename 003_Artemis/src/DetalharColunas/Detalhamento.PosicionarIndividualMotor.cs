@@ -284,7 +284,7 @@ namespace DetalharColunas
 
                     try
                     {
-                        double segCpu = (double)LIMITE_FAM_MM / Stopwatch.Frequency;
+                        double segCpu = 1000.0 / Stopwatch.Frequency;
                         long t5 = Stopwatch.GetTimestamp();
                         var inv = CultureInfo.InvariantCulture;
                         BatchLog.Log(string.Format(inv, "  [COLUNA-PERFIL] coluna {0} | posicoes (fase A) {1:F0} ms ({2} geradas) | "

@@ -547,7 +547,7 @@ namespace DetalharColunas
                         {
                             if (cvCount >= 4) { bndSb.Append("...,"); break; }
                             var sp = crv.GetEndPoint(0);
-                            bndSb.AppendFormat("({0:F2},{1:F2})", Ft2Mm(sp.X) / LIMITE_FAM_MM, Ft2Mm(sp.Y) / LIMITE_FAM_MM);
+                            bndSb.AppendFormat("({0:F2},{1:F2})", Ft2Mm(sp.X) / 1000.0, Ft2Mm(sp.Y) / 1000.0);
                             bndSb.Append(",");
                             cvCount++;
                         }
