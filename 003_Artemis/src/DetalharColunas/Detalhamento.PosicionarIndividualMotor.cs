@@ -284,15 +284,15 @@ namespace DetalharColunas
 
                     try
                     {
-                        double segCpu = 1000.0 / Stopwatch.Frequency;
+                        double msPorTick = 1000.0 / Stopwatch.Frequency;
                         long t5 = Stopwatch.GetTimestamp();
                         var inv = CultureInfo.InvariantCulture;
                         BatchLog.Log(string.Format(inv, "  [COLUNA-PERFIL] coluna {0} | posicoes (fase A) {1:F0} ms ({2} geradas) | "
                             + "cortes+proximas {3:F0} ms | zonas (densidade entre posicoes) {4:F0} ms ({5} no complemento) | ramificacoes {6:F0} ms ({7} posicoes) | total {8:F0} ms",
-                            tubo.ElId, (perfPos - perfIni) * segCpu, cands.Count, (perfCortes - perfPos) * segCpu, (perfZon - perfCortes) * segCpu, nPos2,
-                            (t5 - perfZon) * segCpu, posOk.Count, (t5 - perfIni) * segCpu)
+                            tubo.ElId, (perfPos - perfIni) * msPorTick, cands.Count, (perfCortes - perfPos) * msPorTick, (perfZon - perfCortes) * msPorTick, nPos2,
+                            (t5 - perfZon) * msPorTick, posOk.Count, (t5 - perfIni) * msPorTick)
                         + string.Format(inv, " | soma nas threads: densidade {0:F0} | roteamentos {1:F0} ({2} rams) | fora da vista {3:F0} | sobre outra coluna {4:F0} | anotacao {5:F0} | fisicos {6:F0} | envolvente {7:F0} ms",
-                            _pfDens * segCpu, _pfRots * segCpu, _pfNRams, _pfFora * segCpu, _pfSobre * segCpu, _pfConfl * segCpu, _pfFis * segCpu, _pfEnv * segCpu));
+                            _pfDens * msPorTick, _pfRots * msPorTick, _pfNRams, _pfFora * msPorTick, _pfSobre * msPorTick, _pfConfl * msPorTick, _pfFis * msPorTick, _pfEnv * msPorTick));
                     }
                     catch { }
                     // The column is recorded as unplaced and logged with the full funnel, so every
