@@ -32,7 +32,7 @@ namespace DetalharColunas
                 double spanV = grupo.Max(e => e.vPipe) - grupo.Min(e => e.vPipe);
                 // Start from a near-square grid. For example, n = 7 gives ceil(sqrt 7) = 3 columns
                 // and ceil(7/3) = 3 rows.
-                int colsIdeal = (int)Math.Ceiling(Math.Sqrt((double)n));
+                int colsIdeal = (int)Math.Ceiling(Math.Sqrt(n));
                 // The list holds neighbours of the ideal, a single row (n) and a single column
                 // (1). Duplicates and values outside 1..n are dropped below, so colsIdeal - 1 = 0
                 // never becomes a grid.

@@ -479,7 +479,7 @@ namespace DetalharColunas
                             // The annotation crop offsets are on paper, so they are multiplied by
                             // the view scale to get model units. A scale of zero or less is
                             // treated as 1.
-                            double scale = (_view.Scale > 0) ? (double)_view.Scale : 1.0;
+                            double scale = (_view.Scale > 0) ? _view.Scale : 1.0;
                             double topF    = mgr.TopAnnotationCropOffset    * scale;
                             double botF    = mgr.BottomAnnotationCropOffset * scale;
                             double leftF   = mgr.LeftAnnotationCropOffset   * scale;

@@ -371,7 +371,7 @@ namespace DetalharColunas
                     // Search depth is limited to 3 levels through accessories. GetConectados gets
                     // the pipe or fitting we came from, presumably so it leads away from it.
                     if(_catAcessorio.Contains(cat) && prof<3)
-                        foreach(Autodesk.Revit.DB.Element n2 in GetConectados(r,(long)pipeVinha))
+                        foreach(Autodesk.Revit.DB.Element n2 in GetConectados(r,pipeVinha))
                             if(n2!=null && !(n2 is Autodesk.Revit.DB.MEPSystem) && vis.Add(Autodesk.Revit.DB.ElementIdCompat.ValorId(n2.Id)))
                                 fila.Enqueue((n2,Autodesk.Revit.DB.ElementIdCompat.ValorId(r.Id),prof+1));}
             }
