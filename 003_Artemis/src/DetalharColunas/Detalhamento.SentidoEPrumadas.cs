@@ -45,8 +45,7 @@ namespace DetalharColunas
               motivo="topo="+estT+" base="+estB;
               // The continuation leaves the view if either end reports "SAI". Any other state text
               // does not count.
-              bool sai = estT=="SAI" || estB=="SAI";
-              return sai;
+              return estT=="SAI" || estB=="SAI";
           }
           catch(Exception ex) { motivo=$"erro: {ex.Message}"; return false; }
         }
