@@ -169,7 +169,7 @@ namespace DetalharColunas {
 
                 // Each obstacle adds its area divided by squared distance plus 25 mm². The 25
                 // keeps the value finite when the point sits on the obstacle centre. For example,
-                // w = 100 gives 4 at distance 0, 2 at 5 mm and about 0.96 at 10 mm.
+                // w = 100 gives 4 at distance 0, 2 at 5 mm and 0.8 at 10 mm.
                 dens += p.w / (dist2 + 25.0);
             }
 
