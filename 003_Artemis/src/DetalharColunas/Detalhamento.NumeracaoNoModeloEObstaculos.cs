@@ -431,7 +431,7 @@ namespace DetalharColunas
             {
                 // _viewUv is the bare crop grown by a margin of TAG_FOLGA_FATOR tag sizes, but
                 // never beyond the annotation crop. Example: a 20 mm tag with factor 0.5 gives a
-                // 20 mm margin.
+                // 10 mm margin.
                 var cropBruto = TAG_FOLGA_FATOR > 0 ? CalcularCropFiltroUv(false) : null;
                 if (cropFiltro.HasValue && cropBruto.HasValue)
                 {
