@@ -42,7 +42,7 @@ namespace DetalharColunas
                 {
                     // The pair key is comp[a] * N + comp[b], so it depends on the order of a and
                     // b. For example, with N = 10, tags 3 and 7 give key 37, while tags 7 and 3
-                    // give key 73. Line 234 builds its key from min and max instead.
+                    // give key 73. CelulasDoCluster builds its key from min and max instead.
                     long ch = (long)comp[a] * h.N + comp[b];
                     var lst = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<long, byte>>();
                     System.Collections.Generic.Dictionary<long, byte> dd;
