@@ -370,8 +370,8 @@ namespace DetalharColunas
                 foreach (List<TuboEntry> fileira in fileiras)
                 {
                     if (fileira.Count < 2) continue;
-                    // The lowest tag in the row, after sorting by U, stays in place; the k-th tag
-                    // is moved to vBase + k*passoV, clamped to the view. For example, with
+                    // After sorting by U the first tag stays in place; the k-th tag is moved to
+                    // vBase + k*passoV (vBase is the lowest v in the row), clamped to the view. For example, with
                     // _meiaV=1, _margem=0.5 the tags move to vBase+2.5, vBase+5.0 and so on.
                     double vBase = fileira.Min(x => x.vTag);
                     fileira.Sort((t1, t2) => t1.uTag.CompareTo(t2.uTag));
