@@ -396,7 +396,7 @@ namespace DetalharColunas
         {
             var esc = new int[k];
             // Fixed tags keep their current index. The value -1 marks a tag not yet placed, which
-            // the clash check at line 353 skips.
+            // the clash check below skips.
             for (int i = 0; i < k; i++) esc[i] = fixo[i] ? cur[i] : -1;
             // Tags with fewer possibilities are placed first, with ties broken by index, so the
             // result is deterministic for the same input.
