@@ -102,7 +102,7 @@ namespace DetalharColunas
         }
 
         // Converte pes -> milimetros, arredondado a 0,1 mm.
-        private static double R1(double v) { return Math.Round(v * 304.8, 1); }
+        private static double R1(double v) { return Math.Round(v * FT_MM, 1); }
 
         // Le a rede hidraulica do documento e a entrega ao leitor da IA (IAColuna).
         // CONECTORES incluidos: carregam posicao, raio e o que esta conectado em cada ponta. Ver IAColuna.Pistas.
@@ -340,7 +340,7 @@ namespace DetalharColunas
                 // Sheet millimetres per model foot: a 1:50 scale gives 50 / 304.8 ≈ 0.164 ft per
                 // sheet mm, so dividing a foot offset by it yields sheet mm. A scale below 1 is
                 // clamped to 1 so the divisor is never zero or negative.
-                double mmFt = Math.Max(1, _escala) / 304.8;
+                double mmFt = Math.Max(1, _escala) / FT_MM;
                 bool guarda = m.Gravar || m.Sombra;
                 if (guarda) _iaPosHojeColuna = new List<Detalhamento.PossibilidadeTag>[cols.Count];
 
