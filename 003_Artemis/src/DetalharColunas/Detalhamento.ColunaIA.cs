@@ -185,7 +185,7 @@ namespace DetalharColunas
                         e.Diam = (rm == null || rm.Value == 0) ? (double?)null : R1(rm.Value);
                         double? vz = PNum(el, BuiltInParameter.RBS_PIPE_FLOW_PARAM);
                         // 1 cubic foot is 28.316846592 L, so 0.01 ft³/s becomes 0.2832 L/s.
-                        e.Vazao = vz == null ? (double?)null : Math.Round(vz.Value * 28.316846592, 4); // pes3/s -> L/s
+                        e.Vazao = vz == null ? (double?)null : Math.Round(vz.Value * CFS_LS, 4); // pes3/s -> L/s
                         e.Uhc = PNum(el, BuiltInParameter.PLUMBING_FIXTURE_UNIT_PARAM);
                         try { MEPSystem ms = mc.MEPSystem; if (ms != null) e.SistemaId = ms.Id.ValorId(); } catch { }
                         try { cm = mc.ConnectorManager; } catch { }
