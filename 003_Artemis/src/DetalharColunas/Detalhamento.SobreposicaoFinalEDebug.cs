@@ -495,7 +495,7 @@ namespace DetalharColunas
             var paleta = new Dictionary<TipoObstaculo, Color>
             {
                 { TipoObstaculo.ElementoFisico,  new Color(0,0,0) },
-                { TipoObstaculo.HeadTag,         new Color(ZONA_MAX_AMOSTRAS, ZONA_MAX_AMOSTRAS, ZONA_MAX_AMOSTRAS) },
+                { TipoObstaculo.HeadTag,         new Color(60, 60, 60) },
                 { TipoObstaculo.LinhaChamada,     new Color(120, 120, 200) },
                 { TipoObstaculo.TextoAnotacao,   new Color(140, 140, 140) },
             };
