@@ -170,7 +170,7 @@ namespace DetalharColunas {
                 // Each obstacle adds its area divided by squared distance plus 25 mm². The 25
                 // keeps the value finite when the point sits on the obstacle centre. For example,
                 // w = 100 gives 4 at distance 0, 2 at 5 mm and 0.8 at 10 mm.
-                dens += p.w / (dist2 + 25.0);
+                dens += p.w / (dist2 + DENS_EPS_MM2);
             }
 
             return dens;
@@ -182,14 +182,14 @@ namespace DetalharColunas {
             if (d <= 0) return 0;
             // Maps [0, ∞) into [0, 1), with 20 as the half-point. d = 20 gives 0.5 and d = 60
             // gives 0.75.
-            return d / (d + 20.0);
+            return d / (d + DENS_K);
         }
 
         private int PontosDensidadeScore(double u, double v, HashSet<long> ignorarIds = null) {
             double dn = DensidadeNormalizada(u, v, ignorarIds);
             // Result is 0 to 4. It reaches 4 only when the normalised density is at least 0.875,
             // i.e. raw density of 140 or more.
-            return (int)Math.Round(4.0 * dn);
+            return (int)Math.Round(DENS_PONTOS_SCORE * dn);
         }
 
         private bool LadoDireitoMenosDenso(double uEsq, double uDir, double v, HashSet<long> ignorarIds = null) {
