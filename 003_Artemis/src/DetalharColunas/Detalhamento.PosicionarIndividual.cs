@@ -189,8 +189,8 @@ namespace DetalharColunas
             // About one sample every 10 mm, limited to between 3 and ZONA_MAX_AMOSTRAS. n is at
             // least 3, so the division by n - 1 is safe. Example: a 42 mm span gives floor(4.2) +
             // 1 = 5 samples, 10.5 mm apart.
-            int n = (int)Math.Floor((vMax - vMin) / MmP(10.0)) + 1;
-            if (n < 3) n = 3;
+            int n = (int)Math.Floor((vMax - vMin) / MmP(ZONA_PASSO_MM)) + 1;
+            if (n < ZONA_MIN_AMOSTRAS) n = ZONA_MIN_AMOSTRAS;
             if (n > ZONA_MAX_AMOSTRAS) n = ZONA_MAX_AMOSTRAS;
             double dv = (vMax - vMin) / (n - 1);
 
