@@ -20,7 +20,7 @@ namespace DetalharColunas
             List<GrupoLayout> grupoInfo = new();
             // tol_dist_grupo is in metres, converted to feet; the default 0.5 is 500 mm. The same
             // value is recomputed in mm only for the log below.
-            double ft = M2Ft(LerDoubleCfg("tol_dist_grupo", 0.5) * 1000.0);
+            double ft = M2Ft(LerDoubleCfg("tol_dist_grupo", TOL_GRUPO_M) * 1000.0);
             // Only non-plan views group by anchor UV (sheet coordinates); plan views always
             // compare model XY (cx, cy), whatever GRUPO_POR_ANCORA says.
             bool portAncora = !_ehPlanta && GRUPO_POR_ANCORA;
@@ -29,7 +29,7 @@ namespace DetalharColunas
             // [diag-grp] antes de agrupar — lista que entra
             try
             {
-                double tolMm = LerDoubleCfg("tol_dist_grupo", 0.5) * 1000.0;
+                double tolMm = LerDoubleCfg("tol_dist_grupo", TOL_GRUPO_M) * 1000.0;
                 BatchLog.Log("  [GRP] Agrupamento iniciado — tolerancia=" + tolMm.ToString() + "mm (" + ft.ToString("F3") + " ft) | criterio=" + (portAncora ? "ANCORA UV" : "XY modelo") + " | " + paraTagear.Count + " tubos:");
                 for (int di = 0; di < paraTagear.Count; di++)
                 {
