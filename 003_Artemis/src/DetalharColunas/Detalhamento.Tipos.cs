@@ -2,14 +2,15 @@ namespace DetalharColunas
 {
     public partial class Detalhamento
     {
-        // Estados que ctw/ctz/cua/cub/cuc/cue recebem por ref (contagem de solidos, extensao UV
-        // e a geometria das colunas de tags).
-        private struct amp
+        // Estados que ContarSolidos/AcumularCaixaUv/AcumularSolidosVisiveisUv/AcumularCaixaVisivelUv/
+        // AcumularGeometriaVisivelUv/DistribuirEmDuasColunas recebem por ref (contagem de solidos,
+        // extensao UV e a geometria das colunas de tags).
+        private struct ContagemSolidos
         {
             public int n;
         }
 
-        private struct amq
+        private struct ExtensaoUv
         {
             public double uMin;
             public double uMax;
@@ -18,7 +19,7 @@ namespace DetalharColunas
             public bool achou;
         }
 
-        private struct amr
+        private struct ExtensaoUvVisivel
         {
             public double uMin;
             public double uMax;
@@ -26,7 +27,7 @@ namespace DetalharColunas
             public double vMax;
         }
 
-        private struct amx
+        private struct ParametrosColunas
         {
             public double xCol1Esq;
             public double xCol2Esq;

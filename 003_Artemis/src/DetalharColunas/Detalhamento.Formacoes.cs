@@ -10,7 +10,7 @@ namespace DetalharColunas
         // ====================================================================
         // Formações candidatas para as tags de um grupo de tubos
         // ====================================================================
-        private sealed partial class ana
+        private sealed partial class FormacoesDoGrupo
         {
             // Escada diagonal a partir da base do lado escolhido.
             internal List<(double u, double v)> FormacaoEscada(string lado)
@@ -32,7 +32,7 @@ namespace DetalharColunas
             // Formação encostada na parede do lado escolhido.
             internal List<List<(double u, double v)>> FormacaoParede(string lado)
             {
-                var ctx = new anh();
+                var ctx = new GeradorParede();
                 ctx.pai = this;
                 ctx.lado = lado;
                 ctx.n = hwg.grupo.Count;
@@ -45,14 +45,14 @@ namespace DetalharColunas
                     .OrderByDescending(i => hwg.grupo[i].vPipe)
                     .ThenBy(i => i)
                     .ToList();
-                return hwj(ctx.hxn());
+                return hwj(ctx.Candidatos());
             }
 
             // Divide os tubos entre esquerda e direita pela média de u.
             internal List<List<(double u, double v)>> FormacaoEsqDir()
             {
-                var ctx = new anj();
-                ctx.hxq = this;
+                var ctx = new GeradorEsqDir();
+                ctx.pai = this;
                 ctx.n = hwg.grupo.Count;
                 ctx.vCentroG = (vTopo + vBase) / 2.0;
                 // Pipes exactly at the mean u go to whichever side has fewer so far, with ties
@@ -78,14 +78,14 @@ namespace DetalharColunas
                     ctx.esq0 = porU.Take(metade).ToList();
                     ctx.dir0 = porU.Skip(metade).ToList();
                 }
-                return hwj(ctx.hxs());
+                return hwj(ctx.Candidatos());
             }
 
             // Divide os tubos entre superior e inferior pelo centro vertical.
             internal List<List<(double u, double v)>> FormacaoSupInf()
             {
-                var ctx = new amw();
-                ctx.hwa = this;
+                var ctx = new GeradorSupInf();
+                ctx.pai = this;
                 ctx.n = hwg.grupo.Count;
                 double vCentro = (vTopo + vBase) / 2.0;
                 ctx.sup0 = new List<int>();
@@ -112,7 +112,7 @@ namespace DetalharColunas
                     ctx.sup0 = porV.Take(metade).ToList();
                     ctx.inf0 = porV.Skip(metade).ToList();
                 }
-                return hwj(ctx.hwc());
+                return hwj(ctx.Candidatos());
             }
 
             // Tags em colunas (laterais) ou em linhas (acima/abaixo) do feixe,
@@ -175,7 +175,7 @@ namespace DetalharColunas
                     int nLinhasMax = n > 0 ? linha.Max() : 0;
                     double larguraTag = 2.0 * hwg.huz.huw._meiaU;
                     double alturaTag = 2.0 * hwg.huz.huw._meiaV;
-                    amx colunas = default;
+                    ParametrosColunas colunas = default;
                     colunas.xCol1Esq = uMin - diam - folga - larguraTag / 2.0;
                     colunas.xCol2Esq = uMin - diam - 2.0 * folga - 3.0 * larguraTag / 2.0;
                     colunas.xCol1Dir = uMax + diam + folga + larguraTag / 2.0;
@@ -226,7 +226,7 @@ namespace DetalharColunas
                             for (int k2 = 0; k2 <= segundo.Count; k2++)
                             {
                                 var cand = new (double u, double v)[n];
-                                cue(primeiro, segundo, k1, k2, cand, ref colunas);
+                                DistribuirEmDuasColunas(primeiro, segundo, k1, k2, cand, ref colunas);
                                 var candLista = cand.ToList();
                                 int score = hwh(candLista);
                                 // A worse score is skipped before the displacement is computed,
@@ -258,7 +258,7 @@ namespace DetalharColunas
                     int nColunasMax = n > 0 ? coluna.Max() : 0;
                     double larguraTag = 2.0 * hwg.huz.huw._meiaU;
                     double alturaTag = 2.0 * hwg.huz.huw._meiaV;
-                    amy linhasTag = default;
+                    ParametrosLinhas linhasTag = default;
                     linhasTag.yLin1Sup = vMax + diam + folga + alturaTag / 2.0;
                     linhasTag.yLin2Sup = vMax + diam + 2.0 * folga + 3.0 * alturaTag / 2.0;
                     linhasTag.yLin1Inf = vMin - diam - folga - alturaTag / 2.0;
@@ -301,7 +301,7 @@ namespace DetalharColunas
                             for (int k2 = 0; k2 <= segundo.Count; k2++)
                             {
                                 var cand = new (double u, double v)[n];
-                                cuf(primeiro, segundo, k1, k2, cand, ref linhasTag);
+                                DistribuirEmDuasLinhas(primeiro, segundo, k1, k2, cand, ref linhasTag);
                                 var candLista = cand.ToList();
                                 int score = hwh(candLista);
                                 if (score > melhorScore) continue;
@@ -412,8 +412,8 @@ namespace DetalharColunas
             // Escada centrada verticalmente no meio da planta.
             internal List<List<(double u, double v)>> FormacaoEscadaCentrada(string lado)
             {
-                var ctx = new amz();
-                ctx.hwd = this;
+                var ctx = new GeradorEscadaCentrada();
+                ctx.pai = this;
                 ctx.n = hwg.grupo.Count;
                 ctx.uBase = lado == "esq" ? uEsqBase : uDirBase;
                 double folga = hwg.huz.huw.MmP(0.5);
@@ -424,7 +424,7 @@ namespace DetalharColunas
                 // s, the first sits at centre + s and the last at centre − s.
                 ctx.vPrimeiro = vCentro + (ctx.n - 1) * ctx.vStepEsc / 2.0;
                 ctx.vUltimo = vCentro - (ctx.n - 1) * ctx.vStepEsc / 2.0;
-                return hwj(ctx.hwf());
+                return hwj(ctx.Candidatos());
             }
 
             internal int AvaliarC(List<(double u, double v)> pos) => hwi(pos);
@@ -439,7 +439,7 @@ namespace DetalharColunas
             public List<int> idx = null!;
             public double vPrim;
             public double vSec;
-            public ana pai = null!;
+            public FormacoesDoGrupo pai = null!;
 
             internal List<(double u, double v)> Posicionar(int nPrim, double du)
             {
@@ -488,7 +488,7 @@ namespace DetalharColunas
         {
             public double uBase;
             public double uDesl;
-            public ana pai = null!;
+            public FormacoesDoGrupo pai = null!;
 
             internal (double u, double v) Posicao(TuboEntry e, int i)
             {
@@ -509,7 +509,7 @@ namespace DetalharColunas
             public double uBase;
             public double uStep;
             public double vStep;
-            public ana pai = null!;
+            public FormacoesDoGrupo pai = null!;
 
             internal (double u, double v) Posicao(TuboEntry e, int i)
             {
@@ -519,7 +519,7 @@ namespace DetalharColunas
             }
         }
 
-        private sealed partial class anh
+        private sealed partial class GeradorParede
         {
             public int n;
             public double vCentro;
@@ -527,7 +527,7 @@ namespace DetalharColunas
             public double uAlvo;
             public string lado = null!;
             public double uOutro;
-            public ana pai = null!;
+            public FormacoesDoGrupo pai = null!;
         }
     }
 }

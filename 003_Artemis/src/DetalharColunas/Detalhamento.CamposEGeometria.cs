@@ -210,19 +210,19 @@ namespace DetalharColunas
         /// and degenerate solids are left out. The count only ever increases, so the caller must
         /// start a.n at its wanted value.
         /// </summary>
-        private static void ctw(GeometryElement g, ref amp a)
+        private static void ContarSolidos(GeometryElement g, ref ContagemSolidos a)
         {
-            foreach (GeometryObject g_ in g)
+            foreach (GeometryObject go in g)
             {
                 try
                 {
-                    GeometryInstance gi = g_ as GeometryInstance;
+                    GeometryInstance gi = go as GeometryInstance;
                     if (gi != null)
                     {
                         GeometryElement sg = gi.GetSymbolGeometry();
-                        if (sg != null) ctw(sg, ref a);
+                        if (sg != null) ContarSolidos(sg, ref a);
                     }
-                    else if (g_ is Solid s && s.Faces != null && s.Faces.Size > 0 && s.Volume > LEADER_SEG_MIN_FT)
+                    else if (go is Solid s && s.Faces != null && s.Faces.Size > 0 && s.Volume > LEADER_SEG_MIN_FT)
                         a.n++;
                 }
                 catch { }
@@ -235,9 +235,9 @@ namespace DetalharColunas
         /// category, or any exception. This way geometry is dropped only when its category is known
         /// to be hidden.
         /// </summary>
-        private bool cty(ElementId styleId)
+        private bool EstiloVisivelNaVista(ElementId styleId)
         {
-            #region cty
+            #region EstiloVisivelNaVista
             if (styleId == null || styleId == ElementId.InvalidElementId)
                 return true;
             try {
@@ -254,7 +254,7 @@ namespace DetalharColunas
         /// through the box's own Transform and then through the accumulated instance transform, in
         /// that order. Reversing the order would place instance geometry wrongly.
         /// </summary>
-        private void ctz(BoundingBoxXYZ bb, Transform xform, ref amq a)
+        private void AcumularCaixaUv(BoundingBoxXYZ bb, Transform xform, ref ExtensaoUv a)
         {
             if (bb == null) return;
             Transform tf = bb.Transform;
@@ -278,13 +278,13 @@ namespace DetalharColunas
         /// Computes the in-plane extent of solids whose graphics style the view shows. Hidden-style
         /// objects are skipped before recursion, so a hidden instance hides its entire subtree.
         /// </summary>
-        private void cua(GeometryElement geomEl, Transform xform, ref amq a)
+        private void AcumularSolidosVisiveisUv(GeometryElement geomEl, Transform xform, ref ExtensaoUv a)
         {
             foreach (GeometryObject go in geomEl)
             {
                 try
                 {
-                    if (!cty(go.GraphicsStyleId)) continue;
+                    if (!EstiloVisivelNaVista(go.GraphicsStyleId)) continue;
                     if (go is GeometryInstance gi)
                     {
                         GeometryElement inner = gi.GetSymbolGeometry();
@@ -292,11 +292,11 @@ namespace DetalharColunas
                         // Composes the parent transform with the instance transform so nested
                         // symbols land in model coordinates. A null parent is treated as identity.
                         Transform tf = (xform ?? Transform.Identity).Multiply(gi.Transform);
-                        cua(inner, tf, ref a);
+                        AcumularSolidosVisiveisUv(inner, tf, ref a);
                     }
                     else if (go is Solid solid && solid.Faces != null && solid.Faces.Size > 0)
                     {
-                        ctz(solid.GetBoundingBox(), xform, ref a);
+                        AcumularCaixaUv(solid.GetBoundingBox(), xform, ref a);
                     }
                 }
                 catch { }
@@ -304,10 +304,10 @@ namespace DetalharColunas
         }
 
         /// <summary>
-        /// Like ctz, but only corners that PontosVisiveisDaCaixa keeps contribute. This lets the
+        /// Like AcumularCaixaUv, but only corners that PontosVisiveisDaCaixa keeps contribute. This lets the
         /// extent reflect the visible part of the box rather than its full size.
         /// </summary>
-        private void cub(BoundingBoxXYZ bb, Transform xform, ref amr a)
+        private void AcumularCaixaVisivelUv(BoundingBoxXYZ bb, Transform xform, ref ExtensaoUvVisivel a)
         {
             if (bb == null) return;
             foreach (XYZ p in PontosVisiveisDaCaixa(CantosDeBb(bb, xform)))
@@ -319,10 +319,10 @@ namespace DetalharColunas
         }
 
         /// <summary>
-        /// Computes the visible in-plane extent of solids, curves and meshes. Unlike cua, it
+        /// Computes the visible in-plane extent of solids, curves and meshes. Unlike AcumularSolidosVisiveisUv, it
         /// applies no graphics-style visibility filter.
         /// </summary>
-        private void cuc(GeometryElement geomEl, Transform xform, ref amr a)
+        private void AcumularGeometriaVisivelUv(GeometryElement geomEl, Transform xform, ref ExtensaoUvVisivel a)
         {
             foreach (GeometryObject go in geomEl)
             {
@@ -333,11 +333,11 @@ namespace DetalharColunas
                         GeometryElement inner = gi.GetSymbolGeometry();
                         if (inner == null) continue;
                         Transform tf = (xform ?? Transform.Identity).Multiply(gi.Transform);
-                        cuc(inner, tf, ref a);
+                        AcumularGeometriaVisivelUv(inner, tf, ref a);
                     }
                     else if (go is Solid solid && solid.Faces != null && solid.Faces.Size > 0)
                     {
-                        cub(solid.GetBoundingBox(), xform, ref a);
+                        AcumularCaixaVisivelUv(solid.GetBoundingBox(), xform, ref a);
                     }
                     else if (go is Curve cv)
                     {
@@ -394,7 +394,7 @@ namespace DetalharColunas
         /// right; infSorted is split the same way. Every index in both lists gets exactly one slot
         /// in outPos, so outPos must be sized to hold the largest index.
         /// </summary>
-        private static void cue(List<int> supSorted, List<int> infSorted, int nSupEsq, int nInfEsq, (double x, double y)[] outPos, ref amx a)
+        private static void DistribuirEmDuasColunas(List<int> supSorted, List<int> infSorted, int nSupEsq, int nInfEsq, (double x, double y)[] outPos, ref ParametrosColunas a)
         {
             var supEsq = supSorted.Take(nSupEsq).ToList();
             // The right-hand share is reversed, so the last items of the sorted list take the rows

@@ -431,7 +431,7 @@ namespace DetalharColunas
             {
                 // _viewUv is the bare crop grown by a margin of TAG_FOLGA_FATOR tag sizes, but
                 // never beyond the annotation crop. Example: a 20 mm tag with factor 0.5 gives a
-                // 20 mm margin.
+                // 10 mm margin.
                 var cropBruto = TAG_FOLGA_FATOR > 0 ? CalcularCropFiltroUv(false) : null;
                 if (cropFiltro.HasValue && cropBruto.HasValue)
                 {
@@ -479,7 +479,7 @@ namespace DetalharColunas
                             // The annotation crop offsets are on paper, so they are multiplied by
                             // the view scale to get model units. A scale of zero or less is
                             // treated as 1.
-                            double scale = (_view.Scale > 0) ? (double)_view.Scale : 1.0;
+                            double scale = (_view.Scale > 0) ? _view.Scale : 1.0;
                             double topF    = mgr.TopAnnotationCropOffset    * scale;
                             double botF    = mgr.BottomAnnotationCropOffset * scale;
                             double leftF   = mgr.LeftAnnotationCropOffset   * scale;

@@ -45,8 +45,7 @@ namespace DetalharColunas
               motivo="topo="+estT+" base="+estB;
               // The continuation leaves the view if either end reports "SAI". Any other state text
               // does not count.
-              bool sai = estT=="SAI" || estB=="SAI";
-              return sai;
+              return estT=="SAI" || estB=="SAI";
           }
           catch(Exception ex) { motivo=$"erro: {ex.Message}"; return false; }
         }
@@ -371,7 +370,7 @@ namespace DetalharColunas
                     // Search depth is limited to 3 levels through accessories. GetConectados gets
                     // the pipe or fitting we came from, presumably so it leads away from it.
                     if(_catAcessorio.Contains(cat) && prof<3)
-                        foreach(Autodesk.Revit.DB.Element n2 in GetConectados(r,(long)pipeVinha))
+                        foreach(Autodesk.Revit.DB.Element n2 in GetConectados(r,pipeVinha))
                             if(n2!=null && !(n2 is Autodesk.Revit.DB.MEPSystem) && vis.Add(Autodesk.Revit.DB.ElementIdCompat.ValorId(n2.Id)))
                                 fila.Enqueue((n2,Autodesk.Revit.DB.ElementIdCompat.ValorId(r.Id),prof+1));}
             }

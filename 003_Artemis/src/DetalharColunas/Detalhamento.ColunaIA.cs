@@ -102,7 +102,7 @@ namespace DetalharColunas
         }
 
         // Converte pes -> milimetros, arredondado a 0,1 mm.
-        private static double R1(double v) { return Math.Round(v * 304.8, 1); }
+        private static double R1(double v) { return Math.Round(v * FT_MM, 1); }
 
         // Le a rede hidraulica do documento e a entrega ao leitor da IA (IAColuna).
         // CONECTORES incluidos: carregam posicao, raio e o que esta conectado em cada ponta. Ver IAColuna.Pistas.
@@ -185,7 +185,7 @@ namespace DetalharColunas
                         e.Diam = (rm == null || rm.Value == 0) ? (double?)null : R1(rm.Value);
                         double? vz = PNum(el, BuiltInParameter.RBS_PIPE_FLOW_PARAM);
                         // 1 cubic foot is 28.316846592 L, so 0.01 ft³/s becomes 0.2832 L/s.
-                        e.Vazao = vz == null ? (double?)null : Math.Round(vz.Value * 28.316846592, 4); // pes3/s -> L/s
+                        e.Vazao = vz == null ? (double?)null : Math.Round(vz.Value * CFS_LS, 4); // pes3/s -> L/s
                         e.Uhc = PNum(el, BuiltInParameter.PLUMBING_FIXTURE_UNIT_PARAM);
                         try { MEPSystem ms = mc.MEPSystem; if (ms != null) e.SistemaId = ms.Id.ValorId(); } catch { }
                         try { cm = mc.ConnectorManager; } catch { }
@@ -340,7 +340,7 @@ namespace DetalharColunas
                 // Sheet millimetres per model foot: a 1:50 scale gives 50 / 304.8 ≈ 0.164 ft per
                 // sheet mm, so dividing a foot offset by it yields sheet mm. A scale below 1 is
                 // clamped to 1 so the divisor is never zero or negative.
-                double mmFt = Math.Max(1, _escala) / 304.8;
+                double mmFt = Math.Max(1, _escala) / FT_MM;
                 bool guarda = m.Gravar || m.Sombra;
                 if (guarda) _iaPosHojeColuna = new List<Detalhamento.PossibilidadeTag>[cols.Count];
 

@@ -12,7 +12,7 @@ namespace DetalharColunas
         // ═══════════════════════════════════════════════
         //  ET.11 — Reposicionamento final (sem sobreposição)
         // ═══════════════════════════════════════════════
-        private void ResolverSobreposicaoFinal(List<TuboEntry> entries, List<(double c13, double c23, TuboEntry e)> tagsPos)
+        private void ResolverSobreposicaoFinal(List<TuboEntry> entries, List<(double u, double v, TuboEntry e)> tagsPos)
         {
             var candidatos = new List<TuboEntry>();
             foreach (var e in entries)
@@ -149,7 +149,7 @@ namespace DetalharColunas
         /// deslocamento limitado, sem conflitos, dentro da vista, sem sobrepor outras tags
         /// e sem piorar as leaders.
         /// </summary>
-        private void AlinharTagsAcumuladas(List<TuboEntry> entries, List<(double c13, double c23, TuboEntry e)> tagsPos)
+        private void AlinharTagsAcumuladas(List<TuboEntry> entries, List<(double u, double v, TuboEntry e)> tagsPos)
         {
             try
             {
@@ -210,19 +210,19 @@ namespace DetalharColunas
                     bool alvoOk = true;
                     if (eixoHoriz)
                     {
-                        double trendeA = Mediana(group.Select(e => e.uTag).ToList());
-                        var ain = group.OrderByDescending(e => e.vTag).ThenBy(e => e.ElId).ToList();
-                        double vTop = ain[0].vTag;
-                        for (int k = 0; k < ain.Count; k++)
-                            alvo[ain[k]] = (trendeA, vTop - k * passoV);
+                        double uMediano = Mediana(group.Select(e => e.uTag).ToList());
+                        var porV = group.OrderByDescending(e => e.vTag).ThenBy(e => e.ElId).ToList();
+                        double vTop = porV[0].vTag;
+                        for (int k = 0; k < porV.Count; k++)
+                            alvo[porV[k]] = (uMediano, vTop - k * passoV);
                     }
                     else
                     {
-                        double trendeA2 = Mediana(group.Select(e => e.vTag).ToList());
-                        var acoluna = group.OrderBy(e => e.uTag).ThenBy(e => e.ElId).ToList();
-                        double uBase = acoluna[0].uTag;
-                        for (int k = 0; k < acoluna.Count; k++)
-                            alvo[acoluna[k]] = (uBase + k * passoL, trendeA2);
+                        double vMediano = Mediana(group.Select(e => e.vTag).ToList());
+                        var porU = group.OrderBy(e => e.uTag).ThenBy(e => e.ElId).ToList();
+                        double uBase = porU[0].uTag;
+                        for (int k = 0; k < porU.Count; k++)
+                            alvo[porU[k]] = (uBase + k * passoL, vMediano);
                     }
 
                     grupoIds = new HashSet<long>(group.Select(e => e.ElId));
@@ -369,7 +369,7 @@ namespace DetalharColunas
         /// Retorna null se não achar.
         /// </summary>
         private TuboEntry IdentificarBloqueador(double u, double v, TuboEntry R,
-            List<(double c13, double c23, TuboEntry e)> tagsPos)
+            List<(double u, double v, TuboEntry e)> tagsPos)
         {
             // The first overlapping tag in list order is returned. The test is strict, so boxes
             // that only touch edge to edge do not block.
@@ -388,7 +388,7 @@ namespace DetalharColunas
         /// Verifica se a posição (u,v) colide com qualquer tag (exceto as do ignorar set).
         /// </summary>
         private bool ConflitaComAlgumaTag(double u, double v,
-            List<(double c13, double c23, TuboEntry e)> tagsSim,
+            List<(double u, double v, TuboEntry e)> tagsSim,
             HashSet<long> ignorar)
         {
             foreach (var (cu, cv, bloq) in tagsSim)
@@ -404,7 +404,7 @@ namespace DetalharColunas
 
         /// <summary>Atualiza uTag/vTag do TuboEntry E na lista tagsPos compartilhada.</summary>
         private void MoverTag(TuboEntry e, double u, double v,
-            List<(double c13, double c23, TuboEntry e)> tagsPos)
+            List<(double u, double v, TuboEntry e)> tagsPos)
         {
             e.uTag = u;
             e.vTag = v;
@@ -495,7 +495,7 @@ namespace DetalharColunas
             var paleta = new Dictionary<TipoObstaculo, Color>
             {
                 { TipoObstaculo.ElementoFisico,  new Color(0,0,0) },
-                { TipoObstaculo.HeadTag,         new Color(ZONA_MAX_AMOSTRAS, ZONA_MAX_AMOSTRAS, ZONA_MAX_AMOSTRAS) },
+                { TipoObstaculo.HeadTag,         new Color(60, 60, 60) },
                 { TipoObstaculo.LinhaChamada,     new Color(120, 120, 200) },
                 { TipoObstaculo.TextoAnotacao,   new Color(140, 140, 140) },
             };
