@@ -14,7 +14,7 @@ namespace DetalharConexoes
             ResetPontaPorVista();
             var motor = new ada
             {
-                fxd = this,
+                dono = this,
                 paraTagear = paraTagear,
                 tagsPosicionadas = tagsPosicionadas,
                 resultado = new ResultadoFase1(),

@@ -21,44 +21,44 @@ namespace DetalharConexoes
                 parte2.externo = this;
                 bool vagarParalelo = LerBoolCfg("conexao_paralelo", true);
                 swFase1 = RelogioMotor.StartNew();
-                fxd._cotoveloSeparados = 0L; fxd._cotoveloEmLPreservado = 0;
+                dono._cotoveloSeparados = 0L; dono._cotoveloEmLPreservado = 0;
                 parte2.tickA = 0L; parte2.tickB = 0L;
                 parte2.msPorTick = LIMITE_FAM_MM / Stopwatch.Frequency;
-                LogMotor($"  [MOTOR] inicio: {paraTagear.Count} conexao(oes), {(fxd._obstaculos != null ? fxd._obstaculos.Count : 0)} obstaculo(s) ({fxd.ObstaculosGrandes} fora do tabuleiro do indice), tag {fxd._tagLargMm:F1}x{fxd._tagAlturaMm:F1}mm{(fxd._tagMedidaDaFamilia ? " (medida)" : " (CRAVADA)")}, D={fxd.MaiorDimensaoTagMm():F1}mm, faixa fina ate {2 * fxd.MaiorDimensaoTagMm():F0}mm, alcance ate {fxd.AlcanceMaximoVarreduraMm():F0}mm, passo base {fxd.VARREDURA_PASSO_MM:F1}mm (nivel {NivelProcessamento.Atual} %)");
+                LogMotor($"  [MOTOR] inicio: {paraTagear.Count} conexao(oes), {(dono._obstaculos != null ? dono._obstaculos.Count : 0)} obstaculo(s) ({dono.ObstaculosGrandes} fora do tabuleiro do indice), tag {dono._tagLargMm:F1}x{dono._tagAlturaMm:F1}mm{(dono._tagMedidaDaFamilia ? " (medida)" : " (CRAVADA)")}, D={dono.MaiorDimensaoTagMm():F1}mm, faixa fina ate {2 * dono.MaiorDimensaoTagMm():F0}mm, alcance ate {dono.AlcanceMaximoVarreduraMm():F0}mm, passo base {dono.VARREDURA_PASSO_MM:F1}mm (nivel {NivelProcessamento.Atual} %)");
                 foreach (var item in paraTagear)
                 {
                     var atual = new adc { entry = item };
                     var conexao = new EscopoCandidatos();
                     conexao.fase3 = parte2;
-                    fxd._prog.ProximoElemento(paraTagear.Count);
+                    dono._prog.ProximoElemento(paraTagear.Count);
                     CancelamentoRapido.AbortarSeCancelado();
                     EfeitoTentativas.Pulso();
                     // After the view's time budget runs out, every remaining fitting uses only
                     // direct candidates. The flag is never reset within this loop.
-                    if (!degradado && swFase1.ElapsedMilliseconds > fxd.MOTOR_MS_VISTA)
+                    if (!degradado && swFase1.ElapsedMilliseconds > dono.MOTOR_MS_VISTA)
                     {
                         degradado = true;
-                        LogMotor($"  [MOTOR] TETO DE TEMPO ({fxd.MOTOR_MS_VISTA} ms) atingido apos {resultado.posicionadas.Count} de {paraTagear.Count} conexao(oes) — as restantes usam so os candidatos DIRETOS (cfg conexao_motor_ms_vista)");
+                        LogMotor($"  [MOTOR] TETO DE TEMPO ({dono.MOTOR_MS_VISTA} ms) atingido apos {resultado.posicionadas.Count} de {paraTagear.Count} conexao(oes) — as restantes usam so os candidatos DIRETOS (cfg conexao_motor_ms_vista)");
                     }
                     if (degradado) nDegradadas++;
                     if (degradado && negGlobalLigada)
                     {
                         if (emVoo) degradadasJ0.Add(atual.entry);
-                        else fxd.MarcarDegradadaJ0Conexao(atual.entry);
+                        else dono.MarcarDegradadaJ0Conexao(atual.entry);
                     }
                     conexao.idEl = IdDoEntry(atual.entry);
                     conexao.ign = new HashSet<long> { conexao.idEl };
-                    fxd.IgnorarZonasLigadas(conexao.ign, conexao.idEl);
-                    conexao.alvosPerto = fxd.ConexoesAlvoVizinhas(atual.entry, paraTagear);
+                    dono.IgnorarZonasLigadas(conexao.ign, conexao.idEl);
+                    conexao.alvosPerto = dono.ConexoesAlvoVizinhas(atual.entry, paraTagear);
                     List<(double x, double y, string dirOrig)> pool = degradado
                         ? new List<(double x, double y, string dirOrig)>()
-                        : fxd.GerarCandidatosVarredura(atual.entry);
+                        : dono.GerarCandidatosVarredura(atual.entry);
                     int nVarredura = pool.Count;
-                    pool.AddRange(fxd.CandidatosDiretos(atual.entry));
+                    pool.AddRange(dono.CandidatosDiretos(atual.entry));
                     conexao.posOk = new List<PosicaoCandidata>();
                     conexao.fPosForaVista = 0; conexao.fPosVeto = 0; conexao.fPosSobreProprio = 0; conexao.fPosSobreAnotacao = 0;
                     int semPont = 0;
-                    fxd.SondaIniciar(conexao.idEl);
+                    dono.SondaIniciar(conexao.idEl);
                     int sForaVista = 0, sSobreConexao = 0, sConflito = 0, sSemRotas = 0, sPontaLonge = 0;
                     long t0 = RelogioMotor.Agora();
                     // Scans the sweep candidates plus the direct ones; only the first nVarredura
@@ -68,7 +68,7 @@ namespace DetalharConexoes
                     // When nothing survives the level's grid, the sweep is repeated on a 1 mm
                     // grid. It is skipped in degraded mode, which must stay cheap, and when the
                     // grid is already 1 mm or finer, since the retry would give nothing new.
-                    if (conexao.posOk.Count == 0 && !degradado && fxd.VARREDURA_PASSO_MM > 1.0)
+                    if (conexao.posOk.Count == 0 && !degradado && dono.VARREDURA_PASSO_MM > 1.0)
                     {
                         int foraVistaAntes = conexao.fPosForaVista;
                         int vetoAntes = conexao.fPosVeto;
@@ -79,15 +79,15 @@ namespace DetalharConexoes
                         // rejections; the counts saved above are added back after the log line, so
                         // the final tallies cover both passes.
                         conexao.fPosForaVista = conexao.fPosVeto = conexao.fPosSobreProprio = conexao.fPosSobreAnotacao = 0;
-                        var poolFino = fxd.GerarCandidatosVarredura(atual.entry, 1.0);
+                        var poolFino = dono.GerarCandidatosVarredura(atual.entry, 1.0);
                         // The fine pool has no direct candidates appended, so all of it counts as
                         // sweep.
                         conexao.FiltrarPosicoes(poolFino, poolFino.Count, ref atual);
-                        if (conexao.posOk.Count > 0) fxd._nivelResgatesFino++;
-                        else fxd._nivelResgatesFalhos++;
+                        if (conexao.posOk.Count > 0) dono._nivelResgatesFino++;
+                        else dono._nivelResgatesFalhos++;
                         LogMotor(string.Format(CultureInfo.InvariantCulture,
                             "  [MOTOR] conexao {0} sem posicao na grade de {1:0.0}mm do nivel ({5} candidatas) — resgate a {2:0.0}mm: {3} posicao(oes) de {4} candidata(s){6}",
-                            conexao.idEl, fxd.VARREDURA_PASSO_MM, 1.0, conexao.posOk.Count, poolFino.Count, nGrade,
+                            conexao.idEl, dono.VARREDURA_PASSO_MM, 1.0, conexao.posOk.Count, poolFino.Count, nGrade,
                             conexao.posOk.Count > 0 ? "" : " — NAO salvou"));
                         // This restores the coarse-pass rejections so the later [FUNIL] and death
                         // logs show the combined totals.
@@ -100,9 +100,9 @@ namespace DetalharConexoes
                     {
                         semPosicao.Add(atual.entry);
                         LogMotor($"  [MOTOR] conexao {conexao.idEl} NENHUMA posicao sobreviveu aos filtros de cabeca");
-                        fxd._vistaSemTag++;
-                        fxd.AcumularMortalidade(atual.entry, 0, 0, 0, 0, conexao.fPosSobreProprio, true);
-                        fxd._vistaMortasNaFaseA++;
+                        dono._vistaSemTag++;
+                        dono.AcumularMortalidade(atual.entry, 0, 0, 0, 0, conexao.fPosSobreProprio, true);
+                        dono._vistaMortasNaFaseA++;
                         continue;
                     }
                     // Extreme positions are set aside before the outlier and quartile cuts so
@@ -117,7 +117,7 @@ namespace DetalharConexoes
                     // score shared by many positions does not pull the cut toward it.
                     for (int i = 0; i < conexao.posOk.Count; i++) if (!notaQCotL.Contains(conexao.posOk[i].nota)) notaQCotL.Add(conexao.posOk[i].nota);
                     notaQCotL.Sort();
-                    if (fxd._amostrasPercentil < FRONT_MAX_AMOSTRAS) { fxd._amostrasPercentil++;
+                    if (dono._amostrasPercentil < FRONT_MAX_AMOSTRAS) { dono._amostrasPercentil++;
                         var pcs = new StringBuilder(); double[] pcNs = { MASCARA_CEL_MM_PADRAO, 0.5, CORTE_PERCENTIL_PADRAO, 1.0 };
                         // Each sampled percentile is rounded up to an integer ceiling and counted
                         // with a small tolerance, so positions sitting on the ceiling are not lost
@@ -194,16 +194,16 @@ namespace DetalharConexoes
                         // loop, likely so that shared lazy state exists before the workers read
                         // it. Their exceptions are ignored here because the loop evaluates the
                         // same things again.
-                        try { fxd.SilhuetaDoAlvo(atual.entry); } catch { }
-                        try { fxd.PontosDeToque(atual.entry, conexao.posOk[0].u, conexao.posOk[0].v); } catch { }
-                        try { fxd.TagForaDoCropDaVista(0, 0); } catch { }
-                        fxd._faseBParalela = true;
+                        try { dono.SilhuetaDoAlvo(atual.entry); } catch { }
+                        try { dono.PontosDeToque(atual.entry, conexao.posOk[0].u, conexao.posOk[0].v); } catch { }
+                        try { dono.TagForaDoCropDaVista(0, 0); } catch { }
+                        dono._faseBParalela = true;
                         // At least 2 workers and one core left free. The finally block guarantees
                         // the parallel flag is cleared even when a position throws or the run is
                         // cancelled.
                         try { Parallel.For(0, nPos, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(2, Environment.ProcessorCount - 1) }, fasePosicao); }
-                        finally { fxd._faseBParalela = false; }
-                        fxd._faseBParalelasConexao++;
+                        finally { dono._faseBParalela = false; }
+                        dono._faseBParalelasConexao++;
                     }
                     else for (int k = 0; k < nPos; k++) fasePosicao(k);
                     // The per-position results are merged here in index order after the loop, so
@@ -211,7 +211,7 @@ namespace DetalharConexoes
                     // scheduling. Each worker writes only its own slot k.
                     for (int k = 0; k < nPos; k++)
                     {
-                        fxd._rotsGeradas += conexao.cntParB[k, 0]; fxd._posAvaliadasB++;
+                        dono._rotsGeradas += conexao.cntParB[k, 0]; dono._posAvaliadasB++;
                         if (conexao.cntParB[k, 0] == 0) sSemRotas++;
                         sPontaLonge += conexao.cntParB[k, 1];
                         sForaVista += conexao.cntParB[k, 2];
@@ -219,39 +219,39 @@ namespace DetalharConexoes
                         sConflito += conexao.cntParB[k, 4];
                         PontaDoElemento pp = conexao.accParB[k];
                         pSonda.Rotas += pp.Rotas; pSonda.ComPontaOk += pp.ComPontaOk; pSonda.Vetadas += pp.Vetadas; pSonda.Posicoes += pp.Posicoes; pSonda.PosTodasFora += pp.PosTodasFora;
-                        if (conexao.cntParB[k, 7] > 0 && conexao.cntParB[k, 6] == 0) fxd._pontaPosSemRamSeVetasse++;
+                        if (conexao.cntParB[k, 7] > 0 && conexao.cntParB[k, 6] == 0) dono._pontaPosSemRamSeVetasse++;
                         // Column 7 of the counter table is zero when the position produced no
                         // usable leader; such a position adds no possibilities and is only probed.
                         if (conexao.cntParB[k, 7] == 0)
                         {
                             semPont++;
-                            fxd.SondaSemRamificacao(conexao.idEl, conexao.posOk[k].u, conexao.posOk[k].v, atual.entry, conexao.posOk[k].nota, conexao.posOk[k].distMm,
+                            dono.SondaSemRamificacao(conexao.idEl, conexao.posOk[k].u, conexao.posOk[k].v, atual.entry, conexao.posOk[k].nota, conexao.posOk[k].distMm,
                                 $"rotas={conexao.cntParB[k, 0]} ponta_longe={conexao.cntParB[k, 1]} fora_vista={conexao.cntParB[k, 2]} sobre_conexao={conexao.cntParB[k, 3]} conflito={conexao.cntParB[k, 4]}");
                             continue;
                         }
-                        fxd._posComLeader++;
-                        if (conexao.cntParB[k, 5] == 0) fxd._posResgatadas++;
+                        dono._posComLeader++;
+                        if (conexao.cntParB[k, 5] == 0) dono._posResgatadas++;
                         possibilidades.AddRange(conexao.ramsParB[k]);
                         nRams += conexao.cntParB[k, 6];
                     }
                     parte2.tickB += RelogioMotor.Agora() - t1escrita;
-                    if (possibilidades.Count > 0 && nRams == 0) fxd._pontaElemSemLequeSeVetasse++;
+                    if (possibilidades.Count > 0 && nRams == 0) dono._pontaElemSemLequeSeVetasse++;
                     // When no position yields a leader route, a second fan is tried over the same
                     // positions before the fitting is given up.
-                    if (possibilidades.Count == 0) possibilidades = fxd.RepescarLeque(atual.entry, conexao.posOk, conexao.alvosPerto, conexao.ign, conexao.idEl);
-                    fxd.RegistrarPontaDoElemento(pSonda, possibilidades.Count);
+                    if (possibilidades.Count == 0) possibilidades = dono.RepescarLeque(atual.entry, conexao.posOk, conexao.alvosPerto, conexao.ign, conexao.idEl);
+                    dono.RegistrarPontaDoElemento(pSonda, possibilidades.Count);
                     if (possibilidades.Count == 0)
                     {
                         semPosicao.Add(atual.entry);
                         LogMotor($"  [MOTOR] conexao {conexao.idEl} SEM ramificacao valida — nao tagueada (fora da vista:{conexao.fPosForaVista} veto:{conexao.fPosVeto} sobre-si:{conexao.fPosSobreProprio} sobre-anotacao:{conexao.fPosSobreAnotacao} sem-leader:{semPont})");
-                        fxd._vistaSemTag++;
-                        fxd.AcumularMortalidade(atual.entry, sSemRotas, sForaVista, sSobreConexao, sConflito, conexao.fPosSobreProprio, true);
-                        if (fxd._amostrasMorte < MAX_AMOSTRAS_MORTE) { fxd._amostrasMorte++; LogMotor($"  [MORTE] conexao {conexao.idEl} | {DiagLeader(sSemRotas, sForaVista, sSobreConexao, sConflito, sPontaLonge)} | {fxd.DiagCorpo(atual.entry, conexao.posOk, conexao.alvosPerto, true)}{(fxd._amostrasMorte == MAX_AMOSTRAS_MORTE ? "  [ultima amostra [MORTE] desta vista]" : "")}"); }
+                        dono._vistaSemTag++;
+                        dono.AcumularMortalidade(atual.entry, sSemRotas, sForaVista, sSobreConexao, sConflito, conexao.fPosSobreProprio, true);
+                        if (dono._amostrasMorte < MAX_AMOSTRAS_MORTE) { dono._amostrasMorte++; LogMotor($"  [MORTE] conexao {conexao.idEl} | {DiagLeader(sSemRotas, sForaVista, sSobreConexao, sConflito, sPontaLonge)} | {dono.DiagCorpo(atual.entry, conexao.posOk, conexao.alvosPerto, true)}{(dono._amostrasMorte == MAX_AMOSTRAS_MORTE ? "  [ultima amostra [MORTE] desta vista]" : "")}"); }
                     }
                     else
                     {
-                        fxd.AplicarReguaNoLequeConexao(possibilidades);
-                        if (fxd._d466Conexao) fxd._lequePreCorteD466[conexao.idEl] = possibilidades;
+                        dono.AplicarReguaNoLequeConexao(possibilidades);
+                        if (dono._d466Conexao) dono._lequePreCorteD466[conexao.idEl] = possibilidades;
                         var notasLeque = new List<double>();
                         for (int i = 0; i < possibilidades.Count; i++) { double nr = NotaComRegua(possibilidades[i]); if (!notasLeque.Contains(nr)) notasLeque.Add(nr); }
                         notasLeque.Sort();
@@ -263,26 +263,26 @@ namespace DetalharConexoes
                         // Only a positive LEQUE_AMPLO_MAX caps the fan; zero or less means no cap.
                         // The final set is cut to the same size so it never holds more than the
                         // wide fan.
-                        if (fxd.LEQUE_AMPLO_MAX > 0 && comLead.Count > fxd.LEQUE_AMPLO_MAX)
+                        if (dono.LEQUE_AMPLO_MAX > 0 && comLead.Count > dono.LEQUE_AMPLO_MAX)
                         {
-                            fxd._lequesCortados++;
-                            fxd._lequeCortadoTotal += comLead.Count - fxd.LEQUE_AMPLO_MAX;
-                            comLead = comLead.GetRange(0, fxd.LEQUE_AMPLO_MAX);
-                            if (conjuntoFinal.Count > fxd.LEQUE_AMPLO_MAX) conjuntoFinal = conjuntoFinal.GetRange(0, fxd.LEQUE_AMPLO_MAX);
+                            dono._lequesCortados++;
+                            dono._lequeCortadoTotal += comLead.Count - dono.LEQUE_AMPLO_MAX;
+                            comLead = comLead.GetRange(0, dono.LEQUE_AMPLO_MAX);
+                            if (conjuntoFinal.Count > dono.LEQUE_AMPLO_MAX) conjuntoFinal = conjuntoFinal.GetRange(0, dono.LEQUE_AMPLO_MAX);
                         }
-                        fxd._lequeMotor[conexao.idEl] = conjuntoFinal;
-                        fxd.SondaLeque(conexao.idEl, conjuntoFinal, atual.entry, conexao.ign);
-                        fxd.SondaGravar();
+                        dono._lequeMotor[conexao.idEl] = conjuntoFinal;
+                        dono.SondaLeque(conexao.idEl, conjuntoFinal, atual.entry, conexao.ign);
+                        dono.SondaGravar();
                         LogMotor($"  [FUNIL] conexao {conexao.idEl} | geradas {pool.Count} -> fora-vista {conexao.fPosForaVista}, veto {conexao.fPosVeto}, sobre-si {conexao.fPosSobreProprio}, sobre-anotacao {conexao.fPosSobreAnotacao} | pos avaliadas {conexao.posOk.Count} | sem-ramificacao {semPont} | leque {possibilidades.Count} -> corte nota<={conexao.tetoNotaB:F0} -> {conjuntoFinal.Count}");
-                        fxd.AcumularMortalidade(atual.entry, sSemRotas, sForaVista, sSobreConexao, sConflito, conexao.fPosSobreProprio, false);
-                        if (fxd._amostrasVive < MAX_AMOSTRAS_VIVE) { fxd._amostrasVive++; LogMotor($"  [VIVE] conexao {conexao.idEl} | {DiagLeader(sSemRotas, sForaVista, sSobreConexao, sConflito, sPontaLonge)} | {fxd.DiagCorpo(atual.entry, conexao.posOk, conexao.alvosPerto, false)}"); }
-                        if (conjuntoFinal.Count > 0 && fxd.LEQUE_TOP_LOG > 0)
+                        dono.AcumularMortalidade(atual.entry, sSemRotas, sForaVista, sSobreConexao, sConflito, conexao.fPosSobreProprio, false);
+                        if (dono._amostrasVive < MAX_AMOSTRAS_VIVE) { dono._amostrasVive++; LogMotor($"  [VIVE] conexao {conexao.idEl} | {DiagLeader(sSemRotas, sForaVista, sSobreConexao, sConflito, sPontaLonge)} | {dono.DiagCorpo(atual.entry, conexao.posOk, conexao.alvosPerto, false)}"); }
+                        if (conjuntoFinal.Count > 0 && dono.LEQUE_TOP_LOG > 0)
                         {
                             var tops = new StringBuilder();
-                            int n = Math.Min(fxd.LEQUE_TOP_LOG, conjuntoFinal.Count);
+                            int n = Math.Min(dono.LEQUE_TOP_LOG, conjuntoFinal.Count);
                             for (int i = 0; i < n; i++) { var r = conjuntoFinal[i]; if (i > 0) tops.Append("  "); tops.AppendFormat("#{0}({1}) nota={2} fx={3} leader={4:F1}mm dist={5:F1}mm dens={6:F3}{7}", i + 1, r.dir ?? "?", r.nota, FaixaLeader(r.leaderMm), r.leaderMm, r.distMm, r.densidade, r.foraCrop == 1 ? " FORA-CROP" : ""); }
                             LogMotor($"  [LEQUE] conexao {conexao.idEl} | {n} de {conjuntoFinal.Count} | {tops}");
-                            if (conjuntoFinal[0].nota > 0) LogMotor($"  [NOTA] conexao {conexao.idEl} | {fxd.TextoDaNota(conjuntoFinal[0], atual.entry, conexao.ign)}");
+                            if (conjuntoFinal[0].nota > 0) LogMotor($"  [NOTA] conexao {conexao.idEl} | {dono.TextoDaNota(conjuntoFinal[0], atual.entry, conexao.ign)}");
                         }
                         // conjuntoFinal comes from the sorted fan, so index 0 is the best option.
                         // It is not empty here only if the quartile filter always keeps at least
@@ -304,9 +304,9 @@ namespace DetalharConexoes
                 }
                 // Under the D466 mode, the second stage is stored for a later call instead of
                 // running now, and only the first time; after that it runs at once.
-                if (fxd._d466Conexao && fxd._parte2Conexao == null)
+                if (dono._d466Conexao && dono._parte2Conexao == null)
                 {
-                    fxd._parte2Conexao = parte2.ConcluirFase3;
+                    dono._parte2Conexao = parte2.ConcluirFase3;
                     return;
                 }
                 parte2.ConcluirFase3();

@@ -362,12 +362,12 @@ namespace DetalharConexoes
             public ElementEntry entry;
         }
 
-        // Estado do motor individual (fase 1) que fxe e os escopos das fases leem: o comando (fxd),
+        // Estado do motor individual (fase 1) que fxe e os escopos das fases leem: o comando (dono),
         // as conexoes a tagear, o resultado e as listas que a fase enche, o relogio e a degradacao
         // por tempo, e se a negociacao global e o voo estao ligados.
         private sealed partial class ada
         {
-            public Detalhamento fxd;
+            public Detalhamento dono;
             public List<ElementEntry> paraTagear;
             public List<(double, double, ElementEntry)> tagsPosicionadas;
             public ResultadoFase1 resultado;
