@@ -295,9 +295,9 @@ namespace DetalharConexoes
 
             internal void InjetarTardias()
             {
-                // Late planned positions are injected for view vidLv before fxe is called.
+                // Late planned positions are injected for view vidLv before PosicionarFase1 is called.
                 externo.dono.InjetarPlanejadasTardiasConexao(vidLv, tardiosLv);
-                externo.fxe();
+                externo.PosicionarFase1();
             }
         }
     }

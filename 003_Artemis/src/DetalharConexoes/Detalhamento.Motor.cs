@@ -5,7 +5,7 @@ namespace DetalharConexoes
 {
     public partial class Detalhamento
     {
-        // Motor individual: a fase 1 (fxe) posiciona cada conexao pelo seu leque e deixa a fase 2
+        // Motor individual: a fase 1 (PosicionarFase1) posiciona cada conexao pelo seu leque e deixa a fase 2
         // (negociacao) para ConcluirFase3, agora ou, no modo D466, guardada para depois.
         private void PosicionarIndividualMotor(List<ElementEntry> paraTagear, List<(double, double, ElementEntry)> tagsPosicionadas)
         {
@@ -24,7 +24,7 @@ namespace DetalharConexoes
                 negGlobalLigada = NegociacaoGlobal.Ligada,
                 emVoo = EtapasEmVoo.PodeAdiarAgora("conexao"),
             };
-            motor.fxe();
+            motor.PosicionarFase1();
             // A fase 3 ja rodou (fora do D466): o efeito e as planejadas saem agora; as conexoes sem
             // posicao ficam guardadas para o fechamento nao as tagear.
             _semPosicaoDoMotor = motor.semPosicao;

@@ -15,7 +15,7 @@ namespace DetalharConexoes
     {
         private sealed partial class ada
         {
-            internal void fxe()
+            internal void PosicionarFase1()
             {
                 var parte2 = new EscopoFase3();
                 parte2.externo = this;
