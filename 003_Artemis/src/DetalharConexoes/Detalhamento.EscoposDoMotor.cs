@@ -12,7 +12,7 @@ namespace DetalharConexoes
 {
     public partial class Detalhamento : IExternalCommand
     {
-        sealed partial class ada
+        sealed partial class EscopoFase1
         {
             /// <summary>
             /// Degraded connections are marked before the ruler summary is logged, so the summary
@@ -49,7 +49,7 @@ namespace DetalharConexoes
             public long tickA;
             public double msPorTick;
             public long tickB;
-            public ada externo;
+            public EscopoFase1 externo;
 
             internal void ConcluirFase3()
             {
@@ -291,7 +291,7 @@ namespace DetalharConexoes
         {
             public long vidLv;
             public HashSet<string> tardiosLv;
-            public ada externo;
+            public EscopoFase1 externo;
 
             internal void InjetarTardias()
             {

@@ -12,7 +12,7 @@ namespace DetalharConexoes
             // Silhuetas, mascaras e o censo da ponta sao desta vista.
             ResetSilhuetaPorVista();
             ResetPontaPorVista();
-            var motor = new ada
+            var motor = new EscopoFase1
             {
                 dono = this,
                 paraTagear = paraTagear,

@@ -13,7 +13,7 @@ namespace DetalharConexoes
 {
     public partial class Detalhamento : IExternalCommand
     {
-        private sealed partial class ada
+        private sealed partial class EscopoFase1
         {
             internal void PosicionarFase1()
             {

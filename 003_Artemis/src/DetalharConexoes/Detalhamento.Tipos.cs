@@ -365,7 +365,7 @@ namespace DetalharConexoes
         // Estado do motor individual (fase 1) que PosicionarFase1 e os escopos das fases leem: o comando (dono),
         // as conexoes a tagear, o resultado e as listas que a fase enche, o relogio e a degradacao
         // por tempo, e se a negociacao global e o voo estao ligados.
-        private sealed partial class ada
+        private sealed partial class EscopoFase1
         {
             public Detalhamento dono;
             public List<ElementEntry> paraTagear;
