@@ -155,7 +155,7 @@ namespace DetalharConexoes
             /// fails. Indices k &gt;= nVar mark the positions that come after the first nVar as
             /// extremes.
             /// </summary>
-            internal void FiltrarPosicoes(List<(double, double, string)> lista, int nVar, ref adc unidade)
+            internal void FiltrarPosicoes(List<(double, double, string)> lista, int nVar, ref ConexaoDaVez unidade)
             {
                 for (int k = 0; k < lista.Count; k++)
                     {

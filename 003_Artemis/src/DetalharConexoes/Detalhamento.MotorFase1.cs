@@ -27,7 +27,7 @@ namespace DetalharConexoes
                 LogMotor($"  [MOTOR] inicio: {paraTagear.Count} conexao(oes), {(dono._obstaculos != null ? dono._obstaculos.Count : 0)} obstaculo(s) ({dono.ObstaculosGrandes} fora do tabuleiro do indice), tag {dono._tagLargMm:F1}x{dono._tagAlturaMm:F1}mm{(dono._tagMedidaDaFamilia ? " (medida)" : " (CRAVADA)")}, D={dono.MaiorDimensaoTagMm():F1}mm, faixa fina ate {2 * dono.MaiorDimensaoTagMm():F0}mm, alcance ate {dono.AlcanceMaximoVarreduraMm():F0}mm, passo base {dono.VARREDURA_PASSO_MM:F1}mm (nivel {NivelProcessamento.Atual} %)");
                 foreach (var item in paraTagear)
                 {
-                    var atual = new adc { entry = item };
+                    var atual = new ConexaoDaVez { entry = item };
                     var conexao = new EscopoCandidatos();
                     conexao.fase3 = parte2;
                     dono._prog.ProximoElemento(paraTagear.Count);

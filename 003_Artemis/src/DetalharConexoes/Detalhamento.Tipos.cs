@@ -357,7 +357,7 @@ namespace DetalharConexoes
         }
 
         // Estado que FiltrarPosicoes recebe por ref: a conexao da vez.
-        private struct adc
+        private struct ConexaoDaVez
         {
             public ElementEntry entry;
         }
