@@ -8,11 +8,11 @@ namespace DetalharConexoes
 {
     public partial class Detalhamento : IExternalCommand
     {
-        // Escopos dos layouts de grupo (OrganizarGrupos): o comando (fvt), o grupo da vez (grupo) e as
+        // Escopos dos layouts de grupo (OrganizarGrupos): o comando (dono), o grupo da vez (grupo) e as
         // bases de cada grupo (uEsqBase/uDirBase ao lado das pecas, vTopo na peca mais alta).
         private sealed class EscopoOrganizar
         {
-            public Detalhamento fvt;
+            public Detalhamento dono;
         }
 
         private sealed class EscopoGrupo
