@@ -17,7 +17,7 @@ namespace DetalharConexoes
 
         private sealed class EscopoGrupo
         {
-            public EscopoOrganizar fvy;
+            public EscopoOrganizar escopoOrganizar;
             public List<ElementEntry> grupo;
         }
 

@@ -46,9 +46,9 @@ namespace DetalharConexoes
                 // Indexed by the original position, so the result stays aligned with fwd.grupo.
                 var posicoes = new (double, double)[total];
                 for (int k = 0; k < esquerda.Count; k++)
-                    posicoes[esquerda[k]] = (uEsqBase, vTopo - k * fwd.fvy.dono._vStep);
+                    posicoes[esquerda[k]] = (uEsqBase, vTopo - k * fwd.escopoOrganizar.dono._vStep);
                 for (int k = 0; k < direita.Count; k++)
-                    posicoes[direita[k]] = (uDirBase, vTopo - k * fwd.fvy.dono._vStep);
+                    posicoes[direita[k]] = (uDirBase, vTopo - k * fwd.escopoOrganizar.dono._vStep);
 
                 return posicoes.ToList();
             }
@@ -57,10 +57,10 @@ namespace DetalharConexoes
             internal List<(double, double)> ZigueZague(string lado)
             {
                 double uBase = lado == "esq" ? uEsqBase : uDirBase;
-                double folga = fwd.fvy.dono.MmP(0.5);
+                double folga = fwd.escopoOrganizar.dono.MmP(0.5);
                 double uDesl = lado == "esq"
-                    ? -(fwd.fvy.dono._meiaU * 2d + folga * 4d)
-                    : fwd.fvy.dono._meiaU * 2d + folga * 4d;
+                    ? -(fwd.escopoOrganizar.dono._meiaU * 2d + folga * 4d)
+                    : fwd.escopoOrganizar.dono._meiaU * 2d + folga * 4d;
                 return fwd.grupo.Select((e, i) =>
                 {
                     int linha = i / 2;
@@ -68,7 +68,7 @@ namespace DetalharConexoes
                     double u = impar ? uBase + uDesl : uBase;
                     // Odd indices drop half a step: i = 3 gives row 1, so v = vTopo - 1.5 *
                     // _vStep.
-                    double v = vTopo - linha * fwd.fvy.dono._vStep - (impar ? fwd.fvy.dono._vStep / 2d : 0d);
+                    double v = vTopo - linha * fwd.escopoOrganizar.dono._vStep - (impar ? fwd.escopoOrganizar.dono._vStep / 2d : 0d);
                     return (u, v);
                 }).ToList();
             }
@@ -77,7 +77,7 @@ namespace DetalharConexoes
             internal List<(double, double)> Coluna(string lado)
             {
                 double uAlvo = lado == "esq" ? uEsqBase : uDirBase;
-                return fwd.grupo.Select((e, i) => (uAlvo, vTopo - i * fwd.fvy.dono._vStep)).ToList();
+                return fwd.grupo.Select((e, i) => (uAlvo, vTopo - i * fwd.escopoOrganizar.dono._vStep)).ToList();
             }
 
             // Linha horizontal acima do topo, sem sobreposição entre tags vizinhas.
@@ -92,9 +92,9 @@ namespace DetalharConexoes
                 {
                     double u = fwd.grupo[idx].UEl;
                     if (uAnterior != double.MinValue)
-                        u = System.Math.Max(u, uAnterior + 2d * fwd.fvy.dono._meiaU + fwd.fvy.dono._espaco);
+                        u = System.Math.Max(u, uAnterior + 2d * fwd.escopoOrganizar.dono._meiaU + fwd.escopoOrganizar.dono._espaco);
                     uAnterior = u;
-                    posicoes[idx] = (u, vTopo + fwd.fvy.dono._offset + fwd.fvy.dono._meiaV);
+                    posicoes[idx] = (u, vTopo + fwd.escopoOrganizar.dono._offset + fwd.escopoOrganizar.dono._meiaV);
                 }
                 return posicoes.ToList();
             }
@@ -103,10 +103,10 @@ namespace DetalharConexoes
             internal List<(double, double)> Escada(string lado)
             {
                 double uBase = lado == "esq" ? uEsqBase : uDirBase;
-                double folga = fwd.fvy.dono.MmP(0.5);
+                double folga = fwd.escopoOrganizar.dono.MmP(0.5);
                 // The sign makes the stair grow away from the chosen side.
-                double uStep = lado == "esq" ? -(fwd.fvy.dono._tagLarg + folga) : fwd.fvy.dono._tagLarg + folga;
-                double vStepE = fwd.fvy.dono._meiaV + folga;
+                double uStep = lado == "esq" ? -(fwd.escopoOrganizar.dono._tagLarg + folga) : fwd.escopoOrganizar.dono._tagLarg + folga;
+                double vStepE = fwd.escopoOrganizar.dono._meiaV + folga;
                 return fwd.grupo.Select((e, i) => (uBase + i * uStep, vTopo - i * vStepE)).ToList();
             }
 
