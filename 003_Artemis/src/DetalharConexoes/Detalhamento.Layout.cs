@@ -23,7 +23,7 @@ namespace DetalharConexoes
 
         private sealed partial class acq
         {
-            public EscopoGrupo fwd;
+            public EscopoGrupo escopoGrupo;
             public double uEsqBase;
             public double uDirBase;
             public double vTopo;

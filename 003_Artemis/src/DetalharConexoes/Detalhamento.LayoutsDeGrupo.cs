@@ -12,17 +12,17 @@ namespace DetalharConexoes
             // Divide o grupo em duas colunas pela média de U, cada coluna ordenada de cima para baixo.
             internal List<(double, double)> DuasColunas()
             {
-                int total = fwd.grupo.Count;
+                int total = escopoGrupo.grupo.Count;
                 // Average throws InvalidOperationException on an empty group, so the group must
                 // hold at least one element.
-                double uMedio = fwd.grupo.Average(e => e.UEl);
+                double uMedio = escopoGrupo.grupo.Average(e => e.UEl);
                 var esquerda = new List<int>();
                 var direita = new List<int>();
                 for (int i = 0; i < total; i++)
                 {
-                    if (fwd.grupo[i].UEl < uMedio)
+                    if (escopoGrupo.grupo[i].UEl < uMedio)
                         esquerda.Add(i);
-                    else if (fwd.grupo[i].UEl > uMedio)
+                    else if (escopoGrupo.grupo[i].UEl > uMedio)
                         direita.Add(i);
                     else
                         (esquerda.Count <= direita.Count ? esquerda : direita).Add(i);
@@ -33,22 +33,22 @@ namespace DetalharConexoes
                 // and 2 right.
                 if (esquerda.Count == 0 || direita.Count == 0)
                 {
-                    var ordenados = Enumerable.Range(0, total).OrderBy(i => fwd.grupo[i].UEl).ToList();
+                    var ordenados = Enumerable.Range(0, total).OrderBy(i => escopoGrupo.grupo[i].UEl).ToList();
                     int metade = (total + 1) / 2;
                     esquerda = ordenados.Take(metade).ToList();
                     direita = ordenados.Skip(metade).ToList();
                 }
 
                 // Descending V, so k = 0 is the topmost element and takes vTopo.
-                esquerda.Sort((a, b) => fwd.grupo[b].VEl.CompareTo(fwd.grupo[a].VEl));
-                direita.Sort((a, b) => fwd.grupo[b].VEl.CompareTo(fwd.grupo[a].VEl));
+                esquerda.Sort((a, b) => escopoGrupo.grupo[b].VEl.CompareTo(escopoGrupo.grupo[a].VEl));
+                direita.Sort((a, b) => escopoGrupo.grupo[b].VEl.CompareTo(escopoGrupo.grupo[a].VEl));
 
-                // Indexed by the original position, so the result stays aligned with fwd.grupo.
+                // Indexed by the original position, so the result stays aligned with escopoGrupo.grupo.
                 var posicoes = new (double, double)[total];
                 for (int k = 0; k < esquerda.Count; k++)
-                    posicoes[esquerda[k]] = (uEsqBase, vTopo - k * fwd.escopoOrganizar.dono._vStep);
+                    posicoes[esquerda[k]] = (uEsqBase, vTopo - k * escopoGrupo.escopoOrganizar.dono._vStep);
                 for (int k = 0; k < direita.Count; k++)
-                    posicoes[direita[k]] = (uDirBase, vTopo - k * fwd.escopoOrganizar.dono._vStep);
+                    posicoes[direita[k]] = (uDirBase, vTopo - k * escopoGrupo.escopoOrganizar.dono._vStep);
 
                 return posicoes.ToList();
             }
@@ -57,18 +57,18 @@ namespace DetalharConexoes
             internal List<(double, double)> ZigueZague(string lado)
             {
                 double uBase = lado == "esq" ? uEsqBase : uDirBase;
-                double folga = fwd.escopoOrganizar.dono.MmP(0.5);
+                double folga = escopoGrupo.escopoOrganizar.dono.MmP(0.5);
                 double uDesl = lado == "esq"
-                    ? -(fwd.escopoOrganizar.dono._meiaU * 2d + folga * 4d)
-                    : fwd.escopoOrganizar.dono._meiaU * 2d + folga * 4d;
-                return fwd.grupo.Select((e, i) =>
+                    ? -(escopoGrupo.escopoOrganizar.dono._meiaU * 2d + folga * 4d)
+                    : escopoGrupo.escopoOrganizar.dono._meiaU * 2d + folga * 4d;
+                return escopoGrupo.grupo.Select((e, i) =>
                 {
                     int linha = i / 2;
                     bool impar = i % 2 == 1;
                     double u = impar ? uBase + uDesl : uBase;
                     // Odd indices drop half a step: i = 3 gives row 1, so v = vTopo - 1.5 *
                     // _vStep.
-                    double v = vTopo - linha * fwd.escopoOrganizar.dono._vStep - (impar ? fwd.escopoOrganizar.dono._vStep / 2d : 0d);
+                    double v = vTopo - linha * escopoGrupo.escopoOrganizar.dono._vStep - (impar ? escopoGrupo.escopoOrganizar.dono._vStep / 2d : 0d);
                     return (u, v);
                 }).ToList();
             }
@@ -77,24 +77,24 @@ namespace DetalharConexoes
             internal List<(double, double)> Coluna(string lado)
             {
                 double uAlvo = lado == "esq" ? uEsqBase : uDirBase;
-                return fwd.grupo.Select((e, i) => (uAlvo, vTopo - i * fwd.escopoOrganizar.dono._vStep)).ToList();
+                return escopoGrupo.grupo.Select((e, i) => (uAlvo, vTopo - i * escopoGrupo.escopoOrganizar.dono._vStep)).ToList();
             }
 
             // Linha horizontal acima do topo, sem sobreposição entre tags vizinhas.
             internal List<(double, double)> Linha()
             {
                 // Spacing is applied in ascending U, but the result is indexed by the original
-                // position, so it stays aligned with fwd.grupo.
-                var ordenados = Enumerable.Range(0, fwd.grupo.Count).OrderBy(i => fwd.grupo[i].UEl).ToList();
-                var posicoes = new (double, double)[fwd.grupo.Count];
+                // position, so it stays aligned with escopoGrupo.grupo.
+                var ordenados = Enumerable.Range(0, escopoGrupo.grupo.Count).OrderBy(i => escopoGrupo.grupo[i].UEl).ToList();
+                var posicoes = new (double, double)[escopoGrupo.grupo.Count];
                 double uAnterior = double.MinValue;
                 foreach (int idx in ordenados)
                 {
-                    double u = fwd.grupo[idx].UEl;
+                    double u = escopoGrupo.grupo[idx].UEl;
                     if (uAnterior != double.MinValue)
-                        u = System.Math.Max(u, uAnterior + 2d * fwd.escopoOrganizar.dono._meiaU + fwd.escopoOrganizar.dono._espaco);
+                        u = System.Math.Max(u, uAnterior + 2d * escopoGrupo.escopoOrganizar.dono._meiaU + escopoGrupo.escopoOrganizar.dono._espaco);
                     uAnterior = u;
-                    posicoes[idx] = (u, vTopo + fwd.escopoOrganizar.dono._offset + fwd.escopoOrganizar.dono._meiaV);
+                    posicoes[idx] = (u, vTopo + escopoGrupo.escopoOrganizar.dono._offset + escopoGrupo.escopoOrganizar.dono._meiaV);
                 }
                 return posicoes.ToList();
             }
@@ -103,11 +103,11 @@ namespace DetalharConexoes
             internal List<(double, double)> Escada(string lado)
             {
                 double uBase = lado == "esq" ? uEsqBase : uDirBase;
-                double folga = fwd.escopoOrganizar.dono.MmP(0.5);
+                double folga = escopoGrupo.escopoOrganizar.dono.MmP(0.5);
                 // The sign makes the stair grow away from the chosen side.
-                double uStep = lado == "esq" ? -(fwd.escopoOrganizar.dono._tagLarg + folga) : fwd.escopoOrganizar.dono._tagLarg + folga;
-                double vStepE = fwd.escopoOrganizar.dono._meiaV + folga;
-                return fwd.grupo.Select((e, i) => (uBase + i * uStep, vTopo - i * vStepE)).ToList();
+                double uStep = lado == "esq" ? -(escopoGrupo.escopoOrganizar.dono._tagLarg + folga) : escopoGrupo.escopoOrganizar.dono._tagLarg + folga;
+                double vStepE = escopoGrupo.escopoOrganizar.dono._meiaV + folga;
+                return escopoGrupo.grupo.Select((e, i) => (uBase + i * uStep, vTopo - i * vStepE)).ToList();
             }
 
             internal List<(double, double)> ZigueZagueEsq() => ZigueZague("esq");
