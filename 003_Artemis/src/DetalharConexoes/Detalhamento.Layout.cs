@@ -21,7 +21,7 @@ namespace DetalharConexoes
             public List<ElementEntry> grupo;
         }
 
-        private sealed partial class acq
+        private sealed partial class EscopoBases
         {
             public EscopoGrupo escopoGrupo;
             public double uEsqBase;

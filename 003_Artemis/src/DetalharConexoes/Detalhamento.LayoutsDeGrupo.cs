@@ -7,7 +7,7 @@ namespace DetalharConexoes
 {
     public partial class Detalhamento : IExternalCommand
     {
-        private sealed partial class acq
+        private sealed partial class EscopoBases
         {
             // Divide o grupo em duas colunas pela média de U, cada coluna ordenada de cima para baixo.
             internal List<(double, double)> DuasColunas()

@@ -564,7 +564,7 @@ namespace DetalharConexoes
                 double uEsqBase = grupo.Min(e => e.UEl) - _offset - _meiaU;
                 double uDirBase = grupo.Max(e => e.UEl) + _offset + _meiaU;
 
-                var esc = new acq { escopoGrupo = new EscopoGrupo { grupo = grupo, escopoOrganizar = new EscopoOrganizar { dono = this } }, uEsqBase = uEsqBase, uDirBase = uDirBase, vTopo = vTopo };
+                var esc = new EscopoBases { escopoGrupo = new EscopoGrupo { grupo = grupo, escopoOrganizar = new EscopoOrganizar { dono = this } }, uEsqBase = uEsqBase, uDirBase = uDirBase, vTopo = vTopo };
                 var metodos = new List<(string nome, Func<List<(double U, double V)>> f, int prio)>();
                 if (_metodosAtivos.Contains("Split"))
                     metodos.Add(("Split Posicional",  esc.DuasColunas,         0));
