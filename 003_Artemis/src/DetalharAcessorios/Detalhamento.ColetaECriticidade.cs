@@ -28,7 +28,7 @@ namespace DetalharAcessorios {
             }
         }
 
-        /// <summary>05.5B: descrição dos acessórios a partir dos parâmetros dos próprios modelos .rfa
+        /// <summary>Descrição dos acessórios a partir dos parâmetros dos próprios modelos .rfa
         /// (Caixas Artemis = Gordura/Inspeção/Passagem/Infiltração; Canaleta/Calha; UnMEP = Adaptadores, Coletores
         /// e Transposições; Caixas Sifonadas, Bacias Sanitárias, STED e Tanques/Cisternas).
         /// Retorna (descrição, detalhes, medidas).</summary>
@@ -177,7 +177,7 @@ namespace DetalharAcessorios {
             return (desc, det, med);
         }
 
-        // 05.5B: helpers de leitura de parâmetros (texto e número em unidades internas).
+        // Helpers de leitura de parâmetros (texto e número em unidades internas).
         private string PStr(Element el, string pname)
         {
             // Only string-stored parameters are read; a missing, numeric or failing parameter
@@ -206,7 +206,7 @@ namespace DetalharAcessorios {
             catch { return ""; }
         }
 
-        // 05.5B: alguma exceção de skip casa este elemento?
+        // Alguma exceção de skip casa este elemento?
         private bool AlvoDeveSkip(Element el) => _excecoes != null && _excecoes.Qual(_doc, el) != null;
         private int CatIdEl(Element el) { try { return (int)ElementIdCompat.ValorId(el.Category.Id); } catch { return -1; } }
 
@@ -222,7 +222,7 @@ namespace DetalharAcessorios {
             foreach (var el in acessorios)
             {
                 if (!AlvoLegitimoDeAcessorio(el)) continue;
-                // 05.5B: tagueia só o que de fato está dentro do recorte da VISTA.
+                // Tagueia só o que de fato está dentro do recorte da VISTA.
                 if (!Artemis.BackEnd.Detalhamento.RecorteDaVista.CentroDentro(_view, el)) continue;
                 listaParcial.Add(el);
             }
@@ -231,7 +231,7 @@ namespace DetalharAcessorios {
             return ProfMotor.Candidatos(listaParcial);
         }
 
-        /// <summary>05.5B: coleta as tags da vista (inclusive escondidas) e separa o que já está tagueado.
+        /// <summary>Coleta as tags da vista (inclusive escondidas) e separa o que já está tagueado.
         /// Retorna (paraTagear, tagsExistentes).</summary>
         private (List<Element> paraTagear, List<IndependentTag> tagsExistentes) FiltrarJaTagueados(List<Element> alvosVista)
         {
@@ -284,13 +284,13 @@ namespace DetalharAcessorios {
             // The exception cache is cleared before AlvoDeveSkip is evaluated for this view's
             // targets.
             _excecoes?.ZerarCache();
-            // 05.5B: elegíveis da vista (sem skip e com símbolo válido)
+            // Elegíveis da vista (sem skip e com símbolo válido)
             // são cacheados para o filtro de densidade.
             _elegiveisVista = alvosVista
                 .Where(f => !AlvoDeveSkip(f) && GetSymForEl(f) != null)
                 .ToList();
             var paraTagear = _elegiveisVista.Where(f => !idsJaTagueados.Contains(ElementIdCompat.ValorId(f.Id))).ToList();
-            _excecoes?.LogarVista(_doc, alvosVista); // 05.5B: pareamento por vista (uma linha por exceção)
+            _excecoes?.LogarVista(_doc, alvosVista); // Pareamento por vista (uma linha por exceção)
             return (paraTagear, todasTags);
         }
 
@@ -314,7 +314,7 @@ namespace DetalharAcessorios {
         /// <summary>Filtra elegíveis (ainda sem tag) por bucket + densidade de poluição.</summary>
         private List<Element> FiltrarPorDensidade(List<Element> paraTagear)
         {
-            // 05.5B: GroupBy sobre o cache dos elegíveis da vista em vez do Doc inteiro.
+            // GroupBy sobre o cache dos elegíveis da vista em vez do Doc inteiro.
             var elegiveisGlobal = _elegiveisVista ?? paraTagear;
             var jaTagueados = _idsJaTagueadosVista ?? new HashSet<long>();
             var semTag = new HashSet<long>(paraTagear.Select(el => ElementIdCompat.ValorId(el.Id)));
