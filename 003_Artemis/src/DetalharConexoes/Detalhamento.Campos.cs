@@ -53,7 +53,7 @@ namespace DetalharConexoes
         private int REPESCA_PESO_ANOTACAO = 200;
         private bool MascaraLigada = MASCARA_MEDIR_PADRAO;
 
-        // Fronteira do que entra como conexao (frente 04): acessorios so de transicao, e o que
+        // Fronteira do que entra como conexao: acessorios so de transicao, e o que
         // esta dentro de louca ou de outra conexao fica de fora.
         private bool INCLUIR_ACESSORIOS = true;
         private bool ACESSORIO_SO_TRANSICAO = true;

@@ -324,7 +324,7 @@ namespace DetalharConexoes
         }
         #endregion
 
-        #region FILTRO DE ACESSORIOS E INTERNOS (frente 04)
+        #region FILTRO DE ACESSORIOS E INTERNOS
 
         private void CarregarFlagsDaFronteira()
         {
