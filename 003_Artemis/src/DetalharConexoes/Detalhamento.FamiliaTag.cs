@@ -154,7 +154,7 @@ namespace DetalharConexoes
             Artemis.Shared.EscolhaFamiliaTagConexao modo, string cfgFamilia,
             string adotada, int indice, int familiasNoDocumento)
         {
-            // Achado 7 do /audit-fix T02: o '[escolha]' deve DIZER que o selfam_conexao gravado é
+            // O '[escolha]' deve DIZER que o selfam_conexao gravado é
             // a tag ANTIGA (retirada pela D-018) e que o caminho tomado é o 'lida como a padrão'
             // por migração na LEITURA — ao usuário e ao /conferir (REGRAS §I: medir, não inferir).
             bool veioDaAntiga = Artemis.Shared.TagConexaoPadrao.PreferenciaMigradaDaAntiga(cfgFamilia);
