@@ -23,7 +23,7 @@ namespace DetalharConexoes
                 swFase1 = RelogioMotor.StartNew();
                 dono._cotoveloSeparados = 0L; dono._cotoveloEmLPreservado = 0;
                 parte2.tickA = 0L; parte2.tickB = 0L;
-                parte2.msPorTick = LIMITE_FAM_MM / Stopwatch.Frequency;
+                parte2.msPorTick = 1000.0 / Stopwatch.Frequency;
                 LogMotor($"  [MOTOR] inicio: {paraTagear.Count} conexao(oes), {(dono._obstaculos != null ? dono._obstaculos.Count : 0)} obstaculo(s) ({dono.ObstaculosGrandes} fora do tabuleiro do indice), tag {dono._tagLargMm:F1}x{dono._tagAlturaMm:F1}mm{(dono._tagMedidaDaFamilia ? " (medida)" : " (CRAVADA)")}, D={dono.MaiorDimensaoTagMm():F1}mm, faixa fina ate {2 * dono.MaiorDimensaoTagMm():F0}mm, alcance ate {dono.AlcanceMaximoVarreduraMm():F0}mm, passo base {dono.VARREDURA_PASSO_MM:F1}mm (nivel {NivelProcessamento.Atual} %)");
                 foreach (var item in paraTagear)
                 {
