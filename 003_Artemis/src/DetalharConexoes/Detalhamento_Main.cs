@@ -33,11 +33,11 @@ namespace DetalharConexoes
         {
             REGUA_DIST_CONEXAO = LerBoolCfg("conexao_regua_distancia", REGUA_DIST_CONEXAO);
             // Minimum tags clamped to 2..1000 and step to 0..1000. Distance limits are kept
-            // between a small floor and LIMITE_FAM_MM.
+            // between a small floor and 1000 tag sizes.
             REGUA_MIN_TAGS_CONEXAO = Math.Max(2, Math.Min(1000, LerIntCfg("conexao_regua_min_tags", REGUA_MIN_TAGS_CONEXAO)));
             REGUA_PASSO_CONEXAO = Math.Max(0, Math.Min(1000, LerIntCfg("conexao_regua_passo_nota", REGUA_PASSO_CONEXAO)));
-            REGUA_X_LIM_ABS_CONEXAO = Math.Max(0.5, Math.Min(LIMITE_FAM_MM, LerDoubleCfg("conexao_dist_limite_abs_x_tag", REGUA_X_LIM_ABS_CONEXAO)));
-            REGUA_X_DEGRAU_ABS_CONEXAO = Math.Max(0.05, Math.Min(LIMITE_FAM_MM, LerDoubleCfg("conexao_dist_degrau_abs_x_tag", REGUA_X_DEGRAU_ABS_CONEXAO)));
+            REGUA_X_LIM_ABS_CONEXAO = Math.Max(0.5, Math.Min(1000.0, LerDoubleCfg("conexao_dist_limite_abs_x_tag", REGUA_X_LIM_ABS_CONEXAO)));
+            REGUA_X_DEGRAU_ABS_CONEXAO = Math.Max(0.05, Math.Min(1000.0, LerDoubleCfg("conexao_dist_degrau_abs_x_tag", REGUA_X_DEGRAU_ABS_CONEXAO)));
             // Telemetry is reset and reseeded with the clamped values so each run reports only its
             // own settings.
             _telReguaConexao.Zerar();
