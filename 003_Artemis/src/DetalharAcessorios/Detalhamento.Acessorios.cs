@@ -333,9 +333,9 @@ namespace DetalharAcessorios
             // Minimum tags is clamped to at least 2, and both the rule values are capped at the
             // tag-conflict weight.
             REGUA_MIN_TAGS_ACESSORIO = ClampInt(LerIntCfg("acessorio_regua_min_tags",
-                REGUA_MIN_TAGS_ACESSORIO), 2, PESO_CONFLITO_TAG);
+                REGUA_MIN_TAGS_ACESSORIO), 2, 1000);
             REGUA_PASSO_ACESSORIO = ClampInt(LerIntCfg("acessorio_regua_passo_nota",
-                REGUA_PASSO_ACESSORIO), 0, PESO_CONFLITO_TAG);
+                REGUA_PASSO_ACESSORIO), 0, 1000);
             REGUA_X_LIM_ABS_ACESSORIO = ClampDouble(LerDoubleCfg("acessorio_dist_limite_abs_x_tag",
                 REGUA_X_LIM_ABS_ACESSORIO), 0.5, 1000.0);
             REGUA_X_DEGRAU_ABS_ACESSORIO = ClampDouble(LerDoubleCfg("acessorio_dist_degrau_abs_x_tag",

@@ -121,7 +121,7 @@ namespace DetalharAcessorios
             }
             int janela = Math.Max(1, NEGO_JANELA_ACESSORIO);
             int extensao = Math.Max(1, NEGO_EXTENSAO_POS_LIVRE_ACESSORIO);
-            int orcamento = Math.Max(PESO_CONFLITO_TAG, NEGO_ORCAMENTO_ACESSORIO);
+            int orcamento = Math.Max(1000, NEGO_ORCAMENTO_ACESSORIO);
             estado.pares = paresTestados;
             // The pair budget is relative to the count on entry and is at least 50000 pairs.
             estado.tetoPares = estado.pares + Math.Max(50000L, (long)NEGO_ORC_PARES_ACESSORIO);

@@ -370,7 +370,7 @@ public partial class Detalhamento : IExternalCommand
         // weights and MAX_PUSH_ITER, as lower or upper limits.
         NEGO_JANELA_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_janela", NEGO_JANELA_ACESSORIO), 2, PESO_CONFLITO_ANOTACAO);
         NEGO_PASSO_POS_LIVRE_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_passo_pos_livre", NEGO_PASSO_POS_LIVRE_ACESSORIO), 1, PESO_CONFLITO_ANOTACAO);
-        NEGO_ORCAMENTO_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_orcamento", NEGO_ORCAMENTO_ACESSORIO), PESO_CONFLITO_TAG, 200000000);
+        NEGO_ORCAMENTO_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_orcamento", NEGO_ORCAMENTO_ACESSORIO), 1000, 200000000);
         NEGO_ORC_PARES_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_orcamento_pares", NEGO_ORC_PARES_ACESSORIO), PENALIDADE_ANNOT, 200000000);
         NEGO_MS_CLUSTER_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_ms_cluster", NEGO_MS_CLUSTER_ACESSORIO), MAX_PUSH_ITER, 300000);
         NEGO_MS_POR_TAG_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_ms_por_tag", NEGO_MS_POR_TAG_ACESSORIO), 0, 60000);

@@ -35,7 +35,7 @@ namespace DetalharAcessorios
         bool incerto = false;
         int mMin = 0;
 
-        int oc = Math.Max(PESO_CONFLITO_TAG, NEGO_ORCAMENTO_ACESSORIO);
+        int oc = Math.Max(1000, NEGO_ORCAMENTO_ACESSORIO);
 
         int msMax = NEGO_MS_CLUSTER_ACESSORIO + Math.Max(0, k - 4) * NEGO_MS_POR_TAG_ACESSORIO;
         RelogioMotor.ContextoNego("acessorio", k);
