@@ -366,17 +366,16 @@ public partial class Detalhamento : IExternalCommand
     private void CarregarFlagsDaNegociacaoAcessorio()
     {
         NEGOCIACAO_ACESSORIO = LerBoolCfg("acessorio_negociacao", NEGOCIACAO_ACESSORIO);
-        // Each value read from config is clamped. The bounds reuse other constants, such as the
-        // weights and MAX_PUSH_ITER, as lower or upper limits.
-        NEGO_JANELA_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_janela", NEGO_JANELA_ACESSORIO), 2, PESO_CONFLITO_ANOTACAO);
-        NEGO_PASSO_POS_LIVRE_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_passo_pos_livre", NEGO_PASSO_POS_LIVRE_ACESSORIO), 1, PESO_CONFLITO_ANOTACAO);
+        // Each value read from config is clamped.
+        NEGO_JANELA_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_janela", NEGO_JANELA_ACESSORIO), 2, 5000);
+        NEGO_PASSO_POS_LIVRE_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_passo_pos_livre", NEGO_PASSO_POS_LIVRE_ACESSORIO), 1, 5000);
         NEGO_ORCAMENTO_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_orcamento", NEGO_ORCAMENTO_ACESSORIO), 1000, 200000000);
-        NEGO_ORC_PARES_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_orcamento_pares", NEGO_ORC_PARES_ACESSORIO), PENALIDADE_ANNOT, 200000000);
-        NEGO_MS_CLUSTER_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_ms_cluster", NEGO_MS_CLUSTER_ACESSORIO), MAX_PUSH_ITER, 300000);
+        NEGO_ORC_PARES_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_orcamento_pares", NEGO_ORC_PARES_ACESSORIO), 10000, 200000000);
+        NEGO_MS_CLUSTER_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_ms_cluster", NEGO_MS_CLUSTER_ACESSORIO), 200, 300000);
         NEGO_MS_POR_TAG_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_ms_por_tag", NEGO_MS_POR_TAG_ACESSORIO), 0, 60000);
-        NEGO_MS_TETO_ABS_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_ms_teto_abs", NEGO_MS_TETO_ABS_ACESSORIO), MAX_PUSH_ITER, 300000);
+        NEGO_MS_TETO_ABS_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_ms_teto_abs", NEGO_MS_TETO_ABS_ACESSORIO), 200, 300000);
         NEGO_MS_VISTA_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_ms_vista", NEGO_MS_VISTA_ACESSORIO), 0, 600000);
-        NEGO_UNIVERSO_MAX_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_universo_max", NEGO_UNIVERSO_MAX_ACESSORIO), PESO_CONFLITO_FISICO, 200000);
+        NEGO_UNIVERSO_MAX_ACESSORIO = ClampInt(LerIntCfg("acessorio_negociacao_universo_max", NEGO_UNIVERSO_MAX_ACESSORIO), 10, 200000);
         // The re-approach and incremental-negotiation flags are loaded after the main negotiation
         // flags.
         CarregarFlagsDaReaproxAcessorio();

@@ -951,10 +951,10 @@ namespace DetalharAcessorios
                 "acessorio_negociacao_semente_herdada", NEGO_SEMENTE_HERDADA_ACESSORIO);
             NEGO_EXTENSAO_POS_LIVRE_ACESSORIO = ClampInt(
                 LerIntCfg("acessorio_negociacao_extensao_pos_livre", NEGO_EXTENSAO_POS_LIVRE_ACESSORIO),
-                1, PESO_FORA_VISTA);
+                1, 50000);
             NEGO_MEMO_MAX_ACESSORIO = ClampInt(
                 LerIntCfg("acessorio_negociacao_memo_max", NEGO_MEMO_MAX_ACESSORIO),
-                PENALIDADE_ANNOT, 100_000_000);
+                10000, 100_000_000);
             CarregarFlagsParaleloAcessorio();
             // Runs last, so level scaling applies on top of the values just read from config.
             AplicarNivelNaNegociacaoAcessorio();
