@@ -57,9 +57,9 @@ namespace DetalharConexoes
                 {
                     int score = 0;
 
-                    // Each conflicting tag costs NEGO_TETO_RODADAS_MIN points, added to the
+                    // Each conflicting tag costs 10 points, added to the
                     // distance-band penalties below.
-                    score += NEGO_TETO_RODADAS_MIN * ContarConflitos(u, v, ignE);
+                    score += 10 * ContarConflitos(u, v, ignE);
 
                     double dist = DistMmFolha(u, v, e.UEl, e.VEl);
                     foreach (var par in TABELA_DISTANCIA)
@@ -298,8 +298,8 @@ namespace DetalharConexoes
             sb.AppendLine($"Ruins restantes   : {ruinsFinal.Count}");
             if (ruinsFinal.Count > 0)
             {
-                // The number of tags listed is capped by NEGO_TETO_RODADAS_MIN.
-                int mostrar = Math.Min(NEGO_TETO_RODADAS_MIN, ruinsFinal.Count);
+                // The number of tags listed is capped at 10.
+                int mostrar = Math.Min(10, ruinsFinal.Count);
                 foreach (var e in ruinsFinal.Take(mostrar))
                 {
                     double d = DistMmFolha(e.UTag, e.VTag, e.UEl, e.VEl);

@@ -201,7 +201,7 @@ namespace DetalharConexoes
                 // The per-cluster time is clamped after the absolute ceiling is scaled, so a
                 // cluster can never get more time than the whole ceiling allows.
                 if (NEGO_MS_CLUSTER > NEGO_MS_TETO_ABS) NEGO_MS_CLUSTER = NEGO_MS_TETO_ABS;
-                NEGO_JANELA = NivelProcessamento.EscalarGeo(NEGO_JANELA, NEGO_TETO_RODADAS_MIN, t);
+                NEGO_JANELA = NivelProcessamento.EscalarGeo(NEGO_JANELA, 10, t);
                 NEGO_PASSO_POS_LIVRE = NivelProcessamento.PassoPosLivre(NEGO_PASSO_POS_LIVRE, nivel);
                 NEGO_EXTENSAO_POS_LIVRE = NivelProcessamento.PassoPosLivre(NEGO_EXTENSAO_POS_LIVRE, nivel);
                 NEGO_TETO_RODADAS = NivelProcessamento.Rodadas(nivel);

@@ -112,7 +112,7 @@ public partial class Detalhamento : IExternalCommand
         while (resto.Count >= 2 && tiradas.Count < Math.Max(1, NEGO_RELAX_MAX))
         {
             if (sw.ElapsedMilliseconds >= teto) { teto2 = true; break; }
-            var conf = ContarConflitosPorTagNego(cols, resto, Math.Max(NEGO_TETO_RODADAS_MIN, NEGO_RELAX_RANK_CONTAGEM), out var tst);
+            var conf = ContarConflitosPorTagNego(cols, resto, Math.Max(10, NEGO_RELAX_RANK_CONTAGEM), out var tst);
             int m = 0;
             for (int a = 1; a < resto.Count; a++) if (conf[a] > conf[m]) m = a;
             var tirarRank = Enumerable.Range(0, resto.Count).OrderByDescending(a => conf[a]).Select(a => $"{cols[resto[a]].Id}={conf[a]:N0}/{tst[a]:N0}").Take(5);

@@ -294,11 +294,11 @@ namespace DetalharConexoes
             if (l.Count == 0) return "";
             l.Sort();
             var ss = new List<string>();
-            // The number of ids shown reuses NEGO_TETO_RODADAS_MIN as its limit. For example, ids
-            // {78, 3, 4} with a limit of 2 give " (ids 3, 4, ...)".
-            for (int i = 0; i < l.Count && i < NEGO_TETO_RODADAS_MIN; i++)
+            // At most 10 ids are shown. With a limit of 2, for example, ids
+            // {78, 3, 4} give " (ids 3, 4, ...)".
+            for (int i = 0; i < l.Count && i < 10; i++)
                 ss.Add(l[i].ToString());
-            return " (ids " + string.Join(", ", ss) + (l.Count > NEGO_TETO_RODADAS_MIN ? ", ..." : "") + ")";
+            return " (ids " + string.Join(", ", ss) + (l.Count > 10 ? ", ..." : "") + ")";
         }
 
         /// <summary>O "Comentários" so e provado quando as familias de etiqueta da categoria

@@ -459,9 +459,9 @@ namespace DetalharConexoes
             // Exposes each universe up to its last index before repairing, because the local
             // search may pick any cell, not only those the solver looked at.
             if (ctx != null) for (int i = 0; i < U.Length; i++) ExporNego(ctx, i, U[i].Count - 1);
-            // Budget comes from configuration when positive, otherwise from the overall cap split
-            // across the minimum rounds, never below 2000 ms.
-            int budget = NEGO_REPARO_MS > 0 ? NEGO_REPARO_MS : Math.Max(2000, msTeto / NEGO_TETO_RODADAS_MIN);
+            // Budget comes from configuration when positive, otherwise a tenth of the overall cap,
+            // never below 2000 ms.
+            int budget = NEGO_REPARO_MS > 0 ? NEGO_REPARO_MS : Math.Max(2000, msTeto / 10);
             // Pair violations are counted before and after only for the log and for the caller's
             // 'violacoes'; the search itself minimises gravity, so the count may not fall
             // monotonically.
