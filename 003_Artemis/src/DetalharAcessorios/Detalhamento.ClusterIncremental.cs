@@ -363,7 +363,7 @@ namespace DetalharAcessorios
                             RelogioMotor relogioAtalho = RelogioMotor.StartNewNego();
                             bool livreAtalho, esgotouAtalho;
                             int choquesAtalho;
-                            int[] atalho = BuscarMelhorCombinacaoAcessorio(estado.comp, estado.cols, mascaraAtalho, limitesAtalho, compativel, false, orcamento, SeedGulosoLivreAcessorio(estado.comp, estado.cols, mascaraAtalho, limitesAtalho, compativel), relogioAtalho, Math.Max(500, estado.msTeto / PESO_CONFLITO_FISICO), out livreAtalho, out choquesAtalho, out esgotouAtalho, int.MaxValue, -1, -1, true, null, null, null);
+                            int[] atalho = BuscarMelhorCombinacaoAcessorio(estado.comp, estado.cols, mascaraAtalho, limitesAtalho, compativel, false, orcamento, SeedGulosoLivreAcessorio(estado.comp, estado.cols, mascaraAtalho, limitesAtalho, compativel), relogioAtalho, Math.Max(500, estado.msTeto / 10), out livreAtalho, out choquesAtalho, out esgotouAtalho, int.MaxValue, -1, -1, true, null, null, null);
                             if (atalho != null)
                             {
                                 // A result that has clashes, or any result when fixed tags exist,
@@ -848,7 +848,7 @@ namespace DetalharAcessorios
                     mascaraFinal = MascaraSemFixosNegoAcessorio(estado.k, limites, estado.U, estado.E);
                 }
                 RelogioMotor relogioFinal = RelogioMotor.StartNewNego();
-                int msFinal = Math.Max(500, estado.msTeto / PESO_CONFLITO_FISICO);
+                int msFinal = Math.Max(500, estado.msTeto / 10);
                 estado.sonda.FbBaseMs = estado.swc.ElapsedMilliseconds;
                 bool esgotouFinal;
                 resultado = BuscarMelhorCombinacaoAcessorio(estado.comp, estado.cols, mascaraFinal, limites, compativel, false, orcamento, SeedGulosoLivreAcessorio(estado.comp, estado.cols, mascaraFinal, limites, compativel), relogioFinal, msFinal, out livre, out violacoes, out esgotouFinal, int.MaxValue, -1, -1, true, null, null, estado.sonda.SeGravando);

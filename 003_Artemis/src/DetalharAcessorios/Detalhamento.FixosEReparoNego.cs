@@ -390,9 +390,9 @@ namespace DetalharAcessorios
             // may pick any index in U[b].
             if (cr != null)
                 for (int b = 0; b < U.Length; b++) ExporNegoAcessorio(cr, b, U[b].Count - 1);
-            // A configured budget wins. Otherwise the search limit is divided by
-            // PESO_CONFLITO_FISICO, with a floor of 2000 ms.
-            int msRep = NEGO_REPARO_MS_ACESSORIO > 0 ? NEGO_REPARO_MS_ACESSORIO : Math.Max(2000, msTeto / PESO_CONFLITO_FISICO);
+            // A configured budget wins. Otherwise a tenth of the search limit, with a floor of
+            // 2000 ms.
+            int msRep = NEGO_REPARO_MS_ACESSORIO > 0 ? NEGO_REPARO_MS_ACESSORIO : Math.Max(2000, msTeto / 10);
             int violAntes = ViolacoesComFixosNegoAcessorio(U, E, melhor);
             int gAntes, gDepois, movs;
             long mrep;

@@ -981,7 +981,7 @@ namespace DetalharAcessorios
             if (NEGO_MS_CLUSTER_ACESSORIO > NEGO_MS_TETO_ABS_ACESSORIO)
                 NEGO_MS_CLUSTER_ACESSORIO = NEGO_MS_TETO_ABS_ACESSORIO;
             NEGO_JANELA_ACESSORIO = Artemis.BackEnd.Detalhamento.NivelProcessamento
-                .EscalarGeo(NEGO_JANELA_ACESSORIO, PESO_CONFLITO_FISICO, t);
+                .EscalarGeo(NEGO_JANELA_ACESSORIO, 10, t);
             NEGO_PASSO_POS_LIVRE_ACESSORIO = Artemis.BackEnd.Detalhamento.NivelProcessamento
                 .PassoPosLivre(NEGO_PASSO_POS_LIVRE_ACESSORIO, nivel);
             NEGO_EXTENSAO_POS_LIVRE_ACESSORIO = Artemis.BackEnd.Detalhamento.NivelProcessamento

@@ -222,9 +222,7 @@ namespace DetalharAcessorios
 
         private void CarregarFlagsDoLequeAcessorio()
         {
-            // The lower bound of the fan size reuses PESO_CONFLITO_FISICO as its minimum, so that
-            // weight also sets the smallest allowed fan.
-            LEQUE_MAX_ACESSORIO = ClampInt(LerIntCfg("acessorio_leque_max", LEQUE_MAX_ACESSORIO), PESO_CONFLITO_FISICO, 200000);
+            LEQUE_MAX_ACESSORIO = ClampInt(LerIntCfg("acessorio_leque_max", LEQUE_MAX_ACESSORIO), 10, 200000);
             POS_RAMIFICAM_MAX_ACESSORIO = ClampInt(LerIntCfg("acessorio_pos_ramificam_max", POS_RAMIFICAM_MAX_ACESSORIO), 4, 100000);
 
             // Conferência da nota por índice espacial contra a varredura completa de obstáculos. Só diagnóstico.

@@ -84,11 +84,10 @@ namespace DetalharAcessorios
                 if (relogio.ElapsedMilliseconds >= tetoMs) { estourou = true; break; }
 
                 // tirada greedy: a tag com MAIS pares em choque contra as que seguem no resto —
-                // físico vale mais (PESO_CONFLITO_FISICO); ver ContarConflitosPorTagNegoAcessorio.
+                // ver ContarConflitosPorTagNegoAcessorio.
                 long[] tst;
-                // The weight passed in is never below PESO_CONFLITO_FISICO, so physical clashes
-                // keep at least their normal weight in this ranking.
-                long[] conf = ContarConflitosPorTagNegoAcessorio(cols, resto, Math.Max(PESO_CONFLITO_FISICO, NEGO_RELAX_RANK_CONTAGEM_ACESSORIO), out tst);
+                // At least the first 10 positions of each fan are compared.
+                long[] conf = ContarConflitosPorTagNegoAcessorio(cols, resto, Math.Max(10, NEGO_RELAX_RANK_CONTAGEM_ACESSORIO), out tst);
                 int melhor = 0;
                 // The strict > keeps the first index on ties, so the tag removed on a tie is the
                 // earliest one in resto.

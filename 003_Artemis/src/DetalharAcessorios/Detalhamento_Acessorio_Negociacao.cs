@@ -51,7 +51,7 @@ namespace DetalharAcessorios
         long pares = paresTestados;
         // The pair budget counts from the pairs already tested when this cluster started, so
         // earlier clusters do not use up its allowance.
-        long tetoPares = paresIni + Math.Max(PESO_FORA_VISTA, Math.Min(NEGO_ORC_PARES_ACESSORIO, NEGO_MEMO_MAX_ACESSORIO));
+        long tetoPares = paresIni + Math.Max(50000, Math.Min(NEGO_ORC_PARES_ACESSORIO, NEGO_MEMO_MAX_ACESSORIO));
         bool paresEstourados = false;
         long chamadasAresta = 0;
 
@@ -140,7 +140,7 @@ namespace DetalharAcessorios
                         for (int j = 0; j < lE[i]; j++) vivaTodas[i][j] = true;
                     }
                     var relM = RelogioMotor.StartNewNego();
-                    int tetoM = Math.Max(500, msMax / PESO_CONFLITO_FISICO);
+                    int tetoM = Math.Max(500, msMax / 10);
                     var melhorM = SeedGulosoLivreAcessorio(comp, cols, vivaTodas, lE, aresta);
                     serie = BuscarMelhorCombinacaoAcessorio(comp, cols, vivaTodas, lE, aresta, false, oc, melhorM,
                                                      relM, tetoM, out livre, out mMin, out _, int.MaxValue, -1, -1, true, null, null, null);
@@ -216,7 +216,7 @@ namespace DetalharAcessorios
                     for (int j = 0; j < lE[i]; j++) vivaTodasF[i][j] = true;
                 }
                 var relF = RelogioMotor.StartNewNego();
-                int tetoF = Math.Max(500, msMax / PESO_CONFLITO_FISICO);
+                int tetoF = Math.Max(500, msMax / 10);
                 var chutF = SeedGulosoLivreAcessorio(comp, cols, vivaTodasF, lE, aresta);
                 serie = BuscarMelhorCombinacaoAcessorio(comp, cols, vivaTodasF, lE, aresta, false, oc, chutF,
                                                  relF, tetoF, out livre, out mMin, out bool incT, int.MaxValue, -1, -1, true, null, null, null);
