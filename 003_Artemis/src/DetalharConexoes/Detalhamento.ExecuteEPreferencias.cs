@@ -332,13 +332,13 @@ namespace DetalharConexoes
         /// <summary>
         /// Densidade por tag salva no Artemis.config (poluicao_conexao): percentual de aceitação no filtro
         /// de sobreposição. Valor numérico é limitado a 0..100; chave ausente, vazia ou não numérica
-        /// devolve MAX_TENTATIVAS.
+        /// devolve 50.
         /// </summary>
         internal static int DensidadeDoCfg(string bruto)
         {
-            // Any parse failure falls back to MAX_TENTATIVAS rather than a percentage; parsed
-            // values are clamped, e.g. "150" gives 100 and "-5" gives 0.
-            return int.TryParse(bruto, out int d) ? Math.Max(0, Math.Min(100, d)) : MAX_TENTATIVAS;
+            // Any parse failure falls back to 50; parsed values are clamped, e.g. "150" gives 100
+            // and "-5" gives 0.
+            return int.TryParse(bruto, out int d) ? Math.Max(0, Math.Min(100, d)) : 50;
         }
 
         /// <summary>
