@@ -32,7 +32,7 @@ namespace DetalharAcessorios
                     Rotulo = "acessorio",
                 });
 
-            int poluicaoBase = Artemis.FrontEnd.Shared.PadraoFabrica.ValorInt("poluicao_acessorio", PESO_PROXIMIDADE_TAG);
+            int poluicaoBase = Artemis.FrontEnd.Shared.PadraoFabrica.ValorInt("poluicao_acessorio", 50);
             if (!int.TryParse(Artemis.FrontEnd.Shared.ArtemisConfig.GetRaw("poluicao_acessorio", poluicaoBase.ToString()), out _densidadePoluicao))
                 _densidadePoluicao = poluicaoBase;
             if (_densidadePoluicao < 0)
