@@ -627,7 +627,7 @@ namespace DetalharConexoes
 
         private static double UltimoQuartil(List<double> ord)
         {
-            return PercentilOrdenado(ord, CORTE_PERCENTIL_PADRAO);
+            return PercentilOrdenado(ord, 0.75);
         }
 
         private static double LimiteOutlierTukey(List<double> valoresBrutos)
@@ -638,7 +638,7 @@ namespace DetalharConexoes
             List<double> ord = new List<double>(valoresBrutos);
             ord.Sort();
             double q25 = PercentilOrdenado(ord, 0.25);
-            double q75 = PercentilOrdenado(ord, CORTE_PERCENTIL_PADRAO);
+            double q75 = PercentilOrdenado(ord, 0.75);
             double iqr = q75 - q25;
             if (iqr <= 0) return double.MaxValue;
             return q75 + 1.5 * iqr;

@@ -118,7 +118,7 @@ namespace DetalharConexoes
                     for (int i = 0; i < conexao.posOk.Count; i++) if (!notaQCotL.Contains(conexao.posOk[i].nota)) notaQCotL.Add(conexao.posOk[i].nota);
                     notaQCotL.Sort();
                     if (dono._amostrasPercentil < FRONT_MAX_AMOSTRAS) { dono._amostrasPercentil++;
-                        var pcs = new StringBuilder(); double[] pcNs = { MASCARA_CEL_MM_PADRAO, 0.5, CORTE_PERCENTIL_PADRAO, 1.0 };
+                        var pcs = new StringBuilder(); double[] pcNs = { 0.25, 0.5, 0.75, 1.0 };
                         // Each sampled percentile is rounded up to an integer ceiling and counted
                         // with a small tolerance, so positions sitting on the ceiling are not lost
                         // to floating-point noise.
@@ -154,7 +154,7 @@ namespace DetalharConexoes
                         var dOrd = new List<double>(dens);
                         dOrd.Sort();
                         double q25 = PercentilOrdenado(dOrd, 0.25);
-                        double qHi = PercentilOrdenado(dOrd, CORTE_PERCENTIL_PADRAO);
+                        double qHi = PercentilOrdenado(dOrd, 0.75);
                         double iqr = qHi - q25;
                         // A zero IQR means all densities are equal, so no upper fence applies and
                         // none is excluded.
