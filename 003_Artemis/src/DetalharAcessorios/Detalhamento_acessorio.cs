@@ -495,7 +495,7 @@ namespace DetalharAcessorios
         }
 
         /// <summary>
-        /// Returns Q3 plus the factor times the IQR. With fewer than 4 values, or an IQR of zero,
+        /// Returns Q3 plus 1.5 times the IQR. With fewer than 4 values, or an IQR of zero,
         /// it returns MaxValue, so nothing counts as an outlier.
         /// </summary>
         private double LimiteOutlierTukeyAcessorio(List<double> valoresBrutos)
@@ -507,7 +507,7 @@ namespace DetalharAcessorios
             double q3 = PercentilOrdenadoAcessorio(ord, 0.75);
             double iqr = q3 - q1;
             if (iqr <= 0.0) return double.MaxValue;
-            return q3 + MARGEM_CONFLITO_MM * iqr;
+            return q3 + 1.5 * iqr;
         }
 
         /// <summary>
