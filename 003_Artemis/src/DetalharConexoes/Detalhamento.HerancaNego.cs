@@ -122,7 +122,7 @@ public partial class Detalhamento : IExternalCommand
                 {
                     if (!viva[a][j]) continue;
                     // Consulta o corte a cada 16 possibilidades analisadas.
-                    if ((j & MAX_AMOSTRAS_VIVE) == 0 && parar())
+                    if ((j & 15) == 0 && parar())
                     {
                         interrompido = true;
                         // An interrupted run returns false even if a tag had already been emptied,
