@@ -155,8 +155,7 @@ namespace DetalharConexoes
             double uC = centro.U, vC = centro.V;
             double criticidade = 0;
             // The 30 mm reach is measured on paper and scaled to model feet. Each neighbour adds a
-            // linear share, so one at 15 mm adds 0.5 × OFFSET_LATERAL_MM and one at the same spot
-            // adds the full value.
+            // linear share, so one at 15 mm adds 5 and one at the same spot adds 10.
             double alcance = MmP(30.0);
             foreach (var o in outros)
             {
@@ -165,7 +164,7 @@ namespace DetalharConexoes
                 if (o.id == id) continue;
                 double dist = Math.Sqrt((uC - o.U) * (uC - o.U) + (vC - o.V) * (vC - o.V));
                 if (dist < alcance)
-                    criticidade += (alcance - dist) / alcance * OFFSET_LATERAL_MM;
+                    criticidade += (alcance - dist) / alcance * 10;
             }
 
             double distRuim = MmP(DIST_RUIM_MM);
@@ -201,7 +200,7 @@ namespace DetalharConexoes
                 UvDePt(pt, out double uO, out double vO);
                 double dist = Math.Sqrt((uC - uO) * (uC - uO) + (vC - vO) * (vC - vO));
                 if (dist < alcance)
-                    criticidade += (alcance - dist) / alcance * OFFSET_LATERAL_MM;
+                    criticidade += (alcance - dist) / alcance * 10;
             }
 
             double distRuim = MmP(DIST_RUIM_MM);
