@@ -963,9 +963,9 @@ namespace DetalharAcessorios
         private void AplicarNivelNaNegociacaoAcessorio()
         {
             var nivel = Artemis.BackEnd.Detalhamento.NivelProcessamento.Atual;
-            // Levels at or above the default density keep the configured budgets untouched; only
-            // lower levels shrink them.
-            if (nivel >= DENSIDADE_ACESSORIO_PADRAO) return;
+            // Levels at or above 100 keep the configured budgets untouched; only lower levels
+            // shrink them.
+            if (nivel >= 100) return;
             var t = Artemis.BackEnd.Detalhamento.NivelProcessamento.T(nivel);
             // A non-positive scale factor leaves every budget as configured.
             if (t <= 0) return;
