@@ -313,7 +313,7 @@ namespace DetalharConexoes
                 foreach (var l in log) sb.AppendLine($"  {l}");
             }
 
-            Artemis.FrontEnd.Shared.DialogoAviso.Info((Window)null,
+            Artemis.FrontEnd.Shared.DialogoAviso.Info(null,
                 "Resumo técnico do deslocamento em cascata: tags longe do elemento e os movimentos feitos.",
                 "Relatório de deslocamento de tags",
                 new Artemis.FrontEnd.Shared.OpcoesAviso

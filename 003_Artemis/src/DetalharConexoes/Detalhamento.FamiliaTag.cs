@@ -189,7 +189,7 @@ namespace DetalharConexoes
                 // no families by name.
                 return FamiliasNecessariasDaColeta(_cfgFamilia,
                     (_familiaOverridePorChave == null ? Enumerable.Empty<string>()
-                        : (IEnumerable<string>)_familiaOverridePorChave.Values)
+                        : _familiaOverridePorChave.Values)
                     .Concat(FamiliasDasCondicoesConexao()));
             }
             catch { return new string[0]; }
@@ -243,7 +243,7 @@ namespace DetalharConexoes
             var guidsVinculo = new HashSet<Guid>();
             string[] pedidas = FamiliasNecessariasDaColeta(_cfgFamilia,
                 (_familiaOverridePorChave == null ? Enumerable.Empty<string>()
-                    : (IEnumerable<string>)_familiaOverridePorChave.Values)
+                    : _familiaOverridePorChave.Values)
                 .Concat(FamiliasDasCondicoesConexao()));
             var familiasComGuidDaPeca = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 

@@ -241,7 +241,7 @@ namespace DetalharConexoes
                 if (incluirAnnotationCrop) try {
                         var mgr = _vista.GetCropRegionShapeManager();
                         if (mgr != null) {
-                            double annScale = _escala > 0 ? (double)_escala : 1.0;
+                            double annScale = _escala > 0 ? _escala : 1.0;
                             double top   = mgr.TopAnnotationCropOffset    * annScale;
                             double bot   = mgr.BottomAnnotationCropOffset * annScale;
                             double left  = mgr.LeftAnnotationCropOffset   * annScale;
@@ -473,7 +473,7 @@ namespace DetalharConexoes
                 foreach (Autodesk.Revit.DB.IndependentTag tag in
                     Artemis.BackEnd.Detalhamento.OcultacaoAteOFim.TagsDaVistaComEscondidas(_doc, _vista))
                 try {
-                    try { if (((Autodesk.Revit.DB.Element)tag).IsHidden(_vista)) continue; } catch { }
+                    try { if (tag.IsHidden(_vista)) continue; } catch { }
                     var headPos = tag.TagHeadPosition;
                     if (headPos == null) continue;
                     var hu = UvDePt(headPos); double hU = hu.uC, hV = hu.vC;
@@ -497,7 +497,7 @@ namespace DetalharConexoes
                     }
                     if (headNoCrop)
                         _obstaculos.Add(ObstaculoRect.FromAABB(minXa, minYa, maxXa, maxYa,
-                            Autodesk.Revit.DB.ElementIdCompat.ValorId(((Autodesk.Revit.DB.Element)tag).Id), TipoObstaculo.HeadTag));
+                            Autodesk.Revit.DB.ElementIdCompat.ValorId(tag.Id), TipoObstaculo.HeadTag));
                     // The leader is still mapped when the head lies outside the crop, since its
                     // segments may cross into the view.
                     if (!tag.HasLeader) continue;
@@ -527,16 +527,16 @@ namespace DetalharConexoes
                             double startU = Math.Max(minXa, Math.Min(maxXa, elbU));
                             double startV = Math.Max(minYa, Math.Min(maxYa, elbV));
                             AddSegmentoLeaderObstaculo(startU, startV, elbU, elbV,
-                                normHWid, Autodesk.Revit.DB.ElementIdCompat.ValorId(((Autodesk.Revit.DB.Element)tag).Id), cropFiltro,
+                                normHWid, Autodesk.Revit.DB.ElementIdCompat.ValorId(tag.Id), cropFiltro,
                                 TipoObstaculo.LinhaChamada);
                             AddSegmentoLeaderObstaculo(elbU, elbV, eF_u, eF_v,
-                                normHWid, Autodesk.Revit.DB.ElementIdCompat.ValorId(((Autodesk.Revit.DB.Element)tag).Id), cropFiltro,
+                                normHWid, Autodesk.Revit.DB.ElementIdCompat.ValorId(tag.Id), cropFiltro,
                                 TipoObstaculo.LinhaChamada);
                         } else {
                             double startU = Math.Max(minXa, Math.Min(maxXa, eF_u));
                             double startV = Math.Max(minYa, Math.Min(maxYa, eF_v));
                             AddSegmentoLeaderObstaculo(startU, startV, eF_u, eF_v,
-                                normHWid, Autodesk.Revit.DB.ElementIdCompat.ValorId(((Autodesk.Revit.DB.Element)tag).Id), cropFiltro,
+                                normHWid, Autodesk.Revit.DB.ElementIdCompat.ValorId(tag.Id), cropFiltro,
                                 TipoObstaculo.LinhaChamada);
                         }
                     }
