@@ -124,7 +124,7 @@ namespace DetalharAcessorios
             int orcamento = Math.Max(1000, NEGO_ORCAMENTO_ACESSORIO);
             estado.pares = paresTestados;
             // The pair budget is relative to the count on entry and is at least 50000 pairs.
-            estado.tetoPares = estado.pares + Math.Max(50000L, (long)NEGO_ORC_PARES_ACESSORIO);
+            estado.tetoPares = estado.pares + Math.Max(50000L, NEGO_ORC_PARES_ACESSORIO);
             estado.paresEstourados = false;
             estado.consultas = 0L;
             estado.novas = 0L;
@@ -664,7 +664,7 @@ namespace DetalharAcessorios
                             // The time limit comes from the probe when it is armed. Otherwise it
                             // is the stagnation limit counted from the last improvement, capped at
                             // the overall cap, or just the overall cap when stagnation is off.
-                            int[] achada = BuscarMelhorCombinacaoAcessorio(estado.comp, estado.cols, mascara, limites, compativel, true, orcamento, incumbente, estado.swc, sondaArmada ? estado.sonda.Prazo(estado.msTeto, estado.msUltMelhoraEst, estado.msEstag) : estado.msEstag > 0 ? (int)Math.Min((long)estado.msTeto, Math.Max(0L, estado.msUltMelhoraEst) + estado.msEstag) : estado.msTeto, out achouLivre, out violacoesBusca, out estourou, rank, rankFixo, id, false, estatistica, estado.bits, null);
+                            int[] achada = BuscarMelhorCombinacaoAcessorio(estado.comp, estado.cols, mascara, limites, compativel, true, orcamento, incumbente, estado.swc, sondaArmada ? estado.sonda.Prazo(estado.msTeto, estado.msUltMelhoraEst, estado.msEstag) : estado.msEstag > 0 ? (int)Math.Min(estado.msTeto, Math.Max(0L, estado.msUltMelhoraEst) + estado.msEstag) : estado.msTeto, out achouLivre, out violacoesBusca, out estourou, rank, rankFixo, id, false, estatistica, estado.bits, null);
                             subBuscas++;
                             if (achada != null && achouLivre && considerar(achada))
                             {

@@ -37,7 +37,7 @@ namespace DetalharAcessorios {
             string famNome = "";
             try { famNome = (ftype as FamilySymbol)?.FamilyName ?? ""; } catch { }
             string typeNome = "";
-            try { typeNome = ((ElementType)ftype).get_Parameter(BuiltInParameter.SYMBOL_NAME_PARAM)?.AsString() ?? ""; } catch { }
+            try { typeNome = ftype.get_Parameter(BuiltInParameter.SYMBOL_NAME_PARAM)?.AsString() ?? ""; } catch { }
             string famL = famNome.ToLower(), tyL = typeNome.ToLower();
             string desc = "", det = "", med = "";
 

@@ -2315,7 +2315,7 @@ namespace DetalharAcessorios
                 return di;
             };
             return Artemis.BackEnd.Detalhamento.UsoDaMemoria.Escolher(alvos,
-                (IList<double>)pu, (IList<double>)pv, tH,
+                pu, pv, tH,
                 m => U[m].Count, (m, q) => U[m][q].u, (m, q) => U[m][q].v,
                 (m, q) => NotaComReguaAcessorio(U[m][q]) == 0, aresta,
                 e => chave(e)[0] == 0,
@@ -3426,7 +3426,7 @@ namespace DetalharAcessorios
         private ObstaculoRect? ExtrairObbTubo(Element el)
         {
             var obb = Artemis.BackEnd.Detalhamento.ObbDeTubo.Extrair(el, _view);
-            return obb.HasValue ? ObstaculoRect.FromOBB(obb.Value.cU, obb.Value.cV, obb.Value.hLen, obb.Value.hWid, obb.Value.ang, ElementIdCompat.ValorId(el.Id)) : (ObstaculoRect?)null;
+            return obb.HasValue ? ObstaculoRect.FromOBB(obb.Value.cU, obb.Value.cV, obb.Value.hLen, obb.Value.hWid, obb.Value.ang, ElementIdCompat.ValorId(el.Id)) : null;
         }
 
         // Modo graduado: desligado por padrao (cfg acessorio_graduado).

@@ -600,7 +600,7 @@ namespace DetalharAcessorios
             }
             NegLogAcessorio(string.Format(
                 "  [REAPLICA] (acessorio) {0} de {1} reaplicada(s) em {2} ms ({3}) | {4} vao pela varredura",
-                reaplicadas.Count, todasEntriesReap.Count, (long)swEtapa.ElapsedMilliseconds, strategy, entries.Count));
+                reaplicadas.Count, todasEntriesReap.Count, swEtapa.ElapsedMilliseconds, strategy, entries.Count));
 
             // When every entry was reused there is nothing to place, so the placements are saved
             // and the command finishes without running the sweep.
