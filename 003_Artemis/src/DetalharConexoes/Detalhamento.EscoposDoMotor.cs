@@ -92,14 +92,14 @@ namespace DetalharConexoes
                 }
                 if (externo.dono.LEADER_LIVRE)
                     LogMotor(externo.dono.ResumoSilhueta());
-                { string __s0 = externo.dono.ResumoS0(); if (__s0 != null) LogMotor(__s0); }
+                { string resumoS0 = externo.dono.ResumoS0(); if (resumoS0 != null) LogMotor(resumoS0); }
                 if (externo.dono.LEADER_LIVRE)
                     LogMotor(externo.dono.ResumoPonta());
                 if (externo.dono._cotoveloSeparados > 0)
                     LogMotor($"  [COTOVELO] {externo.dono._cotoveloSeparados} roteamento(s) com o cotovelo colado na ponta (< {externo.dono.COTOVELO_SEP_MIN_MM:F1}mm) — movido para o MEIO da linha, para o ponto final ficar identificavel — cfg conexao_cotovelo_meio_reta");
                 if (externo.dono._cotoveloEmLPreservado > 0)
                     LogMotor($"  [COTOVELO] {externo.dono._cotoveloEmLPreservado} L de perna curta preservado(s) (antes viravam diagonal)");
-                { string __s = externo.dono.ResumoGeomVisivel(); if (__s != null) LogMotor(__s); }
+                { string resumoGeom = externo.dono.ResumoGeomVisivel(); if (resumoGeom != null) LogMotor(resumoGeom); }
                 // Every percentage in these logs checks its denominator first. A zero total prints
                 // 0 instead of dividing by zero.
                 LogMotor($"  [MORTALIDADE] vista: {externo.dono._vistaSemTag} conexao(oes) sem tag de {externo.dono._vistaTotalConexoes} ({(externo.dono._vistaTotalConexoes>0?100.0*externo.dono._vistaSemTag/externo.dono._vistaTotalConexoes:0):F0}%) | ramificacoes mortas por filtro — fora-vista {externo.dono._vistaRamForaVista}, sobre-conexao {externo.dono._vistaRamSobreConexao}, conflito {externo.dono._vistaRamConflito} | posicoes sem roteamento nenhum: {externo.dono._vistaRotsVazio} | corpo em FALLBACK-PONTO: {externo.dono._vistaCorpoFallback} de {externo.dono._vistaTotalConexoes} conexoes | amostras neste log: {externo.dono._amostrasMorte} [MORTE] + {externo.dono._amostrasVive} [VIVE]" + externo.dono.DiagRepescagem());
