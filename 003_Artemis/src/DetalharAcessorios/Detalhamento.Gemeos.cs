@@ -951,10 +951,10 @@ namespace DetalharAcessorios
                 "acessorio_negociacao_semente_herdada", NEGO_SEMENTE_HERDADA_ACESSORIO);
             NEGO_EXTENSAO_POS_LIVRE_ACESSORIO = ClampInt(
                 LerIntCfg("acessorio_negociacao_extensao_pos_livre", NEGO_EXTENSAO_POS_LIVRE_ACESSORIO),
-                1, PESO_FORA_VISTA);
+                1, 50000);
             NEGO_MEMO_MAX_ACESSORIO = ClampInt(
                 LerIntCfg("acessorio_negociacao_memo_max", NEGO_MEMO_MAX_ACESSORIO),
-                PENALIDADE_ANNOT, 100_000_000);
+                10000, 100_000_000);
             CarregarFlagsParaleloAcessorio();
             // Runs last, so level scaling applies on top of the values just read from config.
             AplicarNivelNaNegociacaoAcessorio();
@@ -963,9 +963,9 @@ namespace DetalharAcessorios
         private void AplicarNivelNaNegociacaoAcessorio()
         {
             var nivel = Artemis.BackEnd.Detalhamento.NivelProcessamento.Atual;
-            // Levels at or above the default density keep the configured budgets untouched; only
-            // lower levels shrink them.
-            if (nivel >= DENSIDADE_ACESSORIO_PADRAO) return;
+            // Levels at or above 100 keep the configured budgets untouched; only lower levels
+            // shrink them.
+            if (nivel >= 100) return;
             var t = Artemis.BackEnd.Detalhamento.NivelProcessamento.T(nivel);
             // A non-positive scale factor leaves every budget as configured.
             if (t <= 0) return;
@@ -981,7 +981,7 @@ namespace DetalharAcessorios
             if (NEGO_MS_CLUSTER_ACESSORIO > NEGO_MS_TETO_ABS_ACESSORIO)
                 NEGO_MS_CLUSTER_ACESSORIO = NEGO_MS_TETO_ABS_ACESSORIO;
             NEGO_JANELA_ACESSORIO = Artemis.BackEnd.Detalhamento.NivelProcessamento
-                .EscalarGeo(NEGO_JANELA_ACESSORIO, PESO_CONFLITO_FISICO, t);
+                .EscalarGeo(NEGO_JANELA_ACESSORIO, 10, t);
             NEGO_PASSO_POS_LIVRE_ACESSORIO = Artemis.BackEnd.Detalhamento.NivelProcessamento
                 .PassoPosLivre(NEGO_PASSO_POS_LIVRE_ACESSORIO, nivel);
             NEGO_EXTENSAO_POS_LIVRE_ACESSORIO = Artemis.BackEnd.Detalhamento.NivelProcessamento
@@ -2315,7 +2315,7 @@ namespace DetalharAcessorios
                 return di;
             };
             return Artemis.BackEnd.Detalhamento.UsoDaMemoria.Escolher(alvos,
-                (IList<double>)pu, (IList<double>)pv, tH,
+                pu, pv, tH,
                 m => U[m].Count, (m, q) => U[m][q].u, (m, q) => U[m][q].v,
                 (m, q) => NotaComReguaAcessorio(U[m][q]) == 0, aresta,
                 e => chave(e)[0] == 0,
@@ -3426,7 +3426,7 @@ namespace DetalharAcessorios
         private ObstaculoRect? ExtrairObbTubo(Element el)
         {
             var obb = Artemis.BackEnd.Detalhamento.ObbDeTubo.Extrair(el, _view);
-            return obb.HasValue ? ObstaculoRect.FromOBB(obb.Value.cU, obb.Value.cV, obb.Value.hLen, obb.Value.hWid, obb.Value.ang, ElementIdCompat.ValorId(el.Id)) : (ObstaculoRect?)null;
+            return obb.HasValue ? ObstaculoRect.FromOBB(obb.Value.cU, obb.Value.cV, obb.Value.hLen, obb.Value.hWid, obb.Value.ang, ElementIdCompat.ValorId(el.Id)) : null;
         }
 
         // Modo graduado: desligado por padrao (cfg acessorio_graduado).

@@ -357,17 +357,17 @@ namespace DetalharConexoes
         }
 
         // Estado que FiltrarPosicoes recebe por ref: a conexao da vez.
-        private struct adc
+        private struct ConexaoDaVez
         {
             public ElementEntry entry;
         }
 
-        // Estado do motor individual (fase 1) que fxe e os escopos das fases leem: o comando (fxd),
+        // Estado do motor individual (fase 1) que PosicionarFase1 e os escopos das fases leem: o comando (dono),
         // as conexoes a tagear, o resultado e as listas que a fase enche, o relogio e a degradacao
         // por tempo, e se a negociacao global e o voo estao ligados.
-        private sealed partial class ada
+        private sealed partial class EscopoFase1
         {
-            public Detalhamento fxd;
+            public Detalhamento dono;
             public List<ElementEntry> paraTagear;
             public List<(double, double, ElementEntry)> tagsPosicionadas;
             public ResultadoFase1 resultado;

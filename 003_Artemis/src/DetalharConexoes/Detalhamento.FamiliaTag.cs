@@ -154,7 +154,7 @@ namespace DetalharConexoes
             Artemis.Shared.EscolhaFamiliaTagConexao modo, string cfgFamilia,
             string adotada, int indice, int familiasNoDocumento)
         {
-            // Achado 7 do /audit-fix T02: o '[escolha]' deve DIZER que o selfam_conexao gravado é
+            // O '[escolha]' deve DIZER que o selfam_conexao gravado é
             // a tag ANTIGA (retirada pela D-018) e que o caminho tomado é o 'lida como a padrão'
             // por migração na LEITURA — ao usuário e ao /conferir (REGRAS §I: medir, não inferir).
             bool veioDaAntiga = Artemis.Shared.TagConexaoPadrao.PreferenciaMigradaDaAntiga(cfgFamilia);
@@ -189,7 +189,7 @@ namespace DetalharConexoes
                 // no families by name.
                 return FamiliasNecessariasDaColeta(_cfgFamilia,
                     (_familiaOverridePorChave == null ? Enumerable.Empty<string>()
-                        : (IEnumerable<string>)_familiaOverridePorChave.Values)
+                        : _familiaOverridePorChave.Values)
                     .Concat(FamiliasDasCondicoesConexao()));
             }
             catch { return new string[0]; }
@@ -243,7 +243,7 @@ namespace DetalharConexoes
             var guidsVinculo = new HashSet<Guid>();
             string[] pedidas = FamiliasNecessariasDaColeta(_cfgFamilia,
                 (_familiaOverridePorChave == null ? Enumerable.Empty<string>()
-                    : (IEnumerable<string>)_familiaOverridePorChave.Values)
+                    : _familiaOverridePorChave.Values)
                 .Concat(FamiliasDasCondicoesConexao()));
             var familiasComGuidDaPeca = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 

@@ -121,10 +121,10 @@ namespace DetalharAcessorios
             }
             int janela = Math.Max(1, NEGO_JANELA_ACESSORIO);
             int extensao = Math.Max(1, NEGO_EXTENSAO_POS_LIVRE_ACESSORIO);
-            int orcamento = Math.Max(PESO_CONFLITO_TAG, NEGO_ORCAMENTO_ACESSORIO);
+            int orcamento = Math.Max(1000, NEGO_ORCAMENTO_ACESSORIO);
             estado.pares = paresTestados;
             // The pair budget is relative to the count on entry and is at least 50000 pairs.
-            estado.tetoPares = estado.pares + Math.Max(50000L, (long)NEGO_ORC_PARES_ACESSORIO);
+            estado.tetoPares = estado.pares + Math.Max(50000L, NEGO_ORC_PARES_ACESSORIO);
             estado.paresEstourados = false;
             estado.consultas = 0L;
             estado.novas = 0L;
@@ -363,7 +363,7 @@ namespace DetalharAcessorios
                             RelogioMotor relogioAtalho = RelogioMotor.StartNewNego();
                             bool livreAtalho, esgotouAtalho;
                             int choquesAtalho;
-                            int[] atalho = BuscarMelhorCombinacaoAcessorio(estado.comp, estado.cols, mascaraAtalho, limitesAtalho, compativel, false, orcamento, SeedGulosoLivreAcessorio(estado.comp, estado.cols, mascaraAtalho, limitesAtalho, compativel), relogioAtalho, Math.Max(500, estado.msTeto / PESO_CONFLITO_FISICO), out livreAtalho, out choquesAtalho, out esgotouAtalho, int.MaxValue, -1, -1, true, null, null, null);
+                            int[] atalho = BuscarMelhorCombinacaoAcessorio(estado.comp, estado.cols, mascaraAtalho, limitesAtalho, compativel, false, orcamento, SeedGulosoLivreAcessorio(estado.comp, estado.cols, mascaraAtalho, limitesAtalho, compativel), relogioAtalho, Math.Max(500, estado.msTeto / 10), out livreAtalho, out choquesAtalho, out esgotouAtalho, int.MaxValue, -1, -1, true, null, null, null);
                             if (atalho != null)
                             {
                                 // A result that has clashes, or any result when fixed tags exist,
@@ -664,7 +664,7 @@ namespace DetalharAcessorios
                             // The time limit comes from the probe when it is armed. Otherwise it
                             // is the stagnation limit counted from the last improvement, capped at
                             // the overall cap, or just the overall cap when stagnation is off.
-                            int[] achada = BuscarMelhorCombinacaoAcessorio(estado.comp, estado.cols, mascara, limites, compativel, true, orcamento, incumbente, estado.swc, sondaArmada ? estado.sonda.Prazo(estado.msTeto, estado.msUltMelhoraEst, estado.msEstag) : estado.msEstag > 0 ? (int)Math.Min((long)estado.msTeto, Math.Max(0L, estado.msUltMelhoraEst) + estado.msEstag) : estado.msTeto, out achouLivre, out violacoesBusca, out estourou, rank, rankFixo, id, false, estatistica, estado.bits, null);
+                            int[] achada = BuscarMelhorCombinacaoAcessorio(estado.comp, estado.cols, mascara, limites, compativel, true, orcamento, incumbente, estado.swc, sondaArmada ? estado.sonda.Prazo(estado.msTeto, estado.msUltMelhoraEst, estado.msEstag) : estado.msEstag > 0 ? (int)Math.Min(estado.msTeto, Math.Max(0L, estado.msUltMelhoraEst) + estado.msEstag) : estado.msTeto, out achouLivre, out violacoesBusca, out estourou, rank, rankFixo, id, false, estatistica, estado.bits, null);
                             subBuscas++;
                             if (achada != null && achouLivre && considerar(achada))
                             {
@@ -848,7 +848,7 @@ namespace DetalharAcessorios
                     mascaraFinal = MascaraSemFixosNegoAcessorio(estado.k, limites, estado.U, estado.E);
                 }
                 RelogioMotor relogioFinal = RelogioMotor.StartNewNego();
-                int msFinal = Math.Max(500, estado.msTeto / PESO_CONFLITO_FISICO);
+                int msFinal = Math.Max(500, estado.msTeto / 10);
                 estado.sonda.FbBaseMs = estado.swc.ElapsedMilliseconds;
                 bool esgotouFinal;
                 resultado = BuscarMelhorCombinacaoAcessorio(estado.comp, estado.cols, mascaraFinal, limites, compativel, false, orcamento, SeedGulosoLivreAcessorio(estado.comp, estado.cols, mascaraFinal, limites, compativel), relogioFinal, msFinal, out livre, out violacoes, out esgotouFinal, int.MaxValue, -1, -1, true, null, null, estado.sonda.SeGravando);
