@@ -560,7 +560,7 @@ namespace Artemis.Exportar.Sketchfab
                 if (temUV) { u = (float)uvs[i].U; v = (float)uvs[i].V; }
 
                 long hv = HashVertice(x, y, z, (float)nrm.X, (float)nrm.Y, (float)nrm.Z);
-                if (mb.TexturaCaminho != null) hv = unchecked(hv * 1099511628211L ^ HashVertice(u, v, 0f, 0f, 0f, 0f));
+                if (mb.TexturaCaminho != null) hv = HashComUv(hv, u, v);
                 // Deduplication relies on the 64-bit hash alone, with no compare of the stored
                 // values. Two different vertices whose hashes collide would share an index.
                 if (mb.VertexDedupCache.TryGetValue(hv, out uint existente))
@@ -721,6 +721,9 @@ namespace Artemis.Exportar.Sketchfab
         }
 
         // Hash FNV-1a da posição (quantizada em 0,1 mm) + normal (quantizada em 1/127).
+        // Mixes a vertex's UV into its HashVertice key, for meshes with a texture.
+        internal static long HashComUv(long hv, float u, float v) => unchecked(hv * 1099511628211L ^ HashVertice(u, v, 0f, 0f, 0f, 0f));
+
         internal static long HashVertice(float x, float y, float z, float nx, float ny, float nz)
         {
             const long FnvOffset = unchecked((long)14695981039346656037UL);

@@ -486,10 +486,7 @@ namespace Artemis.Exportar.Sketchfab
                 // In a textured bucket the dedup key also mixes in the UV, so vertices with the
                 // same position and normal but different UVs stay separate.
                 long chave = GlbExportContext.HashVertice(px, py, pz, nx, ny, nz);
-                if (comUv)
-                {
-                    chave = unchecked(chave * 1099511628211L ^ GlbExportContext.HashVertice(vu, vv, 0f, 0f, 0f, 0f));
-                }
+                if (comUv) chave = GlbExportContext.HashComUv(chave, vu, vv);
                 uint achado;
                 if (memo.TryGetValue(chave, out achado))
                 {

@@ -539,18 +539,6 @@ namespace Artemis.Exportar.Sketchfab
             }
         }
 
-        struct _Key3 : IEquatable<_Key3>
-        {
-            public int X, Y, Z;
-            public bool Equals(_Key3 o) => X == o.X && Y == o.Y && Z == o.Z;
-            public override bool Equals(object o) => o is _Key3 && Equals((_Key3)o);
-            /// <summary>
-            /// The hash XORs each coordinate multiplied by a large constant. Any collisions are
-            /// resolved by Equals.
-            /// </summary>
-            public override int GetHashCode() => X * 73856093 ^ Y * 19349663 ^ Z * 83492791;
-        }
-
         // Colapsa vertices duplicados por posição (com tolerância opcional) e
         // remapeia os indices. Com tolerância, as posições são arredondadas
         // para a grade da tolerância.
