@@ -1838,8 +1838,9 @@ namespace FuracaoPlugin
                 double holeWidth = (holeElem is Duct dW) ? dW.Width : ((Pipe)holeElem).Diameter;
                 double holeHeight = (holeElem is Duct dH) ? dH.Height : ((Pipe)holeElem).Diameter;
                 double holeDim = Math.Max(holeWidth, holeHeight);
-                // The search box grows 2 ft in plan and 0.5 ft in Z, so nearby supports, used for
-                // the distance rule, are collected too.
+                // The search box grows 2 ft in plan and 0.5 ft in Z. Supports, used for the 2h
+                // distance rule, are searched in plan within the larger of 2 ft and 2h of the
+                // deepest beam found.
                 Outline holeOutline = new Outline(holeBB.Min - new XYZ(2.0, 2.0, 0.5), holeBB.Max + new XYZ(2.0, 2.0, 0.5));
                 // The axis is extended 0.16 ft (about 5 cm) at each end, so the fallback test
                 // still reaches faces flush with the hole ends.
@@ -1860,12 +1861,13 @@ namespace FuracaoPlugin
 
                     var vigas = new FilteredElementCollector(l.Doc).OfCategory(BuiltInCategory.OST_StructuralFraming).WherePasses(lFilt).WhereElementIsNotElementType().ToElements();
                     var lajes = new FilteredElementCollector(l.Doc).OfCategory(BuiltInCategory.OST_Floors).WherePasses(lFilt).WhereElementIsNotElementType().ToElements();
+                    double raioApoio = Math.Max(2.0, 2.0 * vigas.Select(v => v.get_BoundingBox(null)).Where(b => b != null).Select(b => b.Max.Z - b.Min.Z).DefaultIfEmpty(0.0).Max());
                     var apoios = new FilteredElementCollector(l.Doc).WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
                     {
                         BuiltInCategory.OST_StructuralColumns,
                         BuiltInCategory.OST_Columns,
                         BuiltInCategory.OST_StructuralFoundation
-                    })).WherePasses(lFilt).WhereElementIsNotElementType().ToElements();
+                    })).WherePasses(new BoundingBoxIntersectsFilter(TransformBoxOutline(new Outline(holeBB.Min - new XYZ(raioApoio, raioApoio, 0.5), holeBB.Max + new XYZ(raioApoio, raioApoio, 0.5)), l.Inverse))).WhereElementIsNotElementType().ToElements();
 
                     foreach (var e in apoios)
                     {
