@@ -227,6 +227,16 @@ namespace Artemis.Tests.Dimensionamento
             Assert.Single(v.Avisos);
         }
 
+        [Fact]
+        public void Atribuir_vaso_com_valvula_de_descarga_pega_a_valvula()
+        {
+            var doc = new Document();
+            var vaso = _Aparelho(doc, "Vaso sanitario com valvula de descarga", new XYZ(0, 0, 0), XYZ.BasisZ);
+
+            var v = AtribuidorDeVazao.Atribuir(doc, new NetworkNode { ElementId = vaso.Id }, null);
+            Assert.Equal(("Bacia sanitária válvula de descarga", 1.7, 32.0), (v.Aparelho, v.VazaoLs, v.Peso));
+        }
+
     }
 
     /// <summary>Configuração em %APPDATA% (aqui, XDG_CONFIG_HOME temporário); em série com os testes que mexem no ambiente.</summary>
