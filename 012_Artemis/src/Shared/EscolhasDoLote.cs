@@ -38,7 +38,11 @@ public static class EscolhasDoLote
     public static bool IfcNoLote;
 
     /// <summary>Categorias de que as ferramentas se ocupam.</summary>
-    private static readonly BuiltInCategory[] _CATS;
+    private static readonly BuiltInCategory[] _CATS =
+    {
+        BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory,
+        BuiltInCategory.OST_PlumbingFixtures
+    };
 
     /// <summary>
     ///     Com IFC no lote, o nome ate o primeiro <c>:</c>; senao o nome como esta.

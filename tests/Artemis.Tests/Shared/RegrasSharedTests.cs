@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Artemis.Shared;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
 using Xunit;
 
 namespace Artemis.Tests.Shared
@@ -73,6 +75,19 @@ namespace Artemis.Tests.Shared
             var proprio = _Planejar(true, null);
             Assert.Equal(0, proprio.SharedParaCriar);
             Assert.Empty(proprio.SharedDaTag);
+        }
+
+        [Fact]
+        public void EscolhasDoLote_ListarGrupos_lista_o_tipo_do_grupo_com_tubo_na_vista()
+        {
+            var doc = new Document();
+            var vista = doc.Adicionar(new ViewPlan { Name = "Planta" });
+            var tipo = doc.Adicionar(new GroupType { Name = "Banheiro" });
+            var grupo = doc.Adicionar(new Group { GroupType = tipo });
+            doc.Adicionar(new Pipe { Category = Category.GetCategory(doc, BuiltInCategory.OST_PipeCurves), GroupId = grupo.Id });
+
+            var item = Assert.Single(EscolhasDoLote.ListarGrupos(doc, new View[] { vista }));
+            Assert.Equal(("Banheiro", 1, 1), (item.Nome, item.Pecas, item.Copias));
         }
     }
 }
