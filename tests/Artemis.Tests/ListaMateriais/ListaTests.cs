@@ -5,6 +5,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using ComprasDoMeuJeito;
 using ListaMateriaisCore;
+using ListaMateriaisCore.CondicoesAvancadas;
 using Xunit;
 
 namespace Artemis.Tests.ListaMateriais
@@ -108,6 +109,18 @@ namespace Artemis.Tests.ListaMateriais
                 Assert.Contains("Joelho 90° PVC soldável 25 mm", File.ReadAllText(Path.Combine(pasta, "Casa_compras.json")));
                 Assert.Contains("COMPRAR", File.ReadAllText(Path.Combine(pasta, "Casa_compras.xls")));
             });
+        }
+
+        [Fact]
+        public void Condicoes_validas_com_a_mesma_prioridade_nao_dao_erro()
+        {
+            // Duas condições novas, como a fábrica as cria (prioridade 0), na mesma categoria.
+            var cat = CondicoesFactory.NovaCategoria("Material", 0);
+            var cfg = new ConfiguracaoAvancada();
+            cfg.Categorias.Add(cat);
+            cfg.Condicoes.Add(CondicoesFactory.NovaCondicaoVazia(cat.Id));
+            cfg.Condicoes.Add(CondicoesFactory.NovaCondicaoVazia(cat.Id));
+            Assert.Empty(CondicoesValidador.Validar(cfg));
         }
     }
 }

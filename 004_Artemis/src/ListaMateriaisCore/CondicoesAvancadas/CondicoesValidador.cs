@@ -12,9 +12,10 @@ namespace ListaMateriaisCore.CondicoesAvancadas
         private const int MAX_PROFUNDIDADE = 8;
 
         /// <summary>
-        /// Lista de problemas encontrados na configuração. Vazia = válida.
+        /// Lista de problemas encontrados na configuração. Vazia = válida. Os avisos (prioridade
+        /// repetida) não a invalidam: vão para <paramref name="avisos"/>, se informada.
         /// </summary>
-        public static List<string> Validar(ConfiguracaoAvancada cfg)
+        public static List<string> Validar(ConfiguracaoAvancada cfg, List<string> avisos = null)
         {
             var erros = new List<string>();
             if (cfg == null) { erros.Add("Configuracao nula."); return erros; }
@@ -57,11 +58,11 @@ namespace ListaMateriaisCore.CondicoesAvancadas
                     else prioridades[p] = 1;
                     i++;
                 }
-                // Repeated priorities are reported with the "AVISO" prefix but still go into the
-                // same list. Any caller that treats a non-empty list as invalid will reject them.
+                // Repeated priorities are only a warning: they go to avisos when the caller passes
+                // it, never to the error list, so they don't make the configuration invalid.
                 foreach (var kv in prioridades)
-                    if (kv.Value > 1)
-                        erros.Add("AVISO: Prioridade " + kv.Key + " usada por " + kv.Value + " condicoes (pode dar ordem instavel).");
+                    if (kv.Value > 1 && avisos != null)
+                        avisos.Add("AVISO: Prioridade " + kv.Key + " usada por " + kv.Value + " condicoes (pode dar ordem instavel).");
             }
 
             return erros;
