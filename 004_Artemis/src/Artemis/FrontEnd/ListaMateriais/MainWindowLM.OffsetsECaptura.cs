@@ -40,9 +40,21 @@ namespace Artemis.FrontEnd.ListaMateriais
                 return painel;
             }
 
-            // Placeholder values until the diagram refresh writes the real distances.
+            // Placeholder values until atualizarLegendas writes the offsets of the captured floors.
             TextBlock vSup = new TextBlock() { Text = "0,00 m" };
             TextBlock vInf = new TextBlock() { Text = "0,00 m" };
+            // Each legend shows the offset (m) that every captured floor shares, rounded as in the
+            // per-floor grid, or "Por pavimento" when the floors differ; with no floors it keeps
+            // its text.
+            Action atualizarLegendas = () =>
+            {
+                List<NivelNode> nos = _NosDaCaptura();
+                if (nos.Count == 0) return;
+                List<string> topos = nos.Select(n => FaixaCapturaPainel.Formatar(n.OffsetTopo)).Distinct().ToList();
+                List<string> bases = nos.Select(n => FaixaCapturaPainel.Formatar(n.OffsetBase)).Distinct().ToList();
+                vSup.Text = topos.Count == 1 ? topos[0] + " m" : "Por pavimento";
+                vInf.Text = bases.Count == 1 ? bases[0] + " m" : "Por pavimento";
+            };
             Border segHid = null;
             Border segSan = null;
             Action<bool> setModo = null;
@@ -63,9 +75,10 @@ namespace Artemis.FrontEnd.ListaMateriais
                 ConfigOffsetsWindow janela = new ConfigOffsetsWindow(_NosDaCaptura(), _NosMarcados(), true) { Owner = _window };
                 if (janela.ShowDialog() == true)
                 {
-                    // The diagram is refreshed only on a confirmed dialog; after a cancel it keeps
-                    // its current values.
+                    // The diagram and the legends are refreshed only on a confirmed dialog; after a
+                    // cancel the nodes, and so both, keep their current values.
                     _AtualizarDiagrama();
+                    atualizarLegendas();
                 }
             };
 
@@ -90,6 +103,7 @@ namespace Artemis.FrontEnd.ListaMateriais
                 // Same mapping as the faixa card: true gives offset 0, false gives -1. Both
                 // segments are repainted so exactly one is highlighted.
                 _AplicarOffsetGlobal(hid ? 0d : -1d);
+                atualizarLegendas();
                 _PintarSeg(segHid, hid);
                 _PintarSeg(segSan, !hid);
             };
@@ -211,6 +225,7 @@ namespace Artemis.FrontEnd.ListaMateriais
             // per-floor mode.
             _PintarSeg(segHid, true);
             _PintarSeg(segSan, false);
+            atualizarLegendas();
         }
 
         // ──────────────────────────────────────────────────────────────
