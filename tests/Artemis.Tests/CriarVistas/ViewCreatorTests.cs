@@ -173,5 +173,27 @@ namespace Artemis.Tests.CriarVistas
             Assert.Equal(-1, plan.GetViewRange().GetOffset(PlanViewPlane.BottomClipPlane), 9);
             Assert.Empty(erros);
         }
+
+        [Fact]
+        public void Editar_o_corte_da_faixa_compara_cotas_e_nao_offsets_de_niveis_diferentes()
+        {
+            var doc = _Doc(out Level nivel);
+            doc.Adicionar(new Level { Name = "Superior", Elevation = 3 / 0.3048 });
+            var plan = doc.Adicionar(new ViewPlan { Name = "P", GenLevel = nivel });
+            // Como no modelo de vista padrão do Revit: topo no nível acima + 0, corte no nível da vista + 4 pés.
+            PlanViewRange r = plan.GetViewRange();
+            r.SetLevelId(PlanViewPlane.TopClipPlane, PlanViewRange.LevelAbove);
+            r.SetOffset(PlanViewPlane.TopClipPlane, 0);
+            r.SetLevelId(PlanViewPlane.CutPlane, PlanViewRange.Current);
+            r.SetOffset(PlanViewPlane.CutPlane, 4);
+            plan.SetViewRange(r);
+            var tipo = typeof(Artemis.FrontEnd.CriarVistas.DetalhamentoConfig.DetalhamentoConfigPage);
+            object pagina = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(tipo);
+            tipo.GetField("_doc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(pagina, doc);
+
+            // Corte a 1,20 m: entre o fundo (0) e o topo (3 m), então não há conflito de ordem.
+            Assert.Null(tipo.GetMethod("_ConflitoDeOrdem", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(pagina, new object[] { plan, PlanViewPlane.CutPlane, 1.2 / 0.3048 }));
+        }
     }
 }

@@ -283,7 +283,7 @@ namespace Artemis.BackEnd.Detalhamento
             return true;
         }
 
-        static double? ZDoPlano(Document doc, PlanViewRange pr, PlanViewPlane plano, Level gen, List<Level> niveis)
+        internal static double? ZDoPlano(Document doc, PlanViewRange pr, PlanViewPlane plano, Level gen, List<Level> niveis)
         {
             ElementId lid = pr.GetLevelId(plano);
             // Unlimited planes give no bound on that side.

@@ -716,17 +716,26 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                 else if (plano == Autodesk.Revit.DB.PlanViewPlane.BottomClipPlane) fundo = novoFeet;
                 else prof = novoFeet;
 
+                // Each offset is relative to its plane's own level (by default the top to the level
+                // above and the cut to the view's level), so the order is checked on elevations:
+                // level elevation plus offset. An unlimited or unresolved plane gives null and never
+                // conflicts.
+                List<Level> niveis = new FilteredElementCollector(_doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.ProjectElevation).ToList();
+                Func<Autodesk.Revit.DB.PlanViewPlane, double, double?> cota = (p, off) => Artemis.BackEnd.Detalhamento.AssentarVista.ZDoPlano(_doc, range, p, vp.GenLevel, niveis) - range.GetOffset(p) + off;
+                double? zTopo = cota(Autodesk.Revit.DB.PlanViewPlane.TopClipPlane, topo), zCorte = cota(Autodesk.Revit.DB.PlanViewPlane.CutPlane, corte);
+                double? zFundo = cota(Autodesk.Revit.DB.PlanViewPlane.BottomClipPlane, fundo), zProf = cota(Autodesk.Revit.DB.PlanViewPlane.ViewDepthPlane, prof);
+
                 Func<double, string> fmt = v => (v * 0.3048).ToString("F2") + " m";
                 string regra = "\n\nA faixa de vista exige esta ordem, de cima para baixo:\n" +
                                "   Topo  >=  Plano de corte  >=  Fundo  >=  Profundidade\n\n" +
                                "Ajuste primeiro o campo vizinho e depois este.";
 
-                // The 1e-6 ft tolerance lets equal offsets pass, since the order allows ties.
-                if (topo + 1e-6 < corte)
+                // The 1e-6 ft tolerance lets equal elevations pass, since the order allows ties.
+                if (zTopo + 1e-6 < zCorte)
                     return "O Topo (" + fmt(topo) + ") ficaria ABAIXO do Plano de corte (" + fmt(corte) + ")." + regra;
-                if (corte + 1e-6 < fundo)
+                if (zCorte + 1e-6 < zFundo)
                     return "O Plano de corte (" + fmt(corte) + ") ficaria ABAIXO do Fundo (" + fmt(fundo) + ")." + regra;
-                if (fundo + 1e-6 < prof)
+                if (zFundo + 1e-6 < zProf)
                     return "O Fundo (" + fmt(fundo) + ") ficaria ABAIXO da Profundidade (" + fmt(prof) + ")." + regra;
                 return null;
             }
