@@ -140,5 +140,23 @@ namespace Artemis.Tests.Conexoes
                 Assert.Equal(3, Detalhamento.CheiasNoRetanguloS0(m, t, 1.2, 1.2, 3.9, 2.9));
             }
         }
+
+        [Fact]
+        public void Filtro_da_profundidade_mede_o_topo_da_faixa_a_partir_do_nivel_acima()
+        {
+            var doc = new Document();
+            var terreo = doc.Adicionar(new Level { Name = "Térreo", Elevation = 0 });
+            doc.Adicionar(new Level { Name = "Superior", Elevation = 10 });
+            var planta = doc.Adicionar(new ViewPlan { Name = "Térreo Hidráulico", GenLevel = terreo });
+            // Como no modelo de vista padrão do Revit: topo no nível acima + 0, profundidade no nível da vista + 0.
+            PlanViewRange r = planta.GetViewRange();
+            r.SetLevelId(PlanViewPlane.TopClipPlane, PlanViewRange.LevelAbove);
+            r.SetOffset(PlanViewPlane.TopClipPlane, 0);
+            r.SetLevelId(PlanViewPlane.ViewDepthPlane, PlanViewRange.Current);
+            planta.SetViewRange(r);
+            // Um tubo a 3 pés do piso está dentro da faixa: é obstáculo para as tags.
+            var tubo = doc.Adicionar(new Element { Name = "Tubo", Caixa = new BoundingBoxXYZ { Min = new XYZ(0, 0, 3), Max = new XYZ(5, 0.2, 3.2) } });
+            Assert.True(new Artemis.BackEnd.Detalhamento.ProfundidadeDaVista.FiltroDoMotor(planta, "CONEXAO").Obstaculo(tubo));
+        }
     }
 }

@@ -74,8 +74,11 @@ namespace Artemis.BackEnd.Detalhamento
                 if (vista is ViewPlan vp && vp.GenLevel != null)
                 {
                     var faixa = vp.GetViewRange();
-                    _zMin = vp.GenLevel.Elevation + faixa.GetOffset(PlanViewPlane.ViewDepthPlane);
-                    _zMax = vp.GenLevel.Elevation + faixa.GetOffset(PlanViewPlane.TopClipPlane);
+                    // Each plane is measured from its own level (the top usually from the level
+                    // above); an unlimited or unresolved plane leaves that side open.
+                    var niveis = new FilteredElementCollector(vp.Document).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.ProjectElevation).ToList();
+                    _zMin = AssentarVista.ZDoPlano(vp.Document, faixa, PlanViewPlane.ViewDepthPlane, vp.GenLevel, niveis) ?? double.NegativeInfinity;
+                    _zMax = AssentarVista.ZDoPlano(vp.Document, faixa, PlanViewPlane.TopClipPlane, vp.GenLevel, niveis) ?? double.PositiveInfinity;
                     if (_zMax < _zMin) { double t = _zMin; _zMin = _zMax; _zMax = t; }
                 }
             }
