@@ -34,5 +34,18 @@ namespace Artemis.Tests.Backend
             // Menos de 20 linhas: o detector nao tenta.
             Assert.Empty(DetectorParedes.Detectar(Planta(0.15).GetRange(0, 8), new OpcoesV21b()));
         }
+
+        [Fact]
+        public void Planta_com_uma_porta_passa_pelos_cantos_e_devolve_as_paredes()
+        {
+            // Uma porta (arco de 80 cm e folha) na parede entre os dois comodos de baixo: as paredes viram
+            // "parede" e passam pelo completar dos cantos.
+            List<SegmentoDwg> s = Planta(0.15);
+            s.Add(SegmentoDwg.Arco(4.075, 1, 0.8, 0, 90, "PORTA"));
+            s.Add(SegmentoDwg.Linha(4.075, 1, 4.875, 1, "PORTA"));
+            List<ParedeDetectada> paredes = DetectorParedes.Detectar(s, new OpcoesV21b());
+            Assert.Equal(7, paredes.Count);
+            Assert.All(paredes, p => Assert.Equal("parede", p.Tipo));
+        }
     }
 }

@@ -580,12 +580,12 @@ internal static partial class Motor
         double[] ay0 = [.. kidx.Select(i => St.FA0y[i])];
         double[] ax1 = [.. kidx.Select(i => St.FA1x[i])];
         double[] ay1 = [.. kidx.Select(i => St.FA1y[i])];
-        double[] th = [.. kidx.Select(i => St.FTheta[i])];
-        double[] dd = [.. kidx.Select(i => St.Fd[i])];
+        double[] th = [.. kidx.Select(i => St.Theta[i])];
+        double[] dd = [.. kidx.Select(i => St.D[i])];
 
-        KdTree tr = new([..Enumerable.Range(0, b).Select(i => St.FMa0x[i])], [..Enumerable.Range(0, b).Select(i => St.FMa0y[i])]);
+        KdTree tr = new([.. kidx.Select(i => St.A0x[i])], [.. kidx.Select(i => St.A0y[i])]);
 
-        double[] Lax = [.. Enumerable.Range(0, b).Select(i => St.FMple[i])];
+        double[] Lax = [.. kidx.Select(i => St.Length[i])];
 
         double lmax = Enumerable.Max(Lax);
 
@@ -647,8 +647,8 @@ internal static partial class Motor
                     double nx = ap[0] + tx * e;
                     double ny = ap[1] + ty * e;
 
-                    // An end moves only when Fn finds wall support at the new point.
-                    if (Fn(nx, ny, u))
+                    // An end moves only when Fn finds wall support in the direction it moves.
+                    if (Fn(-tx, -ty, u))
                     {
                         ap[0] = nx;
                         ap[1] = ny;
@@ -665,7 +665,7 @@ internal static partial class Motor
                     double nx2 = ap[0] + tx * e2;
                     double ny2 = ap[1] + ty * e2;
 
-                    if (Fn(nx2, ny2, u))
+                    if (Fn(tx, ty, u))
                     {
                         ap[2] = nx2;
                         ap[3] = ny2;
@@ -682,9 +682,9 @@ internal static partial class Motor
 
         return ov;
         // ── Função Fn (Auxiliar) ──────────────────────────────────────────
-        bool Fn(double ax, double ay, int u)
+        bool Fn(double ex, double ey, int u)
         {
-            Slope(ax, ay, out double[] rx, out double[] ry);
+            Slope(ex, ey, out double[] rx, out double[] ry);
 
             List<int> colIndices = [];
             for (int i = 0; i < rx.Length; i++)
@@ -720,9 +720,9 @@ internal static partial class Motor
             {
                 double lx = rx[rowIndex], ly = ry[rowIndex];
 
-                double px = lx + ax0[rowIndex], py = ly + ay0[rowIndex];
-                double qx = lx + ax1[rowIndex], qy = ly + ay1[rowIndex];
-                bool hit = tr.Between(px, py, qx, qy, 0.4 + dd[rowIndex]).Length > 0;
+                double px = lx + ax0[u], py = ly + ay0[u];
+                double qx = lx + ax1[u], qy = ly + ay1[u];
+                bool hit = tr.Between(px, py, qx, qy, 0.4 + dd[u]).Length > 0;
 
                 if (hit)
                 {
